@@ -684,11 +684,11 @@ namespace LorleRo
 
             _listenHeldSeconds = SnipjackListenLook.NextListenSeconds(
                 _listenHeldSeconds,
-                enabled: !isEnemyDead,
+                alive: !isEnemyDead,
                 stunned: _wasStunned,
-                idleWalk: currentBehaviourStateIndex == StateIdleWalk,
+                idleWalkState: currentBehaviourStateIndex == StateIdleWalk,
                 walkHold: _walkHold,
-                yawRate: _yawRate,
+                yawRateDegPerSec: _yawRate,
                 deltaTime);
 
             float desiredYaw = 0f;
@@ -2380,11 +2380,11 @@ namespace LorleRo
         private bool RouteAudioSources()
         {
             bool done = true;
-            done &= CreatureAudioSetup.ConfigureSpatial(creatureSFX, enableNoise: true);
-            done &= CreatureAudioSetup.ConfigureSpatial(creatureVoice, enableNoise: true);
-            done &= CreatureAudioSetup.ConfigureSpatial(tickingAudioSource, enableNoise: true);
-            done &= CreatureAudioSetup.ConfigureSpatial(alarmAudioSource, enableNoise: true);
-            done &= CreatureAudioSetup.ConfigureSpatial(footstepAudioSource, enableNoise: true);
+            done &= CreatureAudioSetup.ConfigureSpatial(creatureSFX, occlude: true);
+            done &= CreatureAudioSetup.ConfigureSpatial(creatureVoice, occlude: true);
+            done &= CreatureAudioSetup.ConfigureSpatial(tickingAudioSource, occlude: true);
+            done &= CreatureAudioSetup.ConfigureSpatial(alarmAudioSource, occlude: true);
+            done &= CreatureAudioSetup.ConfigureSpatial(footstepAudioSource, occlude: true);
             return done;
         }
 

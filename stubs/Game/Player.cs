@@ -1,0 +1,148 @@
+// Stand-in for the game's player (GameNetcodeStuff.PlayerControllerB): health, death with a
+// body left behind, position; DamagePlayer lowers health and kills at 0.
+using System;
+using Unity.Netcode;
+using UnityEngine;
+
+public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution, Kicking, Burning, Stabbing, Fan, Inertia, Snipping }
+
+namespace GameNetcodeStuff
+{
+    public class PlayerControllerB : NetworkBehaviour
+    {
+        public string playerUsername = "Player";
+        public ulong playerClientId;
+        public ulong actualClientId;
+        public int health = 100;
+        public bool isPlayerDead;
+        public bool isPlayerControlled = true;
+        public bool isInsideFactory = true;
+        public bool isInHangarShipRoom;
+        public bool isInElevator;
+        public bool isCrouching;
+        public bool isJumping;
+        public bool isSprinting;
+        public bool isWalking;
+        public bool isExhausted;
+        public bool isClimbingLadder;
+        public bool inSpecialInteractAnimation;
+        public bool inTerminalMenu;
+        public bool disableLookInput;
+        public bool disableMoveInput;
+        public bool criticallyInjured;
+        public bool hasBegunSpectating;
+        public float sprintMeter = 1f;
+        public float insanityLevel;
+        public float maxInsanityLevel = 50f;
+        public float drunkness;
+        public float movementSpeed = 4.6f;
+        public float fallValue;
+        public float timeSincePlayerMoving;
+        public EnemyAI inAnimationWithEnemy;
+        public CauseOfDeath causeOfDeath;
+        public DeadBodyInfo deadBody;
+        public Camera gameplayCamera;
+        public Transform playerEye;
+        public Transform playerGlobalHead;
+        public Transform lowerSpine;
+        public Transform upperSpine;
+        public Transform localItemHolder;
+        public Transform serverItemHolder;
+        public Vector3 serverPlayerPosition;
+        public Vector3 oldPlayerPosition;
+        public CharacterController thisController;
+        public Animator playerBodyAnimator;
+        public AudioSource movementAudio;
+        public AudioSource itemAudio;
+        public AudioSource statusEffectAudio;
+        public AudioSource waterBubblesAudio;
+        public GrabbableObject currentlyHeldObjectServer;
+        public GrabbableObject currentlyHeldObject;
+        public GrabbableObject[] ItemSlots = new GrabbableObject[4];
+        public int currentItemSlot;
+        public bool isHoldingObject;
+        public bool twoHanded;
+        public Light helmetLight;
+        public Light nightVision;
+        public GameObject[] bodyBloodDecals = Array.Empty<GameObject>();
+        public SkinnedMeshRenderer thisPlayerModel;
+        public SkinnedMeshRenderer thisPlayerModelArms;
+
+        /// <summary>Lowers health; at 0 or below the player dies with the given cause.</summary>
+        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
+        {
+            if (isPlayerDead || !isPlayerControlled) return;
+            health = Mathf.Max(0, health - damageNumber);
+            if (health <= 0) KillPlayer(force, true, causeOfDeath, deathAnimation);
+            else if (health < 20) criticallyInjured = true;
+        }
+
+        /// <summary>Marks the player dead and leaves a body where they stood.</summary>
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default)
+        {
+            if (isPlayerDead) return;
+            isPlayerDead = true;
+            isPlayerControlled = false;
+            health = 0;
+            this.causeOfDeath = causeOfDeath;
+            inSpecialInteractAnimation = false;
+            inAnimationWithEnemy = null;
+            if (spawnBody)
+            {
+                GameObject body = new GameObject($"{playerUsername} body");
+                body.transform.position = transform.position + positionOffset;
+                deadBody = body.AddComponent<DeadBodyInfo>();
+                deadBody.playerScript = this;
+                deadBody.playerObjectId = (int)playerClientId;
+                deadBody.causeOfDeath = causeOfDeath;
+            }
+            StartOfRound.Instance?.ReviveOrCountDead();
+        }
+
+        public void MakeCriticallyInjured(bool enable) => criticallyInjured = enable;
+        public void DropAllHeldItems(bool itemsFall = true, bool disconnecting = false)
+        {
+            for (int i = 0; i < ItemSlots.Length; i++) ItemSlots[i] = null;
+            currentlyHeldObject = null; currentlyHeldObjectServer = null; isHoldingObject = false; twoHanded = false;
+        }
+        public void DropAllHeldItemsAndSync() => DropAllHeldItems();
+        public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default, bool matchRotationOfParent = true) => DropAllHeldItems();
+        public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true)
+        {
+            transform.position = pos;
+            if (withRotation) transform.rotation = Quaternion.Euler(0f, rot, 0f);
+        }
+        public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true) { if (!onlyGoUp || targetFearLevel > insanityLevel / Mathf.Max(1f, maxInsanityLevel)) StartOfRound.Instance.fearLevel = targetFearLevel; }
+        public void IncreaseFearLevelOverTime(float amountMultiplier = 1f, float cap = 1f) { if (StartOfRound.Instance.fearLevel < cap) StartOfRound.Instance.fearLevel += Time.deltaTime * amountMultiplier; }
+        public bool HasLineOfSightToPosition(Vector3 pos, float width = 45f, int range = 60, float proximityAwareness = -1f)
+        {
+            Transform eye = gameplayCamera != null ? gameplayCamera.transform : transform;
+            Vector3 from = gameplayCamera != null ? eye.position : transform.position + Vector3.up * 1.6f;
+            float d = Vector3.Distance(from, pos);
+            if (d >= range) return false;
+            if (proximityAwareness > 0f && d < proximityAwareness) return true;
+            return Vector3.Angle(eye.forward, pos - from) < width;
+        }
+        public void SpawnDeadBody(int deathAnimation = 0) { }
+        public void ResetFallGravity() { fallValue = 0f; }
+        public void BreakLegsSFXClientRpc() { }
+    }
+}
+
+public class DeadBodyInfo : MonoBehaviour
+{
+    public GameNetcodeStuff.PlayerControllerB playerScript;
+    public int playerObjectId;
+    public CauseOfDeath causeOfDeath;
+    public bool deactivated;
+    public bool isInShip;
+    public Rigidbody[] bodyParts = Array.Empty<Rigidbody>();
+    public Transform attachedTo;
+    public Rigidbody attachedLimb;
+    public bool matchPositionExactly;
+    public bool canBeGrabbedBackByPlayers = true;
+    public GrabbableObject grabBodyObject;
+    public void DeactivateBody(bool setActive) { deactivated = !setActive; gameObject.SetActive(setActive); }
+    public void MakeCorpseBloody() { }
+    public void SetBodyPartsKinematic(bool kinematic = true) { }
+}

@@ -1,0 +1,284 @@
+// Stand-in for the game's round and world singletons (StartOfRound, RoundManager,
+// GameNetworkManager, TimeOfDay, HUDManager, SoundManager, Terminal, SelectableLevel): a round
+// has players, a level, outside and inside AI nodes, and spawns enemies from the level's lists.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.AI;
+
+[Serializable]
+public class SpawnableEnemyWithRarity
+{
+    public EnemyType enemyType;
+    public int rarity;
+    public SpawnableEnemyWithRarity() { }
+    public SpawnableEnemyWithRarity(EnemyType enemyType, int rarity) { this.enemyType = enemyType; this.rarity = rarity; }
+}
+
+public class SelectableLevel : ScriptableObject
+{
+    public string PlanetName;
+    public string sceneName;
+    public int levelID;
+    public bool spawnEnemiesAndScrap = true;
+    public bool planetHasTime = true;
+    public string riskLevel;
+    public string LevelDescription;
+    public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
+    public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
+    public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();
+    public int maxEnemyPowerCount = 8;
+    public int maxOutsideEnemyPowerCount = 8;
+    public int maxDaytimeEnemyPowerCount = 8;
+    public LevelWeatherType currentWeather = LevelWeatherType.None;
+}
+
+public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Flooded, Eclipsed }
+
+public class StartOfRound : NetworkBehaviour
+{
+    public static StartOfRound Instance { get; set; }
+    public PlayerControllerB[] allPlayerScripts = Array.Empty<PlayerControllerB>();
+    public GameObject[] allPlayerObjects = Array.Empty<GameObject>();
+    public PlayerControllerB localPlayerController;
+    public SelectableLevel currentLevel;
+    public SelectableLevel[] levels = Array.Empty<SelectableLevel>();
+    public int currentLevelID;
+    public bool inShipPhase;
+    public bool shipHasLanded = true;
+    public bool shipIsLeaving;
+    public bool allPlayersDead;
+    public int livingPlayers;
+    public int connectedPlayersAmount;
+    public float fearLevel;
+    public int collidersAndRoomMaskAndDefault = LayerMask.GetMask("Colliders", "Room", "Default");
+    public int collidersAndRoomMask = LayerMask.GetMask("Colliders", "Room");
+    public int collidersRoomDefaultAndFoliage = LayerMask.GetMask("Colliders", "Room", "Default", "Foliage");
+    public Dictionary<ulong, int> ClientPlayerList = new Dictionary<ulong, int>();
+    public bool isChallengeFile;
+    public int randomMapSeed;
+    public Transform elevatorTransform;
+    public Collider shipInnerRoomBounds;
+    public Collider shipBounds;
+    public Transform[] insideShipPositions = Array.Empty<Transform>();
+    public Transform middleOfShipNode;
+    public AudioSource speakerAudioSource;
+    public Camera spectateCamera;
+    public Camera activeCamera;
+
+    private void Awake() { Instance = this; }
+
+    internal void ReviveOrCountDead()
+    {
+        livingPlayers = allPlayerScripts.Count(p => p != null && !p.isPlayerDead && p.isPlayerControlled);
+        allPlayersDead = livingPlayers == 0 && allPlayerScripts.Length > 0;
+    }
+}
+
+public class GameNetworkManager : MonoBehaviour
+{
+    public static GameNetworkManager Instance { get; set; }
+    public PlayerControllerB localPlayerController;
+    public bool isHostingGame = true;
+    public int gameVersionNum = 1;
+    public string username = "Player";
+    private void Awake() { Instance = this; }
+}
+
+public class RoundManager : NetworkBehaviour
+{
+    public static RoundManager Instance { get; set; }
+    public GameObject[] insideAINodes = Array.Empty<GameObject>();
+    public GameObject[] outsideAINodes = Array.Empty<GameObject>();
+    public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
+    public SelectableLevel currentLevel;
+    public int currentDungeonType;
+    public DunGen.RuntimeDungeon dungeonGenerator;
+    public bool dungeonFinishedGeneratingForAllPlayers = true;
+    public bool dungeonCompletedGenerating = true;
+    public int currentEnemyPower;
+    public int currentOutsideEnemyPower;
+    public int currentDaytimeEnemyPower;
+    public System.Random LevelRandom = new System.Random(0);
+    public System.Random AnomalyRandom = new System.Random(0);
+    public System.Random EnemySpawnRandom = new System.Random(0);
+    public NavMeshHit navHit;
+    public MineshaftElevatorController currentMineshaftElevator;
+    public GameObject mapPropsContainer;
+    public EnemyVent[] allEnemyVents = Array.Empty<EnemyVent>();
+    public StartOfRound playersManager;
+    public int hourTimeBetweenEnemySpawnBatches = 2;
+    public bool isSpawningEnemies;
+
+    private void Awake() { Instance = this; }
+
+    public Vector3 GetNavMeshPosition(Vector3 pos, NavMeshHit navMeshHit = default, float sampleRadius = 5f, int areaMask = -1)
+    {
+        if (NavMesh.SamplePosition(pos, out navMeshHit, sampleRadius, areaMask)) { navHit = navMeshHit; return navMeshHit.position; }
+        return pos;
+    }
+
+    public Vector3 GetRandomNavMeshPositionInRadius(Vector3 pos, float radius = 10f, NavMeshHit navHit = default)
+    {
+        Vector3 offset = UnityEngine.Random.insideUnitSphere * radius;
+        offset.y = 0f;
+        return GetNavMeshPosition(pos + offset, navHit);
+    }
+
+    public Vector3 GetRandomNavMeshPositionInBoxPredictable(Vector3 pos, float radius = 10f, NavMeshHit navHit = default, System.Random randomSeed = null, int layerMask = -1, float verticalScale = 1f)
+    {
+        System.Random r = randomSeed ?? LevelRandom;
+        Vector3 offset = new Vector3((float)(r.NextDouble() * 2 - 1) * radius, 0f, (float)(r.NextDouble() * 2 - 1) * radius);
+        return GetNavMeshPosition(pos + offset, navHit);
+    }
+
+    public Vector3 GetRandomNavMeshPositionInRadiusSpherical(Vector3 pos, float radius = 10f, NavMeshHit navHit = default) => GetRandomNavMeshPositionInRadius(pos, radius, navHit);
+
+
+    /// <summary>Starts the level: the ship lands, and the game is ready to spawn enemies.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
+    {
+        currentLevel = newLevel;
+        LevelRandom = new System.Random(randomSeed);
+        EnemySpawnRandom = new System.Random(randomSeed + 40);
+        AnomalyRandom = new System.Random(randomSeed + 5);
+        if (StartOfRound.Instance != null) StartOfRound.Instance.currentLevel = newLevel;
+    }
+
+    /// <summary>Spawns an enemy as the game does: the prefab is instantiated and spawned on the network.</summary>
+    public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null)
+    {
+        if (enemyType == null || enemyType.enemyPrefab == null) return default;
+        GameObject go = Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
+        NetworkObject no = go.GetComponentInChildren<NetworkObject>();
+        no?.Spawn(true);
+        EnemyAI ai = go.GetComponent<EnemyAI>();
+        if (ai != null)
+        {
+            ai.enemyType = enemyType;
+            if (!SpawnedEnemies.Contains(ai)) SpawnedEnemies.Add(ai);
+        }
+        enemyType.numberSpawned++;
+        return no;
+    }
+
+    public void DespawnEnemyOnServer(NetworkObject enemyNetworkObject)
+    {
+        EnemyAI ai = enemyNetworkObject != null ? enemyNetworkObject.GetComponent<EnemyAI>() : null;
+        if (ai != null) SpawnedEnemies.Remove(ai);
+        enemyNetworkObject?.Despawn(true);
+    }
+
+    public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f, int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0)
+    {
+        foreach (EnemyAI enemy in SpawnedEnemies.ToArray())
+        {
+            if (enemy == null || enemy.isEnemyDead) continue;
+            if (Vector3.Distance(enemy.transform.position, noisePosition) > noiseRange) continue;
+            enemy.DetectNoise(noisePosition, noiseLoudness, timesPlayedInSameSpot, noiseID);
+        }
+    }
+
+    public void FinishGeneratingLevel() { dungeonCompletedGenerating = true; }
+}
+
+public class Anomaly : NetworkBehaviour { }
+
+public class TimeOfDay : NetworkBehaviour
+{
+    public static TimeOfDay Instance { get; set; }
+    public float normalizedTimeOfDay;
+    public float currentDayTime;
+    public float totalTime = 900f;
+    public int hour;
+    public int numberOfHours = 18;
+    public bool currentDayTimeStarted = true;
+    public float globalTimeSpeedMultiplier = 1f;
+    public LevelWeatherType currentLevelWeather = LevelWeatherType.None;
+    public SelectableLevel currentLevel;
+    public int daysUntilDeadline = 3;
+    public bool insideLighting;
+    private void Awake() { Instance = this; }
+    private void Update()
+    {
+        if (!currentDayTimeStarted) return;
+        currentDayTime = Mathf.Min(totalTime, currentDayTime + Time.deltaTime * globalTimeSpeedMultiplier);
+        normalizedTimeOfDay = currentDayTime / totalTime;
+        hour = (int)(normalizedTimeOfDay * numberOfHours);
+    }
+}
+
+public class HUDManager : NetworkBehaviour
+{
+    public static HUDManager Instance { get; set; }
+    public List<string> displayedTips = new List<string>();
+    public AudioSource UIAudio;
+    private void Awake() { Instance = this; }
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1") => displayedTips.Add($"{headerText}: {bodyText}");
+    public void ShakeCamera(ScreenShakeType shakeType) { }
+    public void UpdateHealthUI(int health, bool hurtPlayer = true) { }
+    public void AddTextToChatOnServer(string chatMessage, int playerId = -1) => displayedTips.Add(chatMessage);
+}
+
+public enum ScreenShakeType { Small, Big, Long, VeryStrong }
+
+public class SoundManager : NetworkBehaviour
+{
+    public static SoundManager Instance { get; set; }
+    public AudioSource highAction1;
+    public AudioSource highAction2;
+    public AudioSource tempAudio1;
+    public UnityEngine.Audio.AudioMixerGroup[] playerVoiceMixers = Array.Empty<UnityEngine.Audio.AudioMixerGroup>();
+    public UnityEngine.Audio.AudioMixer diageticMixer;
+    private void Awake() { Instance = this; }
+    public void PlayAudio1AtPositionForAllClients(Vector3 audioPosition, int clipIndex) { }
+}
+
+public class TerminalNode : ScriptableObject
+{
+    public string displayText;
+    public string terminalEvent;
+    public bool clearPreviousText;
+    public bool acceptAnything;
+    public int creatureFileID = -1;
+    public string creatureName;
+    public int maxCharactersToType = 25;
+    public int buyItemIndex = -1;
+    public CompatibleNoun[] terminalOptions = Array.Empty<CompatibleNoun>();
+}
+
+public class TerminalKeyword : ScriptableObject
+{
+    public string word;
+    public bool isVerb;
+    public CompatibleNoun[] compatibleNouns = Array.Empty<CompatibleNoun>();
+    public TerminalNode specialKeywordResult;
+    public TerminalKeyword defaultVerb;
+}
+
+[Serializable]
+public class CompatibleNoun
+{
+    public TerminalKeyword noun;
+    public TerminalNode result;
+}
+
+[Serializable]
+public class TerminalNodesList
+{
+    public List<TerminalNode> specialNodes = new List<TerminalNode>();
+    public TerminalKeyword[] allKeywords = Array.Empty<TerminalKeyword>();
+}
+
+public class Terminal : NetworkBehaviour
+{
+    public TerminalNodesList terminalNodes = new TerminalNodesList();
+    public List<TerminalNode> enemyFiles = new List<TerminalNode>();
+    public List<int> scannedEnemyIDs = new List<int>();
+    public List<int> newlyScannedEnemyIDs = new List<int>();
+    public bool terminalInUse;
+}

@@ -1,0 +1,242 @@
+// The start's game side: it builds what the game would have (the network host, the round
+// singletons, the terminal, the moons and interiors, the players), loads the plug-ins through the
+// loader stand-in, lands on a moon, spawns the registered enemies by their weights and runs the
+// frame loop. Tests drive the same class.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using BepInEx;
+using BepInEx.Bootstrap;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace Host
+{
+    public sealed class GameSession
+    {
+        public const float FrameSeconds = 0.02f;
+        public static readonly string[] MoonNames = { "Experimentation", "Assurance", "Vow", "Offense", "March", "Adamance", "Rend", "Dine", "Titan", "Artifice", "Embrion", "Liquidation", "Company", "Test" };
+        public static readonly string[] InteriorNames = { "facility", "mansion", "mineshaft" };
+        private static readonly Dictionary<string, int> InteriorTypes = new Dictionary<string, int> { ["facility"] = 0, ["mansion"] = 1, ["mineshaft"] = 4 };
+
+        private readonly Vector3[] _pathStarts;
+        private readonly Vector3[] _pathEnds;
+
+        private GameSession(IList<PluginInfo> loaded) { Loaded = loaded; }
+
+        public IList<PluginInfo> Loaded { get; }
+        public List<PlayerControllerB> Players { get; } = new List<PlayerControllerB>();
+        public List<EnemyAI> Enemies { get; } = new List<EnemyAI>();
+        public SelectableLevel Level { get; private set; }
+        public Terminal Terminal { get; private set; }
+        /// <summary>When false, players stand still instead of walking their path.</summary>
+        public bool PlayersWalk { get; set; } = true;
+
+        /// <summary>The repository's root: the folder that holds Games.slnx.</summary>
+        public static string FindRoot()
+        {
+            for (DirectoryInfo d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+            {
+                if (File.Exists(Path.Combine(d.FullName, "Games.slnx"))) return d.FullName;
+            }
+            return Directory.GetCurrentDirectory();
+        }
+
+        /// <summary>The built DLL of each part folder (001_… to 016_…) that has one.</summary>
+        public static Dictionary<string, string> FindBuiltParts(string root)
+        {
+            var parts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string dir in Directory.GetDirectories(root).Where(d => Regex.IsMatch(Path.GetFileName(d), @"^\d{3}_")).OrderBy(d => d, StringComparer.Ordinal))
+            {
+                string csproj = Directory.GetFiles(dir, "*.csproj").FirstOrDefault();
+                if (csproj == null) continue;
+                Match m = Regex.Match(File.ReadAllText(csproj), "<AssemblyName>([^<]+)</AssemblyName>");
+                string asm = m.Success ? m.Groups[1].Value : Path.GetFileNameWithoutExtension(csproj);
+                string dll = Path.Combine(dir, "bin", "Debug", "net10.0", asm + ".dll");
+                if (File.Exists(dll)) parts[Path.GetFileName(dir)] = dll;
+            }
+            return parts;
+        }
+
+        /// <summary>The library stand-ins that ship beside the start (DawnLib and the others).</summary>
+        public static IEnumerable<string> LibraryDlls()
+        {
+            string[] engine = { "UnityEngine", "Assembly-CSharp", "BepInEx", "0Harmony", "Host" };
+            return Directory.GetFiles(AppContext.BaseDirectory, "*.dll")
+                .Where(f => !engine.Contains(Path.GetFileNameWithoutExtension(f)) && !Path.GetFileName(f).StartsWith("Mono.") && !Path.GetFileName(f).StartsWith("System.") && !Path.GetFileName(f).StartsWith("Microsoft.") && !Path.GetFileName(f).StartsWith("xunit"))
+                .OrderBy(f => f, StringComparer.Ordinal);
+        }
+
+        /// <summary>Loads the library stand-ins and the given part DLLs through the chainloader, with this config folder.</summary>
+        public static GameSession Load(IEnumerable<string> partDlls, string configDir)
+        {
+            Chainloader.Initialize(configDir);
+            NetworkManager.Singleton.StartHost();
+            IList<PluginInfo> loaded = Chainloader.LoadPlugins(LibraryDlls().Concat(partDlls));
+            return new GameSession(loaded);
+        }
+
+        /// <summary>Unloads the last round, builds the round's world and lands on the moon: nodes, players, the terminal and the spawn lists.</summary>
+        public void StartRound(string moon = "Experimentation", string interior = "facility", int players = 2, int seed = 1234)
+        {
+            EngineLoop.UnloadScene();
+            Players.Clear();
+            Enemies.Clear();
+            UnityEngine.Random.InitState(seed);
+            GameObject systems = new GameObject("Systems");
+            GameNetworkManager gnm = systems.AddComponent<GameNetworkManager>();
+            StartOfRound start = systems.AddComponent<StartOfRound>();
+            RoundManager round = systems.AddComponent<RoundManager>();
+            systems.AddComponent<TimeOfDay>();
+            systems.AddComponent<HUDManager>();
+            systems.AddComponent<SoundManager>();
+            Terminal = new GameObject("Terminal").AddComponent<Terminal>();
+            round.playersManager = start;
+
+            start.levels = MoonNames.Select((n, i) =>
+            {
+                SelectableLevel l = ScriptableObject.CreateInstance<SelectableLevel>();
+                l.name = n + "Level"; l.PlanetName = n; l.levelID = i; l.sceneName = n;
+                return l;
+            }).ToArray();
+            Level = start.levels.FirstOrDefault(l => string.Equals(l.PlanetName, moon, StringComparison.OrdinalIgnoreCase))
+                ?? throw new ArgumentException($"Unknown moon '{moon}'. Moons: {string.Join(", ", MoonNames)}");
+            if (!InteriorTypes.TryGetValue(interior.ToLowerInvariant(), out int dungeonType)) throw new ArgumentException($"Unknown interior '{interior}'. Interiors: {string.Join(", ", InteriorNames)}");
+            round.currentDungeonType = dungeonType;
+            round.dungeonGenerator = new GameObject("DungeonGenerator").AddComponent<DunGen.RuntimeDungeon>();
+            DunGen.Graph.DungeonFlow flow = ScriptableObject.CreateInstance<DunGen.Graph.DungeonFlow>();
+            flow.name = interior.ToLowerInvariant();
+            round.dungeonGenerator.Generator.DungeonFlow = flow;
+
+            // Inside: a ring of nodes 200 m below the surface; outside: a wider ring on the surface.
+            round.insideAINodes = Ring("AINode", new Vector3(0f, -200f, 0f), 24f, 12);
+            round.outsideAINodes = Ring("OutsideAINode", Vector3.zero, 60f, 12);
+
+            var playerObjects = new List<GameObject>();
+            for (int i = 0; i < players; i++)
+            {
+                bool inside = i % 2 == 0;
+                Vector3 at = (inside ? new Vector3(0f, -200f, 0f) : new Vector3(0f, 0f, 0f)) + new Vector3(i * 1.5f, 0f, 0f);
+                PlayerControllerB p = MakePlayer(i, at, inside);
+                Players.Add(p);
+                playerObjects.Add(p.gameObject);
+                start.ClientPlayerList[(ulong)i] = i;
+            }
+            start.allPlayerScripts = Players.ToArray();
+            start.allPlayerObjects = playerObjects.ToArray();
+            start.localPlayerController = Players.FirstOrDefault();
+            gnm.localPlayerController = Players.FirstOrDefault();
+            start.livingPlayers = players;
+            start.connectedPlayersAmount = players - 1;
+
+            round.LoadNewLevel(seed, Level);
+            TimeOfDay.Instance.currentLevel = Level;
+            SpawnEnemies(round);
+        }
+
+        private static GameObject[] Ring(string tag, Vector3 center, float radius, int count)
+        {
+            var nodes = new GameObject[count];
+            for (int i = 0; i < count; i++)
+            {
+                float a = i * Mathf.PI * 2f / count;
+                nodes[i] = new GameObject($"{tag}{i}") { tag = tag };
+                nodes[i].transform.position = center + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * radius;
+            }
+            return nodes;
+        }
+
+        private PlayerControllerB MakePlayer(int index, Vector3 at, bool inside)
+        {
+            GameObject go = new GameObject($"Player{index}") { tag = "Player", layer = LayerMask.NameToLayer("Player") };
+            go.transform.position = at;
+            CapsuleCollider body = go.AddComponent<CapsuleCollider>();
+            body.center = new Vector3(0f, 1f, 0f);
+            body.radius = 0.4f;
+            body.height = 2f;
+            go.AddComponent<CharacterController>();
+            NetworkObject no = go.AddComponent<NetworkObject>();
+            PlayerControllerB p = go.AddComponent<PlayerControllerB>();
+            p.playerClientId = (ulong)index;
+            p.actualClientId = (ulong)index;
+            p.playerUsername = $"Player{index}";
+            p.isInsideFactory = inside;
+            p.thisController = go.GetComponent<CharacterController>();
+            GameObject eye = new GameObject("PlayerEye");
+            eye.transform.SetParent(go.transform, false);
+            eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            p.gameplayCamera = eye.AddComponent<Camera>();
+            p.playerEye = eye.transform;
+            p.playerGlobalHead = eye.transform;
+            no.SpawnAsPlayerObject((ulong)index);
+            return p;
+        }
+
+        /// <summary>Spawns one of each enemy whose weight on this moon is above 0, inside or outside as its list says.</summary>
+        private void SpawnEnemies(RoundManager round)
+        {
+            int n = 0;
+            void Spawn(IEnumerable<SpawnableEnemyWithRarity> list, bool outside)
+            {
+                foreach (SpawnableEnemyWithRarity e in list.Where(e => e.enemyType != null && e.rarity > 0))
+                {
+                    Vector3 basePos = outside ? Vector3.zero : new Vector3(0f, -200f, 0f);
+                    Vector3 at = basePos + new Vector3(-4f + 4f * (n % 3), 0f, 14f + 3f * (n / 3));
+                    n++;
+                    NetworkObjectReference r = round.SpawnEnemyGameObject(at, 180f, n, e.enemyType);
+                    if (r.TryGet(out NetworkObject no) && no.GetComponent<EnemyAI>() is EnemyAI ai)
+                    {
+                        ai.isOutside = outside;
+                        Enemies.Add(ai);
+                        Console.WriteLine($"[Round] Spawned {e.enemyType.enemyName} (weight {e.rarity}) {(outside ? "outside" : "inside")} at {at}");
+                    }
+                }
+            }
+            if (Level.spawnEnemiesAndScrap)
+            {
+                Spawn(Level.Enemies, false);
+                Spawn(Level.OutsideEnemies, true);
+                Spawn(Level.DaytimeEnemies, true);
+            }
+            if (n == 0) Console.WriteLine($"[Round] No enemy has a weight above 0 on {Level.PlanetName}.");
+        }
+
+        /// <summary>Runs the frame loop for the given time; players walk back and forth on their line.</summary>
+        public void Run(float seconds, Action<float> eachSecond = null)
+        {
+            int frames = Mathf.RoundToInt(seconds / FrameSeconds);
+            int perSecond = Mathf.RoundToInt(1f / FrameSeconds);
+            for (int f = 1; f <= frames; f++)
+            {
+                if (PlayersWalk) WalkPlayers();
+                EngineLoop.Step(FrameSeconds);
+                if (f % perSecond == 0) eachSecond?.Invoke(Time.time);
+            }
+        }
+
+        private void WalkPlayers()
+        {
+            foreach (PlayerControllerB p in Players)
+            {
+                if (p == null || p.isPlayerDead || p.inSpecialInteractAnimation || p.disableMoveInput) continue;
+                // A slow walk across 6 m and back, facing the way the enemies come from.
+                float x = Mathf.PingPong(Time.time * 0.5f, 6f) - 3f;
+                Vector3 pos = p.transform.position;
+                p.transform.position = new Vector3(x + p.playerClientId * 1.5f, pos.y, pos.z);
+                p.transform.rotation = Quaternion.LookRotation(Vector3.forward);
+                p.isWalking = true;
+            }
+        }
+
+        /// <summary>One line of state: each enemy's behaviour state and position, each player's health.</summary>
+        public string StateLine()
+        {
+            string enemies = string.Join(" | ", Enemies.Select(e => e == null ? "(gone)" : $"{e.enemyType?.enemyName ?? e.name} state={e.currentBehaviourStateIndex}{(e.isEnemyDead ? " dead" : string.Empty)} pos={e.transform.position}"));
+            string players = string.Join(" | ", Players.Select(p => $"{p.playerUsername} hp={p.health}{(p.isPlayerDead ? $" dead ({p.causeOfDeath})" : string.Empty)}"));
+            return $"[t={Time.time:F0}s] {(enemies.Length > 0 ? enemies : "no enemies")} || {players}";
+        }
+    }
+}
