@@ -55,8 +55,11 @@ namespace Host
                 if (csproj == null) continue;
                 Match m = Regex.Match(File.ReadAllText(csproj), "<AssemblyName>([^<]+)</AssemblyName>");
                 string asm = m.Success ? m.Groups[1].Value : Path.GetFileNameWithoutExtension(csproj);
+                // The usual output folder, or the one beside the start's when built with --artifacts-path.
                 string dll = Path.Combine(dir, "bin", "Debug", "net10.0", asm + ".dll");
-                if (File.Exists(dll)) parts[Path.GetFileName(dir)] = dll;
+                string artifact = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", Path.GetFileName(csproj).Replace(".csproj", string.Empty), "debug", asm + ".dll"));
+                if (File.Exists(artifact)) parts[Path.GetFileName(dir)] = artifact;
+                else if (File.Exists(dll)) parts[Path.GetFileName(dir)] = dll;
             }
             return parts;
         }
