@@ -8,7 +8,6 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.Video;
-using ZENRIRIXCore;
 using Random = System.Random;
 
 namespace BrataVex;

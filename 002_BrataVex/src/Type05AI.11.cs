@@ -10,14 +10,8 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using ZENRIRIXCore.API;
-using ZENRIRIXCore.Entities;
-using ZENRIRIXCore.Utils;
-using ZENRIRIXCore;
 using BrataVex.World;
 using Random = System.Random;
-using ZENRIRIXCore.Entities.MonsterAudio;
-using BrataVex.Core;
 
 namespace BrataVex {
     public sealed partial class Type05AI : EnemyAI {

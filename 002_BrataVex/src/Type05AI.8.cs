@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using DunGen;
 using GameNetcodeStuff;
-using ZENRIRIXCore;
 using BrataVex.World;
 using Unity.Netcode;
 using UnityEngine;

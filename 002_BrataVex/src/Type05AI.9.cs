@@ -5,9 +5,6 @@ using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.Video;
 using ObnoTec.Shared;
-using BrataVex.Body;
-using BrataVex.Senses;
-using BrataVex.Walk;
 using BrataVex.World;
 
 namespace BrataVex

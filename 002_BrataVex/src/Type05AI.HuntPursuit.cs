@@ -5,8 +5,6 @@ using UnityEngine;
 using UnityEngine.AI;
 using Unity.Netcode;
 using Dissonance;
-using ZENRIRIXCore;
-using ZENRIRIXCore.Ui;
 using ObnoTec.Shared;
 using GameNetcodeStuff;
 using Object = UnityEngine.Object;

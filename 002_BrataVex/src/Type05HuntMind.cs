@@ -1,5 +1,4 @@
 using System;
-using LongestHallwayRuin.Entities.Type05A;
 
 namespace BrataVex;
 

@@ -4,7 +4,6 @@ using BepInEx;
 using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.AI;
-using Type05Content;
 namespace BrataVex
 {
     internal enum Type05SearchSource : byte { Real, Hint, ColdTrail }

@@ -8,7 +8,6 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Events;
-using Type05Content;
 namespace BrataVex
 {
     internal enum Type05WakeNext : byte

@@ -6,8 +6,6 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Events;
-using Type05Content;
-using Type05NetBridge;
 namespace BrataVex
 {
     internal enum Type05SightReaction

@@ -287,7 +287,7 @@ namespace LorleRo
                 }
 
                 float lastVisit = memory.LastVisit(probe.Node);
-                if (now - lastVisit >= RevisitWindow)
+                if (!(now - lastVisit < RevisitWindow))
                 {
                     if (probe.FlatDistance >= LongRoamDistanceCap)
                     {

@@ -276,3 +276,8 @@ namespace UnityEngine
         public System.Collections.IEnumerator GetEnumerator() => m_Clips.Values.GetEnumerator();
     }
 }
+
+namespace UnityEngine.Animations
+{
+    public enum AnimationStreamSource { DefaultValues, PreviousInputs }
+}

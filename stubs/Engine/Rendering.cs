@@ -14,6 +14,7 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
         public int[] triangles { get; set; } = Array.Empty<int>();
         public Color[] colors { get; set; } = Array.Empty<Color>();
+        public Matrix4x4[] bindposes { get; set; } = Array.Empty<Matrix4x4>();
         public int vertexCount => vertices.Length;
         public int subMeshCount { get; set; } = 1;
         public bool isReadable => true;
@@ -51,6 +52,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
+        public Rendering.LightProbeUsage lightProbeUsage { get; set; }
+        public Rendering.ReflectionProbeUsage reflectionProbeUsage { get; set; }
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
         public uint renderingLayerMask { get; set; } = 1;
@@ -113,6 +116,7 @@ namespace UnityEngine
         public void SetFloat(int id, float f) => m_Values[id.ToString()] = f;
         public void SetTexture(string name, Texture t) => m_Values[name] = t;
         public void SetVector(string name, Vector4 v) => m_Values[name] = v;
+        public void SetVector(int id, Vector4 v) => m_Values[id.ToString()] = v;
         public void Clear() => m_Values.Clear();
         public bool isEmpty => m_Values.Count == 0;
     }
@@ -382,6 +386,8 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided }
+    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
     public enum CullMode { Off, Front, Back }

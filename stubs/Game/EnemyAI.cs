@@ -125,6 +125,7 @@ public class EnemyAI : NetworkBehaviour
     public bool syncedPositionInPrevFrame;
     public float timeAtLastUsingEntrance;
     private float targetYRotation;
+    private float previousYRotation;
     private float updateDestinationInterval;
     private float setDestinationToPlayerInterval;
     private bool hasStarted;
@@ -199,7 +200,7 @@ public class EnemyAI : NetworkBehaviour
     public virtual void ReachedNodeInSearch() { }
     public virtual void FinishedCurrentSearchRoutine() { }
     public virtual void DaytimeEnemyLeave() { daytimeEnemyLeaving = true; }
-    public virtual void EnableEnemyMesh(bool enable, bool overrideDoNotSet = false)
+    public virtual void EnableEnemyMesh(bool enable, bool overrideDoNotSet = false, bool tamperWithMeshes = false)
     {
         foreach (SkinnedMeshRenderer r in skinnedMeshRenderers) if (r != null) r.enabled = enable;
         foreach (MeshRenderer r in meshRenderers) if (r != null) r.enabled = enable;
@@ -445,12 +446,12 @@ public class EnemyAI : NetworkBehaviour
         }
     }
 
-    public void SetEnemyStunned(bool setToStunned, float setToStunTime = 1f, PlayerControllerB setStunnedByPlayer = null)
+    public virtual void SetEnemyStunned(bool setToStunned, float setToStunTime = 1f, PlayerControllerB setStunnedByPlayer = null)
     {
         if (isEnemyDead || enemyType == null || !enemyType.canBeStunned) return;
         if (setToStunned)
         {
-            if (postStunInvincibilityTimer >= 0f) return;
+            if (postStunInvincibilityTimer > 0f) return;
             stunNormalizedTimer = setToStunTime;
             postStunInvincibilityTimer = 0.5f;
             stunnedByPlayer = setStunnedByPlayer;
@@ -460,6 +461,8 @@ public class EnemyAI : NetworkBehaviour
             stunNormalizedTimer = 0f;
         }
     }
+
+    public virtual void HitFromExplosion(float distance) { }
 
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {

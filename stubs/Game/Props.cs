@@ -113,6 +113,13 @@ public class WalkieTalkie : GrabbableObject
     public bool isBeingUsed;
 }
 
+public class FlashlightItem : GrabbableObject
+{
+    public bool isBeingUsed;
+    public Light flashlightBulb;
+    public Light flashlightBulbGlow;
+}
+
 public class Item : ScriptableObject
 {
     public string itemName;

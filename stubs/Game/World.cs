@@ -56,6 +56,7 @@ public class StartOfRound : NetworkBehaviour
     public float fearLevel;
     public int collidersAndRoomMaskAndDefault = LayerMask.GetMask("Colliders", "Room", "Default");
     public int collidersAndRoomMask = LayerMask.GetMask("Colliders", "Room");
+    public int walkableSurfacesMask = LayerMask.GetMask("Room", "Default");
     public int collidersRoomDefaultAndFoliage = LayerMask.GetMask("Colliders", "Room", "Default", "Foliage");
     public Dictionary<ulong, int> ClientPlayerList = new Dictionary<ulong, int>();
     public bool isChallengeFile;

@@ -2,7 +2,6 @@ using System;
 using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.AI;
-using ZENRIRIXCore.Landings;
 
 namespace BrataVex.World;
 

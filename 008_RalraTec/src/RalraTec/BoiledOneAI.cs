@@ -7,6 +7,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using ObnoTec.Shared;
+using Random = System.Random;
 
 namespace RalraTec;
 
@@ -373,7 +374,7 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
             LineClear = !Physics.Linecast(target.gameplayCamera.transform.position, position + Vector3.up * _eyeHeight, structural, QueryTriggerInteraction.Ignore),
             BodyRoom = !Physics.CheckCapsule(position + Vector3.up * (agent.radius + 0.2f), position + Vector3.up * (agent.height - agent.radius), agent.radius, structural, QueryTriggerInteraction.Ignore)
         };
-        if (BoiledOneHauntPlacement.Check(in candidate) != BoiledOnePlacementRejection.None)
+        if (BoiledOneHauntPlacement.Check(in candidate) != BoiledOnePlacementVerdict.Accepted)
         {
             return false;
         }
@@ -395,6 +396,12 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
         float degrees = Vector2.Angle(new Vector2(forward.x, forward.z), new Vector2(offset.x, offset.z));
         Plugin.Log.LogInfo($"[BoiledOne] Placed for player {slot}: {offset.magnitude:F1} m away, {degrees:F0} degrees from their facing.");
         return true;
+    }
+
+    private bool IsInsideMineshaftElevator(Vector3 position)
+    {
+        MineshaftElevatorController elevator = RoundManager.Instance != null ? RoundManager.Instance.currentMineshaftElevator : null;
+        return elevator != null && elevator.elevatorBounds != null && elevator.elevatorBounds.bounds.Contains(position);
     }
 
     private void TurnTowards(StartOfRound round, PlayerControllerB target)

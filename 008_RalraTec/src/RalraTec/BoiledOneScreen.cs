@@ -342,7 +342,7 @@ internal sealed class BoiledOneScreen : MonoBehaviour
     private static AudioSource AddSource(GameObject host)
     {
         AudioSource source = host.AddComponent<AudioSource>();
-        CreatureAudioSetup.ConfigureSpatial(source, allowDoppler: false);
+        CreatureAudioSetup.ConfigureSpatial(source, occlude: false);
         source.spatialBlend = 0f;
         source.playOnAwake = false;
         source.bypassReverbZones = true;

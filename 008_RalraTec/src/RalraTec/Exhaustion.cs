@@ -3,14 +3,6 @@ using GameNetcodeStuff;
 
 namespace RalraTec;
 
-internal enum BoiledOneExhaustionEvents
-{
-    None = 0,
-    Whisper = 1 << 0,
-    ScareFlash = 1 << 1,
-    HornAndDim = 1 << 2
-}
-
 /// <summary>
 /// Exhaustion is kept in whole thousandths of a point, so 100 points are 100000 and repeated small
 /// gains add up exactly instead of drifting as floats.

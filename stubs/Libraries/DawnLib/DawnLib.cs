@@ -330,3 +330,9 @@ namespace Dawn
         }
     }
 }
+
+namespace Dawn.Utils
+{
+    /// <summary>The library's helper namespace that parts import; the moon-name helpers they call stand on DawnMoonInfo.</summary>
+    public static class DawnUtils { }
+}

@@ -43,7 +43,7 @@ namespace ZenmeVex.AI
             _lostSightTimer = 0f;
             if (engageMode == AttackEngageMode.RunImmediately)
             {
-                EnterPhase(STATE_PURSUE);
+                EnterPhase(StatePursuit);
             }
             else
             {
@@ -51,7 +51,7 @@ namespace ZenmeVex.AI
                     ? ChooseAttackWalkAnimation()
                     : AnimCrawl;
                 _attackAdvanceEndTime = _attackMovementReadyAt + GetAttackAdvanceSeconds(engageMode);
-                EnterPhase(STATE_CRAWL);
+                EnterPhase(StateCrawlAdvance);
             }
             // The agent is stopped after the phase change, so the creature stays still through the
             // weave animation until _attackMovementReadyAt.
@@ -155,9 +155,9 @@ namespace ZenmeVex.AI
             }
             else if (Time.time >= _attackAdvanceEndTime)
             {
-                EnterPhase(STATE_PURSUE);
+                EnterPhase(StatePursuit);
                 ConfigureAgent(AttackSpeed);
-                PlayAnimationServer(AnimAttackRun, 0.14f, 0f);
+                PlayAnimationServer(AnimRun, 0.14f, 0f);
             }
         }
 
@@ -254,7 +254,7 @@ namespace ZenmeVex.AI
             StopManagedRoutines();
             StopAgent();
             VanishServer(true);
-            EnterPhase(STATE_REPOSITION);
+            EnterPhase(StateAttackVanishReposition);
             // Example: on the third link the extra delay is twice PresentationYawThreshold. The
             // first link adds nothing.
             var growingChainDelay = Mathf.Max(0, _rapidReengagementCount - 1) * PresentationYawThreshold;
@@ -434,8 +434,8 @@ namespace ZenmeVex.AI
                 if (!IsValidTarget(targetPlayer)
                     || EnemyStun.IsStunned(this)
                     || isEnemyDead
-                    || (currentBehaviourStateIndex != STATE_PURSUE
-                        && currentBehaviourStateIndex != STATE_CRAWL))
+                    || (currentBehaviourStateIndex != StatePursuit
+                        && currentBehaviourStateIndex != StateCrawlAdvance))
                 {
                     CancelAttackSwing(AttackCooldown);
                     yield break;
@@ -448,7 +448,7 @@ namespace ZenmeVex.AI
             // running.
             if (_isAttackAnimating
                 && !isEnemyDead
-                && currentBehaviourStateIndex != STATE_HIT_STAGGER)
+                && currentBehaviourStateIndex != StateHit)
             {
                 ApplyAttackDamageIfValid();
             }
@@ -467,10 +467,10 @@ namespace ZenmeVex.AI
             {
                 ResolvePostTargetDown();
             }
-            else if (!isEnemyDead && currentBehaviourStateIndex == STATE_PURSUE)
+            else if (!isEnemyDead && currentBehaviourStateIndex == StatePursuit)
             {
                 ConfigureAgent(AttackSpeed);
-                PlayAnimationServer(AnimAttackRun, LongSightingDodgeChance, 0f);
+                PlayAnimationServer(AnimRun, LongSightingDodgeChance, 0f);
             }
         }
 
@@ -684,9 +684,9 @@ namespace ZenmeVex.AI
                 // Gives at least 1.5 s before the chain target can be struck.
                 _nextAttackTime = Mathf.Max(_nextAttackTime, Time.time + 1.5f);
                 _lostSightTimer = 0f;
-                EnterPhase(STATE_PURSUE);
+                EnterPhase(StatePursuit);
                 ConfigureAgent(AttackSpeed);
-                PlayAnimationServer(AnimAttackRun, LongSightingDodgeChance, 0f);
+                PlayAnimationServer(AnimRun, LongSightingDodgeChance, 0f);
             }
             else
             {
@@ -743,7 +743,7 @@ namespace ZenmeVex.AI
                     _losLostSince = -1f;
                     _isEndingSighting = false;
                     break;
-                case STATE_REPOSITION:
+                case StateAttackVanishReposition:
                     _repositionRelaxAt = Time.time + 8f;
                     break;
             }
@@ -781,7 +781,7 @@ namespace ZenmeVex.AI
             StopSearchIfNeeded();
             int phaseBefore = currentBehaviourStateIndex;
 
-            SetStateServer(STATE_HIT_STAGGER);
+            SetStateServer(StateHit);
             StopAgent();
             PlayAnimationServer(UnityEngine.Random.value < AttackProgressCheckIntervalSeconds ? AnimTakingDamage2 : AnimTakingDamage1, 0.05f, 0f);
             yield return new WaitForSeconds(DamageStunFreezeSeconds);
@@ -793,7 +793,7 @@ namespace ZenmeVex.AI
                 yield break;
             }
 
-            bool wasActiveAssault = phaseBefore == 5 || phaseBefore == STATE_CRAWL || phaseBefore == STATE_PURSUE || phaseBefore == STATE_REPOSITION;
+            bool wasActiveAssault = phaseBefore == 5 || phaseBefore == StateCrawlAdvance || phaseBefore == StatePursuit || phaseBefore == StateAttackVanishReposition;
             PlayerControllerB attacker = ResolveTargetById(_lastHitByClientId);
             _lastHitByClientId = NoTargetClientId;
             PlayerControllerB current = ResolveTargetById(_targetClientId);
@@ -806,9 +806,9 @@ namespace ZenmeVex.AI
                 {
                     if (_logicalVisible)
                     {
-                        EnterPhase(STATE_PURSUE);
+                        EnterPhase(StatePursuit);
                         ConfigureAgent(AttackSpeed);
-                        PlayAnimationServer(AnimAttackRun, LongSightingDodgeChance, 0f);
+                        PlayAnimationServer(AnimRun, LongSightingDodgeChance, 0f);
                     }
                     else
                     {

@@ -194,7 +194,7 @@ namespace ZenmeVex.AI
         {
             // Any state other than charging or approaching interrupts an attack swing in progress
             // and starts the cooldown.
-            if (_isAttackAnimating && state != ChargingState && state != ApproachingTargetState)
+            if (_isAttackAnimating && state != StatePursuit && state != StateCrawlAdvance)
             {
                 CancelAttackSwing(AttackCooldown);
             }
@@ -358,7 +358,7 @@ namespace ZenmeVex.AI
             int netState = _networkState.Value;
             // A dead state kills the enemy once and jumps its current animation to the last frame,
             // and skips all other updates.
-            if (netState == DeadState)
+            if (netState == StateDead)
             {
                 // The kill is delayed until Start has run so a snapshot arriving early does not
                 // kill a half-built enemy.
@@ -458,10 +458,10 @@ namespace ZenmeVex.AI
 
         private static bool UsesReplicatedFacing(int state)
         {
-            return state == StalkingState
-                   || state == ApproachingTargetState
-                   || state == ChargingState
-                   || state == PursuingVisibleState;
+            return state == StateSightingVisible
+                   || state == StateCrawlAdvance
+                   || state == StatePursuit
+                   || state == StateAttackSetup;
         }
 
         private void PublishAuthoritativePresentationServer(bool force = false)
@@ -552,7 +552,7 @@ namespace ZenmeVex.AI
             }
 
             float authoredSpeed = GetAuthoredLocomotionSpeed();
-            float maximumMultiplier = currentBehaviourStateIndex == ChargingState ? 1.9f : 1.35f;
+            float maximumMultiplier = currentBehaviourStateIndex == StatePursuit ? 1.9f : 1.35f;
             return Mathf.Clamp(movementSpeed / authoredSpeed, 0.7f, maximumMultiplier);
         }
 
@@ -662,10 +662,10 @@ namespace ZenmeVex.AI
             bool moving = _locomotionMoving;
             switch (currentBehaviourStateIndex)
             {
-                case ApproachingTargetState:
+                case StateCrawlAdvance:
                     EnsureLocomotionAnimationServer(moving ? _attackAdvanceAnimation : AnimIdle1);
                     break;
-                case ChargingState:
+                case StatePursuit:
                     EnsureLocomotionAnimationServer(moving ? AnimRun : AnimIdle2);
                     break;
             }
@@ -798,18 +798,18 @@ namespace ZenmeVex.AI
 
         private static bool IsLocomotionState(int state)
         {
-            return state == ChargingState || state == ApproachingTargetState;
+            return state == StatePursuit || state == StateCrawlAdvance;
         }
 
         private float GetAuthoredLocomotionSpeed()
         {
             switch (currentBehaviourStateIndex)
             {
-                case ApproachingTargetState:
+                case StateCrawlAdvance:
                     return _attackAdvanceAnimation == AnimCrawl
                         ? AuthoredCrawlSpeed
                         : AuthoredWalkSpeed;
-                case ChargingState:
+                case StatePursuit:
                     return AuthoredRunSpeed;
                 default:
                     return AuthoredWalkSpeed;
@@ -889,11 +889,11 @@ namespace ZenmeVex.AI
             _nextLocalFearTime = Time.time + DirectRevealDelaySeconds;
             try
             {
-                if (currentBehaviourStateIndex == ChargingState || currentBehaviourStateIndex == ApproachingTargetState)
+                if (currentBehaviourStateIndex == StatePursuit || currentBehaviourStateIndex == StateCrawlAdvance)
                 {
                     local.JumpToFearLevel(0.72f, true);
                 }
-                else if (currentBehaviourStateIndex == StalkingState && _renderersShown)
+                else if (currentBehaviourStateIndex == StateSightingVisible && _renderersShown)
                 {
                     local.IncreaseFearLevelOverTime(0.9f, VanishColliderDisableFraction);
                 }

@@ -5,9 +5,7 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using ZenmeVex.Config;
 using ObnoTec.Shared;
-using ObnoTec.Shared.Stalk;
 using Random = UnityEngine.Random;
 
 namespace ZenmeVex.AI;

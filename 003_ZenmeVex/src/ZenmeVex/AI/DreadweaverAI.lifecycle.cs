@@ -4,7 +4,6 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using ZenmeVex.Config;
 using ObnoTec.Shared;
 using Random = UnityEngine.Random;
 

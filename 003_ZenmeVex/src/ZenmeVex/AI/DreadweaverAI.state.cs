@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using ObnoTec.Shared;
-using ZenmeVex.Config;
 using Random = UnityEngine.Random;
 
 namespace ZenmeVex.AI;

@@ -341,7 +341,7 @@ namespace TeldeTra.AI
                 // Only settled grazers that are not listening count; moving or alerted members
                 // would drag the centroid toward wherever they are going.
                 if (member == null || member == this || !member.IsLivingMemberOf(herd) ||
-                    member.currentBehaviourStateIndex != (int)State.Grazing || member.IsListeningServer) continue;
+                    member.currentBehaviourStateIndex != StateGraze || member.IsListeningServer) continue;
 
                 sum += member.transform.position - member.DaySlotOffset();
                 counted++;
@@ -750,9 +750,8 @@ namespace TeldeTra.AI
         {
             switch (currentBehaviourStateIndex)
             {
-                case (int)State.Grazing:
-                case (int)State.Walking:
-                case (int)State.Recover:
+                case StateGraze:
+                case StateRecover:
                     return !EnemyStun.IsStunned(this);
             }
             return false;
@@ -772,7 +771,7 @@ namespace TeldeTra.AI
             StandStill();
             // Alert lasts 0.8 s, the head-duck wind-up before the charge.
             _alertEndTime = Time.time + 0.8f;
-            SetStateServer((int)State.Alert);
+            SetStateServer(StateAlert);
             HeadDuckClientRpc();
         }
 
@@ -837,7 +836,7 @@ namespace TeldeTra.AI
 
         private void BeginChargeServer()
         {
-            SetStateServer((int)State.Charge);
+            SetStateServer(StateCharge);
             _chargeEndTime = Time.time + ChargeMaxSeconds;
             // Each charge may hit any given enemy once; clearing here re-arms that for the new
             // charge.

@@ -68,7 +68,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
         if (_footstepSource != null && !_footstepSourceRouted)
         {
             // Retried until ConfigureSpatial reports success.
-            _footstepSourceRouted = CreatureAudioSetup.ConfigureSpatial(_footstepSource, spatialLeaf: true);
+            _footstepSourceRouted = CreatureAudioSetup.ConfigureSpatial(_footstepSource, occlude: true);
         }
 
         return _footstepSource;
@@ -363,7 +363,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
             // idle state.
             if (_listenActive || IsListenStareKind(_listenKind.Value))
             {
-                EndListenServer(currentBehaviourStateIndex == BeetleBullAI.StateIdle, "interrupted");
+                EndListenServer(currentBehaviourStateIndex == StateGraze, "interrupted");
             }
 
             return;
@@ -388,7 +388,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
     {
         return ListenEnabled
                && !isEnemyDead
-               && currentBehaviourStateIndex == BeetleBullAI.StateIdle
+               && currentBehaviourStateIndex == StateGraze
                && !EnemyStun.IsStunned(this)
                && !IsLyingServer
                && !SocialAmbientBusyServer
@@ -397,14 +397,14 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
 
     private void ScanListenSourceServer(float now)
     {
-        byte bestKind = ListenNone;
+        byte bestKind = ListenKindNone;
         ulong bestPlayer = ulong.MaxValue;
         Vector3 bestPoint = default;
         float confirmedTime = now;
         float bestDistance = float.MaxValue;
         Vector3 source = transform.position;
         float range = ListenRange;
-        byte leaderKind = _listenActive ? _listenKind.Value : ListenNone;
+        byte leaderKind = _listenActive ? _listenKind.Value : ListenKindNone;
 
         StartOfRound round = StartOfRound.Instance;
         if (ReactToEmotes && round != null && round.allPlayerScripts != null)
@@ -425,7 +425,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
 
                 // The player already being listened to gets a 2-unit head start, so two emoters at
                 // nearly equal distance do not make the Bull switch back and forth.
-                if (leaderKind == ListenEmote && _listenPlayer.Value == player.playerClientId)
+                if (leaderKind == ListenKindPlayer && _listenPlayer.Value == player.playerClientId)
                 {
                     distance -= 2f;
                 }
@@ -433,7 +433,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
                 if (distance < bestDistance)
                 {
                     bestDistance = distance;
-                    bestKind = ListenEmote;
+                    bestKind = ListenKindPlayer;
                     bestPlayer = player.playerClientId;
                 }
             }
@@ -446,14 +446,14 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
             float distance = Vector3.Distance(source, _boomboxPosition);
             if (distance <= range)
             {
-                if (leaderKind == ListenMusic)
+                if (leaderKind == ListenKindPoint)
                 {
                     distance -= 2f;
                 }
 
                 if (distance < bestDistance)
                 {
-                    bestKind = ListenMusic;
+                    bestKind = ListenKindPoint;
                     bestPlayer = ulong.MaxValue;
                     bestPoint = _boomboxPosition;
                     confirmedTime = _boomboxHeardTime;
@@ -461,7 +461,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
             }
         }
 
-        if (bestKind != ListenNone)
+        if (bestKind != ListenKindNone)
         {
             SetListenTargetServer(bestKind, bestPlayer, bestPoint, confirmedTime);
             return;
@@ -544,7 +544,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
         // same source only moves the confirmation time forward.
         bool restart = !_listenActive
                        || _listenKind.Value != kind
-                       || (kind == ListenEmote && _listenPlayer.Value != slot);
+                       || (kind == ListenKindPlayer && _listenPlayer.Value != slot);
         if (!_listenActive)
         {
             _listenActive = true;
@@ -559,7 +559,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
             _listenHeld = false;
             if (DebugLogsEnabled)
             {
-                Dbg(kind == ListenEmote
+                Dbg(kind == ListenKindPlayer
                     ? $"#{NetworkObjectId}: listening to emoting player {slot}."
                     : $"#{NetworkObjectId}: listening to music at {point}.");
             }
@@ -580,7 +580,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
 
         // The music point is resynced only when it moves more than 0.25 units, since 0.0625 is
         // 0.25 squared.
-        if (kind == ListenMusic
+        if (kind == ListenKindPoint
             && (restart || (_listenPoint.Value - point).sqrMagnitude > 0.0625f))
         {
             _listenPoint.Value = point;
@@ -599,9 +599,9 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
         // are always cleared.
         if (IsSpawned)
         {
-            if (_listenKind.Value != ListenNone)
+            if (_listenKind.Value != ListenKindNone)
             {
-                _listenKind.Value = ListenNone;
+                _listenKind.Value = ListenKindNone;
             }
 
             if (_listenPlayer.Value != ulong.MaxValue)
@@ -639,7 +639,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
         source = default;
         switch (_listenKind.Value)
         {
-            case ListenEmote:
+            case ListenKindPlayer:
             {
                 PlayerControllerB player = ListenPlayerFromSlot(_listenPlayer.Value);
                 if (player == null || !IsValidRamTarget(player))
@@ -650,7 +650,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
                 source = player.transform.position;
                 return true;
             }
-            case ListenMusic:
+            case ListenKindPoint:
                 source = _listenPoint.Value;
                 return true;
             default:
@@ -887,8 +887,8 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
         point = default;
         switch (_listenKind.Value)
         {
-            case ListenEmote:
-            case CuriosityEmote:
+            case ListenKindPlayer:
+            case ListenKindGlancePlayer:
             {
                 PlayerControllerB player = ListenPlayerFromSlot(_listenPlayer.Value);
                 if (player == null || player.gameplayCamera == null)
@@ -899,8 +899,8 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
                 point = player.gameplayCamera.transform.position;
                 return true;
             }
-            case ListenMusic:
-            case CuriosityMusic:
+            case ListenKindPoint:
+            case ListenKindGlancePoint:
                 point = _listenPoint.Value;
                 return true;
             default:
@@ -952,7 +952,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
     {
         // A dead Bull's listen state is cleared here because the server tick returns before
         // handling death.
-        if (IsServer && isEnemyDead && (_listenActive || _listenKind.Value != ListenNone))
+        if (IsServer && isEnemyDead && (_listenActive || _listenKind.Value != ListenKindNone))
         {
             EndListenServer(resumeHerd: false, reason: "died");
         }
@@ -991,7 +991,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
         // Only an unsuppressed listener engages; otherwise the weight eases back out.
         Vector3 aimPoint = default;
         bool listenAimEligible = !isEnemyDead
-                                 && currentBehaviourStateIndex == BeetleBullAI.StateIdle
+                                 && currentBehaviourStateIndex == StateGraze
                                  && !EnemyStun.IsStunned(this)
                                  && !HeadAimSuppressedLocal()
                                  && TryResolveListenAimPoint(out aimPoint);

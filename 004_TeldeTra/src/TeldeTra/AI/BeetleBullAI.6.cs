@@ -157,7 +157,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
     // ambient, not listening and the herd not fleeing.
     private bool CanReactServer()
     {
-        return currentBehaviourStateIndex == (int)State.Graze &&
+        return currentBehaviourStateIndex == StateGraze &&
                !ObnoTec.Shared.EnemyStun.IsStunned(this) &&
                !IsLyingServer &&
                !SocialAmbientBusyServer && !_listenActive && !HerdFleeingServer();
@@ -165,7 +165,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
 
     private string ReactionInterruptReason()
     {
-        if (currentBehaviourStateIndex != (int)State.Graze) return "left Graze";
+        if (currentBehaviourStateIndex != StateGraze) return "left Graze";
         if (ObnoTec.Shared.EnemyStun.IsStunned(this)) return "stunned";
         if (IsLyingServer) return "lying";
         if (_listenActive) return "listening";

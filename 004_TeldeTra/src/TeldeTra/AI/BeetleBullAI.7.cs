@@ -23,7 +23,7 @@ namespace TeldeTra.AI
             // cannot reach the player, so the approach ends with a grudge.
             if (dist <= goal + 1.5f)
                 return true;
-            EndReactionServer(withGrudge: true, why: "no way to him");
+            EndReactionServer(resumeHerd: true, reason: "no way to him");
             return false;
         }
 
@@ -91,7 +91,7 @@ namespace TeldeTra.AI
             Vector3 away = ShipExclusionEverywhere
                 ? ClampOutsideGrazeExclusions(pos, away_raw)
                 : away_raw;
-            if (TryClearTripServer(away, 1.5f, allowSnap: false,
+            if (TryClearTripServer(away, 1.5f, checkPath: false,
                     out Vector3 resolved, out _))
             {
                 // The flag is cleared so the check after MoveTo only reads true if that call
@@ -106,7 +106,7 @@ namespace TeldeTra.AI
                     return;
                 }
             }
-            EndReactionServer(withGrudge: true, why: "no room to back off");
+            EndReactionServer(resumeHerd: true, reason: "no room to back off");
         }
 
         private void FinishCuriousServer(string reason)
@@ -255,7 +255,7 @@ namespace TeldeTra.AI
             // for when the stand-up ends, 1.5 s after it started.
             if (_lying.Value || (IsLyingServer && now < _standUpStartTime + 1.5f))
             {
-                StandUpServer(why: "flees");
+                StandUpServer(reason: "flees");
                 QueueFleeServer(threatPos, cause, threatEnemy, threatPlayer,
                     _standUpStartTime + 1.5f);
                 return;
@@ -284,10 +284,10 @@ namespace TeldeTra.AI
             }
             CancelTrotBurstServer();
             if (_reaction != Reaction.None)
-                EndReactionServer(withGrudge: false, why: "flees");
+                EndReactionServer(resumeHerd: false, reason: "flees");
             _headLiftPending = false;
             if (_listenActive || IsListenStareKind(_listenKind.Value))
-                EndListenServer(withGrudge: false, why: "flees");
+                EndListenServer(resumeHerd: false, reason: "flees");
             _mooEchoTime = -1f;
             DropGrudgeServer("flees");
             SetGrazing(false);
@@ -302,7 +302,7 @@ namespace TeldeTra.AI
             if (now >= _nextFleeBellowTime)
             {
                 _nextFleeBellowTime = now + 6f;
-                AmbientClientRpc((int)AmbientAction.TrampleBellow);
+                AmbientClientRpc((int)AmbientAction.FleeBellow);
             }
             Plugin.Log?.LogInfo($"[BeetleBull] bull {NetworkObjectId} (herd {FleeHerdIdServer()}) flees: "
                 + $"{FleeCauseName(cause)} at {PlanarDistance(transform.position, threatPos):F1} m");
@@ -441,7 +441,7 @@ namespace TeldeTra.AI
                     spot = candidate;
                     return true;
                 }
-                fallback.Offer(candidate, routed, snapped: false, walkable,
+                fallback.Offer(candidate, routed, accepted: false, walkable,
                     PlanarDistance(candidate, threat));
             }
             // Order of preference: a complete fallback, then a normal graze spot away from the
@@ -748,7 +748,7 @@ namespace TeldeTra.AI
             CancelSocialAmbientServer("hit or flee");
             _burstRollPending = false;
             if (_reaction == Reaction.TrotBurst)
-                EndReactionServer(withGrudge: true, why: "hit");
+                EndReactionServer(resumeHerd: true, reason: "hit");
         }
 
         private void TryStartTrotBurstServer(float now, bool night, BeetleBullAI leader)
@@ -788,7 +788,7 @@ namespace TeldeTra.AI
                 Vector3 goal = pos
                     + Quaternion.Euler(0f, roll + offset, 0f) * Vector3.forward
                     * Random.Range(6f, 10f);
-                if (!TryClearTripServer(goal, 2f, allowSnap: true,
+                if (!TryClearTripServer(goal, 2f, checkPath: true,
                         out Vector3 resolved, out string why))
                 {
                     if (DebugLogsEnabled)

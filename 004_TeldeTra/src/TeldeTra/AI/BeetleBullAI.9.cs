@@ -2,7 +2,6 @@ using HarmonyLib;
 using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.Pool;
 using ObnoTec.Shared;
 using Action = System.Action;
 

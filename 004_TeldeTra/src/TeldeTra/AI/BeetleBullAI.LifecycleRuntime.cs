@@ -60,7 +60,7 @@ namespace TeldeTra.AI
                 _lastFramePosition = transform.position;
                 _lastFrameYaw = transform.eulerAngles.y;
                 Plugin.ApplyAudioDistance(base.creatureSFX);
-                _audioRouted = CreatureAudioSetup.ConfigureSpatial(base.creatureSFX, voice: true);
+                _audioRouted = CreatureAudioSetup.ConfigureSpatial(base.creatureSFX, occlude: true);
                 HasAnimatorParameter(SparringHash);
                 if (IsServer) StartServer();
                 else ApplyLateJoinState();
@@ -79,7 +79,7 @@ namespace TeldeTra.AI
                 base.Update();
                 // Spatial audio setup is retried every frame until it succeeds, since it can fail
                 // in Start.
-                if (!_audioRouted) _audioRouted = CreatureAudioSetup.ConfigureSpatial(base.creatureSFX, voice: true);
+                if (!_audioRouted) _audioRouted = CreatureAudioSetup.ConfigureSpatial(base.creatureSFX, occlude: true);
                 // Movement and ambient presentation run even on a dead bull so its pose and audio
                 // keep updating.
                 TrackMovement(UnityEngine.Time.deltaTime);

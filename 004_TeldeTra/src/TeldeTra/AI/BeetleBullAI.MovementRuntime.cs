@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.AI;
+using ObnoTec.Shared;
 
 namespace TeldeTra.AI
 {

@@ -29,7 +29,7 @@ namespace TeldeTra.AI
             {
                 return "herd changed";
             }
-            if (currentBehaviourStateIndex != StateGrazing || partner.currentBehaviourStateIndex != StateGrazing)
+            if (currentBehaviourStateIndex != StateGraze || partner.currentBehaviourStateIndex != StateGraze)
             {
                 return "left Graze";
             }
@@ -161,7 +161,7 @@ namespace TeldeTra.AI
             _ambientGapEnd = Time.time + AmbientMinGap;
             // A bull that is dead, despawned or out of Graze keeps its cooldown but gets no
             // step-back.
-            if (isEnemyDead || !IsSpawned || currentBehaviourStateIndex != StateGrazing)
+            if (isEnemyDead || !IsSpawned || currentBehaviourStateIndex != StateGraze)
             {
                 return;
             }
@@ -252,7 +252,7 @@ namespace TeldeTra.AI
             BeetleBullAI leader = herd.Leader;
             // A leader that is dead or has left the herd does not block rest.
             if (leader != this && leader != null && leader.IsLivingMemberOf(herd)
-                && (leader._moving || leader.currentBehaviourStateIndex != StateGrazing))
+                && (leader._moving || leader.currentBehaviourStateIndex != StateGraze))
             {
                 return false;
             }
@@ -364,7 +364,7 @@ namespace TeldeTra.AI
             Herd herd = _herd;
             // Any of these conditions tears down the whole rotation, so it restarts from nothing
             // when conditions return.
-            if (!NightRest || !night || herd == null || currentBehaviourStateIndex != StateGrazing || HerdFleeingServer()
+            if (!NightRest || !night || herd == null || currentBehaviourStateIndex != StateGraze || HerdFleeingServer()
                 || _listenActive)
             {
                 _nightStill = false;
@@ -563,7 +563,7 @@ namespace TeldeTra.AI
 
         private bool CanStartNightSleepServer(float now)
         {
-            return currentBehaviourStateIndex == StateGrazing
+            return currentBehaviourStateIndex == StateGraze
                 && !EnemyStun.IsStunned(this)
                 && !IsLyingServer
                 && !_moving
@@ -582,7 +582,7 @@ namespace TeldeTra.AI
             }
             // ResolveLeaderServer is used here without a null check, so it has to return a leader.
             BeetleBullAI leader = ResolveLeaderServer();
-            return leader.currentBehaviourStateIndex == StateGrazing
+            return leader.currentBehaviourStateIndex == StateGraze
                 && !leader._listenActive
                 && !HerdFleeingServer();
         }
@@ -748,7 +748,7 @@ namespace TeldeTra.AI
         private bool CanEchoMooServer()
         {
             return _mooEchoTime < 0f
-                && currentBehaviourStateIndex == StateGrazing
+                && currentBehaviourStateIndex == StateGraze
                 && !EnemyStun.IsStunned(this)
                 && !IsLyingServer
                 && !_moving
@@ -953,7 +953,7 @@ namespace TeldeTra.AI
             }
             // The local bath ends on the client itself when the bull leaves Graze or is stunned,
             // without waiting for an RPC.
-            if (isEnemyDead || EnemyStun.IsStunned(this) || currentBehaviourStateIndex != StateGrazing)
+            if (isEnemyDead || EnemyStun.IsStunned(this) || currentBehaviourStateIndex != StateGraze)
             {
                 // A defence or stun supersedes the turn: the clip stops, no events play.
                 CancelDustBathLocal();
@@ -1004,7 +1004,7 @@ namespace TeldeTra.AI
             ResetAnimatorTriggerGuarded(ScratchHash);
             ResetAnimatorTriggerGuarded(FlutterHash);
             if (creatureAnimator != null && !isEnemyDead
-                && !EnemyStun.IsStunned(this) && currentBehaviourStateIndex == StateGrazing)
+                && !EnemyStun.IsStunned(this) && currentBehaviourStateIndex == StateGraze)
             {
                 AnimatorStateInfo now = creatureAnimator.GetCurrentAnimatorStateInfo(0);
                 // The idle pose is forced only if a bath state is actually showing. Otherwise
@@ -1022,7 +1022,7 @@ namespace TeldeTra.AI
         {
             // A late animation event after a cancel or a stun makes no dust.
             if (isEnemyDead || _dustBathLocalStart < 0f
-                || EnemyStun.IsStunned(this) || currentBehaviourStateIndex != StateGrazing)
+                || EnemyStun.IsStunned(this) || currentBehaviourStateIndex != StateGraze)
             {
                 return;
             }

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.Serialization;
 using GameNetcodeStuff;
 using ObnoTec.Shared;
 using BepInEx.Bootstrap;
-using ObnoTec.Shared.Compat;
 
 namespace TeldeTra.AI;
 
