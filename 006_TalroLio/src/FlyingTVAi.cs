@@ -1575,7 +1575,7 @@ namespace TalroLio
                     bool lookingAway = nearPlayer && IsPlayerLookingAwayFromTV(player, WardenGazePhase.StopCheck);
                     WardenComplianceEvent verdict = _complianceGate.Tick(TakeComplianceTickSeconds(), lookingAway,
                         sustainSeconds: VideoNoncomplianceSustainSeconds,
-                        warningGraceSeconds: WarningGraceSeconds);
+                        graceSeconds: WarningGraceSeconds);
 
                     bool turnHostile = ApplyComplianceEvent(verdict, "Check",
                         Vector3.Distance(pos, transform.position), lookingAway);
@@ -2015,7 +2015,7 @@ namespace TalroLio
             audioObject.transform.position = position;
             AudioSource source = audioObject.AddComponent<AudioSource>();
             ConfigureAudioSource(source, 34f);
-            ObnoTec.Shared.CreatureAudioSetup.ConfigureSpatial(source, forceSpatial: true);
+            ObnoTec.Shared.CreatureAudioSetup.ConfigureSpatial(source, occlude: true);
             ObnoTec.Shared.CreatureAudioSetup.TransmitOneShot(source, clip, 1f);
             // The audio object outlives the despawned body and removes itself 0.25 s after the
             // clip ends.
@@ -2948,7 +2948,7 @@ namespace TalroLio
             WardenComplianceEvent verdict = _complianceGate.Tick(TakeComplianceTickSeconds(),
                 distance > VideoNoncomplianceDistance || lookingAway,
                 sustainSeconds: VideoNoncomplianceSustainSeconds,
-                warningGraceSeconds: WarningGraceSeconds);
+                graceSeconds: WarningGraceSeconds);
 
             return ApplyComplianceEvent(verdict, "Video", distance, lookingAway);
         }

@@ -97,6 +97,7 @@ namespace BepInEx.Configuration
                 case double d: return d.ToString("R", CultureInfo.InvariantCulture);
                 case decimal m: return m.ToString(CultureInfo.InvariantCulture);
                 case Enum e: return e.ToString();
+                case KeyboardShortcut k: return k.ToString();
                 case UnityEngine.Color c: return string.Format(CultureInfo.InvariantCulture, "{0:R}, {1:R}, {2:R}, {3:R}", c.r, c.g, c.b, c.a);
                 case UnityEngine.Vector3 v: return string.Format(CultureInfo.InvariantCulture, "{0:R}, {1:R}, {2:R}", v.x, v.y, v.z);
                 case UnityEngine.Vector2 v2: return string.Format(CultureInfo.InvariantCulture, "{0:R}, {1:R}", v2.x, v2.y);
@@ -110,6 +111,7 @@ namespace BepInEx.Configuration
             value = value?.Trim() ?? string.Empty;
             if (valueType == typeof(string)) return Unescape(value);
             if (valueType == typeof(bool)) return bool.Parse(value);
+            if (valueType == typeof(KeyboardShortcut)) return value == "Not set" ? KeyboardShortcut.Empty : KeyboardShortcut.Deserialize(value);
             if (valueType.IsEnum)
             {
                 if (valueType.IsDefined(typeof(FlagsAttribute), false)) return Enum.Parse(valueType, value, true);
@@ -127,7 +129,7 @@ namespace BepInEx.Configuration
 
         public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
         public static string ConvertToString<T>(T value) => ConvertToString(value, typeof(T));
-        public static bool CanConvert(Type type) => type == typeof(string) || type.IsPrimitive || type.IsEnum || type == typeof(decimal) || type == typeof(UnityEngine.Color) || type == typeof(UnityEngine.Vector3) || type == typeof(UnityEngine.Vector2);
+        public static bool CanConvert(Type type) => type == typeof(string) || type == typeof(KeyboardShortcut) || type.IsPrimitive || type.IsEnum || type == typeof(decimal) || type == typeof(UnityEngine.Color) || type == typeof(UnityEngine.Vector3) || type == typeof(UnityEngine.Vector2);
 
         private static float[] Floats(string s) => s.Trim('(', ')', ' ').Split(',').Select(x => float.Parse(x.Trim(), CultureInfo.InvariantCulture)).ToArray();
         private static string Escape(string s) => s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t");
@@ -141,6 +143,23 @@ namespace BepInEx.Configuration
                 sb.Append(n == 'n' ? '\n' : n == 'r' ? '\r' : n == 't' ? '\t' : n);
             }
             return sb.ToString();
+        }
+    }
+
+    /// <summary>A key with optional modifiers, as set in the config ("F10", "F10 + LeftShift").</summary>
+    public struct KeyboardShortcut
+    {
+        public KeyboardShortcut(UnityEngine.KeyCode mainKey, params UnityEngine.KeyCode[] modifiers) { MainKey = mainKey; Modifiers = modifiers ?? Array.Empty<UnityEngine.KeyCode>(); }
+        public static readonly KeyboardShortcut Empty = new KeyboardShortcut(UnityEngine.KeyCode.None);
+        public UnityEngine.KeyCode MainKey { get; }
+        public IEnumerable<UnityEngine.KeyCode> Modifiers { get; }
+        public bool IsDown() => MainKey != UnityEngine.KeyCode.None && UnityEngine.Input.GetKeyDown(MainKey) && (Modifiers ?? Array.Empty<UnityEngine.KeyCode>()).All(UnityEngine.Input.GetKey);
+        public bool IsPressed() => MainKey != UnityEngine.KeyCode.None && UnityEngine.Input.GetKey(MainKey) && (Modifiers ?? Array.Empty<UnityEngine.KeyCode>()).All(UnityEngine.Input.GetKey);
+        public override string ToString() => MainKey == UnityEngine.KeyCode.None ? "Not set" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers ?? Array.Empty<UnityEngine.KeyCode>()));
+        public static KeyboardShortcut Deserialize(string str)
+        {
+            var keys = str.Split(new[] { ' ', '+', ',', ';', '|' }, StringSplitOptions.RemoveEmptyEntries).Select(k => (UnityEngine.KeyCode)Enum.Parse(typeof(UnityEngine.KeyCode), k, true)).ToArray();
+            return keys.Length == 0 ? Empty : new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
         }
     }
 

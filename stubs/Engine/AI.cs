@@ -28,6 +28,9 @@ namespace UnityEngine.AI
         public OffMeshLinkType linkType => OffMeshLinkType.LinkTypeManual;
     }
 
+    /// <summary>An agent type's build settings; the stand-in has the default humanoid agent only.</summary>
+    public struct NavMeshBuildSettings { public int agentTypeID; public float agentRadius, agentHeight, agentSlope, agentClimb; }
+
     public struct NavMeshQueryFilter { public int areaMask { get; set; } public int agentTypeID { get; set; } }
 
     public sealed class NavMeshPath
@@ -42,6 +45,7 @@ namespace UnityEngine.AI
     public static class NavMesh
     {
         public const int AllAreas = -1;
+        public static NavMeshBuildSettings GetSettingsByID(int agentTypeID) => new NavMeshBuildSettings { agentTypeID = agentTypeID, agentRadius = 0.5f, agentHeight = 2f, agentSlope = 45f, agentClimb = 0.75f };
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = new NavMeshHit { position = sourcePosition, hit = true, distance = 0f, normal = Vector3.up, mask = 1 };
@@ -98,6 +102,7 @@ namespace UnityEngine.AI
         public Vector3 velocity { get; set; }
         public Vector3 desiredVelocity => m_HasPath && !isStopped ? (m_Destination - transform.position).normalized * speed : Vector3.zero;
         public Vector3 nextPosition { get => transform.position; set { if (updatePosition) transform.position = value; } }
+        public Vector3 pathEndPosition => m_HasPath ? m_Destination : transform.position;
         public Vector3 steeringTarget => m_HasPath ? m_Destination : transform.position;
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy;
         public bool isOnOffMeshLink => false;
@@ -107,7 +112,7 @@ namespace UnityEngine.AI
         public NavMeshPathStatus pathStatus => NavMeshPathStatus.PathComplete;
         public OffMeshLinkData currentOffMeshLinkData => default;
         public OffMeshLinkData nextOffMeshLinkData => default;
-        public float remainingDistance => m_HasPath ? Vector3.Distance(transform.position, m_Destination) : 0f;
+        public float remainingDistance => m_HasPath ? Vector3.Distance(transform.position - Vector3.up * baseOffset, m_Destination) : 0f;
         public NavMeshPath path
         {
             get { NavMeshPath p = new NavMeshPath(); if (m_HasPath) NavMesh.CalculatePath(transform.position, m_Destination, areaMask, p); return p; }
@@ -125,7 +130,7 @@ namespace UnityEngine.AI
         public bool SetPath(NavMeshPath p) { path = p; return true; }
         public void ResetPath() { m_HasPath = false; velocity = Vector3.zero; }
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath p) => NavMesh.CalculatePath(transform.position, targetPosition, areaMask, p);
-        public bool Warp(Vector3 newPosition) { transform.position = newPosition; m_HasPath = false; velocity = Vector3.zero; return true; }
+        public bool Warp(Vector3 newPosition) { transform.position = newPosition + Vector3.up * baseOffset; m_HasPath = false; velocity = Vector3.zero; return true; }
         public void Move(Vector3 offset) => transform.position += offset;
         public void Stop() => isStopped = true;
         public void Resume() => isStopped = false;
@@ -149,13 +154,14 @@ namespace UnityEngine.AI
         private void Tick(float dt)
         {
             if (!m_HasPath || isStopped) { velocity = Vector3.zero; return; }
-            Vector3 pos = transform.position;
+            // The agent walks on the ground; its transform rides baseOffset above it.
+            Vector3 pos = transform.position - Vector3.up * baseOffset;
             Vector3 to = m_Destination - pos;
             float dist = to.magnitude;
             if (dist <= Math.Max(stoppingDistance, 0.01f)) { velocity = Vector3.zero; return; }
             Vector3 next = Vector3.MoveTowards(pos, m_Destination, speed * dt);
             velocity = (next - pos) / Math.Max(dt, 1e-6f);
-            if (updatePosition) transform.position = next;
+            if (updatePosition) transform.position = next + Vector3.up * baseOffset;
             Vector3 flat = new Vector3(to.x, 0f, to.z);
             if (updateRotation && flat.sqrMagnitude > 1e-6f)
             {

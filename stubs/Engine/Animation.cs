@@ -112,6 +112,7 @@ namespace UnityEngine
         public int fullPathHash => m_Hash;
         public int shortNameHash => m_Hash;
         public int nameHash => m_Hash;
+        public int tagHash => 0;
         public float normalizedTime => m_Length > 0f ? m_Time / m_Length : 0f;
         public float length => m_Length;
         public float speed => 1f;
@@ -224,6 +225,7 @@ namespace UnityEngine
         public void CrossFadeInFixedTime(string stateName, float duration, int layer = -1, float fixedTime = 0f) => Play(stateName, layer);
         public void CrossFadeInFixedTime(int hash, float duration, int layer = -1, float fixedTime = 0f) => Play(hash, layer);
         public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = 0f) => Play(stateName, layer);
+        public void PlayInFixedTime(int stateNameHash, int layer = -1, float fixedTime = 0f) => Play(stateNameHash, layer);
         public bool HasState(int layer, int stateId) => true;
         public void Rebind() { }
         public void Update(float deltaTime) { }
@@ -258,6 +260,14 @@ namespace UnityEngine
 
     public enum AvatarIKGoal { LeftFoot, RightFoot, LeftHand, RightHand }
     public class Avatar : Object { public bool isHuman => true; public bool isValid => true; }
+
+    public class AvatarMask : Object
+    {
+        private readonly List<(string path, bool active)> m_Transforms = new List<(string, bool)>();
+        public int transformCount { get => m_Transforms.Count; set { while (m_Transforms.Count < value) m_Transforms.Add((string.Empty, false)); if (m_Transforms.Count > value) m_Transforms.RemoveRange(value, m_Transforms.Count - value); } }
+        public void SetTransformPath(int index, string path) => m_Transforms[index] = (path, m_Transforms[index].active);
+        public void SetTransformActive(int index, bool value) => m_Transforms[index] = (m_Transforms[index].path, value);
+    }
 
     public class Animation : Behaviour, System.Collections.IEnumerable
     {

@@ -14,6 +14,7 @@ namespace UnityEngine
     {
         private static readonly List<AssetBundle> s_Loaded = new List<AssetBundle>();
         private readonly List<(string Path, string Type, string[] Components)> m_Entries = new List<(string, string, string[])>();
+        private readonly List<(string Path, string Type, string[] Components)> m_Children = new List<(string, string, string[])>();
         private readonly Dictionary<string, Object> m_Assets = new Dictionary<string, Object>();
 
         public static AssetBundle LoadFromFile(string path) => LoadFromFile(path, 0u, 0ul);
@@ -30,7 +31,9 @@ namespace UnityEngine
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 string[] parts = line.Split('|').Select(p => p.Trim()).ToArray();
                 string[] comps = parts.Length > 2 ? parts[2].Split(',').Select(c => c.Trim()).Where(c => c.Length > 0).ToArray() : Array.Empty<string>();
-                bundle.m_Entries.Add((parts[0], parts.Length > 1 ? parts[1] : "GameObject", comps));
+                // "prefab/Child/Grandchild | GameObject | ..." names a child the code requires under a prefab above it.
+                if (bundle.m_Entries.Any(x => parts[0].StartsWith(x.Path + "/", StringComparison.OrdinalIgnoreCase))) bundle.m_Children.Add((parts[0], parts.Length > 1 ? parts[1] : "GameObject", comps));
+                else bundle.m_Entries.Add((parts[0], parts.Length > 1 ? parts[1] : "GameObject", comps));
             }
             s_Loaded.Add(bundle);
             return bundle;
@@ -107,11 +110,17 @@ namespace UnityEngine
                 if (type == typeof(GameObject))
                 {
                     GameObject go = new GameObject(shortName);
-                    foreach (string c in e.Components)
+                    AddComponents(go, e.Components, e.Path);
+                    foreach (var child in m_Children.Where(c => c.Path.StartsWith(e.Path + "/", StringComparison.OrdinalIgnoreCase)))
                     {
-                        Type ct = ResolveType(c);
-                        if (ct == null) Debug.LogWarning($"[AssetBundle] unknown component '{c}' on '{e.Path}'");
-                        else if (go.GetComponent(ct) == null) go.AddComponent(ct);
+                        Transform at = go.transform;
+                        foreach (string part in child.Path.Substring(e.Path.Length + 1).Split('/'))
+                        {
+                            Transform next = at.Find(part);
+                            if (next == null) { next = new GameObject(part).transform; next.SetParent(at, false); }
+                            at = next;
+                        }
+                        AddComponents(at.gameObject, child.Components, child.Path);
                     }
                     asset = go;
                 }
@@ -124,6 +133,23 @@ namespace UnityEngine
             finally { EngineLoop.CreatingAssets = was; }
             m_Assets[e.Path] = asset;
             return asset;
+        }
+
+        /// <summary>Adds each listed component; "Type(flag flag)" also sets those bool properties the code requires (e.g. a trigger collider).</summary>
+        private static void AddComponents(GameObject go, string[] components, string path)
+        {
+            foreach (string c in components)
+            {
+                int open = c.IndexOf('(');
+                Type ct = ResolveType(open < 0 ? c : c.Substring(0, open).Trim());
+                if (ct == null) { Debug.LogWarning($"[AssetBundle] unknown component '{c}' on '{path}'"); continue; }
+                Component added = go.GetComponent(ct) ?? go.AddComponent(ct);
+                // A mesh and a material are art: the bundle hands them out blank.
+                if (added is MeshFilter filter && filter.sharedMesh == null) filter.sharedMesh = new Mesh { name = go.name };
+                if (added is Renderer renderer && renderer.sharedMaterial == null) renderer.sharedMaterial = new Material((Shader)null) { name = go.name };
+                if (open < 0) continue;
+                foreach (string flag in c.Substring(open + 1).TrimEnd(')').Split(' ', StringSplitOptions.RemoveEmptyEntries)) ct.GetProperty(flag)?.SetValue(added, true);
+            }
         }
 
         private static Object Create(Type type)

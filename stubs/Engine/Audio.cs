@@ -47,6 +47,7 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
+        public bool bypassListenerEffects { get; set; }
         private AnimationCurve[] m_Curves = new AnimationCurve[4];
         private float m_StartedAt = -1f;
         public AudioClip clip { get; set; }
@@ -64,6 +65,7 @@ namespace UnityEngine
         public int priority { get; set; } = 128;
         public float reverbZoneMix { get; set; } = 1f;
         public bool spatialize { get; set; }
+        public bool spatializePostEffects { get; set; }
         public bool bypassEffects { get; set; }
         public bool bypassReverbZones { get; set; }
         public bool ignoreListenerPause { get; set; }

@@ -129,6 +129,13 @@ namespace UnityEngine
     }
 }
 
+namespace UnityEngine.Scripting
+{
+    /// <summary>Keeps a member from being stripped from a build; nothing to do here.</summary>
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class PreserveAttribute : Attribute { }
+}
+
 namespace UnityEngine.SceneManagement
 {
     public struct Scene

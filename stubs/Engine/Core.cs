@@ -175,7 +175,7 @@ namespace UnityEngine
         {
             base.name = name;
             m_IsAsset = EngineLoop.CreatingAssets;
-            transform = new Transform();
+            transform = Array.IndexOf(components, typeof(RectTransform)) >= 0 ? new RectTransform() : new Transform();
             Attach(transform);
             foreach (Type t in components) AddComponent(t);
         }
@@ -216,7 +216,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
-            if (type == typeof(Transform)) return transform;
+            if (type == typeof(Transform) || type == transform.GetType()) return transform;
             Component c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             foreach (RequireComponent req in type.GetCustomAttributes<RequireComponent>(true))
@@ -559,6 +559,7 @@ namespace UnityEngine
 
     public static class Application
     {
+        public static event UnityEngine.Events.UnityAction onBeforeRender;
         public static bool isPlaying => true;
         public static bool isEditor => false;
         public static bool isBatchMode => true;

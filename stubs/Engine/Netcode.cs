@@ -212,6 +212,9 @@ namespace Unity.Netcode
     public abstract class NetworkBehaviour : MonoBehaviour
     {
         internal NetworkObject m_NetworkObject;
+        public enum __RpcExecStage { None, Send, Execute }
+        /// <summary>The stage a generated-form RPC runs in: Send on the caller, Execute in the handler.</summary>
+        public __RpcExecStage __rpc_exec_stage;
         public NetworkObject NetworkObject => m_NetworkObject != null ? m_NetworkObject : m_NetworkObject = GetComponentInParent<NetworkObject>();
         public bool HasNetworkObject => NetworkObject != null;
         public NetworkManager NetworkManager => NetworkManager.Singleton;
@@ -320,6 +323,14 @@ namespace Unity.Netcode
         public T Value;
         public T PreviousValue;
         public int Index;
+    }
+
+    /// <summary>Registers how a network variable's type is written and compared. The stand-in's variables keep
+    /// their values in the one process and compare them with Equals, so there is nothing to register.</summary>
+    public static class NetworkVariableSerializationTypes
+    {
+        public static void InitializeSerializer_UnmanagedINetworkSerializable<T>() where T : unmanaged, INetworkSerializable { }
+        public static void InitializeEqualityChecker_UnmanagedIEquatable<T>() where T : unmanaged, IEquatable<T> { }
     }
 
     public struct NetworkObjectReference : INetworkSerializable, IEquatable<NetworkObjectReference>

@@ -96,7 +96,8 @@ namespace UnityEngine.Networking
         {
             downloadHandler ??= new DownloadHandlerBuffer();
             string path = null;
-            if (url != null && url.StartsWith("file:", StringComparison.OrdinalIgnoreCase)) path = new Uri(url).LocalPath;
+            // A file URI names a local path whatever the count of slashes ("file:////tmp/a" too).
+            if (url != null && url.StartsWith("file:", StringComparison.OrdinalIgnoreCase)) { string local = Uri.UnescapeDataString(url.Substring(5).TrimStart('/')); path = Path.IsPathRooted(local) ? local : "/" + local; }
             else if (url != null && Path.IsPathRooted(url)) path = url;
             if (path != null && File.Exists(path))
             {

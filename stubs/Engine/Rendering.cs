@@ -17,6 +17,9 @@ namespace UnityEngine
         public Matrix4x4[] bindposes { get; set; } = Array.Empty<Matrix4x4>();
         public int vertexCount => vertices.Length;
         public int subMeshCount { get; set; } = 1;
+        private readonly Dictionary<int, UnityEngine.Rendering.SubMeshDescriptor> m_SubMeshes = new Dictionary<int, UnityEngine.Rendering.SubMeshDescriptor>();
+        public UnityEngine.Rendering.SubMeshDescriptor GetSubMesh(int index) => m_SubMeshes.TryGetValue(index, out var d) ? d : default;
+        public void SetSubMesh(int index, UnityEngine.Rendering.SubMeshDescriptor desc) { m_SubMeshes[index] = desc; subMeshCount = Math.Max(subMeshCount, index + 1); }
         public bool isReadable => true;
         private Bounds? m_Bounds;
         public Bounds bounds { get => m_Bounds ?? Compute(); set => m_Bounds = value; }
@@ -66,6 +69,7 @@ namespace UnityEngine
         public Bounds localBounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
         public void GetPropertyBlock(MaterialPropertyBlock block) { }
         public void SetPropertyBlock(MaterialPropertyBlock block) { }
+        public void SetPropertyBlock(MaterialPropertyBlock block, int materialIndex) { }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
         public void GetMaterials(List<Material> m) => GetSharedMaterials(m);
     }
@@ -93,6 +97,7 @@ namespace UnityEngine
         public Color startColor { get; set; }
         public Color endColor { get; set; }
         public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
         public void SetPosition(int index, Vector3 p) => m_Positions[index] = p;
         public Vector3 GetPosition(int index) => m_Positions[index];
         public void SetPositions(Vector3[] p) { m_Positions = (Vector3[])p.Clone(); }
@@ -134,6 +139,7 @@ namespace UnityEngine
 
     public class Material : Object
     {
+        public bool doubleSidedGI { get; set; }
         private readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
         private readonly HashSet<string> m_Keywords = new HashSet<string>();
         public Material(Shader shader) { this.shader = shader; }
@@ -142,6 +148,8 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureScale { get; set; } = Vector2.one;
+        public Vector2 mainTextureOffset { get; set; }
         public string[] shaderKeywords { get { var a = new string[m_Keywords.Count]; m_Keywords.CopyTo(a); return a; } set { m_Keywords.Clear(); if (value != null) m_Keywords.UnionWith(value); } }
         public bool enableInstancing { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
@@ -164,11 +172,16 @@ namespace UnityEngine
         public void SetInteger(string name, int i) => SetInt(name, i);
         public void SetVector(string name, Vector4 v) => m_Values[name] = v;
         public Vector4 GetVector(string name) => m_Values.TryGetValue(name, out object v) && v is Vector4 x ? x : Vector4.zero;
+        public Vector4 GetVector(int id) => GetVector(Shader.IdToName(id));
+        public void SetVector(int id, Vector4 v) => SetVector(Shader.IdToName(id), v);
         public void SetTexture(string name, Texture t) => m_Values[name] = t;
         public void SetTexture(int id, Texture t) => SetTexture(Shader.IdToName(id), t);
         public Texture GetTexture(string name) => m_Values.TryGetValue(name, out object v) ? v as Texture : null;
+        public Texture GetTexture(int id) => GetTexture(Shader.IdToName(id));
         public void SetTextureScale(string name, Vector2 s) { }
+        public void SetTextureScale(int id, Vector2 s) { }
         public void SetTextureOffset(string name, Vector2 o) { }
+        public void SetTextureOffset(int id, Vector2 o) { }
         public void EnableKeyword(string k) => m_Keywords.Add(k);
         public void DisableKeyword(string k) => m_Keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => m_Keywords.Contains(k);
@@ -212,13 +225,33 @@ namespace UnityEngine
         public bool LoadImage(byte[] data) => data != null && data.Length > 0;
     }
 
+    public enum RenderTextureFormat { ARGB32, Depth, ARGBHalf, Default = 7, DefaultHDR = 9, ARGBFloat = 11, RGB565 = 4 }
+
     public class RenderTexture : Texture
     {
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
+        public RenderTextureFormat format { get; set; }
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; } = true;
+        public RenderTexture(RenderTextureDescriptor desc) { width = desc.width; height = desc.height; descriptor = desc; }
+        public RenderTextureDescriptor descriptor { get; private set; }
         public static RenderTexture active { get; set; }
         public bool Create() => true;
         public void Release() { }
         public bool IsCreated() => true;
+    }
+
+    public struct RenderTextureDescriptor
+    {
+        public int width, height, depthBufferBits, msaaSamples;
+        public bool bindMS;
+    }
+
+    public static class Graphics
+    {
+        public static void Blit(Texture source, RenderTexture dest) { }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
     }
 
     public class Sprite : Object
@@ -230,6 +263,7 @@ namespace UnityEngine
 
     public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc = 4 }
     public enum LightShadows { None, Hard, Soft }
+    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
 
     public class Light : Behaviour
     {
@@ -246,6 +280,7 @@ namespace UnityEngine
         public float colorTemperature { get; set; } = 6570f;
         public bool useColorTemperature { get; set; }
         public Texture cookie { get; set; }
+        public LightRenderMode renderMode { get; set; }
     }
 
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -295,6 +330,8 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             public float constant, constantMin, constantMax;
+            public ParticleSystemCurveMode mode;
+            public float curveMultiplier;
             public MinMaxCurve(float constant) { this.constant = constant; constantMin = constant; constantMax = constant; }
             public MinMaxCurve(float min, float max) { constant = max; constantMin = min; constantMax = max; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
@@ -305,8 +342,11 @@ namespace UnityEngine
             public MinMaxGradient(Color color) { this.color = color; }
             public MinMaxGradient(Color min, Color max) { color = max; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+            public Gradient gradient;
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient { gradient = gradient };
         }
         public struct Burst { public Burst(float time, short count) { } public Burst(float time, float count) { } }
+        public struct EmitParams { public Vector3 position { get; set; } public Vector3 velocity { get; set; } public float startSize { get; set; } public Color32 startColor { get; set; } public float startLifetime { get; set; } }
         public class MainModule
         {
             public float duration { get; set; } = 5f;
@@ -314,6 +354,11 @@ namespace UnityEngine
             public MinMaxCurve startLifetime { get; set; } = 5f;
             public MinMaxCurve startSpeed { get; set; } = 5f;
             public MinMaxCurve startSize { get; set; } = 1f;
+            public float startSizeMultiplier { get; set; } = 1f;
+            public float startLifetimeMultiplier { get; set; } = 1f;
+            public float startSpeedMultiplier { get; set; } = 1f;
+            public MinMaxCurve startRotation { get; set; }
+            public bool prewarm { get; set; }
             public MinMaxCurve startDelay { get; set; }
             public MinMaxCurve gravityModifier { get; set; }
             public float gravityModifierMultiplier { get; set; }
@@ -329,6 +374,7 @@ namespace UnityEngine
         {
             public bool enabled { get; set; } = true;
             public MinMaxCurve rateOverTime { get; set; } = 10f;
+            public float rateOverTimeMultiplier { get; set; } = 10f;
             public MinMaxCurve rateOverDistance { get; set; }
             public int burstCount { get; set; }
             public void SetBursts(Burst[] bursts) { burstCount = bursts.Length; }
@@ -348,9 +394,14 @@ namespace UnityEngine
         public EmissionModule emission { get; } = new EmissionModule();
         public ShapeModule shape { get; } = new ShapeModule();
         public GenericModule sizeOverLifetime { get; } = new GenericModule();
-        public GenericModule colorOverLifetime { get; } = new GenericModule();
-        public GenericModule velocityOverLifetime { get; } = new GenericModule();
-        public GenericModule noise { get; } = new GenericModule();
+        public class ColorOverLifetimeModule : GenericModule { }
+        public class VelocityOverLifetimeModule : GenericModule { public ParticleSystemSimulationSpace space { get; set; } public MinMaxCurve radial { get; set; } }
+        public class NoiseModule : GenericModule { public float frequency { get; set; } = 0.5f; public float scrollSpeed { get; set; } }
+        public class TextureSheetAnimationModule { public bool enabled { get; set; } }
+        public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
+        public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
+        public NoiseModule noise { get; } = new NoiseModule();
+        public TextureSheetAnimationModule textureSheetAnimation { get; } = new TextureSheetAnimationModule();
         public GenericModule limitVelocityOverLifetime { get; } = new GenericModule();
         public GenericModule collision { get; } = new GenericModule();
         public bool isPlaying { get; private set; }
@@ -365,9 +416,22 @@ namespace UnityEngine
         public void Pause(bool withChildren = true) { isPlaying = false; }
         public void Clear(bool withChildren = true) { particleCount = 0; }
         public void Emit(int count) { particleCount += count; }
+        public void Emit(EmitParams emitParams, int count) => Emit(count);
         public void Simulate(float t, bool withChildren = true, bool restart = true) { }
         public bool IsAlive(bool withChildren = true) => isPlaying || particleCount > 0;
     }
+
+    public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
+    public struct GradientAlphaKey { public float alpha; public float time; public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } }
+
+    public class Gradient
+    {
+        public GradientColorKey[] colorKeys { get; set; } = Array.Empty<GradientColorKey>();
+        public GradientAlphaKey[] alphaKeys { get; set; } = Array.Empty<GradientAlphaKey>();
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
+    }
+
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
 
     public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
 
@@ -376,6 +440,7 @@ namespace UnityEngine
         public Mesh mesh { get; set; }
         public Material trailMaterial { get; set; }
         public ParticleSystemRenderMode renderMode { get; set; }
+        public float sortingFudge { get; set; }
     }
 
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
@@ -385,10 +450,17 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
+    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
     public enum CullMode { Off, Front, Back }
+
+    /// <summary>One submesh's range of a mesh.</summary>
+    public struct SubMeshDescriptor
+    {
+        public int indexStart, indexCount, firstVertex, vertexCount;
+    }
 }

@@ -25,6 +25,8 @@ public class EnemyBehaviourState
 }
 
 public enum NavSizeLimit { NoLimit, MediumSpaces, SmallSpaces }
+public enum EnemySize { Tiny, Medium, Giant }
+public enum EnemyWaterType { None, Any }
 
 public class EnemyType : ScriptableObject
 {
@@ -46,6 +48,8 @@ public class EnemyType : ScriptableObject
     public NavSizeLimit SizeLimit;
     public float stunTimeMultiplier = 1f;
     public float doorSpeedMultiplier = 1f;
+    public float normalizedTimeInDayToLeave = 1f;
+    public bool disableAnimatorWhenFar;
     public float stunGameDifficultyMultiplier;
     public float loudnessMultiplier = 1f;
     public bool overrideVentSFX;
@@ -58,7 +62,8 @@ public class EnemyType : ScriptableObject
     public AnimationCurve numberSpawnedFalloff = new AnimationCurve(new Keyframe(0f, 1f));
     public bool useNumberSpawnedFalloff;
     public float spawnInGroupsOf = 1f;
-    public int EnemySize;
+    public EnemySize EnemySize;
+    public EnemyWaterType WaterType;
     public float timeToPlayAudio;
     public float pushPlayerForce;
     public float pushPlayerDistance;
@@ -69,6 +74,7 @@ public class EnemyAI : NetworkBehaviour
     public EnemyType enemyType;
     public Transform eye;
     public NavMeshAgent agent;
+    public int agentMask;
     public Animator creatureAnimator;
     public AudioSource creatureSFX;
     public AudioSource creatureVoice;
@@ -127,7 +133,7 @@ public class EnemyAI : NetworkBehaviour
     private float targetYRotation;
     private float previousYRotation;
     private float updateDestinationInterval;
-    private float setDestinationToPlayerInterval;
+    public float setDestinationToPlayerInterval;
     private bool hasStarted;
 
     public virtual void Awake() { }
@@ -218,12 +224,20 @@ public class EnemyAI : NetworkBehaviour
         if (tod != null && tod.normalizedTimeOfDay > 0.95f) DaytimeEnemyLeave();
     }
 
+    /// <summary>Moves the enemy to the other side of the facility's walls: its AI nodes follow.</summary>
+    public void SetEnemyOutside(bool outside = false)
+    {
+        isOutside = outside;
+        if (RoundManager.Instance != null) allAINodes = outside ? RoundManager.Instance.outsideAINodes : RoundManager.Instance.insideAINodes;
+    }
+
     public void SyncPositionToClients()
     {
         if (Vector3.Distance(serverPosition, transform.position) > updatePositionThreshold) serverPosition = transform.position;
     }
 
     public void SwitchToBehaviourState(int stateIndex) => SwitchToBehaviourStateOnLocalClient(stateIndex);
+    public void SwitchToBehaviourClientRpc(int stateIndex) => SwitchToBehaviourStateOnLocalClient(stateIndex);
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void SwitchToBehaviourStateOnLocalClient(int stateIndex)
@@ -255,6 +269,16 @@ public class EnemyAI : NetworkBehaviour
         movingTowardsTargetPlayer = false;
         destination = RoundManager.Instance != null ? RoundManager.Instance.GetNavMeshPosition(position, RoundManager.Instance.navHit, -1f) : position;
         return true;
+    }
+
+    /// <summary>Points the destination at the target player, at most every 0.25 s.</summary>
+    public void NavigateTowardsTargetPlayer()
+    {
+        if (targetPlayer == null) return;
+        setDestinationToPlayerInterval -= Time.deltaTime;
+        if (setDestinationToPlayerInterval > 0f) return;
+        setDestinationToPlayerInterval = 0.25f;
+        destination = RoundManager.Instance != null ? RoundManager.Instance.GetNavMeshPosition(targetPlayer.transform.position, RoundManager.Instance.navHit, 2.7f) : targetPlayer.transform.position;
     }
 
     public void SetMovingTowardsTargetPlayer(PlayerControllerB playerScript)
@@ -497,7 +521,7 @@ public class EnemyAI : NetworkBehaviour
     public void KillEnemyServerRpc(bool destroy) => KillEnemy(destroy);
     public void KillEnemyClientRpc(bool destroy) => KillEnemy(destroy);
 
-    public void CancelSpecialAnimationWithPlayer()
+    public virtual void CancelSpecialAnimationWithPlayer()
     {
         if (inSpecialAnimationWithPlayer != null)
         {
@@ -526,6 +550,7 @@ public class AISearchRoutine
     public float searchWidth = 200f;
     public float searchPrecision = 5f;
     public bool randomized;
+    public bool onlySearchNodesInLOS;
 }
 
 public class EnemyAICollisionDetect : MonoBehaviour, IHittable
@@ -558,4 +583,25 @@ public interface IHittable
 public interface INoiseListener
 {
     void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0);
+}
+
+public enum ThreatType { ForestGiant }
+
+/// <summary>Something the game's own AIs can see as a threat.</summary>
+public class MouthDogAI : EnemyAI { }
+public class RadMechAI : EnemyAI { }
+public class ForestGiantAI : EnemyAI { }
+
+public interface IVisibleThreat
+{
+    ThreatType type { get; }
+    int GetThreatLevel(Vector3 seenByPosition);
+    int GetInterestLevel();
+    Transform GetThreatLookTransform();
+    Transform GetThreatTransform();
+    Vector3 GetThreatVelocity();
+    float GetVisibility();
+    int SendSpecialBehaviour(int id);
+    GrabbableObject GetHeldObject();
+    bool IsThreatDead();
 }

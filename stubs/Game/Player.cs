@@ -10,12 +10,37 @@ namespace GameNetcodeStuff
 {
     public class PlayerControllerB : NetworkBehaviour
     {
+        public bool disableInteract;
+        public bool disableSyncInAnimation;
+        public bool freeRotationInInteractAnimation;
+        public bool snapToServerPosition;
+        public bool isGrabbingObjectAnimation;
+        public bool inVehicleAnimation;
+        public bool jetpackControls;
+        public bool disablingJetpackControls;
+        public bool speakingToWalkieTalkie;
+        public bool isTestingPlayer;
+        public StartOfRound playersManager;
+        public Collider playerCollider;
+        public AudioSource currentVoiceChatAudioSource;
+        public GrabbableObject ItemOnlySlot;
+        public Transform thisPlayerBody;
+        private float cameraUp, updatePlayerLookInterval, oldCameraUp, previousYRot, targetYRot, targetLookRot;
+        private Vector3 walkForce;
+        public void Crouch(bool crouch) => isCrouching = crouch;
+        public void DropAllHeldItemsAndSyncNonexact() => DropAllHeldItems();
+        /// <summary>A hit from another player: the owner takes the damage.</summary>
+        public void DamagePlayerFromOtherClientClientRpc(int damageAmount, Vector3 hitDirection, int playerWhoHit, int newHealthAmount) => DamagePlayer(damageAmount, true, true, CauseOfDeath.Bludgeoning, 0, false, hitDirection);
+        private void UpdatePlayerRotationServerRpc(short newRot, short newYRot) { }
         public string playerUsername = "Player";
         public ulong playerClientId;
         public ulong actualClientId;
         public int health = 100;
         public bool isPlayerDead;
         public bool isPlayerControlled = true;
+        public bool isHostPlayerObject;
+        public bool performingEmote;
+        public Vector3 externalForceAutoFade;
         public bool isInsideFactory = true;
         public bool isInHangarShipRoom;
         public bool isInElevator;
@@ -37,6 +62,7 @@ namespace GameNetcodeStuff
         public float drunkness;
         public float movementSpeed = 4.6f;
         public float fallValue;
+        public Vector3 externalForces;
         public float timeSincePlayerMoving;
         public EnemyAI inAnimationWithEnemy;
         public CauseOfDeath causeOfDeath;
@@ -63,10 +89,24 @@ namespace GameNetcodeStuff
         public bool isHoldingObject;
         public bool twoHanded;
         public Light helmetLight;
+        public GrabbableObject pocketedFlashlight;
         public Light nightVision;
         public GameObject[] bodyBloodDecals = Array.Empty<GameObject>();
         public SkinnedMeshRenderer thisPlayerModel;
         public SkinnedMeshRenderer thisPlayerModelArms;
+        public SkinnedMeshRenderer thisPlayerModelLOD1;
+        public SkinnedMeshRenderer thisPlayerModelLOD2;
+        public Transform cameraContainerTransform;
+        public bool isFallingFromJump;
+        private bool throwingObject;
+        public bool isHoldingInteract;
+        public bool disconnectedMidGame;
+        public float timeSinceStartingEmote;
+        public InteractTrigger hoveringOverTrigger;
+        public InteractTrigger previousHoveringOverTrigger;
+        public void StopPerformingEmoteServerRpc() => performingEmote = false;
+        /// <summary>Whether the game lets this player die now (always, here).</summary>
+        public bool AllowPlayerDeath() => true;
 
         /// <summary>Lowers health; at 0 or below the player dies with the given cause.</summary>
         public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
@@ -78,9 +118,9 @@ namespace GameNetcodeStuff
         }
 
         /// <summary>Marks the player dead and leaves a body where they stood.</summary>
-        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default)
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default, bool overrideDropItems = false)
         {
-            if (isPlayerDead) return;
+            if (isPlayerDead || !AllowPlayerDeath()) return;
             isPlayerDead = true;
             isPlayerControlled = false;
             health = 0;
@@ -99,6 +139,8 @@ namespace GameNetcodeStuff
             StartOfRound.Instance?.ReviveOrCountDead();
         }
 
+        /// <summary>Ends the interact animation the player is in.</summary>
+        public void CancelSpecialTriggerAnimations() => inSpecialInteractAnimation = false;
         public void MakeCriticallyInjured(bool enable) => criticallyInjured = enable;
         public void DropAllHeldItems(bool itemsFall = true, bool disconnecting = false)
         {
@@ -114,7 +156,7 @@ namespace GameNetcodeStuff
         }
         public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true) { if (!onlyGoUp || targetFearLevel > insanityLevel / Mathf.Max(1f, maxInsanityLevel)) StartOfRound.Instance.fearLevel = targetFearLevel; }
         public void IncreaseFearLevelOverTime(float amountMultiplier = 1f, float cap = 1f) { if (StartOfRound.Instance.fearLevel < cap) StartOfRound.Instance.fearLevel += Time.deltaTime * amountMultiplier; }
-        public bool HasLineOfSightToPosition(Vector3 pos, float width = 45f, int range = 60, float proximityAwareness = -1f)
+        public bool HasLineOfSightToPosition(Vector3 pos, float width = 45f, int range = 60, float proximityAwareness = -1f, int layerMask = -1)
         {
             Transform eye = gameplayCamera != null ? gameplayCamera.transform : transform;
             Vector3 from = gameplayCamera != null ? eye.position : transform.position + Vector3.up * 1.6f;
@@ -123,9 +165,49 @@ namespace GameNetcodeStuff
             if (proximityAwareness > 0f && d < proximityAwareness) return true;
             return Vector3.Angle(eye.forward, pos - from) < width;
         }
+        // Frame and input hooks that plug-ins patch; the stand-in player has no own frame work or input.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void Update() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void LateUpdate() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void Jump_performed() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void Crouch_performed() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void ClickHoldInteraction() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void Interact_performed() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void PerformEmote() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void Discard_performed() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void ActivateItem_performed() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void ScrollMouse_performed() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void UseUtilitySlot_performed() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void ActivateItem_canceled() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void ItemSecondaryUse_performed() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void ItemTertiaryUse_performed() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void InspectItem_performed() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void QEItemInteract_performed() { }
         public void SpawnDeadBody(int deathAnimation = 0) { }
         public void ResetFallGravity() { fallValue = 0f; }
         public void BreakLegsSFXClientRpc() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void PlayFootstepSound() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void PlayHitGroundAudio(bool hitHard) { }
+        /// <summary>The player lets go of the item: it falls to its floor position.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void SetObjectAsNoLongerHeld(GrabbableObject dropObject) { if (dropObject != null) { dropObject.isHeld = false; dropObject.playerHeldBy = null; } }
     }
 }
 

@@ -28,20 +28,35 @@ public class DoorLock : NetworkBehaviour
     public float enemyDoorMeter;
     public float maxTimeLeft = 60f;
     public InteractTrigger doorTrigger;
+    public InteractTrigger doorTriggerB;
+    public DoorLock twinDoor;
+    /// <summary>An enemy standing in the door's trigger pushes it open after a second.</summary>
+    private void OnTriggerStay(Collider other)
+    {
+        if (isLocked || isDoorOpened || other.GetComponent<EnemyAICollisionDetect>() == null) return;
+        enemyDoorMeter += Time.deltaTime;
+        if (enemyDoorMeter >= 1f) { enemyDoorMeter = 0f; OpenDoorAsEnemy(); }
+    }
+    /// <summary>A haunting swings an unlocked door.</summary>
+    public void TryDoorHaunt() { if (!isLocked) SetDoorAsOpen(!isDoorOpened); }
     public AudioSource doorLockSFX;
     public AudioClip unlockSFX;
     public void UnlockDoor() { isLocked = false; }
     public void UnlockDoorSyncWithServer() => UnlockDoor();
     public void LockDoor(float timeToLockPick = 30f) { isLocked = true; }
     public void OpenOrCloseDoor(PlayerControllerB playerWhoTriggered) { isDoorOpened = !isDoorOpened; SyncAnimatedTrigger(isDoorOpened); }
-    public void OpenDoorAsEnemy() { isDoorOpened = true; SyncAnimatedTrigger(true); }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Awake() { }
+    public void OpenDoorAsEnemy(bool setOpen = true) { isDoorOpened = setOpen; SyncAnimatedTrigger(setOpen); }
     public void OpenDoorAsEnemyServerRpc() => OpenDoorAsEnemy();
+    public void CloseDoorNonPlayerServerRpc() => SetDoorAsOpen(false);
     public void SetDoorAsOpen(bool isOpen) { isDoorOpened = isOpen; SyncAnimatedTrigger(isOpen); }
     private void SyncAnimatedTrigger(bool open) { AnimatedObjectTrigger t = GetComponent<AnimatedObjectTrigger>(); if (t != null) t.boolValue = open; }
 }
 
 public class AnimatedObjectTrigger : NetworkBehaviour
 {
+    public bool triggerByChance;
     public Animator triggerAnimator;
     public bool boolValue;
     public bool isBool = true;
@@ -50,6 +65,12 @@ public class AnimatedObjectTrigger : NetworkBehaviour
     public void TriggerAnimation(PlayerControllerB playerWhoTriggered) { boolValue = !boolValue; triggerAnimator?.SetBool(animationString ?? "open", boolValue); }
     public void TriggerAnimationNonPlayer(bool playSecondaryAudios = false, bool overrideBool = false, bool setBoolFalse = false) { boolValue = setBoolFalse ? false : overrideBool || !boolValue; }
     public void SetBoolOnClientOnly(bool setTo) { boolValue = setTo; }
+    public void UpdateAnimServerRpc(bool setBool) { boolValue = setBool; }
+}
+
+public class TerminalAccessibleObject : NetworkBehaviour
+{
+    public bool isBigDoor;
 }
 
 public class MineshaftElevatorController : NetworkBehaviour
@@ -83,11 +104,14 @@ public class InteractTrigger : NetworkBehaviour
     public bool stopAnimationManually;
     public bool interactCooldown = true;
     public float cooldownTime = 1f;
+    public bool isBeingHeldByPlayer;
     public bool triggerOnce;
     public Sprite hoverIcon;
     public Sprite disabledHoverIcon;
     public InteractEvent onInteract = new InteractEvent();
     public InteractEvent onInteractEarly = new InteractEvent();
+    public InteractEvent onInteractEarlyOtherClients = new InteractEvent();
+    public bool disableTriggerMesh = true;
     public InteractEvent onStopInteract = new InteractEvent();
     public InteractEvent onCancelAnimation = new InteractEvent();
     public InteractEventFloat holdingInteractEvent = new InteractEventFloat();
@@ -96,6 +120,7 @@ public class InteractTrigger : NetworkBehaviour
         if (!interactable) return;
         onInteract.Invoke(playerTransform != null ? playerTransform.GetComponent<PlayerControllerB>() : null);
     }
+    public void StopInteraction() { isBeingHeldByPlayer = false; }
 }
 
 public class OccludeAudio : MonoBehaviour
@@ -109,19 +134,71 @@ public class AudioReverbTrigger : MonoBehaviour { }
 
 public class WalkieTalkie : GrabbableObject
 {
+    public static List<WalkieTalkie> allWalkieTalkies = new List<WalkieTalkie>();
+    public bool clientIsHoldingAndSpeakingIntoThis;
     public static void TransmitOneShotAudio(AudioSource audioSource, AudioClip clip, float vol = 1f) { }
-    public bool isBeingUsed;
+}
+
+public class ShotgunItem : GrabbableObject
+{
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ShootGun(Vector3 shotgunPosition, Vector3 shotgunForward) { }
+}
+
+public class Turret : NetworkBehaviour
+{
+    public bool turretActive = true;
+}
+
+public class Landmine : NetworkBehaviour
+{
+    public bool hasExploded;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void SpawnExplosion(Vector3 explosionPosition, bool spawnExplosionEffect = false, float killRange = 1f, float damageRange = 1f, int nonLethalDamage = 50, float physicsForce = 0f, GameObject overridePrefab = null, bool goThroughCar = false)
+    {
+        if (StartOfRound.Instance == null) return;
+        foreach (GameNetcodeStuff.PlayerControllerB p in StartOfRound.Instance.allPlayerScripts)
+        {
+            if (p == null || p.isPlayerDead) continue;
+            float d = Vector3.Distance(p.transform.position, explosionPosition);
+            if (d < killRange) p.KillPlayer(Vector3.zero, true, CauseOfDeath.Blast);
+            else if (d < damageRange) p.DamagePlayer(nonLethalDamage, true, true, CauseOfDeath.Blast);
+        }
+    }
 }
 
 public class FlashlightItem : GrabbableObject
 {
-    public bool isBeingUsed;
+    public int flashlightInterferenceLevel;
+    public static int globalFlashlightInterferenceLevel;
     public Light flashlightBulb;
     public Light flashlightBulbGlow;
 }
 
+public class Shovel : GrabbableObject
+{
+    /// <summary>The hit goes to the server: sent, then executed in the same process.</summary>
+    public void HitShovelServerRpc(int hitSurfaceID)
+    {
+        if (__rpc_exec_stage != __RpcExecStage.Execute)
+        {
+            __rpc_exec_stage = __RpcExecStage.Execute;
+            try { HitShovelServerRpc(hitSurfaceID); } finally { __rpc_exec_stage = __RpcExecStage.None; }
+        }
+    }
+}
+
+public class StunGrenadeItem : GrabbableObject { }
+
+public class BreakerBox : NetworkBehaviour
+{
+    public bool isPowerOn = true;
+}
+
 public class Item : ScriptableObject
 {
+    public AudioClip dropSFX;
+    public float verticalOffset;
     public string itemName;
     public int itemId;
     public bool twoHanded;
@@ -133,13 +210,21 @@ public class Item : ScriptableObject
     public GameObject spawnPrefab;
     public bool isConductiveMetal;
     public bool requiresBattery;
+    public bool holdButtonUse;
 }
 
 public class GrabbableObject : NetworkBehaviour
 {
+    public int floorYRot = -1;
+    public bool heldByPlayerOnServer;
+    public bool itemUsedUp;
+    public Vector3 originalScale;
+    public Collider[] propColliders = Array.Empty<Collider>();
+    public bool reachedFloorTarget = true;
     public Item itemProperties;
     public bool isHeld;
     public bool isHeldByEnemy;
+    public bool isBeingUsed;
     public bool isPocketed;
     public bool isInFactory = true;
     public bool isInShipRoom;
@@ -160,6 +245,7 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void Update() { }
     public virtual void LateUpdate() { }
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
+    public void UseItemOnClient(bool buttonDown = true) { isBeingUsed = buttonDown; ItemActivate(buttonDown, buttonDown); }
     public virtual void EquipItem() { }
     public virtual void DiscardItem() { playerHeldBy = null; isHeld = false; }
     public virtual void GrabItem() { }
@@ -188,6 +274,39 @@ public class EnemyVent : NetworkBehaviour
     public int enemyTypeIndex;
     public bool isPlayingAudio;
     public AudioSource ventAudio;
+
+    /// <summary>Every machine learns the vent's spawn time and enemy; the vent starts its crawling sound.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SyncVentSpawnTimeClientRpc(int time, int enemyIndex)
+    {
+        spawnTime = time;
+        enemyTypeIndex = enemyIndex;
+        isPlayingAudio = true;
+    }
+}
+
+/// <summary>A door of the facility: every second it notes whether a living enemy is near its entrance point.</summary>
+public class EntranceTeleport : NetworkBehaviour
+{
+    public int entranceId;
+    public bool isEntranceToBuilding;
+    public Transform entrancePoint;
+    public bool enemyNearLastCheck;
+    private float checkForEnemiesInterval;
+
+    private void Update()
+    {
+        checkForEnemiesInterval -= Time.deltaTime;
+        if (checkForEnemiesInterval > 0f || RoundManager.Instance == null) return;
+        checkForEnemiesInterval = 1f;
+        Vector3 at = entrancePoint != null ? entrancePoint.position : transform.position;
+        bool near = false;
+        foreach (EnemyAI enemy in RoundManager.Instance.SpawnedEnemies)
+        {
+            if (enemy != null && !enemy.isEnemyDead && Vector3.Distance(enemy.transform.position, at) < 7.7f) near = true;
+        }
+        enemyNearLastCheck = near;
+    }
 }
 
 namespace DunGen
@@ -212,7 +331,7 @@ namespace DunGen
 
     public class Dungeon : MonoBehaviour
     {
-        public IEnumerable<Tile> AllTiles => GetComponentsInChildren<Tile>();
+        public IReadOnlyList<Tile> AllTiles => GetComponentsInChildren<Tile>();
         public Bounds Bounds;
     }
 

@@ -40,6 +40,8 @@ public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Floo
 
 public class StartOfRound : NetworkBehaviour
 {
+    public UnityEngine.Events.UnityEvent<PlayerControllerB> playerTeleportedEvent = new UnityEngine.Events.UnityEvent<PlayerControllerB>();
+    public Transform propsContainer;
     public static StartOfRound Instance { get; set; }
     public PlayerControllerB[] allPlayerScripts = Array.Empty<PlayerControllerB>();
     public GameObject[] allPlayerObjects = Array.Empty<GameObject>();
@@ -57,6 +59,12 @@ public class StartOfRound : NetworkBehaviour
     public int collidersAndRoomMaskAndDefault = LayerMask.GetMask("Colliders", "Room", "Default");
     public int collidersAndRoomMask = LayerMask.GetMask("Colliders", "Room");
     public int walkableSurfacesMask = LayerMask.GetMask("Room", "Default");
+    public int playersMask = LayerMask.GetMask("Player");
+    public bool newGameIsLoading;
+    public AudioListener audioListener;
+    public FootstepSurface[] footstepSurfaces = Array.Empty<FootstepSurface>();
+    public bool gotCurrentTerrainAlphamaps;
+    public float[,,] currentTerrainAlphaMaps;
     public int collidersRoomDefaultAndFoliage = LayerMask.GetMask("Colliders", "Room", "Default", "Foliage");
     public Dictionary<ulong, int> ClientPlayerList = new Dictionary<ulong, int>();
     public bool isChallengeFile;
@@ -69,14 +77,67 @@ public class StartOfRound : NetworkBehaviour
     public AudioSource speakerAudioSource;
     public Camera spectateCamera;
     public Camera activeCamera;
+    public ManualCameraRenderer mapScreen;
+
+    /// <summary>Whether the players in the ship are safe: no enemy stands inside it.</summary>
+    public bool shipIsSafe = true;
+    public void SetPlayerSafeInShip() => shipIsSafe = !RoundManager.Instance.SpawnedEnemies.Any(e => e != null && e.isInsidePlayerShip && !e.isEnemyDead);
+    public Dissonance.DissonanceComms voiceChatModule;
 
     private void Awake() { Instance = this; }
+
+    /// <summary>The session starts: the ship's scene is loaded.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Start() { }
+
+    /// <summary>Re-applies each player's voice settings; the stand-in has no voice chat to set.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void UpdatePlayerVoiceEffects() { }
+
+    /// <summary>The round is over: every dead player stands again for the next one.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ReviveDeadPlayers()
+    {
+        foreach (PlayerControllerB p in allPlayerScripts.Where(p => p != null && p.isPlayerDead))
+        {
+            p.isPlayerDead = false;
+            p.isPlayerControlled = true;
+            p.health = 100;
+        }
+        ReviveOrCountDead();
+    }
+
+    /// <summary>The session ends (back to the menu): the ship's scene is unloaded.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public override void OnDestroy() { }
+
+    /// <summary>The ship has landed: the round's misc landing events run.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void OnShipLandedMiscEvents() { shipHasLanded = true; }
+
+    /// <summary>The ship takes off and the round ends.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void ShipLeave() { shipIsLeaving = true; shipHasLanded = false; }
 
     internal void ReviveOrCountDead()
     {
         livingPlayers = allPlayerScripts.Count(p => p != null && !p.isPlayerDead && p.isPlayerControlled);
         allPlayersDead = livingPlayers == 0 && allPlayerScripts.Length > 0;
     }
+}
+
+[Serializable]
+public class FootstepSurface
+{
+    public string surfaceTag;
+    public AudioClip[] clips = Array.Empty<AudioClip>();
+}
+
+/// <summary>The ship's map monitor: the screen it draws on and the slot of the screen's material it uses.</summary>
+public class ManualCameraRenderer : NetworkBehaviour
+{
+    public MeshRenderer mesh;
+    public int materialIndex;
 }
 
 public class GameNetworkManager : MonoBehaviour
@@ -91,7 +152,12 @@ public class GameNetworkManager : MonoBehaviour
 
 public class RoundManager : NetworkBehaviour
 {
+    public bool GotNavMeshPositionResult;
+    public UnityEngine.Events.UnityEvent<bool> onPowerSwitch = new UnityEngine.Events.UnityEvent<bool>();
+    public bool powerOffPermanently;
     public static RoundManager Instance { get; set; }
+    /// <summary>The main entrance's position; zero when the round has none.</summary>
+    public static Vector3 FindMainEntrancePosition(bool getTeleportPosition = false, bool getOutsideEntrance = false) => Vector3.zero;
     public GameObject[] insideAINodes = Array.Empty<GameObject>();
     public GameObject[] outsideAINodes = Array.Empty<GameObject>();
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
@@ -100,7 +166,9 @@ public class RoundManager : NetworkBehaviour
     public DunGen.RuntimeDungeon dungeonGenerator;
     public bool dungeonFinishedGeneratingForAllPlayers = true;
     public bool dungeonCompletedGenerating = true;
-    public int currentEnemyPower;
+    public float currentEnemyPower;
+    public float currentEnemyPowerNoDeaths;
+    public int currentInsideEnemyDiversityLevel;
     public int currentOutsideEnemyPower;
     public int currentDaytimeEnemyPower;
     public System.Random LevelRandom = new System.Random(0);
@@ -113,12 +181,28 @@ public class RoundManager : NetworkBehaviour
     public StartOfRound playersManager;
     public int hourTimeBetweenEnemySpawnBatches = 2;
     public bool isSpawningEnemies;
+    public bool bakedNavMesh = true;
+    public List<Light> allPoweredLights = new List<Light>();
+    public List<Animator> allPoweredLightsAnimators = new List<Animator>();
+
+    /// <summary>Collects the lights and light animators under objects tagged PoweredLight.</summary>
+    public void RefreshLightsList()
+    {
+        allPoweredLights.Clear();
+        allPoweredLightsAnimators.Clear();
+        foreach (GameObject go in GameObject.FindGameObjectsWithTag("PoweredLight"))
+        {
+            allPoweredLightsAnimators.AddRange(go.GetComponentsInChildren<Animator>());
+            allPoweredLights.AddRange(go.GetComponentsInChildren<Light>());
+        }
+    }
 
     private void Awake() { Instance = this; }
 
     public Vector3 GetNavMeshPosition(Vector3 pos, NavMeshHit navMeshHit = default, float sampleRadius = 5f, int areaMask = -1)
     {
-        if (NavMesh.SamplePosition(pos, out navMeshHit, sampleRadius, areaMask)) { navHit = navMeshHit; return navMeshHit.position; }
+        GotNavMeshPositionResult = NavMesh.SamplePosition(pos, out navMeshHit, sampleRadius, areaMask);
+        if (GotNavMeshPositionResult) { navHit = navMeshHit; return navMeshHit.position; }
         return pos;
     }
 
@@ -185,14 +269,49 @@ public class RoundManager : NetworkBehaviour
     }
 
     public void FinishGeneratingLevel() { dungeonCompletedGenerating = true; }
+
+    /// <summary>The round's scene objects are unloaded early, before the ship has left.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void UnloadSceneObjectsEarly() { }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Update() { }
+
+    /// <summary>Picks an enemy of the level's inside list by its weight and puts it in the vent, due at spawnTime.</summary>
+    public bool AssignRandomEnemyToVent(EnemyVent vent, float spawnTime)
+    {
+        List<SpawnableEnemyWithRarity> list = currentLevel != null ? currentLevel.Enemies.Where(e => e.enemyType != null && e.rarity > 0).ToList() : new List<SpawnableEnemyWithRarity>();
+        if (vent == null || list.Count == 0) return false;
+        int roll = EnemySpawnRandom.Next(list.Sum(e => e.rarity));
+        int index = 0;
+        while (roll >= list[index].rarity) roll -= list[index++].rarity;
+        vent.enemyType = list[index].enemyType;
+        vent.enemyTypeIndex = currentLevel.Enemies.IndexOf(list[index]);
+        vent.spawnTime = spawnTime;
+        vent.occupied = true;
+        currentEnemyPower += (int)vent.enemyType.PowerLevel;
+        vent.SyncVentSpawnTimeClientRpc((int)spawnTime, vent.enemyTypeIndex);
+        return true;
+    }
+
+    /// <summary>The enemy waiting in the vent comes out at the vent's floor node.</summary>
+    public void SpawnEnemyFromVent(EnemyVent vent)
+    {
+        Vector3 at = vent.floorNode != null ? vent.floorNode.position : vent.transform.position;
+        SpawnEnemyGameObject(at, vent.transform.eulerAngles.y, vent.enemyTypeIndex, vent.enemyType);
+        vent.occupied = false;
+    }
 }
 
 public class Anomaly : NetworkBehaviour { }
+
+public enum DayMode { Dawn, Noon, Sundown, Midnight }
 
 public class TimeOfDay : NetworkBehaviour
 {
     public static TimeOfDay Instance { get; set; }
     public float normalizedTimeOfDay;
+    public DayMode dayMode;
     public float currentDayTime;
     public float totalTime = 900f;
     public int hour;
@@ -210,14 +329,25 @@ public class TimeOfDay : NetworkBehaviour
         currentDayTime = Mathf.Min(totalTime, currentDayTime + Time.deltaTime * globalTimeSpeedMultiplier);
         normalizedTimeOfDay = currentDayTime / totalTime;
         hour = (int)(normalizedTimeOfDay * numberOfHours);
+        dayMode = (DayMode)Mathf.Min(3, (int)(normalizedTimeOfDay * 4f));
     }
 }
 
 public class HUDManager : NetworkBehaviour
 {
+    public AudioLowPassFilter audioListenerLowPass;
+    private bool hudHidden;
+    public void HideHUD(bool hide) => hudHidden = hide;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UnderwaterScreenFilters() { }
+    /// <summary>Each frame the HUD applies its screen and listener filters.</summary>
+    private void Update() => UnderwaterScreenFilters();
     public static HUDManager Instance { get; set; }
     public List<string> displayedTips = new List<string>();
     public AudioSource UIAudio;
+    public UnityEngine.UI.RawImage playerScreenTexture;
+    public float holdFillAmount;
+    public UnityEngine.Rendering.Volume playerGraphicsVolume, drunknessFilter, poisonFilter, insanityScreenFilter, flashbangScreenFilter, CadaverBloomFilter, underwaterScreenFilter;
     private void Awake() { Instance = this; }
     public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1") => displayedTips.Add($"{headerText}: {bodyText}");
     public void ShakeCamera(ScreenShakeType shakeType) { }
@@ -229,6 +359,7 @@ public enum ScreenShakeType { Small, Big, Long, VeryStrong }
 
 public class SoundManager : NetworkBehaviour
 {
+    public float[] playerVoicePitchTargets = new float[4] { 1f, 1f, 1f, 1f };
     public static SoundManager Instance { get; set; }
     public AudioSource highAction1;
     public AudioSource highAction2;

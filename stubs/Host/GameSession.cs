@@ -117,6 +117,13 @@ namespace Host
             // Inside: a ring of nodes 200 m below the surface; outside: a wider ring on the surface.
             round.insideAINodes = Ring("AINode", new Vector3(0f, -200f, 0f), 24f, 12);
             round.outsideAINodes = Ring("OutsideAINode", Vector3.zero, 60f, 12);
+            // The ship: its bounds on the surface, behind the outside players.
+            BoxCollider ship = new GameObject("ShipBounds") { layer = LayerMask.NameToLayer("Ignore Raycast") }.AddComponent<BoxCollider>();
+            ship.isTrigger = true;
+            ship.transform.position = new Vector3(0f, 2f, -30f);
+            ship.size = new Vector3(12f, 6f, 20f);
+            start.shipBounds = ship;
+            start.shipInnerRoomBounds = ship;
 
             var playerObjects = new List<GameObject>();
             for (int i = 0; i < players; i++)
@@ -168,9 +175,12 @@ namespace Host
             p.playerUsername = $"Player{index}";
             p.isInsideFactory = inside;
             p.thisController = go.GetComponent<CharacterController>();
+            GameObject container = new GameObject("CameraContainer");
+            container.transform.SetParent(go.transform, false);
+            container.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            p.cameraContainerTransform = container.transform;
             GameObject eye = new GameObject("PlayerEye");
-            eye.transform.SetParent(go.transform, false);
-            eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            eye.transform.SetParent(container.transform, false);
             p.gameplayCamera = eye.AddComponent<Camera>();
             p.playerEye = eye.transform;
             p.playerGlobalHead = eye.transform;
@@ -232,6 +242,14 @@ namespace Host
                 p.transform.rotation = Quaternion.LookRotation(Vector3.forward);
                 p.isWalking = true;
             }
+        }
+
+        /// <summary>Ends the round as the ship leaves: the dead players are revived for the next one.</summary>
+        public void EndRound()
+        {
+            if (StartOfRound.Instance == null) return;
+            StartOfRound.Instance.ReviveDeadPlayers();
+            Console.WriteLine("[Round] Round over: dead players revived");
         }
 
         /// <summary>One line of state: each enemy's behaviour state and position, each player's health.</summary>
