@@ -51,8 +51,8 @@ namespace BrataVex
 
         private const int StrideSamples = 60;
         private const float MinWalkStride = 0.05f;
-        internal static readonly float[] ClipLengths = new float[Type05ClipPlan.Count];
-        internal static readonly float[] WalkStrides = new float[Type05ClipPlan.Count];
+        internal static readonly float[] ClipLengths = new float[Type05ClipPlan.ClipCount];
+        internal static readonly float[] WalkStrides = new float[Type05ClipPlan.ClipCount];
 
         internal static ManualLogSource Log;
         internal static Type05Config ModConfig;
@@ -458,7 +458,7 @@ namespace BrataVex
         private static int FillClipLengths(AnimationClip[] clips)
         {
             int missing = -1;
-            for (int clip = 0; clip < Type05ClipPlan.Count; clip++)
+            for (int clip = 0; clip < Type05ClipPlan.ClipCount; clip++)
             {
                 AnimationClip found = FindClip(clips, (Type05Clip)clip);
                 ClipLengths[clip] = found != null ? found.length : 0f;
@@ -501,7 +501,7 @@ namespace BrataVex
                 }
 
                 var samples = new System.Collections.Generic.List<Type05FootSample>(StrideSamples + 1);
-                for (int clip = 0; clip < Type05ClipPlan.Count; clip++)
+                for (int clip = 0; clip < Type05ClipPlan.ClipCount; clip++)
                 {
                     if (!Type05ClipPlan.IsWalk((Type05Clip)clip))
                     {
@@ -551,7 +551,7 @@ namespace BrataVex
         {
             var report = new StringBuilder(FormattableString.Invariant($"[Type05] walk strides at scale {modelScale:F2}:"));
             string separator = " ";
-            for (int clip = 0; clip < Type05ClipPlan.Count; clip++)
+            for (int clip = 0; clip < Type05ClipPlan.ClipCount; clip++)
             {
                 if (Type05ClipPlan.IsWalk((Type05Clip)clip))
                 {

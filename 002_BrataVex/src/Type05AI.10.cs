@@ -385,7 +385,7 @@ public sealed partial class Type05AI : EnemyAI
         _lastLookWrite = ruleNow;
         WriteSense(Type05ClipPlan.WithSense(State, Type05SensePhase.Searching,
             -1, 0));
-        Plugin.Log.LogInfo(FormattableString.Invariant(
+        Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"[Type05] search begin robot {NetworkObjectId} at {ruleNow:F3} ({reason}): " +
             $"point ({point.x:F2}, {point.y:F2}, {point.z:F2}), until {_hunt.Until:F3}, " +
             $"after a hunt {Flag(afterHunt)}, trail points {_hunt.TrailCount}, " +
@@ -408,7 +408,7 @@ public sealed partial class Type05AI : EnemyAI
         var origin = _hunt.SearchPoint;
         var search = SearchInput(origin, ruleNow);
         _plan.Plan(search);
-        Plugin.Log.LogInfo(FormattableString.Invariant(
+        Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"[Type05] search plan robot {NetworkObjectId} at {ruleNow:F3} origin ({origin.X:F2}, {origin.Y:F2}, {origin.Z:F2}) " +
             $"flank {_plan.KindCount(Type05LeadKind.Flank)} intercept {_plan.KindCount(Type05LeadKind.Intercept)} " +
             $"branch {_plan.KindCount(Type05LeadKind.Branch)} predict {_plan.KindCount(Type05LeadKind.Prediction)} " +
@@ -569,7 +569,7 @@ public sealed partial class Type05AI : EnemyAI
         // "no walk needed".
         var status = arrived ? NavMeshPathStatus.PathInvalid : RouteSearch(point);
         var started = status == NavMeshPathStatus.PathComplete;
-        Plugin.Log.LogInfo(FormattableString.Invariant(
+        Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"[Type05] search walk robot {NetworkObjectId} at {RuleNow:F3}: point ({point.x:F2}, {point.y:F2}, {point.z:F2}) " +
             $"{distance:F2} m away, route {(arrived ? "arrived" : started ? "complete" : status == NavMeshPathStatus.PathPartial ? "partial" : "none")}"));
         if (started)

@@ -3,8 +3,6 @@ using HarmonyLib;
 using System;
 using BepInEx;
 using BepInEx.Bootstrap;
-using Dissonance.Audio.Playback;
-using Dissonance.Config;
 using DunGen;
 using Unity.Collections;
 using Unity.Netcode;

@@ -626,7 +626,7 @@ namespace BrataVex
         void CancelDoorOperation(string reason)
         {
             if (!_doorOp.Active) return;
-            Plugin.Log.LogInfo(System.FormattableString.Invariant(
+            Plugin.Log.LogInfo(System.string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] door-op cancel robot={NetworkObjectId} " +
                 $"group={_doorOp.Door} epoch={_doorOp.Epoch} mode={_doorOp.Mode} " +
                 $"stage={_doorOp.Stage} reason={reason} committed=false"));
@@ -653,7 +653,7 @@ namespace BrataVex
             if (observed && _memory != null)
                 _sealRefusals.Refuse((int)door, _memory.ObservationPoint,
                     ToPoint(transform.position), now);
-            Plugin.Log.LogInfo(System.FormattableString.Invariant(
+            Plugin.Log.LogInfo(System.string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] door-retry robot={NetworkObjectId} group={door} " +
                 $"attempt={_sealRetry.Attempts} next={_sealRetry.Next:F3} " +
                 $"outcome={(observed ? "refused" : "wait")}"));
@@ -711,7 +711,7 @@ namespace BrataVex
             if (!IsServer) return;
             if (_doorOp.Active)
             {
-                Plugin.Log.LogInfo(System.FormattableString.Invariant(
+                Plugin.Log.LogInfo(System.string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"[Type05] door-op cancel robot={NetworkObjectId} " +
                     $"group={_doorOp.Door} epoch={_doorOp.Epoch} mode={_doorOp.Mode} " +
                     $"stage={_doorOp.Stage} reason=despawn committed=false"));
@@ -756,7 +756,7 @@ namespace BrataVex
                 _senseLook = group.Centre;
                 _senseHasLook = true;
             }
-            Plugin.Log.LogInfo(System.FormattableString.Invariant(
+            Plugin.Log.LogInfo(System.string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] door-op start robot={NetworkObjectId} " +
                 $"group={group.Id} epoch={_doorEpoch} mode={mode} " +
                 $"cause={cause} duration={_doorOp.Duration:F2} " +
@@ -768,7 +768,7 @@ namespace BrataVex
         void EnterDoorStage(Type05DoorStage stage)
         {
             _doorOp.Enter(stage, RuleNow);
-            Plugin.Log.LogInfo(System.FormattableString.Invariant(
+            Plugin.Log.LogInfo(System.string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] door-op phase robot={NetworkObjectId} " +
                 $"group={_doorOp.Door} epoch={_doorOp.Epoch} phase={stage} " +
                 $"at={ServerNow:F3}"));

@@ -720,7 +720,7 @@ namespace BrataVex
         }
 
         internal void HearPlayer(Type05NoiseSource source, PlayerControllerB player, Vector3 position,
-            bool crouched, bool sprinting, ulong key)
+            bool crouched, bool sprinting, ulong key = 0UL)
         {
             StartOfRound round = StartOfRound.Instance;
             if (player == null || !player.isPlayerControlled || player.isPlayerDead || round == null)

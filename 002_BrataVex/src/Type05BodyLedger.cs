@@ -19,6 +19,9 @@ internal sealed class Type05BodyLedger
 
     public bool Ready => Count > 0 && Current >= 0;
 
+    /// <summary>A copy of one body's record.</summary>
+    public Type05BodyRecord Record(int index) => _records[index];
+
     public void Begin(int count, int current, float plate, float reactor)
     {
         Array.Clear(_records, 0, _records.Length);

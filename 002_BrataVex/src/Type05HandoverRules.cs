@@ -205,6 +205,91 @@ internal static class Type05HandoverRules
         return best;
     }
 
+    // The nearest body that can take the mind now.
+    public static int NearestEligible(Type05BodyLedger ledger, Type05Point from, double now)
+    {
+        int best = -1;
+        float bestSquared = Single.PositiveInfinity;
+        for (int body = 0; body < ledger.Count; body++)
+        {
+            if (!ledger.Eligible(body, now))
+            {
+                continue;
+            }
+
+            float squared = SquaredDistance(from, ledger.Record(body).Shown);
+            if (squared < bestSquared)
+            {
+                best = body;
+                bestSquared = squared;
+            }
+        }
+
+        return best;
+    }
+
+    // The sleeper that takes a noise: the eligible bodies within range of it, nearest first, that
+    // stand clearly closer than the robot (the 0.65 advantage on squared distances); the first of
+    // them that hears it wins. The robot keeps the noise (Current) when no body is that much
+    // closer, and -1 means no candidate heard it.
+    public static int PickHearer(Type05BodyLedger ledger, Type05Point noise, Type05Point robot, float range, double now, int[] indices, float[] squared, Func<int, bool> hears)
+    {
+        int count = 0;
+        float rangeSquared = range * range;
+        for (int body = 0; body < ledger.Count && count < indices.Length; body++)
+        {
+            float distance = SquaredDistance(noise, ledger.Record(body).Shown);
+            if (ledger.Eligible(body, now) && distance < rangeSquared)
+            {
+                count = Insert(indices, squared, count, body, distance);
+            }
+        }
+
+        float robotSquared = SquaredDistance(noise, robot);
+        bool closer = false;
+        for (int i = 0; i < count; i++)
+        {
+            if (!(squared[i] < 0.65f * robotSquared))
+            {
+                break;
+            }
+
+            closer = true;
+            if (hears(indices[i]))
+            {
+                return indices[i];
+            }
+        }
+
+        return closer ? -1 : ledger.Current;
+    }
+
+    // The sleeper that takes the hunt when the hunted player makes a noise: within the proximity
+    // wake distance of it, closer than the robot by the hunted-noise scale (1.4 in distance), and
+    // able both to hear it and to walk there; the nearest such body, or -1.
+    public static int HuntedNoiseCandidate(Type05BodyLedger ledger, Type05Point noise, float proximityWake, float currentDistSqr, double now, Func<int, bool> hears, Func<int, bool> reaches)
+    {
+        int best = -1;
+        float bestSquared = Single.PositiveInfinity;
+        for (int body = 0; body < ledger.Count; body++)
+        {
+            if (!ledger.Eligible(body, now))
+            {
+                continue;
+            }
+
+            float squared = SquaredDistance(noise, ledger.Record(body).Shown);
+            if (squared < proximityWake * proximityWake && squared * 1.96f < currentDistSqr && squared < bestSquared
+                && hears(body) && reaches(body))
+            {
+                best = body;
+                bestSquared = squared;
+            }
+        }
+
+        return best;
+    }
+
     // The spot is refused when it overlaps, or when it is close to the door both horizontally and
     // vertically.
     public static bool RetireSpotOk(

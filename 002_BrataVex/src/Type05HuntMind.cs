@@ -67,6 +67,16 @@ internal sealed class Type05HuntMind
     public int Generation { get; private set; }
     public bool Arrived { get; private set; }
 
+    /// <summary>The last sighting with the velocity measured into it, if there was one.</summary>
+    public bool TryLastSighting(out Type05Point point, out float vx, out float vz, out double at)
+    {
+        point = _sightingPoint;
+        vx = _velocityX;
+        vz = _velocityZ;
+        at = _sightingTime;
+        return _hasSighting;
+    }
+
     public static float ChaseSpeed(float huntSpeed, bool away, float personality)
     {
         // Example: huntSpeed 4, aiming away and personality 1.08 gives 4 * 1.1 * 1.5 * 1.08 =

@@ -88,6 +88,30 @@ namespace BrataVex
                 MathF.Floor(feet.Z / stride + 0.5f) * stride);
         }
 
+        /// The slot whose rising gauge stands highest, at least at the glimpse level, each gauge
+        /// weighed by its distance factor when there are any; a tie goes to the nearer player.
+        /// clue is true when that gauge reached full sight, false for a glimpse; -1 when none.
+        public static int Pick(Type05SightGauge[] gauges, Type05SightSample[] samples, out bool clue, float[]? distanceFactors)
+        {
+            var best = -1;
+            var bestScore = 0f;
+            for (var i = 0; i < gauges.Length; i++)
+            {
+                if (!gauges[i].Rated || gauges[i].Value < Type05SensesTuning.GlimpseLevel)
+                    continue;
+
+                var score = gauges[i].Value * (distanceFactors != null && i < distanceFactors.Length ? distanceFactors[i] : 1f);
+                if (best < 0 || score > bestScore || (score == bestScore && samples[i].Distance < samples[best].Distance))
+                {
+                    best = i;
+                    bestScore = score;
+                }
+            }
+
+            clue = best >= 0 && gauges[best].Value >= Type05SensesTuning.SightLevel;
+            return best;
+        }
+
         /// Within the sight range, central and with a clear eye line.
         public static bool Visible(in Type05SightSample sample, in Type05SensesSettings settings) =>
             sample.Distance <= settings.SightRange &&

@@ -5,7 +5,6 @@ using System.Reflection;
 using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.Animations;
-using UnityEngine.Experimental.Animations;
 using UnityEngine.Playables;
 
 /// <summary>

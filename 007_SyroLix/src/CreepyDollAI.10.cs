@@ -762,7 +762,7 @@ public sealed partial class CreepyDollAI : EnemyAI
         EndServerPeek(PeekAbort.Execution);
         StopSearchIfNeeded(false);
         EndServerInvestigation("execution started");
-        ClearServerObservationTarget(resetHelmetLightStatus: true);
+        ClearServerObservationTarget(clearHeadFocus: true);
         ClearServerDoorwayDuck();
         _serverPendingDetected = false;
     }

@@ -177,12 +177,12 @@ namespace SyroLix
             float actualSpeed = ResolveServerActualSpeed();
             bool eligible = HushdollWalkTics.ServerEligible(
                 alive: !isEnemyDead,
-                spawned: IsSpawned && !_networkDespawning,
-                rushLowSettingOn: ServerRushLow,
+                networkLive: IsSpawned && !_networkDespawning,
+                low: ServerRushLow,
                 stunned: stunNormalizedTimer > 0f || _encounterState == EncounterState.Stunned,
-                executionLow: ServerExecutionActive || _serverExecutionAgentFrozen,
+                executing: ServerExecutionActive || _serverExecutionAgentFrozen,
                 clawing: _isClawing,
-                actualSpeed: actualSpeed);
+                horizontalSpeed: actualSpeed);
 
             bool enabled = WalkTicsEnabled;
             // A random roll is drawn only when the scheduler needs a fresh interval and tics are
@@ -249,13 +249,13 @@ namespace SyroLix
             // Presence re-check at playback: the interval was rolled on the server and crossed
             // the wire, so the peer re-asks whether this walk is still presentable here and now.
             bool presenting = HushdollWalkTics.PeerPresents(
-                spawned: IsSpawned && !_networkDespawning,
+                networkLive: IsSpawned && !_networkDespawning,
                 alive: !isEnemyDead,
                 stunned: ReplicatedEncounterState == EncounterState.Stunned ||
                          stunNormalizedTimer > 0f,
                 executionPresenting: _localExecutionPresenting,
                 low: ReplicatedLow,
-                locomotionFamily: _localLocomotionFamily);
+                family: _localLocomotionFamily);
             if (!presenting)
             {
                 return;
@@ -268,7 +268,7 @@ namespace SyroLix
                 sparks.Play(withChildren: false);
             }
 
-            PlayCueLocal(HushdollCue.TicSpark);
+            PlayCueLocal(HushdollCue.TicSpark, 1f);
             StartTicGlitchLocal();
             if (WalkTicTriggerPresent())
             {
@@ -437,7 +437,7 @@ namespace SyroLix
             // Stun, execution, low posture, death or despawn end the glitch early, and the beds
             // are restored rather than left distorted.
             bool continues = HushdollTicGlitch.Continues(
-                spawned: IsSpawned && !_networkDespawning,
+                networkLive: IsSpawned && !_networkDespawning,
                 alive: !isEnemyDead,
                 stunned: ReplicatedEncounterState == EncounterState.Stunned ||
                          stunNormalizedTimer > 0f,
@@ -540,9 +540,9 @@ namespace SyroLix
             AudioSource bed = _ticGlitchSources[slot];
             bool valid = bed != null;
             TicGlitchSlotStep step = HushdollTicGlitch.SlotStep(
-                bedValid: valid,
-                isPlaying: valid && bed.isPlaying,
-                isCurrentTrackedSource: valid && ReferenceEquals(bed, TicGlitchSlotSource(slot)));
+                alive: valid,
+                playing: valid && bed.isPlaying,
+                sameSource: valid && ReferenceEquals(bed, TicGlitchSlotSource(slot)));
             // There are three outcomes: restore and drop, apply, or otherwise release the slot
             // without writing to the bed.
             if (step == TicGlitchSlotStep.RestoreAndDrop)
@@ -659,7 +659,7 @@ namespace SyroLix
         /// </summary>
         private HushdollLookTarget _serverPendingLook = new HushdollLookTarget
         {
-            Kind = ObserverKind.None,
+            Kind = LookKindNone,
             ClientId = ulong.MaxValue
         };
         private Quaternion _headRestToRoot = Quaternion.identity;
@@ -696,14 +696,14 @@ namespace SyroLix
             new NetworkVariable<HushdollLookTarget>(
                 new HushdollLookTarget
                 {
-                    Kind = ObserverKind.None,
+                    Kind = LookKindNone,
                     ClientId = ulong.MaxValue
                 },
                 NetworkVariableReadPermission.Everyone,
                 NetworkVariableWritePermission.Server);
         private HushdollLookTarget _serverLookTarget = new HushdollLookTarget
         {
-            Kind = ObserverKind.None,
+            Kind = LookKindNone,
             ClientId = ulong.MaxValue
         };
         private readonly NetworkVariable<HushdollPeekState> _networkPeekState =

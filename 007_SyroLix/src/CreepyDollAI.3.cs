@@ -1,5 +1,4 @@
 using Dawn.Utils;
-using Dusk;
 using GameNetcodeStuff;
 using System;
 using System.Collections.Generic;
@@ -7,13 +6,11 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 using Unity.Collections;
-using Unity.Jobs;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Rendering;
 using UnityEngine.Scripting;
-using UnityEngine.Serialization;
 
 namespace SyroLix
 {
@@ -369,7 +366,7 @@ namespace SyroLix
             foreach (PlayerControllerB candidate in StartOfRound.Instance.allPlayerScripts)
             {
                 if (candidate == null || !PlayerFitsContactGeometry(
-                    candidate, ContactRange, requireKillable: false, requireInBuilding: true))
+                    candidate, ContactRange, requireFacing: false, requireLineOfSight: true))
                 {
                     continue;
                 }

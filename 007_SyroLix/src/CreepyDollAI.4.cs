@@ -118,7 +118,7 @@ namespace SyroLix
             int slashSequence = _serverSlashSequence;
             // StartCoroutine runs the routine synchronously up to its first yield, so it can
             // already have ended before this call returns.
-            Coroutine slashRoutine = StartCoroutine(RunClawServer(player.actualClientId, slashSequence));
+            Coroutine slashRoutine = StartCoroutine(ServerSlashSequence(player.actualClientId, slashSequence));
             // The routine may release the latch before StartCoroutine returns to this
             // assignment. Never publish a dead handle as the active slash.
             if (ServerOwnsClaw(slashSequence))

@@ -544,7 +544,7 @@ namespace SyroLix
             PlayerControllerB player = FindPlayerByClientId(_serverObservationClientId);
             // Line of sight is ignored here; visibility is checked separately below with a 0.4 s
             // tolerance.
-            if (!PlayerCanBeHeadTracked(player) || !PlayerIsTargetableByHushdoll(player, ignoreLineOfSight: true))
+            if (!PlayerCanBeHeadTracked(player) || !PlayerIsTargetableByHushdoll(player, cannotBeInShip: true))
             {
                 ClearServerObservationTarget(clearHeadFocus: true);
                 return null;
@@ -762,7 +762,7 @@ namespace SyroLix
             Vector3 targetRelativeDirection = transform.InverseTransformDirection(forwardAlignmentVector);
             float horizontalMagnitude = new Vector2(targetRelativeDirection.x, targetRelativeDirection.z).magnitude;
             if (!HushdollPerception.GazePitchReachable(targetRelativeDirection.y, horizontalMagnitude,
-                    altGazeReachBelow: 47f, altGazeReachAbove: 82f))
+                    maximumDownDegrees: 47f, maximumUpDegrees: 82f))
             {
                 failReason = "pitch";
                 return false;

@@ -174,13 +174,13 @@ public sealed partial class CreepyDollAI
     /// </summary>
     private bool TryGetActiveHeadFocus(HushdollLookTarget look, out Vector3 focusPoint)
     {
-        if (look.Kind == HushdollLookTargetKind.Position)
+        if (look.Kind == LookKindPoint)
         {
             focusPoint = look.Point;
             return true;
         }
 
-        if (look.Kind == HushdollLookTargetKind.Player)
+        if (look.Kind == LookKindPlayer)
         {
             PlayerControllerB player = FindPlayerByClientId(look.ClientId);
             if (PlayerCanBeHeadTracked(player))
@@ -210,7 +210,7 @@ public sealed partial class CreepyDollAI
         {
             PlayerControllerB observedPlayer = FindPlayerByClientId(_serverObservationClientId);
             if (PlayerCanBeHeadTracked(observedPlayer) &&
-                PlayerIsTargetableByHushdoll(observedPlayer, allowLastKnownSurface: true) &&
+                PlayerIsTargetableByHushdoll(observedPlayer, cannotBeInShip: true) &&
                 PlayerIsWithinSightRange(observedPlayer) &&
                 HasClearLineOfSightToPlayerFace(observedPlayer))
             {
@@ -222,7 +222,7 @@ public sealed partial class CreepyDollAI
             HeadVisionConeDegrees,
             Mathf.RoundToInt(HeadSightRange),
             Mathf.RoundToInt(HeadProximityAwareness));
-        if (PlayerCanBeHeadTracked(seenPlayer) && PlayerIsTargetableByHushdoll(seenPlayer, allowLastKnownSurface: true))
+        if (PlayerCanBeHeadTracked(seenPlayer) && PlayerIsTargetableByHushdoll(seenPlayer, cannotBeInShip: true))
         {
             return seenPlayer;
         }
@@ -261,7 +261,7 @@ public sealed partial class CreepyDollAI
         foreach (PlayerControllerB candidate in StartOfRound.Instance.allPlayerScripts)
         {
             if (!PlayerCanBeHeadTracked(candidate) ||
-                !PlayerIsTargetableByHushdoll(candidate, allowLastKnownSurface: true))
+                !PlayerIsTargetableByHushdoll(candidate, cannotBeInShip: true))
             {
                 continue;
             }
@@ -326,7 +326,7 @@ public sealed partial class CreepyDollAI
         foreach (PlayerControllerB candidate in StartOfRound.Instance.allPlayerScripts)
         {
             if (!PlayerCanBeHeadTracked(candidate) ||
-                !PlayerIsTargetableByHushdoll(candidate, allowLastKnownSurface: true))
+                !PlayerIsTargetableByHushdoll(candidate, cannotBeInShip: true))
             {
                 continue;
             }
@@ -989,7 +989,7 @@ public sealed partial class CreepyDollAI
     private void TickHeadPostureSmoothing()
     {
         HushdollPeekState visualPeekState = CurrentPeekState;
-        bool peekingVisual = visualPeekState.Phase == HushdollPeekPhase.Holding;
+        bool peekingVisual = visualPeekState.Phase == (byte)PeekPhase.Lean;
         float targetLeanPitch = peekingVisual ? visualPeekState.LeanPitchDegrees : 0f;
         float targetLeanRoll = peekingVisual ? visualPeekState.LeanRollDegrees : 0f;
         float leanStep = 90f * Time.deltaTime;

@@ -176,7 +176,7 @@ namespace SyroLix
             _localExecutionSnapPending = false;
             if (_victimHold != null)
             {
-                _victimHold.Release(DescribeHoldRelease(release), restoreAnimation: release != ExecutionRelease.Despawn);
+                _victimHold.Release(DescribeHoldRelease(release), allowProbe: release != ExecutionRelease.Despawn);
             }
             PlayerControllerB victim = _localExecutionVictim;
             // Victim flags are only cleared if this doll set them. They are only cleared if they
@@ -387,7 +387,7 @@ namespace SyroLix
         {
             // Whenever the claw chase is no longer valid, the path is stopped, so the agent does
             // not keep walking to a stale destination.
-            if (!IsServer || !ServerMobileClawActive || player == null || player.isPlayerDead || !PlayerIsTargetableByHushdoll(player, allowGrabbedTarget: true))
+            if (!IsServer || !ServerMobileClawActive || player == null || player.isPlayerDead || !PlayerIsTargetableByHushdoll(player, cannotBeInShip: true))
             {
                 StopAgentPath();
                 return;
@@ -398,8 +398,8 @@ namespace SyroLix
             {
                 return;
             }
-            if (!PlayerFitsContactGeometry(player, ContactRange + 4f, low: false,
-                checkNavigationDistance: true))
+            if (!PlayerFitsContactGeometry(player, ContactRange + 4f, requireFacing: false,
+                requireLineOfSight: true))
             {
                 return;
             }
@@ -433,16 +433,16 @@ namespace SyroLix
                 // During an execution the locomotion owner is reset and the pose captured at
                 // execution start is republished. Turns and speed therefore stay frozen across the
                 // act.
-                _locomotionOwner.Reset(clockStarted: true);
+                _locomotionOwner.Reset(hasAuthority: true);
                 PublishServerLocomotion(_serverExecutionStartLow);
                 return;
             }
             float deltaTime = Time.deltaTime;
             bool rushLow = ServerRushLow;
             _locomotionOwner.Step(
-                clockStarted: true, ResolveServerActualSpeed(), deltaTime, rushLow);
+                hasAuthority: true, ResolveServerActualSpeed(), deltaTime, rushLow);
             // Turns are not started while clawing or peek-leaning.
-            _locomotionOwner.TryStartTurn(clockStarted: true, ResolveServerFacingYawError(), !_isClawing && !ServerPeekLeaning, deltaTime);
+            _locomotionOwner.TryStartTurn(hasAuthority: true, ResolveServerFacingYawError(), !_isClawing && !ServerPeekLeaning, deltaTime);
             PublishServerLocomotion(rushLow);
         }
 
@@ -489,7 +489,7 @@ namespace SyroLix
             LocomotionSnapshot snapshot = _networkLocomotion.Value.ToSnapshot();
             // The network variable is written only when Publish reports that the snapshot changed,
             // which avoids replicating identical values.
-            if (_locomotionOwner.Publish(clockStarted: true, low, ServerDark, ref snapshot))
+            if (_locomotionOwner.Publish(hasAuthority: true, low, ServerDark, ref snapshot))
             {
                 _networkLocomotion.Value = HushdollLocomotionState.FromSnapshot(snapshot);
             }

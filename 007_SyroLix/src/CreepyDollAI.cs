@@ -313,7 +313,7 @@ namespace SyroLix
         private bool _serverDarkObservedPowerOffPermanently;
         private Vector3 _serverDarkChest;
         private Vector3 _serverDarkHead;
-        private DarknessRayTest _serverDarkRayTest = new DarknessRayTest();
+        private DarknessRayTest _serverDarkRayTest;
 
         private const string ExecutionLogPrefix = "[CreepyDollAI][combat] ";
         private const string ExecutionAbortStunned = "stunned";

@@ -1242,7 +1242,7 @@ namespace SyroLix {
             enemyType.stunTimeMultiplier = 1f;
             enemyType.stunGameDifficultyMultiplier = 1f;
             enemyType.doorSpeedMultiplier = 1f;
-            enemyType.SizeLimit = NavSizeLimit.Small;
+            enemyType.SizeLimit = NavSizeLimit.SmallSpaces;
             ObnoTec.Shared.CreatureSfx.Apply(
                 enemyType,
                 prefab.GetComponent<CreepyDollAI>(),

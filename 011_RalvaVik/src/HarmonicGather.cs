@@ -54,3 +54,11 @@ internal static class HarmonicGather
             : GatherReissue.None;
     }
 }
+
+/// <summary>What the host does with a gather order this tick.</summary>
+internal enum GatherReissue
+{
+    None,
+    Arrived,
+    Interval
+}

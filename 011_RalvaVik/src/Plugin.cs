@@ -27,6 +27,7 @@ namespace RalvaVik
         internal const string BundleFilename = "harmonic.bundle";
         internal const string PrefabName = "Harmonic";
         internal const string AudioFolderName = "Harmonic";
+        internal const string DeathEffectName = "DustExplosion";
         internal const string DawnNamespace = "zenririx_monsters";
         internal const string DawnEnemyKey = "harmonic";
         internal const string BestiaryText =
@@ -78,6 +79,11 @@ namespace RalvaVik
                 // Only logs what the authored prefab lacks; it changes nothing.
                 ValidateAuthoredPrefab(bundledPrefab);
                 HarmonicAI ai = PreparePrefab(bundledPrefab);
+                ai.deathEffectPrefab = ModAssets.LoadAsset<GameObject>(DeathEffectName);
+                if (ai.deathEffectPrefab == null)
+                {
+                    Log.LogWarning($"[Harmonic] Death effect '{DeathEffectName}' not found in {BundleFilename}; death pop will hide the creature without particles.");
+                }
                 // Audio must load before CreateEnemyType, which takes its hit sound from
                 // ai.hitClips.
                 LoadLooseAudio(ai);
@@ -172,6 +178,7 @@ namespace RalvaVik
             ai.idleMusicClips = music.ToArray();
             ai.alarmClip = LoadAudioClip(Path.Combine(root, "alarm.mp3"));
             ai.deathPopClip = LoadAudioClip(Path.Combine(root, "pop.mp3"));
+            ai.deathClip = LoadAudioClip(Path.Combine(root, "death.wav"));
             ai.hitClips = hits.ToArray();
             Log.LogInfo("[Harmonic] Audio loaded. idle=" + ai.idleMusicClips.Length
                 + ", alarm=" + (ai.alarmClip != null)

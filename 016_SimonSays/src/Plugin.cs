@@ -19,10 +19,10 @@ using ObnoTec.Shared;
 namespace SimonSays
 {
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-    [BepInDependency("com.github.teamxiaolan.dawnlib", DependencyFlags.HardDependency)]
+    [BepInDependency("com.github.teamxiaolan.dawnlib", BepInDependency.DependencyFlags.HardDependency)]
     // Optional: only the BloodFX punishment gib needs it, and the bridge resolves it by guid (see
     // SimonSaysBloodFxBridge), so no assembly reference or hard dependency is needed.
-    [BepInDependency(SimonSaysBloodFxBridge.PluginGuid, DependencyFlags.SoftDependency)]
+    [BepInDependency(SimonSaysBloodFxBridge.PluginGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         internal const string PluginGuid = "zenririx.lethalcompany.simonsays";

@@ -615,6 +615,7 @@ namespace UnityEngine
                     if (Runs(b) && !b.m_Started) { b.m_Started = true; SafeSend(b, "Start"); }
                 }
                 foreach (Behaviour b in s_Behaviours.ToArray()) if (Runs(b) && b.m_Started) SafeSend(b, "FixedUpdate");
+                Physics.DispatchTriggers();
                 BeforeUpdate?.Invoke(deltaTime);
                 foreach (Behaviour b in s_Behaviours.ToArray()) if (Runs(b) && b.m_Started) SafeSend(b, "Update");
                 TickInvokes();

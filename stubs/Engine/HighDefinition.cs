@@ -19,6 +19,7 @@ namespace UnityEngine.Rendering
 namespace UnityEngine.Rendering.HighDefinition
 {
     public enum LightUnit { Lumen, Candela, Lux, Nits, Ev100 }
+    public enum HDLightType { Spot, Directional, Point, Area }
     public enum SpotLightShape { Cone, Pyramid, Box }
 
     public static class HDMaterial
@@ -39,9 +40,12 @@ namespace UnityEngine.Rendering.HighDefinition
         public bool enableSpotReflector { get; set; }
         public float shadowNearPlane { get; set; } = 0.1f;
         public float volumetricDimmer { get; set; } = 1f;
-        public float range { get; private set; }
-        public float intensity { get; private set; }
-        public LightUnit lightUnit { get; private set; }
+        public HDLightType type { get; set; } = HDLightType.Point;
+        public bool affectSpecular { get; set; } = true;
+        public bool affectsVolumetric { get; set; } = true;
+        public float range { get; set; }
+        public float intensity { get; set; }
+        public LightUnit lightUnit { get; set; }
         public Color color { get; private set; } = Color.white;
         public bool shadowsEnabled { get; private set; }
         public Texture cookie { get; private set; }

@@ -1,6 +1,7 @@
 // Stand-in for the networking library (Unity.Netcode): one host that is server and client in
 // one process. Spawning runs OnNetworkSpawn, network variables store values and raise
-// OnValueChanged, an RPC written as a plain method runs its body when called.
+// OnValueChanged, an RPC written as a plain method runs its body when called, and one in
+// generated form is delivered by __endSend…Rpc to the handler registered for its id.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,6 +43,8 @@ namespace Unity.Netcode
         public static implicit operator RpcParams(RpcSendParams send) => new RpcParams();
     }
     public struct RpcSendParams { }
+    /// <summary>What a generated-form RPC handler is handed beside its reader.</summary>
+    public struct __RpcParams { public RpcParams Ext; public ServerRpcParams Server; public ClientRpcParams Client; }
 
     public class NetworkConfig
     {
@@ -245,6 +248,7 @@ namespace Unity.Netcode
 
         internal void InternalSpawn()
         {
+            __initializeRpcs();
             __initializeVariables();
             OnNetworkSpawn();
             OnNetworkPostSpawn();
@@ -253,6 +257,18 @@ namespace Unity.Netcode
 
         protected virtual void __initializeVariables() { }
         protected virtual void __initializeRpcs() { }
+
+        /// <summary>A generated-form RPC's receive side: reads the arguments and calls the RPC in the Execute stage.</summary>
+        public delegate void RpcReceiveHandler(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams);
+        private static readonly Dictionary<uint, RpcReceiveHandler> s_RpcHandlers = new Dictionary<uint, RpcReceiveHandler>();
+        protected void __registerRpc(uint hash, RpcReceiveHandler handler, string rpcMethodName) => s_RpcHandlers[hash] = handler;
+        protected FastBufferWriter __beginSendClientRpc(uint rpcMethodId, ClientRpcParams clientRpcParams, RpcDelivery rpcDelivery) => new FastBufferWriter(64, Collections.Allocator.Temp);
+        /// <summary>Delivers the written call to the handler registered for its id, in this process: the host is every client.</summary>
+        protected void __endSendClientRpc(ref FastBufferWriter bufferWriter, uint rpcMethodId, ClientRpcParams clientRpcParams, RpcDelivery rpcDelivery)
+        {
+            if (s_RpcHandlers.TryGetValue(rpcMethodId, out RpcReceiveHandler handler))
+                handler(this, new FastBufferReader(bufferWriter, Collections.Allocator.Temp), new __RpcParams { Client = clientRpcParams });
+        }
         protected internal virtual string __getTypeName() => GetType().Name;
     }
 

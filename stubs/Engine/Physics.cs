@@ -213,6 +213,50 @@ namespace UnityEngine
 
     public static class Physics
     {
+        private static HashSet<(Collider Trigger, Collider Other)> s_Touching = new HashSet<(Collider, Collider)>();
+
+        /// <summary>
+        /// Sends OnTriggerEnter/Stay/Exit to both sides of every trigger collider that overlaps
+        /// another collider of a different object tree, once a frame.
+        /// </summary>
+        internal static void DispatchTriggers()
+        {
+            Collider[] all = Object.FindObjectsOfType<Collider>().Where(c => c.Active).ToArray();
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (Collider trigger in all)
+            {
+                if (!trigger.isTrigger) continue;
+                Bounds tb = trigger.bounds;
+                Transform root = trigger.transform.root;
+                foreach (Collider other in all)
+                {
+                    if (other == trigger || other.transform.root == root || !tb.Intersects(other.bounds)) continue;
+                    if (other.isTrigger && now.Contains((other, trigger))) continue;
+                    now.Add((trigger, other));
+                    string message = s_Touching.Contains((trigger, other)) ? "OnTriggerStay" : "OnTriggerEnter";
+                    Send(trigger, message, other);
+                    Send(other, message, trigger);
+                }
+            }
+            foreach (var (trigger, other) in s_Touching)
+            {
+                if (now.Contains((trigger, other))) continue;
+                if (Object.IsAlive(trigger)) Send(trigger, "OnTriggerExit", other);
+                if (Object.IsAlive(other)) Send(other, "OnTriggerExit", trigger);
+            }
+            s_Touching = now;
+        }
+
+        private static void Send(Collider to, string message, Collider arg)
+        {
+            if (!Object.IsAlive(to) || !Object.IsAlive(arg)) return;
+            foreach (MonoBehaviour b in to.gameObject.GetComponents<MonoBehaviour>())
+            {
+                try { EngineLoop.SendMessageTo(b, message, arg); }
+                catch (Exception ex) { Debug.LogException(ex); }
+            }
+        }
+
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
         public const int IgnoreRaycastLayer = 4;

@@ -131,6 +131,8 @@ namespace Unity.Netcode
         }
         public void WriteValueSafe<T>(in T value, ForNetworkSerializable unused = default) where T : INetworkSerializable => WriteNetworkSerializable(in value);
         public struct ForNetworkSerializable { }
+        public void WriteValueSafe<T>(in T value, ForPrimitives unused) where T : unmanaged => WriteValueSafe(in value);
+        public struct ForPrimitives { }
         internal MemoryStream Stream => m_Stream;
     }
 
@@ -167,6 +169,7 @@ namespace Unity.Netcode
             Position += size;
         }
         public void ReadValue<T>(out T value) where T : unmanaged => ReadValueSafe(out value);
+        public void ReadValueSafe<T>(out T value, FastBufferWriter.ForPrimitives unused) where T : unmanaged => ReadValueSafe(out value);
         public void ReadValueSafe<T>(out T[] value) where T : unmanaged
         {
             ReadValueSafe(out int n);

@@ -20,3 +20,26 @@ namespace Dissonance
         public VoicePlayerState FindPlayer(string playerId) => Players.Find(p => p.Name == playerId);
     }
 }
+
+namespace Dissonance.Audio.Capture
+{
+    /// <summary>The microphone's sample format.</summary>
+    public sealed class WaveFormat
+    {
+        public WaveFormat(int sampleRate, int channels) { SampleRate = sampleRate; Channels = channels; }
+        public int SampleRate { get; }
+        public int Channels { get; }
+    }
+
+    /// <summary>Takes the recorded microphone samples on their way to the encoder; keeps the last batch it was handed.</summary>
+    public class EncoderPipeline
+    {
+        public float[] LastSamples { get; private set; } = System.Array.Empty<float>();
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void ReceiveMicrophoneData(System.ArraySegment<float> inputSamples, WaveFormat format)
+        {
+            LastSamples = inputSamples.ToArray();
+        }
+    }
+}

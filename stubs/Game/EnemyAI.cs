@@ -131,6 +131,7 @@ public class EnemyAI : NetworkBehaviour
     public bool syncedPositionInPrevFrame;
     public float timeAtLastUsingEntrance;
     private float targetYRotation;
+    private Vector3 tempVelocity;
     private float previousYRotation;
     private float updateDestinationInterval;
     public float setDestinationToPlayerInterval;
@@ -588,6 +589,10 @@ public interface INoiseListener
 public enum ThreatType { ForestGiant }
 
 /// <summary>Something the game's own AIs can see as a threat.</summary>
+public class HoarderBugAI : EnemyAI
+{
+    public static List<GameObject> grabbableObjectsInMap = new List<GameObject>();
+}
 public class MouthDogAI : EnemyAI { }
 public class RadMechAI : EnemyAI { }
 public class ForestGiantAI : EnemyAI { }

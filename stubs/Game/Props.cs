@@ -190,6 +190,11 @@ public class Shovel : GrabbableObject
 
 public class StunGrenadeItem : GrabbableObject { }
 
+public class LungProp : GrabbableObject
+{
+    public bool isLungDocked;
+}
+
 public class BreakerBox : NetworkBehaviour
 {
     public bool isPowerOn = true;

@@ -36,8 +36,8 @@ internal static class DreadweaverConfigMigration
             new ConfigDefinition("Visuals", "FlashlightHarassEnabled"),
             new ConfigDefinition("Debug", "DebugLogs")
         },
-        removedDefinitions: null,
-        defaultOnlyReplacements: new Dictionary<ConfigDefinition, string>
+        legacySections: null,
+        removedDefaults: new Dictionary<ConfigDefinition, string>
         {
             [new ConfigDefinition("Spawning", "LevelMask")] = "-1",
             [new ConfigDefinition("Stats", "ModelScale")] = "1.75",

@@ -4,57 +4,6 @@ namespace LorriLia
 {
     // Catch and execution rules free of the game. Distances are metres,
     // health actual HP, times seconds.
-    internal enum ToyCatchOutcome
-    {
-        /// <summary>
-        /// Execute is 0, the enum's default, so an unset outcome reads as Execute.
-        /// </summary>
-        Execute = 0,
-        Hit = 1,
-        Refuse = 2,
-    }
-
-    // Why a catch ended the way it did.
-    internal enum ToyCatchReason
-    {
-        Hit = 0,
-        HitBusy = 1,
-        ExecuteRule = 2,
-        ExecuteThreshold = 3,
-        ExecuteLethal = 4,
-        NotTargetable = 5,
-        HitGap = 6,
-        NoDamage = 7,
-    }
-
-    // Why an execution's hold ended.
-    internal enum ToyExecutionEnd
-    {
-        None = 0,
-        VictimGone = 1,
-        VictimDied = 2,
-        VictimLeft = 3,
-        ToyDied = 4,
-        StateChanged = 5,
-        RoundEnding = 6,
-        Escaped = 7,
-        NotTargetable = 8,
-        Teleported = 9,
-        Despawned = 10,
-        TimedOut = 11,
-    }
-
-    // How a toy reached the victim.
-    internal enum ToyCatchPath
-    {
-        None = 0,
-        Touch = 1,
-        Masked = 2,
-        Mannequin = 3,
-        Dash = 4,
-        Lunge = 5,
-    }
-
     internal static class ToyCatchLogic
     {
         /// <summary>

@@ -315,7 +315,7 @@ namespace LorriLia
         /// <summary>
         /// This name must stay the class name the network layer uses to identify this behaviour.
         /// </summary>
-        protected internal override string __getTypeName()
+        protected override string __getTypeName()
         {
             return "ToyZombieAI";
         }

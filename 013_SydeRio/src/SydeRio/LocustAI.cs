@@ -789,7 +789,7 @@ namespace SydeRio
                 // The state's own animation is replayed, then the matching idle is faded in,
                 // because the hunt's gait clip would otherwise stay.
                 PlayAnimationOfCurrentState();
-                HuntClip clip = currentBehaviourStateIndex == (int)LocustState.Shown ? HuntClip.ShownIdle : HuntClip.Idle;
+                HuntClip clip = currentBehaviourStateIndex == (int)LocustState.Crouched ? HuntClip.CrouchIdle : HuntClip.Idle;
                 creatureAnimator.CrossFadeInFixedTime(HuntGait.StateName(clip), GaitCrossFade, 0, 0f);
             }
             if (creatureVoice != null)
@@ -1212,7 +1212,7 @@ namespace SydeRio
             double now = BroadcastNow;
             // The server waits while an emergence runs, so a crawl-out is not started twice.
             if (IsServer && _shipDoor.Value.CurrentStage == ShipDoorStage.Sequence
-                         && _emergence.Value.CurrentStage == EmergenceStage.Idle)
+                         && _emergence.Value.CurrentStage == EmergenceStage.None)
             {
                 ShipDoorTickServer(round, landed, now);
             }
@@ -1583,7 +1583,7 @@ namespace SydeRio
             transform.rotation = Quaternion.Euler(0f, yaw, 0f);
             SyncPositionToClients();
 
-            // A new snapshot every time, so a previous Done or Aborted value leaves nothing
+            // A new snapshot every time, so a previous Out value leaves nothing
             // behind.
             _emergence.Value = new EmergenceSnapshot
             {
@@ -1882,8 +1882,8 @@ namespace SydeRio
         private void EmergenceServerFinish()
         {
             EmergenceSnapshot finished = _emergence.Value;
-            finished.Stage = (byte)EmergenceStage.Done;
-            // Done is published before SetManifested, so clients end the clip and show the body.
+            finished.Stage = (byte)EmergenceStage.Out;
+            // Out is published before SetManifested, so clients end the clip and show the body.
             _emergence.Value = finished;
             var onNavMesh = agent != null && agent.enabled && agent.isOnNavMesh;
             Plugin.Log.LogInfo($"Locust emergence: clip done; root {transform.position} is " +
@@ -2239,8 +2239,7 @@ namespace SydeRio
                     ? _huntLowKind
                     : $"{_huntLowKind} '{blocker.name}' under '{(parent != null ? parent.name : "(none)")}' layer {blocker.gameObject.layer}";
             Vector3 floor = _huntLowFloor;
-            Plugin.Log.LogInfo(FormattableString.Invariant($"[Locust] crouch at ({p.x:F2}, {p.y:F2}, {p.z:F2}) sample {_huntLowSample}" +
-                                                           $"/{_huntLowSamples} floor ({floor.x:F2}, {floor.y:F2}, {floor.z:F2}): {detail} span {_huntLowBottom - floor.y:F2}-{_huntLowTop - floor.y:F2} m above floor"));
+            Plugin.Log.LogInfo(FormattableString.Invariant($"[Locust] crouch at ({p.x:F2}, {p.y:F2}, {p.z:F2}) sample {_huntLowSample}/{_huntLowSamples} floor ({floor.x:F2}, {floor.y:F2}, {floor.z:F2}): {detail} span {_huntLowBottom - floor.y:F2}-{_huntLowTop - floor.y:F2} m above floor"));
         }
 
         private bool HuntLowSpaceAhead(LocustState state)

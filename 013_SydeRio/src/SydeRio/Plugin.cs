@@ -300,11 +300,11 @@ namespace SydeRio
                     boolValue = index == (int)LocustState.Crouched
                 };
             }
-            // Starts in Roam for both current and previous index, so the first state change is
-            // never compared against an unset state.
-            ai.currentBehaviourStateIndex = (int)LocustState.Roam;
-            ai.previousBehaviourStateIndex = (int)LocustState.Roam;
-            ai.currentBehaviourState = ai.enemyBehaviourStates[(int)LocustState.Roam];
+            // Starts in Idle for both current and previous index, so the first state change is
+            // never compared against an unset state; the hunt begins in Roam once it is out.
+            ai.currentBehaviourStateIndex = (int)LocustState.Idle;
+            ai.previousBehaviourStateIndex = (int)LocustState.Idle;
+            ai.currentBehaviourState = ai.enemyBehaviourStates[(int)LocustState.Idle];
         }
 
         /// <summary>

@@ -763,6 +763,26 @@ internal static class PassengerLiftPolicy
         return PassengerLiftLocalView.Lifted;
     }
 
+    /// <summary>
+    /// How a lift ends: a stun, death, despawn, round reset, possession dive or a transit that
+    /// hides the body grounds it at once; every other reason dissolves and conceals it.
+    /// </summary>
+    internal static PassengerLiftExit ExitFor(PassengerLiftEndReason reason)
+    {
+        switch (reason)
+        {
+            case PassengerLiftEndReason.Stunned:
+            case PassengerLiftEndReason.Died:
+            case PassengerLiftEndReason.Concealed:
+            case PassengerLiftEndReason.Possession:
+            case PassengerLiftEndReason.Despawned:
+            case PassengerLiftEndReason.RoundReset:
+                return PassengerLiftExit.GroundNow;
+            default:
+                return PassengerLiftExit.DissolveAndConceal;
+        }
+    }
+
     internal static bool CanEnd(PassengerLiftPhase phase)
     {
         return phase == PassengerLiftPhase.Pending

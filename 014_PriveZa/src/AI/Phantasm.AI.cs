@@ -12,7 +12,6 @@ using UnityEngine.AI;
 using UnityEngine.Rendering;
 using ObnoTec.Shared;
 using PriveZa.AI.Voice;
-using static PriveZa.AI.PoltergeistNetworking;
 
 namespace PriveZa.AI;
 
@@ -27,16 +26,16 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             if (hidden)
             {
                 // A repeated hidden edge still re-applies visibility.
-                SetMergedRenderers(visible: true);
-                SetMergedColliders(enabled: true);
+                SetMergedRenderers(true);
+                SetMergedColliders(true);
             }
             return;
         }
         _lungeHidden = hidden;
         if (hidden)
         {
-            SetMergedRenderers(visible: true);
-            SetMergedColliders(enabled: true);
+            SetMergedRenderers(true);
+            SetMergedColliders(true);
             StopPresentationAudio();
             return;
         }
@@ -127,7 +126,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         for (int i = 0; _bodyRenderers != null && i < _bodyRenderers.Length; i++)
         {
             SkinnedMeshRenderer candidate = _bodyRenderers[i];
-            if (candidate == null || RevealHauntPolicy.RoleForRendererName(candidate.name) != RevealHauntPolicy.Role.Body)
+            if (candidate == null || RevealHauntPolicy.RoleForRendererName(candidate.name) != PassengerRendererRole.Drape)
             {
                 continue;
             }
@@ -203,7 +202,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         // sameAuthority is false because this check runs on the server alone, not on the machine
         // that shows the reveal.
         if (!GhostCombatPolicy.ScreamWindowOpen(
-            gate, now, _screamOpenedAt, _screamRevealAt, sameAuthority: false))
+            gate, now, _screamOpenedAt, _screamRevealAt, false))
         {
             // Closing reports the nearest living player seen by any earlier collection, so the log
             // shows why nobody qualified.
@@ -579,7 +578,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             return false;
         }
         // A clear straight segment is used directly without asking the NavMesh.
-        if (GhostRoomSegmentClear(from, to, requireFresh: false))
+        if (GhostRoomSegmentClear(from, to, false))
         {
             corners = new[] { from, to };
             return true;
@@ -614,7 +613,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
                 || Vector3.Distance(points[i], from + delta * along) >
                    PuppetUnreachableBackoffSeconds
                 || !GhostRoomSegmentClear(
-                    points[i - 1], points[i], requireFresh: false))
+                    points[i - 1], points[i], false))
             {
                 _ghostRouteFailure = "local detour/solid clearance: " + _ghostRouteFailure;
                 return false;
@@ -909,7 +908,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
                 float distance = Mathf.Min(
                     GhostYawPublishSeconds, remaining, Vector3.Distance(position, corner));
                 Vector3 next = Vector3.MoveTowards(position, corner, distance);
-                if (!GhostNativeSweepClear(position, next, Cfg.ChaseSpeed.Value, allowFloor: true))
+                if (!GhostNativeSweepClear(position, next, Cfg.ChaseSpeed.Value, true))
                 {
                     return false;
                 }
@@ -938,7 +937,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
                 EncounterPath.status == NavMeshPathStatus.PathComplete &&
                 GhostPathStartsClearFrom(
                     point, EncounterPath,
-                    6.2f, careful: true))
+                    6.2f, true))
             {
                 return true;
             }

@@ -159,8 +159,8 @@ public partial class PoltergeistAI
         var thrown = _scrapThrow.Value;
         // The empty branch lets an item through when no throw is flying or settling. Otherwise the
         // thrown item itself is refused.
-        if (thrown.Phase != (byte)ScrapThrow.Flying
-            && thrown.Phase != (byte)ScrapThrow.Settling) { }
+        if (thrown.Phase != (byte)ScrapThrowPhase.Flight
+            && thrown.Phase != (byte)ScrapThrowPhase.Released) { }
         else if (thrown.Item.NetworkObjectId == item.NetworkObjectId) return false;
         // Items reserved for a coming throw are refused even while no throw is in progress.
         return !ScrapThrowReservedItems.Contains(item.NetworkObjectId);
@@ -518,7 +518,7 @@ public partial class PoltergeistAI
             LineOfSight = valid && (concealed || HasLineOfSightTo(victim)), Distance = separation,
             Reach = concealed ? 8f : Cfg.LiftReach.Value };
         var gateResult = PassengerLiftPolicy.EvaluateGates(in gate);
-        if (gateResult != PassengerLiftGate.Enter)
+        if (gateResult != PassengerLiftGate.Ok)
         { LogLiftLimited(ref _liftGateLogAt, $"Lift skip gate={gateResult} dist={separation:F1}"); return false; }
         // Fallback staging lifts by contact.
         var contact = staging == BeatStaging.Fallback;

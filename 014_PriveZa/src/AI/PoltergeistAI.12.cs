@@ -5,8 +5,6 @@ using UnityEngine;
 using UnityEngine.AI;
 using BepInEx.Bootstrap;
 using Unity.Netcode;
-using Unity.Profiling;
-using ZENRIRIXCore.Shared;
 namespace PriveZa.AI
 {
 public partial class PoltergeistAI : EnemyAI, INoiseListener
@@ -300,7 +298,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         // Everything below moves the root on peers. The server moves its own root directly.
         if (IsServer) return;
 
-        if (phase == PassengerLiftPhase.Dropped && state.Settle != (byte)PassengerLiftSettle.None)
+        if (phase == PassengerLiftPhase.Dropped && state.Settle != (byte)LiftSettle.None)
         {
             // Snapped to its landing point once, at the transition
             if (state.LiftId == _liftPresentedId && state.LiftId != _liftSettledId)
@@ -354,7 +352,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
                 if (!LiftNetPosesRoot(in state, now)) return -1f;
                 PassengerLiftEntryView view = LiftEntryViewAt(in state, now);
                 return view.Done ? -1f : view.Fade;
-            case PassengerLiftPhase.Dropped when state.Settle == (byte)PassengerLiftSettle.Throw:
+            case PassengerLiftPhase.Dropped when state.Settle == (byte)LiftSettle.Throw:
                 return -1f;
             // The release fades until concealment has been seen.
             case PassengerLiftPhase.Dropped

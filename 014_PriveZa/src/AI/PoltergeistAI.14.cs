@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using PriveZa.Net;
 using PriveZa.Patches;
 using System.Runtime.InteropServices;
 using BepInEx;
@@ -9,9 +8,6 @@ using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Dawn;
-using Dawn.Internal;
-using Dawn.Utils;
-using PriveZa.Config;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.AI;
@@ -84,7 +80,7 @@ namespace PriveZa.AI
             // keep it from being reported for this segment.
             _ghostRouteFailure = null;
             if (!(GhostRoomSegmentClear(from, to, throughPlayers)
-                && GhostBodySweepClear(from, to, includeDoors: !throughPlayers)))
+                && GhostBodySweepClear(from, to, !throughPlayers)))
             {
                 blocker = _ghostRouteFailure ?? "swept body blocked";
                 return false;
@@ -92,7 +88,7 @@ namespace PriveZa.AI
             // When players may be passed, a player at the landing is allowed; otherwise the plain
             // arrival test refuses any body there.
             blocker = throughPlayers ? LungeArrivalFailure(to)
-                                     : ArrivalFailure(to, afterHauntSeconds: 0f, requireFlight: false);
+                                     : ArrivalFailure(to, 0f, false);
             if (blocker != null)
             {
                 blocker = "arrival " + blocker;
@@ -109,7 +105,7 @@ namespace PriveZa.AI
         private bool LungeStepClear(Vector3 from, Vector3 to, out string blocker)
         {
             _ghostRouteFailure = null;
-            if (!GhostBodySweepClear(from, to, includeDoors: false))
+            if (!GhostBodySweepClear(from, to, false))
             {
                 blocker = _ghostRouteFailure ?? "swept body blocked";
                 return false;
@@ -123,7 +119,7 @@ namespace PriveZa.AI
         {
             // Only a "player-body" refusal is reconsidered here. Any other reason, or null, is
             // returned as it stands.
-            string conditions = ArrivalFailure(point, afterHauntSeconds: 0f, requireFlight: false);
+            string conditions = ArrivalFailure(point, 0f, false);
             if (conditions != "player-body")
                 return conditions;
             GetPhaseBodyDimensions(out float radius, out float height);

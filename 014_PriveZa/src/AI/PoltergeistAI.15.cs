@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using PriveZa;
-using PolterCore;
 using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
@@ -341,7 +340,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         // Distance to the landing is measured flat, so a change of floor height does not push a
         // landing out of reveal range.
         toLanding.y = 0f;
-        PolterCore.FaceTier landingTier =
+        FaceTier landingTier =
             GhostCombatPolicy.FaceTierOf(GhostViewAngle(landing));
         float distance = toLanding.magnitude;
         // Tier and distance are checked first with visibility forced to pass, so the viewport
@@ -367,7 +366,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
     {
         // Only server-side active emergences with a usable exit normal and a live target are
         // watched; anything else adds nothing to the unseen streak.
-        if (!IsServer || !_ghostActive || mode != PoltergeistAI.TransitMode.Active
+        if (!IsServer || !_ghostActive || mode != PoltergeistAI.TransitMode.Cross
             || normalB.sqrMagnitude == 0f || targetPlayer == null)
         {
             return;
@@ -406,7 +405,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             // target is alive and controlled; outside those conditions the emergence cannot be
             // seen.
             if (age <= 3.0
-                && _transit.Value.Mode != PoltergeistAI.TransitMode.Concealed
+                && _transit.Value.Mode != PoltergeistAI.TransitMode.Hidden
                 && watch.Target != null
                 && watch.Target.isPlayerControlled
                 && !watch.Target.isPlayerDead)
@@ -446,8 +445,8 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
     {
         // The tier is taken from the hunter's current position, not the planned landing, so this
         // line shows whether the emergence achieved its planned tier.
-        string surface = GhostSurfaceKind(plan.Wall.ExitNormal);
-        PolterCore.FaceTier tier = GhostCombatPolicy.FaceTierOf(
+        ConcealSurface surface = GhostSurfaceKind(plan.Wall.ExitNormal);
+        FaceTier tier = GhostCombatPolicy.FaceTierOf(
             GhostViewAngle(transform.position));
         LogGhost(
             $"emerged; surface={surface}, tier={tier}, "
@@ -553,7 +552,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             || _ghostFailure != null
             || _phaseActive
             || _lungeActive
-            || currentBehaviourStateIndex != BehaviourPhaseChase
+            || currentBehaviourStateIndex != StateStalking
             || victim == null
             || !victim.isPlayerControlled
             || victim.isPlayerDead)
@@ -575,7 +574,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         string failure = WatcherPlanFailure(ref stand);
         // Writes to the Watcher slot of _ghostChoiceReasons, so the reason for refusing or
         // readying the choice is recorded even on success.
-        _ghostChoiceReasons[(int)PolterCore.GhostSelection.Watcher] = failure ?? "ready";
+        _ghostChoiceReasons[(int)GhostPattern.Watcher] = failure ?? "ready";
         return failure == null;
     }
 
@@ -756,7 +755,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         string failure = OverShoulderPlanFailure(ref stand);
         // The over-the-shoulder plan shares the Watcher slot of _ghostChoiceReasons, so whichever
         // plan ran last decides the recorded reason.
-        _ghostChoiceReasons[(int)PolterCore.GhostSelection.Watcher] = failure ?? "ready";
+        _ghostChoiceReasons[(int)GhostPattern.Watcher] = failure ?? "ready";
         return failure == null;
     }
 
@@ -874,10 +873,10 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         transform.position = stand;
         FaceGhostTarget();
         _phaseActive = false;
-        SwitchToBehaviourState(BehaviourPhaseChase);
+        SwitchToBehaviourState(StateStalking);
         SetGhostStage(GhostStage.Watch);
         PublishTransit(
-            PoltergeistAI.TransitMode.Active,
+            PoltergeistAI.TransitMode.Cross,
             stand,
             stand,
             DirectorRevealSecondsLeft());
@@ -1034,7 +1033,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             // starts from there.
             _moveTowardsDestinationBeforePhase = false;
             _phaseActive = true;
-            SwitchToBehaviourState(BehaviourPhaseHidden);
+            SwitchToBehaviourState(StatePhasing);
             ConcealHaunt(stand);
         }
     }
@@ -1081,7 +1080,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         _ghostStage = GhostStage.Dissolve;
         LogGhost("stage");
         PublishTransit(
-            PoltergeistAI.TransitMode.Active,
+            PoltergeistAI.TransitMode.Cross,
             point,
             point,
             0.5f);
@@ -1102,7 +1101,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         _ghostPattern = GhostPattern.Haunting;
         SetGhostStage(GhostStage.Hidden);
         PublishTransit(
-            PoltergeistAI.TransitMode.Concealed,
+            PoltergeistAI.TransitMode.Hidden,
             transform.position,
             transform.position,
             0f);
@@ -1116,7 +1115,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         string failure = DoorwayPlanFailure(revealMax, ref plan);
         // The DoorwayFace slot of _ghostChoiceReasons holds "ready" on success or the refusal
         // reason on failure.
-        _ghostChoiceReasons[(int)PolterCore.GhostSelection.DoorwayFace] = failure ?? "ready";
+        _ghostChoiceReasons[(int)GhostPattern.DoorwayFace] = failure ?? "ready";
         return failure == null;
     }
 }

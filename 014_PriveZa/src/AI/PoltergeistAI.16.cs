@@ -10,7 +10,6 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Rendering;
 using ObnoTec.Shared;
-using ObnoTec.Shared.AI;
 
 namespace PriveZa.AI
 {

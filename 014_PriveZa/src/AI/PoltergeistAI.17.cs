@@ -8,8 +8,6 @@ using Unity.Netcode.Components;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Rendering;
-using ObnoTec.AI;
-using ObnoTec.Audio;
 using ObnoTec.Shared;
 
 namespace PriveZa.AI
@@ -102,7 +100,7 @@ namespace PriveZa.AI
             {
                 Enabled = Cfg.ScrapThrowEnabled.Value,
                 Alive = !isEnemyDead,
-                Revealed = _transit.Value.Mode == (byte)BodyMode.Local && !_phaseActive && !_phaseApproaching,
+                Revealed = _transit.Value.Mode == TransitMode.None && !_phaseActive && !_phaseApproaching,
                 Possessing = currentBehaviourStateIndex == (int)State.Possessing || _possessedClientId.Value != NoPossessedPlayer,
                 Stunned = _wasStunned || ObnoTec.Shared.EnemyStun.IsStunned(this),
                 Busy = _ghostActive || _phaseApproaching || _phaseRoutine != null || _scrapThrowActive || _lungeActive,

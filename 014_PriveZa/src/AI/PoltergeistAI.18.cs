@@ -7,8 +7,6 @@ using Unity.Netcode;
 using UnityEngine;
 using ObnoTec;
 using ObnoTec.Shared;
-using ObnoTec.Shared.AI;
-using ObnoTec.Shared.Config;
 
 namespace PriveZa.AI;
 

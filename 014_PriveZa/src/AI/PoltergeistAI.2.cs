@@ -58,7 +58,7 @@ namespace PriveZa.AI
 
                 ApplyAgentSpeed(Cfg != null ? Cfg.RoamSpeed.Value : PuppetLookEyeHeight);
                 if (IsOwner)
-                    SwitchToBehaviourState((int)BehaviourState.Roaming);
+                    SwitchToBehaviourState((int)State.Roaming);
             }
             catch (Exception exc)
             {
@@ -79,7 +79,7 @@ namespace PriveZa.AI
             if (_phaseActive ||
                 _transit.Value.Mode != TransitMode.None ||
                 (_ghostActive && !_ghostNavigating) ||
-                (IsSpawned && _lungeNet.Value.Phase != LungePhase.None) ||
+                (IsSpawned && _lungeNet.Value.Phase != (byte)PassengerLungePhase.None) ||
                 LiftPosesRoot)
                 inSpecialAnimation = true;
 
@@ -200,10 +200,10 @@ namespace PriveZa.AI
 
                 switch (currentBehaviourStateIndex)
                 {
-                    case (int)BehaviourState.Roaming: TickRoaming(); break;
-                    case (int)BehaviourState.Targeting: TickStalking(); break;
-                    case (int)BehaviourState.Possessing: TickPossessing(); break;
-                    case (int)BehaviourState.Fleeing: TickFleeing(); break;
+                    case (int)State.Roaming: TickRoaming(); break;
+                    case (int)State.Stalking: TickStalking(); break;
+                    case (int)State.Possessing: TickPossessing(); break;
+                    case (int)State.Fleeing: TickFleeing(); break;
                 }
             }
             catch (Exception exc) { LogError($"DoAIInterval: {exc}"); }
@@ -248,7 +248,7 @@ namespace PriveZa.AI
 
         private void TickRoaming()
         {
-            if (currentBehaviourStateIndex != (int)BehaviourState.Roaming) return;
+            if (currentBehaviourStateIndex != (int)State.Roaming) return;
 
             ApplyAgentSpeed(Cfg.RoamSpeed.Value);
             if (!Cfg.WallPhasingEnabled.Value && !DriveExplorationCommitment())
@@ -275,7 +275,7 @@ namespace PriveZa.AI
             _loseTargetTimer = 0f;
             _tacticTimer = 0f;
             StopFacilitySearch();
-            SwitchToBehaviourState((int)BehaviourState.Targeting);
+            SwitchToBehaviourState((int)State.Stalking);
         }
 
         // ===================================================== STALKING
@@ -362,7 +362,7 @@ namespace PriveZa.AI
             _loseTargetTimer = 0f;
             RestoreAgentStoppingDistance();
             ApplyAgentSpeed(Cfg.RoamSpeed.Value);
-            SwitchToBehaviourState((int)BehaviourState.Roaming);
+            SwitchToBehaviourState((int)State.Roaming);
             if (!Cfg.WallPhasingEnabled.Value)
                 StartFacilitySearchIfNeeded();
         }

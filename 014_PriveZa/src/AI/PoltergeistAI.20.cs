@@ -144,7 +144,7 @@ namespace PriveZa.AI
             // the phase finishes.
             _moveTowardsDestinationBeforePhase = moveTowardsDestination;
             SuspendAgentForTraversal();
-            SwitchToBehaviourState((int)PassengerState.Phase);
+            SwitchToBehaviourState(StatePhasing);
             float radius;
             float height;
             GetPhaseBodyDimensions(out radius, out height);
@@ -159,7 +159,7 @@ namespace PriveZa.AI
                 yield return WallCrossing(_prePhasePosition, approach, .24f, plan.Entry, plan.EntryNormal,
                     Vector3.zero, Vector3.zero);
                 float hidden = UnityEngine.Random.Range(1f, 2.4f);
-                PublishTransit((byte)PassengerTransitMode.Hidden, plan.Entry, plan.Exit, hidden,
+                PublishTransit((byte)TransitMode.Hidden, plan.Entry, plan.Exit, hidden,
                     Vector3.zero, Vector3.zero, Vector3.zero, Vector3.zero);
                 SetTransitHidden(true);
                 // The hidden wait counts frames rather than using WaitForSeconds, so a death
@@ -214,7 +214,7 @@ namespace PriveZa.AI
                 SetTransitHidden(true);
                 // Hides it for a 0.10 s jump back to the return landing, so clients don't see it
                 // slide across the gap.
-                PublishTransit((byte)PassengerTransitMode.Hidden, transform.position, plan.Landing, .10f,
+                PublishTransit((byte)TransitMode.Hidden, transform.position, plan.Landing, .10f,
                     Vector3.zero, Vector3.zero, Vector3.zero, Vector3.zero);
                 yield return new WaitForSeconds(.10f);
             }
@@ -325,7 +325,7 @@ namespace PriveZa.AI
                     transform.rotation = Quaternion.LookRotation(gaze);
             }
             transform.position = from;
-            PublishTransit((byte)PassengerTransitMode.Wall, from, to, duration,
+            PublishTransit((byte)TransitMode.Wall, from, to, duration,
                 entry, entryNormal, exit, exitNormal);
             SetTransitHidden(false);
             VerticalMotion motion = GhostCombatPolicy.VerticalMotionOf(entryNormal.y, exitNormal.y);
@@ -359,7 +359,7 @@ namespace PriveZa.AI
         private void TickWallPresentation()
         {
             Transit t = _transit.Value;
-            if (isEnemyDead || t.Mode != (byte)PassengerTransitMode.Wall || (Cfg != null && !Cfg.PhaseVfxEnabled.Value))
+            if (isEnemyDead || t.Mode != (byte)TransitMode.Wall || (Cfg != null && !Cfg.PhaseVfxEnabled.Value))
             {
                 ClearWallPresentation();
                 return;

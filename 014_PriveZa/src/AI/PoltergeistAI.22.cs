@@ -500,7 +500,8 @@ namespace PriveZa.AI
             None = 0,
             Grounded = 1,
             Handed = 2,
-            Concealed = 3
+            Concealed = 3,
+            Throw = 4
         }
         private struct PhasePlan
         {

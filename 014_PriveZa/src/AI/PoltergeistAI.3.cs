@@ -73,7 +73,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         // by the route checks until the next possession.
         _puppetTurrets = Object.FindObjectsByType<Turret>(FindObjectsSortMode.None);
         _puppetMines = Object.FindObjectsByType<Landmine>(FindObjectsSortMode.None);
-        _puppetGait.Value = PuppetGaitStopped;
+        _puppetGait.Value = GaitHalted;
         _puppetLookPoint.Value = Vector3.zero;
         // The progress anchor and the last-position sample both start at the victim, so the first
         // stuck check and the first movement delta are measured from here.
@@ -81,7 +81,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         _puppetProgressCheckedAt = Time.time;
         _puppetStuckRewrites = 0;
         _possessionVictimLastPosition = victim.transform.position;
-        PublishTransit(PoltergeistTransit.Idle, transform.position, transform.position, 0f, default, default, default, default);
+        PublishTransit(TransitMode.None, transform.position, transform.position, 0f, default, default, default, default);
         // Start and end are set in network server time, so every client reads the same timeline.
         double now = NetworkManager.ServerTime.Time;
         _possessionStartTime.Value = now;
@@ -91,7 +91,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         Reservations[victim.playerClientId] = this;
         ClearPossessedVoiceServer();
         _possessedClientId.Value = victim.playerClientId;
-        SwitchToBehaviourState((int)GameplayState.Possessing);
+        SwitchToBehaviourState((int)State.Possessing);
         // The sting plays at a point raised by the stop distance above the victim's feet.
         PlayPossessionOnsetClientRpc(victim.transform.position + Vector3.up * PuppetStopDistance);
         LogPossession($"Possessed {victim.playerUsername} for {duration:F0}s.");
@@ -252,7 +252,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         if (!PossessionPuppetUnlocked())
         {
             SetPuppetGait(
-                PuppetGaitStopped,
+                GaitHalted,
                 "possession onset (hit and contort)");
             UpdatePuppetLookPoint(
                 victim,
@@ -265,7 +265,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         TryPossessedAttack(victim, nearestTeammate, teammateDistance);
         if (Time.time < _puppetAttackHoldUntil)
         {
-            SetPuppetGait(PuppetGaitStopped, "possessed swing recovery");
+            SetPuppetGait(GaitHalted, "possessed swing recovery");
             UpdatePuppetLookPoint(victim, nearestTeammate, teammateDistance, true);
             return;
         }
@@ -274,11 +274,11 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         // the same edge.
         if (nearestTeammate != null &&
             (teammateDistance <= PuppetStopDistance ||
-             (_puppetGait.Value == PuppetGaitStopped &&
+             (_puppetGait.Value == GaitHalted &&
               teammateDistance <= PuppetWaypointMinDistance)))
         {
             // Close enough to the teammate, or already halted near them.
-            SetPuppetGait(PuppetGaitStopped, "arrived at teammate");
+            SetPuppetGait(GaitHalted, "arrived at teammate");
             UpdatePuppetLookPoint(victim, nearestTeammate, teammateDistance, true);
             return;
         }
@@ -289,7 +289,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         {
             // Repeated forced reroutes with no progress: the path is
             // genuinely dead. Stop and back off instead of retrying forever.
-            SetPuppetGait(PuppetGaitStopped, "no progress after repeated waypoint rewrites");
+            SetPuppetGait(GaitHalted, "no progress after repeated waypoint rewrites");
             BackOffPuppetTarget();
             return;
         }
@@ -308,7 +308,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             if (!Cfg.PossessionDebugAllowSolo.Value)
             {
                 SetPuppetGait(
-                    PuppetGaitStopped,
+                    GaitHalted,
                     "no reachable teammate; holding until one is or the timer ends");
                 // Passing MaxValue as the distance keeps the look source away from the teammate
                 // branch.
@@ -321,7 +321,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             // A zero vector is treated as "no entrance found".
             if (destination == Vector3.zero)
             {
-                SetPuppetGait(PuppetGaitStopped, "no main entrance to walk toward");
+                SetPuppetGait(GaitHalted, "no main entrance to walk toward");
                 return;
             }
         }
@@ -332,13 +332,13 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
                 victim.transform.position, destination, nearestIsEntrance, forceDetour,
                 out Vector3 waypoint))
         {
-            SetPuppetGait(PuppetGaitStopped, "no clear waypoint this interval");
+            SetPuppetGait(GaitHalted, "no clear waypoint this interval");
             BackOffPuppetTarget();
             return;
         }
         // The waypoint is only republished on a forced rewrite, a restart from a stop, or a move
         // of more than 0.4 m. This limits network writes.
-        if (forceDetour || _puppetGait.Value == PuppetGaitStopped ||
+        if (forceDetour || _puppetGait.Value == GaitHalted ||
             Vector3.Distance(_puppetWaypoint.Value, waypoint) > 0.4f)
         {
             LogPossessionVerbose(
@@ -347,7 +347,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             _puppetWaypoint.Value = waypoint;
         }
         SetPuppetGait(
-            ResolvePuppetSprint(victim, destination) ? PuppetGaitSprint : PuppetGaitWalk,
+            ResolvePuppetSprint(victim, destination) ? GaitSprint : GaitWalk,
             null);
         UpdatePuppetLookPoint(victim, nearestTeammate, teammateDistance, true);
     }
@@ -372,7 +372,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
                     nearestTeammate != null,
                     teammateDistance,
                     6f,
-                    _puppetGait.Value == PuppetGaitStopped,
+                    _puppetGait.Value == GaitHalted,
                     _puppetWaypoint.Value != Vector3.zero))
         {
             case PuppetLookSource.Teammate:
@@ -409,7 +409,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         float distance = distanceVector.magnitude;
         // For example, with a 6 m threshold, walking starts sprinting past 6 m, and sprinting
         // keeps on until the distance drops to 4.5 m or less.
-        if (_puppetGait.Value == PuppetGaitSprint)
+        if (_puppetGait.Value == GaitSprint)
         {
             // Intentional hysteresis: once sprinting, dropping back to a walk
             // needs to be noticeably past the threshold, not flickered on
@@ -422,7 +422,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
     private bool TickPuppetProgress(PlayerControllerB victim)
     {
         Vector3 nowPosition = victim.transform.position;
-        if (_puppetGait.Value == PuppetGaitStopped)
+        if (_puppetGait.Value == GaitHalted)
         {
             // Standing still is free: re-anchor and let a later move be judged
             // from here, not from wherever the last walk happened to be.
@@ -480,7 +480,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             Mathf.Max(LiftEntrySampleMeters, Cfg.PossessedAttackCooldownSeconds.Value);
         // The body is held still for 0.85 s, which covers the 0.3 s strike delay.
         _puppetAttackHoldUntil = Time.time + 0.85f;
-        SetPuppetGait(PuppetGaitStopped, "possessed swing");
+        SetPuppetGait(GaitHalted, "possessed swing");
         // Incrementing the networked counter makes every client play the swing pose through the
         // change callback.
         _possessedAttackSwings.Value++;
@@ -559,13 +559,13 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         }
         // A halt is logged only when a reason is given, and a gait change only between two moving
         // gaits.
-        if (gait == PuppetGaitStopped && why != null)
+        if (gait == GaitHalted && why != null)
         {
             LogPossessionVerbose($"Puppet halted: {why}.");
         }
-        else if (gait != PuppetGaitStopped && _puppetGait.Value != PuppetGaitStopped)
+        else if (gait != GaitHalted && _puppetGait.Value != GaitHalted)
         {
-            LogPossessionVerbose($"Puppet gait: {(gait == PuppetGaitSprint ? "sprint" : "walk")}.");
+            LogPossessionVerbose($"Puppet gait: {(gait == GaitSprint ? "sprint" : "walk")}.");
         }
         _puppetGait.Value = gait;
     }
@@ -776,7 +776,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         // below.
         try
         {
-            _puppetGait.Value = PuppetGaitStopped;
+            _puppetGait.Value = GaitHalted;
             // A fresh sequence makes every client apply the release point.
             _releasePoint.Value = new ReleasePoint
             {

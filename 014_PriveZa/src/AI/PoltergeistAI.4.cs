@@ -5,8 +5,6 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using PriveZa.Actions;
-using PriveZa.Actions.Contact;
 
 namespace PriveZa.AI
 {
@@ -30,8 +28,8 @@ namespace PriveZa.AI
 
             // A remembered target is only tracked outside Retreat. Seeking is possible only when
             // nothing is tracked and the state is Idle.
-            bool tracked = currentBehaviourStateIndex != PassengerBehaviour.Retreat && GhostTargetRemembered;
-            bool seeking = !tracked && currentBehaviourStateIndex == PassengerBehaviour.Idle;
+            bool tracked = currentBehaviourStateIndex != StateFleeing && GhostTargetRemembered;
+            bool seeking = !tracked && currentBehaviourStateIndex == StateRoaming;
             Vector3 toTarget = GhostTargetPosition - transform.position;
             // Flattened to the ground plane so the creature never pitches toward a target above or
             // below it.
@@ -102,7 +100,7 @@ namespace PriveZa.AI
         // Animation
         // ------------------------------------------------------------------
 
-        private bool IsBackpedaling => currentBehaviourStateIndex == PassengerBehaviour.Retreat && _backpedalTimer > 0f;
+        private bool IsBackpedaling => currentBehaviourStateIndex == StateFleeing && _backpedalTimer > 0f;
 
         private void TickBackpedalBeat(float dt)
         {
@@ -112,7 +110,7 @@ namespace PriveZa.AI
             {
                 _lastObservedState = currentBehaviourStateIndex;
                 // Arms on entering Retreat only.
-                _backpedalTimer = currentBehaviourStateIndex == PassengerBehaviour.Retreat && Cfg != null ? LungeDoorProbeHeight : 0f;
+                _backpedalTimer = currentBehaviourStateIndex == StateFleeing && Cfg != null ? LungeDoorProbeHeight : 0f;
             }
             else if (_backpedalTimer > 0f)
             {
@@ -128,7 +126,7 @@ namespace PriveZa.AI
 
             // Phasing plays only in Search, and never while a vertical animation or a lunge body
             // animation owns the rig.
-            bool phasing = currentBehaviourStateIndex == PassengerBehaviour.Search && !VerticalAnimationActive && !LungeBodyAnimating;
+            bool phasing = currentBehaviourStateIndex == StatePhasing && !VerticalAnimationActive && !LungeBodyAnimating;
 
             SetAnimatorBool("isPhasing", phasing);
             SetAnimatorBool("isPossessing", false);
@@ -329,7 +327,7 @@ namespace PriveZa.AI
 
             var summary = new StringBuilder(192);
             summary.Append("Phase diagnostics: ").Append(evaluations).Append(" evaluation(s), ")
-                .Append(_phaseRejectCounts[(int)PhaseReject.Fired]).Append(" started.");
+                .Append(_phaseRejectCounts[(int)PhaseReject.Started]).Append(" started.");
             AppendPhaseCounts(summary, " Rejected: ", (int)PhaseReject.NoTarget, (int)PhaseReject.Count);
             // The reasons from Throttled up to NoTarget are listed apart from the rejections as
             // attempts that were never evaluated.
@@ -356,7 +354,7 @@ namespace PriveZa.AI
             {
                 // Fired sits inside the counted ranges but is a success, so it is left out of both
                 // rejection lists.
-                if (reason == (int)PhaseReject.Fired || _phaseRejectCounts[reason] == 0) continue;
+                if (reason == (int)PhaseReject.Started || _phaseRejectCounts[reason] == 0) continue;
                 // The label is written only before the first printed entry, and the rest are
                 // comma-separated. An empty range prints nothing at all.
                 summary.Append(any ? ", " : label).Append(PhaseRejectLabel((PhaseReject)reason))
@@ -448,7 +446,7 @@ namespace PriveZa.AI
         private bool DirectorCommittedActive =>
             _scrapThrowActive || _liftActive
             || (_lungeActive && !_lungeFromReveal)
-            || currentBehaviourStateIndex == PassengerBehaviour.Possess
+            || currentBehaviourStateIndex == StatePossessing
             || _possessedClientId.Value != NoPossessedPlayer;
 
         // A stalking dive needs a due possession beat in Phase D and open possession gates.
@@ -508,14 +506,14 @@ namespace PriveZa.AI
             // kept from an earlier call sees these weights change.
             float[] weights = _directorWeights;
             bool lights = cfg.LightFlickerEnabled.Value;
-            weights[(int)SelectedSceneryType.Light] = lights ? cfg.LightFlickerWeight.Value : 0f;
-            weights[(int)SelectedSceneryType.Door] = cfg.DoorSlamEnabled.Value ? cfg.DoorCloseWeight.Value : 0f;
+            weights[(int)AmbientHaunt.LightFlicker] = lights ? cfg.LightFlickerWeight.Value : 0f;
+            weights[(int)AmbientHaunt.DoorClose] = cfg.DoorSlamEnabled.Value ? cfg.DoorCloseWeight.Value : 0f;
             // Lights-out shares the light flicker switch, so turning flicker off also removes
             // power outages.
-            weights[(int)SelectedSceneryType.PowerOutage] = lights ? cfg.LightsOutWeight.Value : 0f;
-            weights[(int)SelectedSceneryType.ItemNudge] = cfg.ItemNudgeWeight.Value;
-            weights[(int)SelectedSceneryType.Pulse] = cfg.PulseWeight.Value;
-            weights[(int)SelectedSceneryType.GhostHaunt] = cfg.GhostHauntWeight.Value;
+            weights[(int)AmbientHaunt.LightsOut] = lights ? cfg.LightsOutWeight.Value : 0f;
+            weights[(int)AmbientHaunt.ItemNudge] = cfg.ItemNudgeWeight.Value;
+            weights[(int)AmbientHaunt.Pulse] = cfg.PulseWeight.Value;
+            weights[(int)AmbientHaunt.GhostHaunt] = cfg.GhostHauntWeight.Value;
 
             return new HauntDirectorSettings(
                 cfg.VisibleFloorFraction.Value,

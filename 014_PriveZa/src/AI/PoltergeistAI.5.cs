@@ -4,9 +4,6 @@ using BepInEx.Configuration;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
-using ObnoTec.Plugin.AI;
-using ObnoTec.Plugin.Scripting;
-using ObnoTec.Plugin.Tuning;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -429,7 +426,7 @@ namespace PriveZa.AI
             {
                 // A refusal is forced and recorded, so the reaction decision sees it.
                 DirectorRearm(HauntBeatCategory.Possession,
-                    "refused: stalking dive, no dive cleared: " + refusal, force: true, record: true);
+                    "refused: stalking dive, no dive cleared: " + refusal, true, true);
                 return false;
             }
             BeginPossessionDive(plan.Victim, plan.Launch, plan.Relocate, plan.Distance, plan.Settings);

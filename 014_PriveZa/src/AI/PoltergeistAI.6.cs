@@ -916,7 +916,7 @@ namespace PriveZa.AI
             return false;
         }
 
-        private bool ArrivalIsSafe(Vector3 point, float playerClearance, bool concealed)
+        private bool ArrivalIsSafe(Vector3 point, float playerClearance = 1.25f, bool concealed = false)
         {
             return ArrivalFailure(point, playerClearance, concealed) == null;
         }

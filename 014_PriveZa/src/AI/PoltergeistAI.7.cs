@@ -377,7 +377,7 @@ public partial class PoltergeistAI
         }
         else
         {
-            ExtrasPolicy.MayContinueSlam(!isEnemyDead, _transit.Value.Mode == PassengerTransitMode.Suppressed,
+            ExtrasPolicy.MayContinueSlam(!isEnemyDead, _transit.Value.Mode == TransitMode.Hidden,
                 DoorInUse(door), NearestLivingPlayerDistance(door.transform.position), IsSpawned && IsServer,
                 out refuse);
         }

@@ -193,7 +193,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
                 ? $", {beat.Ghost.Pattern}; {_ghostPlanReason}" : ""));
         if (beat.Kind is HauntBeatKind.Watcher or HauntBeatKind.OverShoulder)
             yield return HauntingWatcher(beat.Stand,
-                beat.Kind == HauntBeatKind.OverShoulder, publish: false);
+                beat.Kind == HauntBeatKind.OverShoulder, false);
         else if (beat.Kind == HauntBeatKind.WallArm)
             yield return HauntingWallArm(beat.ArmWall, beat.ArmNormal);
         else if (beat.Kind is HauntBeatKind.Emergence or HauntBeatKind.FloorEmergence)
@@ -558,7 +558,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
                 yield break;
             }
             FinishPhase(plan.Wall.Landing, plan.Wall.Landing, PhaseSource.Wall);
-            if (GhostSurfaceKind(plan.Wall.ExitNormal) == GhostSurfaceClass.Wall)
+            if (GhostSurfaceKind(plan.Wall.ExitNormal) == ConcealSurface.Wall)
                 RememberGhostWall(plan.Wall.Exit, plan.Wall.ExitNormal);
         }
         CommitGhostArrival();
@@ -650,7 +650,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             var position = Vector3.Lerp(from, destination, elapsed / duration);
             // Each step checks the body sweep and occupancy before moving; a blocked step stops
             // the body where it is, not at the destination.
-            if (!GhostBodySweepClear(transform.position, position, duringMove: true)
+            if (!GhostBodySweepClear(transform.position, position, true)
                 || !ArrivalIsSafe(position, 0f))
             {
                 _ghostMoveFailed = true;
@@ -684,6 +684,17 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             0f, default, default, default, default);
         if (!isEnemyDead && !ReturnAgentToNavMesh(transform.position, from))
             _ghostFailure = "solid segment lost its NavMesh";
+    }
+
+    /// <summary>
+    /// After a landed route she keeps visible pressure on the target until the solid commitment
+    /// set at arrival (ManifestPressureSeconds) runs out; a blocked approach ends it early.
+    /// </summary>
+    IEnumerator GhostPressure()
+    {
+        while (GhostCanContinue && Time.time < _ghostSolidUntil && TickManifestPressure())
+            yield return null;
+        EndGhostNavigation();
     }
 
     IEnumerator GhostHold(float seconds)

@@ -63,7 +63,7 @@ namespace PriveZa.AI
                 ReturnAgentToNavMesh(transform.position, transform.position);
             }
             moveTowardsDestination = _ghostSavedMove;
-            if (IsServer && IsSpawned && !wasHiding) PublishTransit((byte)TransitMode.Idle, transform.position, transform.position, 0f);
+            if (IsServer && IsSpawned && !wasHiding) PublishTransit((byte)TransitMode.None, transform.position, transform.position, 0f);
             ClearWallPresentation(); // ghost traversal can borrow the wall presenter; never leave that stale emerge tween alive
             // Walls stay unavailable until both the ghost's solid window passes and a short delay
             // elapses: 0.35 s after success, the longer forward arm after failure.
@@ -340,7 +340,7 @@ namespace PriveZa.AI
             // hidden in a wall.
             return IsServer && IsSpawned && !isEnemyDead && Cfg != null && subject != null && !subject.isPlayerDead
                 && subject.isPlayerControlled
-                && _transit.Value is { Mode: (byte)TransitMode.Hidden, Pattern: (byte)HauntPattern.Wall };
+                && _transit.Value is { Mode: (byte)TransitMode.Hidden, Pattern: (byte)GhostPattern.Haunting };
         }
 
         private bool AmbientHauntAvailable(AmbientHaunt kind, PlayerControllerB subject)
@@ -505,7 +505,7 @@ namespace PriveZa.AI
 
         // A peer presents an ambient haunt only while she is hidden in the wall pattern.
         private bool AmbientPeerLive => IsSpawned && !isEnemyDead && Cfg != null
-            && _transit.Value is { Mode: (byte)TransitMode.Hidden, Pattern: (byte)HauntPattern.Wall };
+            && _transit.Value is { Mode: (byte)TransitMode.Hidden, Pattern: (byte)GhostPattern.Haunting };
 
         // Some powered light near the point is on, or for a lights-out already held dark by another selection.
         private bool HasHauntLights(Vector3 point, bool lightsOut)

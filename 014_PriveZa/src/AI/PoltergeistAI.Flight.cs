@@ -89,14 +89,14 @@ public partial class PoltergeistAI
             Ghost = _ghostActive,
             Phasing = _phaseActive || _phaseRoutine != null || currentBehaviourStateIndex == (int)State.Phasing,
             PhaseApproach = _phaseApproaching,
-            Transit = _transit.Value.Mode != PassengerTransitMode.None,
+            Transit = _transit.Value.Mode != TransitMode.None,
             Concealed = _transitHidden,
             Vertical = VerticalAnimationActive,
             Stunned = _wasStunned || EnemyStun.IsStunned(this),
             HitReaction = Time.time < _flightHitUntil,
             Dead = isEnemyDead,
             GroundRequested = Time.time < _flightGroundUntil,
-            Lunging = _lungeNet.Value.Phase != Inert || _lungeActive,
+            Lunging = _lungeNet.Value.Phase != (byte)PassengerLungePhase.None || _lungeActive,
         };
     }
 

@@ -2,11 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using PriveZa.Combat;
-using PriveZa.Geometry;
-using PriveZa.Level;
-using PriveZa.Patching;
-using PriveZa.Wall;
 using Object = UnityEngine.Object;
 
 namespace PriveZa.AI;
@@ -366,7 +361,7 @@ public partial class PoltergeistAI
         // limits the search to patterns up to Breach.
         var eligible = EvaluateGhostChoices(witness, (int)GhostPattern.Breach);
         var fitted = 0;
-        for (var p = (int)GhostPattern.Emergence; p <= (int)GhostPattern.Breach; p++)
+        for (var p = (int)GhostPattern.WallPass; p <= (int)GhostPattern.Breach; p++)
         {
             if ((eligible & (1 << p)) == 0) continue;
             var plan = _ghostOptions[p];
@@ -446,7 +441,7 @@ public partial class PoltergeistAI
         StopFacilitySearch(); StopAgentPath(); _loseTargetTimer = 0f; _ghostOutcome = "committed"; _ghostCompletedRoute = false;
         _ghostRepositionDue = false;
         EndGhostNavigation();
-        PublishTransit(TransitStages.None, transform.position, transform.position, 0f, default, default, default, default);
+        PublishTransit(TransitMode.None, transform.position, transform.position, 0f, default, default, default, default);
         var exitSurface = GhostSurfaceKind(plan.Wall.ExitNormal);
         var exitTier = GhostExitTier(plan);
         var exitFace = $"{exitSurface}/{exitTier}";
@@ -581,7 +576,7 @@ public partial class PoltergeistAI
             // A reveal/contact that armed the normal committed path is not over.
             if (_revealDivePending || _hauntThrowPending || DirectorCommittedActive) yield break;
             // Reconceal before the next wait.
-            if (_transit.Value.Mode != TransitStages.Hidden && !_hauntReconcealed)
+            if (_transit.Value.Mode != TransitMode.Hidden && !_hauntReconcealed)
             {
                 yield return HauntingReconceal();
                 if (!HauntingAlive || !_phaseActive) yield break;
@@ -600,7 +595,7 @@ public partial class PoltergeistAI
         // so a relocation can become due at once.
         if (Vector3.Distance(transform.position, _hauntAnchor) > 0.5f) _hauntMovedAt = -100f;
         SetGhostStage(GhostStage.Hidden);
-        PublishTransit(TransitStages.Hidden, transform.position, transform.position, window, default, default, default, default);
+        PublishTransit(TransitMode.Hidden, transform.position, transform.position, window, default, default, default, default);
         SetTransitHidden(true);
         LogGhost($"haunting hidden window={window:F2}s left ({why})");
     }

@@ -83,7 +83,7 @@ public partial class PoltergeistAI {
         // without counting it as accepted.
         if (_phaseRoutine != null)
             return;
-        _phaseRejectCounts[(int)PhaseRejectReason.Accepted]++;
+        _phaseRejectCounts[(int)PhaseReject.Started]++;
         _phaseDiagPending = true;
         LogPhase("Phase started (" + source + "): clear wall in " + Vector3.Distance(transform.position, plan.Destination).ToString("F1")
             + "m over " + plan.Duration.ToString("F2") + "s, then resume toward a point "
@@ -101,7 +101,7 @@ public partial class PoltergeistAI {
     private IEnumerator PhaseRoutine(PhasePlan plan, PhaseSource source) {
         CheckFlightGate("phase traversal");
         StopFacilitySearch();
-        SwitchToBehaviourState(StateApproaching);
+        SwitchToBehaviourState(StatePhasing);
         // Remember the intent, then yield the agent entirely: `moveTowardsDestination` is
         // engine state and a live value here would resume movement mid-phase.
         _moveTowardsDestinationBeforePhase = moveTowardsDestination;
@@ -111,7 +111,7 @@ public partial class PoltergeistAI {
 
         // The entry and exit points are published at chest height minus PhaseChestHeight, so
         // clients receive positions at root level.
-        PublishTransit(TransitUnderground, _prePhasePosition, plan.Destination, plan.Duration,
+        PublishTransit(TransitMode.Wall, _prePhasePosition, plan.Destination, plan.Duration,
             plan.EntryPoint - Vector3.up * PhaseChestHeight, plan.EntryNormal,
             plan.ExitPoint - Vector3.up * PhaseChestHeight, plan.ExitNormal);
 
@@ -145,7 +145,7 @@ public partial class PoltergeistAI {
         RestoreAgentAfterPhase(destination);
         // Transit is reset to none using the current position, so clients stop the crossing
         // presentation at the body's actual location.
-        PublishTransit(TransitNone, transform.position, transform.position, 0f, Vector3.zero, Vector3.zero, Vector3.zero, Vector3.zero);
+        PublishTransit(TransitMode.None, transform.position, transform.position, 0f, Vector3.zero, Vector3.zero, Vector3.zero, Vector3.zero);
         // The arrival window keeps possession refused for 0.45 s after landing;
         // PossessionGateRefusal checks this timestamp.
         _arrivalReadyAt = Time.time + 0.45f;
@@ -174,7 +174,7 @@ public partial class PoltergeistAI {
             return;
         }
         if (TargetIsValid()) {
-            SwitchToBehaviourState(StateChasing);
+            SwitchToBehaviourState(StateStalking);
             StopAgentPath();
         }
         else {
@@ -322,8 +322,8 @@ public partial class PoltergeistAI {
         }
         // Only the server writes the network transit value, and only when the mode is not already
         // none.
-        if (IsServer && IsSpawned && _transit.Value.Mode != TransitNone)
-            PublishTransit(TransitNone, transform.position, transform.position, 0f, Vector3.zero, Vector3.zero, Vector3.zero, Vector3.zero);
+        if (IsServer && IsSpawned && _transit.Value.Mode != TransitMode.None)
+            PublishTransit(TransitMode.None, transform.position, transform.position, 0f, Vector3.zero, Vector3.zero, Vector3.zero, Vector3.zero);
         SetTransitHidden(false);
         _phaseVisualBlend = 0f;
         if (_phasePresentationActive)
@@ -335,7 +335,7 @@ public partial class PoltergeistAI {
         var crossing = CrossingTransit;
         // Travel owns its own transparency state; the generic fade below would tear its
         // materials down the first frame the mode changed.
-        if (_transit.Value.Mode == TravelMode)
+        if (_transit.Value.Mode == TransitMode.Wall)
             return;
         // Outside a crossing the phase loop has nothing to accompany.
         if (!crossing && _phaseSource != null && _phaseSource.isPlaying)

@@ -15,6 +15,22 @@ namespace PriveZa.AI
         public const int StateFleeing    = 6;
         public const int StateDead       = 7;
 
+        /// <summary>The behaviour states by name, indexing enemyBehaviourStates (3 and 4 are retired).</summary>
+        public enum State
+        {
+            Roaming = StateRoaming, Stalking = StateStalking, Tailing = StateStalking, Phasing = StatePhasing,
+            Possessing = StatePossessing, Fleeing = StateFleeing, Dead = StateDead
+        }
+
+        /// <summary>
+        /// Transit.Mode values: 0 body local, 1 wall/underground travel, 2 hidden, 3 visible
+        /// scripted move with colliders off.
+        /// </summary>
+        internal static class TransitMode
+        {
+            internal const byte None = 0, Wall = 1, Hidden = 2, Cross = 3;
+        }
+
         [Header("Audio")]
         public AudioClip[]   attackWhooshClips;
         public AudioClip[]   attackImpactClips;

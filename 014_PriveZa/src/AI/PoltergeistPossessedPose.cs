@@ -324,9 +324,7 @@ namespace PriveZa.AI
                 return;
 
             Plugin.Log?.LogInfo(FormattableString.Invariant(
-                $"[Passenger] possession swing {(result == SwingRequestResult.Queued ? "queued" : "dropped")} " +
-                $"{(leftHand ? "L" : "R")} (queued={_machine.QueuedSwings}) " +
-                $"t={elapsed:F2}"));
+                $"[Passenger] possession swing {(result == SwingRequestResult.Queued ? "queued" : "dropped")} {(leftHand ? "L" : "R")} (queued={_machine.QueuedSwings}) t={elapsed:F2}"));
         }
 
         private void OnStateEnter(PossessedState state, double instant)

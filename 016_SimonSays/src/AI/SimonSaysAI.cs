@@ -969,6 +969,23 @@ namespace SimonSays.AI
             else AbortEncounterServerRpc();
         }
 
+        // Stage-boundary failure: released the same way, the host directly, a client through
+        // the host.
+        internal void AbortStageEncounter(SimonAbortReason reason)
+        {
+            Plugin.Log.LogWarning($"[SimonSays] Releasing the game: stage boundary reported {reason}.");
+            if (IsServer) AbortEncounter();
+            else AbortEncounterServerRpc();
+        }
+
+        // The Intro and Commanding states fire the "command" trigger, whose authored clip moves
+        // the jaw itself; procedural jaw talk stays off while it runs.
+        internal bool IsAnimatorRunningTalkingClip =>
+            creatureAnimator != null && creatureAnimator.enabled
+            && creatureAnimator.runtimeAnimatorController != null
+            && currentBehaviourState != null && currentBehaviourState.IsAnimTrigger
+            && currentBehaviourState.parameterString == "command";
+
         [ServerRpc(RequireOwnership = false)]
         public void AbortEncounterServerRpc(ServerRpcParams rpcParams = default)
         {

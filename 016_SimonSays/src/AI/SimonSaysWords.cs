@@ -170,6 +170,8 @@ namespace SimonSays.AI
             Abort,
             SimonDeath,
             Vanish,
+            /// <summary>The target's client never reported a round.</summary>
+            NoResponse,
         }
 
         /// <summary>

@@ -252,8 +252,8 @@ namespace SimonSays.AI
                 _desiredHeight,
                 collided,
                 hitDist,
-                ceilingClearance: 0.25f,
-                minimumHeight: 2.1f);
+                clearance: 0.25f,
+                minHeight: 2.1f);
 
             var cone = SimonEncounterMath.ResolveSpotlightAngle(
                 _nominalConeDegrees,

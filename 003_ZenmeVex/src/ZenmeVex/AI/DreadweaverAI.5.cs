@@ -416,7 +416,7 @@ namespace ZenmeVex.AI
             float angle = _networkSpotlightAngle.Value;
             float range = _networkSpotlightRange.Value;
             float height = _networkSpotlightHeight.Value;
-            Color spotColor = _networkSpotlightColor.Value;
+            Vector3 spotColor = _networkSpotlightColor.Value;
             // Small differences below these tolerances are ignored so float noise does not rebuild
             // the light every frame.
             if (force || _spotlightActive != spot ||
@@ -556,7 +556,7 @@ namespace ZenmeVex.AI
             return Mathf.Clamp(movementSpeed / authoredSpeed, 0.7f, maximumMultiplier);
         }
 
-        private void PlayAnimationServer(int animationCode, float fade, float normalizedTime)
+        private void PlayAnimationServer(int animationCode, float fade, float normalizedTime = 0f)
         {
             PlayAnimationLocal(animationCode, fade, normalizedTime);
             // A looping clip that is already being sent is not resent, so steady locomotion does
@@ -582,7 +582,7 @@ namespace ZenmeVex.AI
             PlayAnimationClientRpc(animationCode, fade, normalizedTime);
         }
 
-        private void PlayAnimationLocal(int animationCode, float fade, float normalizedTime)
+        private void PlayAnimationLocal(int animationCode, float fade, float normalizedTime = 0f)
         {
             if (visualAnimator == null)
             {

@@ -321,7 +321,7 @@ namespace ZenmeVex.AI
         {
             return presentation switch
             {
-                SightingPresentation.PoweredLightCandidate => 7.5f,
+                SightingPresentation.HallwayEnd => 7.5f,
                 _ => PoweredLightCandidateSampleRadius
             };
         }
@@ -332,7 +332,7 @@ namespace ZenmeVex.AI
         /// </summary>
         private static float GetApproachExitDistance(SightingPresentation presentation, SightingStage stage, float minDistance, float maxDistance)
         {
-            if (presentation == SightingPresentation.PoweredLightCandidate)
+            if (presentation == SightingPresentation.HallwayEnd)
             {
                 return stage == SightingStage.Long
                     ? Mathf.Max(18f, minDistance * 0.65f)

@@ -250,7 +250,7 @@ namespace ZenmeVex.AI
         private bool _isAttackAnimating;
         private bool _isHitStaggering;
         private Coroutine _hitStaggerRoutine;
-        private AttackProfile _activeAttackProfile = AttackProfile.Standard;
+        private AttackProfile _activeAttackProfile = AttackProfiles[1];
         private bool _resolvePostTargetDownAfterSwing;
         private float _attackMovementReadyAt;
         private bool _pursuitSpotlightProfileApplied;
@@ -281,7 +281,7 @@ namespace ZenmeVex.AI
         private bool _agentFixedSettingsApplied;
         private bool _referencesResolved;
         private bool _audioRouted;
-        private DoorLock[] _stalkDoors = Array.Empty<DoorLock>();
+        private DoorLock[] _stalkDoors;
         private NavMeshPath _pathBuffer;
         private static float _nextPoweredLightsRefreshTime;
         private static bool _lightBaselineUnloadHooked;

@@ -81,6 +81,9 @@ namespace ObnoTec.Shared
         internal static readonly SpawnWeightTable BeetleBull =
             new SpawnWeightTable(15, 12, 25, 20, 25, 4, 3, 12, 1f, 1f, 1f, 1f, false, true);
 
+        internal static readonly SpawnWeightTable Dreadweaver =
+            new SpawnWeightTable(12, 10, 12, 14, 16, 18, 20, 16, 1.25f, 0.75f, 0.5f, 0.75f, false, true);
+
         private SpawnWeightTable(
             int defaultWeight,
             int experimentation,

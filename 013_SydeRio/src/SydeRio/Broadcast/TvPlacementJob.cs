@@ -169,7 +169,7 @@ internal sealed class TvPlacementJob : IDisposable
     /// <summary>Advances the search within this frame's budget and returns the job's status; an exception ends the search.</summary>
     internal TvPlacementStatus Tick(double now)
     {
-        if (_status != TvPlacementStatus.Searching)
+        if (_status != TvPlacementStatus.Pending)
         {
             return _status;
         }
@@ -194,7 +194,7 @@ internal sealed class TvPlacementJob : IDisposable
             FixtureReservationRegistry.Release(_reservation);
         }
         _reservation = default;
-        if (_status == TvPlacementStatus.Searching)
+        if (_status == TvPlacementStatus.Pending)
         {
             GiveUp(deadline: false, cause: "disposed before a spot was found");
         }
@@ -354,7 +354,7 @@ internal sealed class TvPlacementJob : IDisposable
         var headroom = FreeHeight(position, rotation, out var ceilingBlocker);
         var nearest = NearestPlayer(position, rotation, staticMask, out var seen);
         var verdict = TvPlacementRules.Judge(objective, seesScreen, ringClear, headroom, RequiredHeadroom, seen, placement.EntrancePathDistance, nearest, attempt);
-        if (verdict == TvSpotVerdict.Placed)
+        if (verdict == TvSpotVerdict.Accepted)
         {
             _passed.Add(tile);
         }
@@ -362,7 +362,7 @@ internal sealed class TvPlacementJob : IDisposable
         {
             // Judging the tile again with full headroom shows whether the ceiling was the only reason it failed.
             var freeHeight = TvPlacementRules.Judge(objective, seesScreen, ringClear, RequiredHeadroom, RequiredHeadroom, seen, placement.EntrancePathDistance, nearest, attempt);
-            if (verdict == TvSpotVerdict.CeilingTooLow && freeHeight == TvSpotVerdict.Placed)
+            if (verdict == TvSpotVerdict.CeilingTooLow && freeHeight == TvSpotVerdict.Accepted)
             {
                 _ceilingOnly.Add(tile);
             }

@@ -1,0 +1,176 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using Dawn;
+using GameNetcodeStuff;
+using ObnoTec.Shared;
+using Parts.Tests;
+using SimonSays.AI;
+using UnityEngine;
+using Xunit;
+
+namespace SimonSays.Tests
+{
+    public sealed class SimonSession : PartSession
+    {
+        public SimonSession() : base(typeof(Plugin)) { Plugin.ModConfig.DebugLogs.Value = true; }
+    }
+
+    [CollectionDefinition("simon")]
+    public sealed class SimonCollection : ICollectionFixture<SimonSession> { }
+
+    [Collection("simon")]
+    public class SimonSaysRunTests
+    {
+        private readonly SimonSession _s;
+        public SimonSaysRunTests(SimonSession s) { _s = s; }
+
+        private SimonSaysAI Start(bool walk = false)
+        {
+            _s.Session.StartRound("Experimentation", players: 2);
+            _s.Session.PlayersWalk = walk;
+            return (SimonSaysAI)Assert.Single(_s.Session.Enemies);
+        }
+
+        private bool Reached(SimonSaysAI simon, SimonState state, float seconds)
+            => _s.RunUntil(() => simon.currentBehaviourStateIndex == (int)state, seconds);
+
+        /// <summary>Simon rolls up to Player0, who takes the last half step, and the game starts.</summary>
+        private PlayerControllerB Meet(SimonSaysAI simon)
+        {
+            PlayerControllerB player = _s.Session.Players[0];
+            Assert.True(_s.RunUntil(() => simon.agent.velocity.sqrMagnitude < 0.01f && Vector3.Distance(simon.transform.position, player.transform.position) < 4f, 15f));
+            Vector3 to = simon.transform.position - player.transform.position;
+            player.transform.position += new Vector3(to.x, 0f, to.z).normalized * 0.5f;
+            Assert.True(Reached(simon, SimonState.ZONING_IN, 2f));
+            return player;
+        }
+
+        [Fact]
+        public void LoadsRunsNetcodeInitAndRegistersOneUnkillableSimon()
+        {
+            int initialisers = typeof(Plugin).Assembly.GetTypes()
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                .Count(m => m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false));
+            Assert.True(_s.Log.Contains($"[NetcodeInit] SimonSays: ran {initialisers} RPC initialiser(s)."));
+            Assert.True(Chainloader.PluginInfos.ContainsKey(Plugin.PluginGuid));
+            DawnEnemyInfo info = DawnLib.Enemies[NamespacedKey.From("zenririx_monsters", "simon_says")];
+            Assert.All(new[] { Tags.Hostile, Tags.Mechanical, Tags.Medium, AnomalyTags.AlarmImmune }, t => Assert.True(info.HasTag(t)));
+            Assert.Equal(1, info.EnemyType.MaxCount);
+            Assert.False(info.EnemyType.canDie);
+            GameObject prefab = info.EnemyType.enemyPrefab;
+            Assert.NotEqual(0u, (uint)typeof(Unity.Netcode.NetworkObject).GetField("GlobalObjectIdHash", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(prefab.GetComponent<Unity.Netcode.NetworkObject>()));
+            Assert.Equal(15, prefab.GetComponentInChildren<ScanNodeProperties>().maxRange);
+            Assert.NotNull(prefab.transform.Find("MapDot"));
+
+            _s.Session.StartRound("Experimentation");
+            Assert.Contains(_s.Session.Terminal.terminalNodes.allKeywords, k => k.word == "simon");
+            Assert.Contains(_s.Session.Terminal.enemyFiles, n => n.creatureName == "Simon Says");
+        }
+
+        [Fact]
+        public void MissingCommandClipRefusesRegistration()
+        {
+            AssetBundle kept = Plugin.ModAssets;
+            string path = Path.Combine(_s.ConfigDir, "broken.bundle");
+            File.WriteAllLines(path, File.ReadAllLines(Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "simonsays.bundle")).Where(l => !l.StartsWith("ss_jump")));
+            MethodInfo load = typeof(Plugin).GetMethod("LoadAudioFromBundle", BindingFlags.Static | BindingFlags.NonPublic);
+            try
+            {
+                Plugin.ModAssets = AssetBundle.LoadFromFile(path);
+                var ex = Assert.Throws<TargetInvocationException>(() => load.Invoke(null, null));
+                Assert.IsType<InvalidDataException>(ex.InnerException);
+                Assert.True(_s.Log.Contains("Required command clip 'ss_jump' not found"));
+            }
+            finally
+            {
+                Plugin.ModAssets.Unload(true);
+                Plugin.ModAssets = kept;
+                load.Invoke(null, null);
+            }
+        }
+
+        [Fact]
+        public void ConfigFileHasSixSectionsAndSixteenKeys()
+        {
+            string[] lines = File.ReadAllLines(Path.Combine(_s.ConfigDir, Plugin.PluginGuid + ".cfg"));
+            Assert.Equal(new[] { "[Abilities]", "[Audio and Presentation]", "[Diagnostics]", "[General]", "[Movement]", "[Spawning]" }, lines.Where(l => l.StartsWith("[")).OrderBy(l => l));
+            Assert.Equal(16, lines.Count(l => l.Contains(" = ") && !l.StartsWith("#")));
+        }
+
+        [Fact]
+        public void SeesApproachesAndKillsAStillPlayerWhoIgnoresSimonSays()
+        {
+            SimonSaysAI simon = Start();
+            PlayerControllerB player = _s.Session.Players[0];
+            Assert.True(Reached(simon, SimonState.APPROACHING, 3f));
+            Assert.Same(player, simon.targetPlayer);
+            Meet(simon);
+            Assert.True(_s.RunUntil(() => player.isPlayerDead, 60f));
+            Assert.Equal(CauseOfDeath.Gravity, player.causeOfDeath);
+            Assert.True(_s.Log.Contains("FAIL"));
+            Assert.True(_s.RunUntil(() => simon == null, 8f));
+            Assert.False(_s.Session.Players[1].isPlayerDead);
+        }
+
+        [Fact]
+        public void ObeyingOnlySimonSaysPassesAndSimonVanishes()
+        {
+            SimonSaysAI simon = Start();
+            PlayerControllerB player = Meet(simon);
+            int before = _s.Log.Lines.Count(l => l.Contains("/3: ")), heard = before;
+            void Obey()
+            {
+                string[] said = _s.Log.Lines.Where(l => l.Contains("/3: ")).ToArray();
+                if (said.Length == heard || simon.currentBehaviourStateIndex != (int)SimonState.JUDGING_RESPONSE) return;
+                heard = said.Length;
+                string command = said[^1].Substring(said[^1].IndexOf("/3: ") + 4);
+                player.isCrouching = player.performingEmote = player.isFallingFromJump = false;
+                if (!command.StartsWith("simon says")) return;
+                // One action at a time, in the order spoken; a turn is 10 degrees a frame.
+                foreach (string word in command.Substring(11).Split(new[] { " and ", " then " }, StringSplitOptions.None))
+                {
+                    _s.Session.Run(0.04f);
+                    if (word == "crouch") player.isCrouching = true;
+                    if (word == "dance") player.performingEmote = true;
+                    if (word == "jump") player.isFallingFromJump = true;
+                    for (int i = 0; word == "turn around" && i < 18; i++) { player.transform.Rotate(0f, 10f, 0f); _s.Session.Run(0.02f); }
+                }
+            }
+            Assert.True(_s.RunUntil(() => { Obey(); return simon.currentBehaviourStateIndex == (int)SimonState.SUCCESS; }, 60f));
+            Assert.Equal(3, heard - before);
+            Assert.True(Reached(simon, SimonState.DEPARTING, 6f));
+            Assert.True(_s.RunUntil(() => simon == null, 10f));
+            Assert.False(player.isPlayerDead);
+            Assert.True(_s.Log.Contains("Vanish: smoke"));
+        }
+
+        [Fact]
+        public void RoundResetsRunAtEachPointPastAThrowingOneAndEndTheFocusEffect()
+        {
+            var seen = new System.Collections.Generic.List<string>();
+            foreach (RoundPoint point in Enum.GetValues(typeof(RoundPoint)))
+            {
+                RoundReset.Register(point, "a throwing test reset", () => throw new InvalidOperationException("boom"));
+                RoundReset.Register(point, "a test reset", () => seen.Add(point.ToString()));
+            }
+            try
+            {
+                Meet(Start());
+                Assert.NotNull(UnityEngine.Object.FindObjectOfType<SimonSaysFocusEffect>());
+                _s.Session.EndRound();
+                Assert.Null(UnityEngine.Object.FindObjectOfType<SimonSaysFocusEffect>());
+                _s.Session.StartRound();
+                _s.Session.Run(0.1f);
+                Assert.Equal(new[] { "SessionStarted", "RoundEnded", "SessionEnding", "SessionStarted" }, seen.Skip(seen.Count - 4));
+                Assert.True(_s.Log.Contains("[RoundReset] 'a throwing test reset' failed at RoundEnded"));
+            }
+            finally
+            {
+                foreach (RoundPoint point in Enum.GetValues(typeof(RoundPoint))) RoundReset.Register(point, "a throwing test reset", () => { });
+            }
+        }
+    }
+}
