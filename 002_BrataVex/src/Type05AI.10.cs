@@ -323,7 +323,7 @@ public sealed partial class Type05AI : EnemyAI
         bool afterHunt, double clipNow)
     {
         BeginSearch(slot, clientId, point, reason, afterHunt, clipNow,
-            Type05SearchSource.Raw, Plugin.ModConfig.SearchSeconds.Value);
+            Type05SearchSource.Real, Plugin.ModConfig.SearchSeconds.Value);
     }
 
     private void BeginSearch(int slot, ulong clientId, Vector3 point, string reason,
@@ -355,7 +355,7 @@ public sealed partial class Type05AI : EnemyAI
         _searchSource = source;
         // A search from any source other than Raw restarts its timer with the full search length
         // when the first point is reached; see SearchWalkEnded.
-        _searchRestartDue = source != Type05SearchSource.Raw;
+        _searchRestartDue = source != Type05SearchSource.Real;
         _hunt.BeginSearch(ToPoint(point), ruleNow, firstSeconds, listen, afterHunt,
             tactics);
         _searchPause.Reset(Type05DoorRules.ClampWorkSeconds(config.DoorWorkSeconds.Value));
@@ -669,7 +669,7 @@ public sealed partial class Type05AI : EnemyAI
                 var lidar = scanEnabled && !ScanActive(clipNow);
                 var reason = LidarReason(true, lidar, scanEnabled, true);
                 // Arriving at the trail point: survey it.
-                StartInspect(SearchInspect.Point, AheadLook(), lidar, true,
+                StartInspect(SearchInspect.Initial, AheadLook(), lidar, true,
                     end == null ? reason : "approach failed (" + end + "), " + reason,
                     clipNow);
                 return;
@@ -835,7 +835,7 @@ public sealed partial class Type05AI : EnemyAI
         WritePhase(Type05ClipPlan.BeginIdle(post, end, pose, at));
         // Lead and focus inspections move on to the next ranked lead; only a point inspection goes
         // through the hunt's InspectDone.
-        if (_searchInspect != SearchInspect.Point)
+        if (_searchInspect != SearchInspect.Initial)
         {
             LeadInspected(end);
             return;

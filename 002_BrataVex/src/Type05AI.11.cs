@@ -261,7 +261,7 @@ namespace BrataVex {
                 $"[Type05] search clue robot {NetworkObjectId} at {ruleNow:F3} slot {slot} client {(hasClient ? clientId.ToString(System.Globalization.CultureInfo.InvariantCulture) : "none")}: source {source}, accepted {Flag(accepted)}{(keep && accepted ? (Inspecting ? ", inspect kept (no route)" : ", walk kept (no route)") : "")}, point ({clue.X:F2}, {clue.Y:F2}, {clue.Z:F2}), until {oldUntil:F3} -> {_hunt.Until:F3}"));
             // Promotion happens for any accepted clue while a search source is set, even one that
             // is kept.
-            if (accepted && _searchSource != Type05SearchSource.None)
+            if (accepted && _searchSource != Type05SearchSource.Real)
                 PromoteOrder(hasClient ? clientId : ulong.MaxValue, source, ruleNow);
             // Rejected or kept clues stop here so the current walk or inspection goes on
             // untouched.
@@ -317,7 +317,7 @@ namespace BrataVex {
         private void EndSearch(string reason, double clipNow) {
             // A cold trail is recorded only when a sourceless search runs out of time, not on any
             // other ending.
-            if (reason == "deadline" && _searchSource == Type05SearchSource.None)
+            if (reason == "deadline" && _searchSource == Type05SearchSource.Real)
                 RecordColdTrail(RuleNow);
             EndSearchAction(reason, clipNow, idle: true);
             // Minus one clears the tracked slot.

@@ -216,7 +216,7 @@ namespace BrataVex
             var sensing = State.SensePhase;
             // Without senses, or with idle sensing, there is nothing to cancel and the hunt handle
             // is left untouched.
-            if (_senses is null || sensing == Type05SensePhase.Idle)
+            if (_senses is null || sensing == Type05SensePhase.None)
             {
                 return;
             }
@@ -224,7 +224,7 @@ namespace BrataVex
             // The scanner cue is stopped only while a verification is actually in its scan step;
             // other verify steps have no cue running.
             if (sensing == Type05SensePhase.Verifying
-                && _senses.VerifyPhase(clipNow, false, false, out _) == Type05VerifyPhase.Scan)
+                && _senses.VerifyPhase(clipNow, false, false, out _) == Type05VerifyPhase.Scanning)
             {
                 StopCueGroupHost(Type05CueGroup.Scanner);
             }
@@ -384,7 +384,7 @@ namespace BrataVex
                     if (state.Clip == (int)Type05Clip.FallStart)
                     {
                         WritePhase(Type05ClipPlan.BeginDying(
-                            state, clipEnd, Type05Clip.FallEnd, Type05Clip.None, 0f));
+                            state, clipEnd, Type05Clip.FallEnd, (Type05Clip)Type05State.NoClip, 0f));
                         LogFinal(Type05Phase.Dying, Type05Clip.FallEnd, clipEnd);
                     }
                     else if (HoldsFallForHandover())

@@ -152,7 +152,7 @@ namespace BrataVex
             Type05Phase phase = state.Phase;
             if (phase != Type05Phase.Idle && phase != Type05Phase.Walking
                 && phase != Type05Phase.Turning && phase != Type05Phase.Working) return false;
-            if (_step == MotionStep.None || _step == MotionStep.SenseStand
+            if (_step == MotionStep.Asleep || _step == MotionStep.SenseStand
                 || state.SensePhase != Type05SensePhase.None || CatchBusy || DoorBusy
                 || EnemyStun.IsStunned(this) || _rebooting
                 || _senseMove != SenseMove.None || _walkDropped != SenseNext.None) return false;

@@ -520,11 +520,9 @@ namespace BrataVex
             {
                 if (_senses == null || _loop == null) return false;
                 Type05Phase phase = State.Phase;
-                // No door work while catching or in any earlier phase, nor while already between
-                // DoorStand and Welding.
-                if (phase <= Type05Phase.Catch
-                    || (phase >= Type05Phase.DoorStand
-                        && phase <= Type05Phase.Welding))
+                // Door work starts only from idle, walking, turning, working or inspecting.
+                if (phase is not (Type05Phase.Idle or Type05Phase.Walking or Type05Phase.Turning
+                    or Type05Phase.Working or Type05Phase.Inspecting))
                     return false;
                 return true;
             }
@@ -535,7 +533,7 @@ namespace BrataVex
             Type05SensePhase sense = State.SensePhase;
             // A fresh sense ends in a stop; otherwise the robot resumes hunting or stands,
             // depending on whether it was hunting.
-            if (sense == Type05SensePhase.Fresh) return SenseNext.FreshStop;
+            if (sense == Type05SensePhase.Investigating) return SenseNext.FreshStop;
             return sense == Type05SensePhase.Hunting
                 ? SenseNext.Hunt : SenseNext.Stand;
         }
@@ -626,7 +624,7 @@ namespace BrataVex
         void CancelDoorOperation(string reason)
         {
             if (!_doorOp.Active) return;
-            Plugin.Log.LogInfo(System.string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] door-op cancel robot={NetworkObjectId} " +
                 $"group={_doorOp.Door} epoch={_doorOp.Epoch} mode={_doorOp.Mode} " +
                 $"stage={_doorOp.Stage} reason={reason} committed=false"));
@@ -653,7 +651,7 @@ namespace BrataVex
             if (observed && _memory != null)
                 _sealRefusals.Refuse((int)door, _memory.ObservationPoint,
                     ToPoint(transform.position), now);
-            Plugin.Log.LogInfo(System.string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] door-retry robot={NetworkObjectId} group={door} " +
                 $"attempt={_sealRetry.Attempts} next={_sealRetry.Next:F3} " +
                 $"outcome={(observed ? "refused" : "wait")}"));
@@ -711,7 +709,7 @@ namespace BrataVex
             if (!IsServer) return;
             if (_doorOp.Active)
             {
-                Plugin.Log.LogInfo(System.string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"[Type05] door-op cancel robot={NetworkObjectId} " +
                     $"group={_doorOp.Door} epoch={_doorOp.Epoch} mode={_doorOp.Mode} " +
                     $"stage={_doorOp.Stage} reason=despawn committed=false"));
@@ -751,12 +749,12 @@ namespace BrataVex
             }
             // A fresh sense keeps its own look target; otherwise the robot faces the door group's
             // centre during the work.
-            if (sense != Type05SensePhase.Fresh)
+            if (sense != Type05SensePhase.Investigating)
             {
                 _senseLook = group.Centre;
                 _senseHasLook = true;
             }
-            Plugin.Log.LogInfo(System.string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] door-op start robot={NetworkObjectId} " +
                 $"group={group.Id} epoch={_doorEpoch} mode={mode} " +
                 $"cause={cause} duration={_doorOp.Duration:F2} " +
@@ -768,7 +766,7 @@ namespace BrataVex
         void EnterDoorStage(Type05DoorStage stage)
         {
             _doorOp.Enter(stage, RuleNow);
-            Plugin.Log.LogInfo(System.string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] door-op phase robot={NetworkObjectId} " +
                 $"group={_doorOp.Door} epoch={_doorOp.Epoch} phase={stage} " +
                 $"at={ServerNow:F3}"));

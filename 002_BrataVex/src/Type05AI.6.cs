@@ -414,7 +414,7 @@ public sealed partial class Type05AI
             return false;
         }
 
-        BeginDoorWork(Type05DoorMode.RouteCut, group.Welded ? Type05DoorCause.WeldedRoute : Type05DoorCause.LockedRoute, group, stand, side, clipNow);
+        BeginDoorWork(Type05DoorMode.Cut, group.Welded ? Type05DoorCause.WeldedRoute : Type05DoorCause.LockedRoute, group, stand, side, clipNow);
         if (walking)
         {
             StopForSense(SenseNext.Stand, "door", clipNow);
@@ -470,7 +470,7 @@ public sealed partial class Type05AI
             return;
         }
 
-        bool targetValid = ReadTarget(_trap.Slot, _trap.Client, out _) != TargetRead.None;
+        bool targetValid = ReadTarget(_trap.Slot, _trap.Client, out _) != TargetRead.Lost;
         bool seen = _memory.HasObservation && _memory.ObservedSlot == _trap.Slot && _memory.ObservedClient == _trap.Client;
         double expiresBefore = _trap.Expires;
         // Due may extend Expires when the trapped target is seen again. The change is logged at
@@ -539,7 +539,7 @@ public sealed partial class Type05AI
             Sense = sense,
             HasSighting = hasSighting,
             SightingTargetValid = hasSighting && pursuing && !_trap.Active
-                && ReadTarget(_memory.ObservedSlot, _memory.ObservedClient, out _) != TargetRead.None,
+                && ReadTarget(_memory.ObservedSlot, _memory.ObservedClient, out _) != TargetRead.Lost,
             SightingAge = hasSighting ? ruleNow - _memory.ObservationTime : double.PositiveInfinity,
         };
         // Any general refusal resets the logged-check count, so the next allowed pass logs every

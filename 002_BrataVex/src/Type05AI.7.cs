@@ -100,7 +100,7 @@ namespace BrataVex
             }
             // The hunt handle is kept only for Hunt, which uses it below, and for Search and
             // Nothing, which end or drop it on their own paths.
-            if (hunting && next != Type05WakeNext.Nothing && next != Type05WakeNext.Search)
+            if (hunting && next != Type05WakeNext.Hunt && next != Type05WakeNext.Search)
             {
                 _hunt.ClearHandle();
                 _senses.EndChase();
@@ -270,7 +270,7 @@ namespace BrataVex
             }
             // Search intercepts and ambush checks below run only for searches started by a noise,
             // and at most once each half second.
-            if (State.SensePhase != Type05SensePhase.Searching || _searchSource != Type05SearchSource.Noise
+            if (State.SensePhase != Type05SensePhase.Searching || _searchSource != Type05SearchSource.Real
                 || ruleNow < _handoverCheckAt)
             {
                 return false;

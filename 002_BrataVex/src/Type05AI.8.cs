@@ -444,7 +444,7 @@ public sealed partial class Type05AI : EnemyAI
         // is used.
         if (Type05TurnPlan.NeedsClip(remaining))
         {
-            OpenTurn(yaw, from90: true);
+            OpenTurn(yaw, clip: true);
             float step = Type05TurnPlan.Step(remaining);
             var clip = Type05TurnPlan.ClipFor(step);
             var state = State;
@@ -457,7 +457,7 @@ public sealed partial class Type05AI : EnemyAI
         }
         if (Mathf.Abs(remaining) >= 2.0f)
         {
-            OpenTurn(yaw, from90: false);
+            OpenTurn(yaw, clip: false);
             EnterIdle(start);
             _step = MotionStep.SmoothTurn;
             _stepStart = RuleNow;

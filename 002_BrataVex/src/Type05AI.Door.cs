@@ -388,7 +388,8 @@ namespace BrataVex
             Travel,
             Lead,
             Fallback,
-            Watch
+            Watch,
+            None
         }
 
         private enum SenseMove : byte

@@ -60,7 +60,7 @@ namespace BrataVex
         {
             // Only a clue walk that is still kept can be redirected; a hunt walk or a dropped walk
             // is left alone.
-            if (_senseMove != SenseMove.Walk || _walkDropped != WalkDrop.Keep)
+            if (_senseMove != SenseMove.Walk || _walkDropped != SenseNext.None)
             {
                 return;
             }
@@ -72,7 +72,7 @@ namespace BrataVex
                 LogRedirect("the walk ends first, then walks on to it");
                 return;
             }
-            bool route = RouteTo(ToVector(_senses.Clue)) == NavMeshPathStatus.Complete;
+            bool route = RouteTo(ToVector(_senses.Clue)) == NavMeshPathStatus.PathComplete;
             if (_step == MotionStep.Walk)
             {
                 // The path is applied only when the route is complete and the agent is on the
@@ -131,7 +131,7 @@ namespace BrataVex
         {
             // Cheap local checks run before anything goes over the network; a robot that has never
             // been seen does not listen for voices.
-            if (!IsSpawned || State.Phase == Type05Stage.NeverSeen) { return; }
+            if (!IsSpawned || State.Phase == Type05Phase.Dormant) { return; }
             double ruleNow = RuleNow;
             if (ruleNow < _nextVoiceCheck) { return; }
             // Throttles the check to twice a second, so a player speaking steadily sends at most
@@ -185,7 +185,7 @@ namespace BrataVex
             {
                 Type05Noise noise = Type05NoiseTable.Describe(
                     Type05NoiseSource.Voice, raw, VoicePoint(player),
-                    insideSafeMapZone: false, trapRequiresInside: false);
+                    crouched: false, sprinting: false);
                 DirectorNoise(noise.FromClient(player.actualClientId), RuleNow);
             }
             // A robot with no hearing state that is not the listener has nothing further to do
@@ -193,21 +193,21 @@ namespace BrataVex
             if (_hearing == null && !local) { return; }
             Type05HearingState hearing = Hearing(round);
             double ruleNow = RuleNow;
-            // Every refusal reason is worked out here, including a missing player; HeardAsNoise is
+            // Every refusal reason is worked out here, including a missing player; Accepted is
             // the only verdict that touches player.
             Type05VoiceVerdict verdict = hearing.Voice.Decide(
-                localRole: local,
-                present: present,
-                raw: raw,
+                listening: local,
+                found: present,
+                slot: raw,
                 controlled: present && player.isPlayerControlled,
                 dead: present && player.isPlayerDead,
-                owned: VictimRpc.SenderOwnsSlot(sender, player),
-                sender: sender,
-                ruleNow: ruleNow);
-            if (verdict == Type05VoiceVerdict.HeardAsNoise)
+                ownsSlot: VictimRpc.SenderOwnsSlot(sender, player),
+                senderClientId: sender,
+                now: ruleNow);
+            if (verdict == Type05VoiceVerdict.Accepted)
             {
                 HearPlayer(Type05NoiseSource.Voice, player, ToVector(VoicePoint(player)),
-                    insideSafeMapZone: false, trapRequiresInside: false, radioLevel: 0);
+                    crouched: false, sprinting: false, key: 0UL);
             }
             else if (hearing.VoiceLines.Allow(hearing.VoiceLineKey(verdict, raw), ruleNow))
             {
@@ -242,7 +242,7 @@ namespace BrataVex
             ReadNewTarget(slot, clientId, ruleNow);
             // The clue is reset to 0 as the phase becomes Hunting, so the old noise clue does not
             // carry over into the hunt.
-            WriteSense(Type05ClipPlan.WithSense(State, Type05SensePhase.Hunting, slot: slot, clue: 0d));
+            WriteSense(Type05ClipPlan.WithSense(State, Type05SensePhase.Hunting, targetSlot: slot, verifyStartTime: 0d));
             LogHuntBegin(source, ruleNow, clipNow);
             // The robot stops first; the Hunt follow-up then starts the first leg from a stand.
             StopForSense(SenseNext.Hunt, source, clipNow);
@@ -267,13 +267,13 @@ namespace BrataVex
             ulong clientId = _senses.ClientId(slot);
             Type05Point feet = _senses.Feet(slot);
             // identify is always true here; the caller's flag sets only shadow.
-            _senses.Outcome(slot, identify: true, shadow: identify);
+            _senses.Outcome(slot, identify: true, sightResult: identify);
             _personality.EndRecognition();
             _hunt.Begin(slot, clientId, feet, ruleNow);
             _senses.ChasedSlot = slot;
             ResetHuntLines();
             ReadNewTarget(slot, clientId, ruleNow);
-            WriteSense(Type05ClipPlan.WithSense(State, Type05SensePhase.Hunting, slot: slot, clue: 0d));
+            WriteSense(Type05ClipPlan.WithSense(State, Type05SensePhase.Hunting, targetSlot: slot, verifyStartTime: 0d));
             // Unlike BeginHunt, the robot does not stop; the next leg rebuild picks up the new
             // target's last known position.
             LogHuntBegin("retarget", ruleNow, ServerNow);
@@ -316,7 +316,7 @@ namespace BrataVex
                 return;
             }
             Type05AI.TargetRead targetRead = ReadTarget(_hunt.Slot, _hunt.ClientId, out Type05AI.TargetReadout target);
-            if (targetRead == Type05AI.TargetRead.Gone)
+            if (targetRead == Type05AI.TargetRead.Lost)
             {
                 EndHunt(Type05HuntEnd.TargetLost, ruleNow, clipNow);
                 return;
@@ -535,9 +535,9 @@ namespace BrataVex
             _hunt.ClearHandle();
             _pickupFailure = null;
             // Works out _earlySearchUntil from when the chase began and the transfer delay.
-            Type05HandoverRules.EarlySearchUntil(_chaseSince, earlyChase: true, ruleNow, Plugin.ModConfig.TransferDelay.Value, out _earlySearchUntil);
+            Type05HandoverRules.EarlySearchUntil(_chaseSince, hadChase: true, ruleNow, Plugin.ModConfig.TransferDelay.Value, out _earlySearchUntil);
             // Slot -1: the search is not tied to a visible target.
-            BeginSearch(-1, fled, last, text, heavy: true, clipNow);
+            BeginSearch(-1, fled, last, text, afterHunt: true, clipNow);
         }
 
         private static string EndText(Type05HuntEnd reason)
@@ -576,7 +576,7 @@ namespace BrataVex
         {
             if (!SnapTrail(ToVector(clue), out Vector3 snapped) || !_hunt.Heard(ToPoint(snapped), ruleNow))
             {
-                IgnoreNoise(in noise, ruleNow, distance, range, report: true, wall, "hunting, no NavMesh near the clue");
+                IgnoreNoise(in noise, ruleNow, distance, range, wallTested: true, wall, "hunting, no NavMesh near the clue");
                 return;
             }
             LogNoise(in noise, ruleNow, distance, range, true, wall, "Hunt trail");
@@ -604,7 +604,7 @@ namespace BrataVex
             LogTrail("push", "end of trail", ruleNow);
             float distance = Vector3.Distance(origin, point);
             _hunt.PathBuilt(ToPoint(point), distance, ruleNow);
-            LogHuntPath("push", point, distance, NavMeshPathStatus.Complete, ruleNow);
+            LogHuntPath("push", point, distance, NavMeshPathStatus.PathComplete, ruleNow);
             _huntRetryAt = 0d;
             if (_step == MotionStep.Walk && _senseMove == SenseMove.Hunt)
             {
@@ -618,7 +618,7 @@ namespace BrataVex
             // The planar direction is scaled by the unit conversion; a point is accepted only if
             // the snap is accepted and the route is complete.
             return SnapTrail(origin + new Vector3(x, 0f, z) * Type05BodyTuning.Metres(units), out point)
-                && RouteTo(point) == NavMeshPathStatus.Complete;
+                && RouteTo(point) == NavMeshPathStatus.PathComplete;
         }
 
         private bool SnapTrail(Vector3 raw, out Vector3 snapped)
@@ -662,11 +662,11 @@ namespace BrataVex
         {
             double start = RuleNow;
             NavMeshPathStatus refusal = RebuildHuntPath(reason, start);
-            if (refusal != NavMeshPathStatus.Complete)
+            if (refusal != NavMeshPathStatus.PathComplete)
             {
                 // A failed route may still be intercepted; a leg started from a stand does not use
                 // the stair cut.
-                if (InterceptRoute(refusal, ToVector(_hunt.LastKnown), "hunt", stairCut: false, clipNow))
+                if (InterceptRoute(refusal, ToVector(_hunt.LastKnown), "hunt", walking: false, clipNow))
                 {
                     return true;
                 }
@@ -693,7 +693,7 @@ namespace BrataVex
             _huntHeld = false;
             _huntFacing = false;
             _senseMove = SenseMove.Hunt;
-            BeginLegStats(anchors: 0);
+            BeginLegStats(stop: 0);
             _wantedYaw = LegHeading();
             ContinueTurn(clipNow);
             return true;
@@ -732,7 +732,7 @@ namespace BrataVex
             LogHuntPath(reason, feet, distance, status, ruleNow);
             // A rebuild during a hunt walk swaps the agent's path; a refused SetPath reports an
             // invalid path.
-            if (status == NavMeshPathStatus.Complete && _step == MotionStep.Walk
+            if (status == NavMeshPathStatus.PathComplete && _step == MotionStep.Walk
                 && _senseMove == SenseMove.Hunt && !TakeHuntPath(ruleNow))
             {
                 return NavMeshPathStatus.PathInvalid;
@@ -776,15 +776,15 @@ namespace BrataVex
                 return;
             }
             bool low = LowGrabActive;
-            bool routable = agent.isOnNavMesh && agent.hasPath && agent.pathStatus == NavMeshPathStatus.Complete;
+            bool routable = agent.isOnNavMesh && agent.hasPath && agent.pathStatus == NavMeshPathStatus.PathComplete;
             // A rebuild happens when the route is lost, when the low goal differs from the stop,
             // or, outside the low grab, when the low path has just ended or a repath is due.
             if (!routable || (low ? _stop != LowGrabGoal : _lowPath || _hunt.RepathDue(_hunt.LastKnown, ruleNow)))
             {
                 NavMeshPathStatus refusal = RebuildHuntPath(!routable ? "path lost" : !low && _lowPath ? "low grab ended" : "goal moved", ruleNow);
-                if (refusal != NavMeshPathStatus.Complete)
+                if (refusal != NavMeshPathStatus.PathComplete)
                 {
-                    if (!low && InterceptRoute(refusal, ToVector(_hunt.LastKnown), "hunt", stairCut: true, clipNow))
+                    if (!low && InterceptRoute(refusal, ToVector(_hunt.LastKnown), "hunt", walking: true, clipNow))
                     {
                         return;
                     }

@@ -234,7 +234,7 @@ public sealed partial class Type05AI
         Type05ClueOffer offer = _senses.OfferGlimpse(slot, clue, ruleNow);
         PresentClue(offer, slot, clue, ruleNow);
         // The stop reason tells a fresh clue apart from one that replaced an earlier clue.
-        StopForSense(SenseNext.Investigate, offer == Type05ClueOffer.Started ? "glimpse" : "glimpse replaced", clipNow);
+        StopForSense(SenseNext.FreshStop, offer == Type05ClueOffer.Started ? "glimpse" : "glimpse replaced", clipNow);
     }
 
     private void PresentClue(Type05ClueOffer offer, int slot, Type05Point clue, double ruleNow)
@@ -350,7 +350,7 @@ public sealed partial class Type05AI
         // The first call passes no sighting, only to learn whether the watch or grace period still
         // runs.
         Type05VerifyPhase phase = _senses.VerifyPhase(clipNow, false, false, out _);
-        if (phase == Type05VerifyPhase.Watching) return;
+        if (phase == Type05VerifyPhase.Scanning) return;
         // The grace line is logged once per verification; StartVerify clears the flag.
         if (!_verifyGraceLogged)
         {

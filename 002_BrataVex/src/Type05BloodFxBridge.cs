@@ -57,7 +57,7 @@ namespace BrataVex
 
         private static string Bind()
         {
-            if (!Chainloader.PluginInfos.TryGetValue(PluginGuid, out PluginInfo info))
+            if (!Chainloader.PluginInfos.TryGetValue(PluginGuid, out BepInEx.PluginInfo info))
                 return "absent";
             // Set before the later checks so a mismatched API still reports the add-on as
             // installed.

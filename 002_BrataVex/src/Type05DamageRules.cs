@@ -93,13 +93,13 @@ internal static class Type05DamageRules
                 // Cycles 1, 2, 3, 1 from any start, so a zero counter begins with the front
                 // stumble.
                 movingCycle = movingCycle % 3 + 1;
-                clip = movingCycle == 1 ? Type05Clip.HitStumbleFront
-                    : movingCycle == 2 ? Type05Clip.HitStumbleLeft
-                    : Type05Clip.HitStumbleRight;
+                clip = movingCycle == 1 ? Type05Clip.HitStumbleWalk
+                    : movingCycle == 2 ? Type05Clip.HitStumbleWalk1
+                    : Type05Clip.HitStumbleWalk2;
             }
             else
             {
-                clip = random.Next(2) == 0 ? Type05Clip.HitStumbleLeft : Type05Clip.HitStumbleRight;
+                clip = random.Next(2) == 0 ? Type05Clip.HitStumbleWalk1 : Type05Clip.HitStumbleWalk2;
             }
 
             return true;
@@ -111,7 +111,7 @@ internal static class Type05DamageRules
         else if (distanceToHead < Type05DamageTuning.HeadRadius) clip = Type05Clip.HitHead;
         else if (localUp < Type05DamageTuning.LegHeightShare * height) clip = Type05Clip.HitLeg;
         else if (Math.Abs(localRight) < Type05DamageTuning.CenterHalfWidth) clip = Type05Clip.HitBodyCenter;
-        else clip = localRight < 0f ? Type05Clip.HitLeftShoulder : Type05Clip.HitRightShoulder;
+        else clip = localRight < 0f ? Type05Clip.HitBodyLeft : Type05Clip.HitBodyRight;
 
         return true;
     }
@@ -155,7 +155,7 @@ internal static class Type05DamageRules
     public static double NextHurt(double start, float clipLength) => start + clipLength + Type05DamageTuning.HurtCooldownSeconds;
 
     // True for the three moving stumble variants.
-    public static bool IsStumbleWalk(Type05Clip clip) => clip >= Type05Clip.HitStumbleFront && clip <= Type05Clip.HitStumbleRight;
+    public static bool IsStumbleWalk(Type05Clip clip) => clip >= Type05Clip.HitStumbleWalk && clip <= Type05Clip.HitStumbleWalk2;
 
     // The speed a moving stumble keeps, none for other clips or a standing body.
     public static float StumbleSpeed(Type05Clip clip, float planarSpeed)

@@ -181,7 +181,7 @@ internal static class Type05DoorRules
     public static Type05DoorEffect Effect(Type05DoorEvent doorEvent, Type05DoorMode activeMode)
     {
         // The cancel flag is set only while an operation runs; in Idle these events add no cancel.
-        var cancel = activeMode != Type05DoorMode.Idle
+        var cancel = activeMode != Type05DoorMode.None
             ? Type05DoorEffect.CancelOperation
             : Type05DoorEffect.None;
         return doorEvent switch
@@ -242,7 +242,7 @@ internal static class Type05DoorRules
     {
         bool welded = applied == Type05DoorStatus.Welded;
         // Idle desire or a missing leaf releases any weld and never applies a cut.
-        if (desired == Type05DoorStatus.Idle || !leafPresent)
+        if (desired == Type05DoorStatus.None || !leafPresent)
             return !welded ? Type05DoorApply.None : Type05DoorApply.ReleaseWeld;
         if (desired == Type05DoorStatus.Welded)
         {

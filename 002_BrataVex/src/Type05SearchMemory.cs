@@ -236,7 +236,7 @@ internal sealed class Type05SearchMemory
     public float Preference(ulong clientId, Type05HideKind kind, double now)
     {
         int client = FindClient(clientId);
-        if (client < 0 || kind == Type05HideKind.Unknown) return 0f;
+        if (client < 0 || kind == Type05HideKind.Open) return 0f;
         // The slot assumes Unknown is kind 0 and the learned kinds follow as 1 to KindsLearned; a
         // kind numbered above that would spill into the next client's slots.
         int slot = client * KindsLearned + (int)kind - 1;
@@ -426,7 +426,7 @@ internal sealed class Type05SearchMemory
         _kindGate[client] = now + Cooldown;
 
         Type05HideKind kind = Type05SearchPlan.ClassifyAt(world, feet);
-        if (kind == Type05HideKind.Unknown) return;
+        if (kind == Type05HideKind.Open) return;
         float current = Preference(clientId, kind, now);
         int slot = client * KindsLearned + (int)kind - 1;
         // Adding 1 to the faded current value, capped at 3, means repeated use lifts the

@@ -606,7 +606,7 @@ internal sealed class Type05SearchPlan
         {
             Type05Point area = _world.AreaPoint(_walkArea[scan]);
             Type05HideKind kind = ClassifyAt(_world, area);
-            if (kind == Type05HideKind.None) continue;
+            if (kind == Type05HideKind.Open) continue;
             Type05Point point = area;
             float length = Type05Point.PlanarDistance(area, input.Origin);
             // A spot farther than 1.524 is pulled 1.524 toward the origin. An area 10 m away

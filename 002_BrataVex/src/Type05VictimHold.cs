@@ -290,7 +290,7 @@ namespace BrataVex
                 force.forceX, force.forceY, force.forceZ), true, cause, 1,
                 Vector3.zero, false);
             bool dead = local.isPlayerDead;
-            Plugin.Log.LogInfo(FormattableString.Invariant(
+            Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] catch kill robot {_robotId} serial {serial} " +
                 $"peer {local.actualClientId} installed {Type05AI.Flag(seen)} " +
                 $"bloodfx {Type05AI.Flag(blood)} mask {mask} requested " +
@@ -464,7 +464,7 @@ namespace BrataVex
             _slowClientId = player.actualClientId;
             _slowSerial = serial;
             _slowStart = _robot.ServerNow;
-            Plugin.Log.LogInfo(FormattableString.Invariant(
+            Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] victim slow begin robot {_robotId} serial {serial} " +
                 $"seconds {1.5:F1}"));
         }
@@ -512,7 +512,7 @@ namespace BrataVex
                 // mods may also set raw zero between frames, so clamp at zero.
                 player.isMovementHindered = Math.Max(player.isMovementHindered - 1, 0);
             }
-            Plugin.Log.LogInfo(FormattableString.Invariant(
+            Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] victim slow end robot {_robotId} serial {serial} " +
                 $"reason {reason}"));
         }
@@ -573,7 +573,7 @@ namespace BrataVex
                 _shownFloor = player.transform.position.y;
                 player.inSpecialInteractAnimation = true;
                 player.inAnimationWithEnemy = _robot;
-                Plugin.Log.LogInfo(FormattableString.Invariant(
+                Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"[Type05] catch present robot {_robotId} serial {serial} " +
                     $"victimActual {state.CatchClientId} peer {Peer} anchor " +
                     $"{"Socket_Grab_R"} headHeight {_shownHeadHeight:F2} " +
@@ -672,7 +672,7 @@ namespace BrataVex
                     return;
                 }
                 _posed = player;
-                Plugin.Log.LogInfo(FormattableString.Invariant(
+                Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"[Type05] victim pose begin robot {_robotId} serial {serial} " +
                     $"peer {Peer} victimActual {state.CatchClientId} clip {_play.Clip} " +
                     $"time {_play.Time:F2}"));
@@ -742,7 +742,7 @@ namespace BrataVex
             _posed = null;
             _posedDeadAt = -1f;
             _posedLandedElapsed = -1.0;
-            Plugin.Log.LogInfo(FormattableString.Invariant(
+            Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] victim pose end robot {_robotId} serial {serial} " +
                 $"peer {Peer} reason {reason}"));
         }
@@ -764,7 +764,7 @@ namespace BrataVex
                 if (!_yieldLogged)
                 {
                     _yieldLogged = true;
-                    Plugin.Log.LogInfo(FormattableString.Invariant(
+                    Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                         $"[Type05] catch yield robot {_robotId} serial " +
                         $"{_holdSerial} peer {Peer} external camera"));
                 }
@@ -882,7 +882,7 @@ namespace BrataVex
             }
             Vector3 displacement = local.transform.position - _flightOrigin;
             displacement.y = 0f;
-            Plugin.Log.LogInfo(FormattableString.Invariant(
+            Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] catch landed robot {_robotId} serial {_holdSerial} " +
                 $"peer {Peer} distance {displacement.magnitude:F2} flight {_flightTime:F2}"));
             _robot.SendCatchStatus(_holdSerial, Type05CatchStatus.Landed);
@@ -953,7 +953,7 @@ namespace BrataVex
             }
             bool lockOwned = local != null && ObnoTec.Shared.PlayerInputLock.IsHeld(local, LockHolder);
             bool pinned = local != null && _shown == local;
-            Plugin.Log.LogInfo(FormattableString.Invariant(
+            Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] catch release robot {_robotId} serial {serial} " +
                 $"reason {reason} peer {Peer} lockOwned {Type05AI.Flag(lockOwned)} " +
                 $"pin {Type05AI.Flag(pinned)} returned {Type05AI.Flag(returned)} pendingEffects 0"));
@@ -1025,7 +1025,7 @@ namespace BrataVex
         private void LogApply(int serial, Type05CatchEffect effect, ulong clientId,
             string refusal)
         {
-            Plugin.Log.LogInfo(FormattableString.Invariant(
+            Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[Type05] catch effect-apply robot {_robotId} serial {serial} " +
                 $"effect {effect} peer {Peer} victimActual {clientId} " +
                 $"localVictim 1 applied {Type05AI.Flag(refusal == null)} reason {refusal ?? "ok"}"));

@@ -834,6 +834,50 @@ namespace SyroLix
                 pitch);
         }
 
+        // Receive side of the four generated-form RPCs above: each handler reads the arguments in
+        // the order the send wrote them and runs the RPC in the Execute stage.
+        protected override void __initializeRpcs()
+        {
+            __registerRpc(424073923u, __rpc_handler_424073923, "PlayClawClientRpc");
+            __registerRpc(424024989u, __rpc_handler_424024989, "ResolveClawClientRpc");
+            __registerRpc(3201220330u, __rpc_handler_3201220330, "ApplyClawHitClientRpc");
+            __registerRpc(2374545687u, __rpc_handler_2374545687, "PlayIdleBeatClientRpc");
+            base.__initializeRpcs();
+        }
+
+        private static void __rpc_handler_424073923(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            target.__rpc_exec_stage = __RpcExecStage.Execute;
+            ((CreepyDollAI)target).PlayClawClientRpc();
+            target.__rpc_exec_stage = __RpcExecStage.None;
+        }
+
+        private static void __rpc_handler_424024989(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            reader.ReadValueSafe(out bool playSwingCue, default(FastBufferWriter.ForPrimitives));
+            target.__rpc_exec_stage = __RpcExecStage.Execute;
+            ((CreepyDollAI)target).ResolveClawClientRpc(playSwingCue);
+            target.__rpc_exec_stage = __RpcExecStage.None;
+        }
+
+        private static void __rpc_handler_3201220330(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            ByteUnpacker.ReadValueBitPacked(reader, out ulong playerClientId);
+            ByteUnpacker.ReadValueBitPacked(reader, out int damage);
+            target.__rpc_exec_stage = __RpcExecStage.Execute;
+            ((CreepyDollAI)target).ApplyClawHitClientRpc(playerClientId, damage);
+            target.__rpc_exec_stage = __RpcExecStage.None;
+        }
+
+        private static void __rpc_handler_2374545687(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        {
+            reader.ReadValueSafe(out float volume, default(FastBufferWriter.ForPrimitives));
+            reader.ReadValueSafe(out float pitch, default(FastBufferWriter.ForPrimitives));
+            target.__rpc_exec_stage = __RpcExecStage.Execute;
+            ((CreepyDollAI)target).PlayIdleBeatClientRpc(volume, pitch);
+            target.__rpc_exec_stage = __RpcExecStage.None;
+        }
+
         private void PlayHeadSnapLocal()
         {
             ResolveRuntimeReferences();

@@ -442,14 +442,14 @@ namespace SyroLix
             var actions = player.playerActions;
             string look = actions == null
                 ? "n/a"
-                : FormattableString.Invariant($"({actions.Movement.Look.ReadValue<Vector2>().x:F2},"
+                : string.Create(System.Globalization.CultureInfo.InvariantCulture, $"({actions.Movement.Look.ReadValue<Vector2>().x:F2},"
                     + $"{actions.Movement.Look.ReadValue<Vector2>().y:F2})");
             var compass = player.smoothLookTurnCompass;
             string compassYaw = compass != null
                 ? FormattableString.Invariant($"{compass.eulerAngles.y:F1}")
                 : "none";
 
-            Plugin.Log?.LogInfo(ReleaseProbePrefix + FormattableString.Invariant(
+            Plugin.Log?.LogInfo(ReleaseProbePrefix + string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"#{_serial} t={since:F2} bodyYaw={bodyYaw:F1} camYaw={eulerY:F1} camPitch={pitch:F1} "
                 + $"look={look} smooth={player.smoothLookMultiplier:F1} compassYaw={compassYaw} "
                 + $"lookOff={(player.disableLookInput ? 1 : 0)} "

@@ -1,4 +1,4 @@
-// Stand-in for the engine's navigation (UnityEngine.AI): the whole world is walkable; an agent
+// Stand-in for the engine's navigation (UnityEngine.AI): the whole world is walkable up to the level's walls; an agent
 // walks in a straight line toward its destination at its speed, once a frame.
 using System;
 using System.Collections.Generic;
@@ -59,9 +59,16 @@ namespace UnityEngine.AI
             return true;
         }
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path) => CalculatePath(sourcePosition, targetPosition, filter.areaMask, path);
+        /// <summary>The walk between the points stops at the first wall: a solid collider of the level (layers Room, Colliders).</summary>
         public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
         {
-            hit = new NavMeshHit { position = targetPosition, distance = Vector3.Distance(sourcePosition, targetPosition), hit = false };
+            Vector3 along = targetPosition - sourcePosition;
+            if (along.sqrMagnitude > 0f && Physics.Raycast(sourcePosition, along.normalized, out RaycastHit wall, along.magnitude, LayerMask.GetMask("Room", "Colliders"), QueryTriggerInteraction.Ignore))
+            {
+                hit = new NavMeshHit { position = wall.point, distance = wall.distance, normal = wall.normal, hit = true, mask = 1 };
+                return true;
+            }
+            hit = new NavMeshHit { position = targetPosition, distance = along.magnitude, hit = false };
             return false;
         }
         public static bool FindClosestEdge(Vector3 sourcePosition, out NavMeshHit hit, int areaMask)

@@ -81,8 +81,21 @@ namespace UnityEngine
         public bool empty => false;
         public AnimationEvent[] events { get => m_Events.ToArray(); set { m_Events.Clear(); if (value != null) m_Events.AddRange(value); } }
         public void AddEvent(AnimationEvent evt) => m_Events.Add(evt);
-        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve) { }
-        public void SampleAnimation(GameObject go, float time) { }
+        private readonly List<(string Path, string Property, AnimationCurve Curve)> m_Curves = new List<(string, string, AnimationCurve)>();
+        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve) { if (type == typeof(Transform)) m_Curves.Add((relativePath, propertyName, curve)); }
+        /// <summary>Poses the transforms under go from the clip's local-position curves at the given time.</summary>
+        public void SampleAnimation(GameObject go, float time)
+        {
+            foreach (var (path, property, curve) in m_Curves)
+            {
+                Transform t = string.IsNullOrEmpty(path) ? go.transform : go.transform.Find(path);
+                if (t == null || !property.StartsWith("localPosition.")) continue;
+                Vector3 p = t.localPosition;
+                float v = curve.Evaluate(time);
+                if (property.EndsWith("x")) p.x = v; else if (property.EndsWith("y")) p.y = v; else p.z = v;
+                t.localPosition = p;
+            }
+        }
     }
 
     public class Motion : Object { }
@@ -224,11 +237,17 @@ namespace UnityEngine
         public void CrossFade(int hash, float duration, int layer = -1, float normalizedTime = 0f) => Play(hash, layer, normalizedTime);
         public void CrossFadeInFixedTime(string stateName, float duration, int layer = -1, float fixedTime = 0f) => Play(stateName, layer);
         public void CrossFadeInFixedTime(int hash, float duration, int layer = -1, float fixedTime = 0f) => Play(hash, layer);
+        public void CrossFadeInFixedTime(int hash, float duration, int layer, float fixedTimeOffset, float normalizedTransitionTime) => Play(hash, layer);
         public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = 0f) => Play(stateName, layer);
-        public void PlayInFixedTime(int stateNameHash, int layer = -1, float fixedTime = 0f) => Play(stateNameHash, layer);
+        public void PlayInFixedTime(int stateNameHash, int layer = -1, float fixedTime = 0f) { Play(stateNameHash, layer); m_StateStart = Time.time - fixedTime; }
         public bool HasState(int layer, int stateId) => true;
         public void Rebind() { }
-        public void Update(float deltaTime) { }
+        /// <summary>Poses the rig from the current state's clip at the state's time.</summary>
+        public void Update(float deltaTime)
+        {
+            AnimationClip clip = runtimeAnimatorController?.animationClips?.FirstOrDefault(c => c != null && StringToHash(c.name) == m_State);
+            clip?.SampleAnimation(gameObject, (Time.time - m_StateStart) * speed);
+        }
         public void WriteDefaultValues() { }
         public void StopPlayback() { }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer)
@@ -256,6 +275,14 @@ namespace UnityEngine
         public void SetIKPositionWeight(AvatarIKGoal goal, float w) { }
         public void SetIKRotation(AvatarIKGoal goal, Quaternion r) { }
         public void SetIKRotationWeight(AvatarIKGoal goal, float w) { }
+    }
+
+    /// <summary>A script on an animator state; the stand-in animator runs no states, so these are never called.</summary>
+    public abstract class StateMachineBehaviour : ScriptableObject
+    {
+        public virtual void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
+        public virtual void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
+        public virtual void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
     }
 
     public enum AvatarIKGoal { LeftFoot, RightFoot, LeftHand, RightHand }

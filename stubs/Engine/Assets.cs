@@ -135,7 +135,7 @@ namespace UnityEngine
             return asset;
         }
 
-        /// <summary>Adds each listed component; "Type(flag flag)" also sets those bool properties the code requires (e.g. a trigger collider).</summary>
+        /// <summary>Adds each listed component; "Type(flag flag)" also sets those bool properties the code requires (e.g. a trigger collider) and gives those asset properties a blank asset.</summary>
         private static void AddComponents(GameObject go, string[] components, string path)
         {
             foreach (string c in components)
@@ -148,7 +148,13 @@ namespace UnityEngine
                 if (added is MeshFilter filter && filter.sharedMesh == null) filter.sharedMesh = new Mesh { name = go.name };
                 if (added is Renderer renderer && renderer.sharedMaterial == null) renderer.sharedMaterial = new Material((Shader)null) { name = go.name };
                 if (open < 0) continue;
-                foreach (string flag in c.Substring(open + 1).TrimEnd(')').Split(' ', StringSplitOptions.RemoveEmptyEntries)) ct.GetProperty(flag)?.SetValue(added, true);
+                // A flag names a bool the code requires set, or an authored asset it requires (an animator's controller), handed out blank.
+                foreach (string flag in c.Substring(open + 1).TrimEnd(')').Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                {
+                    PropertyInfo property = ct.GetProperty(flag);
+                    if (property?.PropertyType == typeof(bool)) property.SetValue(added, true);
+                    else if (property != null && typeof(Object).IsAssignableFrom(property.PropertyType)) { Object blank = Create(property.PropertyType); blank.name = go.name; property.SetValue(added, blank); }
+                }
             }
         }
 

@@ -554,6 +554,7 @@ namespace UnityEngine
         public static float realtimeSinceStartup => time;
         public static double realtimeSinceStartupAsDouble => time;
         public static double timeAsDouble => time;
+        public static double unscaledTimeAsDouble => time;
         public static float timeSinceLevelLoad => time;
     }
 

@@ -30,3 +30,12 @@ namespace UnityEngine
         public static bool anyKeyDown => s_Down.Count > 0 && Time.frameCount <= s_Frame + 1;
     }
 }
+
+namespace UnityEngine.InputSystem
+{
+    /// <summary>A bound input; nothing drives the stand-in's actions, so each reads its resting value.</summary>
+    public class InputAction
+    {
+        public T ReadValue<T>() where T : struct => default;
+    }
+}

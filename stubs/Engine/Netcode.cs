@@ -215,7 +215,7 @@ namespace Unity.Netcode
     public abstract class NetworkBehaviour : MonoBehaviour
     {
         internal NetworkObject m_NetworkObject;
-        public enum __RpcExecStage { None, Send, Execute }
+        public enum __RpcExecStage { None, Send, Execute, Server }
         /// <summary>The stage a generated-form RPC runs in: Send on the caller, Execute in the handler.</summary>
         public __RpcExecStage __rpc_exec_stage;
         public NetworkObject NetworkObject => m_NetworkObject != null ? m_NetworkObject : m_NetworkObject = GetComponentInParent<NetworkObject>();
@@ -346,6 +346,7 @@ namespace Unity.Netcode
     public static class NetworkVariableSerializationTypes
     {
         public static void InitializeSerializer_UnmanagedINetworkSerializable<T>() where T : unmanaged, INetworkSerializable { }
+        public static void InitializeSerializer_UnmanagedByMemcpy<T>() where T : unmanaged { }
         public static void InitializeEqualityChecker_UnmanagedIEquatable<T>() where T : unmanaged, IEquatable<T> { }
     }
 

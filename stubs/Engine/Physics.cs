@@ -19,6 +19,8 @@ namespace UnityEngine
         private bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get; set; }
+        public LayerMask includeLayers { get; set; }
+        public LayerMask excludeLayers { get; set; }
         public float contactOffset { get; set; } = 0.01f;
         public PhysicMaterial sharedMaterial { get; set; }
         public PhysicMaterial material { get; set; }
@@ -69,7 +71,8 @@ namespace UnityEngine
                 tmax = Math.Min(tmax, t2);
                 if (tmin > tmax) return false;
             }
-            if (tmin > maxDistance) return false;
+            // A ray that starts inside the collider does not hit it.
+            if (axis < 0 || tmin > maxDistance) return false;
             Vector3 n = Vector3.zero;
             if (axis >= 0) n[axis] = -Math.Sign(d[axis]);
             hitInfo = new RaycastHit { point = ray.GetPoint(tmin), distance = tmin, normal = transform.TransformDirection(n).normalized, m_Collider = this };
@@ -315,6 +318,8 @@ namespace UnityEngine
             => Fill(RaycastAll(origin, direction, maxDistance, layerMask, q), results);
         public static int CapsuleCastNonAlloc(Vector3 p1, Vector3 p2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(RaycastAll((p1 + p2) * 0.5f, direction, maxDistance, layerMask, q), results);
+        public static bool CapsuleCast(Vector3 p1, Vector3 p2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => CapsuleCast(p1, p2, radius, direction, out _, maxDistance, layerMask, q);
         public static bool CapsuleCast(Vector3 p1, Vector3 p2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Raycast((p1 + p2) * 0.5f, direction, out hitInfo, maxDistance, layerMask, q);
         public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)

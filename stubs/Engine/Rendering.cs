@@ -68,6 +68,8 @@ namespace UnityEngine
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
         public Bounds localBounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
         public void GetPropertyBlock(MaterialPropertyBlock block) { }
+        public void GetPropertyBlock(MaterialPropertyBlock block, int materialIndex) { }
+        public bool allowOcclusionWhenDynamic { get; set; } = true;
         public void SetPropertyBlock(MaterialPropertyBlock block) { }
         public void SetPropertyBlock(MaterialPropertyBlock block, int materialIndex) { }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
@@ -120,6 +122,7 @@ namespace UnityEngine
         public void SetFloat(string name, float f) => m_Values[name] = f;
         public void SetFloat(int id, float f) => m_Values[id.ToString()] = f;
         public void SetTexture(string name, Texture t) => m_Values[name] = t;
+        public void SetTexture(int id, Texture t) => m_Values[id.ToString()] = t;
         public void SetVector(string name, Vector4 v) => m_Values[name] = v;
         public void SetVector(int id, Vector4 v) => m_Values[id.ToString()] = v;
         public void Clear() => m_Values.Clear();
@@ -202,6 +205,8 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
+        public TextureWrapMode wrapModeU { get; set; }
+        public TextureWrapMode wrapModeV { get; set; }
         public int anisoLevel { get; set; }
     }
 
@@ -225,12 +230,21 @@ namespace UnityEngine
         public bool LoadImage(byte[] data) => data != null && data.Length > 0;
     }
 
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+
+    /// <summary>The immediate-mode drawing state.</summary>
+    public static class GL { public static bool sRGBWrite { get; set; } }
+
     public enum RenderTextureFormat { ARGB32, Depth, ARGBHalf, Default = 7, DefaultHDR = 9, ARGBFloat = 11, RGB565 = 4 }
 
     public class RenderTexture : Texture
     {
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
+        /// <summary>How many times the texture was marked changed.</summary>
+        public uint updateCount { get; private set; }
+        public void IncrementUpdateCount() => updateCount++;
         public RenderTextureFormat format { get; set; }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
@@ -320,6 +334,9 @@ namespace UnityEngine
         public static bool TestPlanesAABB(Plane[] planes, Bounds bounds) => true;
     }
 
+    public enum ParticleSystemCollisionType { Planes, World }
+    public enum ParticleSystemCollisionMode { Collision3D, Collision2D }
+    public enum ParticleSystemCollisionQuality { High, Medium, Low }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
@@ -334,6 +351,8 @@ namespace UnityEngine
             public float curveMultiplier;
             public MinMaxCurve(float constant) { this.constant = constant; constantMin = constant; constantMax = constant; }
             public MinMaxCurve(float min, float max) { constant = max; constantMin = min; constantMax = max; }
+            public AnimationCurve curve;
+            public MinMaxCurve(float multiplier, AnimationCurve curve) { constant = multiplier; constantMin = multiplier; constantMax = multiplier; this.curve = curve; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
         public struct MinMaxGradient
@@ -403,7 +422,8 @@ namespace UnityEngine
         public NoiseModule noise { get; } = new NoiseModule();
         public TextureSheetAnimationModule textureSheetAnimation { get; } = new TextureSheetAnimationModule();
         public GenericModule limitVelocityOverLifetime { get; } = new GenericModule();
-        public GenericModule collision { get; } = new GenericModule();
+        public class CollisionModule : GenericModule { public ParticleSystemCollisionType type { get; set; } public ParticleSystemCollisionMode mode { get; set; } public ParticleSystemCollisionQuality quality { get; set; } public MinMaxCurve lifetimeLoss { get; set; } public MinMaxCurve bounce { get; set; } public LayerMask collidesWith { get; set; } = -1; }
+        public CollisionModule collision { get; } = new CollisionModule();
         public bool isPlaying { get; private set; }
         public bool isEmitting => isPlaying;
         public bool isStopped => !isPlaying;

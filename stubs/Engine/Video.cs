@@ -13,6 +13,9 @@ namespace UnityEngine.Video
         public double length { get; set; }
         public ulong frameCount { get; set; }
         public double frameRate { get; set; }
+        public uint width { get; set; }
+        public uint height { get; set; }
+        public ushort audioTrackCount { get; set; }
     }
 
     public sealed class VideoPlayer : Behaviour

@@ -34,6 +34,7 @@ public class EnemyType : ScriptableObject
     public GameObject enemyPrefab;
     public float PowerLevel = 1f;
     public float DiversityPowerLevel;
+    public bool spawnFromWeeds;
     public int MaxCount = 1;
     public int numberSpawned;
     public bool isOutsideEnemy;
@@ -85,6 +86,7 @@ public class EnemyAI : NetworkBehaviour
     public int previousBehaviourStateIndex;
     public int enemyHP = 3;
     public bool isEnemyDead;
+    public bool removedPowerLevel;
     public bool isOutside;
     public bool isInsidePlayerShip;
     public bool daytimeEnemyLeaving;
@@ -391,9 +393,9 @@ public class EnemyAI : NetworkBehaviour
         return found;
     }
 
-    public Transform ChooseFarthestNodeFromPosition(Vector3 pos, bool avoidLineOfSight = false, int offset = 0, bool doAsync = false, int maxAsyncIterations = 50, bool capDistance = false)
+    public Transform ChooseFarthestNodeFromPosition(Vector3 pos, bool avoidLineOfSight = false, int offset = 0, bool doAsync = false, int maxAsyncIterations = 50, int maxDistance = -1)
     {
-        var ordered = allAINodes.Where(n => n != null).OrderByDescending(n => Vector3.Distance(pos, n.transform.position)).ToArray();
+        var ordered = allAINodes.Where(n => n != null && (maxDistance < 0 || Vector3.Distance(pos, n.transform.position) <= maxDistance)).OrderByDescending(n => Vector3.Distance(pos, n.transform.position)).ToArray();
         if (ordered.Length == 0) return null;
         Transform t = ordered[Mathf.Clamp(offset, 0, ordered.Length - 1)].transform;
         mostOptimalDistance = Vector3.Distance(pos, t.position);
@@ -542,6 +544,7 @@ public class AISearchRoutine
     public GameObject currentTargetNode;
     public GameObject nextTargetNode;
     public bool waitingForTargetNode;
+    public bool calculatingNodeInSearch;
     public bool choseTargetNode;
     public Vector3 currentSearchStartPosition;
     public bool loopSearch = true;
@@ -586,7 +589,7 @@ public interface INoiseListener
     void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0);
 }
 
-public enum ThreatType { ForestGiant }
+public enum ThreatType { Unknown, Player, ForestGiant, SpecialAnimalTechnically }
 
 /// <summary>Something the game's own AIs can see as a threat.</summary>
 public class HoarderBugAI : EnemyAI
@@ -596,6 +599,21 @@ public class HoarderBugAI : EnemyAI
 public class MouthDogAI : EnemyAI { }
 public class RadMechAI : EnemyAI { }
 public class ForestGiantAI : EnemyAI { }
+public class SandSpiderAI : EnemyAI { public AudioClip[] footstepSFX = Array.Empty<AudioClip>(); }
+
+/// <summary>The game's Masked: it can take a dead player's look (suit, inside or outside) and stand in for them.</summary>
+public class MaskedPlayerEnemy : EnemyAI
+{
+    public PlayerControllerB mimickingPlayer;
+    public bool allowSpawningWithoutPlayer = true;
+    public bool removedPowerLevel;
+    public int currentSuit;
+    public void SetSuit(int suitID) => currentSuit = suitID;
+    /// <summary>Shown while it may go without a player or mimics a dead one; hidden otherwise.</summary>
+    public void SetVisibilityOfMaskedEnemy() => EnableEnemyMesh(allowSpawningWithoutPlayer || (mimickingPlayer != null && mimickingPlayer.isPlayerDead));
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public override void KillEnemy(bool destroy = false) => base.KillEnemy(destroy);
+}
 
 public interface IVisibleThreat
 {

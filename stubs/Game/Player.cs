@@ -54,6 +54,7 @@ namespace GameNetcodeStuff
         public bool inTerminalMenu;
         public bool disableLookInput;
         public bool disableMoveInput;
+        public int isMovementHindered;
         public bool criticallyInjured;
         public bool hasBegunSpectating;
         public float sprintMeter = 1f;
@@ -63,8 +64,14 @@ namespace GameNetcodeStuff
         public float movementSpeed = 4.6f;
         public float fallValue;
         public Vector3 externalForces;
+        public float sinkingValue;
+        public bool isFreeCamera;
+        public bool inSpecialMenu;
+        public QuickMenuManager quickMenuManager;
         public float timeSincePlayerMoving;
         public EnemyAI inAnimationWithEnemy;
+        public EnemyAI redirectToEnemy;
+        public int currentSuitID;
         public CauseOfDeath causeOfDeath;
         public DeadBodyInfo deadBody;
         public Camera gameplayCamera;
@@ -89,7 +96,13 @@ namespace GameNetcodeStuff
         public bool isHoldingObject;
         public bool twoHanded;
         public Light helmetLight;
+        public Light[] allHelmetLights = Array.Empty<Light>();
+        public PlayerVoiceIngameSettings currentVoiceChatIngameSettings;
+        public Transform smoothLookTurnCompass;
+        public float smoothLookMultiplier = 25f;
+        public PlayerActions playerActions;
         public GrabbableObject pocketedFlashlight;
+        public void ChangeHelmetLight(int lightNumber, bool enable = true) { if (helmetLight != null) helmetLight.enabled = enable; }
         public Light nightVision;
         public GameObject[] bodyBloodDecals = Array.Empty<GameObject>();
         public SkinnedMeshRenderer thisPlayerModel;
@@ -135,6 +148,14 @@ namespace GameNetcodeStuff
                 deadBody.playerScript = this;
                 deadBody.playerObjectId = (int)playerClientId;
                 deadBody.causeOfDeath = causeOfDeath;
+                // The ragdoll's limbs, each a rigidbody under the body.
+                deadBody.bodyParts = new Rigidbody[6];
+                for (int i = 0; i < deadBody.bodyParts.Length; i++)
+                {
+                    GameObject limb = new GameObject($"Limb{i}");
+                    limb.transform.SetParent(body.transform, false);
+                    deadBody.bodyParts[i] = limb.AddComponent<Rigidbody>();
+                }
             }
             StartOfRound.Instance?.ReviveOrCountDead();
         }
@@ -154,7 +175,7 @@ namespace GameNetcodeStuff
             transform.position = pos;
             if (withRotation) transform.rotation = Quaternion.Euler(0f, rot, 0f);
         }
-        public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true) { if (!onlyGoUp || targetFearLevel > insanityLevel / Mathf.Max(1f, maxInsanityLevel)) StartOfRound.Instance.fearLevel = targetFearLevel; }
+        public void JumpToFearLevel(float targetFearLevel, bool allowMusic = true) { if (targetFearLevel > StartOfRound.Instance.fearLevel) StartOfRound.Instance.fearLevel = targetFearLevel; }
         public void IncreaseFearLevelOverTime(float amountMultiplier = 1f, float cap = 1f) { if (StartOfRound.Instance.fearLevel < cap) StartOfRound.Instance.fearLevel += Time.deltaTime * amountMultiplier; }
         public bool HasLineOfSightToPosition(Vector3 pos, float width = 45f, int range = 60, float proximityAwareness = -1f, int layerMask = -1)
         {
@@ -166,8 +187,23 @@ namespace GameNetcodeStuff
             return Vector3.Angle(eye.forward, pos - from) < width;
         }
         // Frame and input hooks that plug-ins patch; the stand-in player has no own frame work or input.
+        /// <summary>Mouse look for the next frame, as the host or a test moves the mouse.</summary>
+        public Vector2 lookInput;
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void Update() { }
+        private void Update()
+        {
+            if (lookInput == Vector2.zero || disableLookInput) return;
+            CalculateNormalLookingInput(lookInput);
+            lookInput = Vector2.zero;
+        }
+        /// <summary>Turns the body by the input's x and tilts the camera by its y.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void CalculateNormalLookingInput(Vector2 inputVector)
+        {
+            (thisPlayerBody != null ? thisPlayerBody : transform).Rotate(0f, inputVector.x, 0f);
+            cameraUp = Mathf.Clamp(cameraUp - inputVector.y, -80f, 60f);
+            if (gameplayCamera != null) gameplayCamera.transform.localEulerAngles = new Vector3(cameraUp, 0f, 0f);
+        }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void LateUpdate() { }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -211,6 +247,19 @@ namespace GameNetcodeStuff
     }
 }
 
+public class PlayerVoiceIngameSettings : MonoBehaviour { public AudioSource voiceAudio; }
+
+public class PlayerActions
+{
+    public MovementActions Movement = new MovementActions();
+    public class MovementActions { public UnityEngine.InputSystem.InputAction Look = new UnityEngine.InputSystem.InputAction(); }
+}
+
+public class QuickMenuManager : MonoBehaviour
+{
+    public bool isMenuOpen;
+}
+
 public class DeadBodyInfo : MonoBehaviour
 {
     public GameNetcodeStuff.PlayerControllerB playerScript;
@@ -225,6 +274,11 @@ public class DeadBodyInfo : MonoBehaviour
     public bool canBeGrabbedBackByPlayers = true;
     public GrabbableObject grabBodyObject;
     public void DeactivateBody(bool setActive) { deactivated = !setActive; gameObject.SetActive(setActive); }
+    /// <summary>A body held by one limb follows what the limb is attached to.</summary>
+    private void LateUpdate()
+    {
+        if (attachedTo != null && attachedLimb != null) transform.position += attachedTo.position - attachedLimb.transform.position;
+    }
     public void MakeCorpseBloody() { }
     public void SetBodyPartsKinematic(bool kinematic = true) { }
 }

@@ -66,11 +66,23 @@ public class AnimatedObjectTrigger : NetworkBehaviour
     public void TriggerAnimationNonPlayer(bool playSecondaryAudios = false, bool overrideBool = false, bool setBoolFalse = false) { boolValue = setBoolFalse ? false : overrideBool || !boolValue; }
     public void SetBoolOnClientOnly(bool setTo) { boolValue = setTo; }
     public void UpdateAnimServerRpc(bool setBool) { boolValue = setBool; }
+    public Animator triggerAnimatorB;
 }
 
 public class TerminalAccessibleObject : NetworkBehaviour
 {
     public bool isBigDoor;
+}
+
+/// <summary>The ship's hangar door: its power meter, the animator that opens and shuts it, and the point outside it.</summary>
+public class HangarShipDoor : NetworkBehaviour
+{
+    public float doorPower = 1f;
+    public bool overheated;
+    public bool buttonsEnabled = true;
+    public Animator shipDoorsAnimator;
+    public Transform outsideDoorPoint;
+    public Transform insideDoorPoint;
 }
 
 public class MineshaftElevatorController : NetworkBehaviour
@@ -173,6 +185,15 @@ public class FlashlightItem : GrabbableObject
     public static int globalFlashlightInterferenceLevel;
     public Light flashlightBulb;
     public Light flashlightBulbGlow;
+    public int flashlightTypeID;
+    public bool usingPlayerHelmetLight;
+    public void PocketFlashlightServerRpc(bool stillUsingFlashlight = false) { }
+    /// <summary>The flashlight is switched: its bulb follows.</summary>
+    public override void ItemActivate(bool used, bool buttonDown = true)
+    {
+        isBeingUsed = used;
+        if (flashlightBulb != null) flashlightBulb.enabled = used;
+    }
 }
 
 public class Shovel : GrabbableObject
@@ -193,6 +214,17 @@ public class StunGrenadeItem : GrabbableObject { }
 public class LungProp : GrabbableObject
 {
     public bool isLungDocked;
+    public GameObject sparkParticle;
+}
+
+public class QuicksandTrigger : MonoBehaviour
+{
+    public bool isWater;
+}
+
+public class AllItemsList : ScriptableObject
+{
+    public List<Item> itemsList = new List<Item>();
 }
 
 public class BreakerBox : NetworkBehaviour

@@ -56,6 +56,21 @@ public class StartOfRound : NetworkBehaviour
     public int livingPlayers;
     public int connectedPlayersAmount;
     public float fearLevel;
+    public bool hangarDoorsClosed;
+    /// <summary>Shuts or opens the hangar door and its animator.</summary>
+    public void SetShipDoorsClosed(bool closed)
+    {
+        hangarDoorsClosed = closed;
+        HangarShipDoor door = FindObjectOfType<HangarShipDoor>();
+        if (door != null && door.shipDoorsAnimator != null) door.shipDoorsAnimator.SetBool("Closed", closed);
+    }
+    /// <summary>The door's power runs out: it opens and stays open.</summary>
+    public void SetShipDoorsOverheatLocalClient()
+    {
+        HangarShipDoor door = FindObjectOfType<HangarShipDoor>();
+        if (door != null) { door.doorPower = 0f; door.overheated = true; }
+        SetShipDoorsClosed(false);
+    }
     public int collidersAndRoomMaskAndDefault = LayerMask.GetMask("Colliders", "Room", "Default");
     public int collidersAndRoomMask = LayerMask.GetMask("Colliders", "Room");
     public int walkableSurfacesMask = LayerMask.GetMask("Room", "Default");
@@ -71,6 +86,7 @@ public class StartOfRound : NetworkBehaviour
     public int randomMapSeed;
     public Transform elevatorTransform;
     public Collider shipInnerRoomBounds;
+    public ShipLights shipRoomLights;
     public Collider shipBounds;
     public Transform[] insideShipPositions = Array.Empty<Transform>();
     public Transform middleOfShipNode;
@@ -83,6 +99,7 @@ public class StartOfRound : NetworkBehaviour
     public bool shipIsSafe = true;
     public void SetPlayerSafeInShip() => shipIsSafe = !RoundManager.Instance.SpawnedEnemies.Any(e => e != null && e.isInsidePlayerShip && !e.isEnemyDead);
     public Dissonance.DissonanceComms voiceChatModule;
+    public AllItemsList allItemsList;
 
     private void Awake() { Instance = this; }
 
@@ -156,6 +173,8 @@ public class RoundManager : NetworkBehaviour
     public UnityEngine.Events.UnityEvent<bool> onPowerSwitch = new UnityEngine.Events.UnityEvent<bool>();
     public bool powerOffPermanently;
     public static RoundManager Instance { get; set; }
+    /// <summary>The nav areas an enemy of this size may walk: the stand-in's nav mesh has one area, open to every size.</summary>
+    public int GetLayermaskForEnemySizeLimit(EnemyType enemyType, bool outside, int areaMask) => areaMask;
     /// <summary>The main entrance's position; zero when the round has none.</summary>
     public static Vector3 FindMainEntrancePosition(bool getTeleportPosition = false, bool getOutsideEntrance = false) => Vector3.zero;
     public GameObject[] insideAINodes = Array.Empty<GameObject>();
@@ -169,12 +188,14 @@ public class RoundManager : NetworkBehaviour
     public float currentEnemyPower;
     public float currentEnemyPowerNoDeaths;
     public int currentInsideEnemyDiversityLevel;
-    public int currentOutsideEnemyPower;
-    public int currentDaytimeEnemyPower;
+    public float currentOutsideEnemyPower;
+    public float currentDaytimeEnemyPower;
+    public float currentWeedEnemyPower;
     public System.Random LevelRandom = new System.Random(0);
     public System.Random AnomalyRandom = new System.Random(0);
     public System.Random EnemySpawnRandom = new System.Random(0);
     public NavMeshHit navHit;
+    public Vector3[] storedPathCorners = new Vector3[64];
     public MineshaftElevatorController currentMineshaftElevator;
     public GameObject mapPropsContainer;
     public EnemyVent[] allEnemyVents = Array.Empty<EnemyVent>();
@@ -182,6 +203,8 @@ public class RoundManager : NetworkBehaviour
     public int hourTimeBetweenEnemySpawnBatches = 2;
     public bool isSpawningEnemies;
     public bool bakedNavMesh = true;
+    public float currentMaxInsidePower = 8f;
+    public bool cannotSpawnMoreInsideEnemies;
     public List<Light> allPoweredLights = new List<Light>();
     public List<Animator> allPoweredLightsAnimators = new List<Animator>();
 
@@ -237,6 +260,8 @@ public class RoundManager : NetworkBehaviour
     /// <summary>Spawns an enemy as the game does: the prefab is instantiated and spawned on the network.</summary>
     public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null)
     {
+        // Without a type, the number picks it from the level's inside list.
+        if (enemyType == null && currentLevel != null && enemyNumber >= 0 && enemyNumber < currentLevel.Enemies.Count) enemyType = currentLevel.Enemies[enemyNumber].enemyType;
         if (enemyType == null || enemyType.enemyPrefab == null) return default;
         GameObject go = Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
         NetworkObject no = go.GetComponentInChildren<NetworkObject>();
@@ -305,6 +330,8 @@ public class RoundManager : NetworkBehaviour
 
 public class Anomaly : NetworkBehaviour { }
 
+public class ShipLights : NetworkBehaviour { public bool areLightsOn = true; }
+
 public enum DayMode { Dawn, Noon, Sundown, Midnight }
 
 public class TimeOfDay : NetworkBehaviour
@@ -323,6 +350,8 @@ public class TimeOfDay : NetworkBehaviour
     public int daysUntilDeadline = 3;
     public bool insideLighting;
     private void Awake() { Instance = this; }
+    /// <summary>The quarter of the day a normalised time falls in, as Update sets dayMode.</summary>
+    public DayMode GetDayPhase(float time) => (DayMode)Mathf.Clamp((int)(time * 4f), 0, 3);
     private void Update()
     {
         if (!currentDayTimeStarted) return;

@@ -83,7 +83,7 @@ namespace Host
         }
 
         /// <summary>Unloads the last round, builds the round's world and lands on the moon: nodes, players, the terminal and the spawn lists.</summary>
-        public void StartRound(string moon = "Experimentation", string interior = "facility", int players = 2, int seed = 1234)
+        public void StartRound(string moon = "Experimentation", string interior = "facility", int players = 2, int seed = 1234, bool outsideFirst = false)
         {
             EngineLoop.UnloadScene();
             Players.Clear();
@@ -98,6 +98,8 @@ namespace Host
             systems.AddComponent<SoundManager>();
             Terminal = new GameObject("Terminal").AddComponent<Terminal>();
             round.playersManager = start;
+            // The session's objects start (StartOfRound.Start is the session start) before the ship lands.
+            EngineLoop.Step(0f);
 
             start.levels = MoonNames.Select((n, i) =>
             {
@@ -128,7 +130,7 @@ namespace Host
             var playerObjects = new List<GameObject>();
             for (int i = 0; i < players; i++)
             {
-                bool inside = i % 2 == 0;
+                bool inside = (i % 2 == 0) != outsideFirst;
                 Vector3 at = (inside ? new Vector3(0f, -200f, 0f) : new Vector3(0f, 0f, 0f)) + new Vector3(i * 1.5f, 0f, 0f);
                 PlayerControllerB p = MakePlayer(i, at, inside);
                 Players.Add(p);
@@ -144,6 +146,9 @@ namespace Host
 
             round.LoadNewLevel(seed, Level);
             TimeOfDay.Instance.currentLevel = Level;
+            // The level is generated and the ship lands before the first enemies come.
+            round.FinishGeneratingLevel();
+            start.OnShipLandedMiscEvents();
             SpawnEnemies(round);
         }
 
@@ -174,6 +179,8 @@ namespace Host
             p.actualClientId = (ulong)index;
             p.playerUsername = $"Player{index}";
             p.isInsideFactory = inside;
+            // Player0 is the host's own player; the others belong to (absent) clients.
+            p.isHostPlayerObject = index == 0;
             p.thisController = go.GetComponent<CharacterController>();
             GameObject container = new GameObject("CameraContainer");
             container.transform.SetParent(go.transform, false);

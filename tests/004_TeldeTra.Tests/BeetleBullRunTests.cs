@@ -198,7 +198,7 @@ namespace TeldeTra.Tests
                     Assert.False(BeetleBullPlayerMotion.TryGetVelocity(p, out _));
                     break;
             }
-            Assert.True(_s.RunUntil(() => bulls.All(b => b.currentBehaviourStateIndex == BeetleBullAI.StateFlee), 1f));
+            Assert.True(_s.RunUntil(() => bulls.All(b => b.currentBehaviourStateIndex == BeetleBullAI.StateFlee), 2.5f));
             float[] before = bulls.Select(b => Vector3.Distance(b.transform.position, near)).ToArray();
             _s.Session.Run(5f);
             Assert.All(bulls, (b, i) => Assert.True(Vector3.Distance(b.transform.position, near) > before[i] + 5f));

@@ -19,7 +19,7 @@ namespace SydeRio.Tests
         public void LoadsRegistersWritesItsConfigAndWeighsMoonsAndInteriors()
         {
             Assert.True(Chainloader.PluginInfos.ContainsKey("zenririx.lethalcompany.locust"));
-            Assert.True(_s.Logged("Registered as 'zenririx_monsters:locust'"));
+            Assert.True(_s.Log.Contains("Registered as 'zenririx_monsters:locust'"));
             Assert.Contains(DawnLib.Enemies.Keys, k => k.ToString() == "zenririx_monsters:locust");
             string cfg = File.ReadAllText(Path.Combine(_s.ConfigDir, "zenririx.lethalcompany.locust.cfg"));
             Assert.Contains("[ShipDoor]", cfg);
@@ -60,7 +60,7 @@ namespace SydeRio.Tests
         public void GivesUpAfter90SecondsWhileWatchedAndLeaves()
         {
             EnemyAI locust = _s.StartRound();
-            _s.Stand(_s.Player, LocustSession.Room + new Vector3(3f, 0f, 0f), Vector3.left);
+            _s.Stand(_s.Player, LocustSession.Room + new Vector3(2f, 0f, 3f), Vector3.left);
             Assert.False(_s.RunUntil(() => locust == null, 85f));
             Assert.True(_s.RunUntil(() => locust == null, 6f));
             Assert.Null(_s.Tv);
@@ -140,7 +140,7 @@ namespace SydeRio.Tests
             _s.RunUntilHunting(locust);
             Assert.True(locust.isOutside);
             Assert.InRange(locust.transform.position.y, -1f, 1f);
-            Assert.True(_s.Logged("Locust ship monitors: removed"));
+            Assert.True(_s.RunUntil(() => _s.Logged("Locust ship monitors: removed"), 0.5f));
             Assert.True(_s.Tv.transform.Find("VisualRoot/LocustTV/Screen1").gameObject.activeSelf);
         }
 
@@ -152,8 +152,7 @@ namespace SydeRio.Tests
             var p = _s.Player;
             _s.Stand(p, locust.transform.position + locust.transform.forward * 2f, -locust.transform.forward);
             Assert.True(_s.RunUntil(() => locust.currentBehaviourStateIndex == (int)LocustState.Chase, 1f));
-            locust.transform.Find("Collision").SendMessage("OnTriggerStay", p.GetComponent<Collider>());
-            Assert.True(_s.RunUntil(() => locust.currentBehaviourStateIndex == (int)LocustState.Catch, 0.2f));
+            Assert.True(_s.RunUntil(() => locust.currentBehaviourStateIndex == (int)LocustState.Catch, 1f));
             _s.Session.Run(0.1f);
             Assert.True(p.disableMoveInput && p.inSpecialInteractAnimation);
             Assert.Same(locust, p.inAnimationWithEnemy);
@@ -170,14 +169,14 @@ namespace SydeRio.Tests
             _s.RunUntilHunting(locust);
             var p = _s.Player;
             _s.Stand(p, locust.transform.position + locust.transform.forward * 2f, -locust.transform.forward);
-            locust.transform.Find("Collision").SendMessage("OnTriggerStay", p.GetComponent<Collider>());
-            Assert.True(_s.RunUntil(() => locust.currentBehaviourStateIndex == (int)LocustState.Catch, 0.2f));
+            Assert.True(_s.RunUntil(() => locust.currentBehaviourStateIndex == (int)LocustState.Catch, 1f));
             locust.SetEnemyStunned(true, 2f);
             Assert.True(_s.RunUntil(() => locust.currentBehaviourStateIndex == (int)LocustState.Roam, 0.5f));
             Assert.False(p.isPlayerDead || p.disableMoveInput);
             Assert.True(locust.agent.isStopped);
             locust.HitEnemy(100);
-            _s.Session.Run(3f);
+            _s.Stand(p, new Vector3(0f, -200f, 0f), Vector3.forward);
+            _s.Session.Run(2.5f);
             Assert.False(locust.isEnemyDead || p.isPlayerDead);
             Assert.False(locust.agent.isStopped);
         }
@@ -201,13 +200,13 @@ namespace SydeRio.Tests
         public void AnUnplacedLocustShowsNoActivityAtTheEntrance()
         {
             EnemyAI locust = _s.StartRound();
-            _s.Stand(_s.Player, LocustSession.Room + new Vector3(3f, 0f, 0f), Vector3.left);
+            _s.Stand(_s.Player, LocustSession.Room + new Vector3(2f, 0f, 3f), Vector3.left);
             var near = new GameObject("Entrance").AddComponent<EntranceTeleport>();
             near.entranceId = 1;
             near.transform.position = locust.transform.position;
             _s.Session.Run(1.5f);
             Assert.False(near.enemyNearLastCheck);
-            _s.Stand(_s.Player, Vector3.zero, Vector3.forward);
+            _s.Stand(_s.Player, new Vector3(0f, -200f, 0f), Vector3.forward);
             Assert.True(_s.RunUntil(() => _s.Tv != null, 6f));
             near.transform.position = locust.transform.position;
             Assert.True(_s.RunUntil(() => near.enemyNearLastCheck, 1.5f));

@@ -25,6 +25,7 @@ namespace SydeRio.Tests
             Plugin.ModConfig.EmergeSeconds.Value = emerge;
             Plugin.ModConfig.SwitchOffSeconds.Value = switchOffs;
             Plugin.ModConfig.NobodyInsideSeconds.Value = nobodyInside;
+            _mark = Log.Lines.Length;
             Session.StartRound("Experimentation", "facility", players);
             Session.PlayersWalk = false;
             BuildRoom();
@@ -33,7 +34,10 @@ namespace SydeRio.Tests
 
         public GameObject Tv => GameObject.Find("LocustTV (broadcast)");
 
-        public bool Logged(string text) => Log.Contains(text);
+        private int _mark;
+
+        /// <summary>Whether the plug-ins logged this since the round started.</summary>
+        public bool Logged(string text) => Log.Lines.Skip(_mark).Any(l => l.Contains(text));
 
         /// <summary>Runs until the Locust is out of its TV and roaming.</summary>
         public void RunUntilHunting(EnemyAI locust) => Assert.True(RunUntil(() => locust.currentBehaviourStateIndex == (int)LocustState.Roam, 30f));

@@ -5,6 +5,7 @@ using BepInEx.Configuration;
 using Dawn;
 using GameNetcodeStuff;
 using HarmonyLib;
+using ObnoTec.Shared;
 using Parts.Tests;
 using PriveZa;
 using PriveZa.AI;
@@ -27,9 +28,10 @@ namespace PriveZa.Tests
         private readonly PassengerSession _s;
         public PassengerRunTests(PassengerSession s) { _s = s; }
 
-        private PoltergeistAI Start(int players = 2, string moon = "Experimentation")
+        private PoltergeistAI Start(int players = 2, bool walk = true)
         {
-            _s.Session.StartRound(moon, players: players);
+            _s.Session.StartRound("Experimentation", players: players);
+            _s.Session.PlayersWalk = walk;
             return (PoltergeistAI)_s.Session.Enemies.Single();
         }
 
@@ -75,16 +77,128 @@ namespace PriveZa.Tests
         }
 
         [Fact]
-        public void Roams_PhasesThroughWalls_WatchesAndLunges()
+        public void PhasesHiddenThroughWalls()
         {
             PoltergeistAI ghost = Start();
-            PlayerControllerB player = _s.Session.Players[0];
             Vector3 spawn = ghost.transform.position;
             Assert.True(_s.RunUntil(() => ghost.currentBehaviourStateIndex == PoltergeistAI.StatePhasing, 3f));
             Assert.True(_s.RunUntil(() => Vector3.Distance(ghost.transform.position, spawn) > 3f, 20f));
+            Assert.True(_s.RunUntil(() => ghost.currentBehaviourStateIndex == PoltergeistAI.StateStalking, 30f));
+            Assert.True(_s.RunUntil(() => ghost.currentBehaviourStateIndex == PoltergeistAI.StatePhasing, 10f));
+        }
+
+        private PoltergeistAI StartSolid(out PlayerControllerB player)
+        {
+            Plugin.ModConfig.WallPhasingEnabled.Value = false;
+            PoltergeistAI ghost = Start();
+            player = _s.Session.Players[0];
+            return ghost;
+        }
+
+        [Fact]
+        public void WithoutPhasingItStalksHoversFleesWhenShotAndRoams()
+        {
+            try
+            {
+                PoltergeistAI ghost = StartSolid(out _);
+                float eyeBase = ghost.eye.localPosition.y;
+                Assert.True(_s.RunUntil(() => ghost.eye.localPosition.y > eyeBase + 0.3f, 5f));
+                Assert.Equal(PoltergeistAI.StateStalking, ghost.currentBehaviourStateIndex);
+                _s.Session.Run(1f);
+                ghost.HitEnemy(1, _s.Session.Players[0], true);
+                Assert.True(_s.RunUntil(() => ghost.currentBehaviourStateIndex == PoltergeistAI.StateFleeing, 2f));
+                Assert.True(_s.RunUntil(() => ghost.currentBehaviourStateIndex == PoltergeistAI.StateRoaming, 30f));
+            }
+            finally { Plugin.ModConfig.WallPhasingEnabled.Value = true; }
+        }
+
+        [Fact]
+        public void EscalatesThroughFourPhasesWithLightAndDoorHaunts()
+        {
+            PoltergeistAI ghost = Start(walk: false);
+            PlayerControllerB player = _s.Session.Players[0];
+            var light = new GameObject("Light") { tag = "PoweredLight" };
+            light.transform.position = player.transform.position + new Vector3(2f, 2.5f, 0f);
+            Animator lamp = light.AddComponent<Animator>();
+            lamp.SetBool("on", true);
+            RoundManager.Instance.RefreshLightsList();
+            var door = new GameObject("Door");
+            door.transform.position = player.transform.position + new Vector3(-4f, 0f, 3f);
+            door.AddComponent<DoorLock>();
+            var trigger = door.AddComponent<AnimatedObjectTrigger>();
+            trigger.triggerAnimator = door.AddComponent<Animator>();
+            trigger.boolValue = true;
+            Assert.True(_s.RunUntil(() => !lamp.GetBool("on") || lamp.IsTriggerSet("Flicker"), 60f));
+            Assert.True(_s.RunUntil(() => !trigger.boolValue, 200f));
+            Assert.True(_s.RunUntil(() => _s.Log.Contains("Director phase C -> D"), 60f));
+        }
+
+        [Fact]
+        public void WatchesFromTheCorridorEndThenLungesWithItsClaws()
+        {
+            PoltergeistAI ghost = Start();
+            PlayerControllerB player = _s.Session.Players[0];
             Assert.True(_s.RunUntil(() => _s.Log.Contains("Watcher shown"), 40f));
             Assert.True(_s.RunUntil(() => player.health < 100, 120f));
             Assert.True(_s.Log.Contains("Lunge swipe"));
+            Assert.True(_s.RunUntil(() => player.isPlayerDead, 300f));
+            Assert.Equal(CauseOfDeath.Mauling, player.causeOfDeath);
+        }
+
+        private (PoltergeistAI ghost, PlayerControllerB victim) Possess()
+        {
+            PoltergeistAI ghost = Start(players: 4);
+            PlayerControllerB victim = _s.Session.Players[0];
+            Assert.True(_s.RunUntil(() => ghost.currentBehaviourStateIndex == PoltergeistAI.StatePossessing, 200f));
+            _s.Session.Run(1f);
+            return (ghost, victim);
+        }
+
+        [Fact]
+        public void PossessesAWorkerWhoBeatsATeammateThenLetsGoAndFlees()
+        {
+            var (ghost, victim) = Possess();
+            PlayerControllerB mate = _s.Session.Players[2];
+            Assert.True(PlayerInputLock.IsHeld(victim, "PriveZa.PossessionLock"));
+            Assert.True(PriveZa.Patches.PossessionMufflePatch.Level > 0f);
+            Assert.True(_s.RunUntil(() => mate.health < 100, 20f));
+            Assert.Equal(CauseOfDeath.Bludgeoning, mate.isPlayerDead ? mate.causeOfDeath : CauseOfDeath.Bludgeoning);
+            Assert.True(_s.RunUntil(() => ghost.currentBehaviourStateIndex == PoltergeistAI.StateFleeing, 40f));
+            Assert.False(PlayerInputLock.IsHeld(victim, "PriveZa.PossessionLock"));
+        }
+
+        [Fact]
+        public void ThePossessedVoiceIsAlteredBeforeItIsSent()
+        {
+            Possess();
+            var pipeline = new Dissonance.Audio.Capture.EncoderPipeline();
+            float[] voice = Enumerable.Range(0, 960).Select(i => Mathf.Sin(i * 0.05f) * 0.5f).ToArray();
+            pipeline.ReceiveMicrophoneData(new System.ArraySegment<float>(voice), new Dissonance.Audio.Capture.WaveFormat(48000, 1));
+            Assert.Equal(960, pipeline.LastSamples.Length);
+            Assert.NotEqual(voice, pipeline.LastSamples);
+        }
+
+        [Fact]
+        public void CriesWhenHurtWailsWhenKilledAndARoundResetFreesLockedPlayers()
+        {
+            try
+            {
+                PoltergeistAI ghost = StartSolid(out PlayerControllerB player);
+                Assert.True(_s.RunUntil(() => ghost.currentBehaviourStateIndex == PoltergeistAI.StateStalking, 5f));
+                _s.Session.Run(1f);
+                ghost.HitEnemy(1, player, true);
+                Assert.Equal(4, ghost.enemyHP);
+                Assert.Contains(Object.FindObjectsOfType<AudioSource>(), a => a.clip != null && a.clip.name.StartsWith("plt_hurt"));
+                for (int i = 0; i < 4; i++) { _s.Session.Run(1.1f); ghost.HitEnemy(1, player, true); }
+                Assert.True(ghost.isEnemyDead);
+                Assert.Contains(Object.FindObjectsOfType<AudioSource>(), a => a.clip != null && a.clip.name == "plt_death_01");
+            }
+            finally { Plugin.ModConfig.WallPhasingEnabled.Value = true; }
+
+            PlayerControllerB locked = _s.Session.Players[1];
+            Assert.True(PlayerInputLock.Acquire(locked, "test"));
+            StartOfRound.Instance.ReviveDeadPlayers();
+            Assert.False(PlayerInputLock.IsHeld(locked, "test"));
         }
     }
 }

@@ -116,6 +116,23 @@ namespace SimonSays.Tests
         }
 
         [Fact]
+        public void RoamsWithoutPlayersAndSearchesFromALoudNoise()
+        {
+            _s.Session.StartRound("Experimentation", players: 0);
+            SimonSaysAI simon = (SimonSaysAI)Assert.Single(_s.Session.Enemies);
+            _s.Session.Run(1f);
+            Assert.True(simon.agent.hasPath);
+            Vector3 noise = RoundManager.Instance.insideAINodes.Select(n => n.transform.position)
+                .Where(n => Vector3.Distance(n, simon.agent.destination) > 3f)
+                .OrderBy(n => Vector3.Distance(n, simon.transform.position)).First();
+            RoundManager.Instance.PlayAudibleNoise(noise, 20f, 0.4f);
+            Assert.False(_s.RunUntil(() => Vector3.Distance(simon.agent.destination, noise) < 1f, 0.6f));
+            RoundManager.Instance.PlayAudibleNoise(noise, 20f, 0.9f);
+            Assert.True(_s.RunUntil(() => Vector3.Distance(simon.agent.destination, noise) < 1f, 0.6f));
+            Assert.Equal((int)SimonState.ROAMING, simon.currentBehaviourStateIndex);
+        }
+
+        [Fact]
         public void ObeyingOnlySimonSaysPassesAndSimonVanishes()
         {
             SimonSaysAI simon = Start();

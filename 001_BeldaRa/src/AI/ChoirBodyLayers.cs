@@ -227,7 +227,7 @@ internal sealed class ChoirBodyLayers
 
     internal static bool AllowsHit(ChoirPhase phase)
     {
-        return phase == ChoirPhase.Stalk || phase == ChoirPhase.Idle;
+        return phase == ChoirPhase.Stalk || phase == ChoirPhase.Roam;
     }
 
     // Drives the death fade if one is running, otherwise the hit layer's

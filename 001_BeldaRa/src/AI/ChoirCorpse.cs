@@ -340,25 +340,3 @@ internal sealed class ChoirCorpse
         _mount.rotation = rotation;
     }
 }
-
-// What happened to the carried body on one call.
-internal enum ChoirCorpseStep : byte
-{
-    None,
-
-    // The body was attached to the mount.
-    Attached,
-
-    // The capture ended while attached: the body was detached and deactivated.
-    Released,
-
-    // The body stopped being attached to the mount elsewhere.
-    Lost,
-
-    // The capture passed to another player: the body was detached and left
-    // active.
-    Dropped,
-
-    // An unattached body was deactivated.
-    Hidden,
-}

@@ -36,13 +36,13 @@ internal static class ChoirEffectsTiming
     // Chatter is confined to the idle and Stalk phases.
     internal static bool CanChatter(ChoirPhase phase)
     {
-        return phase == ChoirPhase.Idle || phase == ChoirPhase.Stalk;
+        return phase == ChoirPhase.Roam || phase == ChoirPhase.Stalk;
     }
 
     // As CanChatter, but not while running in Stalk nor while stunned.
     internal static bool ChatterEligible(ChoirPhase phase, bool stalkRun, bool stunned = false)
     {
-        return !stunned && (phase == ChoirPhase.Idle || (phase == ChoirPhase.Stalk && !stalkRun));
+        return !stunned && (phase == ChoirPhase.Roam || (phase == ChoirPhase.Stalk && !stalkRun));
     }
 
     // Breath is confined to running and moving in Stalk, and not while stunned.

@@ -1,19 +1,22 @@
-using HarmonyLib;
+using ObnoTec.Shared;
 
 namespace BeldaRa.AI;
 
-// Clears the per-round state when the round starts, revives dead players or is destroyed.
-[HarmonyPatch(typeof(StartOfRound))]
+// Clears the per-round state when the round starts, revives dead players or is destroyed, through
+// the shared round-reset points that RoundResetPatches runs on StartOfRound.
 internal static class ChoirRoundReset
 {
+    internal static void Register()
+    {
+        RoundReset.Register(RoundPoint.RoundEnded, "choir round state", ReviveDeadPlayersPrefix);
+        RoundReset.Register(RoundPoint.SessionStarted, "choir round state", StartPrefix);
+        RoundReset.Register(RoundPoint.SessionEnding, "choir round state", DestroyPrefix);
+    }
+
     /// <summary>
-    /// Prefix so the mimic and devour state clears before dead players are revived. Only this path
-    /// passes true.
+    /// The mimic and devour state clears when dead players are revived. Only this path passes true.
     /// </summary>
-    [HarmonyPatch("ReviveDeadPlayers"), HarmonyPrefix]
     private static void ReviveDeadPlayersPrefix() => CrookedChoirAI.ResetRoundState(true);
-    [HarmonyPatch("Start"), HarmonyPrefix]
     private static void StartPrefix() => CrookedChoirAI.ResetRoundState(false);
-    [HarmonyPatch("OnDestroy"), HarmonyPrefix]
     private static void DestroyPrefix() => CrookedChoirAI.ResetRoundState(false);
 }

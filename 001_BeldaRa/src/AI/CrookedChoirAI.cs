@@ -74,6 +74,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
     private const int DevourSnaps = 4;
 
     public AudioSource FootstepSource;
+    public ChoirMouthEmitter MouthEmitter;
     public GameObject PipeBloodPrefab;
     private ChoirPipeBlood _pipeBlood;
 
@@ -200,7 +201,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
             choir.StopNavigation();
             // A stopped round is dispatched only from the server on a spawned object. Clients only
             // clear their local effects.
-            if (choir.IsServer && choir.IsSpawned) choir.Dispatch(ChoirEvent.RoundStopped);
+            if (choir.IsServer && choir.IsSpawned) choir.Dispatch(ChoirEvent.Stop);
         }
     }
 
@@ -208,7 +209,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
     {
         ResetEffects("disable");
         ResetBodyLayers();
-        if (IsServer && IsSpawned) Dispatch(ChoirEvent.RoundStopped);
+        if (IsServer && IsSpawned) Dispatch(ChoirEvent.Stop);
         EndSoldierCapture("disable");
         StopNavigation();
         ResetRootWarpTracking();
@@ -541,7 +542,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
         InitializeCorpse();
         _started = true;
         InitializeEffects();
-        if (IsServer && !isEnemyDead) Dispatch(ChoirEvent.Spawned);
+        if (IsServer && !isEnemyDead) Dispatch(ChoirEvent.Spawn);
         ApplySnapshotLocal(_snapshot.Value, false);
     }
 
@@ -623,7 +624,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
             if (IsServer && !_roundStopped)
             {
                 _roundStopped = true;
-                Dispatch(ChoirEvent.RoundStopped);
+                Dispatch(ChoirEvent.Stop);
                 StopNavigation();
             }
             return;
@@ -644,8 +645,8 @@ public sealed partial class CrookedChoirAI : EnemyAI
         if (!IsServer || !_started || isEnemyDead || !RoundActive || _roundStopped) return;
         ChoirState state = _snapshot.Value.State;
 
-        // Only Dormant searches. Roaming starts only when nothing is seen and the agent can path.
-        if ((state.Phase == ChoirPhase.Dormant) && !Stunned)
+        // Only Roam searches. Roaming starts only when nothing is seen and the agent can path.
+        if ((state.Phase == ChoirPhase.Roam) && !Stunned)
         {
             ChoirTarget target = FindTarget();
             if (target.Present) Dispatch(ChoirEvent.TargetSeen, target);
@@ -675,7 +676,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
             if (!PendingMaskedValid())
             {
                 ClearPendingMasked();
-                Dispatch(ChoirEvent.VictimLost);
+                Dispatch(ChoirEvent.Cancel);
                 return;
             }
         }
@@ -716,7 +717,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
         {
             // Sight is cast only in phases whose transitions depend on it, which avoids a linecast
             // every tick.
-            if (oldState.Phase == ChoirPhase.Dormant ||
+            if (oldState.Phase == ChoirPhase.Roam ||
                 oldState.Phase == ChoirPhase.Stalk ||
                 oldState.Phase == ChoirPhase.Recover ||
                 oldState.Phase == ChoirPhase.Stumble || ChoirStateReducer.WallMiss(oldState.Phase))
@@ -984,7 +985,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
             // run on the host.
             snapshot.RootWarpRevision++;
             _snapshot.Value = snapshot;
-            Dispatch(ChoirEvent.VictimLost);
+            Dispatch(ChoirEvent.Cancel);
         }
     }
 
@@ -1019,7 +1020,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
         if (player == null || (ChoirVictim.Player(player.playerClientId) != state.Victim &&
                 ChoirVictim.Player(player.playerClientId) != state.Corpse)) return;
         AbortDevourCorpse("teleported");
-        if (IsServer) Dispatch(ChoirEvent.VictimLost);
+        if (IsServer) Dispatch(ChoirEvent.Cancel);
     }
 
     private void OnClientDisconnected(ulong clientId)
@@ -1033,13 +1034,13 @@ public sealed partial class CrookedChoirAI : EnemyAI
             !ChoirVictimIdentity.IsVictimClient(state.Corpse, clientId) &&
             clientId != NetworkManager.LocalClientId) return;
         ResetEffects("victim-disconnect");
-        if (IsServer) Dispatch(ChoirEvent.VictimLost);
+        if (IsServer) Dispatch(ChoirEvent.Cancel);
     }
 
     public override void CancelSpecialAnimationWithPlayer()
     {
         AbortDevourCorpse("special-animation-cancel");
-        if (IsServer && !isEnemyDead) Dispatch(ChoirEvent.VictimLost);
+        if (IsServer && !isEnemyDead) Dispatch(ChoirEvent.Cancel);
     }
 
     public override void SetEnemyStunned(
@@ -1058,7 +1059,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
         creatureVoice = voiceBeforeStun;
         // Dispatch happens only if the base call actually left the creature stunned.
         if (IsServer && setToStunned && Stunned)
-            Dispatch(ChoirEvent.SetEnemyStunned);
+            Dispatch(ChoirEvent.Stun);
     }
 
     public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
@@ -1092,7 +1093,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
         if (dieSFX == null) creatureVoice = null;
         base.KillEnemy(destroy);
         creatureVoice = voiceBeforeKill;
-        if (IsServer) Dispatch(ChoirEvent.Died);
+        if (IsServer) Dispatch(ChoirEvent.Death);
         EnterDeathPresentation(true);
     }
 
@@ -1147,7 +1148,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
                 next.State.Phase != ChoirPhase.Sneeze)
                 ClearPendingMasked();
         }
-        if (next.State.Phase != ChoirPhase.Dormant) StopRoamSearch();
+        if (next.State.Phase != ChoirPhase.Roam) StopRoamSearch();
         // The snapshot is written before the kill RPC is sent. The victim's client checks the
         // RPC's slot and capture against this state, so the order matters.
         _snapshot.Value = next;
@@ -1322,7 +1323,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
         if (state.Phase != _cuePhase || state.StartedAt != _cueStartedAt)
         {
             // Roam to stalk is the sighting, not a fresh hunt.
-            _spotFromRoam = _cuePhase == ChoirPhase.Dormant && state.Phase == ChoirPhase.Stalk;
+            _spotFromRoam = _cuePhase == ChoirPhase.Roam && state.Phase == ChoirPhase.Stalk;
             KeyCues(state);
         }
         ChoirCue[] table = ChoirAudioCues.Table;
@@ -1372,7 +1373,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
 
     private void ResetEffects(string reason)
     {
-        if (_pipeBlood != null) _pipeBlood.Stop(killSorting: true);
+        if (_pipeBlood != null) _pipeBlood.Stop(clear: true);
         AbortDevourCorpse(reason);
         // An open devour is marked aborted instead of closed. UpdateDevourLocal still performs the
         // close when the state moves on.
@@ -1428,7 +1429,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
             Plugin.ModConfig.MaskedSpawnDelayMin.Value,
             Plugin.ModConfig.MaskedSpawnDelayMax.Value,
             Random.value);
-        Dispatch(ChoirEvent.ScheduleMasked, default, delay);
+        Dispatch(ChoirEvent.PrepareSneeze, default, delay);
     }
 
     /// <summary>
@@ -1579,7 +1580,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
 
     private static bool IsGaitState(int state) =>
         state == ClipStates[(int)ChoirClip.Idle] ||
-        state == ClipStates[(int)ChoirClip.Walk] ||
+        state == ClipStates[(int)ChoirClip.WalkBase] ||
         state == ClipStates[(int)ChoirClip.Run];
 
     private void UpdateNavigation()
@@ -1588,7 +1589,7 @@ public sealed partial class CrookedChoirAI : EnemyAI
 
         ChoirState state = _snapshot.Value.State;
         bool observed = RoundActive && !isEnemyDead && !Stunned &&
-            (state.Phase == ChoirPhase.Dormant || state.Phase == ChoirPhase.Stalk);
+            (state.Phase == ChoirPhase.Roam || state.Phase == ChoirPhase.Stalk);
         bool running = observed && state.Phase == ChoirPhase.Stalk && state.StalkRun;
         agent.isStopped = !observed;
         // While running, the agent does not steer the body. TurnTowardTarget owns the rotation
@@ -2025,8 +2026,8 @@ public sealed partial class CrookedChoirAI : EnemyAI
             if (state.Phase != ChoirPhase.Dead && !_bodyLayers.DeathEntered)
                 Motion.CaptureBlend = ChoirStateReducer.UsesAuthoredPose(state.Phase) ? 1f : 0f;
         }
-        // Only Dormant and Stalk navigate, so every other phase halts the agent on the server.
-        if (IsServer && state.Phase != ChoirPhase.Dormant && state.Phase != ChoirPhase.Stalk)
+        // Only Roam and Stalk navigate, so every other phase halts the agent on the server.
+        if (IsServer && state.Phase != ChoirPhase.Roam && state.Phase != ChoirPhase.Stalk)
             StopNavigation();
         if (state.Phase == ChoirPhase.Dead)
         {

@@ -13,7 +13,11 @@ public enum FootPhase
 {
     Stance,
     Swing,
-    Recovery
+    Recovery,
+    /// <summary>
+    /// Reported for a foot the motion is not driving: before seeding or while suspended.
+    /// </summary>
+    Air
 }
 
 /// <summary>

@@ -100,7 +100,7 @@ static class Type05Bodies
                 _spots.Release(i);
                 continue;
             }
-            if (body.Rule == Type05RoleRule.BackToWall)
+            if (body.Rule == Type05PlacementRule.BackToWall)
             {
                 backToWall++;
             }
@@ -117,7 +117,7 @@ static class Type05Bodies
 
         var backToWallSpec = _spots.BackToWall;
         var freeStandingSpec = _spots.FreeStanding;
-        Plugin.Log.LogInfo(Invariant(
+        Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"[Type05] bodies placed moon='{(level != null ? level.PlanetName : "<none>")}' " +
             $"risk='{(level != null ? level.riskLevel : string.Empty)}' " +
             $"interior='{(flow != null ? flow.name : "<none>")}' weight={weight} wanted={wanted} " +

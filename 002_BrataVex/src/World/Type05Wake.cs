@@ -268,7 +268,7 @@ internal static class Type05Wake
 
                 // The mind was taken for this roll, so it is released as spawned, and the roll's
                 // power is handed back as for any decline.
-                Rules.ReleaseMind(spawned: true);
+                Rules.ReleaseMind(bodyRemains: true);
 
                 RefundRoll(round);
 
@@ -413,7 +413,7 @@ internal static class Type05Wake
 
             Invariant($"body={orphan.Body} source={orphan.Source}; the body stays dormant."));
 
-        Rules.ReleaseMind(spawned: true);
+        Rules.ReleaseMind(bodyRemains: true);
 
         // Only a roll spent inside power; a forced spawn had nothing to give back.
         if (orphan.Source == Type05SpawnSource.Roll)
@@ -499,7 +499,7 @@ internal static class Type05Wake
             // take a new roll.
             Plugin.Log.LogWarning(Invariant($"[Type05] the held mind of body {decision.Body} has no robot; releasing it."));
 
-            Rules.ReleaseMind(spawned: false);
+            Rules.ReleaseMind(bodyRemains: false);
 
         }
 
@@ -529,7 +529,7 @@ internal static class Type05Wake
 
         // The rules are released before Mind is cleared and the body despawned, so the gate below
         // sees the freed state.
-        bool rules = Rules.ReleaseMind(spawned: false);
+        bool rules = Rules.ReleaseMind(bodyRemains: false);
 
         Mind = null;
 
@@ -604,7 +604,7 @@ internal static class Type05Wake
 
         {
 
-            Rules.ReleaseMind(spawned: true);
+            Rules.ReleaseMind(bodyRemains: true);
 
             RoundManager round = RoundManager.Instance;
 
@@ -701,7 +701,7 @@ internal static class Type05Wake
 
             Plugin.Log.LogWarning(Invariant($"[Type05] cannot wake body {decision.Body}: no pose; it stays dormant."));
 
-            Rules.ReleaseMind(spawned: true);
+            Rules.ReleaseMind(bodyRemains: true);
 
             LethalLevelLoaderVentCache.Clear(vent);
 

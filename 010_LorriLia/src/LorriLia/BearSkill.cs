@@ -174,7 +174,7 @@ namespace LorriLia
         }
 
         private static bool IsChaseState(ToyState state) =>
-            state == ToyState.Inert || state == ToyState.Investigating || state == ToyState.Chasing;
+            state == ToyState.Roaming || state == ToyState.Investigating || state == ToyState.Chasing;
 
         private static bool Counts(PlayerControllerB player) =>
             player != null && player.isPlayerControlled && !player.isPlayerDead;

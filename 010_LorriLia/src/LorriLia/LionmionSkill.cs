@@ -88,7 +88,7 @@ namespace LorriLia
             // pushing it later.
             if (_phase != Phase.Awake || !float.IsPositiveInfinity(_patrolAttemptAt))
                 return;
-            if (Toy.State == ToyState.Inert && Toy.Target == null)
+            if (Toy.State == ToyState.Roaming && Toy.Target == null)
                 _patrolAttemptAt = Time.time + SkillsCRules.PatrolWaitSeconds(Random.value);
         }
 
@@ -110,7 +110,7 @@ namespace LorriLia
             if (now >= _patrolAttemptAt)
             {
                 _patrolAttemptAt = float.PositiveInfinity;
-                if (state == ToyState.Inert
+                if (state == ToyState.Roaming
                     && Toy.Target == null
                     && HostTrySleepSpot())
                     return true;
@@ -118,7 +118,7 @@ namespace LorriLia
             // Idle sleep checks are throttled to every 0.3 s, like the wake checks.
             if (now < _nextCheck) return false;
             _nextCheck = now + 0.3f;
-            return state == ToyState.Inert
+            return state == ToyState.Roaming
                 && LionmionRules.MaySleepIdle(IsMoving(), Toy.Target != null, state == ToyState.Executing, NearestPlayerUnits())
                 && HostTrySleepSpot();
         }
@@ -195,7 +195,7 @@ namespace LorriLia
         {
             ToyState state = Toy.State;
             // Walk speed is restored only in moving states; other states keep their own speed.
-            if (state == ToyState.Inert
+            if (state == ToyState.Roaming
                 || state == ToyState.Investigating
                 || state == ToyState.Chasing
                 || state == ToyState.Fleeing)

@@ -65,7 +65,7 @@ namespace LorriLia
         internal static bool IsCrawling(MikeState state)
         {
             // Every state but Stand counts as crawling, the lunge and stun phases included.
-            return state != MikeState.Stand;
+            return state != MikeState.None;
         }
 
         internal static bool IsLunging(MikeState state)

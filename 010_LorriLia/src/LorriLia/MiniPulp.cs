@@ -54,7 +54,7 @@ namespace LorriLia
 
         internal bool IsOut
         {
-            get { return !_gone && Phase != MiniPulpPhase.Diving; }
+            get { return !_gone && Phase != MiniPulpPhase.Carried; }
         }
 
         internal Vector3 Centre

@@ -35,7 +35,7 @@ namespace LorriLia
             int difficulty)
         {
             return skillEnabled
-                && state == MosciState.Stand
+                && state == MosciState.None
                 && targetDistanceMetres <= DashRangeMetres(difficulty);
         }
 
@@ -48,7 +48,7 @@ namespace LorriLia
         internal static bool OwnsMovement(MosciState state)
         {
             // Every state but Stand, stun included, keeps patrol and chase out.
-            return state != MosciState.Stand;
+            return state != MosciState.None;
         }
 
         internal static readonly float DashSpeed = ToyUnits.DashSpeed(1200f);

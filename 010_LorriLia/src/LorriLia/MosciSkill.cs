@@ -235,7 +235,7 @@ namespace LorriLia
 
         private static bool IsChaseState(ToyState state)
         {
-            return state == ToyState.Idle || state == ToyState.Investigating || state == ToyState.Chasing;
+            return state == ToyState.Roaming || state == ToyState.Investigating || state == ToyState.Chasing;
         }
     }
 }

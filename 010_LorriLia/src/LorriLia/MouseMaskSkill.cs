@@ -174,7 +174,7 @@ namespace LorriLia
         {
             // Only an idle patrol with no target schedules a mask reset; chases and investigations
             // skip it.
-            if (Toy.State != ToyState.Patrolling || Toy.Target != null)
+            if (Toy.State != ToyState.Roaming || Toy.Target != null)
                 return;
             _patrolResetDue = true;
             _patrolResetAt = Time.time + SkillsCRules.PatrolWaitSeconds(UnityEngine.Random.value);
@@ -237,7 +237,7 @@ namespace LorriLia
         {
             // Other states such as stunned or executing set their own speed, so restoring the gait
             // speed would override them.
-            if (Toy.State != ToyState.Patrolling && Toy.State != ToyState.Investigating
+            if (Toy.State != ToyState.Roaming && Toy.State != ToyState.Investigating
                 && Toy.State != ToyState.Chasing && Toy.State != ToyState.Fleeing)
                 return;
             Toy.HostSetMoveSpeed(Toy.HostGaitSpeed(_lastGait, _lastGait == ToyGait.Run ? Row.RunSpeed : Row.WalkSpeed));

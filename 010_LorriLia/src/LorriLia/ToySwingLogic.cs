@@ -29,7 +29,7 @@ namespace LorriLia
             => state == ToyState.Roaming || state == ToyState.Investigating || state == ToyState.Chasing;
 
         internal static bool Swings(ToyCatchPath path, bool dashing)
-            => !dashing && (path == ToyCatchPath.Simplified || path == ToyCatchPath.Masked
+            => !dashing && (path == ToyCatchPath.Touch || path == ToyCatchPath.Masked
                 || path == ToyCatchPath.Mannequin);
 
         /// <summary>

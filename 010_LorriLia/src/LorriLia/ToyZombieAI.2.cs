@@ -450,7 +450,7 @@ public partial class ToyZombieAI : EnemyAI
         {
             _fleeStunner = null;
         }
-        if (current == ToyState.Idle && _applied.MarkedMask != 0)
+        if (current == ToyState.Roaming && _applied.MarkedMask != 0)
         {
             // An idle toy keeps no marks.
             HostClearMarks();
@@ -516,7 +516,7 @@ public partial class ToyZombieAI : EnemyAI
         // The noise is pinned on the nearest counted player within the attribution range; with no
         // such player the reaction is worked out with every player fact false.
         PlayerControllerB player = NearestCountedPlayer(position, NoiseAttributionRange);
-        bool wandering = state == ToyState.Idle || state == ToyState.Investigating;
+        bool wandering = state == ToyState.Roaming || state == ToyState.Investigating;
         ToyNoiseReaction reaction = ToySensesLogic.ReactToNoise(
             player != null, player != null && HostMayTarget(player),
             player != null && HostIgnores(player), player != null && IsMarked(player), wandering);
@@ -620,13 +620,13 @@ public partial class ToyZombieAI : EnemyAI
             return;
         }
 
-        ToyCatchPath path = Kind == ToyKind.MouseMask ? ToyCatchPath.MouseMask
+        ToyCatchPath path = Kind == ToyKind.MouseMask ? ToyCatchPath.Masked
             : Kind == ToyKind.Mannequin ? ToyCatchPath.Mannequin
-            : ToyCatchPath.Standard;
+            : ToyCatchPath.Touch;
         ToyState state = State;
         // Only idle, investigating and chasing toys catch on touch. Each refusal is logged with
         // its reason.
-        if (state != ToyState.Idle && state != ToyState.Investigating && state != ToyState.Chasing)
+        if (state != ToyState.Roaming && state != ToyState.Investigating && state != ToyState.Chasing)
         {
             HostLogRefusal(player, path, "the state takes no touch");
             return;
@@ -815,7 +815,7 @@ public partial class ToyZombieAI : EnemyAI
                     // returns to its previous state.
                     moveTowardsDestination = _peekReturnMoveToDestination;
                     movingTowardsTargetPlayer = _peekReturnMoveToTarget;
-                    if (_peekReturnState == ToyState.Idle)
+                    if (_peekReturnState == ToyState.Roaming)
                     {
                         HostBeginRoaming(0f);
                         return;
@@ -845,7 +845,7 @@ public partial class ToyZombieAI : EnemyAI
                     HostPlayPeekIdle();
                     moveTowardsDestination = _peekReturnMoveToDestination;
                     movingTowardsTargetPlayer = _peekReturnMoveToTarget;
-                    if (_peekReturnState == ToyState.Idle)
+                    if (_peekReturnState == ToyState.Roaming)
                     {
                         HostBeginRoaming(0f);
                         return;
@@ -1095,7 +1095,7 @@ public partial class ToyZombieAI : EnemyAI
 
     private void ReviveDespawned()
     {
-        HostFlinchFrame(strict: true);
+        HostFlinchFrame(despawned: true);
         _reviveClock.Clear();
         _limp = false;
     }
@@ -1187,7 +1187,7 @@ public partial class ToyZombieAI : EnemyAI
 
     private void ReviveFrame(float dt)
     {
-        HostFlinchFrame(strict: false);
+        HostFlinchFrame(despawned: false);
     }
 
     private void SensesTick(float dt)

@@ -486,7 +486,7 @@ namespace LorriLia
             // ToyFlinchLogic; anything but Apply leaves the zombie untouched.
             if (ToyFlinchLogic.Decide(_row.Tier, killed, by != null, holdSeconds,
                     State, IsDashing, HostSkillOwnsMovement(), IsFlinching, now,
-                    _lastFlinchAt, config.FlinchIntervalSeconds.Value) != FlinchVerdict.Apply)
+                    _lastFlinchAt, config.FlinchIntervalSeconds.Value) != ToyFlinchVerdict.Flinch)
             {
                 return;
             }
@@ -536,7 +536,7 @@ namespace LorriLia
                 HostSkillOwnsMovement(),
                 IsDashing,
                 round == null || round.shipIsLeaving || round.inShipPhase,
-                Time.time, _flinchEndsAt) != FlinchEnd.Hold;
+                Time.time, _flinchEndsAt) != ToyFlinchEnd.None;
             if (!ended) return;
 
             float cruise = _flinchHold.Release();

@@ -227,7 +227,7 @@ namespace LorriLia
         void HostChooseTarget()
         {
             ToyState state = State;
-            if (state != ToyState.Idle && state != ToyState.Investigating && state != ToyState.Chasing && state != ToyState.Fleeing && state != ToyState.Peeking)
+            if (state != ToyState.Roaming && state != ToyState.Investigating && state != ToyState.Chasing && state != ToyState.Fleeing && state != ToyState.Peeking)
             {
                 return;
             }
@@ -269,7 +269,7 @@ namespace LorriLia
             // State is read again because HostSetTarget can run hooks that change it. If a hook
             // blocks the switch to Chasing, nothing moves.
             state = State;
-            bool startChase = (state == ToyState.Idle || state == ToyState.Investigating || state == ToyState.Fleeing) && !EnemyStun.IsStunned(this);
+            bool startChase = (state == ToyState.Roaming || state == ToyState.Investigating || state == ToyState.Fleeing) && !EnemyStun.IsStunned(this);
             if (startChase)
             {
                 HostSetState(ToyState.Chasing);
@@ -315,7 +315,7 @@ namespace LorriLia
         bool FlashlightStunAllowed()
         {
             ToyState state = State;
-            return !_dashing && (state == ToyState.Idle || state == ToyState.Investigating || state == ToyState.Chasing || state == ToyState.Peeking);
+            return !_dashing && (state == ToyState.Roaming || state == ToyState.Investigating || state == ToyState.Chasing || state == ToyState.Peeking);
         }
 
         static PlayerControllerB NearestCountedPlayer(Vector3 position, float range)
@@ -467,11 +467,11 @@ namespace LorriLia
             }
             // Leaving Dying clears the skill state. If the toy is bound, it also puts the breath
             // loop back, since HostSetLoopSound refuses a loop while the toy is Dying.
-            if (snapshot.State == (byte)ToyState.Dying)
+            if (snapshot.State == (byte)ToyState.Dead)
             {
                 snapshot.SkillState = 0;
             }
-            if (snapshot.State == (byte)ToyState.Dying && _bound)
+            if (snapshot.State == (byte)ToyState.Dead && _bound)
             {
                 snapshot.LoopSoundHash = ToyZombieSounds.Hash(_row.BreathSound);
             }
@@ -592,7 +592,7 @@ namespace LorriLia
             int hash = ToyZombieSounds.Hash(script);
             // While the toy is Dying only silence is accepted (hash 0). Any other loop is dropped
             // and not queued for later.
-            if (hash != 0 && snapshot.State == (byte)ToyState.Dying)
+            if (hash != 0 && snapshot.State == (byte)ToyState.Dead)
             {
                 return;
             }
@@ -781,7 +781,7 @@ namespace LorriLia
 
             // Leaving Dying for any other state counts as a reset, and it is raised before the
             // state change itself.
-            if (before.State == (byte)ToyState.Dying && current.State != (byte)ToyState.Dying)
+            if (before.State == (byte)ToyState.Dead && current.State != (byte)ToyState.Dead)
             {
                 RaiseReset();
             }
@@ -872,7 +872,7 @@ namespace LorriLia
                 {
                     ToyZombieSounds.StopLoop(this);
                 }
-                else if (!dead && current.State != (byte)ToyState.Dying && (before.State == (byte)ToyState.Dead || before.State == (byte)ToyState.Dying))
+                else if (!dead && current.State != (byte)ToyState.Dead && (before.State == (byte)ToyState.Dead || before.State == (byte)ToyState.Dead))
                 {
                     ToyZombieSounds.RestartLoop(this);
                 }

@@ -24,7 +24,7 @@ public partial class ToyZombieAI
         // chase before any array is read.
         if (!IsCounted(target) || slot < 0 || slot >= MaxPlayerSlots)
         {
-            HostDropChase(settled: true, "target dead or gone");
+            HostDropChase(walkToLastKnown: false, "target dead or gone");
             // The return value says whether the toy is still chasing after the drop, so a drop
             // that leaves the state Chasing still counts as this tick's work.
             return State == ToyState.Chasing;
@@ -32,14 +32,14 @@ public partial class ToyZombieAI
 
         if (!HostMayTarget(target))
         {
-            HostDropChase(settled: false, "not targetable");
+            HostDropChase(walkToLastKnown: true, "not targetable");
             return State == ToyState.Chasing;
         }
         // A veto from the skill ends the chase but is not settled, unlike a dead or vanished
         // target.
         if (_notice[slot] == ToyNotice.Vetoed)
         {
-            HostDropChase(settled: false, "ignored by the skill");
+            HostDropChase(walkToLastKnown: true, "ignored by the skill");
             return State == ToyState.Chasing;
         }
 
@@ -68,7 +68,7 @@ public partial class ToyZombieAI
             }
             else
             {
-                HostDropChase(settled: true, "chase memory ran out");
+                HostDropChase(walkToLastKnown: false, "chase memory ran out");
                 return State == ToyState.Chasing;
             }
         }
@@ -87,11 +87,11 @@ public partial class ToyZombieAI
         switch (State)
         {
             case ToyState.Investigating: InvestigateStep(); break;
-            case ToyState.Patrolling: PatrolStep(); break;
+            case ToyState.Roaming: PatrolStep(); break;
             default: return false;
         }
         // Refresh after the step: investigating can start this frame.
-        if (State == ToyState.Patrolling || State == ToyState.Investigating) HostLocomotionClip();
+        if (State == ToyState.Roaming || State == ToyState.Investigating) HostLocomotionClip();
         return true;
     }
 
@@ -135,9 +135,9 @@ public partial class ToyZombieAI
         }
         // Swing flags are refreshed first so that the gate judges the current swing, not last
         // tick's.
-        HostCheckSwing(settled: false);
+        HostCheckSwing(despawned: false);
         var gate = ToySwingLogic.Gate(IsFlinching, IsSwinging);
-        if (gate != ToyCatchGate.Allowed)
+        if (gate != ToyCatchGate.Open)
         {
             HostLogRefusal(victim, path, ToySwingLogic.Describe(gate));
             return false;
@@ -164,7 +164,7 @@ public partial class ToyZombieAI
             HitGaps.IsOpen(slot, victim.actualClientId, Time.time),
             IsBusy(victim),
             out var reason);
-        if (outcome == ToyCatchOutcome.Refused)
+        if (outcome == ToyCatchOutcome.Refuse)
         {
             // A held victim is an observation worth recording, and only there.
             HostLogRefusal(victim, path,
@@ -445,7 +445,7 @@ public partial class ToyZombieAI
         // The state is read again before each stage because an earlier stage may have changed it
         // this tick.
         var busy = State;
-        if (busy == ToyState.Patrolling || busy == ToyState.Investigating
+        if (busy == ToyState.Roaming || busy == ToyState.Investigating
             || busy == ToyState.Chasing || busy == ToyState.Peeking)
         {
             // The Peek only starts or runs from roaming, chasing or an ongoing Peek.
@@ -453,7 +453,7 @@ public partial class ToyZombieAI
         }
 
         busy = State;
-        if (busy == ToyState.Patrolling || busy == ToyState.Investigating
+        if (busy == ToyState.Roaming || busy == ToyState.Investigating
             || busy == ToyState.Chasing || busy == ToyState.Executing)
         {
             // The catch also runs while executing, so an execution keeps advancing here.

@@ -169,9 +169,9 @@ public partial class ToyZombieAI : EnemyAI
 
     private bool _held;
     private bool _hasGoal;
-    private ToyState _goalState = ToyState.Idle;
+    private ToyState _goalState = ToyState.Roaming;
     private Vector3 _goal;
-    private ToyGait _goalGait = ToyGait.Stopped;
+    private ToyGait _goalGait = ToyGait.Walk;
     private bool _goalChecked;
     private bool _goalReached;
     private float _goalSetAt;
@@ -325,15 +325,15 @@ public partial class ToyZombieAI : EnemyAI
         ToySwingEnd end = ToySwingLogic.End(
             despawned: despawned,
             state: State,
-            dead: isEnemyDead,
-            stunned: EnemyStun.IsStunned(this),
+            enemyDead: isEnemyDead,
+            vanillaStunned: EnemyStun.IsStunned(this),
             flinching: IsFlinching,
             executing: IsExecuting,
             dashing: IsDashing,
-            victimStill: !has || HostMayCatch(victim),
+            skillAllows: !has || HostMayCatch(victim),
             victimLeft: ToySwingLogic.VictimLeft(has, _swingVictimClientId,
                 has ? victim.actualClientId : default(ulong), has && victim.isPlayerControlled, has && victim.isPlayerDead),
-            roundClosed: round == null || round.shipIsLeaving || round.inShipPhase);
+            roundEnding: round == null || round.shipIsLeaving || round.inShipPhase);
 
         if (end != ToySwingEnd.None)
             HostEndSwing(end);
@@ -395,14 +395,14 @@ public partial class ToyZombieAI : EnemyAI
         Vector3 forward = transform.forward;
         float yawDelta = ToySwingLogic.ConeYaw(overlapping, forward.x, forward.z, to.x - from.x, to.z - from.z);
         ToySwingMiss testFailure = ToySwingLogic.Test(
-            reachable: HostMayTarget(victim),
+            targetable: HostMayTarget(victim),
             gapOpen: HitGaps.IsOpen(slot, victim.actualClientId, Time.time),
             gap: gap,
             reach: config.SwingReach.Value,
-            yawDelta: yawDelta,
-            coneDegrees: config.SwingAngle.Value,
-            zombie: this,
-            sightClear: SwingSightClear);
+            flatYaw: yawDelta,
+            angle: config.SwingAngle.Value,
+            judged: this,
+            lineOfSight: SwingSightClear);
 
         ToyCatchOutcome outcome = ToyCatchOutcome.Refuse;
         ToyCatchReason reason = ToyCatchReason.Hit;
@@ -413,7 +413,7 @@ public partial class ToyZombieAI : EnemyAI
                 victim.health,
                 _swingDamage,
                 config.ExecuteAtHealthPercent.Value,
-                finishingMove: IsBusy(victim),
+                busy: IsBusy(victim),
                 out reason);
 
             // Even a landed roll can still miss when the measured distance makes the contact
@@ -447,7 +447,7 @@ public partial class ToyZombieAI : EnemyAI
         // the configured interval passes.
         HitGaps.Start(slot, victim.actualClientId, Time.time, Plugin.ModConfig.HitIntervalSeconds.Value);
         HostDamageAndLog(victim, _swingDamage, ToyCatchLogic.Describe(path));
-        RaiseCatchLanded(victim, whisper: false);
+        RaiseCatchLanded(victim, execution: false);
     }
 
     private void SwingPoints(GameNetcodeStuff.PlayerControllerB victim, out Vector3 from, out Vector3 to)
@@ -624,7 +624,7 @@ public partial class ToyZombieAI : EnemyAI
 
         HostStartViewLock(victim, length);
 
-        RaiseCatchLanded(victim, whisper: true);
+        RaiseCatchLanded(victim, execution: true);
         return true;
     }
 
@@ -784,7 +784,7 @@ public partial class ToyZombieAI : EnemyAI
             var snapshot = ToySnapshot.Initial;
             snapshot.Kind = (byte)kind;
             if (row.SpawnsHidden)
-                snapshot.SetFlag(ToyFlag.Submerged, false);
+                snapshot.SetFlag(ToySnapshot.FlagVisible, false);
 
             snapshot.LoopSoundHash = ToyZombieSounds.Hash(row.BreathSound);
             _snapshot.Value = snapshot;

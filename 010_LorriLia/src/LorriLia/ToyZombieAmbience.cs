@@ -126,7 +126,7 @@ namespace LorriLia
             // is made.
             if (!routed)
             {
-                routed = CreatureAudioSetup.ConfigureSpatial(source, spatial: false);
+                routed = CreatureAudioSetup.ConfigureSpatial(source, occlude: false);
             }
 
             source.volume = volume;

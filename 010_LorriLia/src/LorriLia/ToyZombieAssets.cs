@@ -11,6 +11,8 @@ namespace LorriLia
     /// </summary>
     internal static class ToyZombieAssets
     {
+        internal const string BundleName = ToyZombieBundleNames.BundleFileName;
+
         internal static AssetBundle? Bundle { get; private set; }
 
         internal static IReadOnlyCollection<string> ClipNames => ClipPaths().Keys;

@@ -34,7 +34,7 @@ namespace LorriLia
                 return;
             }
 
-            HUDManager.Instance.ShakeCamera(shake);
+            HUDManager.Instance.ShakeCamera(System.Enum.Parse<ScreenShakeType>(shake.ToString()));
         }
 
         internal static void TakeDamage(int damage)

@@ -49,19 +49,6 @@ namespace DalteBex.AI
         Flee
     }
 
-    internal enum ModerMood
-    {
-        /// <summary>
-        /// None is -1, so Hunt through Siege map to 0..3 in the same order as the weights in
-        /// ModerDefaults.
-        /// </summary>
-        None = -1,
-        Hunt,
-        Stalk,
-        Stare,
-        Siege
-    }
-
     internal enum ModerAction
     {
         Grab,
@@ -101,7 +88,9 @@ namespace DalteBex.AI
         Walk,
         Prowl,
         Run,
-        Charge
+        Charge,
+        Trot,
+        WalkBack
     }
 
     internal enum ModerAnimEvent
@@ -180,6 +169,40 @@ namespace DalteBex.AI
         internal float CloseTargetDistance;
         internal bool NearestApproaching;
         internal bool NearestLooking;
+
+        internal bool DynamicDirector;
+        internal float Agitation;
+        internal bool StareBrokenCleanly;
+        internal bool BluffCharge;
+        internal bool NonLethalGrab;
+        internal bool CloseTargetAppeased;
+        internal bool CloseTargetAggressive;
+    }
+
+    /// <summary>How far a siege's approach to the hangar door has come, for its stall clock.</summary>
+    internal struct ModerSiegeProgress
+    {
+        internal bool Initialized;
+        internal float BestDistance;
+        internal float BestYawError;
+        internal float StallSince;
+    }
+
+    /// <summary>The director's agitation bands.</summary>
+    internal enum ModerDisposition
+    {
+        Curious,
+        Mischievous,
+        Hostile
+    }
+
+    /// <summary>What a grab ends in.</summary>
+    internal enum ModerGrabOutcome
+    {
+        Crush,
+        LethalThrow,
+        StareAndDrop,
+        SurvivableToss
     }
 
     internal enum ModerStareStage

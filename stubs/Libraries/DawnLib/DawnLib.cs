@@ -128,8 +128,16 @@ namespace Dawn
     public sealed class SpawnWeightContext
     {
         public SpawnWeightContext(DawnMoonInfo moon, DawnDungeonInfo dungeon) { Moon = moon; Dungeon = dungeon; }
+        public SpawnWeightContext(DawnMoonInfo moon, DawnDungeonInfo dungeon, object weather) : this(moon, dungeon) { }
         public DawnMoonInfo Moon { get; }
         public DawnDungeonInfo Dungeon { get; }
+    }
+
+    /// <summary>The library's info for a level or an interior, as its weight tables see them.</summary>
+    public static class DawnInfoExtensions
+    {
+        public static DawnMoonInfo GetDawnInfo(this SelectableLevel level) => DawnLib.MoonFor(level);
+        public static DawnDungeonInfo GetDawnInfo(this DunGen.Graph.DungeonFlow flow) => DawnLib.DungeonFor(flow);
     }
 
     public interface IWeighted

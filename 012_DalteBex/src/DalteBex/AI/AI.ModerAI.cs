@@ -34,7 +34,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
             StartOfRound.Instance.shipHasLanded && !StartOfRound.Instance.shipIsLeaving &&
             StartOfRound.Instance.hangarDoorsClosed)
         {
-            BeginHypnosisOfferServer(watched, lookAtThrall: true);
+            BeginHypnosisOfferServer(watched, allowShip: true);
         }
         float loomEnd = Time.time + 4f;
         while (!isEnemyDead && IsSpawned && Time.time < loomEnd && StartOfRound.Instance != null &&

@@ -471,7 +471,7 @@ namespace DalteBex.AI
                     // player.
                     senses.HasTarget = _siegeDoorway || IsTargetable(targetPlayer);
                     senses.StareStage = _stareStage;
-                    senses.StareReared = _stareStage >= ModerStareStage.Reared;
+                    senses.StareReared = _stareStage >= ModerStareStage.Rising;
                     senses.StareHoldDone = _stareStage == ModerStareStage.Done;
                     senses.StareRoll = _stareRoll;
                     senses.StareBrokenCleanly = _stareBrokenCleanly;

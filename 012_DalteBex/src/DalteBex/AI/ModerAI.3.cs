@@ -46,7 +46,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
             return;
         }
         targetPlayer = target;
-        if (Mood.Value != (int)ModerInnerMood.Lost || previous == ModerState.Stalk)
+        if (Mood.Value != (int)ModerMood.Stare || previous == ModerState.Stalk)
         {
             BeginPreFaceOrRear(target, UnityEngine.Time.time);
             return;
@@ -636,7 +636,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
         }
         if (_offeringInspectActive && UnityEngine.Time.time < _offeringInspectUntil
             && _actionRoutine == null
-            && (State == ModerState.Idle || State == ModerState.Stalk))
+            && (State == ModerState.Wander || State == ModerState.Stalk))
         {
             // Idle or stalking: turn toward the offering being inspected until the inspect ends.
             FaceTowards(_offeringInspectPosition);
@@ -1034,7 +1034,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
 
     /// <summary>What the idle state is currently busy with.</summary>
     private ModerIdleActivity IdleActivity
-        => _noisePending || (_legActive && _legLandmark == ModerPatrol.Noise)
+        => _noisePending || (_legActive && _legLandmark == NoiseLandmark)
             ? ModerIdleActivity.Investigate
             : _vigilActive ? ModerIdleActivity.Vigil : _legActive ? ModerIdleActivity.Patrol : ModerIdleActivity.None;
 
@@ -1054,7 +1054,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
             return;
         }
         // Noises are heard only while idle, or while stalking with nobody to stalk.
-        if (State != ModerState.Idle && !(State == ModerState.Stalk && _stalkNearest == null))
+        if (State != ModerState.Wander && !(State == ModerState.Stalk && _stalkNearest == null))
         {
             return;
         }

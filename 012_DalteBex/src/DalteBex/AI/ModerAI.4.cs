@@ -811,18 +811,18 @@ namespace DalteBex.AI
 
                 if (State == ModerState.Stare && !_siegeDoorway)
                 {
-                    // A stare broken by a hit turns to Sense on the attacker, or on FollowUpTarget
-                    // when the attacker can't be targeted; with neither it falls back to Patrol.
+                    // A stare broken by a hit turns to Chase on the attacker, or on FollowUpTarget
+                    // when the attacker can't be targeted; with neither it falls back to Wander.
                     _senseTarget = IsTargetable(attacker) ? attacker : FollowUpTarget();
-                    Mood.Value = ModerMood.Calm;
-                    EnterState(_senseTarget != null ? ModerState.Sense : ModerState.Patrol);
+                    Mood.Value = (int)ModerMood.Hunt;
+                    EnterState(_senseTarget != null ? ModerState.Chase : ModerState.Wander);
                     return;
                 }
 
                 if (DynamicDirectorActive && _agitation >= 60f
-                    && (State == ModerState.Patrol || State == ModerState.Stalk) && IsTargetable(attacker))
+                    && (State == ModerState.Wander || State == ModerState.Stalk) && IsTargetable(attacker))
                 {
-                    Mood.Value = ModerMood.Calm;
+                    Mood.Value = (int)ModerMood.Hunt;
                     _senseTarget = attacker;
                     EnterState(ModerState.Chase);
                     return;
@@ -906,7 +906,7 @@ namespace DalteBex.AI
 
             // Chase accepts offerings only while agitation is under 80.
             bool eligibleState = state == ModerState.Stare || state == ModerState.Stalk
-                || state == ModerState.Patrol || (state == ModerState.Chase && _agitation < 80f);
+                || state == ModerState.Wander || (state == ModerState.Chase && _agitation < 80f);
 
             for (int p = 0; p < players.Length; p++)
             {

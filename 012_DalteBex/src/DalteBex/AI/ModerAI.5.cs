@@ -5,7 +5,6 @@ using HarmonyLib;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
-using DalteBex.Config;
 using ObnoTec.Shared;
 
 namespace DalteBex.AI;
@@ -83,8 +82,8 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
         // An action that has already finished on the server is not replayed.
         if (elapsed >= length) return;
         BeginActionAudioLocal((ModerAction)action, elapsed);
-        if (action == (int)ModerAction.DoorBed) ResumeDoorBedLocal(elapsed);
-        if (action == (int)ModerAction.DoorBed && _doorRipSnapshotId.Value != 0)
+        if (action == (int)ModerAction.DoorRip) ResumeDoorBedLocal(elapsed);
+        if (action == (int)ModerAction.DoorRip && _doorRipSnapshotId.Value != 0)
         {
             BeginDoorRipLocal(_doorRipSnapshotRoot.Value, _doorRipSnapshotYaw.Value,
                 _doorRipSnapshotId.Value, elapsed);
@@ -143,7 +142,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
                 }
             }
         }
-        bool calm = mood == (int)ModerMood.Calm || mood == (int)ModerMood.Curious;
+        bool calm = mood == (int)ModerMood.Hunt || mood == (int)ModerMood.Stalk;
         bool intense = now == ModerState.Chase || now == ModerState.Charge;
         // The alert plays once per calm stretch, on the first chase or charge. Staying in Grab
         // keeps the flag set, and spawning into Grab counts as already played.
@@ -155,8 +154,8 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
         if (initial || isEnemyDead || AudioAction != -1) return;
         switch (now)
         {
-            case ModerState.Curious:
-            case ModerState.Observe:
+            case ModerState.Wander:
+            case ModerState.Stalk:
             case ModerState.Stare:
             case ModerState.Grab: break;
             case ModerState.Charge:
@@ -271,7 +270,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
         {
             // Priority order is door rip, then stare drone, then a locally timed action, then a
             // networked action still inside its length.
-            if (_doorRipLocal) return (int)ModerAction.DoorBed;
+            if (_doorRipLocal) return (int)ModerAction.DoorRip;
             if (_stareDroneLocal) return (int)ModerAction.Stare;
             if (Time.time < _audioActionUntil) return _audioAction;
             int action = _activeAction.Value;
@@ -343,7 +342,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
     void PlaySfx(AudioClip clip)
     {
         // General sound effects are muted during a door rip, while PlayDoorSfx still plays.
-        if (isEnemyDead || AudioAction == (int)ModerAction.DoorBed || creatureSFX == null ||
+        if (isEnemyDead || AudioAction == (int)ModerAction.DoorRip || creatureSFX == null ||
             clip == null) return;
         // The loop is stopped so a one-shot never layers over the drone or the breathing.
         StopLoopAudio();
@@ -359,7 +358,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
 
     void PlayVoice(AudioClip clip)
     {
-        if (!isEnemyDead && AudioAction != (int)ModerAction.DoorBed)
+        if (!isEnemyDead && AudioAction != (int)ModerAction.DoorRip)
             CreatureAudioSetup.TransmitOneShot(creatureVoice, clip, 1f);
     }
 
@@ -575,7 +574,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
         if (!ModerMoodLogic.StepQuarry(ref _quarry, state, intended, QuarryOccupant(), now,
                 FillSheltered(), SiegeGate(now))) return false;
         // A successful step forces Hunting and cancels any pending mood roll.
-        Mood.Value = (int)ModerMood.Hunting;
+        Mood.Value = (int)ModerMood.Siege;
         _lastRollTime = now;
         _rollPending = false;
         if (Verbose) Plugin.Log?.LogInfo(
@@ -662,7 +661,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
             }
             _siegeMoving = false;
         }
-        if (approach == ModerDoorApproach.Walking) { WalkSiegeTo(_siegeRoot); return; }
+        if (approach == ModerDoorApproach.Walk) { WalkSiegeTo(_siegeRoot); return; }
         Halt();
         _siegeMoving = false;
         // Ship position and gate conditions are checked again right before the rip starts, because

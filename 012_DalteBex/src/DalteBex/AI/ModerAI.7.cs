@@ -8,7 +8,6 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using ObnoTec.Shared;
-using DalteBex.Rpc;
 
 namespace DalteBex.AI
 {

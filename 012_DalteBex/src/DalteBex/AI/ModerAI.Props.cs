@@ -22,7 +22,7 @@ public sealed partial class ModerAI
         // fresh scan instead of resuming. The cooldown timers are left as they are.
         if (!DynamicDirectorActive || Config == null || !Config.ScrapOfferingEnabled.Value
             || _agitation >= 50.0f
-            || (State != ModerState.Idle && State != ModerState.Stalk))
+            || (State != ModerState.Wander && State != ModerState.Stalk))
         {
             _nudgeTargetItem = null;
             _nudgeInspecting = false;
@@ -399,13 +399,13 @@ public sealed partial class ModerAI
     {
         get
         {
-            if (isEnemyDead || _doorRipLocal || _activeAction.Value != (int)ModerAction.None || _turn.Active)
+            if (isEnemyDead || _doorRipLocal || _activeAction.Value != NoAction || _turn.Active)
             {
                 return false;
             }
             switch (State)
             {
-                case ModerState.Idle:
+                case ModerState.Wander:
                 case ModerState.Stalk:
                 case ModerState.Chase:
                 case ModerState.Charge:
@@ -426,7 +426,7 @@ public sealed partial class ModerAI
     internal bool TryGetAmbientLookPoint(out Vector3 point)
     {
         point = default;
-        if (isEnemyDead || _doorRipLocal || _activeAction.Value != (int)ModerAction.None || _turn.Active)
+        if (isEnemyDead || _doorRipLocal || _activeAction.Value != NoAction || _turn.Active)
         {
             return false;
         }
@@ -438,7 +438,7 @@ public sealed partial class ModerAI
         // Only the server sets the offering fields, so clients skip this branch.
         if (IsServer && _offeringInspectActive && Time.time < _offeringInspectUntil)
         {
-            if (state == ModerState.Idle || state == ModerState.Stalk)
+            if (state == ModerState.Wander || state == ModerState.Stalk)
             {
                 point = _offeringInspectPosition;
                 return true;
@@ -446,7 +446,7 @@ public sealed partial class ModerAI
         }
         // Walking back is read from the network variable, so every peer agrees on whether ambient
         // looking is allowed.
-        if (state != ModerState.Stalk && state != ModerState.Idle && !_walkingBack.Value)
+        if (state != ModerState.Stalk && state != ModerState.Wander && !_walkingBack.Value)
         {
             return false;
         }
@@ -797,7 +797,7 @@ public sealed partial class ModerAI
         {
             return;
         }
-        _activeAction.Value = (int)ModerAction.None;
+        _activeAction.Value = NoAction;
     }
 
     [ClientRpc]
@@ -818,7 +818,7 @@ public sealed partial class ModerAI
         // The action state is reset even on a dead Moder. Only the audio stop and the animator
         // reset are skipped.
         _victimOnHand = false;
-        _audioAction = (int)ModerAction.None;
+        _audioAction = NoAction;
         _audioActionUntil = float.NegativeInfinity;
         if (!isEnemyDead)
         {

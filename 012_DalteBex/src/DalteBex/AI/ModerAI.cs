@@ -3,9 +3,6 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using DalteBex.Core;
-using DalteBex.Effects;
-using DalteBex.Environment;
 using DalteBex.World;
 using ObnoTec.Shared;
 

@@ -57,6 +57,7 @@ namespace DalteBex.AI
 
         private Phase _phase;
         private sbyte _direction;
+        private bool _is180;
         /// <summary>
         /// The serial identifies one turn, so the same turn received twice is ignored and a cancel
         /// applies only to its own turn.
@@ -113,6 +114,18 @@ namespace DalteBex.AI
             get { return _phase != Phase.Inactive; }
         }
 
+        /// <summary>Whether the turn playing is the 180° clip.</summary>
+        public bool Is180 { get { return _is180; } }
+
+        public bool Begin(sbyte direction, byte serial, float rootYaw, float now, bool is180)
+        {
+            if (!Begin(direction, serial, rootYaw, now))
+                return false;
+
+            _is180 = is180;
+            return true;
+        }
+
         public bool Begin(sbyte direction, byte serial, float rootYaw, float now)
         {
             // Only the two unit directions are accepted, and a repeat of the last serial is
@@ -125,6 +138,7 @@ namespace DalteBex.AI
             // root yaw.
             _startYaw = rootYaw + _replication;
             _direction = direction;
+            _is180 = false;
             _serial = serial;
             _hasSerial = true;
             _cancelled = false;
@@ -202,7 +216,7 @@ namespace DalteBex.AI
                 bool inTurn = sample.InTurnState || sample.NextIsTurnState;
                 if (inTurn)
                 {
-                    _sourceSeconds = sample.TurnTime * ModerTurnLogic.ClipSeconds;
+                    _sourceSeconds = sample.TurnTime * (_is180 ? ModerTurnLogic.Turn180ClipSeconds : ModerTurnLogic.ClipSeconds);
                     _sourceTime = now;
                 }
 
@@ -214,7 +228,7 @@ namespace DalteBex.AI
                     // frozen at the cancel time if cancelled. For example, 0.3 s sampled plus 0.1
                     // s since gives 0.4 s.
                     float reached = handOff ? _sourceSeconds : _sourceSeconds + (_cancelled ? Math.Max(_cancelTime, _sourceTime) : now) - _sourceTime;
-                    _handOffYaw = ModerTurnLogic.ReachedYaw(reached);
+                    _handOffYaw = ModerTurnLogic.ReachedYaw(reached, _is180);
                     _handOffTime = now;
                     _handedOff = true;
                     End(now);
@@ -229,7 +243,7 @@ namespace DalteBex.AI
             {
                 // Holds only while the transition still carries the pose away from the state.
                 if (sample.InTurnState && sample.InTransition && !sample.NextIsTurnState)
-                    hold = -_direction * ModerTurnLogic.ReachedYaw(sample.TurnTime * ModerTurnLogic.ClipSeconds)
+                    hold = -_direction * ModerTurnLogic.ReachedYaw(sample.TurnTime * (_is180 ? ModerTurnLogic.Turn180ClipSeconds : ModerTurnLogic.ClipSeconds), _is180)
                         * (1f - Math.Max(0f, Math.Min(1f, sample.TransitionTime)));
                 else
                     _phase = Phase.Settling;

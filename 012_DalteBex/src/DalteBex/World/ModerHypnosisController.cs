@@ -257,13 +257,13 @@ public sealed class ModerHypnosisController : MonoBehaviour
                 _activeOwner = this;
                 _activePlayer = player;
                 _wasEngaged = true;
-                _ai.ReportHypnosisStatusLocal(engaged: true, fightBroken: false);
+                _ai.ReportHypnosisStatusLocal(engaged: true, brokenCleanly: false);
                 break;
             case ModerHypnosisTransition.BrokenByFight:
             case ModerHypnosisTransition.BrokenByLos:
                 ReleaseOwnership();
                 _wasEngaged = false;
-                _ai.ReportHypnosisStatusLocal(engaged: false, fightBroken: true);
+                _ai.ReportHypnosisStatusLocal(engaged: false, brokenCleanly: true);
                 break;
             case ModerHypnosisTransition.BrokenByInvalid:
                 ReleaseOwnership();
@@ -272,7 +272,7 @@ public sealed class ModerHypnosisController : MonoBehaviour
                 if (_wasEngaged)
                 {
                     _wasEngaged = false;
-                    _ai.ReportHypnosisStatusLocal(engaged: false, fightBroken: false);
+                    _ai.ReportHypnosisStatusLocal(engaged: false, brokenCleanly: false);
                 }
                 break;
         }
@@ -536,7 +536,7 @@ public sealed class ModerHypnosisController : MonoBehaviour
         // handler asks for a server report.
         if (notifyServer && wasEngaged && _ai != null && _ai.IsSpawned && !_ai.isEnemyDead)
         {
-            _ai.ReportHypnosisStatusLocal(engaged: false, fightBroken: false);
+            _ai.ReportHypnosisStatusLocal(engaged: false, brokenCleanly: false);
         }
     }
 

@@ -1,0 +1,84 @@
+// Test fixture: the part loaded once through the loader stand-in, with the art the blank bundle
+// lacks handed in as the bundle loads (the robot's animator clips, with walk clips that stride),
+// and an interior of rooms built as the level generates, for the bodies to stand in.
+using System;
+using System.Linq;
+using BrataVex;
+using HarmonyLib;
+using Parts.Tests;
+using UnityEngine;
+using Xunit;
+
+namespace BrataVex.Tests
+{
+    public sealed class Type05Session : PartSession
+    {
+        // Runs before the base constructor loads the part.
+        private readonly bool _art = TestArt.Install();
+
+        public Type05Session() : base(typeof(Plugin)) { }
+    }
+
+    [CollectionDefinition("type05")]
+    public sealed class Type05Collection : ICollectionFixture<Type05Session> { }
+
+    internal static class TestArt
+    {
+        private static bool s_Installed;
+
+        internal static bool Install()
+        {
+            if (s_Installed) return true;
+            s_Installed = true;
+            var harmony = new Harmony("tests.type05.art");
+            harmony.Patch(AccessTools.Method(typeof(AssetBundle), nameof(AssetBundle.LoadAsset), new[] { typeof(string), typeof(Type) }),
+                postfix: new HarmonyMethod(typeof(TestArt), nameof(Prefab)));
+            harmony.Patch(AccessTools.Method(typeof(RoundManager), nameof(RoundManager.FinishGeneratingLevel)),
+                prefix: new HarmonyMethod(typeof(TestArt), nameof(Rooms)));
+            return true;
+        }
+
+        // The robot's animator gets one clip per state; walks move the standing left foot back.
+        private static void Prefab(UnityEngine.Object __result)
+        {
+            if (__result is not GameObject go || go.name != "Type05") return;
+            Animator animator = go.transform.Find("VisualRoot").GetComponent<Animator>();
+            if (animator.runtimeAnimatorController != null) return;
+            var clips = new AnimationClip[Type05ClipPlan.ClipCount];
+            for (int i = 0; i < clips.Length; i++)
+            {
+                var clip = (Type05Clip)i;
+                clips[i] = new AnimationClip { name = Type05ClipPlan.StateName(clip), length = Length(clip) };
+                if (!Type05ClipPlan.IsWalk(clip)) continue;
+                foreach (string bone in new[] { "bone_leg_foot_heel_l", "bone_leg_toe_l_3" })
+                    clips[i].SetCurve(bone, typeof(Transform), "localPosition.z", AnimationCurve.Linear(0f, 0.35f, clips[i].length, -0.35f));
+                foreach (string bone in new[] { "bone_leg_foot_heel_r", "bone_leg_toe_r_3" })
+                    clips[i].SetCurve(bone, typeof(Transform), "localPosition.y", AnimationCurve.Linear(0f, 0.1f, clips[i].length, 0.1f));
+            }
+            animator.runtimeAnimatorController = new RuntimeAnimatorController { animationClips = clips };
+        }
+
+        private static float Length(Type05Clip clip) => clip switch
+        {
+            Type05Clip.KillGrab => 4.5f,
+            Type05Clip.GrabThrow or Type05Clip.GrabLow => 2.6f,
+            Type05Clip.Wake or Type05Clip.WakeReverse or Type05Clip.Shutdown => 2f,
+            _ => 1.2f,
+        };
+
+        // Four rooms on the inside ring, their floors at the players' height.
+        private static void Rooms(RoundManager __instance)
+        {
+            var dungeon = new GameObject("Dungeon").AddComponent<DunGen.Dungeon>();
+            for (int i = 0; i < 4; i++)
+            {
+                var tile = new GameObject("Room" + i).AddComponent<DunGen.Tile>();
+                tile.transform.SetParent(dungeon.transform, false);
+                float a = i * Mathf.PI / 2f + Mathf.PI / 4f;
+                tile.transform.position = new Vector3(Mathf.Cos(a) * 16f, -200f, Mathf.Sin(a) * 16f);
+                tile.Bounds = new Bounds(tile.transform.position, new Vector3(10f, 4f, 10f));
+            }
+            __instance.dungeonGenerator.Generator.CurrentDungeon = dungeon;
+        }
+    }
+}

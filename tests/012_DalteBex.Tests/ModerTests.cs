@@ -1,0 +1,214 @@
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using Dawn;
+using DalteBex;
+using DalteBex.AI;
+using DalteBex.World;
+using GameNetcodeStuff;
+using HarmonyLib;
+using Parts.Tests;
+using UnityEngine;
+using Xunit;
+
+namespace DalteBex.Tests
+{
+    public sealed class ModerSession : PartSession
+    {
+        public ModerSession() : base(typeof(Plugin)) { }
+    }
+
+    [CollectionDefinition("moder")]
+    public sealed class ModerCollection : ICollectionFixture<ModerSession> { }
+
+    [Collection("moder")]
+    public class ModerRunTests
+    {
+        private readonly ModerSession _s;
+        public ModerRunTests(ModerSession s) { _s = s; }
+
+        /// <summary>One mood only, no director or bluffs, Player0 (the local player) outside and standing still.</summary>
+        private EnemyAI Start(int hunt, int stalk, int stare)
+        {
+            ModerConfig c = Plugin.ModerConfig;
+            c.HuntWeight.Value = hunt; c.StalkWeight.Value = stalk; c.StareWeight.Value = stare; c.SiegeWeight.Value = 0;
+            c.DynamicDirectorEnabled.Value = false;
+            c.BluffChargeEnabled.Value = false;
+            _s.Session.StartRound("Experimentation", players: 1, outsideFirst: true);
+            _s.Session.PlayersWalk = false;
+            return Assert.IsType<ModerAI>(_s.Session.Enemies.Single());
+        }
+
+        [Fact]
+        public void RegistersOutsideWithItsWeightsAndPatches()
+        {
+            Assert.True(Chainloader.PluginInfos.ContainsKey("zenririx.lethalcompany.moder"));
+            Assert.Contains(DawnLib.Enemies.Keys, k => k.ToString() == "zenririx_monsters:moder");
+            Assert.NotNull(Harmony.GetPatchInfo(AccessTools.Method(typeof(PlayerControllerB), "CalculateNormalLookingInput")));
+            _s.Session.StartRound("Titan", players: 0);
+            Assert.Equal(20, _s.Session.Level.OutsideEnemies.Single(e => e.enemyType.enemyName == "Moder").rarity);
+            Assert.Contains(_s.Session.Terminal.terminalNodes.allKeywords, k => k.word == "moder");
+            _s.Session.StartRound("Company", players: 0);
+            Assert.Equal(0, _s.Session.Level.OutsideEnemies.Single(e => e.enemyType.enemyName == "Moder").rarity);
+            try
+            {
+                Plugin.ModerConfig.MoonOverrides.Value = "Titan:40";
+                Plugin.ModerConfig.SpawnWeightMultiplier.Value = 0.5f;
+                _s.Session.StartRound("Titan", players: 0);
+                Assert.Equal(20, _s.Session.Level.OutsideEnemies.Single(e => e.enemyType.enemyName == "Moder").rarity);
+            }
+            finally
+            {
+                Plugin.ModerConfig.MoonOverrides.Value = "";
+                Plugin.ModerConfig.SpawnWeightMultiplier.Value = 1f;
+            }
+        }
+
+        [Fact]
+        public void StalkMoodKeepsItsDistance()
+        {
+            EnemyAI moder = Start(0, 100, 0);
+            Assert.True(_s.RunUntil(() => moder.currentBehaviourStateIndex == (int)ModerState.Stalk, 3f));
+            _s.Session.Run(10f);
+            Assert.True(Vector3.Distance(moder.transform.position, _s.Session.Players[0].transform.position) > 10f);
+            Assert.Equal(100, _s.Session.Players[0].health);
+        }
+
+        [Fact]
+        public void HuntChargesGrabsAndCrushes()
+        {
+            Plugin.ModerConfig.CrushChance.Value = 1f;
+            EnemyAI moder = Start(100, 0, 0);
+            PlayerControllerB player = _s.Session.Players[0];
+            Assert.True(_s.RunUntil(() => moder.currentBehaviourStateIndex == (int)ModerState.Charge, 5f));
+            Assert.True(_s.RunUntil(() => moder.currentBehaviourStateIndex == (int)ModerState.Grab, 10f));
+            // The player stands in front of the hand as the grab closes.
+            player.transform.position = moder.transform.position + moder.transform.forward * 3f;
+            Assert.True(_s.RunUntil(() => player.isPlayerDead, 10f));
+            Assert.Equal(CauseOfDeath.Crushing, player.causeOfDeath);
+        }
+
+        [Fact]
+        public void StareHypnotisesTheViewerAndResistsTheirMouse()
+        {
+            ModerAI moder = (ModerAI)Start(0, 0, 100);
+            PlayerControllerB player = _s.Session.Players[0];
+            Transform camera = player.gameplayCamera.transform;
+            bool resisted = false;
+            for (int i = 0; i < 1000 && !resisted; i++)
+            {
+                // The player keeps looking at its eyes; once it holds them, a mouse turn is damped.
+                Vector3 toEyes = moder.HypnosisEyePosition - camera.position;
+                player.transform.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(toEyes, Vector3.up));
+                camera.localEulerAngles = new Vector3(-Mathf.Atan2(toEyes.y, new Vector2(toEyes.x, toEyes.z).magnitude) * Mathf.Rad2Deg, 0f, 0f);
+                _s.Session.Run(0.02f);
+                if (moder.currentBehaviourStateIndex != (int)ModerState.Stare) continue;
+                float before = player.transform.eulerAngles.y;
+                player.lookInput = new Vector2(10f, 0f);
+                _s.Session.Run(0.02f);
+                resisted = Mathf.Abs(Mathf.DeltaAngle(before, player.transform.eulerAngles.y)) < 9f;
+            }
+            Assert.True(resisted);
+
+            // The round's end clears hypnosis through the part's round-reset registration.
+            _s.Session.EndRound();
+            float yaw = player.transform.eulerAngles.y;
+            player.lookInput = new Vector2(10f, 0f);
+            _s.Session.Run(0.02f);
+            Assert.Equal(10f, Mathf.DeltaAngle(yaw, player.transform.eulerAngles.y), 1);
+        }
+
+        [Fact]
+        public void AHitProvokesAChaseOfTheAttackerButDoesNotHurtIt()
+        {
+            EnemyAI moder = Start(0, 100, 0);
+            Plugin.ModerConfig.DynamicDirectorEnabled.Value = true;
+            Plugin.ModerConfig.InitialAgitation.Value = 70f;
+            try
+            {
+                _s.Session.StartRound("Experimentation", players: 1, outsideFirst: true);
+                moder = _s.Session.Enemies.Single();
+                Assert.True(_s.RunUntil(() => moder.currentBehaviourStateIndex == (int)ModerState.Stalk, 3f));
+                moder.HitEnemy(5, _s.Session.Players[0], true);
+                Assert.True(_s.RunUntil(() => moder.currentBehaviourStateIndex == (int)ModerState.Chase, 1f));
+                Assert.False(moder.isEnemyDead);
+            }
+            finally
+            {
+                Plugin.ModerConfig.InitialAgitation.Value = 15f;
+            }
+        }
+    }
+
+    [Collection("moder")]
+    public class ModerConfigTests
+    {
+        private readonly ModerSession _s;
+        public ModerConfigTests(ModerSession s) { _s = s; }
+
+        [Fact]
+        public void UntouchedOldDefaultsTakeTheNewOnesAndCustomValuesStay()
+        {
+            string path = Path.Combine(_s.ConfigDir, "old.cfg");
+            File.WriteAllText(path, "[Movement]\n\n# Default value: 7\nRunSpeed = 7\n\n# Default value: 8\nChargeSpeed = 9.5\n\n[Moods]\n\n# Default value: 60\nHuntWeight = 60\n");
+            var config = new ModerConfig(new ConfigFile(path, false));
+            Assert.NotEqual(7f, config.RunSpeed.Value);
+            Assert.Equal(9.5f, config.ChargeSpeed.Value);
+            Assert.Equal(25, config.HuntWeight.Value);
+        }
+    }
+
+    public class ModerRulesTests
+    {
+        [Fact]
+        public void AgitationBandsAndGrabOutcomes()
+        {
+            Assert.Equal(ModerDisposition.Curious, ModerMoodLogic.DispositionOf(10f));
+            Assert.Equal(ModerDisposition.Mischievous, ModerMoodLogic.DispositionOf(45f));
+            Assert.Equal(ModerDisposition.Hostile, ModerMoodLogic.DispositionOf(80f));
+            Assert.Equal(ModerGrabOutcome.Crush, ModerMoodLogic.ChooseGrabOutcome(90f, 0.1, 1f, false));
+            Assert.Equal(ModerGrabOutcome.LethalThrow, ModerMoodLogic.ChooseGrabOutcome(90f, 0.9, 0f, false));
+            Assert.Contains(ModerMoodLogic.ChooseGrabOutcome(5f, 0.1, 1f, true), new[] { ModerGrabOutcome.StareAndDrop, ModerGrabOutcome.SurvivableToss });
+        }
+
+        [Fact]
+        public void HypnosisEngagesAfterOnsetAndBreaksOnAFightWithImmunity()
+        {
+            var tuning = ModerHypnosisLogic.DefaultTuning;
+            var state = new ModerHypnosisState();
+            var sample = new ModerHypnosisSample { Offered = true, PlayerValid = true, HasLineOfSight = true, Now = 10f, Distance = 5f, AngleToEyesDegrees = 1f };
+            Assert.Equal(ModerHypnosisTransition.None, ModerHypnosisLogic.StepState(ref state, in sample, in tuning, 0.1f));
+            Assert.Equal(ModerHypnosisTransition.Acquired, ModerHypnosisLogic.StepState(ref state, in sample, in tuning, 1f));
+            sample.AngleToEyesDegrees = 179f;
+            Assert.Equal(ModerHypnosisTransition.BrokenByFight, ModerHypnosisLogic.StepState(ref state, in sample, in tuning, 0.1f));
+            sample.AngleToEyesDegrees = 1f;
+            Assert.Equal(ModerHypnosisTransition.None, ModerHypnosisLogic.StepState(ref state, in sample, in tuning, 5f));
+            Assert.True(state.ImmuneUntil > sample.Now);
+        }
+
+        [Fact]
+        public void SiegeApproachRestartsItsStallClockOnlyOnRealProgress()
+        {
+            var progress = new ModerSiegeProgress();
+            Assert.Equal(ModerDoorApproach.Walk, ModerMoodLogic.ApproachDoorWithProgress(ref progress, 10f, 0f, false, 0f, false));
+            Assert.Equal(ModerDoorApproach.Walk, ModerMoodLogic.ApproachDoorWithProgress(ref progress, 9f, 0f, false, 11f, false));
+            Assert.Equal(ModerDoorApproach.Walk, ModerMoodLogic.ApproachDoorWithProgress(ref progress, 8f, 0f, false, 11.5f, false));
+            Assert.Equal(ModerDoorApproach.Abort, ModerMoodLogic.ApproachDoorWithProgress(ref progress, 8f, 0f, false, 30f, false));
+            Assert.Equal(ModerDoorApproach.Ready, ModerMoodLogic.ApproachDoorWithProgress(ref progress, 0.5f, 5f, false, 31f, false));
+        }
+
+        [Fact]
+        public void TurnPresenterTakesTheLongerClipForHalfTurns()
+        {
+            var turn = new ModerTurnPresenter();
+            Assert.True(turn.Begin(1, 1, 0f, 0f, true));
+            Assert.True(turn.Is180);
+            Assert.False(turn.Begin(1, 1, 0f, 1f, false));
+            Assert.True(turn.Begin(-1, 2, 0f, 2f));
+            Assert.False(turn.Is180);
+            Assert.Equal(180f, ModerTurnLogic.ReachedYaw(1.6f, true));
+            Assert.Equal(90f, ModerTurnLogic.ReachedYaw(1.6f, false));
+        }
+    }
+}
