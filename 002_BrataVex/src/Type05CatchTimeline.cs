@@ -212,7 +212,7 @@ internal struct Type05CatchLedger
 
     /// <summary>
     /// Whether an effect may run. Launch and Kill only run after the
-    /// pickup of the same serial.
+    /// pickup's Control of the same serial.
     /// </summary>
     public bool TryApply(int serial, Type05CatchEffect effect, int snapshotSerial, Type05CatchStage snapshotStage)
     {
@@ -230,7 +230,7 @@ internal struct Type05CatchLedger
         var bit = 1 << (byte)effect;
         var requiresPickup = effect == Type05CatchEffect.Launch || effect == Type05CatchEffect.Kill;
         // A cancelled serial refuses every effect, including ones it had not yet applied.
-        if (_cancelled || (_applied & bit) != 0 || (requiresPickup && (_applied & (1 << (byte)Type05CatchEffect.Pickup)) == 0))
+        if (_cancelled || (_applied & bit) != 0 || (requiresPickup && (_applied & (1 << (byte)Type05CatchEffect.Control)) == 0))
             return false;
         _applied |= (byte)bit;
         return true;

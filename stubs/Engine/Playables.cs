@@ -108,3 +108,9 @@ namespace UnityEngine.Animations
         public float GetWeight() => m_Data.Weight;
     }
 }
+
+namespace UnityEngine.Experimental.Animations
+{
+    /// <summary>Where the engine keeps the output's stream-source and sorting-order calls; the stand-in's output has them as its own methods.</summary>
+    public static class AnimationPlayableOutputExtensions { }
+}

@@ -342,6 +342,7 @@ namespace UnityEngine
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
         public struct MinMaxCurve

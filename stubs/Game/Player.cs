@@ -118,6 +118,17 @@ namespace GameNetcodeStuff
         public InteractTrigger hoveringOverTrigger;
         public InteractTrigger previousHoveringOverTrigger;
         public void StopPerformingEmoteServerRpc() => performingEmote = false;
+        /// <summary>Look limits while clampLooking: the yaw offset (ladderCameraHorizontal) within ±horizontalClamp, the pitch between maxVerticalClamp (up) and minVerticalClamp (down).</summary>
+        public bool clampLooking;
+        public float horizontalClamp;
+        public float minVerticalClamp;
+        public float maxVerticalClamp;
+        public float ladderCameraHorizontal;
+        public Transform localVisor;
+        public Transform localVisorTargetPoint;
+        /// <summary>Whether the player may use the held item now.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool CanUseItem() => isPlayerControlled && !isPlayerDead && currentlyHeldObjectServer != null;
         /// <summary>Whether the game lets this player die now (always, here).</summary>
         public bool AllowPlayerDeath() => true;
 
@@ -172,6 +183,8 @@ namespace GameNetcodeStuff
         public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default, bool matchRotationOfParent = true) => DropAllHeldItems();
         public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true)
         {
+            // A teleport breaks off an animation with an enemy.
+            if (inAnimationWithEnemy != null) inAnimationWithEnemy.CancelSpecialAnimationWithPlayer();
             transform.position = pos;
             if (withRotation) transform.rotation = Quaternion.Euler(0f, rot, 0f);
         }
@@ -200,6 +213,13 @@ namespace GameNetcodeStuff
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void CalculateNormalLookingInput(Vector2 inputVector)
         {
+            if (clampLooking)
+            {
+                ladderCameraHorizontal = Mathf.Clamp(ladderCameraHorizontal + inputVector.x, -horizontalClamp, horizontalClamp);
+                cameraUp = Mathf.Clamp(cameraUp - inputVector.y, maxVerticalClamp, minVerticalClamp);
+                if (gameplayCamera != null) gameplayCamera.transform.localEulerAngles = new Vector3(cameraUp, ladderCameraHorizontal, 0f);
+                return;
+            }
             (thisPlayerBody != null ? thisPlayerBody : transform).Rotate(0f, inputVector.x, 0f);
             cameraUp = Mathf.Clamp(cameraUp - inputVector.y, -80f, 60f);
             if (gameplayCamera != null) gameplayCamera.transform.localEulerAngles = new Vector3(cameraUp, 0f, 0f);
@@ -207,7 +227,7 @@ namespace GameNetcodeStuff
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void LateUpdate() { }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void Jump_performed() { }
+        private void Jump_performed() { isJumping = true; }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void Crouch_performed() { }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

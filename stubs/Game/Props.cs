@@ -292,6 +292,10 @@ public class GrabbableObject : NetworkBehaviour
     public void SetScrapValue(int setValueTo) => scrapValue = setValueTo;
     public void EnablePhysics(bool enable) { }
     public void FallToGround(bool randomizePosition = false, bool laidOut = false, Vector3 customFallPosition = default) { targetFloorPosition = transform.position; hasHitGround = true; }
+    /// <summary>Shows or hides the item's renderers.</summary>
+    public void EnableItemMeshes(bool enable) { foreach (Renderer r in GetComponentsInChildren<Renderer>()) r.enabled = enable; }
+    /// <summary>Shows the item's own control tips; the stand-in item has none.</summary>
+    public void SetControlTipsForItem() { }
 }
 
 [Serializable]

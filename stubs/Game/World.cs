@@ -99,6 +99,7 @@ public class StartOfRound : NetworkBehaviour
     public bool shipIsSafe = true;
     public void SetPlayerSafeInShip() => shipIsSafe = !RoundManager.Instance.SpawnedEnemies.Any(e => e != null && e.isInsidePlayerShip && !e.isEnemyDead);
     public Dissonance.DissonanceComms voiceChatModule;
+    public bool localPlayerUsingController;
     public AllItemsList allItemsList;
 
     private void Awake() { Instance = this; }
@@ -155,6 +156,27 @@ public class ManualCameraRenderer : NetworkBehaviour
 {
     public MeshRenderer mesh;
     public int materialIndex;
+}
+
+/// <summary>The game's settings object: it holds the player's input actions, bound to the game's default keys.</summary>
+public class IngamePlayerSettings : MonoBehaviour
+{
+    public static IngamePlayerSettings Instance { get; set; }
+    public UnityEngine.InputSystem.PlayerInput playerInput;
+    private void Awake()
+    {
+        Instance = this;
+        var asset = ScriptableObject.CreateInstance<UnityEngine.InputSystem.InputActionAsset>();
+        var move = new UnityEngine.InputSystem.InputAction("Move");
+        move.AddCompositeBinding("2DVector", ("up", "<Keyboard>/w"), ("down", "<Keyboard>/s"), ("left", "<Keyboard>/a"), ("right", "<Keyboard>/d"));
+        asset.actions.Add(move);
+        asset.actions.Add(new UnityEngine.InputSystem.InputAction("Jump", "<Keyboard>/space"));
+        asset.actions.Add(new UnityEngine.InputSystem.InputAction("Sprint", "<Keyboard>/leftShift"));
+        asset.actions.Add(new UnityEngine.InputSystem.InputAction("Interact", "<Keyboard>/e"));
+        asset.actions.Add(new UnityEngine.InputSystem.InputAction("Crouch", "<Keyboard>/leftControl"));
+        playerInput = gameObject.AddComponent<UnityEngine.InputSystem.PlayerInput>();
+        playerInput.actions = asset;
+    }
 }
 
 public class GameNetworkManager : MonoBehaviour
@@ -382,6 +404,10 @@ public class HUDManager : NetworkBehaviour
     public void ShakeCamera(ScreenShakeType shakeType) { }
     public void UpdateHealthUI(int health, bool hurtPlayer = true) { }
     public void AddTextToChatOnServer(string chatMessage, int playerId = -1) => displayedTips.Add(chatMessage);
+    /// <summary>The control tips shown at the screen's edge.</summary>
+    public string[] controlTips = Array.Empty<string>();
+    public void ClearControlTips() => controlTips = Array.Empty<string>();
+    public void ChangeControlTipMultiple(string[] allLines, bool holdingItem = false, Item itemProperties = null) => controlTips = allLines ?? Array.Empty<string>();
 }
 
 public enum ScreenShakeType { Small, Big, Long, VeryStrong }

@@ -96,6 +96,7 @@ namespace Host
             systems.AddComponent<TimeOfDay>();
             systems.AddComponent<HUDManager>();
             systems.AddComponent<SoundManager>();
+            systems.AddComponent<IngamePlayerSettings>();
             Terminal = new GameObject("Terminal").AddComponent<Terminal>();
             round.playersManager = start;
             // The session's objects start (StartOfRound.Start is the session start) before the ship lands.
@@ -119,6 +120,7 @@ namespace Host
             // Inside: a ring of nodes 200 m below the surface; outside: a wider ring on the surface.
             round.insideAINodes = Ring("AINode", new Vector3(0f, -200f, 0f), 24f, 12);
             round.outsideAINodes = Ring("OutsideAINode", Vector3.zero, 60f, 12);
+            BuildInterior();
             // The ship: its bounds on the surface, behind the outside players.
             BoxCollider ship = new GameObject("ShipBounds") { layer = LayerMask.NameToLayer("Ignore Raycast") }.AddComponent<BoxCollider>();
             ship.isTrigger = true;
@@ -126,6 +128,17 @@ namespace Host
             ship.size = new Vector3(12f, 6f, 20f);
             start.shipBounds = ship;
             start.shipInnerRoomBounds = ship;
+            // Its hangar door, open, on the side that faces the outside players.
+            HangarShipDoor door = new GameObject("HangarShipDoor").AddComponent<HangarShipDoor>();
+            door.transform.position = new Vector3(0f, 0f, -20f);
+            door.shipDoorsAnimator = door.gameObject.AddComponent<Animator>();
+            door.outsideDoorPoint = new GameObject("OutsideDoorPoint").transform;
+            door.outsideDoorPoint.SetParent(door.transform, false);
+            door.outsideDoorPoint.localPosition = new Vector3(0f, 0f, 2f);
+            door.outsideDoorPoint.rotation = Quaternion.LookRotation(Vector3.back);
+            door.insideDoorPoint = new GameObject("InsideDoorPoint").transform;
+            door.insideDoorPoint.SetParent(door.transform, false);
+            door.insideDoorPoint.localPosition = new Vector3(0f, 0f, -2f);
 
             var playerObjects = new List<GameObject>();
             for (int i = 0; i < players; i++)
@@ -150,6 +163,39 @@ namespace Host
             round.FinishGeneratingLevel();
             start.OnShipLandedMiscEvents();
             SpawnEnemies(round);
+        }
+
+        /// <summary>
+        /// The interior's one room, beyond the node ring at (0, -200, 40) with its doorway east,
+        /// the main entrance at (0, -200, -5) and a light switch on the room's wall.
+        /// </summary>
+        private static void BuildInterior()
+        {
+            Vector3 room = new Vector3(0f, -200f, 40f);
+            var dungeon = new GameObject("Dungeon").AddComponent<DunGen.Dungeon>();
+            RoundManager.Instance.dungeonGenerator.Generator.CurrentDungeon = dungeon;
+            var tile = new GameObject("Room").AddComponent<DunGen.Tile>();
+            tile.transform.SetParent(dungeon.transform);
+            tile.Bounds = new Bounds(room + Vector3.up * 2f, new Vector3(10f, 4f, 10f));
+            var doorway = new GameObject("Doorway").AddComponent<DunGen.Doorway>();
+            doorway.transform.position = room + new Vector3(5f, 0f, 0f);
+            tile.UsedDoorways.Add(doorway);
+            foreach (var (offset, size) in new[]
+            {
+                (new Vector3(0f, 2f, -5f), new Vector3(10f, 4f, 0.2f)), (new Vector3(0f, 2f, 5f), new Vector3(10f, 4f, 0.2f)),
+                (new Vector3(-5f, 2f, 0f), new Vector3(0.2f, 4f, 10f)), (new Vector3(5f, 2f, -3.25f), new Vector3(0.2f, 4f, 3.5f)),
+                (new Vector3(5f, 2f, 3.25f), new Vector3(0.2f, 4f, 3.5f)),
+            })
+            {
+                var wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("Room") };
+                wall.transform.position = room + offset;
+                wall.AddComponent<BoxCollider>().size = size;
+            }
+            var entrance = new GameObject("MainEntrance").AddComponent<EntranceTeleport>();
+            entrance.transform.position = new Vector3(0f, -200f, -5f);
+            var lightSwitch = new GameObject("LightSwitch").AddComponent<InteractTrigger>();
+            lightSwitch.transform.position = room + new Vector3(4.8f, 1.2f, -4f);
+            lightSwitch.hoverIcon = Sprite.Create(null, default, default);
         }
 
         private static GameObject[] Ring(string tag, Vector3 center, float radius, int count)
@@ -182,6 +228,7 @@ namespace Host
             // Player0 is the host's own player; the others belong to (absent) clients.
             p.isHostPlayerObject = index == 0;
             p.thisController = go.GetComponent<CharacterController>();
+            p.thisPlayerBody = go.transform;
             GameObject container = new GameObject("CameraContainer");
             container.transform.SetParent(go.transform, false);
             container.transform.localPosition = new Vector3(0f, 1.6f, 0f);

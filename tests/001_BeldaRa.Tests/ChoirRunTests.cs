@@ -107,6 +107,7 @@ namespace BeldaRa.Tests
                 wall.transform.position = choir.transform.position + forward * 1.2f + Vector3.up;
                 wall.transform.rotation = choir.transform.rotation;
                 wall.AddComponent<BoxCollider>().size = new Vector3(4f, 3f, 0.2f);
+                _s.Session.Players[0].transform.position += Vector3.right * 3f;
                 Assert.True(Reaches(choir, ChoirPhase.RunWall, 1f));
                 Vector3 landed = choir.transform.position;
                 Assert.True(Reaches(choir, ChoirPhase.RunRecover, 4f));

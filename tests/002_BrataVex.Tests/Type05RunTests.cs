@@ -20,9 +20,12 @@ namespace BrataVex.Tests
         {
             Assert.True(Chainloader.PluginInfos.ContainsKey("zenririx.lethalcompany.type05"));
             Assert.Contains(DawnLib.Enemies.Keys, k => k.ToString() == "zenririx_monsters:type05");
+            Plugin.ModConfig.WakeDelayMinMinutes.Value = 0f;
+            Plugin.ModConfig.WakeDelayMaxMinutes.Value = 0f;
             _s.Session.StartRound("Experimentation");
-            foreach (var l in _s.Log.Lines) System.Console.WriteLine(l);
-            for (int i = 0; i < 10; i++) { _s.Session.Run(1f); System.Console.WriteLine(_s.Session.StateLine()); }
+            var ai = (Type05AI)_s.Session.Enemies[0];
+            for (int i = 0; i < 40; i++) { _s.Session.Run(1f); System.Console.WriteLine(_s.Session.StateLine() + " phase=" + ai.State.Phase + " sense=" + ai.State.SensePhase); }
+            System.IO.File.WriteAllLines("/tmp/t002/run.log", _s.Log.Lines);
         }
     }
 }

@@ -134,3 +134,83 @@ namespace SyroLix.Tests
         }
     }
 }
+
+namespace SyroLix.Tests
+{
+    [Collection("hushdoll")]
+    public class HushdollPresenceTests
+    {
+        private readonly HushdollSession _s;
+        public HushdollPresenceTests(HushdollSession s) { _s = s; }
+
+        private static float Off(Transform from, Vector3 to)
+        {
+            Vector3 a = from.forward, b = to - from.position;
+            a.y = 0f; b.y = 0f;
+            return Vector3.Angle(a, b);
+        }
+
+        [Fact]
+        public void TurnsHerHeadToTheWatcherRecoversWhenStuckAndDucksUnderALintel()
+        {
+            int mark = _s.Mark;
+            var (doll, player) = _s.Round();
+            Transform head = HushdollSession.Rig(doll);
+            player.transform.position += new Vector3(10f, 0f, 0f);
+            HushdollSession.Face(player, doll.transform.position);
+            Assert.True(_s.RunUntil(() => Off(head, player.transform.position) < 10f && Off(doll.transform, player.transform.position) > 30f, 2f));
+            Assert.True(_s.WaitFor(mark, "Notice -> Stalk", 2f));
+
+            Plugin.ModConfig.DebugLogs.Value = true;
+            try
+            {
+                Vector3 pin = doll.transform.position;
+                Assert.True(_s.RunUntil(() => { doll.transform.position = pin; return _s.Logged(mark, "stage=repath, reason=no-progress"); }, 3f));
+            }
+            finally { Plugin.ModConfig.DebugLogs.Value = false; }
+
+            BoxCollider lintel = new GameObject("Lintel") { layer = LayerMask.NameToLayer("Room") }.AddComponent<BoxCollider>();
+            lintel.transform.position = Vector3.Lerp(doll.transform.position, player.transform.position, 0.3f) + Vector3.up * 3.3f;
+            lintel.transform.rotation = Quaternion.LookRotation(player.transform.position - doll.transform.position);
+            lintel.size = new Vector3(4f, 0.4f, 0.6f);
+            Assert.True(_s.WaitFor(mark, "duck begin", 8f));
+            Assert.True(_s.WaitFor(mark, "she stands up", 4f));
+        }
+
+        [Fact]
+        public void TicsSingsHumsUnderAStareAndReactsToAStun()
+        {
+            _s.InstallLooseAudio();
+            int mark = _s.Mark;
+            var (doll, _) = _s.Round(players: 0);
+            AudioSource sfx = doll.creatureSFX;
+            Assert.True(_s.RunUntil(() => sfx.lastOneShot?.name == "tic_spark", 9f));
+            Assert.True(_s.RunUntil(() => doll.GetComponentsInChildren<AudioSource>().Any(a => a.clip?.name == "hushdoll_siren_1" && a.isPlaying), 15f));
+            doll.SetEnemyStunned(true, 1f);
+            Assert.True(_s.RunUntil(() => sfx.lastOneShot?.name == "stun_hit", 1f));
+
+            mark = _s.Mark;
+            (doll, _) = _s.Round(metresAhead: 20f);
+            Assert.True(_s.WaitFor(mark, "Notice -> Stalk", 3f));
+            Assert.True(_s.RunUntil(() => doll.GetComponentsInChildren<AudioSource>().Any(a => a.clip?.name == "hushdoll_stalk_hum" && a.isPlaying && a.volume > 0f), 3f));
+        }
+
+        [Fact]
+        public void RaisesInsanityDropsATeleportedTargetAndKeepsHostOwnership()
+        {
+            int mark = _s.Mark;
+            var (doll, player) = _s.Round();
+            player.isHostPlayerObject = true;
+            Assert.True(_s.WaitFor(mark, "Notice -> Stalk", 3f));
+            Assert.True(player.insanityLevel > 0.4f);
+            player.isInsideFactory = false;
+            player.transform.position = new Vector3(0f, 0f, -30f);
+            StartOfRound.Instance.playerTeleportedEvent.Invoke(player);
+            Assert.True(_s.WaitFor(mark, "Stalk -> Search: reason=target gone", 1f));
+
+            doll.NetworkObject.ChangeOwnership(1);
+            Assert.True(_s.WaitFor(mark, "owner moved to client 1; restoring server ownership", 1f));
+            Assert.Equal(0ul, doll.OwnerClientId);
+        }
+    }
+}

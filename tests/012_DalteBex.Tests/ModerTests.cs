@@ -142,6 +142,34 @@ namespace DalteBex.Tests
     }
 
     [Collection("moder")]
+    public class ModerSiegeTests
+    {
+        private readonly ModerSession _s;
+        public ModerSiegeTests(ModerSession s) { _s = s; }
+
+        [Fact]
+        public void APlayerWhoShutsHimselfInTheShipIsBesiegedThroughTheRippedDoor()
+        {
+            ModerConfig c = Plugin.ModerConfig;
+            c.HuntWeight.Value = 100; c.StalkWeight.Value = 0; c.StareWeight.Value = 0; c.SiegeWeight.Value = 100;
+            c.DynamicDirectorEnabled.Value = false;
+            c.BluffChargeEnabled.Value = false;
+            c.PreSiegeHarassmentEnabled.Value = false;
+            _s.Session.StartRound("Experimentation", players: 1, outsideFirst: true);
+            _s.Session.PlayersWalk = false;
+            PlayerControllerB player = _s.Session.Players[0];
+            EnemyAI moder = _s.Session.Enemies.Single();
+            Assert.True(_s.RunUntil(() => moder.currentBehaviourStateIndex == (int)ModerState.Chase || moder.currentBehaviourStateIndex == (int)ModerState.Charge, 5f));
+            player.transform.position = new Vector3(0f, 0f, -30f);
+            player.isInHangarShipRoom = true;
+            StartOfRound.Instance.SetShipDoorsClosed(true);
+            Assert.True(_s.RunUntil(() => moder.currentBehaviourStateIndex == (int)ModerState.Siege, 3f));
+            Assert.True(_s.RunUntil(() => !StartOfRound.Instance.hangarDoorsClosed, 40f));
+            Assert.True(_s.RunUntil(() => StartOfRound.Instance.shipInnerRoomBounds.bounds.Contains(moder.transform.position), 30f));
+        }
+    }
+
+    [Collection("moder")]
     public class ModerConfigTests
     {
         private readonly ModerSession _s;

@@ -23,7 +23,7 @@ namespace SydeRio.Tests
             Assert.Contains(DawnLib.Enemies.Keys, k => k.ToString() == "zenririx_monsters:locust");
             string cfg = File.ReadAllText(Path.Combine(_s.ConfigDir, "zenririx.lethalcompany.locust.cfg"));
             Assert.Contains("[ShipDoor]", cfg);
-            Assert.Contains("SwitchOffSeconds = 60,40,25,15", cfg);
+            Assert.Contains("NobodyNearTvSeconds = 90", cfg);
             int Weight(string moon, string interior)
             {
                 _s.Session.StartRound(moon, interior, 0);
@@ -44,7 +44,7 @@ namespace SydeRio.Tests
             Assert.Equal(90f, _s.Tv.transform.eulerAngles.y, 1f);
             Assert.Equal(_s.Tv.transform.position, locust.transform.position, new Vector3Comparer());
             Assert.False(locust.GetComponent<CapsuleCollider>().enabled);
-            Assert.True(((LocustAI)locust).BroadcastUnplaced == false);
+            Assert.False(((LocustAI)locust).BroadcastUnplaced);
         }
 
         [Fact]

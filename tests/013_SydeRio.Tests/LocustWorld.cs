@@ -1,6 +1,5 @@
-// Test helper: the part loaded once, and what a round's interior and ship hold for the TV
-// Locust: one walled room at (0, -200, 40) with its doorway east, out of the players' sight and
-// far from the main entrance, an interact icon in the scene, and the ship's map monitor.
+// Test helper: the part loaded once, and the ship's map monitor for the TV Locust (the start's
+// round has the walled room at (0, -200, 40) that the TV is placed in).
 using System.Linq;
 using DunGen;
 using GameNetcodeStuff;
@@ -28,7 +27,6 @@ namespace SydeRio.Tests
             _mark = Log.Lines.Length;
             Session.StartRound("Experimentation", "facility", players);
             Session.PlayersWalk = false;
-            BuildRoom();
             return Session.Enemies[0];
         }
 
@@ -46,33 +44,6 @@ namespace SydeRio.Tests
         {
             p.transform.position = at;
             p.transform.rotation = Quaternion.LookRotation(facing);
-        }
-
-        private static void BuildRoom()
-        {
-            var dungeon = new GameObject("Dungeon").AddComponent<Dungeon>();
-            RoundManager.Instance.dungeonGenerator.Generator.CurrentDungeon = dungeon;
-            var tile = new GameObject("Room").AddComponent<Tile>();
-            tile.transform.SetParent(dungeon.transform);
-            tile.Bounds = new Bounds(Room + Vector3.up * 2f, new Vector3(10f, 4f, 10f));
-            var door = new GameObject("Doorway").AddComponent<Doorway>();
-            door.transform.position = Room + new Vector3(5f, 0f, 0f);
-            tile.UsedDoorways.Add(door);
-            Wall(new Vector3(0f, 2f, -5f), new Vector3(10f, 4f, 0.2f));
-            Wall(new Vector3(0f, 2f, 5f), new Vector3(10f, 4f, 0.2f));
-            Wall(new Vector3(-5f, 2f, 0f), new Vector3(0.2f, 4f, 10f));
-            Wall(new Vector3(5f, 2f, -3.25f), new Vector3(0.2f, 4f, 3.5f));
-            Wall(new Vector3(5f, 2f, 3.25f), new Vector3(0.2f, 4f, 3.5f));
-            var entrance = new GameObject("MainEntrance").AddComponent<EntranceTeleport>();
-            entrance.transform.position = new Vector3(0f, -200f, -5f);
-            new GameObject("Switch").AddComponent<InteractTrigger>().hoverIcon = Sprite.Create(null, default, default);
-        }
-
-        private static void Wall(Vector3 offset, Vector3 size)
-        {
-            var wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("Room") };
-            wall.transform.position = Room + offset;
-            wall.AddComponent<BoxCollider>().size = size;
         }
 
         /// <summary>The ship at (0, 0, -30) with its map monitor laid out as the game's.</summary>

@@ -199,8 +199,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             Cfg.ScreamWindowSeconds.Value,
             Cfg.ScreamRange.Value,
             Cfg.ScreamConeDegrees.Value);
-        // sameAuthority is false because this check runs on the server alone, not on the machine
-        // that shows the reveal.
+        // alreadyScreamed is false: a window that already screamed returned at _screamDone above.
         if (!GhostCombatPolicy.ScreamWindowOpen(
             gate, now, _screamOpenedAt, _screamRevealAt, false))
         {

@@ -336,6 +336,26 @@ namespace ObnoTec.Shared
             false,
             true);
 
+        /// <summary>
+        /// An open-terrain daytime creature: its weight follows the moon, and the interior does not
+        /// scale it.
+        /// </summary>
+        internal static readonly SpawnWeightTable Crestfowl = new SpawnWeightTable(
+            12,
+            10,
+            20,
+            18,
+            20,
+            4,
+            3,
+            10,
+            1f,
+            1f,
+            1f,
+            1f,
+            false,
+            true);
+
         internal enum Interior
         {
             Unknown,
