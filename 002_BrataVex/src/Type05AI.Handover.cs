@@ -362,9 +362,15 @@ public sealed partial class Type05AI : EnemyAI
     [ClientRpc]
     private void PlayCueClientRpc(Type05CuePacket p)
     {
-        if (_audio != null)
+        if (_audio == null)
         {
-            _audio.Accept(p.EventId, p.Cue, p.StartedAt, p.Volume, p.Pitch, (Type05CueGroup)p.Group, p.Leaves, p.Count, out _);
+            return;
+        }
+        _audio.Accept(p.EventId, p.Cue, p.StartedAt, p.Volume, p.Pitch, (Type05CueGroup)p.Group, p.Leaves, p.Count, out _);
+        // Every peer sees the step of a bloodied foot where it lands.
+        if (p.Cue == _audioCatalogue.FootstepCue)
+        {
+            OnBloodStep(p.Side);
         }
     }
 

@@ -1,9 +1,9 @@
+using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
-using BrataVex;
+using BrataVex.World;
 using Dawn;
 using GameNetcodeStuff;
-using Parts.Tests;
 using UnityEngine;
 using Xunit;
 
@@ -15,17 +15,109 @@ namespace BrataVex.Tests
         private readonly Type05Session _s;
         public Type05RunTests(Type05Session s) { _s = s; }
 
+        private Type05AI Round(string moon = "Experimentation", string interior = "facility", float wakeMinutes = 0f)
+        {
+            Type05Config config = Plugin.ModConfig;
+            config.Enabled.Value = true;
+            config.SpawnWeightMultiplier.Value = 1f;
+            config.MoonWeightOverrides.Value = string.Empty;
+            config.WakeDelayMinMinutes.Value = wakeMinutes;
+            config.WakeDelayMaxMinutes.Value = wakeMinutes;
+            _s.Session.StartRound(moon, interior);
+            return _s.Session.Enemies.OfType<Type05AI>().SingleOrDefault();
+        }
+
+        private int Weight() => _s.Session.Level.Enemies.Single(e => e.enemyType == Plugin.Type05EnemyType).rarity;
+
+        private PlayerControllerB Player => _s.Session.Players[0];
+
         [Fact]
-        public void LoadsRegistersAndSpawnsFromABody()
+        public void RegistersWritesItsConfigAndWeighsMoons()
         {
             Assert.True(Chainloader.PluginInfos.ContainsKey("zenririx.lethalcompany.type05"));
             Assert.Contains(DawnLib.Enemies.Keys, k => k.ToString() == "zenririx_monsters:type05");
-            Plugin.ModConfig.WakeDelayMinMinutes.Value = 0f;
-            Plugin.ModConfig.WakeDelayMaxMinutes.Value = 0f;
-            _s.Session.StartRound("Experimentation");
-            var ai = (Type05AI)_s.Session.Enemies[0];
-            for (int i = 0; i < 40; i++) { _s.Session.Run(1f); System.Console.WriteLine(_s.Session.StateLine() + " phase=" + ai.State.Phase + " sense=" + ai.State.SensePhase); }
-            System.IO.File.WriteAllLines("/tmp/t002/run.log", _s.Log.Lines);
+            string[] cfg = File.ReadAllLines(Path.Combine(_s.ConfigDir, "zenririx.lethalcompany.type05.cfg"));
+            Assert.Equal(11, cfg.Count(l => l.StartsWith("[")));
+            Assert.Equal(78, cfg.Count(l => l.Contains(" = ") && !l.StartsWith("#")));
+
+            Round();
+            Assert.Contains(_s.Session.Terminal.terminalNodes.allKeywords, k => k.word == "type05");
+            Assert.Equal(1, Weight());
+            Round("Titan", "mansion");
+            Assert.Equal(14, Weight());
+            Plugin.ModConfig.SpawnWeightMultiplier.Value = 2f;
+            Plugin.ModConfig.MoonWeightOverrides.Value = "Titan:4";
+            _s.Session.StartRound("Titan", "facility");
+            Assert.Equal(8, Weight());
+            Plugin.ModConfig.Enabled.Value = false;
+            _s.Session.StartRound("Titan", "facility");
+            Assert.Equal(0, Weight());
+            Assert.Empty(_s.Session.Enemies);
+        }
+
+        [Fact]
+        public void PlacesDormantBodiesAndWakesOneInsteadOfAVent()
+        {
+            Type05AI ai = Round(wakeMinutes: 10f);
+            // A medium-risk moon places three bodies, each on a reserved spot; the spawn parks the mind in one.
+            Assert.True(Type05Body.TryGet(2, out _));
+            Assert.Equal(Type05Phase.Dormant, ai.State.Phase);
+            Assert.True(Type05Body.TryGet(ai.State.BodyIndex, out Type05Body held));
+            Assert.Equal(Type05BodyMode.Active, held.State.Mode);
+            Assert.True(_s.Log.Contains("result=ok tile='Room"));
+
+            // A vent roll for the robot is taken by the wake: nothing climbs out of the vent.
+            RoundManager round = RoundManager.Instance;
+            EnemyVent vent = new GameObject("Vent").AddComponent<EnemyVent>();
+            vent.transform.position = new Vector3(20f, -200f, 0f);
+            Assert.True(round.AssignRandomEnemyToVent(vent, 1f));
+            round.SpawnEnemyFromVent(vent);
+            Assert.Single(Object.FindObjectsOfType<Type05AI>());
+
+            // The ship leaving and the next day's revive clear the bodies.
+            StartOfRound.Instance.ShipLeave();
+            round.bakedNavMesh = false;
+            StartOfRound.Instance.ReviveDeadPlayers();
+            Assert.False(Type05Body.TryGet(0, out _));
+        }
+
+        [Fact]
+        public void WakesWalksToWorkAndHearsFootsteps()
+        {
+            Plugin.ModConfig.DirectorEnabled.Value = false;
+            Type05AI ai = Round();
+            _s.Session.PlayersWalk = false;
+            Player.transform.position = new Vector3(40f, -200f, 40f);
+            Vector3 start = ai.transform.position;
+            Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Waking, 1f));
+            Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Walking, 6f));
+            for (int i = 0; i < 30; i++) { _s.Session.Run(1f); System.Console.WriteLine(ai.State.Phase + " " + ai.State.SensePhase + " " + ai.transform.position); }
+            File.WriteAllLines("/tmp/t002/run.log", _s.Log.Lines);
+            Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Working, 30f));
+            Assert.True(Vector3.Distance(start, ai.transform.position) > 3f);
+
+            // A player's footsteps within hearing give it a clue to investigate.
+            Player.transform.position = ai.transform.position + ai.transform.right * 8f;
+            Player.transform.rotation = Quaternion.LookRotation(ai.transform.right);
+            Assert.True(_s.RunUntil(() => { Player.PlayFootstepSound(); return ai.State.SensePhase != Type05SensePhase.None; }, 3f));
+            _s.Session.PlayersWalk = true;
+        }
+
+        [Fact]
+        public void SeesHuntsFrightensThrowsAndExecutes()
+        {
+            Type05AI ai = Round();
+            Assert.True(_s.RunUntil(() => ai.State.SensePhase == Type05SensePhase.Hunting, 20f));
+            Assert.True(_s.RunUntil(() => StartOfRound.Instance.fearLevel > 0f || ai.State.Phase == Type05Phase.Attacking, 10f));
+            Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Attacking, 15f));
+            // The victim is held: input locked and in the robot's animation.
+            Assert.True(_s.RunUntil(() => Player.disableMoveInput, 3f));
+            Assert.Same(ai, Player.inAnimationWithEnemy);
+            Assert.True(_s.RunUntil(() => Player.health < 100, 5f));
+            Assert.Equal(65, Player.health);
+            // Hurt below the execution share, it is caught again and executed.
+            Assert.True(_s.RunUntil(() => Player.isPlayerDead, 30f));
+            Assert.Equal(1, ai.State.BloodLevel);
         }
     }
 }

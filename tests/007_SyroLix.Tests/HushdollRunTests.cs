@@ -98,14 +98,14 @@ namespace SyroLix.Tests
                 return player.health < 100;
             }
             Assert.True(_s.RunUntil(Sidestep, 12f));
-            Assert.True(player.health == 50, string.Join("\n", _s.Log.Lines.Skip(mark).Where(l => l.Contains("combat") || l.Contains("encounter"))));
+            Assert.Equal(50, player.health);
             Assert.True(_s.Logged(mark, "claw hit applied: clientId=0, damage=50"));
 
             mark = _s.Mark;
             (doll, player) = _s.Round(watching: false);
             Assert.True(_s.RunUntil(() => Sidestep() || _s.Logged(mark, "slash windup"), 12f));
             doll.StopAllCoroutines();
-            Assert.True(_s.WaitFor(mark, "slash latch watchdog: released a slash on player=0", 5f), string.Join("\n", _s.Log.Lines.Skip(mark).Where(l => l.Contains("combat") || l.Contains("encounter"))));
+            Assert.True(_s.WaitFor(mark, "slash latch watchdog: released a slash on player=0", 5f));
         }
 
         [Fact]

@@ -87,8 +87,9 @@ namespace LorriLia.Tests
             Plugin.ModConfig.PeekLookAngle.Value = 60f;
             try
             {
+                _s.Session.Run(0.5f);
                 RoundManager.Instance.PlayAudibleNoise(player.transform.position, 20f, 1f);
-                Assert.True(_s.RunUntil(() => toy.State == ToyState.Peeking, 2f));
+                Assert.True(_s.RunUntil(() => toy.State == ToyState.Peeking, 2f), toy.State + " " + toy.Target + string.Join("\n", _s.Log.Lines[^5..]));
                 Assert.True(_s.RunUntil(() => toy.transform.position.z < -6.2f, 1f));
                 Assert.InRange(toy.transform.position.x, 2f, 3f);
                 Assert.True(_s.RunUntil(() => toy.Target == null, 4f));

@@ -599,7 +599,8 @@ namespace SelroDor
                 bool rushing = CrestfowlCalmLogic.IsRush(t.Sprinting, t.Crouching, t.Distance, t.DistanceHalfSecondAgo, State, _anger);
                 verdict = CrestfowlWildLogic.TickThreat(ref _warnedSeconds, wary, rushing, _cornered, t.Crouching,
                     t.Sheltered || !t.Targetable, t.Distance, _lostSightSeconds, dt, _wild);
-                _backingOff = !wary && t.Distance <= _wild.EscalateRange;
+                // It steps back from a threat that is closing in.
+                _backingOff = !wary && t.Distance < t.DistanceHalfSecondAgo;
             }
             else if (_threatPlayer == null && _threatEnemy != null && !_threatEnemy.isEnemyDead)
             {
@@ -608,7 +609,6 @@ namespace SelroDor
                 _lostSightSeconds = seen ? 0f : _lostSightSeconds + dt;
                 verdict = CrestfowlWildLogic.TickThreat(ref _warnedSeconds, false, false, _cornered, false, false,
                     Vector3.Distance(transform.position, _threatPosition), _lostSightSeconds, dt, _wild);
-                _backingOff = true;
             }
             else
             {

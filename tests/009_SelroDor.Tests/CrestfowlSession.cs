@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using GameNetcodeStuff;
+using Host;
+using SelroDor;
+using UnityEngine;
+using Xunit;
+
+namespace SelroDor.Tests
+{
+    /// <summary>
+    /// The part loaded once through the loader stand-in, as the start does, from a config a user
+    /// left behind: the two retired keys, one customised, and decision logging on.
+    /// </summary>
+    public sealed class CrestfowlSession : ILogListener
+    {
+        public CrestfowlSession()
+        {
+            ConfigDir = Path.Combine(Path.GetTempPath(), "parts-tests", "SelroDor-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(ConfigDir);
+            File.WriteAllText(ConfigPath, "[Abilities]\nCrouchCalmSeconds = 6\nCalmDurationSeconds = 90\n\n[Diagnostics]\nDebugLogs = true\n");
+            Logger.Listeners.Add(this);
+            Session = GameSession.Load(new[] { typeof(Plugin).Assembly.Location }, ConfigDir);
+        }
+
+        public GameSession Session { get; }
+        public string ConfigDir { get; }
+        public string ConfigPath => Path.Combine(ConfigDir, "zenririx.lethalcompany.crestfowl.cfg");
+        private readonly System.Collections.Generic.List<string> _lines = new System.Collections.Generic.List<string>();
+        public string[] Lines { get { lock (_lines) return _lines.ToArray(); } }
+        public void LogEvent(object sender, LogEventArgs e) { lock (_lines) _lines.Add(e.ToString()); }
+        public void Dispose() { }
+
+        /// <summary>A round outside with the given players standing still; the bird waits 8 m in front of Player0.</summary>
+        public (CrestfowlAI Bird, PlayerControllerB Player) Round(int players = 1, float metres = 8f)
+        {
+            Session.PlayersWalk = false;
+            Session.StartRound("Experimentation", "facility", players, 1234, true);
+            var bird = (CrestfowlAI)Assert.Single(Session.Enemies);
+            PlayerControllerB player = Session.Players[0];
+            Session.Run(0.1f);
+            Place(player, bird, metres);
+            return (bird, player);
+        }
+
+        /// <summary>Puts the player in front of the bird, facing it.</summary>
+        public static void Place(PlayerControllerB player, CrestfowlAI bird, float metres)
+        {
+            player.transform.position = bird.transform.position + bird.transform.forward * metres;
+            player.transform.rotation = Quaternion.LookRotation(bird.transform.position - player.transform.position);
+        }
+
+        /// <summary>Runs frames until the condition holds, pressing the keys before each; true if it held.</summary>
+        public bool RunUntil(Func<bool> condition, float maxSeconds, params KeyCode[] held)
+        {
+            for (float t = 0f; t < maxSeconds; t += GameSession.FrameSeconds)
+            {
+                if (condition()) return true;
+                foreach (KeyCode key in held) Input.Press(key);
+                Session.Run(GameSession.FrameSeconds);
+            }
+            return condition();
+        }
+
+        public bool Logged(string text) => Lines.Any(l => l.Contains(text));
+    }
+
+    [CollectionDefinition("crestfowl")]
+    public sealed class CrestfowlCollection : ICollectionFixture<CrestfowlSession> { }
+}
