@@ -1,6 +1,7 @@
 // Stand-in for the engine's keyboard input (UnityEngine.Input) and the input system's actions: a
 // key pressed by the host or a test is down for the next frame; an action reads its bound keys.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -8,26 +9,17 @@ namespace UnityEngine
 
     public static class Input
     {
-        private static readonly HashSet<KeyCode> s_Down = new HashSet<KeyCode>();
-        private static int s_Frame = -1;
+        private static readonly Dictionary<KeyCode, int> s_PressedAt = new Dictionary<KeyCode, int>();
 
         /// <summary>Presses a key: GetKeyDown and GetKey report it during the next frame.</summary>
-        public static void Press(KeyCode key)
-        {
-            s_Down.Add(key);
-            s_Frame = Time.frameCount;
-        }
+        public static void Press(KeyCode key) => s_PressedAt[key] = Time.frameCount;
 
-        private static bool Down(KeyCode key)
-        {
-            if (Time.frameCount > s_Frame + 1) s_Down.Clear();
-            return s_Down.Contains(key);
-        }
+        private static bool Down(KeyCode key) => s_PressedAt.TryGetValue(key, out int frame) && Time.frameCount <= frame + 1;
 
         public static bool GetKeyDown(KeyCode key) => Down(key);
         public static bool GetKey(KeyCode key) => Down(key);
         public static bool GetKeyUp(KeyCode key) => false;
-        public static bool anyKeyDown => s_Down.Count > 0 && Time.frameCount <= s_Frame + 1;
+        public static bool anyKeyDown => s_PressedAt.Values.Any(frame => Time.frameCount <= frame + 1);
     }
 }
 

@@ -15,9 +15,12 @@ namespace BrataVex.Tests
         private readonly Type05Session _s;
         public Type05RunTests(Type05Session s) { _s = s; }
 
-        private Type05AI Round(string moon = "Experimentation", string interior = "facility", float wakeMinutes = 0f)
+        private Type05AI Round(string moon = "Experimentation", string interior = "facility", float wakeMinutes = 0f, bool director = true, int bodies = 3)
         {
             Type05Config config = Plugin.ModConfig;
+            config.DirectorEnabled.Value = director;
+            config.DormantBodiesMediumRisk.Value = bodies;
+            config.Destructible.Value = false;
             config.Enabled.Value = true;
             config.SpawnWeightMultiplier.Value = 1f;
             config.MoonWeightOverrides.Value = string.Empty;
@@ -30,6 +33,64 @@ namespace BrataVex.Tests
         private int Weight() => _s.Session.Level.Enemies.Single(e => e.enemyType == Plugin.Type05EnemyType).rarity;
 
         private PlayerControllerB Player => _s.Session.Players[0];
+
+        // Player 0 stands far off and shoots at the robot's core from 6 m.
+        private void Shoot(Type05AI ai, int force)
+        {
+            Transform eye = Player.gameplayCamera.transform;
+            Player.transform.position = ai.transform.position + ai.transform.forward * 6f;
+            eye.rotation = Quaternion.LookRotation(ai.transform.position - eye.position);
+            ai.HitEnemy(force, Player, true, 1);
+        }
+
+        private Type05AI AwakeAlone(int bodies)
+        {
+            Type05AI ai = Round(director: false, bodies: bodies);
+            _s.Session.PlayersWalk = false;
+            Player.transform.position = new Vector3(60f, -200f, 60f);
+            Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Walking, 8f));
+            return ai;
+        }
+
+        [Fact]
+        public void PlateThenReactorShutDownRebootOrDie()
+        {
+            Type05AI ai = AwakeAlone(1);
+            Shoot(ai, 6);
+            Assert.Equal(0f, ai.State.PlateHealth);
+            Assert.Equal(16f, ai.State.ReactorHealth);
+            Shoot(ai, 16);
+            Assert.Equal(Type05Phase.Shutdown, ai.State.Phase);
+            // With no other body to move to, it reboots after the recovery time, reactor full and bare.
+            Assert.False(_s.RunUntil(() => ai.State.Phase != Type05Phase.Shutdown, 7f));
+            Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Waking, 2f));
+            Assert.Equal(16f, ai.State.ReactorHealth);
+            Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Walking, 8f));
+            // Destructible, a spent reactor is its death.
+            Plugin.ModConfig.Destructible.Value = true;
+            Shoot(ai, 16);
+            Assert.Equal(Type05Phase.Dying, ai.State.Phase);
+            Assert.True(_s.RunUntil(() => ai.isEnemyDead, 10f));
+            _s.Session.PlayersWalk = true;
+        }
+
+        [Fact]
+        public void ASpentBodyHandsTheMindToTheNearestSleeper()
+        {
+            Type05AI ai = AwakeAlone(3);
+            int from = ai.State.BodyIndex;
+            Shoot(ai, 6);
+            Shoot(ai, 16);
+            Assert.True(_s.RunUntil(() => ai.State.BodyIndex != from, 3f));
+            Assert.Equal(1, ai.State.TransferGeneration);
+            Assert.True(Type05Body.TryGet(from, out Type05Body left));
+            Assert.Equal(Type05BodyMode.Shutdown, left.State.Mode);
+            // The new body wakes with its own full plate and reactor, and goes back to work.
+            Assert.Equal(Type05Phase.Waking, ai.State.Phase);
+            Assert.Equal(6f, ai.State.PlateHealth);
+            Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Walking, 8f));
+            _s.Session.PlayersWalk = true;
+        }
 
         [Fact]
         public void RegistersWritesItsConfigAndWeighsMoons()
@@ -84,15 +145,12 @@ namespace BrataVex.Tests
         [Fact]
         public void WakesWalksToWorkAndHearsFootsteps()
         {
-            Plugin.ModConfig.DirectorEnabled.Value = false;
-            Type05AI ai = Round();
+            Type05AI ai = Round(director: false);
             _s.Session.PlayersWalk = false;
             Player.transform.position = new Vector3(40f, -200f, 40f);
             Vector3 start = ai.transform.position;
             Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Waking, 1f));
             Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Walking, 6f));
-            for (int i = 0; i < 30; i++) { _s.Session.Run(1f); System.Console.WriteLine(ai.State.Phase + " " + ai.State.SensePhase + " " + ai.transform.position); }
-            File.WriteAllLines("/tmp/t002/run.log", _s.Log.Lines);
             Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Working, 30f));
             Assert.True(Vector3.Distance(start, ai.transform.position) > 3f);
 
@@ -111,6 +169,7 @@ namespace BrataVex.Tests
             Assert.True(_s.RunUntil(() => StartOfRound.Instance.fearLevel > 0f || ai.State.Phase == Type05Phase.Attacking, 10f));
             Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Attacking, 15f));
             // The victim is held: input locked and in the robot's animation.
+            _s.RunUntil(() => false, 1f); File.WriteAllLines("/tmp/t002/run.log", _s.Log.Lines);
             Assert.True(_s.RunUntil(() => Player.disableMoveInput, 3f));
             Assert.Same(ai, Player.inAnimationWithEnemy);
             Assert.True(_s.RunUntil(() => Player.health < 100, 5f));

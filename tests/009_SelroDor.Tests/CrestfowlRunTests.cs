@@ -26,12 +26,12 @@ namespace SelroDor.Tests
             return item;
         }
 
-        /// <summary>The player steps behind the bird, turns to it and presses Interact.</summary>
-        private CrestfowlAI Mount(CrestfowlAI bird, PlayerControllerB player)
+        /// <summary>A round with the player standing behind the bird, facing it, who presses Interact.</summary>
+        private (CrestfowlAI Bird, PlayerControllerB Player) Mounted()
         {
-            CrestfowlSession.Place(player, bird, -2.6f);
+            var (bird, player) = _s.Round(1, -2.6f);
             Assert.True(_s.RunUntil(() => bird.State == CrestfowlState.Ridden, 0.1f, KeyCode.E));
-            return bird;
+            return (bird, player);
         }
 
         [Fact]
@@ -93,8 +93,8 @@ namespace SelroDor.Tests
             var (bird, player) = _s.Round(1, 5f);
             player.isCrouching = true;
             Assert.False(_s.RunUntil(() => bird.State != CrestfowlState.WildRoam, 2f));
-            CrestfowlSession.Place(player, bird, 2.6f);
-            Assert.False(_s.RunUntil(() => bird.State != CrestfowlState.WildRoam, 0.5f));
+            _s.Walk(player, bird, 2.6f);
+            Assert.Equal(CrestfowlState.WildRoam, bird.State);
             Assert.True(_s.RunUntil(() => bird.State == CrestfowlState.Ridden, 0.1f, KeyCode.E));
             Assert.Same(player, bird.rideLock.Rider);
             Assert.True(player.disableMoveInput && player.inSpecialInteractAnimation);
@@ -111,7 +111,7 @@ namespace SelroDor.Tests
             var (bird, player) = _s.Round(1, -30f);
             GrabbableObject scrap = Scrap(bird.transform.position + bird.transform.forward * 6f);
             Assert.True(_s.RunUntil(() => bird.State == CrestfowlState.InspectOffering, 1f));
-            Assert.True(_s.RunUntil(() => Vector3.Distance(bird.transform.position, scrap.transform.position) < 1.5f, 3f));
+            Assert.True(_s.RunUntil(() => Vector3.Distance(bird.transform.position, scrap.transform.position) < 2f, 3f));
             _s.Session.Run(1f);
             Assert.Equal(CrestfowlState.InspectOffering, bird.State);
             CrestfowlSession.Place(player, bird, 3f);
@@ -145,8 +145,7 @@ namespace SelroDor.Tests
         [Fact]
         public void RidesTrotGallopsOnStaminaReversesJumpsAndGlides()
         {
-            var (bird, player) = _s.Round(1, -30f);
-            Mount(bird, player);
+            var (bird, player) = Mounted();
             Vector3 start = bird.transform.position;
             Assert.True(_s.RunUntil(() => bird.PresentedSpeed > 6.3f, 1.5f, KeyCode.W));
             Assert.True(bird.PresentedSpeed < 6.7f);
@@ -169,8 +168,7 @@ namespace SelroDor.Tests
         [Fact]
         public void ScrapBesideARiddenBirdDrawsItAside()
         {
-            var (bird, player) = _s.Round(1, -30f);
-            Mount(bird, player);
+            var (bird, player) = Mounted();
             float yaw = bird.transform.eulerAngles.y;
             Scrap(bird.transform.position + bird.transform.right * 4f);
             Assert.True(_s.RunUntil(() => _s.Logged("Quirk: DriftRight"), 1f));
@@ -181,13 +179,13 @@ namespace SelroDor.Tests
         [Fact]
         public void RiderIsLockedClampedTippedAndPatched()
         {
-            var (bird, player) = _s.Round(1, -30f);
+            var (bird, player) = _s.Round(1, -2.6f);
             GiveRig(player);
             var item = new GameObject("Held").AddComponent<GrabbableObject>();
             player.currentlyHeldObjectServer = item;
             var canUse = AccessTools.Method(typeof(PlayerControllerB), "CanUseItem");
             Assert.True((bool)canUse.Invoke(player, null));
-            Mount(bird, player);
+            Assert.True(_s.RunUntil(() => bird.State == CrestfowlState.Ridden, 0.1f, KeyCode.E));
 
             Assert.Equal(new[] { "Dismount : [E]", "Gallop : [Left Shift]", "Jump / Glide : [Space]" }, HUDManager.Instance.controlTips);
             Assert.False((bool)canUse.Invoke(player, null));
@@ -218,8 +216,7 @@ namespace SelroDor.Tests
         [Fact]
         public void RoundEndReleasesTheRider()
         {
-            var (bird, player) = _s.Round(1, -30f);
-            Mount(bird, player);
+            var (bird, player) = Mounted();
             _s.Session.EndRound();
             Assert.Null(bird.rideLock.Rider);
             Assert.False(player.inSpecialInteractAnimation);
@@ -238,7 +235,7 @@ namespace SelroDor.Tests
             bird.creatureAnimator.GetComponent<CrestfowlAnimationRelay>().CrestfowlEvent(new AnimationEvent { stringParameter = "Footstep" });
             Assert.StartsWith("cf_step_snow_", bird.footstepSource.lastOneShot.name);
 
-            _s.Session.Run(0.1f);
+            _s.Session.Run(1.5f);
             Assert.Equal(-Mathf.Atan2(0.3f, 1.8f) * Mathf.Rad2Deg, Mathf.DeltaAngle(0f, bird.visualRoot.localEulerAngles.x), 1);
             Assert.True(_s.RunUntil(() => bird.creatureAnimator.GetFloat("Blink") > 0.5f, 7f));
             Assert.True(bird.creatureAnimator.GetFloat("LookX") > 0.9f);

@@ -40,9 +40,20 @@ namespace SelroDor.Tests
             Session.StartRound("Experimentation", "facility", players, 1234, true);
             var bird = (CrestfowlAI)Assert.Single(Session.Enemies);
             PlayerControllerB player = Session.Players[0];
-            Session.Run(0.1f);
             Place(player, bird, metres);
             return (bird, player);
+        }
+
+        /// <summary>The player walks (at a user's pace, not a teleport) to the given distance in front of the bird, facing it.</summary>
+        public void Walk(PlayerControllerB player, CrestfowlAI bird, float metres, float speed = 1f)
+        {
+            Vector3 target = bird.transform.position + bird.transform.forward * metres;
+            while (Vector3.Distance(player.transform.position, target) > 0.01f)
+            {
+                player.transform.position = Vector3.MoveTowards(player.transform.position, target, speed * GameSession.FrameSeconds);
+                Session.Run(GameSession.FrameSeconds);
+            }
+            player.transform.rotation = Quaternion.LookRotation(bird.transform.position - player.transform.position);
         }
 
         /// <summary>Puts the player in front of the bird, facing it.</summary>

@@ -1,6 +1,8 @@
+using System.Linq;
 using GameNetcodeStuff;
 using LorriLia;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace LorriLia.Tests
@@ -89,7 +91,7 @@ namespace LorriLia.Tests
             {
                 _s.Session.Run(0.5f);
                 RoundManager.Instance.PlayAudibleNoise(player.transform.position, 20f, 1f);
-                Assert.True(_s.RunUntil(() => toy.State == ToyState.Peeking, 2f), toy.State + " " + toy.Target + string.Join("\n", _s.Log.Lines[^5..]));
+                Assert.True(_s.RunUntil(() => toy.State == ToyState.Peeking, 2f));
                 Assert.True(_s.RunUntil(() => toy.transform.position.z < -6.2f, 1f));
                 Assert.InRange(toy.transform.position.x, 2f, 3f);
                 Assert.True(_s.RunUntil(() => toy.Target == null, 4f));
@@ -103,6 +105,54 @@ namespace LorriLia.Tests
             BoxCollider box = new GameObject("Wall").AddComponent<BoxCollider>();
             box.transform.position = center;
             box.size = size;
+        }
+
+        [Fact]
+        public void DiesLimpAndGetsUpAgainOnlyWhenTheReviveRollSucceeds()
+        {
+            ToyZombieAI toy = _s.Start("BoBiGo", players: 0);
+            Plugin.ModConfig.ReviveChancePercent.Value = 100;
+            Plugin.ModConfig.ReviveDelaySeconds.Value = 1f;
+            try
+            {
+                _s.Session.Run(0.5f);
+                for (int i = 0; i < 4; i++) toy.HitEnemy(1);
+                Assert.True(_s.RunUntil(() => toy.isEnemyDead && toy.State == ToyState.Dead, 0.5f));
+                Assert.False(toy.Visual.Animator.enabled);
+                Assert.True(_s.Log.Contains("against 100%: revives in 1 s"));
+                Assert.True(_s.RunUntil(() => toy.State == ToyState.Roaming, 1.5f));
+                Assert.False(toy.isEnemyDead);
+                Assert.True(toy.Visual.Animator.enabled);
+                Assert.Equal(4, toy.enemyHP);
+
+                Plugin.ModConfig.ReviveChancePercent.Value = 0;
+                for (int i = 0; i < 4; i++) toy.HitEnemy(1);
+                Assert.True(_s.RunUntil(() => toy.State == ToyState.Dead, 0.5f));
+                _s.Session.Run(3f);
+                Assert.Equal(ToyState.Dead, toy.State);
+                Assert.True(_s.Log.Contains("against 0%: stays dead"));
+            }
+            finally
+            {
+                Plugin.ModConfig.ReviveChancePercent.Value = 25;
+                Plugin.ModConfig.ReviveDelaySeconds.Value = 15f;
+            }
+        }
+
+        [Fact]
+        public void TheHuntedPlayerSeesNoiseAtTheScreenEdgeHearsAmbienceAndTheHitScript()
+        {
+            ToyZombieAI toy = _s.Start("BoBiGo");
+            Assert.True(_s.RunUntil(() => toy.Target == _s.Player, 30f));
+            _s.Session.Run(0.5f);
+            RawImage[] edges = Object.FindObjectsOfType<RawImage>();
+            Assert.Equal(new[] { "Down", "Left", "Right" }, edges.Select(e => e.name).OrderBy(n => n));
+            Assert.Contains(edges, e => e.color.a > 0f);
+            AudioSource[] loops = Object.FindObjectsOfType<AudioSource>().Where(a => a.isPlaying && a.loop).ToArray();
+            Assert.Contains(loops, a => a.clip.name == "tz_ambiencefull_short");
+            Assert.Contains(loops, a => a.clip.name == "wav_targetactor_ambience");
+            Assert.True(_s.RunUntil(() => _s.Player.health < 100, 5f));
+            Assert.True(_s.RunUntil(() => ToySession.Played(toy, "attack_hit1") || toy.GetComponentsInChildren<AudioSource>().Any(a => a.lastOneShot?.name.StartsWith("attack_hit") == true), 0.2f));
         }
     }
 }

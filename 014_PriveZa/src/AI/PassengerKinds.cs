@@ -15,10 +15,15 @@ namespace PriveZa.AI
         Ghost, Transit, Possession, RoundReset, Despawned
     }
 
-    /// <summary>Reveal beats; bit masks use 1u &lt;&lt; beat, so Lunge stays last and below 32.</summary>
+    /// <summary>
+    /// Reveal beats; bit masks use 1u &lt;&lt; beat, so Lunge stays last and below 32. The director
+    /// weighs the five beats under the names Hallway, Stare and Roll that the planner knows as
+    /// HallwayCross, DoorwayFace and WallArm.
+    /// </summary>
     internal enum RevealBeat : byte
     {
-        None, Hallway, Watcher, Emergence, Stare, Roll, DoorwayFace, WallArm, HallwayCross, Lunge
+        None, HallwayCross, Watcher, Emergence, DoorwayFace, WallArm, Lunge,
+        Hallway = HallwayCross, Stare = DoorwayFace, Roll = WallArm
     }
 
     internal enum RevealDrawOrder : byte { Weighted, WatcherFirst, WatcherLast }
