@@ -14,12 +14,12 @@ namespace UnityEngine
         /// <summary>Presses a key: GetKeyDown and GetKey report it during the next frame.</summary>
         public static void Press(KeyCode key) => s_PressedAt[key] = Time.frameCount;
 
-        private static bool Down(KeyCode key) => s_PressedAt.TryGetValue(key, out int frame) && Time.frameCount <= frame + 1;
+        private static bool Down(KeyCode key) => s_PressedAt.TryGetValue(key, out int frame) && Time.frameCount == frame;
 
         public static bool GetKeyDown(KeyCode key) => Down(key);
         public static bool GetKey(KeyCode key) => Down(key);
         public static bool GetKeyUp(KeyCode key) => false;
-        public static bool anyKeyDown => s_PressedAt.Values.Any(frame => Time.frameCount <= frame + 1);
+        public static bool anyKeyDown => s_PressedAt.Values.Any(frame => Time.frameCount == frame);
     }
 }
 

@@ -67,11 +67,14 @@ namespace UnityEngine
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
         public Bounds localBounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
-        public void GetPropertyBlock(MaterialPropertyBlock block) { }
-        public void GetPropertyBlock(MaterialPropertyBlock block, int materialIndex) { }
+        // Property blocks are kept, renderer-wide under -1 and per material slot, as copies.
+        private readonly Dictionary<int, MaterialPropertyBlock> m_Blocks = new Dictionary<int, MaterialPropertyBlock>();
+        public void GetPropertyBlock(MaterialPropertyBlock block) => GetPropertyBlock(block, -1);
+        public void GetPropertyBlock(MaterialPropertyBlock block, int materialIndex) { block.Clear(); if (m_Blocks.TryGetValue(materialIndex, out MaterialPropertyBlock kept)) block.CopyFrom(kept); }
         public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public void SetPropertyBlock(MaterialPropertyBlock block) { }
-        public void SetPropertyBlock(MaterialPropertyBlock block, int materialIndex) { }
+        public void SetPropertyBlock(MaterialPropertyBlock block) => SetPropertyBlock(block, -1);
+        public void SetPropertyBlock(MaterialPropertyBlock block, int materialIndex) { if (block == null) { m_Blocks.Remove(materialIndex); return; } var copy = new MaterialPropertyBlock(); copy.CopyFrom(block); m_Blocks[materialIndex] = copy; }
+        public bool HasPropertyBlock() => m_Blocks.Count > 0;
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
         public void GetMaterials(List<Material> m) => GetSharedMaterials(m);
     }
@@ -125,8 +128,11 @@ namespace UnityEngine
         public void SetTexture(int id, Texture t) => m_Values[id.ToString()] = t;
         public void SetVector(string name, Vector4 v) => m_Values[name] = v;
         public void SetVector(int id, Vector4 v) => m_Values[id.ToString()] = v;
+        public Color GetColor(string name) => m_Values.TryGetValue(name, out object v) && v is Color c ? c : default;
+        public Color GetColor(int id) => GetColor(id.ToString());
         public void Clear() => m_Values.Clear();
         public bool isEmpty => m_Values.Count == 0;
+        internal void CopyFrom(MaterialPropertyBlock other) { foreach (var p in other.m_Values) m_Values[p.Key] = p.Value; }
     }
 
     public class Shader : Object

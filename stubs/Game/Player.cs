@@ -205,9 +205,20 @@ namespace GameNetcodeStuff
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void Update()
         {
+            FallToFloor();
             if (lookInput == Vector2.zero || disableLookInput) return;
             CalculateNormalLookingInput(lookInput);
             lookInput = Vector2.zero;
+        }
+        /// <summary>Airborne movement at its plainest: a free player above the level's floor falls back onto it.</summary>
+        private void FallToFloor()
+        {
+            if (isPlayerDead || isClimbingLadder || inSpecialInteractAnimation || thisController == null || !thisController.enabled || StartOfRound.Instance == null) return;
+            if (!Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, out RaycastHit floor, 100f, StartOfRound.Instance.collidersAndRoomMask, QueryTriggerInteraction.Ignore)) return;
+            float rest = floor.point.y;
+            if (transform.position.y <= rest + 0.01f) { fallValue = 0f; return; }
+            fallValue += Physics.gravity.y * Time.deltaTime;
+            transform.position = new Vector3(transform.position.x, Mathf.Max(rest, transform.position.y + fallValue * Time.deltaTime), transform.position.z);
         }
         /// <summary>Turns the body by the input's x and tilts the camera by its y.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -278,8 +278,19 @@ public class GrabbableObject : NetworkBehaviour
     public Vector3 startFallingPosition;
     public float fallTime;
     public Battery insertedBattery = new Battery(false, 1f);
-    public virtual void Start() { }
-    public virtual void Update() { }
+    /// <summary>The item records its own scale, as it is before any holder changes it.</summary>
+    public virtual void Start() { originalScale = transform.localScale; }
+    /// <summary>A dropped item falls from its start onto its floor target (parent space when parented), then rests there.</summary>
+    public virtual void Update()
+    {
+        if (reachedFloorTarget || isHeld || isHeldByEnemy || parentObject != null) return;
+        fallTime = Mathf.Min(1f, fallTime + Time.deltaTime * 2f);
+        transform.localPosition = Vector3.Lerp(startFallingPosition, targetFloorPosition, fallTime);
+        if (fallTime < 1f) return;
+        reachedFloorTarget = true;
+        hasHitGround = true;
+        OnHitGround();
+    }
     public virtual void LateUpdate() { }
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
     public void UseItemOnClient(bool buttonDown = true) { isBeingUsed = buttonDown; ItemActivate(buttonDown, buttonDown); }
@@ -291,7 +302,15 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void OnHitGround() { }
     public void SetScrapValue(int setValueTo) => scrapValue = setValueTo;
     public void EnablePhysics(bool enable) { }
-    public void FallToGround(bool randomizePosition = false, bool laidOut = false, Vector3 customFallPosition = default) { targetFloorPosition = transform.position; hasHitGround = true; }
+    /// <summary>The item drops from where it is onto the level's floor below it, if there is one.</summary>
+    public void FallToGround(bool randomizePosition = false, bool laidOut = false, Vector3 customFallPosition = default)
+    {
+        Vector3 floor = Physics.Raycast(transform.position, Vector3.down, out RaycastHit hit, 80f, StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) ? hit.point : transform.position;
+        startFallingPosition = transform.localPosition;
+        targetFloorPosition = transform.parent != null ? transform.parent.InverseTransformPoint(floor) : floor;
+        fallTime = 0f;
+        reachedFloorTarget = false;
+    }
     /// <summary>Shows or hides the item's renderers.</summary>
     public void EnableItemMeshes(bool enable) { foreach (Renderer r in GetComponentsInChildren<Renderer>()) r.enabled = enable; }
     /// <summary>Shows the item's own control tips; the stand-in item has none.</summary>

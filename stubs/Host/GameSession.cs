@@ -166,8 +166,8 @@ namespace Host
         }
 
         /// <summary>
-        /// The interior's one room, beyond the node ring at (0, -200, 40) with its doorway east,
-        /// the main entrance at (0, -200, -5) and a light switch on the room's wall.
+        /// The interior's one room, beyond the node ring at (0, -200, 40) with its doorway east onto a
+        /// hallway, a piece of scrap on its floor, the main entrance at (0, -200, -5) and a light switch on the room's wall.
         /// </summary>
         private static void BuildInterior()
         {
@@ -185,12 +185,33 @@ namespace Host
                 (new Vector3(0f, 2f, -5f), new Vector3(10f, 4f, 0.2f)), (new Vector3(0f, 2f, 5f), new Vector3(10f, 4f, 0.2f)),
                 (new Vector3(-5f, 2f, 0f), new Vector3(0.2f, 4f, 10f)), (new Vector3(5f, 2f, -3.25f), new Vector3(0.2f, 4f, 3.5f)),
                 (new Vector3(5f, 2f, 3.25f), new Vector3(0.2f, 4f, 3.5f)),
+                // A hallway, 3 m wide and 20 m long, running east from 5 m beyond the doorway.
+                (new Vector3(20f, 2f, -1.5f), new Vector3(20f, 4f, 0.2f)), (new Vector3(20f, 2f, 1.5f), new Vector3(20f, 4f, 0.2f)),
+                // Floors and ceilings of the room and the hallway, 4 m apart: thin, as the game's one-sided level surfaces.
+                (new Vector3(0f, -0.01f, 0f), new Vector3(10f, 0.02f, 10f)), (new Vector3(0f, 4.01f, 0f), new Vector3(10f, 0.02f, 10f)),
+                (new Vector3(20f, -0.01f, 0f), new Vector3(20f, 0.02f, 3f)), (new Vector3(20f, 4.01f, 0f), new Vector3(20f, 0.02f, 3f)),
             })
             {
                 var wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("Room") };
                 wall.transform.position = room + offset;
                 wall.AddComponent<BoxCollider>().size = size;
             }
+            // A piece of scrap lying on the room's floor, as the level's scrap spawn leaves it.
+            var scrap = new GameObject("Scrap") { layer = LayerMask.NameToLayer("Props") };
+            scrap.transform.position = room + new Vector3(-3f, 0f, -3f);
+            var shape = scrap.AddComponent<BoxCollider>();
+            shape.center = new Vector3(0f, 0.15f, 0f);
+            shape.size = new Vector3(0.4f, 0.3f, 0.4f);
+            NetworkObject scrapObject = scrap.AddComponent<NetworkObject>();
+            var item = scrap.AddComponent<GrabbableObject>();
+            item.itemProperties = ScriptableObject.CreateInstance<Item>();
+            item.itemProperties.itemName = "Scrap";
+            item.itemProperties.isScrap = true;
+            item.scrapValue = 40;
+            item.propColliders = new Collider[] { shape };
+            item.fallTime = 1f;
+            item.hasHitGround = true;
+            scrapObject.Spawn();
             var entrance = new GameObject("MainEntrance").AddComponent<EntranceTeleport>();
             entrance.transform.position = new Vector3(0f, -200f, -5f);
             var lightSwitch = new GameObject("LightSwitch").AddComponent<InteractTrigger>();
@@ -218,7 +239,7 @@ namespace Host
             body.center = new Vector3(0f, 1f, 0f);
             body.radius = 0.4f;
             body.height = 2f;
-            go.AddComponent<CharacterController>();
+            go.AddComponent<CharacterController>().center = new Vector3(0f, 1f, 0f);
             NetworkObject no = go.AddComponent<NetworkObject>();
             PlayerControllerB p = go.AddComponent<PlayerControllerB>();
             p.playerClientId = (ulong)index;

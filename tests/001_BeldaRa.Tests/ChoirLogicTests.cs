@@ -7,6 +7,7 @@ using Xunit;
 
 namespace BeldaRa.Tests
 {
+    [Collection("choir")]
     public class ChoirReducerTests
     {
         private static readonly ChoirTiming Timing = ChoirTiming.Authored(2f, 3f);
@@ -155,6 +156,7 @@ namespace BeldaRa.Tests
         }
     }
 
+    [Collection("choir")]
     public class ChoirRulesTests
     {
         [Fact]

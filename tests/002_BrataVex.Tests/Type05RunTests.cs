@@ -19,6 +19,7 @@ namespace BrataVex.Tests
         {
             Type05Config config = Plugin.ModConfig;
             config.DirectorEnabled.Value = director;
+            _s.Session.PlayersWalk = true;
             config.DormantBodiesMediumRisk.Value = bodies;
             config.Destructible.Value = false;
             config.Enabled.Value = true;
@@ -43,9 +44,9 @@ namespace BrataVex.Tests
             ai.HitEnemy(force, Player, true, 1);
         }
 
-        private Type05AI AwakeAlone(int bodies)
+        private Type05AI AwakeAlone(int bodies, bool director = false)
         {
-            Type05AI ai = Round(director: false, bodies: bodies);
+            Type05AI ai = Round(director: director, bodies: bodies);
             _s.Session.PlayersWalk = false;
             Player.transform.position = new Vector3(60f, -200f, 60f);
             Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Walking, 8f));
@@ -71,7 +72,6 @@ namespace BrataVex.Tests
             Shoot(ai, 16);
             Assert.Equal(Type05Phase.Dying, ai.State.Phase);
             Assert.True(_s.RunUntil(() => ai.isEnemyDead, 10f));
-            _s.Session.PlayersWalk = true;
         }
 
         [Fact]
@@ -89,7 +89,65 @@ namespace BrataVex.Tests
             Assert.Equal(Type05Phase.Waking, ai.State.Phase);
             Assert.Equal(6f, ai.State.PlateHealth);
             Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Walking, 8f));
-            _s.Session.PlayersWalk = true;
+        }
+
+        [Fact]
+        public void ATeleportedVictimIsLetGo()
+        {
+            Type05AI ai = Round();
+            _s.Session.PlayersWalk = false;
+            Assert.True(_s.RunUntil(() => Player.disableMoveInput, 40f));
+            Player.TeleportPlayer(new Vector3(40f, -200f, 40f));
+            Assert.True(_s.Log.Contains("reason teleport"));
+            Assert.False(Player.disableMoveInput);
+            Assert.Null(Player.inAnimationWithEnemy);
+        }
+
+        [Fact]
+        public void TheDirectorSendsItAfterAPlayerItHasNotMetAndHitsAngerIt()
+        {
+            Type05AI ai = AwakeAlone(3, director: true);
+            Assert.True(_s.RunUntil(() => ai.State.SensePhase == Type05SensePhase.Searching, 20f));
+            Assert.True(_s.Log.Contains("director order begin"));
+            Shoot(ai, 6);
+            Shoot(ai, 10);
+            Assert.True(_s.Log.Contains("personality impact"));
+            Assert.True(_s.RunUntil(() => _s.Log.Contains("personality temper"), 2f));
+        }
+
+        [Fact]
+        public void AHeldDoorRefusesEveryOpen()
+        {
+            Type05AI ai = Round(wakeMinutes: 10f);
+            var go = new GameObject("Door");
+            go.AddComponent<Unity.Netcode.NetworkObject>();
+            AnimatedObjectTrigger picture = go.AddComponent<AnimatedObjectTrigger>();
+            DoorLock door = go.AddComponent<DoorLock>();
+            // The door's Awake patch gives every door its weld hold.
+            Type05WeldHold hold = go.GetComponent<Type05WeldHold>();
+            Assert.NotNull(hold);
+            hold.SetSealOwner(ai);
+            door.OpenDoorAsEnemy();
+            picture.TriggerAnimation(Player);
+            picture.SetBoolOnClientOnly(true);
+            Assert.False(door.isDoorOpened);
+            Assert.False(picture.boolValue);
+            hold.ClearSealOwner(ai);
+            door.OpenDoorAsEnemy();
+            Assert.True(door.isDoorOpened);
+        }
+
+        [Fact]
+        public void HearsAPlayerTalking()
+        {
+            Type05AI ai = AwakeAlone(1);
+            Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Working, 30f));
+            var comms = new GameObject("Voice").AddComponent<Dissonance.DissonanceComms>();
+            var voice = new Dissonance.VoicePlayerState(comms.LocalPlayerName) { IsSpeaking = true };
+            comms.Players.Add(voice);
+            StartOfRound.Instance.voiceChatModule = comms;
+            Player.transform.position = ai.transform.position - ai.transform.forward * 10f;
+            Assert.True(_s.RunUntil(() => ai.State.SensePhase != Type05SensePhase.None, 3f));
         }
 
         [Fact]
@@ -153,30 +211,35 @@ namespace BrataVex.Tests
             Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Walking, 6f));
             Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Working, 30f));
             Assert.True(Vector3.Distance(start, ai.transform.position) > 3f);
+            // Its steps are cues stamped on the walk clip, played on a voice of its own.
+            Assert.Contains(ai.GetComponentsInChildren<AudioSource>(), a => a.clip != null && a.clip.name == "t5_step_01");
 
             // A player's footsteps within hearing give it a clue to investigate.
             Player.transform.position = ai.transform.position + ai.transform.right * 8f;
             Player.transform.rotation = Quaternion.LookRotation(ai.transform.right);
             Assert.True(_s.RunUntil(() => { Player.PlayFootstepSound(); return ai.State.SensePhase != Type05SensePhase.None; }, 3f));
-            _s.Session.PlayersWalk = true;
         }
 
         [Fact]
         public void SeesHuntsFrightensThrowsAndExecutes()
         {
             Type05AI ai = Round();
+            _s.Session.PlayersWalk = false;
             Assert.True(_s.RunUntil(() => ai.State.SensePhase == Type05SensePhase.Hunting, 20f));
-            Assert.True(_s.RunUntil(() => StartOfRound.Instance.fearLevel > 0f || ai.State.Phase == Type05Phase.Attacking, 10f));
+            Player.transform.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(ai.transform.position - Player.transform.position, Vector3.up));
+            Assert.True(_s.RunUntil(() => StartOfRound.Instance.fearLevel > 0f, 5f));
             Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Attacking, 15f));
             // The victim is held: input locked and in the robot's animation.
-            _s.RunUntil(() => false, 1f); File.WriteAllLines("/tmp/t002/run.log", _s.Log.Lines);
             Assert.True(_s.RunUntil(() => Player.disableMoveInput, 3f));
             Assert.Same(ai, Player.inAnimationWithEnemy);
             Assert.True(_s.RunUntil(() => Player.health < 100, 5f));
             Assert.Equal(65, Player.health);
             // Hurt below the execution share, it is caught again and executed.
             Assert.True(_s.RunUntil(() => Player.isPlayerDead, 30f));
+            // Its coat takes the kill, and its steps leave bloody prints and drops.
             Assert.Equal(1, ai.State.BloodLevel);
+            Assert.True(_s.RunUntil(() => _s.Log.Contains("frame="), 60f));
+            Assert.True(_s.Log.Contains("blood-drip robot="));
         }
     }
 }

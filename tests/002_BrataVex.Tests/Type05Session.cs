@@ -66,7 +66,7 @@ namespace BrataVex.Tests
             _ => 1.2f,
         };
 
-        // Four rooms on the inside ring, their floors at the players' height.
+        // Four rooms on the inside ring, their floors at the players' height, on one floor.
         private static void Rooms(RoundManager __instance)
         {
             var dungeon = new GameObject("Dungeon").AddComponent<DunGen.Dungeon>();
@@ -79,6 +79,11 @@ namespace BrataVex.Tests
                 tile.Bounds = new Bounds(tile.transform.position, new Vector3(10f, 4f, 10f));
             }
             __instance.dungeonGenerator.Generator.CurrentDungeon = dungeon;
+            // The inside floor, on the room layer, for footprints to land on.
+            var floor = new GameObject("Floor") { layer = LayerMask.NameToLayer("Room") }.AddComponent<BoxCollider>();
+            floor.transform.SetParent(dungeon.transform, false);
+            floor.transform.position = new Vector3(0f, -200.5f, 0f);
+            floor.size = new Vector3(120f, 1f, 120f);
         }
     }
 }

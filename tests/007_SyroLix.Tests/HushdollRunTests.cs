@@ -178,6 +178,44 @@ namespace SyroLix.Tests
         }
 
         [Fact]
+        public void PeeksOutOfTheRoomsDoorwayAtAPlayerWhoSlippedBehindTheJamb()
+        {
+            // The start's room at (0,-200,40): she rushes north along its east wall at the player's back;
+            // as she nears the doorway the player slips out of it and stands behind its south jamb.
+            int mark = _s.Mark;
+            var (doll, player) = _s.Round();
+            Transform head = HushdollSession.Rig(doll);
+            doll.agent.Warp(new Vector3(4f, -200f, 35.6f));
+            doll.transform.rotation = Quaternion.LookRotation(Vector3.forward);
+            player.transform.position = new Vector3(4f, -200f, 44.5f);
+            HushdollSession.Face(player, doll.transform.position, away: true);
+            Assert.True(_s.RunUntil(() => doll.transform.position.z >= 36.9f, 4f));
+            player.transform.position = new Vector3(8f, -200f, 39f);
+            Assert.True(_s.WaitFor(mark, "peek begin: player=0, state=Rush, wall edge", 1f));
+            Assert.True(_s.WaitFor(mark, "peek lean", 1f));
+            _s.Session.Run(0.3f);
+            Assert.InRange(doll.transform.position.z, 37f, 38.5f);
+            Assert.InRange(Off(head, player.transform.position), 0f, 15f);
+            Assert.True(_s.WaitFor(mark, "peek launch", 2f));
+        }
+
+        [Fact]
+        public void EyesFlareOnNoticeAndDimWhenStunned()
+        {
+            int mark = _s.Mark;
+            var (doll, player) = _s.Round();
+            Renderer eyes = doll.transform.Find("EyeGlow").GetComponent<Renderer>();
+            var block = new MaterialPropertyBlock();
+            float Glow() { eyes.GetPropertyBlock(block, 0); return block.GetColor(Shader.PropertyToID("_EmissiveColor")).r; }
+            Assert.True(_s.WaitFor(mark, "Roam -> Notice", 1f));
+            Assert.True(_s.RunUntil(() => Glow() == 3f, 0.5f));
+            Assert.True(_s.RunUntil(() => !eyes.HasPropertyBlock(), 2f));
+            doll.SetEnemyStunned(true, 1f, player);
+            _s.Session.Run(0.7f);
+            Assert.Equal(0.3f, Glow(), 3);
+        }
+
+        [Fact]
         public void TicsSingsHumsUnderAStareAndReactsToAStun()
         {
             _s.InstallLooseAudio();

@@ -198,7 +198,7 @@ namespace SelroDor.Tests
             Vector3 seated = player.transform.position;
             Assert.True(Vector3.Distance(player.transform.Find("Metarig/spine").position, bird.seatAnchor.position) < 0.01f);
             // Standing still the bounce is nil: the camera's offset is the rider's head tracking.
-            Assert.NotEqual(new Vector3(0f, 1.6f, 0f), player.cameraContainerTransform.localPosition);
+            Assert.True(Vector3.Distance(new Vector3(0f, 1.6f, 0f), player.cameraContainerTransform.localPosition) > 0.05f);
 
             Assert.True(_s.RunUntil(() => Mathf.Abs(player.cameraContainerTransform.localPosition.y - 1.6f) > 0.03f, 2f, KeyCode.W));
             Assert.True(Vector3.Distance(player.transform.position, seated) > 2f);
@@ -207,7 +207,7 @@ namespace SelroDor.Tests
             _s.Session.Run(0.1f);
             Assert.Null(bird.rideLock.Rider);
             Assert.Equal(CrestfowlState.PostRideSettle, bird.State);
-            Assert.Equal(new Vector3(0f, 1.6f, 0f), player.cameraContainerTransform.localPosition);
+            Assert.True(Vector3.Distance(new Vector3(0f, 1.6f, 0f), player.cameraContainerTransform.localPosition) < 1e-4f);
             Assert.Empty(HUDManager.Instance.controlTips);
             Assert.True((bool)canUse.Invoke(player, null));
             Assert.Equal(0f, player.transform.position.z + 30f, 3);

@@ -71,6 +71,7 @@ namespace LorriLia.Tests
             _s.Session.Run(0.1f);
             light.isBeingUsed = true;
             Assert.True(_s.RunUntil(() => toy.State == ToyState.Stunned, 0.5f));
+            Assert.True(_s.RunUntil(() => ToySession.Played(toy, "tz_toplush_stun"), 0.2f));
             Vector3 held = toy.transform.position;
             _s.Session.Run(1.5f);
             Assert.Equal(held, toy.transform.position);
@@ -152,7 +153,7 @@ namespace LorriLia.Tests
             Assert.Contains(loops, a => a.clip.name == "tz_ambiencefull_short");
             Assert.Contains(loops, a => a.clip.name == "wav_targetactor_ambience");
             Assert.True(_s.RunUntil(() => _s.Player.health < 100, 5f));
-            Assert.True(_s.RunUntil(() => ToySession.Played(toy, "attack_hit1") || toy.GetComponentsInChildren<AudioSource>().Any(a => a.lastOneShot?.name.StartsWith("attack_hit") == true), 0.2f));
+            Assert.True(_s.RunUntil(() => toy.GetComponentsInChildren<AudioSource>().Any(a => a.lastOneShot?.name.StartsWith("attack_hit") == true), 0.2f));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Linq;
 using GameNetcodeStuff;
 using LorriLia;
+using Host;
 using Parts.Tests;
 using UnityEngine;
 using Xunit;
@@ -15,6 +16,9 @@ namespace LorriLia.Tests
         public ToyZombieAI Start(string kind, int players = 2, bool walk = true)
         {
             Plugin.ModConfig.ForceKind.Value = kind;
+            // One frame with the last round's lights put away, so none is still on record as lit.
+            foreach (PlayerControllerB p in Session.Players) if (p != null) p.currentlyHeldObjectServer = null;
+            Session.Run(GameSession.FrameSeconds);
             Session.PlayersWalk = walk;
             Session.StartRound("Experimentation", players: players);
             return (ToyZombieAI)Assert.Single(Session.Enemies);

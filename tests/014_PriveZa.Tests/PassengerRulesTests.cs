@@ -75,6 +75,16 @@ namespace PriveZa.Tests
         }
 
         [Fact]
+        public void ANudgeKeepsOffTheWallAndNeverFallsUnderTheMinimum()
+        {
+            // No wall in reach: the probe's bound is the request plus the margin.
+            Assert.Equal(HauntPolicy.NudgeMinMeters, HauntPolicy.ClampNudgeDistance(HauntPolicy.NudgeMinMeters, HauntPolicy.NudgeMinMeters + HauntPolicy.NudgeWallMargin), 4);
+            Assert.Equal(0.42f, HauntPolicy.ClampNudgeDistance(0.6f, 0.5f), 4);
+            Assert.Equal(0f, HauntPolicy.ClampNudgeDistance(0.6f, 0.3f));
+            Assert.Equal(0f, HauntPolicy.ClampNudgeDistance(0.4f, float.NaN));
+        }
+
+        [Fact]
         public void TheListenerAppliesTheVoiceEffectOnlyWhenTheSenderDidNot()
         {
             Assert.Equal(PossessedVoiceRoute.SpatialOnly, PossessedVoiceRouting.Choose(true, true));

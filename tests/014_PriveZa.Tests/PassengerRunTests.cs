@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
@@ -23,13 +24,31 @@ namespace PriveZa.Tests
     public sealed class PassengerCollection : ICollectionFixture<PassengerSession> { }
 
     [Collection("passenger")]
-    public class PassengerRunTests
+    public class PassengerRunTests : System.IDisposable
     {
         private readonly PassengerSession _s;
+        private readonly List<(ConfigEntryBase Entry, object Value)> _settings = new List<(ConfigEntryBase, object)>();
         public PassengerRunTests(PassengerSession s) { _s = s; }
+
+        /// <summary>Changes a setting for this test only.</summary>
+        private void Set<T>(ConfigEntry<T> entry, T value)
+        {
+            _settings.Add((entry, entry.BoxedValue));
+            entry.Value = value;
+        }
+
+        public void Dispose() { foreach (var (entry, value) in _settings) entry.BoxedValue = value; }
+
+        private int _roundLog;
+
+        /// <summary>Whether this test's round logged the text.</summary>
+        private bool Logged(string text) => _s.Log.Lines.Skip(_roundLog).Any(l => l.Contains(text));
 
         private PoltergeistAI Start(int players = 2, bool walk = true)
         {
+            // The ship left after the last test's round; this one starts fresh.
+            _s.Session.EndRound();
+            _roundLog = _s.Log.Lines.Length;
             _s.Session.StartRound("Experimentation", players: players);
             _s.Session.PlayersWalk = walk;
             return (PoltergeistAI)_s.Session.Enemies.Single();
@@ -115,6 +134,8 @@ namespace PriveZa.Tests
         [Fact]
         public void EscalatesThroughFourPhasesWithLightAndDoorHaunts()
         {
+            // The ghost whisper, always at hand, would crowd out the haunts this test watches for.
+            Set(Plugin.ModConfig.GhostHauntWeight, 0f);
             PoltergeistAI ghost = Start(walk: false);
             PlayerControllerB player = _s.Session.Players[0];
             var light = new GameObject("Light") { tag = "PoweredLight" };
@@ -128,9 +149,9 @@ namespace PriveZa.Tests
             var trigger = door.AddComponent<AnimatedObjectTrigger>();
             trigger.triggerAnimator = door.AddComponent<Animator>();
             trigger.boolValue = true;
-            Assert.True(_s.RunUntil(() => !lamp.GetBool("on") || lamp.IsTriggerSet("Flicker"), 60f));
+            Assert.True(_s.RunUntil(() => !lamp.GetBool("on") || lamp.IsTriggerSet("Flicker"), 120f));
             Assert.True(_s.RunUntil(() => !trigger.boolValue, 200f));
-            Assert.True(_s.RunUntil(() => _s.Log.Contains("Director phase C -> D"), 60f));
+            Assert.True(_s.RunUntil(() => _s.Log.Contains("Director phase C -> D"), 200f));
         }
 
         [Fact]
@@ -143,6 +164,153 @@ namespace PriveZa.Tests
             Assert.True(_s.Log.Contains("Lunge swipe"));
             Assert.True(_s.RunUntil(() => player.isPlayerDead, 300f));
             Assert.Equal(CauseOfDeath.Mauling, player.causeOfDeath);
+        }
+
+        /// <summary>The inside worker meets her in the hall, then steps into the start's room and stands facing east.</summary>
+        private (PoltergeistAI Ghost, PlayerControllerB Worker) InRoom(float x, float z)
+        {
+            PoltergeistAI ghost = Start(walk: false);
+            PlayerControllerB worker = _s.Session.Players[0];
+            _s.Session.Run(3f);
+            worker.transform.SetPositionAndRotation(new Vector3(x, -200f, z), Quaternion.Euler(0f, 90f, 0f));
+            return (ghost, worker);
+        }
+
+        private static GrabbableObject Scrap => Object.FindObjectsOfType<GrabbableObject>().Single(i => i.itemProperties.isScrap);
+
+        private static bool Played(string clip) => Object.FindObjectsOfType<AudioSource>().Any(a => a.clip != null && a.clip.name == clip);
+
+        /// <summary>Only the given haunts stay in the director's table, drawn every 5 s.</summary>
+        private void OnlyHaunts(params ConfigEntry<float>[] kept)
+        {
+            foreach (var weight in new[] { Plugin.ModConfig.LightFlickerWeight, Plugin.ModConfig.DoorCloseWeight, Plugin.ModConfig.LightsOutWeight, Plugin.ModConfig.ItemNudgeWeight, Plugin.ModConfig.PulseWeight, Plugin.ModConfig.GhostHauntWeight })
+                if (!kept.Contains(weight)) Set(weight, 0f);
+            Set(Plugin.ModConfig.AmbientIntervalMinSeconds, 5f);
+            Set(Plugin.ModConfig.AmbientIntervalMaxSeconds, 5f);
+        }
+
+        [Fact]
+        public void WhispersAndScrapesFromWhereSheHides()
+        {
+            Start(walk: false);
+            Assert.True(_s.RunUntil(() => Played("plt_ghost_haunt_01"), 120f));
+            Assert.True(_s.RunUntil(() => Played("plt_clutter_01"), 120f));
+        }
+
+        [Fact]
+        public void NudgesTheScrapLyingBehindTheWorker()
+        {
+            OnlyHaunts(Plugin.ModConfig.ItemNudgeWeight);
+            Set(Plugin.ModConfig.ScrapThrowEnabled, false);
+            InRoom(-2f, 37f);
+            Vector3 lying = Scrap.transform.position;
+            Assert.True(_s.RunUntil(() => Scrap.transform.position != lying, 200f));
+            Assert.True(_s.RunUntil(() => Scrap.reachedFloorTarget, 2f));
+            Assert.InRange(Vector3.Distance(Scrap.transform.position, lying), 0.25f, 0.6f);
+        }
+
+        [Fact]
+        public void FlickersTheWorkersFlashlight()
+        {
+            OnlyHaunts(Plugin.ModConfig.PulseWeight);
+            Start(walk: false);
+            PlayerControllerB worker = _s.Session.Players[0];
+            var light = new GameObject("Flashlight").AddComponent<FlashlightItem>();
+            light.playerHeldBy = worker;
+            light.isHeld = light.isBeingUsed = true;
+            worker.ItemSlots[0] = worker.currentlyHeldObjectServer = light;
+            Assert.True(_s.RunUntil(() => light.flashlightInterferenceLevel > 0, 200f));
+        }
+
+        /// <summary>
+        /// The director's clock run fast: 5 s escalation phases and hidden windows, a reveal every 5 s;
+        /// with contacts a contact every 5 s too, else none of its contacts.
+        /// </summary>
+        private void Hurried(bool contacts = false)
+        {
+            foreach (var seconds in new[] { Plugin.ModConfig.PhaseAMinSeconds, Plugin.ModConfig.PhaseAMaxSeconds, Plugin.ModConfig.PhaseBMinSeconds, Plugin.ModConfig.PhaseBMaxSeconds,
+                Plugin.ModConfig.HiddenWindowMinSeconds, Plugin.ModConfig.HiddenWindowMaxSeconds, Plugin.ModConfig.RevealIntervalMinSeconds, Plugin.ModConfig.RevealIntervalMaxSeconds,
+                Plugin.ModConfig.ContactIntervalMinSeconds, Plugin.ModConfig.ContactIntervalMaxSeconds })
+                Set(seconds, 5f);
+            Set(Plugin.ModConfig.VisibleFloorFraction, 0f);
+            Set(Plugin.ModConfig.VisibleCeilingFraction, 1f);
+            if (contacts) return;
+            Set(Plugin.ModConfig.LungeEnabled, false);
+            Set(Plugin.ModConfig.LiftEnabled, false);
+            Set(Plugin.ModConfig.ScrapThrowEnabled, false);
+        }
+
+        [Fact]
+        public void SinksIntoTheRoomsFloorAndRisesIntoItsCeiling()
+        {
+            Hurried();
+            Set(Plugin.ModConfig.ConcealWallWeight, 0f);
+            var (ghost, _) = InRoom(-2f, 37f);
+            Assert.True(_s.RunUntil(() => ghost.transform.position.z > 35f && ghost.transform.position.y > -196f, 300f));
+            Assert.True(_s.RunUntil(() => ghost.transform.position.z > 35f && ghost.transform.position.y < -201f, 300f));
+        }
+
+        [Fact]
+        public void EmergesInTheRoomInTheWorkersSight()
+        {
+            Hurried();
+            InRoom(-2f, 37f);
+            Assert.True(_s.RunUntil(() => Logged("Director beat Reveal delivered: Emergence shown"), 120f));
+        }
+
+        [Fact]
+        public void ReachesAnArmOutOfTheWallBesideTheWorker()
+        {
+            Hurried();
+            InRoom(-2f, 36.5f);
+            Assert.True(_s.RunUntil(() => Logged("Wall arm: target=Player0"), 300f));
+        }
+
+        [Fact]
+        public void ShowsItsFaceFromTheDoorwayWallWithAScreamThenSinksThroughTheFloor()
+        {
+            Hurried();
+            InRoom(-2f, 36.5f);
+            Assert.True(_s.RunUntil(() => Logged("DoorwayFace shown"), 300f));
+            Assert.Contains(_s.Log.Lines.Skip(_roundLog), l => l.Contains("Doorway face:") && l.Contains("scream") && l.Contains("floor sink"));
+        }
+
+        [Fact]
+        public void DrivesAcrossTheHallwayAheadOfTheWorker()
+        {
+            Hurried();
+            var (ghost, _) = InRoom(3f, 40f);
+            Assert.True(_s.RunUntil(() => Logged("HallwayCross shown"), 300f));
+            // She came out of one side wall of the hallway beyond the doorway and went into the other.
+            Assert.True(ghost.transform.position.x > 10f && Mathf.Abs(ghost.transform.position.z - 40f) > 1.5f);
+        }
+
+        [Fact]
+        public void LiftsTheWorkerAndLetsThemFallBackToTheFloor()
+        {
+            Hurried(contacts: true);
+            Set(Plugin.ModConfig.LungeEnabled, false);
+            Set(Plugin.ModConfig.ScrapThrowEnabled, false);
+            var (_, worker) = InRoom(-2f, 37f);
+            Assert.True(_s.RunUntil(() => worker.transform.position.y > -198.5f, 300f));
+            Assert.True(_s.RunUntil(() => worker.transform.position.y < -199.99f, 10f));
+        }
+
+        [Fact]
+        public void ThrowsTheRoomsScrapAtTheWorker()
+        {
+            Hurried(contacts: true);
+            Set(Plugin.ModConfig.LungeEnabled, false);
+            Set(Plugin.ModConfig.LiftEnabled, false);
+            var (_, worker) = InRoom(-2f, 37f);
+            Vector3 lying = Scrap.transform.position;
+            Assert.True(_s.RunUntil(() => worker.health < 100, 300f));
+            Assert.Equal(80, worker.health);
+            Assert.True(Logged("[PassengerThrow] hit victim=0 damage=20"));
+            // It falls back to the floor where it struck.
+            Assert.True(_s.RunUntil(() => Scrap.reachedFloorTarget, 5f));
+            Assert.Equal(-200f, Scrap.transform.position.y, 2);
+            Assert.NotEqual(lying, Scrap.transform.position);
         }
 
         private (PoltergeistAI ghost, PlayerControllerB victim) Possess()

@@ -93,6 +93,7 @@ namespace SelroDor
         private float[,] _distanceHistoryAt = new float[0, DistanceHistory];
         private int[] _distanceHistoryNext = new int[0];
         private float _lastTick;
+        private float _lastSenseAt;
         private float _stateEnteredAt;
 
         // Threat display, chase and attack.
@@ -211,6 +212,7 @@ namespace SelroDor
             }
 
             _net.OnValueChanged += (previous, now) => ApplySnapshot(now);
+            ApplySnapshot(_net.Value);
             _lastPosition = transform.position;
             _lastYaw = transform.eulerAngles.y;
             _nextBlinkAt = Time.time + Random.Range(CrestfowlTuning.BlinkMinSeconds, CrestfowlTuning.BlinkMaxSeconds);
@@ -248,7 +250,8 @@ namespace SelroDor
                 return;
             }
 
-            Sense(dt);
+            Sense(Time.time - _lastSenseAt);
+            _lastSenseAt = Time.time;
             switch (State)
             {
                 case CrestfowlState.WildRoam:
@@ -725,6 +728,19 @@ namespace SelroDor
 
         private void ServerFrame(float dt)
         {
+            // A stunned bird on the ground stands where it is, ridden or not; a ridden one keeps its rider.
+            bool stunned = stunNormalizedTimer > 0f && !_air.Airborne;
+            if (agent.enabled && agent.isOnNavMesh)
+            {
+                agent.isStopped = stunned;
+            }
+
+            if (stunned)
+            {
+                Publish();
+                return;
+            }
+
             ScanCreatures();
             switch (State)
             {
@@ -1199,7 +1215,11 @@ namespace SelroDor
                         SendCue(Cue.Scream);
                     }
 
-                    Dbg("Flees from " + bestCreature.GetType().Name + ".");
+                    if (State != CrestfowlState.Flee)
+                    {
+                        Dbg("Flees from " + bestCreature.GetType().Name + ".");
+                    }
+
                     FleeFrom(bestCreature.transform.position);
                     break;
                 case EcosystemReaction.Display:
@@ -1246,8 +1266,10 @@ namespace SelroDor
                 return;
             }
 
-            if (CrestfowlWildLogic.Startles(noiseLoudness, distance, _wild)
-                && CrestfowlEcosystemLogic.EvaluateWild(CreatureTier.ApexPredator, false, 0f, true, State) == EcosystemReaction.Flee)
+            // Only a calm or displaying bird bolts at a bang; a fleeing or fighting one carries on.
+            bool calm = State == CrestfowlState.WildRoam || State == CrestfowlState.InspectOffering
+                || State == CrestfowlState.PostRideSettle || State == CrestfowlState.ThreatDisplay;
+            if (calm && CrestfowlWildLogic.Startles(noiseLoudness, distance, _wild))
             {
                 FleeFrom(noisePosition);
             }
@@ -1266,7 +1288,7 @@ namespace SelroDor
             }
 
             enemyHP -= force;
-            creatureAnimator?.SetTrigger(CrestfowlBundleNames.TriggerHit);
+            Trigger(CrestfowlBundleNames.TriggerHit);
             PlayVoice(CrestfowlSounds.Hurt);
             if (enemyHP <= 0)
             {
@@ -1358,8 +1380,9 @@ namespace SelroDor
 
             if (rideLock.IsLocalRider)
             {
-                CrestfowlRideLogic.QuantizeInput(Action("Move")?.ReadValue<Vector2>().x ?? 0f, Action("Move")?.ReadValue<Vector2>().y ?? 0f,
-                    Action("Sprint")?.IsPressed() ?? false, out sbyte strafe, out sbyte forward, out byte flags, Action("Jump")?.IsPressed() ?? false);
+                Vector2 move = Action("Move")?.ReadValue<Vector2>() ?? Vector2.zero;
+                CrestfowlRideLogic.QuantizeInput(move.x, move.y, Action("Sprint")?.IsPressed() ?? false,
+                    out sbyte strafe, out sbyte forward, out byte flags, Action("Jump")?.IsPressed() ?? false);
                 if (strafe != _sentStrafe || forward != _sentForward || flags != _sentFlags)
                 {
                     _sentStrafe = strafe;
@@ -1442,7 +1465,10 @@ namespace SelroDor
         [ClientRpc]
         private void DismountClientRpc(Vector3 feet, float yaw)
         {
-            rideLock?.ReleaseAt(feet, yaw);
+            if (rideLock != null)
+            {
+                rideLock.ReleaseAt(feet, yaw);
+            }
         }
 
         [ClientRpc]
@@ -1520,7 +1546,7 @@ namespace SelroDor
 
             if (rider != null && snapshot.MountSerial != before.MountSerial)
             {
-                creatureAnimator?.SetTrigger(CrestfowlBundleNames.TriggerCalmBow);
+                Trigger(CrestfowlBundleNames.TriggerCalmBow);
                 PlayVoice(CrestfowlSounds.CalmTrill);
             }
         }
@@ -1537,42 +1563,45 @@ namespace SelroDor
 
         private void PlayCue(Cue cue, float value)
         {
-            Animator animator = creatureAnimator;
             switch (cue)
             {
                 case Cue.JumpTakeoff:
-                    animator?.SetTrigger(CrestfowlBundleNames.TriggerJumpTakeoff);
+                    Trigger(CrestfowlBundleNames.TriggerJumpTakeoff);
                     PlaySfx(CrestfowlSounds.WingFlap);
                     break;
                 case Cue.DoubleJumpFlap:
-                    animator?.SetTrigger(CrestfowlBundleNames.TriggerDoubleJumpFlap);
+                    Trigger(CrestfowlBundleNames.TriggerDoubleJumpFlap);
                     PlaySfx(CrestfowlSounds.WingFlap);
                     break;
                 case Cue.Land:
-                    animator?.SetTrigger(CrestfowlBundleNames.TriggerLand);
+                    Trigger(CrestfowlBundleNames.TriggerLand);
                     PlayStep(CrestfowlSounds.Land, Mathf.Clamp01(0.5f + value));
-                    rideLock?.OnBirdLanded(value);
+                    if (rideLock != null)
+                    {
+                        rideLock.OnBirdLanded(value);
+                    }
+
                     break;
                 case Cue.Attack:
-                    animator?.SetTrigger(CrestfowlBundleNames.TriggerAttack);
+                    Trigger(CrestfowlBundleNames.TriggerAttack);
                     PlayVoice(CrestfowlSounds.Attack);
                     break;
                 case Cue.QuirkShake:
-                    animator?.SetTrigger(CrestfowlBundleNames.TriggerQuirkShake);
+                    Trigger(CrestfowlBundleNames.TriggerQuirkShake);
                     PlayVoice(CrestfowlSounds.Quirk);
                     break;
                 case Cue.BuckOff:
-                    animator?.SetTrigger(CrestfowlBundleNames.TriggerBuckOff);
+                    Trigger(CrestfowlBundleNames.TriggerBuckOff);
                     PlayVoice(CrestfowlSounds.Buck);
                     break;
                 case Cue.IdlePeck:
-                    animator?.SetTrigger(CrestfowlBundleNames.TriggerIdlePeck);
+                    Trigger(CrestfowlBundleNames.TriggerIdlePeck);
                     break;
                 case Cue.IdlePreen:
-                    animator?.SetTrigger(CrestfowlBundleNames.TriggerIdlePreen);
+                    Trigger(CrestfowlBundleNames.TriggerIdlePreen);
                     break;
                 case Cue.Balk:
-                    animator?.SetTrigger(CrestfowlBundleNames.TriggerBalk);
+                    Trigger(CrestfowlBundleNames.TriggerBalk);
                     break;
                 case Cue.Scream:
                     PlayVoice(CrestfowlSounds.ThreatScream);
@@ -1767,6 +1796,14 @@ namespace SelroDor
 
             _nextIdleActionAt = Time.time + Random.Range(minSeconds, maxSeconds);
             SendCue(Random.value < 0.5f ? Cue.IdlePeck : Cue.IdlePreen);
+        }
+
+        private void Trigger(string name)
+        {
+            if (creatureAnimator != null)
+            {
+                creatureAnimator.SetTrigger(name);
+            }
         }
 
         private void PlayVoice(AudioClip[] clips)

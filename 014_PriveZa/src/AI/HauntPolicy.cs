@@ -49,7 +49,9 @@ internal static class HauntPolicy
         // the minimum, so 0.
         float maximum = Math.Min(NudgeMaxMeters, wallDistance - NudgeWallMargin);
         float clamped = Math.Min(requested, maximum);
-        return clamped >= NudgeMinMeters ? clamped : 0f;
+        // A request of the minimum with no wall in reach (bound = request + margin) comes back a
+        // float rounding under it, so the minimum allows that rounding.
+        return clamped >= NudgeMinMeters - 1e-6f ? clamped : 0f;
     }
 
     /// <summary>

@@ -179,7 +179,9 @@ namespace PriveZa.AI
         bool FindScrapThrowItem(bool fallback, out GrabbableObject best, out Vector3 bestNavPoint, out float bestPath)
         {
             best = null; bestNavPoint = default; bestPath = float.MaxValue;
-            if (!AgentReady) return false;
+            // Only the agent's area mask is read, so the search also runs while she is concealed
+            // with the agent suspended (the director's contact beat checks for an item there).
+            if (agent == null) return false;
             var radius = PassengerThrowPolicy.ItemSearchRadius(fallback);
             var radiusSqr = radius * radius;
             var maxVertical = PuppetStopDistance;

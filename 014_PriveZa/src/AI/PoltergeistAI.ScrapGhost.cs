@@ -263,7 +263,6 @@ public partial class PoltergeistAI
             if (pick == RevealBeat.None) break;
             remaining &= ~HauntDirectorPolicy.MaskOf(pick);
             var planned = PlanRevealDraw(ref beat, pick);
-            Plugin.Log?.LogInfo($"TEMPDBG draw {pick}: {planned ?? "planned"}");
             if (planned == null) return null;
             tried += $"{pick}: {planned}; ";
         }
