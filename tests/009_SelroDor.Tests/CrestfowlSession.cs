@@ -8,6 +8,9 @@ using SelroDor;
 using UnityEngine;
 using Xunit;
 
+// The engine stand-in is one process-wide world with one frame loop: tests must not run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SelroDor.Tests
 {
     /// <summary>

@@ -7,6 +7,9 @@ using System.Linq;
 using BepInEx.Logging;
 using Host;
 
+// The engine stand-in is one process-wide world with one frame loop: tests must not run at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Parts.Tests
 {
     public sealed class LogCapture : ILogListener
