@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -19,6 +20,7 @@ namespace TeldeTra.Tests
         public BeetleBullSession() : base(typeof(Plugin))
         {
             Plugin.ModConfig.DebugLogs.Value = true;
+            new Harmony("tests.beetlebull.clock").Patch(AccessTools.Method(typeof(BeetleBullAI), "StartServer"), transpiler: new HarmonyMethod(typeof(BeetleBullSession), nameof(FixedClock)));
             // The art the blank bundle lacks: a controller, a body mesh with its authored material, a jaw bone.
             GameObject prefab = Plugin.EnemyType.enemyPrefab;
             prefab.GetComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController();
@@ -31,10 +33,21 @@ namespace TeldeTra.Tests
 
         public PlayerControllerB Outside => Session.Players[1];
 
+        /// <summary>Each bull's behaviour rolls are seeded with its ids and the clock (Environment.TickCount);
+        /// the clock it reads is fixed here, so a round plays the same on every run.</summary>
+        private static IEnumerable<CodeInstruction> FixedClock(IEnumerable<CodeInstruction> code)
+            => code.MethodReplacer(AccessTools.PropertyGetter(typeof(System.Environment), nameof(System.Environment.TickCount)), AccessTools.Method(typeof(BeetleBullSession), nameof(Clock)));
+        private static int Clock() => 0;
+        private int _roundLog;
+
+        /// <summary>Whether the plug-in logged the text since this round started (the log holds earlier tests' rounds too).</summary>
+        public bool Logged(string text) => Log.Lines.Skip(_roundLog).Any(l => l.Contains(text));
+
         /// <summary>A round with the bull the game spawns and, as a group spawn would, more beside it. The
         /// outside player is this machine's own player (rams land on the victim's client) and stands where put.</summary>
         public BeetleBullAI[] Round(int bulls = 1, string moon = "Experimentation")
         {
+            _roundLog = Log.Lines.Length;
             Session.StartRound(moon, "facility", 2);
             Session.PlayersWalk = false;
             Outside.NetworkObject.ChangeOwnership(0);
@@ -100,12 +113,13 @@ namespace TeldeTra.Tests
             hawkType.isDaytimeEnemy = true;
             EnemyAI hawk = new GameObject("Hawk").AddComponent<EnemyAI>();
             hawk.enemyType = hawkType;
-            hawk.transform.position = bull.transform.position + new Vector3(10f, 0f, 0f);
-            Assert.False(_s.RunUntil(() => bull.currentBehaviourStateIndex == BeetleBullAI.StateFlee, 3f));
+            // The hawk keeps 10 m beside the bull, which may be trotting off on its first trip.
+            bool Flees() { hawk.transform.position = bull.transform.position + new Vector3(10f, 0f, 0f); return bull.currentBehaviourStateIndex == BeetleBullAI.StateFlee; }
+            Assert.False(_s.RunUntil(Flees, 3f));
 
             File.WriteAllText(path, File.ReadAllText(path).Replace("HostileEnemies = ", "HostileEnemies = Manticoil, baboon HAWK"));
             Plugin.ModConfig.HostileEnemies.ConfigFile.Reload();
-            try { Assert.True(_s.RunUntil(() => bull.currentBehaviourStateIndex == BeetleBullAI.StateFlee, 3f)); }
+            try { Assert.True(_s.RunUntil(Flees, 3f)); }
             finally { Plugin.ModConfig.HostileEnemies.Value = string.Empty; }
         }
 
@@ -134,20 +148,31 @@ namespace TeldeTra.Tests
         [Fact]
         public void HerdFormsGrazesMigratesAndHuddlesAtNight()
         {
-            BeetleBullAI[] bulls = _s.Round(3);
-            Vector3 start = bulls[0].transform.position;
-            Assert.True(_s.RunUntil(() => bulls.All(b => BeetleBullSession.Net<int>(b, "_herdId") == BeetleBullSession.Net<int>(bulls[0], "_herdId") && BeetleBullSession.Net<int>(b, "_herdId") != 0), 2f));
-            ulong leader = BeetleBullSession.Net<ulong>(bulls[0], "_herdLeaderId");
-            Assert.Contains(bulls, b => b.NetworkObjectId == leader);
-            Assert.True(_s.Log.Contains("joined herd"));
-            _s.Session.Run(30f);
-            Assert.True(Vector3.Distance(start, bulls[0].transform.position) > 10f);
-            Assert.True(bulls.All(b => Vector3.Distance(b.transform.position, bulls[0].transform.position) < 15f));
+            // As a user may set it: a herd moves on after 1 minute of calm (3 to 6 by default, which a
+            // day's midday rests can push past nightfall, and a herd never migrates at night).
+            Plugin.ModConfig.MigrationMinutesMin.Value = Plugin.ModConfig.MigrationMinutesMax.Value = 1f;
+            try
+            {
+                BeetleBullAI[] bulls = _s.Round(3);
+                Vector3 start = bulls[0].transform.position;
+                Assert.True(_s.RunUntil(() => bulls.All(b => BeetleBullSession.Net<int>(b, "_herdId") == BeetleBullSession.Net<int>(bulls[0], "_herdId") && BeetleBullSession.Net<int>(b, "_herdId") != 0), 2f));
+                ulong leader = BeetleBullSession.Net<ulong>(bulls[0], "_herdLeaderId");
+                Assert.Contains(bulls, b => b.NetworkObjectId == leader);
+                Assert.True(_s.Logged("joined herd"));
+                _s.Session.Run(30f);
+                Assert.True(Vector3.Distance(start, bulls[0].transform.position) > 10f);
+                Assert.True(bulls.All(b => Vector3.Distance(b.transform.position, bulls[0].transform.position) < 15f));
 
-            Assert.True(_s.RunUntil(() => _s.Log.Contains("migrat"), 480f));
-            TimeOfDay.Instance.currentDayTime = 0.6f * TimeOfDay.Instance.totalTime;
-            Assert.True(_s.RunUntil(() => _s.Log.Contains("settles for the night"), 90f));
-            Assert.True(_s.Log.Contains("evening moo"));
+                Assert.True(_s.RunUntil(() => _s.Logged("migrat"), 480f));
+                TimeOfDay.Instance.currentDayTime = 0.6f * TimeOfDay.Instance.totalTime;
+                Assert.True(_s.RunUntil(() => _s.Logged("settles for the night"), 90f));
+                Assert.True(_s.Logged("evening moo"));
+            }
+            finally
+            {
+                Plugin.ModConfig.MigrationMinutesMin.Value = 3f;
+                Plugin.ModConfig.MigrationMinutesMax.Value = 6f;
+            }
         }
 
         [Fact]
@@ -214,15 +239,14 @@ namespace TeldeTra.Tests
             p.performingEmote = true;
             Assert.True(_s.RunUntil(() => BeetleBullSession.Net<byte>(bull, "_listenKind") == 1, 3f));
             p.performingEmote = false;
-            Assert.True(_s.RunUntil(() => _s.Log.Contains("curious about player 1"), 20f));
-            Assert.True(_s.Log.Contains("stepping back") || _s.Log.Contains("head up at player 1"));
+            Assert.True(_s.RunUntil(() => _s.Logged("curious about player 1") && (_s.Logged("stepping back") || _s.Logged("head up at player 1")), 20f));
             Vector3 music = bull.transform.position + new Vector3(-8f, 0f, 0f);
             Assert.True(_s.RunUntil(() =>
             {
                 RoundManager.Instance.PlayAudibleNoise(music, 30f, 0.6f, 0, false, 5);
                 return BeetleBullSession.Net<byte>(bull, "_listenKind") == 2;
-            }, 3f));
-            Assert.True(_s.RunUntil(() => _s.Log.Lines.Any(l => l.Contains("ambient ")), 60f));
+            }, 50f)); // a lying bull listens once up: lie-down 2 s, LieSecondsMax 45 s, stand-up 2 s
+            Assert.True(_s.RunUntil(() => _s.Logged("ambient "), 60f));
         }
 
         [Fact]

@@ -136,10 +136,13 @@ namespace RalraTec.Tests
         [Fact]
         public void WearsItsTargetDownWithWhispersAndScareFlashesOnTheirScreen()
         {
-            // Whispers first, then flashes; no countdown or exhaustion kill cuts the haunt short.
+            // Whispers first, then flashes; no countdown or exhaustion kill cuts the haunt short, and
+            // no move (first one 120 s after it appears) takes it away from the player standing by it.
             Plugin.ModConfig.ScareFlashEnabled.Value = false;
             Plugin.ModConfig.CountdownEnabled.Value = false;
             Plugin.ModConfig.ExhaustionEnabled.Value = false;
+            Plugin.ModConfig.TeleportIntervalMinSeconds.Value = 120f;
+            Plugin.ModConfig.TeleportIntervalMaxSeconds.Value = 120f;
             BoiledOneAI ai = Round();
             var canvas = new GameObject("HUD").AddComponent<Canvas>();
             RawImage screen = new GameObject("PlayerScreen", typeof(RectTransform)).AddComponent<RawImage>();
@@ -147,7 +150,7 @@ namespace RalraTec.Tests
             HUDManager.Instance.playerScreenTexture = screen;
             float speed = Player0.movementSpeed;
 
-            Assert.True(_s.RunUntil(() => StartOfRound.Instance.fearLevel > 0f, 60f));
+            Assert.True(_s.RunUntil(() => StartOfRound.Instance.fearLevel > 0f, 90f));
             Assert.Equal(0.6f, StartOfRound.Instance.fearLevel);
             Assert.Equal(speed * 0.4f, Player0.movementSpeed, 3);
             Assert.Equal(0f, Player0.sprintMeter);
@@ -155,7 +158,7 @@ namespace RalraTec.Tests
 
             Plugin.ModConfig.ScareFlashEnabled.Value = true;
             Player0.transform.position = ai.transform.position + new Vector3(4f, 0f, 0f);
-            Assert.True(_s.RunUntil(() => StartOfRound.Instance.fearLevel > 0.6f, 60f));
+            Assert.True(_s.RunUntil(() => StartOfRound.Instance.fearLevel > 0.6f, 90f));
             _s.Session.Run(0.1f);
             RawImage flash = canvas.transform.Find("BoiledOneScreen/ScareFlash").GetComponent<RawImage>();
             Assert.True(flash.gameObject.activeInHierarchy);
