@@ -5,8 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ShadowCastingMode_ { }
-
     public class Mesh : Object
     {
         public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
