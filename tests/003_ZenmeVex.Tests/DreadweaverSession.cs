@@ -1,7 +1,3 @@
-using System;
-using System.IO;
-using BepInEx.Logging;
-using Host;
 using Parts.Tests;
 
 namespace ZenmeVex.Tests
@@ -10,7 +6,7 @@ namespace ZenmeVex.Tests
     /// Loads the part once through the loader stand-in, as the start does, from a config folder
     /// that holds a user's config in the old layout, so the load itself migrates it.
     /// </summary>
-    public sealed class DreadweaverSession
+    public sealed class DreadweaverSession : PartSession
     {
         public const string LegacyConfig =
             "[00 - General]\nEnabled = true\n\n" +
@@ -19,30 +15,6 @@ namespace ZenmeVex.Tests
             "[Attack]\nAttackDamage = 30\n\n" +
             "[Debug]\nDebugLogs = true\n";
 
-        public DreadweaverSession()
-        {
-            ConfigDir = Path.Combine(Path.GetTempPath(), "parts-tests", "ZenmeVex-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(ConfigDir);
-            ConfigPath = Path.Combine(ConfigDir, "zenririx.lethalcompany.dreadweaver.cfg");
-            File.WriteAllText(ConfigPath, LegacyConfig);
-            Logger.Listeners.Add(Log);
-            Session = GameSession.Load(new[] { typeof(Plugin).Assembly.Location }, ConfigDir);
-        }
-
-        public GameSession Session { get; }
-        public string ConfigDir { get; }
-        public string ConfigPath { get; }
-        public LogCapture Log { get; } = new LogCapture();
-
-        /// <summary>Runs frames until the condition holds or the time is up; true if it held.</summary>
-        public bool RunUntil(Func<bool> condition, float maxSeconds)
-        {
-            for (float t = 0f; t < maxSeconds; t += GameSession.FrameSeconds)
-            {
-                if (condition()) return true;
-                Session.Run(GameSession.FrameSeconds);
-            }
-            return condition();
-        }
+        public DreadweaverSession() : base(typeof(Plugin), "zenririx.lethalcompany.dreadweaver.cfg", LegacyConfig) { }
     }
 }

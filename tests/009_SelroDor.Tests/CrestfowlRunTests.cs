@@ -38,7 +38,7 @@ namespace SelroDor.Tests
         public void LoadsRegistersDaytimeWeightsAndRetiresOldKeys()
         {
             Assert.True(Chainloader.PluginInfos.ContainsKey("zenririx.lethalcompany.crestfowl"));
-            Assert.True(_s.Logged("Registered as 'Crestfowl'"));
+            Assert.True(_s.Log.Contains("Registered as 'Crestfowl'"));
             Assert.Contains(DawnLib.Enemies.Keys, k => k.ToString() == "zenririx_monsters:crestfowl");
             foreach ((string moon, int weight) in new[] { ("Experimentation", 10), ("Vow", 20), ("Titan", 3) })
             {
@@ -53,8 +53,8 @@ namespace SelroDor.Tests
             Assert.Contains("RideGallopSpeed = 11.5", cfg);
             Assert.DoesNotContain("CrouchCalmSeconds", cfg);
             Assert.DoesNotContain("CalmDurationSeconds", cfg);
-            Assert.True(_s.Logged("Removed retired setting Abilities.CrouchCalmSeconds = 6"));
-            Assert.False(_s.Logged("Removed retired setting Abilities.CalmDurationSeconds"));
+            Assert.True(_s.Log.Contains("Removed retired setting Abilities.CrouchCalmSeconds = 6"));
+            Assert.False(_s.Log.Contains("Removed retired setting Abilities.CalmDurationSeconds"));
         }
 
         [Fact]
@@ -83,7 +83,7 @@ namespace SelroDor.Tests
             ForestGiantAI giant = new GameObject("Giant").AddComponent<ForestGiantAI>();
             giant.transform.position = bird.transform.position + bird.transform.forward * 9f;
             Assert.True(_s.RunUntil(() => bird.State == CrestfowlState.Flee, 1f));
-            Assert.True(_s.Logged("Flees from ForestGiantAI"));
+            Assert.True(_s.Log.Contains("Flees from ForestGiantAI"));
             Assert.True(_s.RunUntil(() => Vector3.Distance(bird.transform.position, giant.transform.position) > 20f, 4f));
         }
 
@@ -118,7 +118,7 @@ namespace SelroDor.Tests
             scrap.isHeld = true;
             scrap.playerHeldBy = player;
             Assert.True(_s.RunUntil(() => bird.State == CrestfowlState.AggroChase, 0.5f));
-            Assert.True(_s.Logged("took the scrap it was pecking"));
+            Assert.True(_s.Log.Contains("took the scrap it was pecking"));
         }
 
         [Fact]
@@ -139,7 +139,7 @@ namespace SelroDor.Tests
                 player.transform.position += toBird * 7f * 0.02f;
                 return bird.State == CrestfowlState.ThreatDisplay;
             }, 2f));
-            Assert.True(_s.Logged("Player0 rushes it"));
+            Assert.True(_s.Log.Contains("Player0 rushes it"));
         }
 
         [Fact]
@@ -171,7 +171,7 @@ namespace SelroDor.Tests
             var (bird, player) = Mounted();
             float yaw = bird.transform.eulerAngles.y;
             Scrap(bird.transform.position + bird.transform.right * 4f);
-            Assert.True(_s.RunUntil(() => _s.Logged("Quirk: DriftRight"), 1f));
+            Assert.True(_s.RunUntil(() => _s.Log.Contains("Quirk: DriftRight"), 1f));
             _s.Session.Run(0.5f);
             Assert.True(Mathf.DeltaAngle(yaw, bird.transform.eulerAngles.y) > 3f);
         }

@@ -1,15 +1,10 @@
 using System;
-using System.IO;
-using System.Linq;
-using BepInEx.Logging;
 using GameNetcodeStuff;
 using Host;
+using Parts.Tests;
 using SelroDor;
 using UnityEngine;
 using Xunit;
-
-// The engine stand-in is one process-wide world with one frame loop: tests must not run at once.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SelroDor.Tests
 {
@@ -17,24 +12,10 @@ namespace SelroDor.Tests
     /// The part loaded once through the loader stand-in, as the start does, from a config a user
     /// left behind: the two retired keys, one customised, and decision logging on.
     /// </summary>
-    public sealed class CrestfowlSession : ILogListener
+    public sealed class CrestfowlSession : PartSession
     {
-        public CrestfowlSession()
-        {
-            ConfigDir = Path.Combine(Path.GetTempPath(), "parts-tests", "SelroDor-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(ConfigDir);
-            File.WriteAllText(ConfigPath, "[Abilities]\nCrouchCalmSeconds = 6\nCalmDurationSeconds = 90\n\n[Diagnostics]\nDebugLogs = true\n");
-            Logger.Listeners.Add(this);
-            Session = GameSession.Load(new[] { typeof(Plugin).Assembly.Location }, ConfigDir);
-        }
-
-        public GameSession Session { get; }
-        public string ConfigDir { get; }
-        public string ConfigPath => Path.Combine(ConfigDir, "zenririx.lethalcompany.crestfowl.cfg");
-        private readonly System.Collections.Generic.List<string> _lines = new System.Collections.Generic.List<string>();
-        public string[] Lines { get { lock (_lines) return _lines.ToArray(); } }
-        public void LogEvent(object sender, LogEventArgs e) { lock (_lines) _lines.Add(e.ToString()); }
-        public void Dispose() { }
+        public CrestfowlSession() : base(typeof(Plugin), "zenririx.lethalcompany.crestfowl.cfg",
+            "[Abilities]\nCrouchCalmSeconds = 6\nCalmDurationSeconds = 90\n\n[Diagnostics]\nDebugLogs = true\n") { }
 
         /// <summary>A round outside with the given players standing still; the bird waits 8 m in front of Player0.</summary>
         public (CrestfowlAI Bird, PlayerControllerB Player) Round(int players = 1, float metres = 8f)
@@ -77,8 +58,6 @@ namespace SelroDor.Tests
             }
             return condition();
         }
-
-        public bool Logged(string text) => Lines.Any(l => l.Contains(text));
     }
 
     [CollectionDefinition("crestfowl")]

@@ -24,15 +24,23 @@ namespace Parts.Tests
     /// <summary>One loaded part for the whole test assembly; each test starts its own round.</summary>
     public abstract class PartSession
     {
-        protected PartSession(Type pluginType)
+        /// <param name="userConfig">A config a user left behind, written to <paramref name="configFile"/> before the load.</param>
+        protected PartSession(Type pluginType, string configFile = null, string userConfig = null)
         {
             ConfigDir = Path.Combine(Path.GetTempPath(), "parts-tests", pluginType.Assembly.GetName().Name + "-" + Guid.NewGuid().ToString("N"));
+            if (configFile != null)
+            {
+                Directory.CreateDirectory(ConfigDir);
+                ConfigPath = Path.Combine(ConfigDir, configFile);
+                File.WriteAllText(ConfigPath, userConfig);
+            }
             Logger.Listeners.Add(Log);
             Session = GameSession.Load(new[] { pluginType.Assembly.Location }, ConfigDir);
         }
 
         public GameSession Session { get; }
         public string ConfigDir { get; }
+        public string ConfigPath { get; }
         public LogCapture Log { get; } = new LogCapture();
 
         /// <summary>Runs frames until the condition holds or the time is up; true if it held.</summary>
