@@ -85,6 +85,9 @@ namespace UnityEngine.AI
         private static readonly List<NavMeshAgent> s_Agents = new List<NavMeshAgent>();
         private bool m_HasPath;
         private Vector3 m_Destination;
+        // The agent's own point on the nav mesh (its floor), once bound, and where it last put the body.
+        private bool m_Bound;
+        private Vector3 m_Floor, m_Body;
 
         static NavMeshAgent() { EngineLoop.AfterUpdate += MoveAll; }
 
@@ -107,7 +110,7 @@ namespace UnityEngine.AI
         public int avoidancePriority { get; set; } = 50;
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; }
         public Vector3 velocity { get; set; }
-        public Vector3 desiredVelocity => m_HasPath && !isStopped ? (m_Destination - transform.position).normalized * speed : Vector3.zero;
+        public Vector3 desiredVelocity => m_HasPath && !isStopped ? (OnFloor(m_Destination) - Floor).normalized * speed : Vector3.zero;
         public Vector3 nextPosition { get => transform.position; set { if (updatePosition) transform.position = value; } }
         public Vector3 pathEndPosition => m_HasPath ? m_Destination : transform.position;
         public Vector3 steeringTarget => m_HasPath ? m_Destination : transform.position;
@@ -119,7 +122,7 @@ namespace UnityEngine.AI
         public NavMeshPathStatus pathStatus => NavMeshPathStatus.PathComplete;
         public OffMeshLinkData currentOffMeshLinkData => default;
         public OffMeshLinkData nextOffMeshLinkData => default;
-        public float remainingDistance => m_HasPath ? Vector3.Distance(transform.position - Vector3.up * baseOffset, m_Destination) : 0f;
+        public float remainingDistance => m_HasPath ? Vector3.Distance(Floor, OnFloor(m_Destination)) : 0f;
         public NavMeshPath path
         {
             get { NavMeshPath p = new NavMeshPath(); if (m_HasPath) NavMesh.CalculatePath(transform.position, m_Destination, areaMask, p); return p; }
@@ -137,7 +140,7 @@ namespace UnityEngine.AI
         public bool SetPath(NavMeshPath p) { path = p; return true; }
         public void ResetPath() { m_HasPath = false; velocity = Vector3.zero; }
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath p) => NavMesh.CalculatePath(transform.position, targetPosition, areaMask, p);
-        public bool Warp(Vector3 newPosition) { transform.position = newPosition + Vector3.up * baseOffset; m_HasPath = false; velocity = Vector3.zero; return true; }
+        public bool Warp(Vector3 newPosition) { m_Floor = newPosition; m_Bound = true; transform.position = m_Body = newPosition + Vector3.up * baseOffset; m_HasPath = false; velocity = Vector3.zero; return true; }
         public void Move(Vector3 offset) => transform.position += offset;
         public void Stop() => isStopped = true;
         public void Resume() => isStopped = false;
@@ -147,7 +150,12 @@ namespace UnityEngine.AI
         public bool FindClosestEdge(out NavMeshHit hit) => NavMesh.FindClosestEdge(transform.position, out hit, areaMask);
 
         private void OnEnable() { if (!s_Agents.Contains(this)) s_Agents.Add(this); }
-        private void OnDisable() { s_Agents.Remove(this); }
+        private void OnDisable() { s_Agents.Remove(this); m_Bound = false; }
+
+        /// <summary>The floor: an unbound agent stands where its body is (the stand-in's nav mesh lies everywhere).</summary>
+        private Vector3 Floor => m_Bound ? m_Floor : transform.position;
+        /// <summary>A point taken onto the agent's floor: the stand-in's levels are flat, so the agent walks at its floor's height.</summary>
+        private Vector3 OnFloor(Vector3 point) => new Vector3(point.x, Floor.y, point.z);
 
         private static void MoveAll(float dt)
         {
@@ -160,15 +168,17 @@ namespace UnityEngine.AI
 
         private void Tick(float dt)
         {
-            if (!m_HasPath || isStopped) { velocity = Vector3.zero; return; }
-            // The agent walks on the ground; its transform rides baseOffset above it.
-            Vector3 pos = transform.position - Vector3.up * baseOffset;
+            // The agent binds to the nav mesh where its body stands; a body that other code moved (or that the
+            // agent does not move) takes the floor baseOffset below it. The body rides baseOffset above the floor.
+            if (!m_Bound) { m_Floor = transform.position; m_Bound = true; }
+            else if (!updatePosition || transform.position != m_Body) m_Floor = transform.position - Vector3.up * baseOffset;
+            Vector3 pos = m_Floor;
+            if (m_HasPath && !isStopped && Vector3.Distance(pos, OnFloor(m_Destination)) > Math.Max(stoppingDistance, 0.01f))
+                m_Floor = Vector3.MoveTowards(pos, OnFloor(m_Destination), speed * dt);
+            velocity = (m_Floor - pos) / Math.Max(dt, 1e-6f);
+            if (updatePosition) transform.position = m_Body = m_Floor + Vector3.up * baseOffset;
+            if (velocity == Vector3.zero) return;
             Vector3 to = m_Destination - pos;
-            float dist = to.magnitude;
-            if (dist <= Math.Max(stoppingDistance, 0.01f)) { velocity = Vector3.zero; return; }
-            Vector3 next = Vector3.MoveTowards(pos, m_Destination, speed * dt);
-            velocity = (next - pos) / Math.Max(dt, 1e-6f);
-            if (updatePosition) transform.position = next + Vector3.up * baseOffset;
             Vector3 flat = new Vector3(to.x, 0f, to.z);
             if (updateRotation && flat.sqrMagnitude > 1e-6f)
             {

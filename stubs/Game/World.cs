@@ -197,8 +197,13 @@ public class RoundManager : NetworkBehaviour
     public static RoundManager Instance { get; set; }
     /// <summary>The nav areas an enemy of this size may walk: the stand-in's nav mesh has one area, open to every size.</summary>
     public int GetLayermaskForEnemySizeLimit(EnemyType enemyType, bool outside, int areaMask) => areaMask;
-    /// <summary>The main entrance's position; zero when the round has none.</summary>
-    public static Vector3 FindMainEntrancePosition(bool getTeleportPosition = false, bool getOutsideEntrance = false) => Vector3.zero;
+    /// <summary>The main entrance's position (id 0), on the outside or the inside, or its teleport point; zero when the round has none.</summary>
+    public static Vector3 FindMainEntrancePosition(bool getTeleportPosition = false, bool getOutsideEntrance = false)
+    {
+        EntranceTeleport main = FindObjectsOfType<EntranceTeleport>().FirstOrDefault(e => e.entranceId == 0 && e.isEntranceToBuilding == getOutsideEntrance);
+        if (main == null) return Vector3.zero;
+        return getTeleportPosition && main.entrancePoint != null ? main.entrancePoint.position : main.transform.position;
+    }
     public GameObject[] insideAINodes = Array.Empty<GameObject>();
     public GameObject[] outsideAINodes = Array.Empty<GameObject>();
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
@@ -279,7 +284,7 @@ public class RoundManager : NetworkBehaviour
         if (StartOfRound.Instance != null) StartOfRound.Instance.currentLevel = newLevel;
     }
 
-    /// <summary>Spawns an enemy as the game does: the prefab is instantiated and spawned on the network.</summary>
+    /// <summary>Spawns an enemy as the game does: the prefab is instantiated and spawned on the network; the caller counts it.</summary>
     public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null)
     {
         // Without a type, the number picks it from the level's inside list.
@@ -294,7 +299,6 @@ public class RoundManager : NetworkBehaviour
             ai.enemyType = enemyType;
             if (!SpawnedEnemies.Contains(ai)) SpawnedEnemies.Add(ai);
         }
-        enemyType.numberSpawned++;
         return no;
     }
 
@@ -389,8 +393,9 @@ public class HUDManager : NetworkBehaviour
     public AudioLowPassFilter audioListenerLowPass;
     private bool hudHidden;
     public void HideHUD(bool hide) => hudHidden = hide;
+    /// <summary>The listener's filter is open while the player is not under water (the stand-in has no water).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void UnderwaterScreenFilters() { }
+    private void UnderwaterScreenFilters() { if (audioListenerLowPass != null) audioListenerLowPass.cutoffFrequency = 20000f; }
     /// <summary>Each frame the HUD applies its screen and listener filters.</summary>
     private void Update() => UnderwaterScreenFilters();
     public static HUDManager Instance { get; set; }

@@ -24,6 +24,9 @@ namespace Host
 
         private readonly Vector3[] _pathStarts;
         private readonly Vector3[] _pathEnds;
+        private DoorLock _roomDoor;
+        private Light _roomLight;
+        private bool _roomDoorOpen, _roomLightSteady = true;
 
         private GameSession(IList<PluginInfo> loaded) { Loaded = loaded; }
 
@@ -34,6 +37,8 @@ namespace Host
         public Terminal Terminal { get; private set; }
         /// <summary>When false, players stand still instead of walking their path.</summary>
         public bool PlayersWalk { get; set; } = true;
+        /// <summary>When true, the players walk up to the nearest enemy instead of across.</summary>
+        public bool PlayersApproach { get; set; }
 
         /// <summary>The repository's root: the folder that holds Games.slnx.</summary>
         public static string FindRoot()
@@ -83,7 +88,7 @@ namespace Host
         }
 
         /// <summary>Unloads the last round, builds the round's world and lands on the moon: nodes, players, the terminal and the spawn lists.</summary>
-        public void StartRound(string moon = "Experimentation", string interior = "facility", int players = 2, int seed = 1234, bool outsideFirst = false)
+        public void StartRound(string moon = "Experimentation", string interior = "facility", int players = 2, int seed = 1234, bool outsideFirst = false, bool inRoom = false)
         {
             EngineLoop.UnloadScene();
             Players.Clear();
@@ -106,6 +111,8 @@ namespace Host
             {
                 SelectableLevel l = ScriptableObject.CreateInstance<SelectableLevel>();
                 l.name = n + "Level"; l.PlanetName = n; l.levelID = i; l.sceneName = n;
+                // The game's own Masked is listed (no weight here: the start spawns none; a part may).
+                l.Enemies.Add(new SpawnableEnemyWithRarity(Masked, 0));
                 return l;
             }).ToArray();
             Level = start.levels.FirstOrDefault(l => string.Equals(l.PlanetName, moon, StringComparison.OrdinalIgnoreCase))
@@ -128,6 +135,13 @@ namespace Host
             ship.size = new Vector3(12f, 6f, 20f);
             start.shipBounds = ship;
             start.shipInnerRoomBounds = ship;
+            // The ship itself, landed on the surface around its bounds.
+            start.elevatorTransform = new GameObject("HangarShip").transform;
+            start.elevatorTransform.position = new Vector3(0f, 0f, -30f);
+            // The facility's main entrance on the surface, ahead of the outside players.
+            var outsideEntrance = new GameObject("MainEntranceOutside").AddComponent<EntranceTeleport>();
+            outsideEntrance.transform.position = new Vector3(0f, 0f, 45f);
+            outsideEntrance.isEntranceToBuilding = true;
             // Its hangar door, open, on the side that faces the outside players.
             HangarShipDoor door = new GameObject("HangarShipDoor").AddComponent<HangarShipDoor>();
             door.transform.position = new Vector3(0f, 0f, -20f);
@@ -144,7 +158,7 @@ namespace Host
             for (int i = 0; i < players; i++)
             {
                 bool inside = (i % 2 == 0) != outsideFirst;
-                Vector3 at = (inside ? new Vector3(0f, -200f, 0f) : new Vector3(0f, 0f, 0f)) + new Vector3(i * 1.5f, 0f, 0f);
+                Vector3 at = (inside ? new Vector3(0f, -200f, inRoom ? 40f : 0f) : new Vector3(0f, 0f, 0f)) + new Vector3(i * 1.5f, 0f, 0f);
                 PlayerControllerB p = MakePlayer(i, at, inside);
                 Players.Add(p);
                 playerObjects.Add(p.gameObject);
@@ -154,8 +168,16 @@ namespace Host
             start.allPlayerObjects = playerObjects.ToArray();
             start.localPlayerController = Players.FirstOrDefault();
             gnm.localPlayerController = Players.FirstOrDefault();
+            // The local player's camera holds the listener and the HUD's low-pass filter on it, open.
+            if (Players.Count > 0)
+            {
+                start.audioListener = Players[0].gameplayCamera.gameObject.AddComponent<AudioListener>();
+                HUDManager.Instance.audioListenerLowPass = Players[0].gameplayCamera.gameObject.AddComponent<AudioLowPassFilter>();
+                HUDManager.Instance.audioListenerLowPass.cutoffFrequency = 20000f;
+            }
             start.livingPlayers = players;
             start.connectedPlayersAmount = players - 1;
+            if (players > 1) GiveFlashlight(Players[1]);
 
             round.LoadNewLevel(seed, Level);
             TimeOfDay.Instance.currentLevel = Level;
@@ -167,9 +189,10 @@ namespace Host
 
         /// <summary>
         /// The interior's one room, beyond the node ring at (0, -200, 40) with its doorway east onto a
-        /// hallway, a piece of scrap on its floor, the main entrance at (0, -200, -5) and a light switch on the room's wall.
+        /// hallway, a piece of scrap on its floor, the main entrance at (0, -200, -5), a light switch on the room's wall,
+        /// a powered light under its ceiling and a shut door in its doorway.
         /// </summary>
-        private static void BuildInterior()
+        private void BuildInterior()
         {
             Vector3 room = new Vector3(0f, -200f, 40f);
             var dungeon = new GameObject("Dungeon").AddComponent<DunGen.Dungeon>();
@@ -217,6 +240,61 @@ namespace Host
             var lightSwitch = new GameObject("LightSwitch").AddComponent<InteractTrigger>();
             lightSwitch.transform.position = room + new Vector3(4.8f, 1.2f, -4f);
             lightSwitch.hoverIcon = Sprite.Create(null, default, default);
+            // The room's powered light under its ceiling, on.
+            var lamp = new GameObject("PoweredLight") { tag = "PoweredLight" };
+            lamp.transform.position = room + new Vector3(0f, 3.8f, 0f);
+            _roomLight = lamp.AddComponent<Light>();
+            _roomLightSteady = true;
+            lamp.AddComponent<Animator>().SetBool("on", true);
+            // The doorway's door, shut: its lock, its animated trigger and the trigger volume that fills the doorway.
+            var door = new GameObject("Door") { layer = LayerMask.NameToLayer("InteractableObject") };
+            door.transform.position = doorway.transform.position;
+            var doorVolume = door.AddComponent<BoxCollider>();
+            doorVolume.isTrigger = true;
+            doorVolume.center = new Vector3(0f, 2f, 0f);
+            doorVolume.size = new Vector3(0.5f, 4f, 3f);
+            NetworkObject doorObject = door.AddComponent<NetworkObject>();
+            door.AddComponent<AnimatedObjectTrigger>().triggerAnimator = door.AddComponent<Animator>();
+            DoorLock doorLock = _roomDoor = door.AddComponent<DoorLock>();
+            _roomDoorOpen = false;
+            doorLock.doorTrigger = door.AddComponent<InteractTrigger>();
+            doorLock.doorTrigger.hoverIcon = lightSwitch.hoverIcon;
+            doorObject.Spawn();
+        }
+
+        /// <summary>The game's own Masked enemy type, loaded once with the game.</summary>
+        private static EnemyType Masked => s_Masked ??= MaskedType();
+        private static EnemyType s_Masked;
+
+        private static EnemyType MaskedType()
+        {
+            EngineLoop.CreatingAssets = true;
+            var prefab = new GameObject("MaskedPlayerEnemy", typeof(NetworkObject), typeof(UnityEngine.AI.NavMeshAgent), typeof(MaskedPlayerEnemy));
+            EngineLoop.CreatingAssets = false;
+            EnemyType masked = ScriptableObject.CreateInstance<EnemyType>();
+            masked.name = masked.enemyName = "Masked";
+            masked.enemyPrefab = prefab;
+            return masked;
+        }
+
+        /// <summary>A flashlight in the player's hand, switched on, its beam along the player's look.</summary>
+        private static void GiveFlashlight(PlayerControllerB player)
+        {
+            var go = new GameObject("Flashlight") { layer = LayerMask.NameToLayer("Props") };
+            go.transform.SetParent(player.gameplayCamera.transform, false);
+            NetworkObject networkObject = go.AddComponent<NetworkObject>();
+            FlashlightItem light = go.AddComponent<FlashlightItem>();
+            light.itemProperties = ScriptableObject.CreateInstance<Item>();
+            light.itemProperties.itemName = "Flashlight";
+            light.flashlightBulb = go.AddComponent<Light>();
+            light.flashlightBulb.type = LightType.Spot;
+            light.isHeld = true;
+            light.playerHeldBy = player;
+            light.isInFactory = player.isInsideFactory;
+            networkObject.Spawn();
+            player.ItemSlots[0] = player.currentlyHeldObjectServer = player.currentlyHeldObject = light;
+            player.isHoldingObject = true;
+            light.ItemActivate(true);
         }
 
         private static GameObject[] Ring(string tag, Vector3 center, float radius, int count)
@@ -263,13 +341,14 @@ namespace Host
             return p;
         }
 
-        /// <summary>Spawns one of each enemy whose weight on this moon is above 0, inside or outside as its list says.</summary>
+        /// <summary>Spawns one group of each enemy whose weight on this moon is above 0, inside or outside as its list says.</summary>
         private void SpawnEnemies(RoundManager round)
         {
             int n = 0;
             void Spawn(IEnumerable<SpawnableEnemyWithRarity> list, bool outside)
             {
-                foreach (SpawnableEnemyWithRarity e in list.Where(e => e.enemyType != null && e.rarity > 0))
+                // Each enemy comes in the group size its type sets, side by side.
+                foreach (SpawnableEnemyWithRarity e in list.Where(e => e.enemyType != null && e.rarity > 0).SelectMany(e => Enumerable.Repeat(e, Mathf.Max(1, (int)e.enemyType.spawnInGroupsOf))))
                 {
                     Vector3 basePos = outside ? Vector3.zero : new Vector3(0f, -200f, 0f);
                     Vector3 at = basePos + new Vector3(-4f + 4f * (n % 3), 0f, 14f + 3f * (n / 3));
@@ -278,6 +357,7 @@ namespace Host
                     if (r.TryGet(out NetworkObject no) && no.GetComponent<EnemyAI>() is EnemyAI ai)
                     {
                         ai.isOutside = outside;
+                        e.enemyType.numberSpawned++;
                         Enemies.Add(ai);
                         Console.WriteLine($"[Round] Spawned {e.enemyType.enemyName} (weight {e.rarity}) {(outside ? "outside" : "inside")} at {at}");
                     }
@@ -301,7 +381,24 @@ namespace Host
             {
                 if (PlayersWalk) WalkPlayers();
                 EngineLoop.Step(FrameSeconds);
+                WatchRoom();
                 if (f % perSecond == 0) eachSecond?.Invoke(Time.time);
+            }
+        }
+
+        /// <summary>Prints what a player in the room sees change: its door opening or shutting, its light faltering or steady again.</summary>
+        private void WatchRoom()
+        {
+            if (_roomDoor != null && _roomDoor.isDoorOpened != _roomDoorOpen)
+            {
+                _roomDoorOpen = _roomDoor.isDoorOpened;
+                Console.WriteLine($"[Round] t={Time.time:F1}s: the room's door {(_roomDoorOpen ? "opens" : "shuts")}");
+            }
+            bool steady = _roomLight != null && _roomLight.enabled && _roomLight.intensity == 1f;
+            if (_roomLight != null && steady != _roomLightSteady)
+            {
+                _roomLightSteady = steady;
+                Console.WriteLine($"[Round] t={Time.time:F1}s: the room's light {(steady ? "is steady again" : "falters")}");
             }
         }
 
@@ -310,9 +407,19 @@ namespace Host
             foreach (PlayerControllerB p in Players)
             {
                 if (p == null || p.isPlayerDead || p.inSpecialInteractAnimation || p.disableMoveInput) continue;
+                Vector3 pos = p.transform.position;
+                EnemyAI near = PlayersApproach ? Enemies.Where(e => e != null && !e.isEnemyDead).OrderBy(e => Vector3.Distance(e.transform.position, pos)).FirstOrDefault() : null;
+                if (near != null)
+                {
+                    // A walk up to the nearest enemy, stopping 2 m short, facing it.
+                    Vector3 to = Vector3.ProjectOnPlane(near.transform.position - pos, Vector3.up);
+                    if (to.magnitude > 2f) p.transform.position = pos + to.normalized * (1.5f * FrameSeconds);
+                    p.transform.rotation = Quaternion.LookRotation(to);
+                    p.isWalking = true;
+                    continue;
+                }
                 // A slow walk across 6 m and back, facing the way the enemies come from.
                 float x = Mathf.PingPong(Time.time * 0.5f, 6f) - 3f;
-                Vector3 pos = p.transform.position;
                 p.transform.position = new Vector3(x + p.playerClientId * 1.5f, pos.y, pos.z);
                 p.transform.rotation = Quaternion.LookRotation(Vector3.forward);
                 p.isWalking = true;
@@ -327,12 +434,15 @@ namespace Host
             Console.WriteLine("[Round] Round over: dead players revived");
         }
 
-        /// <summary>One line of state: each enemy's behaviour state and position, each player's health.</summary>
+        /// <summary>One line of state: each enemy's behaviour state and position, each player's health, the local player's muffled hearing.</summary>
         public string StateLine()
         {
             string enemies = string.Join(" | ", Enemies.Select(e => e == null ? "(gone)" : $"{e.enemyType?.enemyName ?? e.name} state={e.currentBehaviourStateIndex}{(e.isEnemyDead ? " dead" : string.Empty)} pos={e.transform.position}"));
             string players = string.Join(" | ", Players.Select(p => $"{p.playerUsername} hp={p.health}{(p.isPlayerDead ? $" dead ({p.causeOfDeath})" : string.Empty)}"));
-            return $"[t={Time.time:F0}s] {(enemies.Length > 0 ? enemies : "no enemies")} || {players}";
+            // The local player's hearing, when a filter has lowered it below open.
+            AudioLowPassFilter ears = HUDManager.Instance != null ? HUDManager.Instance.audioListenerLowPass : null;
+            string muffled = ears != null && ears.enabled && ears.cutoffFrequency < 20000f ? $" || listener cutoff {ears.cutoffFrequency:F0} Hz" : string.Empty;
+            return $"[t={Time.time:F0}s] {(enemies.Length > 0 ? enemies : "no enemies")} || {players}{muffled}";
         }
     }
 }

@@ -11,7 +11,7 @@ namespace Host
 {
     public static class Program
     {
-        private const string Usage = "usage: Host [part ...] [--moon NAME] [--interior facility|mansion|mineshaft] [--seconds N] [--players N] [--seed N] [--outside-first] [--config DIR]";
+        private const string Usage = "usage: Host [part ...] [--moon NAME] [--interior facility|mansion|mineshaft] [--seconds N] [--players N] [--seed N] [--outside-first] [--in-room] [--approach] [--config DIR]";
 
         public static int Main(string[] args)
         {
@@ -19,7 +19,7 @@ namespace Host
             string moon = "Experimentation", interior = "facility", config = Path.Combine(root, ".run", "config");
             float seconds = 30f;
             int players = 2, seed = 1234;
-            bool outsideFirst = false;
+            bool outsideFirst = false, inRoom = false, approach = false;
             var names = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -33,6 +33,8 @@ namespace Host
                     case "--players": players = int.Parse(Next(), CultureInfo.InvariantCulture); break;
                     case "--seed": seed = int.Parse(Next(), CultureInfo.InvariantCulture); break;
                     case "--outside-first": outsideFirst = true; break;
+                    case "--in-room": inRoom = true; break;
+                    case "--approach": approach = true; break;
                     case "--config": config = Next(); break;
                     case "-h": case "--help": Console.WriteLine(Usage); return 0;
                     default: names.Add(a); break;
@@ -52,7 +54,8 @@ namespace Host
             Console.WriteLine($"[Host] Loading {dlls.Count} part(s) with config folder {Path.GetFullPath(config)}");
             GameSession session = GameSession.Load(dlls, config);
             Console.WriteLine($"[Host] Landing on {moon} ({interior}) with {players} player(s) for {seconds:F0} s");
-            session.StartRound(moon, interior, players, seed, outsideFirst);
+            session.StartRound(moon, interior, players, seed, outsideFirst, inRoom);
+            session.PlayersApproach = approach;
             Console.WriteLine(session.StateLine());
             session.Run(seconds, _ => Console.WriteLine(session.StateLine()));
             session.EndRound();
