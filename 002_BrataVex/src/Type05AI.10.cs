@@ -353,7 +353,7 @@ public sealed partial class Type05AI : EnemyAI
         _searchClientId = clientId;
         _searchTrailOwner = TrailOwner(clientId);
         _searchSource = source;
-        // A search from any source other than Raw restarts its timer with the full search length
+        // A search from any source other than Real restarts its timer with the full search length
         // when the first point is reached; see SearchWalkEnded.
         _searchRestartDue = source != Type05SearchSource.Real;
         _hunt.BeginSearch(ToPoint(point), ruleNow, firstSeconds, listen, afterHunt,

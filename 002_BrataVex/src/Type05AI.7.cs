@@ -98,8 +98,8 @@ namespace BrataVex
                 _senses.Searching = false;
                 LogSearchEnd("handover", next.ToString(), ruleNow);
             }
-            // The hunt handle is kept only for Hunt, which uses it below, and for Search and
-            // Nothing, which end or drop it on their own paths.
+            // The hunt handle is kept only for Hunt, which uses it below, and for Search, which
+            // ends the hunt or resumes its search on its own path.
             if (hunting && next != Type05WakeNext.Hunt && next != Type05WakeNext.Search)
             {
                 _hunt.ClearHandle();
@@ -268,8 +268,8 @@ namespace BrataVex
             {
                 return true;
             }
-            // Search intercepts and ambush checks below run only for searches started by a noise,
-            // and at most once each half second.
+            // Search intercepts and ambush checks below run only for real searches (not a hint's
+            // or a cold trail's), and at most once each half second.
             if (State.SensePhase != Type05SensePhase.Searching || _searchSource != Type05SearchSource.Real
                 || ruleNow < _handoverCheckAt)
             {

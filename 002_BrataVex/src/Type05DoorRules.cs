@@ -180,7 +180,7 @@ internal static class Type05DoorRules
     /// </summary>
     public static Type05DoorEffect Effect(Type05DoorEvent doorEvent, Type05DoorMode activeMode)
     {
-        // The cancel flag is set only while an operation runs; in Idle these events add no cancel.
+        // The cancel flag is set only while an operation runs; in None these events add no cancel.
         var cancel = activeMode != Type05DoorMode.None
             ? Type05DoorEffect.CancelOperation
             : Type05DoorEffect.None;

@@ -237,7 +237,7 @@ internal sealed class Type05SearchMemory
     {
         int client = FindClient(clientId);
         if (client < 0 || kind == Type05HideKind.Open) return 0f;
-        // The slot assumes Unknown is kind 0 and the learned kinds follow as 1 to KindsLearned; a
+        // The slot assumes Open is kind 0 and the learned kinds follow as 1 to KindsLearned; a
         // kind numbered above that would spill into the next client's slots.
         int slot = client * KindsLearned + (int)kind - 1;
         double fade = 1 - (now - _kindAt[slot]) / 600;
@@ -421,7 +421,7 @@ internal sealed class Type05SearchMemory
             for (int k = 0; k < KindsLearned; k++)
                 _kindValue[client * KindsLearned + k] = 0f;
         }
-        // The gate is set before classifying, so an Unknown result still uses up this client's
+        // The gate is set before classifying, so an Open result still uses up this client's
         // cooldown.
         _kindGate[client] = now + Cooldown;
 

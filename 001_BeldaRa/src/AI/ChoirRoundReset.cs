@@ -14,7 +14,8 @@ internal static class ChoirRoundReset
     }
 
     /// <summary>
-    /// The mimic and devour state clears when dead players are revived. Only this path passes true.
+    /// Runs before dead players are revived, so the mimic and devour state clears first. Only this
+    /// path passes true.
     /// </summary>
     private static void ReviveDeadPlayersPrefix() => CrookedChoirAI.ResetRoundState(true);
     private static void StartPrefix() => CrookedChoirAI.ResetRoundState(false);

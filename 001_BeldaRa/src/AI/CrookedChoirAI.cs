@@ -615,8 +615,8 @@ public sealed partial class CrookedChoirAI : EnemyAI
         ObserveRootWarp();
         UpdateBodyLayers();
 
-        // A stopped round clears effects every frame, but only the host dispatches RoundStopped
-        // and does it once.
+        // A stopped round clears effects every frame, but only the host dispatches Stop and does
+        // it once.
         if (!RoundActive)
         {
             ResetEffects("round-stop");

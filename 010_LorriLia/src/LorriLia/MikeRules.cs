@@ -64,7 +64,7 @@ namespace LorriLia
 
         internal static bool IsCrawling(MikeState state)
         {
-            // Every state but Stand counts as crawling, the lunge and stun phases included.
+            // Every state but None (standing) counts as crawling, the lunge and stun phases included.
             return state != MikeState.None;
         }
 

@@ -47,7 +47,7 @@ namespace LorriLia
 
         internal static bool OwnsMovement(MosciState state)
         {
-            // Every state but Stand, stun included, keeps patrol and chase out.
+            // Every state but None (standing), stun included, keeps patrol and chase out.
             return state != MosciState.None;
         }
 

@@ -465,8 +465,8 @@ namespace LorriLia
             {
                 return;
             }
-            // Leaving Dying clears the skill state. If the toy is bound, it also puts the breath
-            // loop back, since HostSetLoopSound refuses a loop while the toy is Dying.
+            // Leaving Dead clears the skill state. If the toy is bound, it also puts the breath
+            // loop back, since HostSetLoopSound refuses a loop while the toy is Dead.
             if (snapshot.State == (byte)ToyState.Dead)
             {
                 snapshot.SkillState = 0;
@@ -590,7 +590,7 @@ namespace LorriLia
             }
             ToySnapshot snapshot = _snapshot.Value;
             int hash = ToyZombieSounds.Hash(script);
-            // While the toy is Dying only silence is accepted (hash 0). Any other loop is dropped
+            // While the toy is Dead only silence is accepted (hash 0). Any other loop is dropped
             // and not queued for later.
             if (hash != 0 && snapshot.State == (byte)ToyState.Dead)
             {
@@ -779,7 +779,7 @@ namespace LorriLia
                 return;
             }
 
-            // Leaving Dying for any other state counts as a reset, and it is raised before the
+            // Leaving Dead for any other state counts as a reset, and it is raised before the
             // state change itself.
             if (before.State == (byte)ToyState.Dead && current.State != (byte)ToyState.Dead)
             {
@@ -863,7 +863,7 @@ namespace LorriLia
 
                 bool dead = current.State == (byte)ToyState.Dead;
                 // A new loop hash starts playing only while the toy is alive. Entering Dead stops
-                // the loop, and leaving Dead or Dying restarts the kept loop.
+                // the loop, and leaving Dead restarts the kept loop.
                 if (full || before.LoopSoundHash != current.LoopSoundHash)
                 {
                     ToyZombieSounds.SetLoop(this, current.LoopSoundHash, !dead);
@@ -872,7 +872,7 @@ namespace LorriLia
                 {
                     ToyZombieSounds.StopLoop(this);
                 }
-                else if (!dead && current.State != (byte)ToyState.Dead && (before.State == (byte)ToyState.Dead || before.State == (byte)ToyState.Dead))
+                else if (!dead && current.State != (byte)ToyState.Dead && before.State == (byte)ToyState.Dead)
                 {
                     ToyZombieSounds.RestartLoop(this);
                 }

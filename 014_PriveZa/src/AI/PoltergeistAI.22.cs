@@ -501,6 +501,7 @@ namespace PriveZa.AI
             Grounded = 1,
             Handed = 2,
             Concealed = 3,
+            // Read by LiftBodyFade's case for a thrown landing; no lift end here writes it.
             Throw = 4
         }
         private struct PhasePlan

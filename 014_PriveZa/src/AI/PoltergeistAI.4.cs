@@ -26,8 +26,8 @@ namespace PriveZa.AI
                 return _phaseEnd - transform.position; // hold the departure heading through the phase
             }
 
-            // A remembered target is only tracked outside Retreat. Seeking is possible only when
-            // nothing is tracked and the state is Idle.
+            // A remembered target is only tracked outside Fleeing. Seeking is possible only when
+            // nothing is tracked and the state is Roaming.
             bool tracked = currentBehaviourStateIndex != StateFleeing && GhostTargetRemembered;
             bool seeking = !tracked && currentBehaviourStateIndex == StateRoaming;
             Vector3 toTarget = GhostTargetPosition - transform.position;
@@ -105,11 +105,11 @@ namespace PriveZa.AI
         private void TickBackpedalBeat(float dt)
         {
             // The timer is armed only on the frame the state changes. Staying in a state
-            // afterwards only counts it down, and leaving Retreat clears it to zero.
+            // afterwards only counts it down, and leaving Fleeing clears it to zero.
             if (currentBehaviourStateIndex != _lastObservedState)
             {
                 _lastObservedState = currentBehaviourStateIndex;
-                // Arms on entering Retreat only.
+                // Arms on entering Fleeing only.
                 _backpedalTimer = currentBehaviourStateIndex == StateFleeing && Cfg != null ? LungeDoorProbeHeight : 0f;
             }
             else if (_backpedalTimer > 0f)
@@ -124,7 +124,7 @@ namespace PriveZa.AI
         {
             if (creatureAnimator == null) return;
 
-            // Phasing plays only in Search, and never while a vertical animation or a lunge body
+            // Phasing plays only in Phasing, and never while a vertical animation or a lunge body
             // animation owns the rig.
             bool phasing = currentBehaviourStateIndex == StatePhasing && !VerticalAnimationActive && !LungeBodyAnimating;
 
@@ -352,7 +352,7 @@ namespace PriveZa.AI
             bool any = false;
             for (int reason = from; reason < to; reason++)
             {
-                // Fired sits inside the counted ranges but is a success, so it is left out of both
+                // Started sits inside the counted ranges but is a success, so it is left out of both
                 // rejection lists.
                 if (reason == (int)PhaseReject.Started || _phaseRejectCounts[reason] == 0) continue;
                 // The label is written only before the first printed entry, and the rest are

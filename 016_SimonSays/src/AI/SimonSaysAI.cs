@@ -527,10 +527,11 @@ namespace SimonSays.AI
                 return;
             }
 
-            // Arrival uses the same 3.5 m as the stopping distance, so the agent's stop and the
-            // encounter start coincide.
-            if (Vector3.Distance(transform.position, targetPlayer.transform.position)
-                    > ArrivalStopDistance)
+            // Arrival uses the same 3.5 m as the stopping distance, measured like the agent's from
+            // its floor position below baseOffset, so the agent's stop and the encounter start
+            // coincide.
+            if (Vector3.Distance(transform.position - Vector3.up * agent.baseOffset,
+                    targetPlayer.transform.position) > ArrivalStopDistance)
                 return;
 
             // Set before the coroutine starts, so that the next AI tick returns at the guard

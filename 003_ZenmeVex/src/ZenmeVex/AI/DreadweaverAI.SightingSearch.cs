@@ -328,7 +328,7 @@ namespace ZenmeVex.AI
 
         /// <summary>
         /// Radius within which any living player ends the sighting. For example, a Long
-        /// powered-light sighting with minDistance 30 gives max(18, 19.5) = 19.5.
+        /// hallway-end sighting with minDistance 30 gives max(18, 19.5) = 19.5.
         /// </summary>
         private static float GetApproachExitDistance(SightingPresentation presentation, SightingStage stage, float minDistance, float maxDistance)
         {

@@ -7,7 +7,7 @@ namespace ObnoTec.Shared
     /// <summary>The game's points where per-round and per-session state is reset.</summary>
     internal enum RoundPoint
     {
-        /// <summary>The round is over and the dead players are revived.</summary>
+        /// <summary>The round is over, before the dead players are revived.</summary>
         RoundEnded,
         /// <summary>A session starts: the ship's scene is loaded.</summary>
         SessionStarted,

@@ -5,8 +5,8 @@ namespace ObnoTec.Shared
 {
     /// <summary>
     /// Runs what RoundReset holds at the game's points: StartOfRound.Start (a session starts),
-    /// StartOfRound.ReviveDeadPlayers (the round is over) and StartOfRound.OnDestroy (back to the
-    /// menu, before the round's objects go).
+    /// StartOfRound.ReviveDeadPlayers (the round is over, before the dead are revived) and
+    /// StartOfRound.OnDestroy (back to the menu, before the round's objects go).
     /// </summary>
     internal static class RoundResetPatches
     {
@@ -16,7 +16,7 @@ namespace ObnoTec.Shared
         {
             _onError = onError;
             Patch(harmony, "Start", nameof(SessionStarted), false);
-            Patch(harmony, "ReviveDeadPlayers", nameof(RoundEnded), false);
+            Patch(harmony, "ReviveDeadPlayers", nameof(RoundEnded), true);
             Patch(harmony, "OnDestroy", nameof(SessionEnding), true);
         }
 
