@@ -44,8 +44,9 @@ namespace RalvaVik.AI
         public GameObject deathEffectPrefab;
 
         private readonly List<int> _playlist = new List<int>();
-        private readonly List<Transform> _horns = new List<Transform>();
-        private readonly List<(Transform Bone, int Pipe, int Depth)> _pipeBones = new List<(Transform, int, int)>();
+        private readonly List<(Transform Horn, Vector3 Scale)> _horns = new List<(Transform, Vector3)>();
+        private readonly List<(Transform Bone, Vector3 Scale, int Pipe, int Depth)> _pipeBones = new List<(Transform, Vector3, int, int)>();
+        private readonly List<Material> _glowMaterials = new List<Material>();
         private readonly float[] _outputSamples = new float[256];
         private System.Random _random;
         private int _playlistCursor;
@@ -163,13 +164,19 @@ namespace RalvaVik.AI
             }
 
             _alarmPlaying = alarm;
+            // The alarm carries as far as SfxMaxDistance, the idle tracks as far as MusicMaxDistance.
+            if (Plugin.ModConfig != null)
+            {
+                Plugin.ApplyAudioDistances(alarm ? null : musicSource, alarm ? musicSource : null);
+            }
+
             musicSource.clip = clip;
             musicSource.loop = false;
             musicSource.Play();
             SwitchToBehaviourStateOnLocalClient((int)(alarm ? HarmonicBehaviourState.Alarm : HarmonicBehaviourState.Roaming));
             if (DebugLogs)
             {
-                Plugin.Log.LogInfo($"[Harmonic] Playing {(alarm ? "the alarm" : "'" + clip.name + "'")}.");
+                Plugin.Log.LogInfo($"[Harmonic] Playing {(alarm ? "the alarm" : "'" + clip.name + "'")} at volume {(alarm ? Plugin.ModConfig.SfxVolume : Plugin.ModConfig.MusicVolume).Value}, heard to {musicSource.maxDistance} m.");
             }
         }
 
@@ -245,7 +252,7 @@ namespace RalvaVik.AI
             {
                 if (part.name.IndexOf("Horn", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    _horns.Add(part);
+                    _horns.Add((part, part.localScale));
                 }
                 else if (part.name.StartsWith("Pipe", StringComparison.OrdinalIgnoreCase) && part.parent != null &&
                          !part.parent.name.StartsWith("Pipe", StringComparison.OrdinalIgnoreCase))
@@ -254,10 +261,20 @@ namespace RalvaVik.AI
                     int depth = 1;
                     for (Transform bone = part; bone != null && depth <= 4; bone = bone.childCount > 0 ? bone.GetChild(0) : null, depth++)
                     {
-                        _pipeBones.Add((bone, _pipeCount, depth));
+                        _pipeBones.Add((bone, bone.localScale, _pipeCount, depth));
                     }
 
                     _pipeCount++;
+                }
+            }
+
+            // The glow goes to the Harmonic's own copy of each material, not the shared one.
+            foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
+            {
+                if (renderer.sharedMaterial != null)
+                {
+                    renderer.sharedMaterial = new Material(renderer.sharedMaterial);
+                    _glowMaterials.Add(renderer.sharedMaterial);
                 }
             }
         }
@@ -295,8 +312,9 @@ namespace RalvaVik.AI
 
                 loudness = Mathf.Sqrt(sum / _outputSamples.Length) * 4f;
                 hasSignal = loudness > 0.0001f;
-                float musicVolume = Plugin.ModConfig != null ? Plugin.ModConfig.MusicVolume.Value : 1f;
-                musicSource.volume = musicVolume * HarmonicModulation.MusicVolumeMultiplier(wave, warning, _alarmPlaying);
+                // The alarm is a sound effect at SfxVolume; the idle tracks are music at MusicVolume.
+                float baseVolume = Plugin.ModConfig != null ? (_alarmPlaying ? Plugin.ModConfig.SfxVolume : Plugin.ModConfig.MusicVolume).Value : 1f;
+                musicSource.volume = baseVolume * HarmonicModulation.MusicVolumeMultiplier(wave, warning, _alarmPlaying);
                 musicSource.pitch = HarmonicModulation.MusicPitchMultiplier(wave, warning, _alarmPlaying);
             }
 
@@ -313,27 +331,23 @@ namespace RalvaVik.AI
             }
 
             float nits = HarmonicModulation.EmissionNits(glow, urgency);
-            Transform root = visualRoot != null ? visualRoot : transform;
-            foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>())
+            foreach (Material material in _glowMaterials)
             {
-                Material material = renderer.sharedMaterial;
-                if (material != null)
-                {
-                    material.SetColor("_EmissiveColor", BloodTint * nits);
-                }
+                material.SetColor("_EmissiveColor", BloodTint * nits);
             }
 
+            // The breath factors scale each bone's authored scale.
             float hornScale = HarmonicBreath.ScaleFactor(_hornPhase);
-            foreach (Transform horn in _horns)
+            foreach (var (horn, scale) in _horns)
             {
-                horn.localScale = Vector3.one * hornScale;
+                horn.localScale = scale * hornScale;
             }
 
-            foreach (var (bone, pipe, depth) in _pipeBones)
+            foreach (var (bone, scale, pipe, depth) in _pipeBones)
             {
                 float swell = HarmonicModulation.PipeSwell(_breathPhase, pipe, _pipeCount, loudness, hasSignal, urgency);
                 HarmonicModulation.PipeBoneScale(depth, swell, out float axial, out float radial);
-                bone.localScale = new Vector3(axial, radial, radial);
+                bone.localScale = Vector3.Scale(scale, new Vector3(axial, radial, radial));
             }
         }
 
