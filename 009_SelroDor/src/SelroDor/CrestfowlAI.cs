@@ -141,6 +141,7 @@ namespace SelroDor
         private ulong _riderClientId;
         private ushort _mountSerial;
         private float _rideStartedAt;
+        private Vector3 _entrance;
         private bool _galloping;
         private bool _edgeLeft;
         private bool _edgeRight;
@@ -548,7 +549,7 @@ namespace SelroDor
 
             Vector3 reachFrom = beakTip != null ? beakTip.position : transform.position;
             Vector3 toItem = item.transform.position - reachFrom;
-            bool inReach = Planar(toItem) <= CrestfowlTuning.InspectReach
+            bool inReach = (Planar(toItem) <= CrestfowlTuning.InspectReach && Mathf.Abs(toItem.y) <= CrestfowlTuning.InspectVerticalReach)
                 || (Planar(item.transform.position - transform.position) <= agent.stoppingDistance + CrestfowlTuning.ArriveSlack
                     && Mathf.Abs(item.transform.position.y - transform.position.y) <= CrestfowlTuning.InspectGroundSearch);
             if (!inReach)
@@ -935,16 +936,21 @@ namespace SelroDor
             Vector3 move = Quaternion.Euler(0f, step.NewYawDegrees, 0f) * Vector3.forward * step.ForwardDisplacement;
             float stepX = move.x;
             float stepZ = move.z;
+            // It keeps out of the ship's box and of the clearance its roam keeps from the main entrance
+            // (the game answers zero when the round has none).
+            bool balked = _entrance != Vector3.zero && CrestfowlRideLogic.KeepOutOfCircle(transform.position.x, transform.position.z, ref stepX, ref stepZ,
+                _entrance.x, _entrance.z, CrestfowlTuning.RoamEntranceClearance);
             Collider ship = StartOfRound.Instance.shipBounds;
             if (ship != null)
             {
                 Bounds b = ship.bounds;
-                if (CrestfowlRideLogic.KeepOutOfBox(transform.position.x, transform.position.z, ref stepX, ref stepZ, b.min.x, b.min.z, b.max.x, b.max.z)
-                    && Time.time >= _nextBalkAt)
-                {
-                    _nextBalkAt = Time.time + CrestfowlTuning.KeepOutBalkCooldownSeconds;
-                    SendCue(Cue.Balk);
-                }
+                balked |= CrestfowlRideLogic.KeepOutOfBox(transform.position.x, transform.position.z, ref stepX, ref stepZ, b.min.x, b.min.z, b.max.x, b.max.z);
+            }
+
+            if (balked && Time.time >= _nextBalkAt)
+            {
+                _nextBalkAt = Time.time + CrestfowlTuning.KeepOutBalkCooldownSeconds;
+                SendCue(Cue.Balk);
             }
 
             MoveBy(new Vector3(stepX, 0f, stepZ));
@@ -1010,6 +1016,7 @@ namespace SelroDor
             _jumpQueued = false;
             _skittish = false;
             _rideStartedAt = Time.time;
+            _entrance = RoundManager.FindMainEntrancePosition(true, true);
             EnterState(CrestfowlState.Ridden);
             Dbg(rider.playerUsername + " mounts" + (startled ? " a startled bird." : "."));
             Publish();
@@ -1081,6 +1088,10 @@ namespace SelroDor
             SendCue(doubleJump ? Cue.DoubleJumpFlap : Cue.JumpTakeoff);
         }
 
+        /// <summary>
+        /// One air step against the world: the body's capsule sweeps the forward move and a wall
+        /// stops it, the head's probe stops a rise at a ceiling, and the feet land on walkable ground.
+        /// </summary>
         private void MoveAirborne(AirStepResult step)
         {
             if (!_air.Airborne)
@@ -1088,15 +1099,26 @@ namespace SelroDor
                 return;
             }
 
-            Vector3 position = transform.position
-                + Quaternion.Euler(0f, step.NewYawDegrees, 0f) * Vector3.forward * step.ForwardDisplacement
-                + Vector3.up * step.VerticalDisplacement;
-            if (_air.VerticalVelocity > 0f && Physics.Raycast(transform.position + Vector3.up, Vector3.up, CrestfowlTuning.AirCeilingProbeHeight,
-                    StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+            int mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
+            Vector3 from = transform.position;
+            Vector3 heading = Quaternion.Euler(0f, step.NewYawDegrees, 0f) * Vector3.forward;
+            float forward = step.ForwardDisplacement;
+            if (forward > 0f && Physics.CapsuleCast(from + Vector3.up * CrestfowlTuning.AirCapsuleBottomOffset, from + Vector3.up * CrestfowlTuning.AirCapsuleTopOffset,
+                    CrestfowlTuning.AirCapsuleRadius, heading, out RaycastHit wall, forward, mask, QueryTriggerInteraction.Ignore))
             {
+                forward = Mathf.Max(0f, wall.distance - wall.collider.contactOffset);
+                _air.PlanarSpeed = 0f;
+            }
+
+            float rise = step.VerticalDisplacement;
+            if (rise > 0f && Physics.SphereCast(from + Vector3.up * CrestfowlTuning.AirCeilingProbeHeight, CrestfowlTuning.AirCeilingProbeRadius, Vector3.up,
+                    out RaycastHit ceiling, rise, mask, QueryTriggerInteraction.Ignore))
+            {
+                rise = Mathf.Max(0f, ceiling.distance - ceiling.collider.contactOffset);
                 _air.VerticalVelocity = 0f;
             }
 
+            Vector3 position = from + heading * forward + Vector3.up * rise;
             float ground = GroundHeight(position, _takeoffGroundY);
             transform.rotation = Quaternion.Euler(0f, step.NewYawDegrees, 0f);
             if (_air.VerticalVelocity <= 0f && _air.AirSeconds >= CrestfowlTuning.AirTakeoffGraceSeconds && position.y <= ground)
@@ -1541,7 +1563,9 @@ namespace SelroDor
             }
             else if (rider == null && rideLock.Rider != null)
             {
-                rideLock.Release();
+                // The dismount RPC may come after this snapshot: the seat waits out its grace for
+                // ReleaseAt to put the rider down, and lets go by itself if none comes.
+                rideLock.ReleaseSoon();
             }
 
             if (rider != null && snapshot.MountSerial != before.MountSerial)
@@ -1705,6 +1729,13 @@ namespace SelroDor
             if (shiver >= 0)
             {
                 animator.SetLayerWeight(shiver, fanTarget == CrestfowlTuning.FanChasing ? CrestfowlTuning.FanShiverChasing : 0f);
+            }
+
+            // Ridden, the crest comes in with the pace, in full from the crest speed up.
+            int crest = animator.GetLayerIndex(CrestfowlBundleNames.CrestLayer);
+            if (crest >= 0)
+            {
+                animator.SetLayerWeight(crest, state == CrestfowlState.Ridden ? Mathf.Clamp01(Mathf.Abs(PresentedSpeed) / CrestfowlTuning.CrestSpeed) : 0f);
             }
 
             PresentEyes(animator, dt);
@@ -1935,12 +1966,13 @@ namespace SelroDor
             return !NavMesh.SamplePosition(point, out _, CrestfowlTuning.WildLedgeDropThreshold, NavMesh.AllAreas);
         }
 
-        /// <summary>The walkable ground under a point, or the fallback height over nothing.</summary>
+        /// <summary>The walkable ground under a point, or the fallback height over nothing or a slope too steep to stand on.</summary>
         private static float GroundHeight(Vector3 point, float fallback)
         {
             int mask = StartOfRound.Instance != null ? StartOfRound.Instance.walkableSurfacesMask : Physics.DefaultRaycastLayers;
-            return Physics.Raycast(point + Vector3.up * CrestfowlTuning.AirGroundProbeUp, Vector3.down, out RaycastHit hit,
-                CrestfowlTuning.WildLedgeMaxDrop + CrestfowlTuning.AirGroundProbeUp, mask, QueryTriggerInteraction.Ignore) ? hit.point.y : fallback;
+            return Physics.SphereCast(point + Vector3.up * CrestfowlTuning.AirGroundProbeUp, CrestfowlTuning.AirGroundProbeRadius, Vector3.down, out RaycastHit hit,
+                CrestfowlTuning.WildLedgeMaxDrop + CrestfowlTuning.AirGroundProbeUp, mask, QueryTriggerInteraction.Ignore)
+                && hit.normal.y >= CrestfowlTuning.AirWalkableNormalMinY ? hit.point.y : fallback;
         }
 
         private bool HasLineOfSight(Vector3 point)
