@@ -5,6 +5,7 @@ using BepInEx.Bootstrap;
 using Dawn;
 using GameNetcodeStuff;
 using HarmonyLib;
+using Host;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
@@ -25,6 +26,7 @@ namespace BeldaRa.Tests
         }
 
         private static ChoirPhase Phase(CrookedChoirAI choir) => (ChoirPhase)choir.currentBehaviourStateIndex;
+        private static NetworkVariable<ChoirSnapshot> Synced(CrookedChoirAI choir) => (NetworkVariable<ChoirSnapshot>)typeof(CrookedChoirAI).GetField("_snapshot", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(choir);
         private bool Reaches(CrookedChoirAI choir, ChoirPhase phase, float seconds) => _s.RunUntil(() => Phase(choir) == phase, seconds);
 
         [Fact]
@@ -81,9 +83,11 @@ namespace BeldaRa.Tests
                 masked.KillEnemy();
                 Assert.Equal(power, RoundManager.Instance.currentEnemyPower);
 
+                // The round end stops the choir and lets go of the mimic while the dead are still dead.
+                bool clearedBeforeRevive = false;
+                Synced(choir).OnValueChanged += (_, now) => clearedBeforeRevive |= now.State.Phase == ChoirPhase.Dormant && player.isPlayerDead && player.redirectToEnemy == null;
                 _s.Session.EndRound();
-                Assert.Equal(ChoirPhase.Dormant, Phase(choir));
-                Assert.Null(player.redirectToEnemy);
+                Assert.True(clearedBeforeRevive);
             }
             finally { Plugin.ModConfig.MaskedSpawnChance.Value = 0.25f; }
         }
@@ -144,19 +148,42 @@ namespace BeldaRa.Tests
         }
 
         [Fact]
-        public void ALateJoinerReadsTheDevourFromTheSyncedState()
+        public void ALateJoinerOpensTheDevourPastTheSnapsAlreadyDone()
         {
             CrookedChoirAI choir = Land();
             Assert.True(Reaches(choir, ChoirPhase.Devour, 8f));
-            _s.Session.Run(0.7f);
-            var synced = (NetworkVariable<ChoirSnapshot>)typeof(CrookedChoirAI).GetField("_snapshot", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(choir);
+            _s.Session.Run(0.65f);
             using var writer = new FastBufferWriter(128, Allocator.Temp);
-            writer.WriteNetworkSerializable(synced.Value);
+            writer.WriteNetworkSerializable(Synced(choir).Value);
             new FastBufferReader(writer, Allocator.Temp).ReadNetworkSerializable(out ChoirSnapshot joined);
-            Assert.True(joined.Equals(synced.Value));
-            Assert.Equal(ChoirPhase.Devour, joined.State.Phase);
-            Assert.Equal(ChoirVictim.Player(0), joined.State.Victim);
-            Assert.Equal(2, ChoirStateReducer.EffectiveSnap(joined.State, joined.State.StartedAt + 0.7));
+            // A late joiner's Choir spawns holding the synced state. On the one-host stand-in a
+            // Choir spawned before its Start dispatches its own Spawn, so this one starts first.
+            var joiner = Object.Instantiate(Plugin.EnemyType.enemyPrefab).GetComponent<CrookedChoirAI>();
+            _s.Session.Run(GameSession.FrameSeconds);
+            Synced(joiner).Value = joined;
+            joiner.NetworkObject.Spawn();
+            // The second snap (0.57 s) is past: its sting is not replayed, and the third is heard.
+            Assert.Equal(ChoirPhase.Devour, Phase(joiner));
+            Assert.Null(joiner.creatureSFX.lastOneShot);
+            Assert.True(_s.RunUntil(() => joiner.creatureSFX.lastOneShot != null, 0.3f));
+            Assert.Equal("choir_blood_chute_03", joiner.creatureSFX.lastOneShot.name);
+            Object.Destroy(joiner.gameObject);
+        }
+
+        [Fact]
+        public void AMimicLetsGoOfItsPlayerOnceItsMaskedDies()
+        {
+            Land();
+            PlayerControllerB player = _s.Session.Players[1];
+            player.KillPlayer(Vector3.zero);
+            RoundManager.Instance.SpawnEnemyGameObject(player.transform.position, 0f, -1, _s.Masked).TryGet(out NetworkObject spawned);
+            var masked = spawned.GetComponent<MaskedPlayerEnemy>();
+            ChoirMaskedIdentity.Publish(masked, player, 0, false);
+            Assert.Same(masked, player.redirectToEnemy);
+            masked.KillEnemy();
+            _s.Session.Run(0.1f);
+            Assert.Null(player.redirectToEnemy);
+            Assert.Null(masked.mimickingPlayer);
         }
     }
 }

@@ -17,6 +17,9 @@ namespace BrataVex.Tests
 
         private Type05AI Round(string moon = "Experimentation", string interior = "facility", float wakeMinutes = 0f, bool director = true, int bodies = 3)
         {
+            // Each round starts from the defaults, with its own settings.
+            foreach (BepInEx.Configuration.ConfigEntryBase entry in Chainloader.PluginInfos["zenririx.lethalcompany.type05"].Instance.Config.Values)
+                entry.BoxedValue = entry.DefaultValue;
             Type05Config config = Plugin.ModConfig;
             config.DirectorEnabled.Value = director;
             _s.Session.PlayersWalk = true;
@@ -129,7 +132,9 @@ namespace BrataVex.Tests
             hold.SetSealOwner(ai);
             door.OpenDoorAsEnemy();
             picture.TriggerAnimation(Player);
+            picture.TriggerAnimationNonPlayer(overrideBool: true);
             picture.SetBoolOnClientOnly(true);
+            picture.UpdateAnimServerRpc(true);
             Assert.False(door.isDoorOpened);
             Assert.False(picture.boolValue);
             hold.ClearSealOwner(ai);
@@ -148,6 +153,166 @@ namespace BrataVex.Tests
             StartOfRound.Instance.voiceChatModule = comms;
             Player.transform.position = ai.transform.position - ai.transform.forward * 10f;
             Assert.True(_s.RunUntil(() => ai.State.SensePhase != Type05SensePhase.None, 3f));
+        }
+
+        [Fact]
+        public void HearsLandingsDropsShovelsShotsBlastsAndFlashlights()
+        {
+            // Each of the round's noises 6 m off reaches the robot's hearing, and it goes to see.
+            Type05AI ai = AwakeAlone(1);
+            int mark = _s.Log.Lines.Length;
+            Player.transform.position = ai.transform.position + ai.transform.right * 6f;
+            T Held<T>() where T : GrabbableObject
+            {
+                T item = new GameObject(typeof(T).Name).AddComponent<T>();
+                item.transform.SetParent(Player.transform, false);
+                item.playerHeldBy = Player;
+                item.itemProperties = ScriptableObject.CreateInstance<Item>();
+                item.itemProperties.dropSFX = new AudioClip();
+                return item;
+            }
+            Player.PlayHitGroundAudio(true);
+            Player.SetObjectAsNoLongerHeld(Held<GrabbableObject>());
+            Held<Shovel>().HitShovelServerRpc(0);
+            Held<ShotgunItem>().ShootGun(Player.transform.position, Vector3.forward);
+            Landmine.SpawnExplosion(ai.transform.position - ai.transform.right * 6f, damageRange: 2f);
+            Held<FlashlightItem>().ItemActivate(true);
+            _s.Session.Run(0.2f);
+            string[] heard = _s.Log.Lines.Skip(mark).Where(l => l.Contains("sense noise")).ToArray();
+            foreach (string source in new[] { "HardLanding", "DroppedItem", "ShovelHit", "Shotgun", "Explosion", "Flashlight" })
+                Assert.Contains(heard, l => l.Contains($" {source} slot"));
+            Assert.NotEqual(Type05SensePhase.None, ai.State.SensePhase);
+        }
+
+        [Fact]
+        public void APlayerOrANoiseNearASleeperWakesIt()
+        {
+            // A player standing quietly by a sleeping body wakes that body.
+            Type05AI ai = AwakeAlone(3);
+            Assert.True(Type05Body.TryGet(0, out Type05Body sleeper));
+            Player.transform.position = sleeper.transform.position + sleeper.transform.forward * 2f;
+            Assert.True(_s.RunUntil(() => ai.State.BodyIndex == 0, 1f));
+            // A footstep behind a sleeping body, too far to be noticed but heard, moves the mind there.
+            ai = AwakeAlone(3);
+            Assert.True(Type05Body.TryGet(2, out sleeper));
+            Player.transform.position = sleeper.transform.position - sleeper.transform.forward * 5f;
+            Player.PlayFootstepSound();
+            Assert.True(_s.RunUntil(() => ai.State.BodyIndex == 2, 0.5f));
+        }
+
+        [Fact]
+        public void AChaseOrASearchPassesToTheSleeperAhead()
+        {
+            // The player, heard once, keeps 8 m ahead of the robot on the way to a sleeping body.
+            Type05AI ai = null;
+            Vector3 to = default;
+            bool Flee()
+            {
+                Player.transform.position = ai.transform.position + (to - ai.transform.position).normalized * 8f;
+                return Vector3.Distance(Player.transform.position, to) < 3f;
+            }
+            void Wake()
+            {
+                ai = AwakeAlone(3);
+                Assert.True(Type05Body.TryGet(0, out Type05Body sleeper));
+                to = sleeper.transform.position;
+                Flee();
+                Player.PlayFootstepSound();
+            }
+            // Once the chase is long enough, the body nearer the player takes the hunt.
+            Wake();
+            Assert.True(_s.RunUntil(() => { Flee(); return ai.State.BodyIndex == 0; }, 20f));
+            // With no chase hand-over, the player who runs out of the building near the body is awaited there.
+            Wake();
+            Plugin.ModConfig.TransferDelay.Value = 60f;
+            Assert.True(_s.RunUntil(Flee, 20f));
+            Player.isInsideFactory = false;
+            Player.transform.position = Vector3.zero;
+            Assert.True(_s.RunUntil(() => ai.State.BodyIndex == 0, 1f));
+        }
+
+        [Fact]
+        public void SlapsAPlayerFacingAwayAndReachesUnderCoverLow()
+        {
+            // Throws hurt no one here: a hunted player who keeps facing away is sooner or later slapped.
+            Type05AI ai = Round();
+            _s.Session.PlayersWalk = false;
+            Plugin.ModConfig.ThrowDamage.Value = 0;
+            Plugin.ModConfig.FatalAttacks.Value = false;
+            Assert.True(_s.RunUntil(() =>
+            {
+                Player.transform.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(Player.transform.position - ai.transform.position, Vector3.up));
+                return Player.health < 100;
+            }, 120f));
+            Assert.Equal(100 - Plugin.ModConfig.SlapDamage.Value, Player.health);
+            Assert.Contains((Type05Clip)ai.State.Clip, new[] { Type05Clip.SlapLeft, Type05Clip.SlapRight });
+            // Hidden 5 m off under a low cover, the player is reached for from the cover's edge.
+            Assert.True(_s.RunUntil(() => ai.State.Phase != Type05Phase.Attacking, 3f));
+            Vector3 hide = ai.transform.position + ai.transform.forward * 5f;
+            Player.transform.position = hide;
+            BoxCollider cover = new GameObject("Table") { layer = LayerMask.NameToLayer("Room") }.AddComponent<BoxCollider>();
+            cover.transform.position = hide + Vector3.up;
+            cover.size = new Vector3(1.5f, 0.1f, 1.5f);
+            Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Attacking, 10f));
+            Assert.Equal(Type05Clip.GrabLow, (Type05Clip)ai.State.Clip);
+            Assert.True(Vector3.Distance(ai.transform.position, hide) > 1.2f);
+        }
+
+        [Fact]
+        public void SearchesFirstWhereItSawThePlayerHide()
+        {
+            // Seen crouching, then chased 8 m off and gone out of the building, the player is
+            // looked for first where it hid.
+            Type05AI ai = AwakeAlone(1, director: true);
+            Vector3 hid = new Vector3(22.5f, -200f, 0f), gone = new Vector3(22.5f, -200f, 8f);
+            Player.transform.position = hid;
+            Player.isCrouching = true;
+            Assert.True(_s.RunUntil(() => ai.State.SensePhase == Type05SensePhase.Hunting, 40f));
+            Player.isCrouching = false;
+            Assert.True(_s.RunUntil(() => (Player.transform.position = Vector3.MoveTowards(Player.transform.position, gone, 0.06f)) == gone, 5f));
+            Player.isInsideFactory = false;
+            Player.transform.position = Vector3.zero;
+            Assert.True(_s.RunUntil(() => ai.State.SensePhase == Type05SensePhase.Searching, 5f));
+            Assert.True(_s.RunUntil(() => Vector3.Distance(ai.transform.position, hid) < 1.5f, 30f));
+        }
+
+        [Fact]
+        public void WeldsAPlayerInARoomWherePressesBreakTheWeldOrItCutsItOpen()
+        {
+            // Player 1, seen in a cell whose one doorway has a door, is welded in with the robot
+            // while player 0 is outside the building.
+            PlayerControllerB prisoner = null;
+            DoorLock Sealed(int integrity)
+            {
+                AwakeAlone(1, director: true);
+                Plugin.ModConfig.WeldIntegrity.Value = integrity;
+                Player.isInsideFactory = false;
+                Player.transform.position = Vector3.zero;
+                prisoner = _s.Session.Players[1];
+                prisoner.isInsideFactory = true;
+                prisoner.transform.position = new Vector3(2.5f, -200f, -47.5f);
+                DoorLock cell = GameObject.Find("CellDoor").GetComponent<DoorLock>();
+                Assert.True(_s.RunUntil(() => cell.GetComponent<Type05WeldHold>().WeldShown, 60f));
+                cell.OpenDoorAsEnemy();
+                Assert.False(cell.isDoorOpened);
+                return cell;
+            }
+            // Pressed twice by player 0 from the hall, a weld of 50 breaks and the door opens.
+            DoorLock door = Sealed(50);
+            Player.isInsideFactory = true;
+            Player.transform.position = new Vector3(1.5f, -200f, -39.5f);
+            _s.Session.Run(0.02f);
+            InteractTrigger weld = door.GetComponentInChildren<InteractTrigger>();
+            weld.Interact(Player.transform);
+            Assert.EndsWith("(1 left)", weld.hoverTip);
+            _s.Session.Run(0.3f);
+            weld.Interact(Player.transform);
+            Assert.True(door.isDoorOpened);
+            // Once the prisoner has left and 45 s passed unseen, the robot cuts its own weld open.
+            door = Sealed(200);
+            prisoner.isInsideFactory = false;
+            prisoner.transform.position = Vector3.zero;
+            Assert.True(_s.RunUntil(() => door.isDoorOpened, 100f));
         }
 
         [Fact]
@@ -234,8 +399,11 @@ namespace BrataVex.Tests
             Assert.Same(ai, Player.inAnimationWithEnemy);
             Assert.True(_s.RunUntil(() => Player.health < 100, 5f));
             Assert.Equal(65, Player.health);
-            // Hurt below the execution share, it is caught again and executed.
+            // Hurt below the execution share, it is caught again and executed: with the gore
+            // add-on present, its head is crushed.
             Assert.True(_s.RunUntil(() => Player.isPlayerDead, 30f));
+            Assert.Equal(CauseOfDeath.Crushing, Player.causeOfDeath);
+            Assert.Same(Player, ZENRIRIXCompany.Experience.BloodFX.BloodFXGibApi.Crushed);
             // Its coat takes the kill, and its steps leave bloody prints and drops.
             Assert.Equal(1, ai.State.BloodLevel);
             Assert.True(_s.RunUntil(() => _s.Log.Contains("frame="), 60f));

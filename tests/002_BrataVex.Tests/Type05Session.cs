@@ -1,6 +1,7 @@
 // Test fixture: the part loaded once through the loader stand-in, with the art the blank bundle
 // lacks handed in as the bundle loads (the robot's animator clips, with walk clips that stride),
-// and an interior of rooms built as the level generates, for the bodies to stand in.
+// an interior of rooms built as the level generates, for the bodies to stand in, with a one-exit
+// cell behind a door, and the optional gore add-on among the plug-ins.
 using System;
 using System.Linq;
 using BrataVex;
@@ -18,6 +19,10 @@ namespace BrataVex.Tests
 
         public Type05Session() : base(typeof(Plugin)) { }
     }
+
+    // The optional gore add-on, found by the loader among the plug-ins beside the part.
+    [BepInEx.BepInPlugin("com.zenririx.bloodfx", "BloodFX", "1.0.0")]
+    public sealed class BloodFxAddOn : BepInEx.BaseUnityPlugin { }
 
     [CollectionDefinition("type05")]
     public sealed class Type05Collection : ICollectionFixture<Type05Session> { }
@@ -66,24 +71,70 @@ namespace BrataVex.Tests
             _ => 1.2f,
         };
 
-        // Four rooms on the inside ring, their floors at the players' height, on one floor.
+        // Four rooms on the inside ring, their floors at the players' height, on one floor; beyond
+        // the ring, a cell whose one doorway, with a door in it, opens north onto a hall.
         private static void Rooms(RoundManager __instance)
         {
             var dungeon = new GameObject("Dungeon").AddComponent<DunGen.Dungeon>();
             for (int i = 0; i < 4; i++)
             {
-                var tile = new GameObject("Room" + i).AddComponent<DunGen.Tile>();
-                tile.transform.SetParent(dungeon.transform, false);
                 float a = i * Mathf.PI / 2f + Mathf.PI / 4f;
-                tile.transform.position = new Vector3(Mathf.Cos(a) * 16f, -200f, Mathf.Sin(a) * 16f);
-                tile.Bounds = new Bounds(tile.transform.position, new Vector3(10f, 4f, 10f));
+                Tile(dungeon, "Room" + i, new Vector3(Mathf.Cos(a) * 16f, -200f, Mathf.Sin(a) * 16f));
             }
+            DunGen.Tile cell = Tile(dungeon, "Cell", new Vector3(0f, -200f, -46f)), hall = Tile(dungeon, "Hall", new Vector3(0f, -200f, -36f));
+            DunGen.Doorway inner = Doorway(cell, new Vector3(0f, -200f, -41f)), outer = Doorway(hall, inner.transform.position);
+            inner.ConnectedDoorway = outer;
+            outer.ConnectedDoorway = inner;
+            Doorway(hall, new Vector3(0f, -200f, -31f));
+            var leaf = new GameObject("Leaf").AddComponent<BoxCollider>();
+            leaf.center = new Vector3(0f, 1.1f, 0f);
+            leaf.size = new Vector3(1.2f, 2.2f, 0.1f);
+            var door = new GameObject("CellDoor");
+            door.transform.position = inner.transform.position;
+            leaf.transform.SetParent(door.transform, false);
+            door.AddComponent<Unity.Netcode.NetworkObject>();
+            door.AddComponent<AnimatedObjectTrigger>().triggerAnimator = leaf.gameObject.AddComponent<Animator>();
+            door.AddComponent<DoorLock>();
+            door.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
             __instance.dungeonGenerator.Generator.CurrentDungeon = dungeon;
             // The inside floor, on the room layer, for footprints to land on.
             var floor = new GameObject("Floor") { layer = LayerMask.NameToLayer("Room") }.AddComponent<BoxCollider>();
             floor.transform.SetParent(dungeon.transform, false);
             floor.transform.position = new Vector3(0f, -200.5f, 0f);
             floor.size = new Vector3(120f, 1f, 120f);
+        }
+
+        private static DunGen.Tile Tile(DunGen.Dungeon dungeon, string name, Vector3 at)
+        {
+            var tile = new GameObject(name).AddComponent<DunGen.Tile>();
+            tile.transform.SetParent(dungeon.transform, false);
+            tile.transform.position = at;
+            tile.Bounds = new Bounds(at, new Vector3(10f, 4f, 10f));
+            return tile;
+        }
+
+        private static DunGen.Doorway Doorway(DunGen.Tile tile, Vector3 at)
+        {
+            var doorway = new GameObject("Doorway").AddComponent<DunGen.Doorway>();
+            doorway.transform.position = at;
+            doorway.Tile = tile;
+            tile.UsedDoorways.Add(doorway);
+            return doorway;
+        }
+    }
+}
+
+namespace ZENRIRIXCompany.Experience.BloodFX
+{
+    // The add-on's gib call: it allows every limb and keeps whose head it was asked to crush.
+    public static class BloodFXGibApi
+    {
+        public static GameNetcodeStuff.PlayerControllerB Crushed;
+        public static int AuthorizedFixedLimbMask(string key) => -1;
+        public static bool RequestGib(GameNetcodeStuff.PlayerControllerB player, string key, int kind)
+        {
+            Crushed = player;
+            return true;
         }
     }
 }

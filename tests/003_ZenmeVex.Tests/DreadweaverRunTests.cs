@@ -1,8 +1,10 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Bootstrap;
 using Dawn;
 using GameNetcodeStuff;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 using ZenmeVex.AI;
@@ -160,6 +162,19 @@ namespace ZenmeVex.Tests
         }
 
         [Fact]
+        public void PublishesItsGaitAndFacingToClients()
+        {
+            DreadweaverAI ai = Land();
+            float Synced(string field) => ((NetworkVariable<float>)typeof(DreadweaverAI).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ai)).Value;
+            Assert.True(Watch(ai, () => ai.visualAnimator.currentStateName == "Run", 250f));
+            Player.transform.position += ai.transform.right * 6f;
+            _s.Session.Run(0.5f);
+            Assert.InRange(ai.agent.velocity.magnitude, 1f, 20f);
+            Assert.Equal(ai.agent.velocity.magnitude, Synced("_networkMovementSpeed"), 0.05f);
+            Assert.InRange(Mathf.DeltaAngle(Synced("_networkFacingYaw"), ai.transform.eulerAngles.y), -1.25f, 1.25f);
+        }
+
+        [Fact]
         public void HitsStaggerItAStunFreezesItAndTheFifthHitLeavesABody()
         {
             DreadweaverAI ai = Land();
@@ -205,17 +220,17 @@ namespace ZenmeVex.Tests
             GameObject doorway = new GameObject("Door");
             AnimatedObjectTrigger gate = doorway.AddComponent<AnimatedObjectTrigger>();
             DoorLock door = doorway.AddComponent<DoorLock>();
-            BoxCollider frame = doorway.AddComponent<BoxCollider>();
-            DreadweaverDoorTrigger relay = ai.GetComponentInChildren<DreadweaverDoorTrigger>();
-            // The engine stand-in sends no trigger messages, so the contact is delivered here.
-            bool Touch() { relay.SendMessage("OnTriggerStay", frame); return gate.boolValue; }
-            Assert.False(_s.RunUntil(Touch, 0.9f));
-            Assert.True(_s.RunUntil(Touch, 0.3f));
+            doorway.AddComponent<BoxCollider>();
+            // The door's frame stands where the creature's door trigger is, so the two touch.
+            doorway.transform.position = ai.GetComponentInChildren<DreadweaverDoorTrigger>().transform.position;
+            bool Opened() => gate.boolValue;
+            Assert.False(_s.RunUntil(Opened, 0.9f));
+            Assert.True(_s.RunUntil(Opened, 0.3f));
             Assert.True(door.isDoorOpened);
 
             door.SetDoorAsOpen(false);
             door.isLocked = true;
-            Assert.False(_s.RunUntil(Touch, 2f));
+            Assert.False(_s.RunUntil(Opened, 2f));
         }
     }
 }

@@ -22,6 +22,12 @@ namespace LorleRo.Tests
         public bool Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { Count++; return true; }
     }
 
+    public sealed class EnemyHitCounter : EnemyAI
+    {
+        public int Force;
+        public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) => Force = force;
+    }
+
     [CollectionDefinition("snipjack")]
     public sealed class SnipjackCollection : ICollectionFixture<SnipjackSession> { }
 
@@ -55,6 +61,11 @@ namespace LorleRo.Tests
             hazard.transform.position = new Vector3(0f, -200f, 1f);
             hazard.AddComponent<BoxCollider>().size = new Vector3(6f, 3f, 2f);
             HitCounter hits = hazard.AddComponent<HitCounter>();
+            GameObject bystander = new GameObject("Bystander") { layer = LayerMask.NameToLayer("Enemies") };
+            bystander.transform.position = hazard.transform.position;
+            bystander.AddComponent<BoxCollider>().size = new Vector3(6f, 3f, 2f);
+            EnemyHitCounter enemy = bystander.AddComponent<EnemyHitCounter>();
+            bystander.AddComponent<EnemyAICollisionDetect>().mainScript = enemy;
             Assert.True(_s.RunUntil(() => snipjack.currentBehaviourStateIndex == ScissorsCreatureAI.StateWindupWalk, 3f));
             Assert.False(_s.RunUntil(() => snipjack.currentBehaviourStateIndex == ScissorsCreatureAI.StateRushSnipping, 11f));
             Assert.True(_s.RunUntil(() => snipjack.currentBehaviourStateIndex == ScissorsCreatureAI.StateRushSnipping, 2f));
@@ -63,6 +74,7 @@ namespace LorleRo.Tests
             Assert.True(_s.RunUntil(() => player.isPlayerDead, 3f));
             Assert.Equal("snipkill", snipjack.creatureSFX.lastOneShot?.name);
             Assert.True(hits.Count > 0);
+            Assert.Equal(2, enemy.Force);
             Assert.True(_s.RunUntil(() => snipjack.isEnemyDead, 9f));
             Assert.Equal(ScissorsCreatureAI.StateFallingApart, snipjack.currentBehaviourStateIndex);
             Assert.True(player.isPlayerDead);
@@ -115,6 +127,35 @@ namespace LorleRo.Tests
             Assert.Equal(ScissorsCreatureAI.StateFallingApart, snipjack.currentBehaviourStateIndex);
             Assert.Equal(corpse, snipjack.transform.position);
             Assert.False(snipjack.agent.enabled);
+        }
+
+        [Fact]
+        public void TurnsInPlaceBeforeWalkingOnWhenFacingAway()
+        {
+            EnemyAI snipjack = StartAlone();
+            Assert.True(_s.RunUntil(() => snipjack.agent.velocity.sqrMagnitude > 0.01f, 6f));
+            snipjack.transform.rotation *= Quaternion.Euler(0f, 180f, 0f);
+            _s.Session.Run(0.1f);
+            Vector3 at = snipjack.transform.position;
+            float yaw = snipjack.transform.eulerAngles.y;
+            _s.Session.Run(1f);
+            Assert.Equal(at, snipjack.transform.position);
+            Assert.InRange(Mathf.Abs(Mathf.DeltaAngle(yaw, snipjack.transform.eulerAngles.y)), 85f, 95f);
+            Assert.True(_s.RunUntil(() => snipjack.transform.position != at, 2f));
+        }
+
+        [Fact]
+        public void RepathsThenWarpsAndRepathsToItsTargetWhenHeldInPlace()
+        {
+            _s.Session.StartRound("Experimentation");
+            EnemyAI snipjack = Assert.Single(_s.Session.Enemies);
+            Assert.True(_s.RunUntil(() => snipjack.currentBehaviourStateIndex == ScissorsCreatureAI.StateWindupWalk, 3f));
+            int mark = _s.Log.Lines.Length;
+            Vector3 held = snipjack.transform.position;
+            // Something the nav mesh does not know of holds it where it stands.
+            bool Logged(string text) { snipjack.transform.position = held; return _s.Log.Lines.Skip(mark).Any(l => l.Contains(text)); }
+            Assert.True(_s.RunUntil(() => Logged("no progress for 1.2 s in WindupWalk; repathing."), 2f));
+            Assert.True(_s.RunUntil(() => Logged("still no progress in WindupWalk; warped=True, re-pathing to the target."), 2f));
         }
 
         [Fact]

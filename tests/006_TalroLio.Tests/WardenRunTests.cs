@@ -30,9 +30,9 @@ namespace TalroLio.Tests
         private readonly WardenSession _s;
         public WardenRunTests(WardenSession s) { _s = s; }
 
-        private EnemyAI StartWith(int players = 2, bool walk = false)
+        private EnemyAI StartWith(int players = 2, bool walk = false, bool outsideFirst = false)
         {
-            _s.Session.StartRound("Experimentation", players: players);
+            _s.Session.StartRound("Experimentation", players: players, outsideFirst: outsideFirst);
             _s.Session.PlayersWalk = walk;
             return _s.Session.Enemies.SingleOrDefault();
         }
@@ -84,16 +84,63 @@ namespace TalroLio.Tests
         }
 
         [Fact]
-        public void SixHitsMakeItExplodeAndDespawn()
+        public void GreetsThePlayerItApproachesBeforeItsCheck()
         {
-            EnemyAI warden = StartWith(players: 0);
+            var warden = (FlyingTVAi)StartWith();
+            Assert.True(_s.RunUntil(() => warden.creatureVoice.lastOneShot == warden.greetingsClip, 10f));
+            Assert.InRange(warden.currentBehaviourStateIndex, 1, 2);
+        }
+
+        [Fact]
+        public void ARoamingWardenSearchesWhereItHeardANoise()
+        {
+            // Its one player is outside: nobody inside is seen.
+            EnemyAI warden = StartWith(players: 1, outsideFirst: true);
+            _s.Session.Run(1f);
+            Vector3 noise = new Vector3(warden.transform.position.x, -200f, warden.transform.position.z - 16f);
+            RoundManager.Instance.PlayAudibleNoise(noise, 25f, 1f);
+            Assert.True(_s.RunUntil(() => FlatDistance(warden.transform.position, noise) < 9f, 8f));
+        }
+
+        [Fact]
+        public void AHuntThatLosesSightFliesToWhereItLastSawTheTarget()
+        {
+            EnemyAI warden = StartWith(players: 1);
+            PlayerControllerB player = _s.Session.Players[0];
             _s.Session.Run(0.5f);
-            for (int i = 0; i < 6; i++)
+            warden.HitEnemy(1, player, true);
+            Assert.Equal(4, warden.currentBehaviourStateIndex);
+            // The player slips into the room behind its walls.
+            Vector3 lastSeen = player.transform.position;
+            player.transform.position = new Vector3(0f, -200f, 40f);
+            Assert.True(_s.RunUntil(() => FlatDistance(warden.transform.position, lastSeen) < 1.5f, 10f));
+            Assert.Equal(4, warden.currentBehaviourStateIndex);
+        }
+
+        private static float FlatDistance(Vector3 a, Vector3 b) => Vector3.ProjectOnPlane(a - b, Vector3.up).magnitude;
+
+        [Fact]
+        public void HitsRaiseItsSmokeThenSixMakeItExplodeKnockingBackTheLocalPlayer()
+        {
+            // Its one player is outside: it only roams.
+            EnemyAI warden = StartWith(players: 1, outsideFirst: true);
+            PlayerControllerB player = _s.Session.Players[0];
+            AudioSource smoke = warden.transform.Find("FlyingTVSmokeLoop").GetComponent<AudioSource>();
+            _s.Session.Run(0.5f);
+            for (int i = 1; i <= 5; i++)
             {
                 warden.HitEnemy(1, null, true);
                 _s.Session.Run(0.4f);
+                // Each hit it survives raises its damage stage: the smoke loop plays louder.
+                Assert.True(smoke.isPlaying);
+                Assert.Equal(0.2f + 0.1f * i, smoke.volume, 3);
             }
+            // The last hit lands with the local player 4 m east of it.
+            player.transform.position = warden.transform.position + new Vector3(4f, 0f, 0f);
+            warden.HitEnemy(1, null, true);
+            _s.Session.Run(0.4f);
             Assert.True(warden.isEnemyDead);
+            Assert.True(player.externalForces.x > 20f && player.externalForces.y > 0f);
             Assert.True(_s.RunUntil(() => warden == null, 3f));
         }
 

@@ -74,8 +74,8 @@ namespace SyroLix.Tests
         [Fact]
         public void MigratesALegacyFileWithBackupRenamedKeysAndRetiredSettings()
         {
-            string path = NewFile("[Spawning]\nSpawnWeight = 20\n\n[Movement]\nMoveSpeed = 1\nStalkSpeed = 1.2\nRushSpeed = 6\nRushRampSeconds = 2\n\n"
-                + "[Combat]\nNeckSlashRange = 3\n\n[Head Tracking]\nHeadSightRange = 25\nHeadTrackingRange = 40\n");
+            string path = NewFile("[Spawning]\nSpawnWeight = 20\n\n[40 - Movement]\nMoveSpeed = 1\nStalkSpeed = 1.2\nRushSpeed = 6\nRushRampSeconds = 2\n\n"
+                + "[50 - Combat]\nNeckSlashRange = 3\n\n[Head Tracking]\nHeadSightRange = 25\nHeadTrackingRange = 40\n");
             int mark = _s.Mark;
             var config = new CreepyDollConfig(new ConfigFile(path, false));
             Assert.True(File.Exists(path + ".pre-dawn.bak"));

@@ -225,6 +225,42 @@ namespace SelroDor.Tests
         }
 
         [Fact]
+        public void AHopIsStoppedByAWall()
+        {
+            var (bird, _) = Mounted();
+            Vector3 start = bird.transform.position;
+            var wall = new GameObject("Wall").AddComponent<BoxCollider>();
+            wall.transform.SetPositionAndRotation(start + bird.transform.forward * 2f + Vector3.up * 2f, bird.transform.rotation);
+            wall.size = new Vector3(10f, 4f, 0.2f);
+            Assert.True(_s.RunUntil(() => bird.IsAirborne, 0.1f, KeyCode.Space));
+            Assert.True(_s.RunUntil(() => !bird.IsAirborne, 5f, KeyCode.W, KeyCode.Space));
+            Assert.InRange(Vector3.Dot(bird.transform.position - start, bird.transform.forward), 1f, 2f);
+        }
+
+        [Fact]
+        public void ASeatWaitsOutItsGraceForALateDismountThenEnds()
+        {
+            // The dismount's RPC comes after the snapshot that names no rider (here: never).
+            var harmony = new Harmony("tests.crestfowl.late-dismount");
+            harmony.Patch(AccessTools.Method(typeof(CrestfowlAI), "DismountClientRpc"), prefix: new HarmonyMethod(typeof(CrestfowlRunTests), nameof(HoldBack)));
+            try
+            {
+                var (bird, player) = Mounted();
+                Assert.True(_s.RunUntil(() => bird.State == CrestfowlState.PostRideSettle, 0.1f, KeyCode.E));
+                _s.Session.Run(0.9f);
+                Assert.Same(player, bird.rideLock.Rider);
+                Assert.True(_s.RunUntil(() => bird.rideLock.Rider == null, 0.2f));
+                Assert.False(player.disableMoveInput);
+            }
+            finally
+            {
+                harmony.UnpatchAll(harmony.Id);
+            }
+        }
+
+        private static bool HoldBack() => false;
+
+        [Fact]
         public void StepsSoundByGroundTiltsToTheSlopeBlinksAndLooks()
         {
             var (bird, player) = _s.Round(1, 0f);

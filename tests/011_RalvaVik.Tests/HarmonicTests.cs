@@ -15,25 +15,7 @@ namespace RalvaVik.Tests
 {
     public sealed class HarmonicSession : PartSession
     {
-        public HarmonicSession() : base(WithLooseAudio()) { }
-
-        // The loose audio folder beside the DLL, as a player installs it: two idle tracks, the
-        // alarm, a hit, the pop and the death sound.
-        private static Type WithLooseAudio()
-        {
-            string root = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "assets", "Harmonic");
-            Directory.CreateDirectory(Path.Combine(root, "idle music"));
-            foreach (string name in new[] { "idle music/a.mp3", "idle music/b.mp3", "alarm.mp3", "pop.mp3", "hit01.ogg" })
-            {
-                File.WriteAllBytes(Path.Combine(root, name), new byte[64]);
-            }
-
-            using var wav = new BinaryWriter(File.Create(Path.Combine(root, "death.wav")));
-            wav.Write("RIFF".ToCharArray()); wav.Write(36 + 8000); wav.Write("WAVEfmt ".ToCharArray());
-            wav.Write(16); wav.Write((short)1); wav.Write((short)1); wav.Write(8000); wav.Write(16000); wav.Write((short)2); wav.Write((short)16);
-            wav.Write("data".ToCharArray()); wav.Write(8000); wav.Write(new byte[8000]);
-            return typeof(Plugin);
-        }
+        public HarmonicSession() : base(typeof(Plugin)) { }
     }
 
     [CollectionDefinition("harmonic")]
@@ -67,7 +49,7 @@ namespace RalvaVik.Tests
             Assert.Contains(_s.Session.Terminal.terminalNodes.allKeywords, k => k.word == "harmonic");
             Assert.Equal(4, _s.Session.Level.Enemies.Single(e => e.enemyType.enemyName == "Harmonic").rarity);
             Assert.Empty(_s.Session.Level.OutsideEnemies);
-            Assert.Equal(2, ai.idleMusicClips.Length);
+            Assert.True(_s.Log.Contains("Audio loaded. idle=2, alarm=True, pop=True, hits=3."));
             Assert.InRange(ai.musicSource.maxDistance, 8f, 65f);
             Assert.InRange(ai.sfxSource.maxDistance, 8f, 42f);
             _s.Session.StartRound("Titan", "mineshaft", 0);
@@ -75,24 +57,39 @@ namespace RalvaVik.Tests
         }
 
         [Fact]
-        public void PlaysItsPlaylistWhileRoamingAndBreathes()
+        public void PlaysItsPlaylistWhileRoamingAndBreathesOnItsOwn()
         {
             Plugin.ModConfig.AlarmChance.Value = 0f;
             HarmonicAI ai = Start();
+            // Authored horn and pipe bones, there before the Harmonic collects them.
+            Transform horn = new GameObject("HornLeft").transform, pipe = new GameObject("Pipe0").transform, bone = new GameObject("Segment").transform;
+            horn.SetParent(ai.transform, false);
+            pipe.SetParent(ai.transform, false);
+            bone.SetParent(pipe, false);
+            horn.localScale = Vector3.one * 2f;
+            bone.localScale = Vector3.one * 3f;
             Vector3 start = ai.transform.position;
             Assert.True(_s.RunUntil(() => ai.musicSource.isPlaying, 1f));
             string first = ai.musicSource.clip.name;
             Assert.True(_s.RunUntil(() => ai.musicSource.clip.name != first, 3f));
             Assert.Equal((int)HarmonicBehaviourState.Roaming, ai.currentBehaviourStateIndex);
             Assert.True(Vector3.Distance(start, ai.transform.position) > 1f);
-            float low = float.MaxValue, high = 0f;
+            float low = float.MaxValue, high = 0f, hornLow = float.MaxValue, hornHigh = 0f;
             for (int i = 0; i < 100; i++)
             {
                 _s.Session.Run(0.05f);
                 low = Mathf.Min(low, ai.spillLight.intensity);
                 high = Mathf.Max(high, ai.spillLight.intensity);
+                hornLow = Mathf.Min(hornLow, horn.localScale.x);
+                hornHigh = Mathf.Max(hornHigh, horn.localScale.x);
+                Assert.InRange(bone.localScale.z, 3f, 3.4f);
             }
             Assert.True(high - low > 4f);
+            Assert.InRange(hornLow, 2f, 2.05f);
+            Assert.InRange(hornHigh, 2.25f, 2.3f);
+            // The glow is on the Harmonic's own material, not on the prefab's that others share.
+            Material own = ai.GetComponent<Renderer>().sharedMaterial, shared = Plugin.EnemyType.enemyPrefab.GetComponent<Renderer>().sharedMaterial;
+            Assert.NotEqual(shared.GetColor("_EmissiveColor"), own.GetColor("_EmissiveColor"));
             Plugin.ModConfig.AlarmChance.Value = 0.08f;
         }
 
@@ -100,20 +97,21 @@ namespace RalvaVik.Tests
         public void AlarmDrawsIndoorEnemiesAndSummonsOtherHarmonics()
         {
             Plugin.ModConfig.AlarmChance.Value = 1f;
+            Plugin.ModConfig.SfxVolume.Value = 0.3f;
             try
             {
                 HarmonicAI caller = Start();
-                GameObject other = new GameObject("Listener");
-                other.transform.position = caller.transform.position + new Vector3(10f, 0f, 0f);
-                Listener listener = other.AddComponent<Listener>();
-                RoundManager.Instance.SpawnedEnemies.Add(listener);
+                Listener listener = AddListener(caller, 10f), beyond = AddListener(caller, 45f);
                 NetworkObjectReference second = RoundManager.Instance.SpawnEnemyGameObject(caller.transform.position + new Vector3(-12f, 0f, 0f), 0f, 0, Plugin.EnemyType);
                 second.TryGet(out NetworkObject secondObject);
                 HarmonicAI follower = secondObject.GetComponent<HarmonicAI>();
                 follower.alarmClip = null;
 
                 Assert.True(_s.RunUntil(() => caller.currentBehaviourStateIndex == (int)HarmonicBehaviourState.Alarm, 4f));
+                Assert.InRange(caller.musicSource.volume, 0.3f * 0.78f, 0.3f);
+                Assert.Equal(Plugin.ModConfig.SfxMaxDistance.Value, caller.musicSource.maxDistance);
                 Assert.True(_s.RunUntil(() => listener.Heard.HasValue, 2f));
+                Assert.Null(beyond.Heard);
                 Vector3 summon = listener.Heard.Value;
                 Assert.True(Vector3.Distance(summon, caller.transform.position) < 2f);
                 Assert.True(_s.RunUntil(() => Vector3.Distance(follower.agent.destination, summon) < 6f, 3f));
@@ -121,7 +119,17 @@ namespace RalvaVik.Tests
             finally
             {
                 Plugin.ModConfig.AlarmChance.Value = 0.08f;
+                Plugin.ModConfig.SfxVolume.Value = 1f;
             }
+        }
+
+        private static Listener AddListener(HarmonicAI caller, float distance)
+        {
+            GameObject other = new GameObject("Listener");
+            other.transform.position = caller.transform.position + new Vector3(distance, 0f, 0f);
+            Listener listener = other.AddComponent<Listener>();
+            RoundManager.Instance.SpawnedEnemies.Add(listener);
+            return listener;
         }
 
         [Fact]

@@ -9,6 +9,7 @@ using DalteBex.World;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Parts.Tests;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -28,12 +29,12 @@ namespace DalteBex.Tests
         private readonly ModerSession _s;
         public ModerRunTests(ModerSession s) { _s = s; }
 
-        /// <summary>One mood only, no director or bluffs, Player0 (the local player) outside and standing still.</summary>
-        private EnemyAI Start(int hunt, int stalk, int stare)
+        /// <summary>One mood only, no bluffs, the director only when asked, Player0 (the local player) outside and standing still.</summary>
+        private EnemyAI Start(int hunt, int stalk, int stare, bool director = false)
         {
             ModerConfig c = Plugin.ModerConfig;
             c.HuntWeight.Value = hunt; c.StalkWeight.Value = stalk; c.StareWeight.Value = stare; c.SiegeWeight.Value = 0;
-            c.DynamicDirectorEnabled.Value = false;
+            c.DynamicDirectorEnabled.Value = director;
             c.BluffChargeEnabled.Value = false;
             _s.Session.StartRound("Experimentation", players: 1, outsideFirst: true);
             _s.Session.PlayersWalk = false;
@@ -53,10 +54,10 @@ namespace DalteBex.Tests
             Assert.Equal(0, _s.Session.Level.OutsideEnemies.Single(e => e.enemyType.enemyName == "Moder").rarity);
             try
             {
-                Plugin.ModerConfig.MoonOverrides.Value = "Titan:40";
-                Plugin.ModerConfig.SpawnWeightMultiplier.Value = 0.5f;
+                Plugin.ModerConfig.MoonOverrides.Value = "Titan:30";
+                Plugin.ModerConfig.SpawnWeightMultiplier.Value = 1.5f;
                 _s.Session.StartRound("Titan", players: 0);
-                Assert.Equal(20, _s.Session.Level.OutsideEnemies.Single(e => e.enemyType.enemyName == "Moder").rarity);
+                Assert.Equal(45, _s.Session.Level.OutsideEnemies.Single(e => e.enemyType.enemyName == "Moder").rarity);
             }
             finally
             {
@@ -75,18 +76,133 @@ namespace DalteBex.Tests
             Assert.Equal(100, _s.Session.Players[0].health);
         }
 
-        [Fact]
-        public void HuntChargesGrabsAndCrushes()
+        /// <summary>A hunt that charges, then grabs Player0, who stands in front of the hand as the grab closes.</summary>
+        private PlayerControllerB GrabbedInAHunt(float crushChance)
         {
-            Plugin.ModerConfig.CrushChance.Value = 1f;
+            Plugin.ModerConfig.CrushChance.Value = crushChance;
             EnemyAI moder = Start(100, 0, 0);
             PlayerControllerB player = _s.Session.Players[0];
             Assert.True(_s.RunUntil(() => moder.currentBehaviourStateIndex == (int)ModerState.Charge, 5f));
             Assert.True(_s.RunUntil(() => moder.currentBehaviourStateIndex == (int)ModerState.Grab, 10f));
-            // The player stands in front of the hand as the grab closes.
             player.transform.position = moder.transform.position + moder.transform.forward * 3f;
+            return player;
+        }
+
+        [Fact]
+        public void HuntChargesGrabsAndCrushes()
+        {
+            PlayerControllerB player = GrabbedInAHunt(1f);
             Assert.True(_s.RunUntil(() => player.isPlayerDead, 10f));
             Assert.Equal(CauseOfDeath.Crushing, player.causeOfDeath);
+        }
+
+        [Fact]
+        public void AGrabThatDoesNotCrushThrowsThePlayerOutOfTheHand()
+        {
+            PlayerControllerB player = GrabbedInAHunt(0f);
+            Assert.True(_s.RunUntil(() => player.inSpecialInteractAnimation, 5f));
+            Assert.True(_s.RunUntil(() => player.externalForceAutoFade != Vector3.zero, 10f));
+            // Launched at ThrowSpeed, 35 degrees up, out of the hand and alive until it lands.
+            Assert.Equal(Plugin.ModerConfig.ThrowSpeed.Value, player.externalForceAutoFade.magnitude, 1);
+            Assert.Equal(55f, Vector3.Angle(Vector3.up, player.externalForceAutoFade), 0);
+            Assert.False(player.inSpecialInteractAnimation);
+            Assert.False(player.isPlayerDead);
+        }
+
+        [Fact]
+        public void AnAntlerTouchInARealChargeStabsThePlayerAndStopsTheCharge()
+        {
+            ModerAI moder = (ModerAI)Start(100, 0, 0);
+            PlayerControllerB player = _s.Session.Players[0];
+            Assert.True(_s.RunUntil(() => moder.currentBehaviourStateIndex == (int)ModerState.Charge, 5f));
+            // The player meets an antler: the prefab's antler trigger reports the touch.
+            player.transform.position = moder.transform.position + moder.transform.forward * 3f;
+            moder.OnAntlerTouch(player, 0);
+            Assert.True(player.isPlayerDead);
+            Assert.Equal(CauseOfDeath.Stabbing, player.causeOfDeath);
+            Vector3 at = moder.transform.position;
+            _s.Session.Run(0.5f);
+            Assert.True(Vector3.Distance(at, moder.transform.position) < 0.1f);
+        }
+
+        [Fact]
+        public void AfterACalmStareThatEndsInFleeingItWalksBackFacingThePlayer()
+        {
+            Plugin.ModerConfig.StareFleeChance.Value = 1f;
+            EnemyAI moder = Start(0, 0, 100, director: true);
+            Transform player = _s.Session.Players[0].transform;
+            // The player looks away, so its eyes never hold him.
+            player.rotation = Quaternion.LookRotation(Vector3.back);
+            Assert.True(_s.RunUntil(() => moder.currentBehaviourStateIndex == (int)ModerState.Flee, 30f));
+            float before = Vector3.Distance(moder.transform.position, player.position);
+            _s.Session.Run(2f);
+            Assert.True(Vector3.Distance(moder.transform.position, player.position) > before + 2f);
+            Assert.True(Vector3.Angle(moder.transform.forward, Vector3.ProjectOnPlane(player.position - moder.transform.position, Vector3.up)) < 15f);
+        }
+
+        [Fact]
+        public void ScrapDroppedNearItBuysATruceFromItsCloseAttack()
+        {
+            ModerConfig c = Plugin.ModerConfig;
+            c.InitialAgitation.Value = 100f;
+            c.AgitationDecayPerSecond.Value = 0f;
+            try
+            {
+                EnemyAI moder = Start(0, 100, 0, director: true);
+                PlayerControllerB player = _s.Session.Players[0];
+                GrabbableObject scrap = Scrap(player.transform.position);
+                scrap.isHeld = true;
+                player.ItemSlots[0] = scrap;
+                Assert.True(_s.RunUntil(() => moder.currentBehaviourStateIndex == (int)ModerState.Stalk, 3f));
+                _s.Session.Run(1f);
+                // The player walks up to it and drops the scrap at his feet, then steps right up to it.
+                player.transform.position = scrap.transform.position = moder.transform.position + moder.transform.forward * 8f;
+                player.ItemSlots[0] = null;
+                scrap.isHeld = false;
+                _s.Session.Run(0.5f);
+                player.transform.position = moder.transform.position + moder.transform.forward * 3f;
+                Assert.False(_s.RunUntil(() => moder.currentBehaviourStateIndex == (int)ModerState.Chase, 3f));
+                Assert.Equal(100, player.health);
+            }
+            finally
+            {
+                c.InitialAgitation.Value = 15f;
+                c.AgitationDecayPerSecond.Value = 1.8f;
+            }
+        }
+
+        [Fact]
+        public void UnattendedScrapOutsideIsInspectedAndFlickedAway()
+        {
+            EnemyAI moder = Start(0, 100, 0, director: true);
+            // Nobody is outside to stalk, and the surface has its floor.
+            _s.Session.Players[0].isInsideFactory = true;
+            new GameObject("Ground") { layer = LayerMask.NameToLayer("Room") }.AddComponent<BoxCollider>().size = new Vector3(200f, 0.02f, 200f);
+            // Its first look for scrap comes 20 s after it spawns.
+            _s.Session.Run(20f);
+            GrabbableObject scrap = Scrap(moder.transform.position + moder.transform.right * 6f);
+            Vector3 at = scrap.transform.position;
+            // It walks up, looks the scrap over, then flicks it: the scrap falls again.
+            Assert.True(_s.RunUntil(() => !scrap.hasHitGround, 15f));
+            Assert.True(Vector3.Distance(moder.transform.position, at) < 3.5f);
+            Assert.True(_s.RunUntil(() => scrap.hasHitGround, 2f));
+            Assert.InRange(Vector3.Distance(at, scrap.transform.position), 1.2f, 2.3f);
+        }
+
+        /// <summary>A piece of scrap on the surface, as the level's scrap spawn leaves it.</summary>
+        private static GrabbableObject Scrap(Vector3 at)
+        {
+            var scrap = new GameObject("Scrap") { layer = LayerMask.NameToLayer("Props") };
+            scrap.transform.position = at;
+            scrap.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.3f, 0.4f);
+            NetworkObject network = scrap.AddComponent<NetworkObject>();
+            var item = scrap.AddComponent<GrabbableObject>();
+            item.itemProperties = ScriptableObject.CreateInstance<Item>();
+            item.itemProperties.isScrap = true;
+            item.isInFactory = false;
+            item.hasHitGround = true;
+            network.Spawn();
+            return item;
         }
 
         [Fact]

@@ -328,9 +328,11 @@ namespace PriveZa.Tests
             var (ghost, victim) = Possess();
             PlayerControllerB mate = _s.Session.Players[2];
             Assert.True(PlayerInputLock.IsHeld(victim, "PriveZa.PossessionLock"));
-            Assert.True(PriveZa.Patches.PossessionMufflePatch.Level > 0f);
-            Assert.True(_s.RunUntil(() => mate.health < 100, 20f));
-            Assert.Equal(CauseOfDeath.Bludgeoning, mate.isPlayerDead ? mate.causeOfDeath : CauseOfDeath.Bludgeoning);
+            // The possessed player's hearing is muffled: the listener's cutoff is below the open 20 kHz.
+            AudioLowPassFilter ears = HUDManager.Instance.audioListenerLowPass;
+            Assert.True(ears.enabled && ears.cutoffFrequency < 19000f);
+            Assert.True(_s.RunUntil(() => mate.isPlayerDead, 40f));
+            Assert.Equal(CauseOfDeath.Bludgeoning, mate.causeOfDeath);
             Assert.True(_s.RunUntil(() => ghost.currentBehaviourStateIndex == PoltergeistAI.StateFleeing, 40f));
             Assert.False(PlayerInputLock.IsHeld(victim, "PriveZa.PossessionLock"));
         }

@@ -37,24 +37,16 @@ namespace SimonSays.Tests
         private bool Reached(SimonSaysAI simon, SimonState state, float seconds)
             => _s.RunUntil(() => simon.currentBehaviourStateIndex == (int)state, seconds);
 
-        /// <summary>Simon rolls up to Player0, who takes the last half step, and the game starts.</summary>
+        /// <summary>Simon rolls up to Player0, who stands still, and the game starts.</summary>
         private PlayerControllerB Meet(SimonSaysAI simon)
         {
-            PlayerControllerB player = _s.Session.Players[0];
-            Assert.True(_s.RunUntil(() => simon.agent.velocity.sqrMagnitude < 0.01f && Vector3.Distance(simon.transform.position, player.transform.position) < 4f, 15f));
-            Vector3 to = simon.transform.position - player.transform.position;
-            player.transform.position += new Vector3(to.x, 0f, to.z).normalized * 0.5f;
-            Assert.True(Reached(simon, SimonState.ZONING_IN, 2f));
-            return player;
+            Assert.True(Reached(simon, SimonState.ZONING_IN, 15f));
+            return _s.Session.Players[0];
         }
 
         [Fact]
-        public void LoadsRunsNetcodeInitAndRegistersOneUnkillableSimon()
+        public void LoadsAndRegistersOneUnkillableSimon()
         {
-            int initialisers = typeof(Plugin).Assembly.GetTypes()
-                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                .Count(m => m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false));
-            Assert.True(_s.Log.Contains($"[NetcodeInit] SimonSays: ran {initialisers} RPC initialiser(s)."));
             Assert.True(Chainloader.PluginInfos.ContainsKey(Plugin.PluginGuid));
             DawnEnemyInfo info = DawnLib.Enemies[NamespacedKey.From("zenririx_monsters", "simon_says")];
             Assert.All(new[] { Tags.Hostile, Tags.Mechanical, Tags.Medium, AnomalyTags.AlarmImmune }, t => Assert.True(info.HasTag(t)));
@@ -113,6 +105,35 @@ namespace SimonSays.Tests
             Assert.True(_s.Log.Contains("FAIL"));
             Assert.True(_s.RunUntil(() => simon == null, 8f));
             Assert.False(_s.Session.Players[1].isPlayerDead);
+        }
+
+        [Fact]
+        public void FailingTurnsTheTargetsSpotlightsRedThenBlacksOut()
+        {
+            SimonSaysAI simon = Start();
+            Meet(simon);
+            Assert.True(Reached(simon, SimonState.FAILURE, 60f));
+            Light[] lights = UnityEngine.Object.FindObjectsOfType<SpotlightController>().Select(c => c.GetComponent<Light>()).ToArray();
+            Assert.Equal(2, lights.Length);
+            Assert.All(lights, l => Assert.Equal(new Color(1f, 0.06f, 0.04f), l.color));
+            Assert.True(_s.RunUntil(() => lights.All(l => !l.enabled), 2f));
+            var profile = GameObject.Find("SimonSays_FocusDarknessVolume").GetComponent<UnityEngine.Rendering.Volume>().sharedProfile;
+            Assert.Equal(-4.8f, profile.components.OfType<UnityEngine.Rendering.HighDefinition.ColorAdjustments>().Single().postExposure.value);
+            Assert.Equal(0.9f, profile.components.OfType<UnityEngine.Rendering.HighDefinition.Vignette>().Single().intensity.value);
+        }
+
+        [Fact]
+        public void BystandersSeeAnObserverSpotlightOverTheTargetUntilTheEncounterEnds()
+        {
+            SimonSaysAI simon = Start();
+            StartOfRound.Instance.localPlayerController = _s.Session.Players[1];
+            PlayerControllerB target = Meet(simon);
+            Assert.Null(UnityEngine.Object.FindObjectOfType<SimonSaysFocusEffect>());
+            SpotlightController spot = Assert.Single(UnityEngine.Object.FindObjectsOfType<SpotlightController>());
+            Assert.True(spot.GetComponent<Light>().enabled);
+            Assert.Equal(new Vector2(target.transform.position.x, target.transform.position.z), new Vector2(spot.transform.position.x, spot.transform.position.z));
+            Assert.True(spot.transform.position.y > target.transform.position.y + 2f);
+            Assert.True(_s.RunUntil(() => spot == null, 60f));
         }
 
         [Fact]
