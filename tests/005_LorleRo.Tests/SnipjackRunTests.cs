@@ -37,6 +37,9 @@ namespace LorleRo.Tests
         private readonly SnipjackSession _s;
         public SnipjackRunTests(SnipjackSession s) { _s = s; }
 
+        private static readonly System.Collections.Generic.List<string> s_Heard = new System.Collections.Generic.List<string>();
+        private static void Heard(AudioClip clip) { if (clip != null) s_Heard.Add(clip.name); }
+
         [Fact]
         public void LoadsRegistersAndPatches()
         {
@@ -57,6 +60,10 @@ namespace LorleRo.Tests
             _s.Session.StartRound("Experimentation");
             EnemyAI snipjack = Assert.Single(_s.Session.Enemies);
             PlayerControllerB player = _s.Session.Players[0];
+            // What the snipjack's sounds play, in order: its snips go on in the frame of the kill.
+            s_Heard.Clear();
+            new Harmony("tests.snipjack.heard").Patch(AccessTools.Method(typeof(AudioSource), nameof(AudioSource.PlayOneShot), new[] { typeof(AudioClip), typeof(float) }),
+                postfix: new HarmonyMethod(typeof(SnipjackRunTests), nameof(Heard)));
             GameObject hazard = new GameObject("Hazard") { layer = LayerMask.NameToLayer("MapHazards") };
             hazard.transform.position = new Vector3(0f, -200f, 1f);
             hazard.AddComponent<BoxCollider>().size = new Vector3(6f, 3f, 2f);
@@ -72,7 +79,7 @@ namespace LorleRo.Tests
             Assert.True(_s.RunUntil(() => player.health < 100, 8f));
             Assert.Equal(65, player.health);
             Assert.True(_s.RunUntil(() => player.isPlayerDead, 3f));
-            Assert.Equal("snipkill", snipjack.creatureSFX.lastOneShot?.name);
+            Assert.Contains("snipkill", s_Heard);
             Assert.True(hits.Count > 0);
             Assert.Equal(2, enemy.Force);
             Assert.True(_s.RunUntil(() => snipjack.isEnemyDead, 9f));
