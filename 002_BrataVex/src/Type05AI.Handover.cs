@@ -73,7 +73,7 @@ public sealed partial class Type05AI : EnemyAI
         _rebooting = false;
         openDoorSpeedMultiplier = enemyType != null ? enemyType.doorSpeedMultiplier : openDoorSpeedMultiplier;
         Type05State next = Type05ClipPlan.BeginWaking(Type05ClipPlan.WithPools(State, taken.Shown.Plate, taken.Reactor), ServerNow, to);
-        next.BloodLevel = taken.Shown.BloodLevel;
+        next = Type05BloodRules.WithBody(next, taken.Shown.BloodLevel);
         next.TransferGeneration = state.TransferGeneration + 1;
         next.TransferX = pose.x;
         next.TransferY = pose.y;

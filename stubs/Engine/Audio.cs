@@ -129,7 +129,8 @@ namespace UnityEngine.Audio
         private readonly System.Collections.Generic.Dictionary<string, float> m_Values = new System.Collections.Generic.Dictionary<string, float>();
         public bool SetFloat(string name, float value) { m_Values[name] = value; return true; }
         public bool GetFloat(string name, out float value) => m_Values.TryGetValue(name, out value);
-        public AudioMixerGroup[] FindMatchingGroups(string subPath) => System.Array.Empty<AudioMixerGroup>();
+        public System.Collections.Generic.List<AudioMixerGroup> groups = new System.Collections.Generic.List<AudioMixerGroup>();
+        public AudioMixerGroup[] FindMatchingGroups(string subPath) => groups.FindAll(g => g.name.StartsWith(subPath ?? "")).ToArray();
     }
 
     public class AudioMixerGroup : Object

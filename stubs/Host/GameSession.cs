@@ -100,7 +100,9 @@ namespace Host
             RoundManager round = systems.AddComponent<RoundManager>();
             systems.AddComponent<TimeOfDay>();
             systems.AddComponent<HUDManager>();
-            systems.AddComponent<SoundManager>();
+            // The game's diegetic mixer, with its Master group that creature sounds are routed to.
+            UnityEngine.Audio.AudioMixer mixer = systems.AddComponent<SoundManager>().diageticMixer = new UnityEngine.Audio.AudioMixer { name = "Diagetic" };
+            mixer.groups.Add(new UnityEngine.Audio.AudioMixerGroup { name = "Master", audioMixer = mixer });
             systems.AddComponent<IngamePlayerSettings>();
             Terminal = new GameObject("Terminal").AddComponent<Terminal>();
             round.playersManager = start;

@@ -82,15 +82,25 @@ namespace BrataVex.Tests
         {
             Type05AI ai = AwakeAlone(3);
             int from = ai.State.BodyIndex;
+            // Fresh from a kill, the body is bloodied and drips; the sleepers bear an older coat.
+            string Drip() => _s.Log.Lines.LastOrDefault(l => l.Contains($"blood-drip robot={ai.NetworkObjectId} ")) ?? "";
+            HarmonyLib.AccessTools.FieldRefAccess<Type05AI, int>("_catchSerial")(ai) = 1;
+            ai.CreditBloodKill();
+            for (int i = 0; i < 3; i++)
+                if (i != from) HarmonyLib.AccessTools.FieldRefAccess<Type05AI, Type05BodyLedger>("_ledger")(ai).SetBlood(i, 2);
+            Assert.True(_s.RunUntil(() => Drip().EndsWith("start"), 1f));
             Shoot(ai, 6);
             Shoot(ai, 16);
             Assert.True(_s.RunUntil(() => ai.State.BodyIndex != from, 3f));
             Assert.Equal(1, ai.State.TransferGeneration);
             Assert.True(Type05Body.TryGet(from, out Type05Body left));
             Assert.Equal(Type05BodyMode.Shutdown, left.State.Mode);
-            // The new body wakes with its own full plate and reactor, and goes back to work.
+            Assert.Equal(1, left.State.BloodLevel);
+            // The new body wakes with its own full plate and reactor and its own coat, dry.
             Assert.Equal(Type05Phase.Waking, ai.State.Phase);
             Assert.Equal(6f, ai.State.PlateHealth);
+            Assert.Equal(2, ai.State.BloodLevel);
+            Assert.False(_s.RunUntil(() => Drip().EndsWith("start"), 1f));
             Assert.True(_s.RunUntil(() => ai.State.Phase == Type05Phase.Walking, 8f));
         }
 

@@ -151,18 +151,36 @@ namespace LorleRo.Tests
             Assert.True(_s.RunUntil(() => snipjack.transform.position != at, 2f));
         }
 
+        // Where the snipjack sends its agent or itself: the frame, the log lines before it, the point.
+        private static readonly System.Collections.Generic.List<(float At, int Lines, Vector3 To)> s_Sent = new System.Collections.Generic.List<(float, int, Vector3)>();
+        private static object s_Enemy, s_Agent;
+        private static LogCapture s_Log;
+        private static void Sent(object __instance, Vector3 __0) { if (__instance == s_Enemy || __instance == s_Agent) s_Sent.Add((Time.time, s_Log.Lines.Length, __0)); }
+
         [Fact]
         public void RepathsThenWarpsAndRepathsToItsTargetWhenHeldInPlace()
         {
             _s.Session.StartRound("Experimentation");
             EnemyAI snipjack = Assert.Single(_s.Session.Enemies);
+            PlayerControllerB player = _s.Session.Players[0];
             Assert.True(_s.RunUntil(() => snipjack.currentBehaviourStateIndex == ScissorsCreatureAI.StateWindupWalk, 3f));
+            (s_Enemy, s_Agent, s_Log) = (snipjack, snipjack.agent, _s.Log);
+            s_Sent.Clear();
+            Harmony spy = new Harmony("tests.snipjack.sent");
+            spy.Patch(AccessTools.Method(typeof(UnityEngine.AI.NavMeshAgent), nameof(UnityEngine.AI.NavMeshAgent.SetDestination)), postfix: new HarmonyMethod(typeof(SnipjackBehaviourTests), nameof(Sent)));
+            spy.Patch(AccessTools.Method(typeof(EnemyAI), nameof(EnemyAI.SetDestinationToPosition)), postfix: new HarmonyMethod(typeof(SnipjackBehaviourTests), nameof(Sent)));
+            player.transform.position += new Vector3(0f, 0f, 4f);
             int mark = _s.Log.Lines.Length;
             Vector3 held = snipjack.transform.position;
             // Something the nav mesh does not know of holds it where it stands.
-            bool Logged(string text) { snipjack.transform.position = held; return _s.Log.Lines.Skip(mark).Any(l => l.Contains(text)); }
-            Assert.True(_s.RunUntil(() => Logged("no progress for 1.2 s in WindupWalk; repathing."), 2f));
-            Assert.True(_s.RunUntil(() => Logged("still no progress in WindupWalk; warped=True, re-pathing to the target."), 2f));
+            int Logged(string text) { snipjack.transform.position = held; return System.Array.FindIndex(_s.Log.Lines, mark, l => l.Contains(text)); }
+            // In the frame of the line, after it, it is sent to where its target has moved.
+            void SentToTarget(int line) => Assert.Contains(s_Sent, s => s.At == Time.time && s.Lines > line && Vector3.Distance(s.To, player.transform.position) < 0.5f);
+            Assert.True(_s.RunUntil(() => Logged("no progress for 1.2 s in WindupWalk; repathing.") >= 0, 2f));
+            SentToTarget(Logged("no progress for 1.2 s in WindupWalk; repathing."));
+            Assert.True(_s.RunUntil(() => Logged("still no progress in WindupWalk; warped=True, re-pathing to the target.") >= 0, 2f));
+            SentToTarget(Logged("still no progress in WindupWalk; warped=True, re-pathing to the target."));
+            spy.UnpatchAll(spy.Id);
         }
 
         [Fact]

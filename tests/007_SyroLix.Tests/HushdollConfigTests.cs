@@ -74,7 +74,7 @@ namespace SyroLix.Tests
         [Fact]
         public void MigratesALegacyFileWithBackupRenamedKeysAndRetiredSettings()
         {
-            string path = NewFile("[Spawning]\nSpawnWeight = 20\n\n[40 - Movement]\nMoveSpeed = 1\nStalkSpeed = 1.2\nRushSpeed = 6\nRushRampSeconds = 2\n\n"
+            string path = NewFile("[Spawning]\nSpawnWeight = 20\n\n[40 - Movement]\nMoveSpeed = 1\nStalkSpeed = 1.2\nRushSpeed = 4\nRushRampSeconds = 2\n\n"
                 + "[50 - Combat]\nNeckSlashRange = 3\n\n[Head Tracking]\nHeadSightRange = 25\nHeadTrackingRange = 40\n");
             int mark = _s.Mark;
             var config = new CreepyDollConfig(new ConfigFile(path, false));
@@ -82,7 +82,7 @@ namespace SyroLix.Tests
             Assert.Equal(4f, config.SpawnWeightMultiplier.Value);
             Assert.Equal(25f, config.SightRange.Value);
             Assert.Equal(1.2f, config.WalkSpeedMin.Value);
-            Assert.Equal(6.5f, config.CrawlSpeedMax.Value);
+            Assert.Equal(4f, config.CrawlSpeedMax.Value);
             Assert.Equal(2f, config.CrawlRampSeconds.Value);
             Assert.Equal(3f, config.ContactRange.Value);
             string text = File.ReadAllText(path);

@@ -325,12 +325,14 @@ namespace PriveZa.Tests
         [Fact]
         public void PossessesAWorkerWhoBeatsATeammateThenLetsGoAndFlees()
         {
+            Set(Plugin.ModConfig.PossessionMuffle, 0.4f);
             var (ghost, victim) = Possess();
             PlayerControllerB mate = _s.Session.Players[2];
             Assert.True(PlayerInputLock.IsHeld(victim, "PriveZa.PossessionLock"));
-            // The possessed player's hearing is muffled: the listener's cutoff is below the open 20 kHz.
+            // The possessed player's hearing is muffled to the configured level: 0.4 of the way from 20 kHz to 800 Hz.
             AudioLowPassFilter ears = HUDManager.Instance.audioListenerLowPass;
-            Assert.True(ears.enabled && ears.cutoffFrequency < 19000f);
+            Assert.True(ears.enabled);
+            Assert.Equal(12320f, ears.cutoffFrequency, 0);
             Assert.True(_s.RunUntil(() => mate.isPlayerDead, 40f));
             Assert.Equal(CauseOfDeath.Bludgeoning, mate.causeOfDeath);
             Assert.True(_s.RunUntil(() => ghost.currentBehaviourStateIndex == PoltergeistAI.StateFleeing, 40f));

@@ -123,6 +123,24 @@ namespace SimonSays.Tests
         }
 
         [Fact]
+        public void APassedRoundPlaysThePassChimeAndPulsesBothSpotlights()
+        {
+            // With traps alone, a player who stands still passes every round.
+            float chance = Plugin.ModConfig.SimonSaysChance.Value;
+            Plugin.ModConfig.SimonSaysChance.Value = 0f;
+            try
+            {
+                SimonSaysAI simon = Start();
+                Meet(simon);
+                Assert.True(_s.RunUntil(() => simon.VoiceSource.lastOneShot == Plugin.PassChimeClip, 20f));
+                Light[] lights = UnityEngine.Object.FindObjectsOfType<SpotlightController>().Select(c => c.GetComponent<Light>()).ToArray();
+                Assert.Equal(2, lights.Length);
+                Assert.All(lights, l => Assert.InRange(l.color.r, 0.68f, 0.75f));
+            }
+            finally { Plugin.ModConfig.SimonSaysChance.Value = chance; }
+        }
+
+        [Fact]
         public void BystandersSeeAnObserverSpotlightOverTheTargetUntilTheEncounterEnds()
         {
             SimonSaysAI simon = Start();

@@ -117,6 +117,8 @@ namespace SimonSays.AI
         private float ApproachSpeed => Cfg?.ApproachSpeed?.Value ?? 3.5f;
         // Fixed arrival radius: Simon's conversation distance, not a setting.
         private const float ArrivalStopDistance = 3.5f;
+        // The chime beat every passed round allows before the next command cue.
+        private const float PassChimeBeat = 0.35f;
         private float RetreatDuration => Cfg?.RetreatDuration?.Value ?? 3f;
         private bool DebugLogs => Cfg?.DebugLogs?.Value ?? false;
 
@@ -513,7 +515,7 @@ namespace SimonSays.AI
             if (agent == null) return;
 
             agent.speed = ApproachSpeed;
-            agent.stoppingDistance = ArrivalStopDistance;
+            agent.stoppingDistance = SimonEncounterMath.AgentStoppingDistance(ArrivalStopDistance);
 
             // A path failure must persist for 1 s before the approach is given up. A single failed
             // set does not count.
@@ -527,11 +529,11 @@ namespace SimonSays.AI
                 return;
             }
 
-            // Arrival uses the same 3.5 m as the stopping distance, measured like the agent's from
-            // its floor position below baseOffset, so the agent's stop and the encounter start
-            // coincide.
-            if (Vector3.Distance(transform.position - Vector3.up * agent.baseOffset,
-                    targetPlayer.transform.position) > ArrivalStopDistance)
+            // Arrival is judged on the flat within 3.5 m, with a height gap of at most 2.4 m; the
+            // agent stops a margin inside that distance, so it arrives within it.
+            Vector3 toTarget = targetPlayer.transform.position - transform.position;
+            if (!SimonEncounterMath.WithinApproachRange(toTarget.x, toTarget.y, toTarget.z,
+                    ArrivalStopDistance))
                 return;
 
             // Set before the coroutine starts, so that the next AI tick returns at the guard
@@ -768,10 +770,12 @@ namespace SimonSays.AI
                     yield return PunishRoutine(i + 1);
                     yield break;
                 }
-                // A trap pass needs no pause: the window itself was the silence.
-                if (i + 1 < rounds && round.SimonSaid)
-                    yield return WaitWhileTargetValid(
-                        Cfg != null ? Cfg.RoundPause : 0.05f);
+                PlayPassChimeClientRpc();
+                // The chime beat, then, after a genuine command only, the extra pause. A trap
+                // pass needs no more: the window itself was the silence.
+                if (i + 1 < rounds)
+                    yield return WaitWhileTargetValid(PassChimeBeat + (round.SimonSaid
+                        ? (Cfg != null ? Cfg.RoundPause : 0.05f) : 0f));
             }
 
             // Short beat after the final round before the congratulations.
@@ -1220,6 +1224,19 @@ namespace SimonSays.AI
         {
             try { SpeakClips(new List<AudioClip> { Plugin.CongratulationsClip }); }
             catch (System.Exception e) { Plugin.Log.LogError($"PlayCongratulationsClientRpc: {e}"); }
+        }
+
+        // A passed round: the chime, and both spotlights pulse in the pass colour.
+        [ClientRpc]
+        public void PlayPassChimeClientRpc()
+        {
+            try
+            {
+                SpeakClips(new List<AudioClip> { Plugin.PassChimeClip });
+                SimonSaysFocusEffect.PulseSpotlights(this, SpotlightController.PassPulseColor,
+                    PassChimeBeat);
+            }
+            catch (System.Exception e) { Plugin.Log.LogError($"PlayPassChimeClientRpc: {e}"); }
         }
 
         [ClientRpc]
