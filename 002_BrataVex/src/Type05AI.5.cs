@@ -35,7 +35,7 @@ namespace BrataVex
                 ? IndexOfDoor(live) : -1;
             Type05DoorRecord record = index >= 0 ? _doorLedger[index] : default;
             Type05WeldHold hold = index >= 0 ? Type05WeldHold.Of(live) : null;
-            ulong id = index >= 0 ? live.NetworkObjectId : 0ul;
+            ulong id = index >= 0 ? DoorId(record) : 0ul;
 
             PlayerControllerB[] all = round.allPlayerScripts;
             int raw = round.ClientPlayerList.TryGetValue(sender, out int slot)
