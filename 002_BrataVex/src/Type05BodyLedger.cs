@@ -69,6 +69,7 @@ internal sealed class Type05BodyLedger
         shown.Y = position.Y;
         shown.Z = position.Z;
         shown.Yaw = yaw;
+        shown.HasPose = true;
         return true;
     }
 
