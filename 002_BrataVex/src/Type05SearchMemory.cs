@@ -351,10 +351,14 @@ internal sealed class Type05SearchMemory
             _sampleTimes[at + kept] = _sampleTimes[at + n];
             kept++;
         }
-        // Normally unreachable, since at most SampleSlots - 1 old samples can be kept before the
-        // new one; if every slot were still live, the row restarts from the new sample rather than
+        // When every slot is still live, the oldest sample is dropped so the new one fits without
         // writing past its SampleSlots.
-        if (kept > SampleSlots - 1) kept = 0;
+        if (kept > SampleSlots - 1)
+        {
+            Array.Copy(_samplePoints, at + 1, _samplePoints, at, SampleSlots - 1);
+            Array.Copy(_sampleTimes, at + 1, _sampleTimes, at, SampleSlots - 1);
+            kept = SampleSlots - 1;
+        }
         _samplePoints[at + kept] = sample;
         _sampleTimes[at + kept] = now;
         _entries[index].SampleCount = kept + 1;
