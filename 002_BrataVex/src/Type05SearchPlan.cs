@@ -170,8 +170,10 @@ internal sealed class Type05SearchPlan
     /// Planning in bounded counted order.
     public int Plan(in Type05SearchInput input)
     {
-        // Clearing the plan also zeroes the cooldown count, so each Plan starts with no timeouts.
+        // Clearing the plan keeps the cooldown cells, so earlier timeouts still apply.
+        int timeouts = _timeoutCount;
         ResetPlan();
+        _timeoutCount = timeouts;
         SetObservationDirection(in input);
         int area = AreaOf(input.Origin);
         bool memory = input.InvestigationMemory;

@@ -191,5 +191,36 @@ namespace BrataVex.Tests
             gauges[1].Value = gauges[2].Value = 0.2f;
             Assert.Equal(-1, Type05Sight.Pick(gauges, samples, out _, null));
         }
+
+        // Two areas 5 m apart, open, reachable and in plain sight of each other.
+        private sealed class TwoAreas : IType05SearchWorld
+        {
+            public int NearestArea(Type05Point point, float radius, float maxRise) => point.X < 2.5f ? 0 : 1;
+            public Type05Point AreaPoint(int area) => new(area * 5f, 0f, 0f);
+            public int Neighbours(int area, int[] into) { into[0] = 1 - area; return 1; }
+            public Type05LeadReject Admit(Type05Point wanted, float radius, float maxShift, float maxRise, out Type05Point snapped) { snapped = wanted; return Type05LeadReject.None; }
+            public bool PathLength(Type05Point from, Type05Point to, out float metres) { metres = Type05Point.Distance(from, to); return true; }
+            public int HideRays(Type05Point point, float upStart, float upLength, float sideHeight, float sideLength) => 0;
+            public int Covers(Type05Point origin, float radius, Type05Cover[] into) => 0;
+            public bool Clear(Type05Point from, Type05Point to) => true;
+        }
+
+        [Fact]
+        public void SearchKeepsATimedOutLeadOnCooldownAndRecentSamplesPastTheSlots()
+        {
+            var memory = new Type05SearchMemory();
+            var plan = new Type05SearchPlan(new TwoAreas(), memory, new Type05Personality());
+            var input = new Type05SearchInput { Now = 0d, WalkSpeed = 2f };
+            plan.Plan(input);
+            Assert.True(plan.NextLead(0d, out Type05Lead lead));
+            // A walk to it timed out: the next plan within 20 s leaves it out.
+            plan.ApproachFailed(lead.Point, false, true, 0d);
+            input.Now = 1d;
+            plan.Plan(input);
+            Assert.False(plan.NextLead(1d, out _));
+            // Eighteen points seen within 90 s: the seventeen newest still count as looked at.
+            for (int k = 0; k < 18; k++) memory.RecordSeen(0, 0, new Type05Point(k * 2f, 0f, 0f), 1d);
+            Assert.True(memory.Penalty(0, new Type05Point(2f, 0f, 0f), 1d) > 0f);
+        }
     }
 }
