@@ -146,6 +146,21 @@ namespace ZenmeVex.Tests
         }
 
         [Fact]
+        public void AFlickerOverASwitchedOffLampDoesNotBlockTheNext()
+        {
+            DreadweaverAI ai = Land();
+            GameObject lamp = new GameObject("Lamp") { tag = "PoweredLight" };
+            lamp.transform.position = new Vector3(0f, -197f, 6f);
+            Light bulb = lamp.AddComponent<Light>();
+            Animator lampAnimator = lamp.AddComponent<Animator>();
+            bulb.enabled = false;
+
+            Assert.True(Watch(ai, () => lampAnimator.IsTriggerSet("Flicker"), 40f));
+            bulb.enabled = true;
+            Assert.True(Watch(ai, () => bulb.intensity != 1f, 80f));
+        }
+
+        [Fact]
         public void RevealsPursuesStrikesAndChainsToTheNearestPlayer()
         {
             DreadweaverAI ai = Land();

@@ -9,10 +9,11 @@ public sealed partial class DreadweaverAI
     private IEnumerator FlashlightHarassRoutine(PlayerControllerB player, int seed, float duration)
     {
         CaptureFlashlightHarassLights(player);
-        // The player has no enabled lights to flicker, so the routine clears its handle and ends
-        // at once.
+        // The player has no enabled lights to flicker, so the routine waits one frame so its
+        // handle has been assigned, then clears it and ends.
         if (_flashlightHarassLights.Count == 0)
         {
+            yield return null;
             _flashlightHarassRoutine = null;
             yield break;
         }

@@ -345,10 +345,11 @@ namespace ZenmeVex.AI
                 TriggerNearbyPoweredLightAnimators(creatureCenter, radius);
             }
 
-            // When no light was captured, the routine ends at once and clears its handle, so a
-            // later flicker can start.
+            // When no light was captured, the routine waits one frame so its handle has been
+            // assigned, then clears it and ends, so a later flicker can start.
             if (_activeLightFlickerStates.Count == 0)
             {
+                yield return null;
                 _localLightFlickerRoutine = null;
                 yield break;
             }
