@@ -717,13 +717,13 @@ namespace ZenmeVex
                 1.9f,
                 modelScale);
 
-            Transform collision = FindOrCreateChild(prefab.transform, "Collision", new Vector3(0f, 1.1f, 0f));
+            Transform collision = FindOrCreateChild(prefab.transform, "Collision", new Vector3(0f, 1.1f / modelScale, 0f));
             TrySetTag(collision.gameObject, "Enemy");
             TrySetLayer(collision.gameObject, "Enemies");
             BoxCollider hitbox = collision.GetComponent<BoxCollider>() ?? collision.gameObject.AddComponent<BoxCollider>();
             hitbox.isTrigger = true;
             hitbox.center = Vector3.zero;
-            hitbox.size = new Vector3(0.75f, 2.04f, 0.65f);
+            hitbox.size = new Vector3(0.75f, 2.04f, 0.65f) / modelScale;
             // A kinematic body without gravity lets the trigger report overlaps without physics
             // pushing the body.
             Rigidbody rb = collision.GetComponent<Rigidbody>() ?? collision.gameObject.AddComponent<Rigidbody>();
