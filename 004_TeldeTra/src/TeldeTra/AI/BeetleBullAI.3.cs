@@ -570,7 +570,7 @@ namespace TeldeTra.AI
             for (int i = 0; i < 6; i++)
             {
                 tally.Tries++;
-                float yaw = fleeing ? awayDegrees + UnityEngine.Random.Range(-90f, MiddayRestSecondsMax) : UnityEngine.Random.Range(0f, 360f);
+                float yaw = fleeing ? awayDegrees + UnityEngine.Random.Range(-90f, 90f) : UnityEngine.Random.Range(0f, 360f);
                 float distance = UnityEngine.Random.Range(5f, 8f);
                 Vector3 offset = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
                 Vector3 probe = from + offset * distance;
