@@ -78,10 +78,8 @@ namespace SyroLix
         private float EffectiveGazeHalfAngleDegrees(float distance)
         {
             float near = 4f;
-            // The far end of the gaze blend reuses ObservationReplantCooldownSeconds as a distance
-            // in metres; if it is not above 4 the blend is skipped and the wide angle applies past
-            // 4 m.
-            float far = ObservationReplantCooldownSeconds;
+            // The far end of the gaze blend is where the narrow cone takes over, 10 m.
+            float far = HushdollTuning.CloseRangeGazeNarrowDistance;
             if (distance <= near)
             {
                 return CloseRangeGazeHalfAngleDegrees;
@@ -93,7 +91,7 @@ namespace SyroLix
             }
 
             // Blends from the close-range angle at 4 m to the normal angle at the far distance.
-            // With far = 12, a player 8 m away gets the midpoint of the two angles.
+            // With far = 10, a player 7 m away gets the midpoint of the two angles.
             return Mathf.Lerp(CloseRangeGazeHalfAngleDegrees, GazeHalfAngleDegrees, Mathf.InverseLerp(near, far, distance));
         }
         private int FillBodyProbePoints(Vector3[] buffer)
