@@ -235,10 +235,10 @@ internal static class HushdollPerception
     // or moving slowly.
     internal static bool HeadSnapAxisSettled(float error, float velocity)
     {
-        // The error is target minus angle, so a non-positive product means the velocity is not
+        // The error is target minus angle, so a non-negative product means the velocity is not
         // carrying the head further from the target.
         return IsFinite(error) && IsFinite(velocity) && Math.Abs(error) <= 3f
-            && (error * velocity <= 0f || Math.Abs(velocity) <= 15f);
+            && (error * velocity >= 0f || Math.Abs(velocity) <= 15f);
     }
 
     // Advances one head's live aim toward a target. Tracking stays damped at the mode's own

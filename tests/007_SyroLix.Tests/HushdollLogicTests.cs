@@ -67,6 +67,20 @@ namespace SyroLix.Tests
             Assert.True(watched.Sample(false, true, 6.5f, 0.5f, 3.5f));
         }
 
+        [Fact]
+        public void HeadSnapRunsOnWhileSwingingAwayAndEndsOnTheWayIn()
+        {
+            // Two degrees short of the target: swinging away at 200 deg/s is not settled; closing in is.
+            var away = new HushdollPerception.HeadAimState { Yaw = -2f, YawVelocity = -200f };
+            away.BeginSnap();
+            HushdollPerception.StepHeadAim(ref away, 0f, 0f, 0.001f, 90f);
+            Assert.True(away.Snapping);
+            var toward = new HushdollPerception.HeadAimState { Yaw = -2f, YawVelocity = 200f };
+            toward.BeginSnap();
+            HushdollPerception.StepHeadAim(ref toward, 0f, 0f, 0.001f, 90f);
+            Assert.False(toward.Snapping);
+        }
+
         private struct Seen : IWatchedPointProbe
         {
             public WatchedPoint[] OnScreenPoints, ClearPoints;
