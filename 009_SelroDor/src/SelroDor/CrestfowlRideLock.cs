@@ -96,9 +96,10 @@ namespace SelroDor
         void OnDestroy() => Release();
         internal void Seat(GameNetcodeStuff.PlayerControllerB rider)
         {
-            // Re-seating the same rider does nothing; otherwise this seat's previous rider is let
-            // go first.
-            if (rider == null || _rider == rider) return;
+            // Re-seating the same rider only cancels a pending release; otherwise this seat's
+            // previous rider is let go first.
+            if (rider == null) return;
+            if (_rider == rider) { _orphanedAt = float.PositiveInfinity; return; }
             Release();
             // A player can sit on only one bird at a time.
             CrestfowlRideLock other = Of(rider);
