@@ -47,6 +47,17 @@ namespace LorriLia.Tests
             Assert.True(_s.RunUntil(used, 30f));
         }
 
+        [Fact]
+        public void AMiniPulpThrownAtAnAngleGetsAHalfMetreHitBox()
+        {
+            ToyZombieAI toy = _s.Start("Pulp", players: 0);
+            MiniPulp mini = MiniPulp.Create((PulpSkill)toy.Skill, toy, 0, toy.transform.position,
+                Quaternion.Euler(0f, 45f, 0f));
+            Vector3 size = mini.GetComponent<BoxCollider>().size;
+            Assert.Equal(0.5f, size.x, 3);
+            Assert.Equal(0.5f, size.z, 3);
+        }
+
         private static void Box(Vector3 center, Vector3 size)
         {
             BoxCollider box = new GameObject("Box").AddComponent<BoxCollider>();

@@ -116,10 +116,10 @@ namespace LorriLia
             }
             else
             {
-                // InverseTransformVector turns half a metre in the world into local units, so a
+                // Dividing by the lossy scale turns half a metre in the world into local units, so a
                 // scaled prefab still gets a 0.5 m box.
-                Vector3 fallback = transform.InverseTransformVector(FallbackBoxMetres * Vector3.one);
-                _box.size = new Vector3(Mathf.Abs(fallback.x), Mathf.Abs(fallback.y), Mathf.Abs(fallback.z));
+                Vector3 fallback = transform.lossyScale;
+                _box.size = new Vector3(FallbackBoxMetres / Mathf.Abs(fallback.x), FallbackBoxMetres / Mathf.Abs(fallback.y), FallbackBoxMetres / Mathf.Abs(fallback.z));
                 // Lifts the fallback box so its bottom sits at the root's pivot instead of being
                 // centred on it.
                 _box.center = 0.5f * _box.size.y * Vector3.up;
