@@ -6,6 +6,7 @@ using HarmonyLib;
 using SydeRio.Broadcast;
 using UnityEngine;
 using Xunit;
+using ZENRIRIXCore.Modules.Monitor;
 
 namespace SydeRio.Tests
 {
@@ -136,6 +137,16 @@ namespace SydeRio.Tests
             _s.Stand(_s.Player, new Vector3(0f, 0f, -20f), Vector3.forward);
             Assert.True(_s.RunUntil(() => _s.Logged("switching to the ship's monitors"), 3f));
             Assert.True(_s.RunUntil(() => _s.Logged("Locust ship monitors: built"), 1f));
+            // The view's own lease leaves the faces on; a higher lease of another owner hides them.
+            var map = GameObject.Find("LocustShipMonitors").transform.Find("Map").GetComponent<MeshRenderer>();
+            _s.Session.Run(0.1f);
+            Assert.True(map.enabled);
+            MonitorLeaseOutcome outcome = default;
+            MonitorLease other = MonitorArbiter.Acquire(new MonitorLeaseRequest("other", "monitor.wall",
+                MonitorPriority.High, null, 0f, false, "test", null), ref outcome);
+            _s.Session.Run(0.1f);
+            Assert.False(map.enabled);
+            MonitorArbiter.Release(other);
             Assert.True(_s.RunUntil(() => _s.Logged("Locust ship door: crawl-out at"), 8f));
             _s.RunUntilHunting(locust);
             Assert.True(locust.isOutside);

@@ -181,9 +181,10 @@ internal sealed class ShipMonitorView : IDisposable
         // Retries only after the other view has let go of the takeover.
         if (_scopeWaiting && s_scopeOwner == null)
             Plugin.Log.LogInfo($"Locust ship monitors: scope {OpenScope()}");
-        // Any lease at Low or above, including this view's own Mid lease if it was granted, hides
-        // both faces and mutes the sound.
-        bool hidden = MonitorArbiter.IsAnyHeldAtOrAbove(MonitorPriority.Low);
+        // Without a granted lease of its own, any lease at Low or above hides both faces and
+        // mutes the sound; with its own Mid lease, only a lease above it does.
+        bool hidden = MonitorArbiter.IsAnyHeldAtOrAbove(
+            _lease == null ? MonitorPriority.Low : MonitorPriority.High);
         if (hidden != _hidden)
         {
             _hidden = hidden;
