@@ -276,6 +276,17 @@ namespace PriveZa.Tests
         }
 
         [Fact]
+        public void AWallDisturbanceShowsItsFrontToTheRoom()
+        {
+            var fx = PoltergeistWallDisturbance.Create(new Material(Shader.Find("HDRP/Unlit")), Vector3.zero, Vector3.right, 1f, 0);
+            Vector3[] v = fx.GetComponent<MeshFilter>().sharedMesh.vertices;
+            // The engine draws the side on which the triangle winds clockwise, the side its cross product points to.
+            Vector3 front = fx.transform.rotation * Vector3.Cross(v[1] - v[0], v[2] - v[0]);
+            Object.Destroy(fx.gameObject);
+            Assert.True(Vector3.Dot(front, Vector3.right) > 0f);
+        }
+
+        [Fact]
         public void DrivesAcrossTheHallwayAheadOfTheWorker()
         {
             Hurried();

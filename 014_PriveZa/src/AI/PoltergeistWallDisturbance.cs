@@ -34,7 +34,7 @@ namespace PriveZa.AI
             host.transform.position = floorPoint + (disturbance._floor ? Vector3.zero : Vector3.up * WallCentreHeight) + normal.normalized * 0.035f;
             // Floor quads use world forward as up, because world up would be parallel to the
             // normal.
-            host.transform.rotation = Quaternion.LookRotation(normal, disturbance._floor ? Vector3.forward : Vector3.up);
+            host.transform.rotation = Quaternion.LookRotation(-normal, disturbance._floor ? Vector3.forward : Vector3.up);
             host.AddComponent<MeshFilter>().sharedMesh = SharedQuad();
             MeshRenderer renderer = host.AddComponent<MeshRenderer>();
             renderer.shadowCastingMode = ShadowCastingMode.Off;
