@@ -336,7 +336,7 @@ namespace PriveZa
             // component on this prefab.
             foreach (NetworkTransform networkTransform in prefab.GetComponents<NetworkTransform>())
             {
-                Object.DestroyImmediate(networkTransform);
+                Object.DestroyImmediate(networkTransform, allowDestroyingAssets: true);
             }
 
             Animator animator = prefab.GetComponent<Animator>() ?? prefab.GetComponentInChildren<Animator>(true);
