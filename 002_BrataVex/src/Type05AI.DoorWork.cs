@@ -393,7 +393,7 @@ public sealed partial class Type05AI
         double now = RuleNow;
         // While the trap is unexpired its door is excluded from route cuts, so the robot does not
         // cut its own trap early. An id of 0 excludes nothing.
-        ulong skipDoor = _trap.Active && now < _trap.Expires ? (ulong)_trap.Door : 0UL;
+        ulong skipDoor = _trap.Active && now < _trap.Expires ? _trap.Door : 0UL;
         Type05DoorGroup group = Type05DoorMap.RouteDoor(end, skipDoor);
         if (group == null)
         {

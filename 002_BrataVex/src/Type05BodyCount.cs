@@ -34,8 +34,8 @@ internal static class Type05BodyCount
                 case 'A': case 'B': return Type05RiskBand.Medium;
             }
 
-        for (int into_i = first; into_i < last; into_i++)
-            if (char.ToUpperInvariant(riskLabel[into_i]) != 'S') return Type05RiskBand.Medium;
+        for (int i = first; i < last; i++)
+            if (char.ToUpperInvariant(riskLabel[i]) != 'S') return Type05RiskBand.Medium;
         return Type05RiskBand.High;
     }
 
@@ -107,7 +107,7 @@ internal static class Type05BodyPlanner
 
         var rooms = new List<int>();
 
-        for (int into_i = 0; into_i < count; into_i++)
+        for (int i = 0; i < count; i++)
         {
             // The same random stream gives the same rule sequence, since one draw is taken per
             // body.

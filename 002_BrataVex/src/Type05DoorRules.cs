@@ -70,17 +70,17 @@ internal static class Type05DoorRules
         const float reach = 8.89f;
         int found = 0;
         float nearest = 0f, second = 0f;
-        for (int into_i = 0; into_i < count; into_i++)
+        for (int room = 0; room < count; room++)
         {
-            if (!eligible[into_i]) continue;
-            float d = Type05Point.Distance(robot, centres[into_i]);
+            if (!eligible[room]) continue;
+            float d = Type05Point.Distance(robot, centres[room]);
             if (!(d < reach)) continue;
-            if (found == 0) { into[0] = into_i; nearest = d; found = 1; continue; }
+            if (found == 0) { into[0] = room; nearest = d; found = 1; continue; }
             // A new nearest pushes the old nearest into the second slot.
-            if (d < nearest) { into[1] = into[0]; second = nearest; into[0] = into_i; nearest = d; found = 2; continue; }
-            if (found == 1) { into[1] = into_i; second = d; found = 2; continue; }
+            if (d < nearest) { into[1] = into[0]; second = nearest; into[0] = room; nearest = d; found = 2; continue; }
+            if (found == 1) { into[1] = room; second = d; found = 2; continue; }
             // Beats only the second, so the first slot stays.
-            if (d < second) { into[1] = into_i; second = d; }
+            if (d < second) { into[1] = room; second = d; }
         }
         return found;
     }
@@ -99,9 +99,9 @@ internal static class Type05DoorRules
         for (int tile = 0; tile < count; tile++)
         {
             if (!cuttable[tile]) continue;
-            float reach_d = Type05Point.PlanarDistance(pathEnd, centres[tile]);
-            if (!(reach_d <= reach)) continue;
-            if (found < 0 || reach_d < nearest) { found = tile; nearest = reach_d; }
+            float distance = Type05Point.PlanarDistance(pathEnd, centres[tile]);
+            if (!(distance <= reach)) continue;
+            if (found < 0 || distance < nearest) { found = tile; nearest = distance; }
         }
         return found;
     }

@@ -24,9 +24,9 @@ internal sealed class Type05SealRefusals
         // drops live refusals.
         Roll(now);
         var key = Key(group, observation, robot);
-        for (int into_i = 0; into_i < _count; into_i++)
+        for (int i = 0; i < _count; i++)
         {
-            ref var e = ref _entries[into_i];
+            ref var e = ref _entries[i];
             // The robot's height is not part of the key; observation uses all three cells.
             if (e.Group == key.Group && e.ObsX == key.ObsX && e.ObsY == key.ObsY &&
                 e.ObsZ == key.ObsZ && e.RobotX == key.RobotX && e.RobotZ == key.RobotZ &&
@@ -172,8 +172,8 @@ internal sealed class Type05DoorGrace
             else
             {
                 slot = 0;
-                for (int into_i = 1; into_i < Capacity; into_i++)
-                    if (_breakAt[into_i] < _breakAt[slot]) slot = into_i;
+                for (int i = 1; i < Capacity; i++)
+                    if (_breakAt[i] < _breakAt[slot]) slot = i;
             }
         }
         _door[slot] = door;
@@ -201,8 +201,8 @@ internal sealed class Type05DoorGrace
 
     private int IndexOf(ulong door)
     {
-        for (int into_i = 0; into_i < _count; into_i++)
-            if (_door[into_i] == door) return into_i;
+        for (int i = 0; i < _count; i++)
+            if (_door[i] == door) return i;
         return -1;
     }
 }
