@@ -8,8 +8,8 @@ namespace BrataVex;
 internal static class Type05DamageRules
 {
     // A vital hit while plate remains only spends that plate: the hurt runs but
-    // the core keeps its health. A hit that breaks the plate drains both, so a
-    // plate never blunts the shot that removes it.
+    // the core keeps its health. A hit that breaks the plate spends what is left
+    // of it, and only the rest of the shot reaches the core.
     public static void ApplyHit(float plate, float reactor, float force, bool chest, float armour, out float plateAfter, out float reactorAfter)
     {
         // Negative force counts as no damage, so a hit never heals.
