@@ -118,12 +118,12 @@ namespace LorriLia
         // either has no horizontal length: straight up, or standing on the worker's feet.
         internal static float FlatYaw(float forwardX, float forwardZ, float toX, float toZ)
         {
-            var forword = Math.Sqrt((double)forwardX * forwardX + (double)forwardZ * forwardZ);
+            var forward = Math.Sqrt((double)forwardX * forwardX + (double)forwardZ * forwardZ);
             var toward = Math.Sqrt((double)toX * toX + (double)toZ * toZ);
-            if (forword < NoDirectionMetres || toward < NoDirectionMetres)
+            if (forward < NoDirectionMetres || toward < NoDirectionMetres)
                 return 0f;
 
-            var cosine = ((double)forwardX * toX + (double)forwardZ * toZ) / (forword * toward);
+            var cosine = ((double)forwardX * toX + (double)forwardZ * toZ) / (forward * toward);
             // Rounding can push the cosine just past ±1, which would make Acos return NaN. The
             // result lies from 0 to 180 degrees.
             return (float)(Math.Acos(Math.Max(-1.0, Math.Min(1.0, cosine))) * 180.0 / Math.PI);

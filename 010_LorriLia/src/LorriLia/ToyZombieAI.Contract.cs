@@ -575,8 +575,8 @@ public partial class ToyZombieAI
 
         // The lean fraction is the elapsed time times the lean speed over the step length, clamped
         // to 0..1. For example, 1 s at speed 0.5 over a 2 s step gives 0.25.
-        float e = Mathf.Clamp01(_peekTimer * _peekLeanSpeed / _peekStep.Seconds);
-        PeekRules.OffsetAt(in _peekStep, e, out float lateral, out float forward, out _);
+        float lean = Mathf.Clamp01(_peekTimer * _peekLeanSpeed / _peekStep.Seconds);
+        PeekRules.OffsetAt(in _peekStep, lean, out float lateral, out float forward, out _);
         Vector3 abstractPoint = transform.position + transform.rotation
             * new Vector3(lateral, 0f, forward) + Vector3.up * (cfg.PeekFitHeight.Value * .85f);
         bool seen = _peekPlayer.HasLineOfSightToPosition(
