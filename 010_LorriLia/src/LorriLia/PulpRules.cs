@@ -81,7 +81,7 @@ namespace LorriLia
             // At difficulty 2: min 1, max 3, three choices, so 1, 2 or 3 seconds.
             int clamped = ClampDifficulty(difficulty);
             double min = 2d / clamped;
-            // At difficulty 5 this is 0.8, so Ceiling leaves a single choice, 0.4 seconds.
+            // At difficulty 5 this is 1.8, so Ceiling leaves two choices, 0.4 or 1.4 seconds.
             double choices = 6d / clamped - min + 1d;
             int last = (int)Math.Ceiling(choices) - 1;
             // A draw of 1 or a negative one is clamped to the last or first step.
