@@ -48,11 +48,11 @@ public partial class PoltergeistAI
         PassengerFlightPolicy.SwellBand(mode, settings, gate, _flightCap, out float swellBottom, out float swellTop);
         // Compares the target with distance ignored; a higher result means distance is what is
         // lowering it, not a ceiling or the gate.
-        bool reasonDriven = PassengerFlightPolicy.DesiredTarget(mode, settings, gate, float.PositiveInfinity,
+        bool distanceDriven = PassengerFlightPolicy.DesiredTarget(mode, settings, gate, float.PositiveInfinity,
             Cfg.StandOff.Value, _flightCap) > desired;
-        // A gate, or a descent not caused by distance, is applied at once instead of easing along
-        // the swell.
-        bool immediate = gate || reasonDriven && desired < curve.Target;
+        // A gate, or a descent caused by distance, is applied quickly; any other descent, such as
+        // one for a low ceiling, eases at the climb rate.
+        bool immediate = gate || distanceDriven && desired < curve.Target;
         if (PassengerFlightPolicy.ShouldRewrite(curve, desired, swellBottom, swellTop, now, _flightLastWrite, immediate))
         {
             float period = PassengerFlightPolicy.SwellPeriod((int)NetworkObjectId);
