@@ -212,7 +212,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             return;
         }
         if (_possessedClientId.Value != NoPossessedPlayer || currentBehaviourStateIndex == 5
-            || _transit.Value.Mode == 2 || BodyConcealed)
+            || _transit.Value.Mode == TransitMode.Hidden || BodyConcealed)
         {
             return;
         }

@@ -144,8 +144,8 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             // Transit mode 2 keeps both renderers and colliders off and mode 1 keeps only
             // colliders off; any other mode brings both back.
             byte mode = _transit.Value.Mode;
-            SetMergedRenderers(!isEnemyDead && mode == 2);
-            SetMergedColliders(!isEnemyDead && (mode == 1 || mode == 2));
+            SetMergedRenderers(!isEnemyDead && mode == TransitMode.Hidden);
+            SetMergedColliders(!isEnemyDead && (mode == TransitMode.Wall || mode == TransitMode.Hidden));
             return;
         }
 
@@ -1045,7 +1045,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
     {
         // Only the owner turns the body, and only while nothing else poses the root; mode 0 means
         // no transit.
-        if (!IsOwner || dt <= 0f || _transit.Value.Mode != 0 || (_ghostActive && !_ghostNavigating) || _lungeActive || LiftPosesRoot)
+        if (!IsOwner || dt <= 0f || _transit.Value.Mode != TransitMode.None || (_ghostActive && !_ghostNavigating) || _lungeActive || LiftPosesRoot)
         {
             return;
         }

@@ -499,7 +499,7 @@ public partial class PoltergeistAI
         float separation = valid ? Vector3.Distance(transform.position, victim.transform.position) : float.NaN;
         // Settled means not travelling, phasing or ghosting. A creature concealed at rest is let
         // through as settled instead.
-        bool settled = _transit.Value.Mode == 0 && !_phaseActive && !_ghostActive;
+        bool settled = _transit.Value.Mode == TransitMode.None && !_phaseActive && !_ghostActive;
         // A Passenger resting hidden at the end of its haunt travel may lift from concealment.
         bool concealed = !settled && LiftConcealedAtRest();
         var gate = new PassengerLiftGateInput
@@ -536,7 +536,7 @@ public partial class PoltergeistAI
     bool LiftConcealedAtRest()
     {
         var transit = _transit.Value;
-        if (transit.Mode == 2 && _transitHidden && transit.Pattern == 11 && transit.Stage == 4
+        if (transit.Mode == TransitMode.Hidden && _transitHidden && transit.Pattern == 11 && transit.Stage == 4
             && _phaseRoutine == null && !_phaseApproaching && UnityEngine.Time.time >= _hauntTravelEnd)
             return (transform.position - transit.To).sqrMagnitude <= 0.09f;
         return false;

@@ -43,7 +43,7 @@ namespace PriveZa.AI
             if (!_directorCounter.Active) return;
 
             var next = HauntDirectorPolicy.NextServerPhase(_directorPhase, DirectorCommittedActive,
-                _transit.Value.Mode == 2);
+                _transit.Value.Mode == TransitMode.Hidden);
             // Publishing only on a real change keeps the snapshot Sequence from climbing on every
             // tick.
             if (next != _directorPhase) PublishDirector(next);
@@ -167,10 +167,10 @@ namespace PriveZa.AI
         private bool SampleDirectorVisibility(double now)
         {
             var transit = _transit.Value;
-            bool wallStand = transit.Mode == 2 && transit.Pattern == 14 && transit.Stage == 14;
+            bool wallStand = transit.Mode == TransitMode.Hidden && transit.Pattern == 14 && transit.Stage == 14;
             // The body counts as present only when it is alive, not hidden by a lunge, possessing
             // no one, and either out of transit or in the wall-stand transit.
-            bool present = !isEnemyDead && (transit.Mode != 2 || wallStand) && !_lungeHidden
+            bool present = !isEnemyDead && (transit.Mode != TransitMode.Hidden || wallStand) && !_lungeHidden
                 && _possessedClientId.Value == NoPossessedPlayer && currentBehaviourStateIndex != 5;
             // In the wall stand, the seen point sits 0.375 units out along the wall normal from
             // WallA.
@@ -483,9 +483,9 @@ namespace PriveZa.AI
                 // a candidate.
                 if (preferred >= 0)
                 {
-                    var c = _diveCandidates[preferred];
-                    refusal = $"gate={PassengerDivePolicy.Evaluate(c, settings)} " +
-                              $"target={targetPlayer.playerUsername} dist={c.Distance:F1}";
+                    var browsed = _diveCandidates[preferred];
+                    refusal = $"gate={PassengerDivePolicy.Evaluate(browsed, settings)} " +
+                              $"target={targetPlayer.playerUsername} dist={browsed.Distance:F1}";
                     LogLungeLimited(ref _diveGateLogAt,
                         "Possession dive skip " + refusal);
                 }
@@ -855,8 +855,8 @@ namespace PriveZa.AI
             SuspendAgentForTraversal();
             // A still-published reveal transit would end the dive posed mid-swing and hidden as soon
             // as the victim faces away.
-            if (_transit.Value.Mode != 0)
-                PublishTransit(0, transform.position, transform.position, 0f,
+            if (_transit.Value.Mode != TransitMode.None)
+                PublishTransit(TransitMode.None, transform.position, transform.position, 0f,
                     default, default, default, default);
             FaceLungeTarget();
 

@@ -633,7 +633,7 @@ namespace PriveZa.AI
         {
             // Mode 0 ends the transit. The pose is snapped and presentation is torn down, then the
             // merged state is restored if a player is still possessed.
-            if (next.Mode == 0)
+            if (next.Mode == TransitMode.None)
             {
                 ClearWallPresentation();
                 SetTransitHidden(false);
@@ -682,7 +682,7 @@ namespace PriveZa.AI
         {
             var transit = _transit.Value;
             TickVerticalAnimation(transit);
-            if (transit.Mode == 0 || isEnemyDead)
+            if (transit.Mode == TransitMode.None || isEnemyDead)
             {
                 return;
             }
@@ -690,7 +690,7 @@ namespace PriveZa.AI
             var elapsed = NetworkManager.ServerTime.Time - transit.Started;
             // Mode 1 uses the vertical-motion curve. Other modes progress linearly, and the
             // duration is floored at 0.01 s so that a zero duration cannot divide by zero.
-            var progress = transit.Mode == 1
+            var progress = transit.Mode == TransitMode.Wall
                 ? GhostCombatPolicy.VerticalProgress(
                     GhostCombatPolicy.VerticalMotionOf(transit.NormalA.y, transit.NormalB.y),
                     (float)elapsed, transit.Duration)
@@ -699,14 +699,14 @@ namespace PriveZa.AI
             {
                 // Non-owners drive the pose from the replicated transit. Modes 1 and 3 interpolate
                 // from From to To, and mode 2 holds at From while hidden.
-                transform.position = serverPosition = transit.Mode == 1 || transit.Mode == 3
+                transform.position = serverPosition = transit.Mode == TransitMode.Wall || transit.Mode == TransitMode.Cross
                     ? Vector3.Lerp(transit.From, transit.To, progress)
                     : transit.From;
                 transform.rotation = Quaternion.Euler(0f, transit.Yaw, 0f);
             }
 
-            SetTransitHidden(transit.Mode == 2);
-            SetMergedColliders(transit.Mode != 3);
+            SetTransitHidden(transit.Mode == TransitMode.Hidden);
+            SetMergedColliders(transit.Mode != TransitMode.Cross);
         }
 
         private void SetTransitHidden(bool hidden)
@@ -740,10 +740,10 @@ namespace PriveZa.AI
 
             // A non-zero transit cancels any throw, lift or lunge before the state is published,
             // so none of them keep running while the creature is in transit.
-            if (mode != 0)
+            if (mode != TransitMode.None)
             {
-                var gate = mode == 2 ? "concealed transit"
-                    : mode == 1 ? "crossing transit"
+                var gate = mode == TransitMode.Hidden ? "concealed transit"
+                    : mode == TransitMode.Wall ? "crossing transit"
                     : "solid transit";
                 CheckFlightGate(gate);
                 AbortScrapThrow(ScrapThrowAbortReason.Concealed);
@@ -755,8 +755,8 @@ namespace PriveZa.AI
             // The scream window opens only when a crossing with an exit normal starts fresh.
             // Republishing the same crossing, or a crossing while already in the Cross stage, does
             // not reopen it.
-            var openScream = mode == 1 && normalB.sqrMagnitude > 0f && _ghostStage != GhostStage.Cross
-                             && (current.Mode != 1 || current.NormalB.sqrMagnitude == 0f);
+            var openScream = mode == TransitMode.Wall && normalB.sqrMagnitude > 0f && _ghostStage != GhostStage.Cross
+                             && (current.Mode != TransitMode.Wall || current.NormalB.sqrMagnitude == 0f);
             _transit.Value = new Transit
             {
                 Mode = mode,

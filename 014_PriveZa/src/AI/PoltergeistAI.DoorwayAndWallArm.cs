@@ -268,7 +268,7 @@ namespace PriveZa.AI
                 plan = candidate;
                 // This records the planned time for the current best candidate. Only the last
                 // write, the one for the winning plan, remains.
-                _hauntEmergenceSeconds[FlightCapSampleCapacity] = planned;
+                _hauntEmergenceSeconds[(int)GhostPattern.DoorwayFace] = planned;
             }
             // If best is still negative infinity, no candidate was accepted.
             return float.IsNegativeInfinity(best) ? "no landing 2-4 m in view" : null;
@@ -438,7 +438,7 @@ namespace PriveZa.AI
             _ghostPattern = GhostPattern.WallArm;
             SetGhostStage(GhostStage.Reach);
             // Appearance is server-owned after commit: every watcher gets the same anchor and timing.
-            PublishTransit(2, hidden, hidden, DoorwayLandingReach, wall, normal, default, default);
+            PublishTransit(TransitMode.Hidden, hidden, hidden, DoorwayLandingReach, wall, normal, default, default);
             SetTransitHidden(true);
             float startedAt = Time.time;
             string knock = "not reached";
@@ -459,7 +459,7 @@ namespace PriveZa.AI
             _ghostPattern = GhostPattern.Haunting;
             SetGhostStage(GhostStage.Hidden);
             // A zero-length transit with no wall ends the arm on every client.
-            PublishTransit(2, hidden, hidden, 0f, default, default, default, default);
+            PublishTransit(TransitMode.Hidden, hidden, hidden, 0f, default, default, default, default);
             SetTransitHidden(true);
         }
 
@@ -518,8 +518,8 @@ namespace PriveZa.AI
         /// <summary>
         /// Mode 1 counts as crossing unless the stage is the solid watch or dissolve stage.
         /// </summary>
-        private bool CrossingTransit => _transit.Value.Mode == 1 && !SolidRevealStage(_transit.Value.Stage);
-        private static bool SolidRevealStage(byte stage) => stage == 12 || stage == FlightCapSampleCapacity; // watch, dissolve
+        private bool CrossingTransit => _transit.Value.Mode == TransitMode.Wall && !SolidRevealStage(_transit.Value.Stage);
+        private static bool SolidRevealStage(byte stage) => stage == 12 || stage == (byte)GhostStage.Dissolve; // watch, dissolve
 
         private void TickRevealPresentation()
         {
@@ -549,10 +549,10 @@ namespace PriveZa.AI
         {
             // During the dissolve stage the watch animation is neither started nor stopped, so it
             // keeps playing until the body fades.
-            bool liftWatch = transit.Mode == 1 && transit.Pattern == 12;
+            bool liftWatch = transit.Mode == TransitMode.Wall && transit.Pattern == 12;
             if (liftWatch && transit.Stage == 12)
                 StartWatchAnimation(elapsed);
-            else if (!liftWatch || transit.Stage != FlightCapSampleCapacity)
+            else if (!liftWatch || transit.Stage != (byte)GhostStage.Dissolve)
                 StopWatchAnimation();
         }
 
@@ -604,7 +604,7 @@ namespace PriveZa.AI
         {
             // -1 means no fade is wanted, and the dissolve is ended.
             float opacity = -1f;
-            if (transit.Mode == 1 && transit.Stage == FlightCapSampleCapacity)
+            if (transit.Mode == TransitMode.Wall && transit.Stage == (byte)GhostStage.Dissolve)
             {
                 opacity = RevealHauntPolicy.DissolveProgress(elapsed, transit.Duration);
                 if (RevealHauntPolicy.AfterimagesDue(elapsed)
@@ -617,7 +617,7 @@ namespace PriveZa.AI
                     SpawnDissolveAfterimages(elapsed);
                 }
             }
-            else if (transit.Mode == 1 && transit.Pattern == 12 && transit.Stage == 12
+            else if (transit.Mode == TransitMode.Wall && transit.Pattern == 12 && transit.Stage == 12
                 && elapsed < 0.35f)
             {
                 // When the watch starts, the body fades in over 0.35 s. At 0.175 s the opacity is
@@ -701,7 +701,7 @@ namespace PriveZa.AI
 
         private void TickWallArm(in Transit transit, double elapsed)
         {
-            bool arming = transit.Mode == 2 && transit.Pattern == 14 && transit.Stage == 14
+            bool arming = transit.Mode == TransitMode.Hidden && transit.Pattern == 14 && transit.Stage == 14
                 && elapsed >= 0d && elapsed < transit.Duration;
             if (!arming)
             {

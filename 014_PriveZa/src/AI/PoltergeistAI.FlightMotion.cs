@@ -31,8 +31,8 @@ public partial class PoltergeistAI
             double now = all[i].FlightClock;
             // The cleared flight is derived from the currently published curve, so the clear
             // carries forward whatever the curve already holds at this clock time.
-            PassengerFlightCurve value = all[i]._flightNet.Value.ToCurve();
-            all[i].PublishFlight(PassengerFlightPolicy.Cleared(in value, now));
+            PassengerFlightCurve curve = all[i]._flightNet.Value.ToCurve();
+            all[i].PublishFlight(PassengerFlightPolicy.Cleared(in curve, now));
             all[i].EndTravelPassThrough(now);
             all[i].RestoreFlightBases();
         }

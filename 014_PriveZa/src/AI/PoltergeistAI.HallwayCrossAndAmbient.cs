@@ -63,7 +63,7 @@ namespace PriveZa.AI
                 ReturnAgentToNavMesh(transform.position, transform.position);
             }
             moveTowardsDestination = _ghostSavedMove;
-            if (IsServer && IsSpawned && !wasHiding) PublishTransit((byte)TransitMode.None, transform.position, transform.position, 0f);
+            if (IsServer && IsSpawned && !wasHiding) PublishTransit(TransitMode.None, transform.position, transform.position, 0f);
             ClearWallPresentation(); // ghost traversal can borrow the wall presenter; never leave that stale emerge tween alive
             // Walls stay unavailable until both the ghost's solid window passes and a short delay
             // elapses: 0.35 s after success, the longer forward arm after failure.
@@ -268,7 +268,7 @@ namespace PriveZa.AI
             var realStart = transform.position;
             float dur = HallwayCrossPolicy.HiddenTravelSeconds(Vector3.Distance(realStart, to));
             if (_ghostStage != GhostStage.Hidden) SetGhostStage(GhostStage.Hidden);
-            PublishTransit((byte)TransitMode.Hidden, realStart, to, dur);
+            PublishTransit(TransitMode.Hidden, realStart, to, dur);
             SetTransitHidden(true);
             float until = Time.time + dur;
             // While hidden she follows the published transit point each frame, so server position
@@ -294,7 +294,7 @@ namespace PriveZa.AI
             float duration = Mathf.Max(HallwayCrossPolicy.CrossSeconds(length, 14f),
                                        Mathf.Min(HallwayCrossPolicy.CrossSeconds(length, Cfg.HallwayCrossSpeed.Value), DirectorRevealSecondsLeft()));
             SetGhostStage(GhostStage.Cross);
-            PublishTransit((byte)TransitMode.Cross, line.Start, line.End, duration,
+            PublishTransit(TransitMode.Cross, line.Start, line.End, duration,
                 line.EntryWall, line.EntryNormal, line.ExitWall, line.ExitNormal);
             SetTransitHidden(false);
             LogPhase($"HallwayCross: target={subject.playerClientId}, line={line.Line:F1}m, width={line.Width:F2}m, " +
@@ -340,7 +340,7 @@ namespace PriveZa.AI
             // hidden in a wall.
             return IsServer && IsSpawned && !isEnemyDead && Cfg != null && subject != null && !subject.isPlayerDead
                 && subject.isPlayerControlled
-                && _transit.Value is { Mode: (byte)TransitMode.Hidden, Pattern: (byte)GhostPattern.Haunting };
+                && _transit.Value is { Mode: TransitMode.Hidden, Pattern: (byte)GhostPattern.Haunting };
         }
 
         private bool AmbientHauntAvailable(AmbientHaunt kind, PlayerControllerB subject)
@@ -505,7 +505,7 @@ namespace PriveZa.AI
 
         // A peer presents an ambient haunt only while she is hidden in the wall pattern.
         private bool AmbientPeerLive => IsSpawned && !isEnemyDead && Cfg != null
-            && _transit.Value is { Mode: (byte)TransitMode.Hidden, Pattern: (byte)GhostPattern.Haunting };
+            && _transit.Value is { Mode: TransitMode.Hidden, Pattern: (byte)GhostPattern.Haunting };
 
         // Some powered light near the point is on, or for a lights-out already held dark by another selection.
         private bool HasHauntLights(Vector3 point, bool lightsOut)

@@ -22,7 +22,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         var travelSeconds = HallwayCrossPolicy.HiddenTravelSeconds(Vector3.Distance(from, point));
         // Mode 2 is hidden travel; clients drive the move from this published transit, and the
         // server records when it ends.
-        PublishTransit(2, from, point, travelSeconds,
+        PublishTransit(TransitMode.Hidden, from, point, travelSeconds,
             default, default, default, default);
         _hauntTravelEnd = Time.time + travelSeconds;
         // The anchor and pre-phase position move together so a later return to hiding comes back
@@ -204,13 +204,13 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         {
             yield return GhostHallwayCrossLeg(beat.Line, "haunting");
             if (_hallwayCrossed) _hauntReconcealed = true;
-            else if (HauntingAlive && _transit.Value.Mode == 2)
+            else if (HauntingAlive && _transit.Value.Mode == TransitMode.Hidden)
                 LogGhost("haunting drive-by dropped after the claim");
         }
         // A beat counts as shown if she was seen, landed, hid again after crossing, or is no
         // longer in hidden transit (mode 2).
         var shown = _hauntBeatShown || _hauntLanded || _hauntReconcealed
-            || _transit.Value.Mode != 2;
+            || _transit.Value.Mode != TransitMode.Hidden;
         DirectorBeatEnd(shown,
             shown ? $"{beat.Kind} shown" : $"{beat.Kind} ended before it showed her");
     }
@@ -390,7 +390,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
     {
         // Only travels when in hidden transit and more than 0.3 m from the anchor; in any other
         // mode this does nothing.
-        if (_transit.Value.Mode == 2
+        if (_transit.Value.Mode == TransitMode.Hidden
             && Vector3.Distance(transform.position, _hauntAnchor) > 0.3f)
             yield return GhostHiddenTravel(_hauntAnchor);
     }
@@ -637,7 +637,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         // zero.
         var duration = Mathf.Max(0.05f, Vector3.Distance(from, destination)
             / Mathf.Max(0.1f, speed));
-        PublishTransit(3, from, destination, duration,
+        PublishTransit(TransitMode.Cross, from, destination, duration,
             default, default, default, default);
         SetTransitHidden(false);
         SetMergedColliders(false);
@@ -680,7 +680,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         }
         // Transit mode 0 ends the solid move on clients at her actual position, which may be short
         // of the destination.
-        PublishTransit(0, transform.position, transform.position,
+        PublishTransit(TransitMode.None, transform.position, transform.position,
             0f, default, default, default, default);
         if (!isEnemyDead && !ReturnAgentToNavMesh(transform.position, from))
             _ghostFailure = "solid segment lost its NavMesh";
@@ -718,7 +718,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         var transit = _transit.Value;
         // With no transit running, from, to and yaw are set to her current pose so clients place
         // her there.
-        if (transit.Mode == 0)
+        if (transit.Mode == TransitMode.None)
         {
             transit.From = transit.To = transform.position;
             transit.Yaw = transform.eulerAngles.y;

@@ -173,7 +173,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
                     (float)(now - state.StartTime), state.HoldSeconds) == PassengerLiftLocalView.Lifted;
             case PassengerLiftPhase.Dropped:
                 // Posed through the shown release while no transit runs and the fade holds.
-                return LiftReleaseShown(in state) && _transit.Value.Mode == 0 &&
+                return LiftReleaseShown(in state) && _transit.Value.Mode == TransitMode.None &&
                        PassengerLiftPolicy.ReleaseFadeHeld(LiftSinceDrop(in state, now));
             default:
                 return false;
@@ -215,8 +215,8 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
         // for hers.
         float victimYaw = victim != null ? victim.transform.eulerAngles.y : state.EntryYaw;
         PassengerLiftHold hold = LiftHoldOf(in state);
-        Vector3 a = state.AttachFrom;
-        PassengerLiftPolicy.EasedAttachPose(a.x, a.y, a.z, state.AttachFromYaw,
+        Vector3 from = state.AttachFrom;
+        PassengerLiftPolicy.EasedAttachPose(from.x, from.y, from.z, state.AttachFromYaw,
             state.StandPosition.x, state.StandPosition.y, state.StandPosition.z,
             elapsed, state.Peak, state.HoldSeconds, state.LiftId, victimYaw, in hold,
             out float x, out float y, out float z, out yaw);
@@ -305,7 +305,7 @@ public partial class PoltergeistAI : EnemyAI, INoiseListener
             {
                 _liftSettledId = state.LiftId;
                 // While a transit runs, the snap is skipped and the transit keeps the root.
-                if (_transit.Value.Mode == (byte)TransitMode.None)
+                if (_transit.Value.Mode == TransitMode.None)
                 {
                     SnapReplicatedPose(state.LandPoint, state.LandYaw);
                 }

@@ -329,7 +329,7 @@ namespace PriveZa.AI
         {
             _phaseActive = false;
             SwitchToBehaviourState(1);
-            PublishTransit((byte)0, root, root, 0f, default, default, default, default);
+            PublishTransit(TransitMode.None, root, root, 0f, default, default, default, default);
         }
 
         private void TickLiftEntry(in PassengerLiftNet state, double now)

@@ -317,10 +317,10 @@ namespace PriveZa.AI
                 transform.position = _lungeStart;
             // Mode 2 means already concealed. Reconcealing only runs if a reveal lunge is not
             // concealed yet, and it lands on the NavMesh.
-            if (_lungeFromReveal && _transit.Value.Mode != 2 && PassengerLungePolicy.ReconcealsOnEnd(phase, reason))
+            if (_lungeFromReveal && _transit.Value.Mode != TransitMode.Hidden && PassengerLungePolicy.ReconcealsOnEnd(phase, reason))
                 ReconcealRevealLunge(LungeNavPoint(transform.position));
             // Recomputed after the reconceal above, since that can switch the transit mode to 2.
-            bool concealed = _lungeFromReveal && _transit.Value.Mode == 2;
+            bool concealed = _lungeFromReveal && _transit.Value.Mode == TransitMode.Hidden;
             if (PassengerLungePolicy.RestoresAgent(reason) && !concealed)
             {
                 if (restoreStart || !AgentReady)
@@ -616,7 +616,7 @@ namespace PriveZa.AI
                 LogGhost(_ghostOutcome);
                 yield break;
             }
-            if (_transit.Value.Mode == 2)
+            if (_transit.Value.Mode == TransitMode.Hidden)
             {
                 _ghostPattern = GhostPattern.Haunting;
                 LogGhost("haunting lunge: ended before its materialize; staying hidden");
@@ -630,7 +630,7 @@ namespace PriveZa.AI
         {
             _phaseActive = false;
             SwitchToBehaviourState(1);
-            PublishTransit(0, at, at, 0f, default, default, default, default);
+            PublishTransit(TransitMode.None, at, at, 0f, default, default, default, default);
         }
 
         private void ReconcealRevealLunge(Vector3 anchor)

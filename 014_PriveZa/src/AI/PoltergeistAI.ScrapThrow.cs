@@ -464,7 +464,7 @@ namespace PriveZa.AI
                 if (hit == null) continue;
                 var candidate = hit.GetComponentInParent<PlayerControllerB>();
                 if (candidate == null || !candidate.isPlayerControlled) continue;
-                if (PassengerThrowPolicy.IsThrowVictim(_scrapThrowTarget != null, (ulong)(_scrapThrowTarget != null ? _scrapThrowTarget.playerClientId : 0UL), candidate.playerClientId, !candidate.isPlayerDead))
+                if (PassengerThrowPolicy.IsThrowVictim(_scrapThrowTarget != null, _scrapThrowTarget != null ? _scrapThrowTarget.playerClientId : 0UL, candidate.playerClientId, !candidate.isPlayerDead))
                     return candidate;
             }
             return null;

@@ -139,13 +139,13 @@ namespace PriveZa.AI
             }
             _verticalAnimSequence = transit.Sequence;
 
-            if (transit.Mode == 2 || transit.Mode == 3)
+            if (transit.Mode == TransitMode.Hidden || transit.Mode == TransitMode.Cross)
             {
                 return;
             }
             // Mode 0 ends the transit: a rise or push clip still playing is cut back to idle so
             // the body does not keep climbing.
-            if (transit.Mode == 0)
+            if (transit.Mode == TransitMode.None)
             {
                 if (!isEnemyDead && (AnimatorPlaying(VerticalStateHashes[(int)VerticalMotion.Rise])
                     || AnimatorPlaying(VerticalStateHashes[(int)VerticalMotion.Push])))
@@ -499,7 +499,7 @@ namespace PriveZa.AI
                 return;
             }
             bool occupied = _possessedClientId.Value != NoPossessedPlayer || currentBehaviourStateIndex == 5;
-            if (!PassengerCuePolicy.HurtCueEligible(!isEnemyDead, _transit.Value.Mode == 2 || BodyConcealed, occupied)
+            if (!PassengerCuePolicy.HurtCueEligible(!isEnemyDead, _transit.Value.Mode == TransitMode.Hidden || BodyConcealed, occupied)
                 || !PassengerCuePolicy.HurtCueReady(Time.time, _lastHurtCueAt, 1f))
             {
                 return;

@@ -159,7 +159,7 @@ namespace PriveZa.AI
                 yield return WallCrossing(_prePhasePosition, approach, .24f, plan.Entry, plan.EntryNormal,
                     Vector3.zero, Vector3.zero);
                 float hidden = UnityEngine.Random.Range(1f, 2.4f);
-                PublishTransit((byte)TransitMode.Hidden, plan.Entry, plan.Exit, hidden,
+                PublishTransit(TransitMode.Hidden, plan.Entry, plan.Exit, hidden,
                     Vector3.zero, Vector3.zero, Vector3.zero, Vector3.zero);
                 SetTransitHidden(true);
                 // The hidden wait counts frames rather than using WaitForSeconds, so a death
@@ -214,7 +214,7 @@ namespace PriveZa.AI
                 SetTransitHidden(true);
                 // Hides it for a 0.10 s jump back to the return landing, so clients don't see it
                 // slide across the gap.
-                PublishTransit((byte)TransitMode.Hidden, transform.position, plan.Landing, .10f,
+                PublishTransit(TransitMode.Hidden, transform.position, plan.Landing, .10f,
                     Vector3.zero, Vector3.zero, Vector3.zero, Vector3.zero);
                 yield return new WaitForSeconds(.10f);
             }
@@ -325,7 +325,7 @@ namespace PriveZa.AI
                     transform.rotation = Quaternion.LookRotation(gaze);
             }
             transform.position = from;
-            PublishTransit((byte)TransitMode.Wall, from, to, duration,
+            PublishTransit(TransitMode.Wall, from, to, duration,
                 entry, entryNormal, exit, exitNormal);
             SetTransitHidden(false);
             VerticalMotion motion = GhostCombatPolicy.VerticalMotionOf(entryNormal.y, exitNormal.y);
@@ -359,7 +359,7 @@ namespace PriveZa.AI
         private void TickWallPresentation()
         {
             Transit t = _transit.Value;
-            if (isEnemyDead || t.Mode != (byte)TransitMode.Wall || (Cfg != null && !Cfg.PhaseVfxEnabled.Value))
+            if (isEnemyDead || t.Mode != TransitMode.Wall || (Cfg != null && !Cfg.PhaseVfxEnabled.Value))
             {
                 ClearWallPresentation();
                 return;
@@ -488,7 +488,7 @@ namespace PriveZa.AI
                 NetworkVariableWritePermission.Server);
         private double _flightLastWrite = double.NegativeInfinity;
         private float _flightCap = float.PositiveInfinity;
-        private readonly float[] _flightCapSamples = new float[13];
+        private readonly float[] _flightCapSamples = new float[FlightCapSampleCapacity];
         private readonly Vector3[] _flightPathCorners = new Vector3[16];
         private PassengerPassThroughLatch _passThroughLatch = PassengerFlightPolicy.FreshPassThrough();
         private float _passThroughLogAt = float.NegativeInfinity;
