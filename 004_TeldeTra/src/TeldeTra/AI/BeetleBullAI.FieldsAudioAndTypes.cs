@@ -289,7 +289,7 @@ namespace TeldeTra.AI
             if (!_chewing)
             {
                 _chewing = true;
-                _nextChewTime = now + UnityEngine.Random.Range(1f, 2f);
+                _nextChewTime = now + UnityEngine.Random.Range(GrazeChewFirstSecondsMin, GrazeChewFirstSecondsMax);
 
                 return;
             }
@@ -299,7 +299,7 @@ namespace TeldeTra.AI
                 return;
             }
 
-            _nextChewTime = now + UnityEngine.Random.Range(2.5f, 4f);
+            _nextChewTime = now + UnityEngine.Random.Range(GrazeChewGapSecondsMin, GrazeChewGapSecondsMax);
             PlayVoiceWithJaw(BeetleBullSounds.PickRandom(BeetleBullSounds.Graze, ref _previousChewClip),
                 GrazeChewVolume, JawCue.Chatter);
         }

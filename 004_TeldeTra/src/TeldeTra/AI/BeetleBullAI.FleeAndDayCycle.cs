@@ -11,12 +11,12 @@ namespace TeldeTra.AI
             if (dist <= goal + 0.3f)
                 return true;
             // Counts as stalled when the agent has stopped, or when, after 0.3 s, the bull is
-            // already within a pitch of its move target while still short of the goal around the
+            // already within 1.05 m of its move target while still short of the goal around the
             // player.
             bool stalled = !_moving
                            || (now - _curiousPhaseStart > 0.3f
                                && PlanarDistance(transform.position, _moveTarget)
-                               <= BullWalkPitchMax);
+                               <= 1.05f);
             if (!stalled)
                 return false;
             // Getting within 1.5 m past the goal is close enough. Anything farther means the path
@@ -68,7 +68,7 @@ namespace TeldeTra.AI
                 && (!ShipExclusionEverywhere || IsClearOfGrazeExclusions(to))
                 && !NavMesh.Raycast(pos, to, out _, ResolveAreaMask())
                 && EdgeClearance(to, out _) >= 1.6f
-                && EdgeClearance(mid, out _) >= BullWalkPitchMin
+                && EdgeClearance(mid, out _) >= 0.9f
                 && !BodyObstructedAt(mid)
                 && !BodyObstructedAt(to)
                 && !FindProbeObstacleServer(back, step, out _))
@@ -117,7 +117,7 @@ namespace TeldeTra.AI
             SetCuriousServer(false);
             if (_herd != null)
                 _herd.NextCuriousTime = now + BullRandom(60f,
-                    NightWatchSecondsMax);
+                    120f);
             if (player != null)
             {
                 _headUpPlayer = player.playerClientId;
@@ -427,14 +427,14 @@ namespace TeldeTra.AI
                 Vector3 raw = pos
                     + dir * ring;
                 ClearanceFault fault = MeasureClearPoint(raw, 3f,
-                    out Vector3 candidate, out float pitch);
+                    out Vector3 candidate, out float clearance);
                 if (fault == ClearanceFault.NoNavMesh || fault == ClearanceFault.Probe)
                     continue;
-                if (pitch < BullWalkPitchMin || !IsClearOfGrazeExclusions(candidate))
+                if (clearance < 0.9f || !IsClearOfGrazeExclusions(candidate))
                     continue;
-                PathIsClear(pos, candidate, out float stretch, out bool routed);
-                float walkable = Mathf.Min(pitch, stretch);
-                if (walkable < BullWalkPitchMin)
+                PathIsClear(pos, candidate, out float pathClearance, out bool routed);
+                float walkable = Mathf.Min(clearance, pathClearance);
+                if (walkable < 0.9f)
                     continue;
                 if (fault == ClearanceFault.None && routed)
                 {
@@ -680,7 +680,7 @@ namespace TeldeTra.AI
                     Dbg($"#{NetworkObjectId}: evening moo.");
             }
             if (leader != this && CanFaceLeaderServer(now))
-                FaceTowards(leader.transform.position, MiddayRestSecondsMax * Time.deltaTime);
+                FaceTowards(leader.transform.position, 90f * Time.deltaTime);
         }
 
         private bool CanFaceLeaderServer(float now)
@@ -780,7 +780,7 @@ namespace TeldeTra.AI
             {
                 float offset = attempt switch
                 {
-                    1 => MiddayRestSecondsMax,
+                    1 => 90f,
                     2 => -90f,
                     3 => 180f,
                     _ => 0f,
@@ -834,7 +834,7 @@ namespace TeldeTra.AI
                 if (_hasShipPosition)
                     p = ClampOutsideCircle(from, p, _shipPosition, 30f);
                 if (_hasMainEntrance)
-                    p = ClampOutsideCircle(from, p, _mainEntrancePosition, RompMinDistance);
+                    p = ClampOutsideCircle(from, p, _mainEntrancePosition, 20f);
                 if (IsClearOfGrazeExclusions(p))
                     return p;
             }
@@ -905,13 +905,13 @@ namespace TeldeTra.AI
             {
                 _sparClacking = true;
                 _nextSparClackTime = now + Random.Range(
-                    BullWalkPitchMin, 1.5f);
+                    0.9f, 1.5f);
             }
             if (now < _nextSparClackTime)
                 return;
             OnSparClackEvent();
             _nextSparClackTime = now + Random.Range(
-                BullWalkPitchMin, 1.5f);
+                0.9f, 1.5f);
         }
     }
 }

@@ -296,7 +296,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
     /// <summary>
     /// The listen range is at least 1 even if the configured value is zero or negative.
     /// </summary>
-    private static float ListenRange => Mathf.Max(1f, Plugin.ModConfig?.ListenRange.Value ?? RompMinDistance);
+    private static float ListenRange => Mathf.Max(1f, Plugin.ModConfig?.ListenRange.Value ?? 20f);
     private static float StareDistance => Mathf.Max(1f, Plugin.ModConfig?.StareDistance.Value ?? 5f);
     private static bool ReactToEmotes => Plugin.ModConfig?.ReactToEmotes.Value ?? true;
     private static bool ReactToMusic => Plugin.ModConfig?.ReactToMusic.Value ?? true;
@@ -691,7 +691,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
             {
                 if (now < _ambientBusyUntil)
                 {
-                    FaceTowards(source, MiddayRestSecondsMax * Time.deltaTime);
+                    FaceTowards(source, 90f * Time.deltaTime);
                     return;
                 }
 
@@ -708,7 +708,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
                         _nextListenReactionTime = now + Random.Range(4f, 8f);
                     }
 
-                    FaceTowards(source, MiddayRestSecondsMax * Time.deltaTime);
+                    FaceTowards(source, 90f * Time.deltaTime);
                     TickListenReactionsServer(now);
                     return;
                 }
@@ -727,7 +727,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
             BeginStareServer(now);
         }
 
-        FaceTowards(source, MiddayRestSecondsMax * Time.deltaTime);
+        FaceTowards(source, 90f * Time.deltaTime);
         TickListenReactionsServer(now);
     }
 
@@ -747,7 +747,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
         }
 
         _nextListenReactionTime = now + Random.Range(4f, 8f);
-        // A roll below 0.4 flutters, and a roll from 0.4 up to GrazeChewVolume moos. A higher roll
+        // A roll below 0.4 flutters, and a roll from 0.4 up to 0.55 moos. A higher roll
         // does nothing, and reactions come every 4 to 8 seconds.
         float roll = Random.value;
         if (roll < 0.4f)
@@ -756,7 +756,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
             return;
         }
 
-        if (roll < GrazeChewVolume)
+        if (roll < 0.55f)
         {
             RequestAmbientServer(AmbientAction.Moo);
         }
@@ -803,7 +803,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
                     point = ClampOutsideGrazeExclusions(bull, point);
                 }
 
-                if (IsStareSlotHeldServer(point, stagger * BullWalkPitchMin))
+                if (IsStareSlotHeldServer(point, stagger * 0.9f))
                 {
                     continue;
                 }
@@ -811,7 +811,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
                 // The cleared point can drift onto another Bull's slot, so it is checked again
                 // after clearing.
                 if (!TryClearStareSlotServer(point, refuseInside, out Vector3 clearPoint)
-                    || IsStareSlotHeldServer(clearPoint, stagger * BullWalkPitchMin))
+                    || IsStareSlotHeldServer(clearPoint, stagger * 0.9f))
                 {
                     continue;
                 }
@@ -1067,7 +1067,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
     private static bool DriftFromSprinters => Plugin.ModConfig?.DriftFromSprinters.Value ?? true;
     private static bool StartleOnNoise => Plugin.ModConfig?.StartleOnNoise.Value ?? true;
     private static bool PredatorAwareness => Plugin.ModConfig?.PredatorAwareness.Value ?? true;
-    private static float PredatorRange => Mathf.Max(1f, Plugin.ModConfig?.PredatorRange.Value ?? MooNoiseRange);
+    private static float PredatorRange => Mathf.Max(1f, Plugin.ModConfig?.PredatorRange.Value ?? 25f);
     private static bool EveningHuddle => Plugin.ModConfig?.EveningHuddle.Value ?? true;
     private static bool ShipExclusionEverywhere => Plugin.ModConfig?.ShipExclusionEverywhere.Value ?? true;
 

@@ -145,9 +145,9 @@ namespace TeldeTra.AI
             _followerGrazePhase = GrazePhase.Stand;
             SetGrazing(false);
 
-            // The rank times MooClipSeconds sets how far back along the leader's trail this
+            // The rank times 3.5 m sets how far back along the leader's trail this
             // follower walks, so followers line up in rank order instead of bunching.
-            if (!herd.TryGetTrailPoint(leader.transform.position, _migrationRank * MooClipSeconds, out Vector3 target))
+            if (!herd.TryGetTrailPoint(leader.transform.position, _migrationRank * 3.5f, out Vector3 target))
             {
                 StandStill();
                 return true;
@@ -369,7 +369,7 @@ namespace TeldeTra.AI
 
             // The next chew is set before the range check, so a range of 0 stays silent without
             // rechecking every frame.
-            _nextGrazeNoiseTime = Time.time + GrazeChewGapSecondsMin;
+            _nextGrazeNoiseTime = Time.time + 2.5f;
 
             float noiseRange = GrazeNoiseRange;
             if (noiseRange <= 0f || RoundManager.Instance == null) return;
@@ -519,7 +519,7 @@ namespace TeldeTra.AI
                     // first try is it a real "no nodes" case.
                     if (tried > 0) break;
                     if (DebugLogsEnabled)
-                        tally.Note = $"all {nodes.Length} outside nodes are within 30 m of the ship or {RompMinDistance} m of the main entrance";
+                        tally.Note = $"all {nodes.Length} outside nodes are within 30 m of the ship or 20 m of the main entrance";
                     return false;
                 }
 
@@ -587,7 +587,7 @@ namespace TeldeTra.AI
                 }
 
                 if (fault == ClearanceFault.Probe) tally.Probe++;
-                else if (clearance < BullWalkPitchMin) tally.Edge++;
+                else if (clearance < 0.9f) tally.Edge++;
                 else toward.Offer(clear, true, true, clearance, 0f);
             }
 
@@ -694,7 +694,7 @@ namespace TeldeTra.AI
                     tally.Other++;
                     continue;
                 }
-                if (priority == ClearanceFault.Probe || clearance < BullWalkPitchMin)
+                if (priority == ClearanceFault.Probe || clearance < 0.9f)
                 {
                     if (priority == ClearanceFault.Probe) tally.Probe++;
                     else tally.Edge++;
@@ -711,7 +711,7 @@ namespace TeldeTra.AI
                     // Parsed as (!complete && !NeedsCompletePath) || low clearance. A partial path
                     // is rejected here only when the rule does not need a complete one; under
                     // NeedsCompletePath it goes on and at best becomes a fallback.
-                    if (!complete && !avoid.NeedsCompletePath || travelClearance < BullWalkPitchMin)
+                    if (!complete && !avoid.NeedsCompletePath || travelClearance < 0.9f)
                     {
                         tally.Path++;
                         continue;
@@ -731,12 +731,12 @@ namespace TeldeTra.AI
         }
 
         // A graze pick has to survive the survival rules that apply where the bull
-        // stands — the ship's 30 m, the main entrance's RompMinDistance — not just
+        // stands — the ship's 30 m, the main entrance's 20 m — not just
         // the one it was asked about.
         private bool IsClearOfGrazeExclusions(Vector3 position)
         {
             float shipMin = 30f;
-            float entranceMin = RompMinDistance;
+            float entranceMin = 20f;
             // Each check runs only once its reference position is known; until then that exclusion
             // does not apply.
             if (_hasShipPosition && (position - _shipPosition).sqrMagnitude < shipMin * shipMin)
@@ -788,10 +788,9 @@ namespace TeldeTra.AI
                 _grudgeFirstRamDone = false;
                 _grudgeFollowUpCharge = false;
             }
-            // The grudge lasts RompMinDistance seconds; that same value also sets the entrance
-            // exclusion in metres.
-            _grudgeUntil = Time.time + RompMinDistance;
-            if (DebugLogsEnabled) Dbg($"#{NetworkObjectId}: grudge on player {attacker.playerClientId} for {RompMinDistance:0} s.");
+            // The grudge lasts 20 seconds.
+            _grudgeUntil = Time.time + 20f;
+            if (DebugLogsEnabled) Dbg($"#{NetworkObjectId}: grudge on player {attacker.playerClientId} for 20 s.");
         }
 
         private PlayerControllerB GrudgeTargetServer()
@@ -828,7 +827,7 @@ namespace TeldeTra.AI
             PlayerControllerB grudge = GrudgeTargetServer();
             if (grudge == null) return false;
             float distance = PlanarDistance(transform.position, grudge.transform.position);
-            if (distance > MooNoiseRange) return false;
+            if (distance > 25f) return false;
             if (DebugLogsEnabled) Dbg($"#{NetworkObjectId}: re-charges (grudge {_grudgeUntil - Time.time:0} s left, {distance:0} m).");
             BeginAlertServer(grudge);
             return true;

@@ -25,7 +25,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
                     (position.x - Origin.x) * (Origin.x - Point.x) +
                     (position.z - Origin.z) * (Origin.z - Point.z) >= 0f,
                 GrazeAvoidKind.FromThreat =>
-                    PlanarDistance(position, Point) >= RompMinDistance,
+                    PlanarDistance(position, Point) >= 20f,
                 _ => true
             };
         }

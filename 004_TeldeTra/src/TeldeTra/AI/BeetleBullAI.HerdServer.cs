@@ -203,7 +203,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat {
     }
 
     private static float SlotDistanceFloor(int count) {
-        float intrinsic = MooClipSeconds;
+        float intrinsic = 3.5f;
         if (count <= 1) {
             return intrinsic;
         }
@@ -211,8 +211,8 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat {
         // This is the ring radius at which neighbouring slots lie one intrinsic length apart along
         // the chord. For example, with count 6, sin(30 degrees) = 0.5, so the radius equals the
         // intrinsic length; with count 3 it is intrinsic / 1.732.
-        float engineHourRadius = intrinsic / (2f * Mathf.Sin(Mathf.PI / count));
-        return Mathf.Max(intrinsic, engineHourRadius);
+        float ringRadius = intrinsic / (2f * Mathf.Sin(Mathf.PI / count));
+        return Mathf.Max(intrinsic, ringRadius);
     }
 
     private static void DaySlotBand(Herd herd, out float min, out float max) {
@@ -396,7 +396,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat {
             // positions.
             if ((previewOffset - candidate.DaySlotOffset()).sqrMagnitude < sepSq) {
                 if (DebugLogsEnabled) {
-                    Dbg($"#{NetworkObjectId}: stepped-back slot is within {MooClipSeconds} m of"
+                    Dbg($"#{NetworkObjectId}: stepped-back slot is within {3.5f} m of"
                         + $" #{candidate.NetworkObjectId}'s; keeps slot {_slotIndex}.");
                 }
                 return;
@@ -725,7 +725,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat {
         // When the bulls overlap almost exactly, the bull steps backwards instead of normalising a
         // near-zero vector.
         Vector3 direction = away.sqrMagnitude > 0.01f ? away.normalized : -FlatForward();
-        float gap = Random.Range(1.5f, GrazeChewGapSecondsMin);
+        float gap = Random.Range(1.5f, 2.5f);
         Vector3 want = mine + direction * (gap + 0.8f);
         if (ShipExclusionEverywhere) {
             // Clip the raw point before the clearance check.
@@ -786,7 +786,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat {
                // The agent seldom reports a reached destination, so being close counts as arrival
                // once it has been moving briefly.
                || (now - _separationStartTime > 0.3f
-                   && PlanarDistance(transform.position, _moveTarget) <= BullWalkPitchMax);
+                   && PlanarDistance(transform.position, _moveTarget) <= 1.05f);
     }
 
     /// <summary>Ends the separation: stands still; a grazing leader resumes grazing by day, a
@@ -1054,7 +1054,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat {
 
         herd.Migrating = true;
         herd.MigrationTarget = spot;
-        herd.MigrationEndTime = Time.time + NightWatchSecondsMax;
+        herd.MigrationEndTime = Time.time + 120f;
         // The trail is reset before ranks are assigned, starting at the leader's position.
         herd.ClearTrail(transform.position);
         AssignMigrationRanksServer(herd, this);

@@ -294,10 +294,10 @@ namespace TeldeTra.AI
         private static float ChargeSpeed => Mathf.Max(0.1f,
             Plugin.ModConfig?.ChargeSpeed.Value ?? 7.0f);
         /// <summary>
-        /// TrotSpeed defaults to MooClipSeconds when unconfigured; every speed is floored at 0.1.
+        /// TrotSpeed defaults to 3.5 when unconfigured; every speed is floored at 0.1.
         /// </summary>
         private static float TrotSpeed => Mathf.Max(0.1f,
-            Plugin.ModConfig?.TrotSpeed.Value ?? MooClipSeconds);
+            Plugin.ModConfig?.TrotSpeed.Value ?? 3.5f);
         private static bool TurnInPlace => Plugin.ModConfig?.TurnInPlace.Value ?? true;
         private static bool DebugLogsEnabled => Plugin.ModConfig != null &&
             Plugin.ModConfig.DebugLogs.Value;
@@ -322,9 +322,9 @@ namespace TeldeTra.AI
         private static float GrazeNoiseLoudness => Mathf.Clamp01(
             Plugin.ModConfig?.GrazeNoiseLoudness.Value ?? 0.6f);
         private static float MeetRadius => Mathf.Max(5f,
-            Plugin.ModConfig?.MeetRadius.Value ?? MooNoiseRange);
+            Plugin.ModConfig?.MeetRadius.Value ?? 25f);
         private static float SeekCompanyRange => Mathf.Max(0f,
-            Plugin.ModConfig?.SeekCompanyRange.Value ?? NightWatchSecondsMax);
+            Plugin.ModConfig?.SeekCompanyRange.Value ?? 120f);
         private static float SeekCompanyChance => Mathf.Clamp01(
             Plugin.ModConfig?.SeekCompanyChance.Value ?? 0.5f);
         private static float MigrationMinutesMin => Mathf.Max(1f,

@@ -10,7 +10,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
     // --- Dynamic liveliness: react to what you do ------------------------
 
     private static float LoudNoiseLoudness =>
-        Mathf.Clamp01(Plugin.ModConfig?.LoudNoiseLoudness.Value ?? BullWalkPitchMin);
+        Mathf.Clamp01(Plugin.ModConfig?.LoudNoiseLoudness.Value ?? 0.9f);
     private static float LoudNoiseRange =>
         Mathf.Max(0f, Plugin.ModConfig?.LoudNoiseRange.Value ?? 30f);
 
@@ -22,7 +22,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
     private static float SprintClosingSpeed =>
         Mathf.Max(0f, Plugin.ModConfig?.SprintClosingSpeed.Value ?? 4.5f);
     private static float SprintConeDegrees =>
-        Mathf.Clamp(Plugin.ModConfig?.SprintConeDegrees.Value ?? MooNoiseRange, 0f, 180f);
+        Mathf.Clamp(Plugin.ModConfig?.SprintConeDegrees.Value ?? 25f, 0f, 180f);
 
     // --- Curious bulls ----------------------------------------------------
     // One herd member may walk toward a human who stands still within
@@ -202,7 +202,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
 
             case Reaction.Startle:
                 // Face the noise, then settle back.
-                FaceTowards(_reactionPoint, MiddayRestSecondsMax * Time.deltaTime);
+                FaceTowards(_reactionPoint, 90f * Time.deltaTime);
                 if (now >= _reactionEndTime)
                 {
                     EndReactionServer(true, "freeze over");
@@ -211,7 +211,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
 
             case Reaction.StepBack:
                 bool arrived = !_moving ||
-                    (now - _reactionStartTime > 0.3f && PlanarDistance(transform.position, _moveTarget) <= BullWalkPitchMax);
+                    (now - _reactionStartTime > 0.3f && PlanarDistance(transform.position, _moveTarget) <= 1.05f);
                 if (arrived || now >= _reactionEndTime)
                 {
                     ReanchorFollowSlotServer();
@@ -366,7 +366,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
             // Only a candidate nearer than the current charger is tested, so the closest
             // qualifying sprinter becomes the charger.
             bool fleeCandidate = fleeRange > 0f && distance <= fleeRange && distance < chargerDistance;
-            bool driftCandidate = drift && distance <= IdleRerollSecondsMax;
+            bool driftCandidate = drift && distance <= 14f;
             // The sprint check is skipped unless the player can count towards flight or drift.
             bool sprinting = (fleeCandidate || driftCandidate) && IsPlayerSprinting(player);
             if (sprinting && fleeCandidate && IsSprintingAtServer(player, pos))
@@ -569,7 +569,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
             return false;
         }
 
-        BeginReactionServer(Reaction.StepBack, GrazeChewGapSecondsMin, spot);
+        BeginReactionServer(Reaction.StepBack, 2.5f, spot);
         SetGrazing(false);
         SetGlancePlayerServer(player.playerClientId);
         // The step-back also arms the head-up player, so the same person cannot prompt another
@@ -914,7 +914,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
     private void BeginCuriousServer(PlayerControllerB player, float now)
     {
         Vector3 point = player.transform.position;
-        BeginReactionServer(Reaction.Curious, RompMinDistance, point);
+        BeginReactionServer(Reaction.Curious, 20f, point);
         _curiousPlayer = player;
         SetGrazing(false);
         StandStill();
@@ -938,7 +938,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
     private void TickCuriousServer(float now)
     {
         // The reaction's overall deadline comes first, so every phase is capped by the
-        // RompMinDistance seconds given at the start.
+        // 20 seconds given at the start.
         if (now >= _reactionEndTime)
         {
             EndReactionServer(true, "timed out");
@@ -971,7 +971,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
                 break;
 
             case CuriousPhase.Hesitate:
-                FaceTowards(_reactionPoint, MiddayRestSecondsMax * Time.deltaTime);
+                FaceTowards(_reactionPoint, 90f * Time.deltaTime);
                 if (now >= _curiousPhaseEnd)
                 {
                     SetCuriousServer(false);
@@ -995,7 +995,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
                 break;
 
             case CuriousPhase.Sniff:
-                FaceTowards(_reactionPoint, MiddayRestSecondsMax * Time.deltaTime);
+                FaceTowards(_reactionPoint, 90f * Time.deltaTime);
                 if (now >= _curiousPhaseEnd)
                 {
                     BeginCuriousBackOffServer(now);
@@ -1010,7 +1010,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
                     EndReactionServer(true, "backed off");
                     break;
                 }
-                FaceTowards(_reactionPoint, MiddayRestSecondsMax * Time.deltaTime);
+                FaceTowards(_reactionPoint, 90f * Time.deltaTime);
                 // Back away while facing the player; stop when the body or
                 // a probe is blocked.
                 if (agent != null && agent.enabled && agent.isOnNavMesh)
@@ -1034,7 +1034,7 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
             case CuriousPhase.StepAway:
                 bool arrived = !_moving ||
                     (now - _curiousPhaseStart > 0.3f &&
-                     PlanarDistance(transform.position, _moveTarget) <= BullWalkPitchMax);
+                     PlanarDistance(transform.position, _moveTarget) <= 1.05f);
                 if (arrived || now >= _curiousPhaseEnd)
                 {
                     EndReactionServer(true, arrived ? "stepped back" : "step back timed out");

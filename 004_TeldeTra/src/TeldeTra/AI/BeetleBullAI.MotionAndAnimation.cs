@@ -203,18 +203,18 @@ namespace TeldeTra.AI
             {
                 case MotionTier.Trot:
                     agent.speed = TrotSpeed;
-                    agent.acceleration = IdleRerollSecondsMax;
+                    agent.acceleration = 14f;
                     agent.angularSpeed = 140f;
                     break;
                 case MotionTier.Charge:
                     agent.speed = ChargeSpeed;
-                    agent.acceleration = MooNoiseRange;
+                    agent.acceleration = 25f;
                     agent.angularSpeed = 160f;
                     break;
                 default: // Walk
                     agent.speed = WalkSpeed;
                     agent.acceleration = 6f;
-                    agent.angularSpeed = MiddayRestSecondsMax;
+                    agent.angularSpeed = 90f;
                     break;
             }
         }
@@ -327,12 +327,12 @@ namespace TeldeTra.AI
                 // Holding the agent keeps it from walking while the bull rotates on the spot.
                 EnemyStun.HoldAgent(this);
             }
-            else if (error < RompMinDistance)
+            else if (error < 20f)
             {
                 EndTurnInPlaceServer();
                 return;
             }
-            FaceTowards(steering, MiddayRestSecondsMax * Time.deltaTime);
+            FaceTowards(steering, 90f * Time.deltaTime);
         }
 
         private void EndTurnInPlaceServer()
@@ -701,7 +701,7 @@ namespace TeldeTra.AI
         {
             int current = creatureAnimator.GetCurrentAnimatorStateInfo(0).shortNameHash;
             if (current == TurnLStateHash || current == TurnRStateHash)
-                return Mathf.Clamp(Mathf.Abs(_yawRate) / MiddayRestSecondsMax,
+                return Mathf.Clamp(Mathf.Abs(_yawRate) / 90f,
                     0.6f, 1.4f);
             float referenceSpeed;
             float min = 0.6f;
@@ -712,7 +712,7 @@ namespace TeldeTra.AI
                 min = 0.5f;
                 max = 1.5f;
             }
-            else if (current == TrotStateHash) referenceSpeed = MooClipSeconds;
+            else if (current == TrotStateHash) referenceSpeed = 3.5f;
             else if (current == ChargeStateHash) referenceSpeed = 7f;
             else return 1f;
             // Example: walking at 1.41 m/s plays the walk at 1x, and at 3 m/s it is capped at
@@ -813,7 +813,7 @@ namespace TeldeTra.AI
     public sealed partial class BeetleBullAI
     {
         private static float FootstepVolume => Mathf.Clamp01(
-            Plugin.ModConfig?.FootstepVolume.Value ?? BullWalkPitchMin);
+            Plugin.ModConfig?.FootstepVolume.Value ?? 0.9f);
 
         internal void OnFootstepEvent()
         {

@@ -89,9 +89,9 @@ namespace TeldeTra.AI
                     }
                 }
             }
-            // Below BullWalkPitchMin the point is rejected before the physics probe runs. Between
+            // Below 0.9 m the point is rejected before the physics probe runs. Between
             // that and 1.6 m it passes the probe but is still reported as Edge.
-            if (clearance < BullWalkPitchMin) return ClearanceFault.Edge;
+            if (clearance < 0.9f) return ClearanceFault.Edge;
             if (BodyObstructedAt(point)) return ClearanceFault.Probe;
             return clearance < preferred ? ClearanceFault.Edge : ClearanceFault.None;
         }
@@ -116,7 +116,7 @@ namespace TeldeTra.AI
         }
 
         // The whole corridor, not just the destination, must keep
-        // BullWalkPitchMin clearance; the edge query is sampled every 1.5 m along it.
+        // 0.9 m clearance; the edge query is sampled every 1.5 m along it.
         private bool PathIsClear(Vector3 from, Vector3 to, out float minClearance,
             out bool complete)
         {
@@ -153,7 +153,7 @@ namespace TeldeTra.AI
                     samples++;
                     nextSample += sampleStep;
                     if (clearance < minClearance) minClearance = clearance;
-                    if (clearance < BullWalkPitchMin) return false;
+                    if (clearance < 0.9f) return false;
                 }
                 travelled += length;
             }
@@ -165,7 +165,7 @@ namespace TeldeTra.AI
                     cornerCount > 0 ? _pathCorners[cornerCount - 1] : to, out _);
             }
             // A partial path fails even when every sample had room.
-            return complete && minClearance >= BullWalkPitchMin;
+            return complete && minClearance >= 0.9f;
         }
 
         // Checks a trip destination; with checkPath, a trip longer than 8 m also

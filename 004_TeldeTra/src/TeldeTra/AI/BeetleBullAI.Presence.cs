@@ -154,9 +154,9 @@ namespace TeldeTra.AI
         {
             // Zeroing the spar timers marks this bull as not sparring for every timed check.
             _sparEndTime = _sparKickTime = _sparSetupEndTime = 0f;
-            // The cooldown runs from MiddayRestSecondsMax to 180 s, which keeps the same pair from
+            // The cooldown runs from 90 to 180 s, which keeps the same pair from
             // sparring again at once.
-            _sparCooldownUntil = Time.time + BullRandom(MiddayRestSecondsMax, 180f);
+            _sparCooldownUntil = Time.time + BullRandom(90f, 180f);
             _ambientIdle = false;
             _ambientGapEnd = Time.time + AmbientMinGap;
             // A bull that is dead, despawned or out of Graze keeps its cooldown but gets no
@@ -178,7 +178,7 @@ namespace TeldeTra.AI
             // the bull moving.
             if (_moving)
             {
-                BeginReactionServer(Reaction.StepBack, GrazeChewGapSecondsMin, _moveTarget);
+                BeginReactionServer(Reaction.StepBack, 2.5f, _moveTarget);
             }
         }
 
@@ -760,17 +760,17 @@ namespace TeldeTra.AI
         {
             switch (action)
             {
-                case AmbientAction.IdleKick: return 2f;
-                case AmbientAction.HeadShake: return 1.2f;
-                case AmbientAction.Sniff: return 2f;
-                case AmbientAction.Scratch: return 3f;
-                case AmbientAction.Flutter: return 1.5f;
+                case AmbientAction.IdleKick: return IdleKickClipSeconds;
+                case AmbientAction.HeadShake: return HeadShakeClipSeconds;
+                case AmbientAction.Sniff: return SniffClipSeconds;
+                case AmbientAction.Scratch: return ScratchClipSeconds;
+                case AmbientAction.Flutter: return FlutterClipSeconds;
                 case AmbientAction.Moo: return MooClipSeconds;
-                case AmbientAction.LieDown: return 2f;
-                case AmbientAction.StandUp: return 2f;
-                // The dust bath shares the moo clip length, and the local timeline ends on the
+                case AmbientAction.LieDown: return LieDownClipSeconds;
+                case AmbientAction.StandUp: return StandUpClipSeconds;
+                // The dust bath lasts 3.5 s, and the local timeline ends on the
                 // same value.
-                case AmbientAction.DustBath: return MooClipSeconds;
+                case AmbientAction.DustBath: return 3.5f;
                 default: return 0f;
             }
         }
@@ -982,7 +982,7 @@ namespace TeldeTra.AI
             }
             // Once past the clip length, the bath counts as finished, so later burst events are
             // ignored.
-            if (elapsed >= MooClipSeconds)
+            if (elapsed >= 3.5f)
             {
                 _dustBathLocalStart = -1f;
             }

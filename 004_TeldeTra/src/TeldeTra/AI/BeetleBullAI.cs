@@ -908,9 +908,8 @@ public sealed partial class BeetleBullAI : EnemyAI, IVisibleThreat
         {
             return;
         }
-        // Turn speed reuses MiddayRestSecondsMax (90) as degrees per second, so changing the
-        // midday rest length also changes how fast sparring bulls turn toward each other.
-        float step = MiddayRestSecondsMax * UnityEngine.Time.deltaTime;
+        // Sparring bulls turn toward each other at 90 degrees per second.
+        float step = 90f * UnityEngine.Time.deltaTime;
         partner.FaceTowards(transform.position, step);
         if (!_sparring.Value)
         {
