@@ -431,9 +431,9 @@ public sealed partial class CreepyDollAI : EnemyAI
 
     private bool ServerDarknessRayClear(int candidateIndex, DarknessPoint point, float distance)
     {
-        // Shortening the ray by StareDownClatterSourceHeight keeps it from hitting the light's own
+        // Shortening the ray by 0.2 m keeps it from hitting the light's own
         // fixture. A light closer than that counts as clearly visible.
-        float lineLength = distance - StareDownClatterSourceHeight;
+        float lineLength = distance - 0.2f;
         if (lineLength <= 0f)
         {
             return true;

@@ -69,7 +69,7 @@ namespace SyroLix
                 DuckHoldStep hold = blockingPointTooFar
                     ? DuckHoldStep.Release
                     : HushdollPerception.ClassifyDuckHold(
-                        travelPastLintel, StareDownClatterSourceHeight,
+                        travelPastLintel, HushdollTuning.DoorwayDuckFootprintRearMeters,
                         0.25f, _serverDuckHoldDropMeters, footprintDrop,
                         0.009f, DoorwayDuckMinimumLocomotionSpeed,
                         travelling, Vector3.Dot(offsetPoint, travelDirection) > 0f, wantsDuck);
@@ -260,7 +260,7 @@ namespace SyroLix
             // Falls back to 0.5 m when there is no NavMeshAgent.
             float radius = agent ? agent.radius : 0.5f;
             float lookahead = HushdollPerception.DoorwayLookaheadDistance(
-                ServerDuckLocomotionSpeed(), radius, HeadPostureSyncStepDegrees, 0.6f, 6f);
+                ServerDuckLocomotionSpeed(), radius, HushdollTuning.DoorwayDuckLookaheadMinimumMeters, 0.6f, 6f);
             // Reach far enough to cover the span her crown leads her root by.
             lookahead += HushdollPerception.DoorwayCrownLeadMeters(CurrentBodyRest());
             // Fills _duckSampleBuffer, _duckSampleAxisBuffer and _duckSampleAheadBuffer with the
@@ -273,8 +273,8 @@ namespace SyroLix
 
             int mask = ResolveLineOfSightMask();
             // The ray starts at chest height, so the chest height is subtracted to make it reach
-            // the crown plus the margin, together with HeadPostureSyncStepDegrees.
-            float rayLength = crownHeight + DoorwayDuckClearanceMargin + HeadPostureSyncStepDegrees -
+            // the crown plus the margin, plus 1.5 m.
+            float rayLength = crownHeight + DoorwayDuckClearanceMargin + 1.5f -
                               DoorwayDuckChestProbeHeight;
             float lowestClearanceHeight = float.MaxValue;
             int nearest = -1;
@@ -350,24 +350,24 @@ namespace SyroLix
             float reach = offset.magnitude;
             // Within the body-width distance there is no lane to test, so it never counts as
             // blocked.
-            if (reach <= StareDownClatterSourceHeight)
+            if (reach <= 0.2f)
             {
                 return false;
             }
             Vector3 chestOrigin = transform.position + Vector3.up * DoorwayDuckChestProbeHeight;
-            // The probe stops ExecutionGazeSampleSeconds short of the point, so the lintel's own
+            // The probe stops 0.1 m short of the point, so the lintel's own
             // wall at the opening does not count as blocking the lane.
             return DoorwayProbeHitsBlockingGeometry(chestOrigin, offset / reach,
-                reach - ExecutionGazeSampleSeconds, out RaycastHit chestHit);
+                reach - 0.1f, out RaycastHit chestHit);
         }
 
         // Sample points along the agent's path corners up to the lookahead
         // distance, continuing in the travel direction past the last corner.
         private int BuildDuckLookaheadSamples(Vector3 origin, Vector3 direction, float lookahead)
         {
-            // Spacing never falls below ExecutionGazeSampleSeconds, which bounds the number of
+            // Spacing never falls below 0.1 m, which bounds the number of
             // samples on a long lookahead.
-            float spacing = Mathf.Max(ExecutionGazeSampleSeconds, DoorwayDuckSampleSpacingMeters);
+            float spacing = Mathf.Max(0.1f, DoorwayDuckSampleSpacingMeters);
             int count = 0;
             float traveled = 0f;
             float nextSampleAt = spacing;
@@ -464,14 +464,14 @@ namespace SyroLix
             lowestAperture = float.PositiveInfinity;
             lowestCollider = null;
             int mask = ResolveLineOfSightMask();
-            float rayLength = crownHeight + DoorwayDuckClearanceMargin + HeadPostureSyncStepDegrees -
+            float rayLength = crownHeight + DoorwayDuckClearanceMargin + 1.5f -
                               DoorwayDuckChestProbeHeight;
             // The columns run along her body's forward, so "side" here is that forward axis.
             Vector3 side = ServerBodyForward();
-            float width = StareDownClatterSourceHeight;
+            float rearMeters = HushdollTuning.DoorwayDuckFootprintRearMeters;
             BodyRestPose rest = CurrentBodyRest();
             float frontHalf = HushdollPerception.DoorwayFootprintFrontMeters(rest, DoorwayDuckCrownAboveHeadBone);
-            int columns = HushdollPerception.DoorwayFootprintColumnCount(width, frontHalf,
+            int columns = HushdollPerception.DoorwayFootprintColumnCount(rearMeters, frontHalf,
                 DoorwayDuckSampleSpacingMeters);
             float maxDrop = 0f;
             bool firstBlockingColumn = false;
@@ -479,7 +479,7 @@ namespace SyroLix
             {
                 // Columns behind the root have offset ≤ 0 and skip the lane test, since the lane
                 // test probes forward from her feet.
-                float offset = HushdollPerception.DoorwayFootprintColumnOffset(c, columns, width, frontHalf);
+                float offset = HushdollPerception.DoorwayFootprintColumnOffset(c, columns, rearMeters, frontHalf);
                 Vector3 point = root + side * offset;
                 if (offset > 0f && DuckChestLaneBlocked(point))
                 {
@@ -772,7 +772,7 @@ namespace SyroLix
             {
                 case PeekPhase.Approach:
                     FocusHeadOnPointServer(_serverPeekState.Point + Vector3.up * _standingHeadHeight,
-                        HeadTrackingAimDeadZoneDegrees);
+                        0.35f);
                     // Arrived when within 0.3 m of the stop spot, or within a metre
                     // once she has reached or passed it along the opening's axis.
                     float arrived = FlatDistance(transform.position, _serverPeekStopPoint);
@@ -787,7 +787,7 @@ namespace SyroLix
                     // She holds facing out through the opening; only the gaze is on the
                     // player.
                     FacePosition(transform.position + _serverPeekAxis, Time.deltaTime, 180f);
-                    FocusHeadOnPlayerServer(target, HeadTrackingAimDeadZoneDegrees);
+                    FocusHeadOnPlayerServer(target, 0.35f);
                     if (phaseSeconds >= _serverPeekHoldSeconds)
                     {
                         LaunchServerPeek(target, phaseSeconds);
@@ -799,7 +799,7 @@ namespace SyroLix
                     // The launch ends after she has gone 0.6 m past the opening along the axis, or
                     // after a time limit.
                     if (HushdollPerception.PeekLaunchComplete(launchedAlong, 0.6f, phaseSeconds,
-                            HeadPostureSyncStepDegrees))
+                            HushdollTuning.PeekLaunchMaximumSeconds))
                     {
                         EndServerPeek(PeekAbort.None);
                     }
@@ -825,10 +825,10 @@ namespace SyroLix
             _serverPeekSightLostSeconds = 0f;
             _serverPeekCrouchAmount = crouch;
             _serverPeekLeanMeters = leanMeters;
-            // The hold time is drawn at random between 0.6 s and IdleScanGlanceHoldMaxSeconds, so
+            // The hold time is drawn at random between 0.6 s and PeekHoldMaximumSeconds, so
             // the stare length varies.
             _serverPeekHoldSeconds = HushdollPerception.PeekHoldSeconds(
-                UnityEngine.Random.value, 0.6f, IdleScanGlanceHoldMaxSeconds);
+                UnityEngine.Random.value, 0.6f, HushdollTuning.PeekHoldMaximumSeconds);
             // The phase clock restarts so that the 2.5 s limit and the hold time count from the
             // start of the lean.
             _serverPeekPhaseStartTime = Time.time;
@@ -840,7 +840,7 @@ namespace SyroLix
                 // she leans.
                 agent.velocity = Vector3.zero;
             }
-            ForceHeadSnapToPlayerServer(target, HeadTrackingAimDeadZoneDegrees);
+            ForceHeadSnapToPlayerServer(target, 0.35f);
             LogHeadStateEvent($"peek lean: player={target.actualClientId}, opening={DescribePeekOpening()}, " +
                               $"lean={leanMeters:0.00} m (pitch {leanPitch:0.0}, roll {leanRoll:0.0} deg), crouch={crouch:0.00}, " +
                               $"eye={eye.y - transform.position.y:0.00} m, hold={_serverPeekHoldSeconds:0.00} s, " +

@@ -212,7 +212,7 @@ namespace SyroLix
                 position.x,
                 position.z,
                 trackingRoute,
-                Plugin.ModConfig?.NoProgressSeconds?.Value ?? HeadPostureSyncStepDegrees))
+                Plugin.ModConfig?.NoProgressSeconds?.Value ?? CreepyDollConfig.DefaultNoProgressSeconds))
             {
                 return;
             }
@@ -318,7 +318,7 @@ namespace SyroLix
             // reachable node wins.
             for (int ring = 0; ring < 3; ring++)
             {
-                float distance = 3f + ring * HeadPostureSyncStepDegrees;
+                float distance = 3f + ring * 1.5f;
                 for (int direction = 0; direction < NavigationRecoveryDirections.Length; direction++)
                 {
                     Vector3 node = currentPosition + NavigationRecoveryDirections[direction] * distance;
@@ -432,7 +432,7 @@ namespace SyroLix
             facilitySearch.searchWidth = drawnOutLinger
                 ? 12f
                 : 200f;
-            facilitySearch.searchPrecision = HeadPostureSyncStepDegrees;
+            facilitySearch.searchPrecision = HushdollTuning.RoamSearchPrecision;
         }
 
         private void EnsureRoamingSearch()
@@ -635,7 +635,7 @@ namespace SyroLix
                 creatureSFX ?? stepAudioSource,
                 headSnapClip,
                 0.7f,
-                StareDownRatchetVolume);
+                0.9f);
             PlayCueLocal(HushdollCue.ClawWhoosh, 1f);
 
             if (creatureAnimator == null || StaticVisualTestMode || !PlayClawAnimation || isEnemyDead || !AnimatorContractReady())

@@ -45,7 +45,7 @@ namespace SyroLix
                 {
                     WalkSpeedMin = config?.WalkSpeedMin?.Value ?? 0.6f,
                     WalkSpeedMax = config?.WalkSpeedMax?.Value ?? 3f,
-                    WalkRampSeconds = config?.WalkRampSeconds?.Value ?? ObservationReplantCooldownSeconds,
+                    WalkRampSeconds = config?.WalkRampSeconds?.Value ?? CreepyDollConfig.DefaultWalkRampSeconds,
                     CrawlSpeedMin = config?.CrawlSpeedMin?.Value ?? 2.5f,
                     CrawlSpeedMax = config?.CrawlSpeedMax?.Value ?? 6.5f,
                     CrawlRampSeconds = config?.CrawlRampSeconds?.Value ?? 8f,
@@ -67,20 +67,20 @@ namespace SyroLix
                 // 1 gives 2 for both.
                 settings.WalkSpeedMax = Mathf.Max(settings.WalkSpeedMin, Sanitize(WalkSpeedMax,
                     3f, 0.6f, 3f));
-                settings.WalkRampSeconds = Sanitize(WalkRampSeconds, ObservationReplantCooldownSeconds,
-                    ExecutionGazeSampleSeconds, MinimumAngularSpeed);
+                settings.WalkRampSeconds = Sanitize(WalkRampSeconds, CreepyDollConfig.DefaultWalkRampSeconds,
+                    CreepyDollConfig.RampSecondsFloor, CreepyDollConfig.WalkRampSecondsCeiling);
                 settings.CrawlSpeedMin = Sanitize(CrawlSpeedMin, 2.5f,
                     2.5f, 6.5f);
                 settings.CrawlSpeedMax = Mathf.Max(settings.CrawlSpeedMin, Sanitize(CrawlSpeedMax,
                     6.5f, 2.5f, 6.5f));
                 settings.CrawlRampSeconds = Sanitize(CrawlRampSeconds, 8f,
-                    ExecutionGazeSampleSeconds, 60f);
+                    CreepyDollConfig.RampSecondsFloor, 60f);
                 settings.CatchBackAngle = Sanitize(CatchBackAngle, DefaultCatchBackAngle,
                     0f, 180f);
                 settings.ContactRange = Sanitize(ContactRange, DefaultContactRange,
                     0.5f, 5f);
                 settings.AttackCooldown = Sanitize(AttackCooldown, DefaultAttackCooldown,
-                    ExecutionGazeSampleSeconds, 30f);
+                    0.1f, 30f);
                 return settings;
             }
 
@@ -386,7 +386,7 @@ namespace SyroLix
             {
                 Vector3 center = new(x, y, z);
                 int count = Physics.OverlapCapsuleNonAlloc(
-                    center + (Vector3.up * StareDownClatterPitchMinimum), center + (Vector3.up * 2.3f),
+                    center + (Vector3.up * 0.75f), center + (Vector3.up * 2.3f),
                     0.3f, _overlaps, _mask, QueryTriggerInteraction.Ignore);
                 return OverlapsClear(count);
             }

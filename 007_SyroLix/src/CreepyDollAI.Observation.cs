@@ -77,7 +77,7 @@ namespace SyroLix
         }
         private float EffectiveGazeHalfAngleDegrees(float distance)
         {
-            float near = 4f;
+            float near = HushdollTuning.CloseRangeGazeFullWidthDistance;
             // The far end of the gaze blend is where the narrow cone takes over, 10 m.
             float far = HushdollTuning.CloseRangeGazeNarrowDistance;
             if (distance <= near)
@@ -191,9 +191,9 @@ namespace SyroLix
                 PlayerControllerB nearestWatcher = FindPlayerByClientId(_serverNearestWatcherClientId);
                 if (nearestWatcher != null && !nearestWatcher.isPlayerDead)
                 {
-                    // HeadTrackingAimDeadZoneDegrees is passed as a duration in seconds. This
+                    // The focus lasts 0.35 s. This
                     // refreshes the focus on every sync while stalking.
-                    FocusHeadOnPlayerServer(nearestWatcher, HeadTrackingAimDeadZoneDegrees);
+                    FocusHeadOnPlayerServer(nearestWatcher, 0.35f);
                 }
             }
 

@@ -224,9 +224,9 @@ namespace SyroLix
 
         private ClawGeometry ClassifyClawContact(PlayerControllerB player)
         {
-            // Contact is judged at the contact range widened by HeadTrackingAimDeadZoneDegrees,
+            // Contact is judged at the contact range widened by ClawImpactRangeGrace,
             // and requires both facing and line of sight.
-            return ClassifyClawGeometry(player, ContactRange + HeadTrackingAimDeadZoneDegrees, requireFacing: true, requireLineOfSight: true);
+            return ClassifyClawGeometry(player, ContactRange + HushdollTuning.ClawImpactRangeGrace, requireFacing: true, requireLineOfSight: true);
         }
 
         private bool PlayerFitsContactGeometry(PlayerControllerB player, float maximumRange, bool requireFacing, bool requireLineOfSight)
@@ -259,7 +259,7 @@ namespace SyroLix
                 offAxis,
                 maximumRange,
                 requireFacing,
-                NoiseAcceptCooldownSeconds,
+                HushdollTuning.ClawVerticalTolerance,
                 75f);
 
             // The raycasts are skipped unless the reach checks already pass and sight is required.
@@ -299,7 +299,7 @@ namespace SyroLix
 
             Vector3 torsoTarget = player.lowerSpine != null
                 ? player.lowerSpine.position
-                : playerPosition + Vector3.up * StareDownRatchetVolume;
+                : playerPosition + Vector3.up * 0.9f;
 
             return SightLineIsClear(origin, torsoTarget, player.transform);
         }
@@ -909,9 +909,9 @@ namespace SyroLix
             {
                 constantAudioSource.clip = constantClip;
                 constantAudioSource.loop = true;
-                // The volume comes from StandingHeadHeightDecayPerSecond. Audible range is 2 to 6
+                // The volume comes from ConstantLoopVolume. Audible range is 2 to 6
                 // m, with linear rolloff.
-                constantAudioSource.volume = StandingHeadHeightDecayPerSecond;
+                constantAudioSource.volume = HushdollTuning.ConstantLoopVolume;
                 constantAudioSource.spatialBlend = 1f;
                 constantAudioSource.minDistance = 2f;
                 constantAudioSource.maxDistance = 6f;

@@ -109,7 +109,7 @@ namespace SyroLix
             ResolveRuntimeReferences();
             // The SFX source is preferred and the voice source is the fallback. A small random
             // pitch between 0.96 and 1.03 varies repeated kills.
-            PlayClipOneShot(creatureSFX != null ? creatureSFX : creatureVoice, killClip, DoorwayDuckChestProbeHeight, UnityEngine.Random.Range(0.96f, 1.03f));
+            PlayClipOneShot(creatureSFX != null ? creatureSFX : creatureVoice, killClip, 0.95f, UnityEngine.Random.Range(0.96f, 1.03f));
             if (LocalExecutionKind == ExecutionKind.Hush)
             {
                 PlayCueLocal(HushdollCue.HushContact, 1f);
@@ -413,13 +413,13 @@ namespace SyroLix
             float distance = offset.magnitude;
             // Within this hold distance the doll stops. Otherwise it heads to a point that
             // distance short of the player, along the line between them.
-            if (distance <= IdleScanGlanceHoldMaxSeconds)
+            if (distance <= HushdollTuning.ClawStandoffDistance)
             {
                 StopAgentPath();
                 return;
             }
             agent.isStopped = false;
-            SetDestinationToPosition(player.transform.position - (offset / distance) * IdleScanGlanceHoldMaxSeconds, checkForPath: true);
+            SetDestinationToPosition(player.transform.position - (offset / distance) * HushdollTuning.ClawStandoffDistance, checkForPath: true);
         }
 
         private void TickServerLocomotion()
@@ -525,7 +525,7 @@ namespace SyroLix
             else
             {
                 _localAnimatorSpeed = HushdollLocomotion.SmoothSpeed(
-                    _localAnimatorSpeed, target, Time.deltaTime, ExecutionGazeSampleSeconds);
+                    _localAnimatorSpeed, target, Time.deltaTime, HushdollTuning.LocomotionAnimatorSpeedSmoothingSeconds);
             }
             bool animatorInTransition = creatureAnimator.IsInTransition(0);
             // During a transition the destination state is classified, so decisions follow where
@@ -558,7 +558,7 @@ namespace SyroLix
             creatureAnimator.SetFloat(AnimSpeed, _localAnimatorSpeed);
             _localLowRate = seededAnimator ? HushdollLocomotion.LowRateTarget(
                 _localAnimatorSpeed, !low, 2.5f, 0f) : HushdollLocomotion.StepLowRate(
-                _localLowRate, _localAnimatorSpeed, !low, Time.deltaTime, 2.5f, 0f, ExecutionGazeSampleSeconds);
+                _localLowRate, _localAnimatorSpeed, !low, Time.deltaTime, 2.5f, 0f, HushdollTuning.LowRateSmoothingSeconds);
             creatureAnimator.SetFloat(AnimLowRate, _localLowRate);
             creatureAnimator.SetBool(AnimLow, low);
             if (_localExecutionPresenting)
@@ -581,13 +581,13 @@ namespace SyroLix
                 seededAnimator, low, target, clipFamily))
             {
                 creatureAnimator.CrossFadeInFixedTime(
-                    animatorState.TurnClockwise ? AnimStateTurnR : AnimStateTurnL, StandingHeadHeightDecayPerSecond, 0);
+                    animatorState.TurnClockwise ? AnimStateTurnR : AnimStateTurnL, HushdollTuning.TurnInPlaceCrossfadeSeconds, 0);
             }
             // The serial is recorded whether or not a turn played, so each turn serial is acted on
             // at most once.
             _localAppliedTurnSerial = animatorState.TurnSerial;
             if (advanceStateClock && clipFamily == LocomotionFamily.Turning && !low
-                && target >= ExecutionGazeSampleSeconds)
+                && target >= HushdollTuning.TurnInPlaceMaximumSpeedMetresPerSecond)
             {
                 // The run has outlasted the turn clip (a clip does not retrigger into
                 // itself): recover into the upright run instead of stepping in place.
@@ -612,7 +612,7 @@ namespace SyroLix
             // play on that layer.
             if (upperStateHash == AnimStateClaw)
             {
-                creatureAnimator.CrossFadeInFixedTime(AnimStateEmpty, ExecutionGazeSampleSeconds, upperBodyLayer);
+                creatureAnimator.CrossFadeInFixedTime(AnimStateEmpty, HushdollTuning.ClawCancelCrossfadeSeconds, upperBodyLayer);
             }
         }
 

@@ -596,7 +596,7 @@ namespace SyroLix
             // doll's current spot.
             if (TryFindNavPosition(target, 18f, out var navTarget) ||
                 TryFindNavPosition(player.transform.position, 18f, out navTarget) ||
-                TryFindNavPosition(transform.position, CreatureAudioSpread, out navTarget))
+                TryFindNavPosition(transform.position, 40f, out navTarget))
             {
                 MoveRootTo(navTarget, "dev snap to player-near NavMesh", player, true);
                 return;
@@ -605,7 +605,7 @@ namespace SyroLix
             // With no NavMesh anywhere, the doll is dropped onto whatever ground a downward ray
             // finds; if the ray hits nothing the target height is kept.
             var fallback = target;
-            if (Physics.Raycast(target + Vector3.up * 30f, Vector3.down, out var hit, MinimumGazeRange, ~0, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(target + Vector3.up * 30f, Vector3.down, out var hit, 80f, ~0, QueryTriggerInteraction.Ignore))
             {
                 fallback.y = hit.point.y;
             }
@@ -814,7 +814,7 @@ namespace SyroLix
                 return;
             }
 
-            _nextFootfallDiagnosticTime = Time.time + ObservationReplantCooldownSeconds;
+            _nextFootfallDiagnosticTime = Time.time + 10f;
             Plugin.Log?.LogInfo(
                 $"[CreepyDollAI][steps] last 10s: feet={_footfallFootContacts}, hands={_footfallHandContacts}, "
                 + $"speed={ReplicatedLocomotionSpeed:0.00} m/s, low={ReplicatedLow}, seed={_networkStepSeed.Value}, "
@@ -861,7 +861,7 @@ namespace SyroLix
                 return;
             }
 
-            _nextMovementDiagnosticTime = Time.time + HeadPostureSyncStepDegrees;
+            _nextMovementDiagnosticTime = Time.time + 1.5f;
             var hasAgent = agent != null;
             Plugin.Log?.LogInfo($"[CreepyDollAI] Movement diagnostic: {reason}; hasAgent={hasAgent}, enabled={hasAgent && agent.enabled}, onNavMesh={hasAgent && agent.enabled && agent.isOnNavMesh}, pos={transform.position}.");
         }

@@ -67,8 +67,8 @@ public sealed partial class CreepyDollAI
         // The scale is clamped before use and the result has a floor, so a zero or negative hold
         // scale can never yield a zero-length beat and stall the catch-up loop.
         return Mathf.Max(
-            StandingHeadHeightDecayPerSecond,
-            holdSeconds * Mathf.Clamp(holdScale, ExecutionGazeSampleSeconds, 1f));
+            0.15f,
+            holdSeconds * Mathf.Clamp(holdScale, 0.1f, 1f));
     }
 
     /// <summary>
@@ -439,7 +439,7 @@ public sealed partial class CreepyDollAI
             return player.gameplayCamera.transform.position;
         }
 
-        return player.transform.position + Vector3.up * SpotConfirmRangeHysteresis;
+        return player.transform.position + Vector3.up * 1.15f;
     }
 
     private static bool PlayerCanBeHeadTracked(PlayerControllerB player)
@@ -715,12 +715,12 @@ public sealed partial class CreepyDollAI
     }
 
     /// <summary>
-    /// The cast stops ClawHeadFocusRefreshSeconds short, but never under 5 cm.
+    /// The cast stops 8 cm short, but never under 5 cm.
     /// </summary>
     private bool HasClearLineOfSight(Vector3 origin, Vector3 direction, float distance, Transform ignoredPlayerRoot, out Collider blocker)
     {
-        // Stop ClawHeadFocusRefreshSeconds short of the target so walls against the target never count as cover.
-        return HasClearRay(origin, direction, Mathf.Max(0.05f, distance - ClawHeadFocusRefreshSeconds), ignoredPlayerRoot, out blocker);
+        // Stop 8 cm short of the target so walls against the target never count as cover.
+        return HasClearRay(origin, direction, Mathf.Max(0.05f, distance - 0.08f), ignoredPlayerRoot, out blocker);
     }
 
     private bool HasClearRay(Vector3 origin, Vector3 direction, float castLength, Transform ignoredPlayerRoot, out Collider blocker)
@@ -842,7 +842,7 @@ public sealed partial class CreepyDollAI
         }
 
         float upProbe = 0.6f;
-        float footYOffset = HeadTrackingAimDeadZoneDegrees;
+        float footYOffset = HushdollTuning.VisualGroundMaximumOffsetMetres;
         Vector3 origin = transform.position;
         float target;
         RaycastHit hit;
@@ -903,8 +903,8 @@ public sealed partial class CreepyDollAI
         {
             _nextHeadPostureMeasureTime = Time.time + HushdollPerception.DoorwayMeasureInterval(
                 ServerDuckLocomotionSpeed(),
-                StareDownClatterSourceHeight,
-                ExecutionGazeSampleSeconds,
+                HushdollTuning.DoorwayDuckMeasureIntervalSeconds,
+                HushdollTuning.DoorwayDuckFastMeasureIntervalSeconds,
                 3f);
             _serverDoorwayCrouchAmount = TickServerDoorwayDuck();
         }
@@ -1014,7 +1014,7 @@ public sealed partial class CreepyDollAI
             _localCrouchAmount = Mathf.MoveTowards(
                 _localCrouchAmount,
                 targetCrouch,
-                Time.deltaTime / HeadTrackingAimDeadZoneDegrees);
+                Time.deltaTime / HushdollTuning.CrouchFullRangeSeconds);
             _peekLeanPitchDegrees = Mathf.MoveTowards(_peekLeanPitchDegrees, targetLeanPitch, leanStep);
             _peekLeanRollDegrees = Mathf.MoveTowards(_peekLeanRollDegrees, targetLeanRoll, leanStep);
         }

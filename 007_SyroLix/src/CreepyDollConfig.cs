@@ -209,7 +209,7 @@ internal sealed class CreepyDollConfig
             2f,
             new ConfigDescription(
                 "Indoor enemy power budget cost for each Hushdoll.",
-                new AcceptableValueRange<float>(RampSecondsFloor, 20f)));
+                new AcceptableValueRange<float>(0.1f, 20f)));
 
         SightRange = config.Bind(
             "Detection",
@@ -219,13 +219,10 @@ internal sealed class CreepyDollConfig
                 "Maximum range at which Hushdoll can initially notice a player by sight.",
                 new AcceptableValueRange<float>(2f, 80f)));
 
-        // The default 60 here is really a distance in metres. It reuses the crawl-ramp ceiling
-        // constant, so changing CrawlRampSecondsCeiling also moves this default and the
-        // ObstacleGraceAngle maximum below.
         PursuitRange = config.Bind(
             "Detection",
             "PursuitRange",
-            CrawlRampSecondsCeiling,
+            60f,
             new ConfigDescription(
                 "Maximum distance for pursuing an unseen player. Visible targets remain tracked up to 80 meters.",
                 new AcceptableValueRange<float>(12f, 80f)));
@@ -255,7 +252,7 @@ internal sealed class CreepyDollConfig
             new ConfigDescription(
                 "Maximum angle in degrees between the previous watcher's camera forward and Hushdoll's chest for "
                 + $"ObstacleGraceSeconds to apply. Host-only.",
-                new AcceptableValueRange<float>(5f, CrawlRampSecondsCeiling)));
+                new AcceptableValueRange<float>(5f, 60f)));
 
         ObstacleGraceRange = config.Bind(
             "Detection",
@@ -442,13 +439,13 @@ internal sealed class CreepyDollConfig
         WalkTicStareSeconds = config.Bind(
             "Audio and Presentation",
             "WalkTicStareSeconds",
-            DefaultWalkRampSeconds,
+            10f,
             new ConfigDescription(
                 "Seconds of continuous watching after which walk tics speed up to "
                 + $"{nameof(WalkTicStareIntervalMin)}..{nameof(WalkTicStareIntervalMax)}; "
                 + "they return to the normal range when she is no longer watched. 0 turns the speed-up off. "
                 + "Host-only.",
-                new AcceptableValueRange<float>(0f, CrawlRampSecondsCeiling)));
+                new AcceptableValueRange<float>(0f, 60f)));
 
         WalkTicStareIntervalMin = config.Bind(
             "Audio and Presentation",

@@ -679,9 +679,9 @@ public sealed partial class CreepyDollAI : EnemyAI
         // Head height above her transform origin; implausible readings are
         // refused and the old standing value keeps driving.
         float measured = _headBone.position.y - transform.position.y;
-        // At or below the clatter source height, or above 6 m, the bone reading is taken as a bad
+        // At or below 0.2 m, or above 6 m, the bone reading is taken as a bad
         // pose and ignored.
-        if (measured <= StareDownClatterSourceHeight
+        if (measured <= 0.2f
             || measured > 6f)
         {
             return;
@@ -923,7 +923,7 @@ public sealed partial class CreepyDollAI : EnemyAI
         speedDegreesPerSecond = IdleScanSpeedDegreesPerSecond;
         if (!IdleExamineEnabled || !HeadTrackingEnabled || isEnemyDead || StaticVisualTestMode
             || _isClawing || _localExecutionPresenting
-            || ReplicatedCrouchAmount > ExecutionGazeSampleSeconds
+            || ReplicatedCrouchAmount > HushdollTuning.IdleScanCrouchSuppressionAmount
             || CurrentPeekState.Phase != default)
         {
             _idleScanActive = false;
