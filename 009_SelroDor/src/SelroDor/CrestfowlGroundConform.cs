@@ -109,8 +109,6 @@ public sealed class CrestfowlGroundConform : MonoBehaviour
             // (1,0,0).
             Vector3 right = new Vector3(forward.z, 0f, -forward.x);
 
-            const float trust = GroundTrust;
-
             bool fore = Probe(origin + forward * HalfLength, mask, out float foreH);
             bool aft = Probe(origin - forward * HalfLength, mask, out float aftH);
             bool port = Probe(origin - right * HalfWidth, mask, out float portH);
@@ -130,7 +128,7 @@ public sealed class CrestfowlGroundConform : MonoBehaviour
             {
                 float meanGround = (foreH + aftH + portH + starboardH) * 0.25f;
                 float delta = meanGround - origin.y;
-                if (Mathf.Abs(delta) <= trust)
+                if (Mathf.Abs(delta) <= GroundTrust)
                 {
                     targetLift = Mathf.Clamp(delta, -MaxLift, MaxLift);
                 }

@@ -283,7 +283,7 @@ internal static class CrestfowlRideLogic
         if (gallopWanted)
         {
             // With GallopSeconds 8, each second of gallop drains 1/8, so a full bar lasts 8 s.
-            state.Stamina -= dt / Math.Max(settings.GallopSeconds, MinOutwardLength);
+            state.Stamina -= dt / Math.Max(settings.GallopSeconds, 0.01f);
             if (state.Stamina <= 0f)
             {
                 state.Stamina = 0f;
