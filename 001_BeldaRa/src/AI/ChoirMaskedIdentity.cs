@@ -98,14 +98,14 @@ internal static class ChoirMaskedIdentity
         // one takes it.
         for (var i = Entries.Count - 1; i >= 0; i--)
         {
-            if (Entries[i].Slot != (ulong)player.playerClientId) continue;
+            if (Entries[i].Slot != player.playerClientId) continue;
             Release(Entries[i]);
             Entries.RemoveAt(i);
         }
         var entry = new Entry
         {
             Object = masked.NetworkObjectId,
-            Slot = (ulong)player.playerClientId,
+            Slot = player.playerClientId,
             Client = player.actualClientId,
             Suit = suit,
             Outside = outside,

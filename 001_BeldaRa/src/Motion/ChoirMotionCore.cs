@@ -79,7 +79,7 @@ public struct ChoirMotionSettings
                 GroundMask = 0, MaxRaycastsPerFrame = 4, RaycastBufferSize = 16,
                 RaycastStartHeight = 0.69f, RaycastDepth = 1.7249999f, GroundClearance = 0.005f,
                 MotionFilterSeconds = 0.08f, ResetGap = 0.3f, TeleportDistance = 2f, MaxObservedSpeed = 8f,
-                MaxObservedYawRate = 8f, MaxAcceleration = AuthoredFramesPerSecond,
+                MaxObservedYawRate = 8f, MaxAcceleration = 30f,
                 MaxSupportHeight = 0.23f, MaxSupportTiltDegrees = 15f, SupportResponseSeconds = 0.1f,
                 AccelerationBendDegrees = 0.5f, TurnBendDegrees = 2f, IdleBendDegrees = 0.7f,
                 IdleFrequency = 0.3f, IdlePhaseStride = 0.7f, IdleRollRatio = 0.5f, LobeGain = 1.8f,
@@ -117,7 +117,7 @@ public struct ChoirMotionSettings
         result.MotionFilterSeconds = Clamp(MotionFilterSeconds, 0.001f, 1f, 0.08f);
         result.ResetGap = Clamp(ResetGap, 0.02f, 1f, 0.3f);
         result.TeleportDistance = Clamp(TeleportDistance, 0.05f, 100f, 2f);
-        result.MaxAcceleration = Clamp(MaxAcceleration, 0.01f, 200f, AuthoredFramesPerSecond);
+        result.MaxAcceleration = Clamp(MaxAcceleration, 0.01f, 200f, 30f);
         result.MaxSupportHeight = Clamp(MaxSupportHeight, 0f, 1f, 0.23f);
         result.MaxSupportTiltDegrees = Clamp(MaxSupportTiltDegrees, 0f, 45f, 15f);
         result.SupportResponseSeconds = Clamp(SupportResponseSeconds, 0.001f, 2f, 0.1f);
@@ -161,7 +161,7 @@ public struct ChoirMotionSettings
         value.MaxSpeed = Clamp(value.MaxSpeed, 0.01f, 100f, 90f);
         // The upper bound 0.5/30 is half of an authored 30 fps frame, so every frame gets at least
         // two substeps.
-        value.MaxSubstep = Clamp(value.MaxSubstep, 0.001f, 0.5f / 30f, 1f / 120f);
+        value.MaxSubstep = Clamp(value.MaxSubstep, 0.001f, 0.5f / AuthoredFramesPerSecond, 1f / 120f);
         value.ResetGap = resetGap;
         return value;
     }
