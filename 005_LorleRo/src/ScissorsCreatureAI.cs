@@ -83,7 +83,7 @@ namespace LorleRo
         private const int SnipDeathAnimation = 7;
         private const string FallApartAnimatorState = "FallApart";
 
-        private int ConfiguredAttackDamage => Plugin.ModConfig != null ? Plugin.ModConfig.AttackDamage.Value : 35;
+        private int ConfiguredAttackDamage => Plugin.ModConfig != null ? Plugin.ModConfig.AttackDamage.Value : DefaultAttackDamage;
         private const int EnemiesLayerFallback = 19;
         private const int MapHazardsLayerFallback = 21;
         private const int InteractableObjectLayerFallback = 9;
@@ -1157,7 +1157,7 @@ namespace LorleRo
 
             agent.radius = ScissorsNavigationRadius;
             agent.obstacleAvoidanceType = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
-            agent.avoidancePriority = DefaultAttackDamage;
+            agent.avoidancePriority = 35;
         }
 
         private static int ResolveLayer(string layerName, int fallback)
