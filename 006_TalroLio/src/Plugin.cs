@@ -1,1076 +1,788 @@
+using System;
+using System.IO;
 using BepInEx;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using GameNetcodeStuff;
-using System;
-using System.Linq;
-using Unity.Collections;
+using Dawn;
 using Unity.Netcode;
 using Unity.Netcode.Components;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.Audio;
-using UnityEngine.Networking;
-using UnityEngine.Video;
-using System.Collections.Concurrent;
 
 namespace TalroLio
 {
-    /// <summary>
-    /// Drives the smoke and explosion particles from the damage stage. Authored emission and size
-    /// multipliers are captured once in Initialize, and every stage scales those captured values
-    /// rather than the current ones, so repeated SetStage calls never compound.
-    /// </summary>
-    public sealed class FlyingTVDamageVisual : MonoBehaviour
+    [BepInPlugin("zenririx.lethalcompany.flyingtv", "ZENRIRIX Flying TV", "2.0.0")]
+    [BepInDependency("com.github.teamxiaolan.dawnlib")]
+    public sealed class Plugin : BaseUnityPlugin
     {
-        internal const string SmokeAnchorName = "SmokeAnchor";
-        internal const string ExplosionBurstName = "ExplosionBurst";
-        private const int StageTableLength = WardenEncounterMath.MaxDamageStage + 1;
-        private const float DetachedSmokeExtraSeconds = 0.5f;
+        internal const string BundleFileName = "flyingtv.bundle";
+        internal const string PrefabAssetName = "FlyingTVPrefab";
+        internal const string DawnNamespace = "zenririx_monsters";
+        internal const string DawnEnemyKey = "warden";
+        internal static ManualLogSource Log;
+        // Scan-node diagnostics are logged once per session.
+        private static bool _loggedScanNodeLayer;
+        internal const string BestiaryText = "Warden\n\nDanger level: low\n\nA floating television that approaches employees and demands they watch its documentation. Stand still and face the screen to remain safe. If you move or look away, it will become hostile.\n\n";
 
-        public Transform smokeAnchor;
-        public ParticleSystem explosionBurst;
-        public float[] stageEmission;
-        public float[] stageSize;
+        internal static AssetBundle Bundle;
+        internal static GameObject FlyingTVPrefab;
+        internal static EnemyType FlyingTVEnemyType;
+        internal static string AssemblyDirectory;
 
-        private ParticleSystem[] _smokeSystems;
-        private float[] _authoredRateMultipliers;
-        private float[] _authoredSizeMultipliers;
+        // Loose-file audio: assemblyDir\assets\FlyingTV\warden_stay.wav|.ogg|.mp3
+        // overrides the bundle's stay warning clip.
+        private const string LooseAudioFolderName = "FlyingTV";
+        private const float LooseAudioTimeoutSeconds = 5f;
+        internal static AudioClip GreetingsClip;
+        internal static AudioClip NoncomplianceClip;
+        internal static AudioClip ComplianceClip;
+        internal static AudioClip PropellerClip;
+        internal static AudioClip StayClip;
+        internal static AudioClip HitClankClip;
+        internal static AudioClip SmokeLoopClip;
+        internal static AudioClip IdleHumClip;
+        internal static AudioClip ExplosionClip;
+        private static readonly string[] LooseAudioExtensions = { ".wav", ".ogg", ".mp3" };
 
-        /// <summary>
-        /// Fields already assigned keep their value; only null references are looked up by child
-        /// name under visualRoot. With no smoke anchor the smoke array is empty and SetStage
-        /// applies no smoke changes.
-        /// </summary>
-        public void Initialize(Transform visualRoot)
+        private static bool _netcodeInitialized;
+
+        private void Awake()
         {
-            if (smokeAnchor == null)
+            Log = Logger;
+            try
             {
-                smokeAnchor = Plugin.FindChildRecursive(visualRoot, SmokeAnchorName);
-            }
+                // Runs first so the netcode-patched RPC handlers are registered.
+                InitializeNetcodeRPCs();
 
-            if (explosionBurst == null)
-            {
-                Transform burst = Plugin.FindChildRecursive(visualRoot, ExplosionBurstName);
-                if (burst != null)
+                FlyingTVConfig.Bind(Config);
+                AssemblyDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+
+                // Each step depends on the previous one. Without the bundle, no assets load;
+                // without the prefab, nothing is registered. An early return leaves the enemy
+                // unregistered without throwing.
+                if (!LoadBundle()) return;
+                if (!LoadAssets()) return;
+                LoadAudioClips();
+                RegisterEnemy();
+                FlyingTVManager.EnsureInstance();
+
+                // The prefab is registered even when disabled, so clients and the host agree on
+                // network prefabs. Only the spawn weight becomes 0.
+                if (!FlyingTVConfig.Enabled.Value)
                 {
-                    explosionBurst = burst.GetComponent<ParticleSystem>();
+                    Log.LogInfo("ZENRIRIX Flying TV: registered network prefab; spawning disabled by config.");
                 }
+                Log.LogInfo($"ZENRIRIX Flying TV v2.0.0 loaded from {AssemblyDirectory}. Flying TV enemy registered. Runtime marker: real-screen-face-marker + attack-noncompliance + vanilla-death-explosion + damage-wobble-search.");
             }
-
-            _smokeSystems = smokeAnchor != null
-                ? smokeAnchor.GetComponentsInChildren<ParticleSystem>(true)
-                : Array.Empty<ParticleSystem>();
-            _authoredRateMultipliers = new float[_smokeSystems.Length];
-            _authoredSizeMultipliers = new float[_smokeSystems.Length];
-            for (int i = 0; i < _smokeSystems.Length; i++)
+            catch (Exception e)
             {
-                ParticleSystem.EmissionModule emission = _smokeSystems[i].emission;
-                ParticleSystem.MainModule main = _smokeSystems[i].main;
-                _authoredRateMultipliers[i] = emission.rateOverTimeMultiplier;
-                _authoredSizeMultipliers[i] = main.startSizeMultiplier;
+                Log.LogError($"Failed to initialize ZENRIRIX Flying TV: {e}");
             }
-
-            // Starts with smoke stopped; stage 0 only stops emission and leaves the stored
-            // multipliers untouched.
-            SetStage(0);
         }
 
-        /// <summary>
-        /// Does nothing before Initialize has run, or after Explode has cleared the smoke systems,
-        /// so late stage updates on a destroyed TV are ignored.
-        /// </summary>
-        public void SetStage(int stage)
+        // Invokes every [RuntimeInitializeOnLoadMethod] in this assembly; netcode-patched
+        // MonoBehaviours carry one that registers their RPC handlers.
+        private static void InitializeNetcodeRPCs()
         {
-            if (_smokeSystems == null)
-            {
-                return;
-            }
+            // The guard makes repeated calls no-ops, so each initializer runs at most once per
+            // session even if Awake runs again.
+            if (_netcodeInitialized) return;
+            _netcodeInitialized = true;
 
-            // Clamps the input to 0..MaxDamageStage, so values like -3 or 9 become 0 or 5 and
-            // later index a six-entry table safely.
-            stage = WardenEncounterMath.DamageStage(stage);
-            if (stage == 0)
+            const System.Reflection.BindingFlags flags =
+                System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic |
+                System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.DeclaredOnly;
+
+            foreach (var type in System.Reflection.Assembly.GetExecutingAssembly().GetTypes())
             {
-                for (int i = 0; i < _smokeSystems.Length; i++)
+                System.Reflection.MethodInfo[] methods;
+                // Some types can throw while their methods are listed; those types are skipped
+                // rather than aborting the scan.
+                try { methods = type.GetMethods(flags); }
+                catch { continue; }
+                foreach (var m in methods)
                 {
-                    if (_smokeSystems[i] != null)
+                    if (m.GetCustomAttributes(typeof(UnityEngine.RuntimeInitializeOnLoadMethodAttribute), false).Length == 0) continue;
+                    // Only static methods are gathered by the flags, so Invoke needs no target.
+                    // One failing initializer is logged and does not stop the others.
+                    try { m.Invoke(null, null); }
+                    catch (Exception ex)
                     {
-                        // StopEmitting keeps particles that are already alive, so smoke fades out
-                        // instead of vanishing.
-                        _smokeSystems[i].Stop(false, ParticleSystemStopBehavior.StopEmitting);
+                        Log?.LogWarning($"[NetcodeInit] {type.Name}.{m.Name} failed: {ex.Message}");
                     }
                 }
-
-                return;
-            }
-
-            // Per-stage tables override the built-in curve only when they hold exactly one entry
-            // per stage 0..5; any other length falls back to WardenEncounterMath.
-            float rateMultiplier = StageValue(stageEmission, stage, WardenEncounterMath.SmokeEmissionMultiplier(stage));
-            float sizeMultiplier = StageValue(stageSize, stage, WardenEncounterMath.SmokeSizeMultiplier(stage));
-            for (int i = 0; i < _smokeSystems.Length; i++)
-            {
-                ParticleSystem particle = _smokeSystems[i];
-                if (particle == null)
-                {
-                    continue;
-                }
-
-                ParticleSystem.EmissionModule emission = particle.emission;
-                ParticleSystem.MainModule main = particle.main;
-                // Example: an authored rate of 10 at stage 3 gives 10 * 0.60 = 6 particles per
-                // second.
-                emission.rateOverTimeMultiplier = _authoredRateMultipliers[i] * rateMultiplier;
-                main.startSizeMultiplier = _authoredSizeMultipliers[i] * sizeMultiplier;
-                // Play only when not emitting, so a stage change does not restart an emitter that
-                // is already running.
-                if (!particle.isEmitting)
-                {
-                    particle.Play(false);
-                }
             }
         }
 
-        public void Explode()
+        private static bool LoadBundle()
         {
-            if (smokeAnchor != null)
+            if (string.IsNullOrEmpty(AssemblyDirectory))
             {
-                // Detach the smoke emitter from the moving TV, let already-born
-                // particles finish their life on their own, and remove the anchor
-                // once the longest one is gone.
-                smokeAnchor.SetParent(null, true);
-                // Destroy delay is the longest start lifetime among the emitters, plus
-                // DetachedSmokeExtraSeconds, so the last particle born before the stop can finish
-                // first.
-                float remaining = 0f;
-                if (_smokeSystems != null)
-                {
-                    for (int i = 0; i < _smokeSystems.Length; i++)
-                    {
-                        ParticleSystem particle = _smokeSystems[i];
-                        if (particle == null)
-                        {
-                            continue;
-                        }
-
-                        particle.Stop(false, ParticleSystemStopBehavior.StopEmitting);
-                        remaining = Mathf.Max(remaining, MaxValue(particle.main.startLifetime));
-                    }
-                }
-
-                UnityEngine.Object.Destroy(smokeAnchor.gameObject, remaining + DetachedSmokeExtraSeconds);
-                // Cleared so a second Explode call, or a later SetStage, cannot touch the detached
-                // objects.
-                smokeAnchor = null;
-                _smokeSystems = null;
-            }
-
-            if (explosionBurst != null)
-            {
-                Transform burst = explosionBurst.transform;
-                // Detached with world position kept, so the burst stays where the TV blew up even
-                // if the TV object is removed.
-                burst.SetParent(null, true);
-                float remaining = 0f;
-                foreach (ParticleSystem particle in burst.GetComponentsInChildren<ParticleSystem>(true))
-                {
-                    ParticleSystem.MainModule main = particle.main;
-                    // A burst can keep spawning for its duration, and its last particle then lives
-                    // one lifetime, so the wait is duration plus the maximum lifetime. Example: 1
-                    // s duration and 2 s lifetime gives 3 s.
-                    remaining = Mathf.Max(remaining, main.duration + MaxValue(main.startLifetime));
-                }
-
-                explosionBurst.Play(true);
-                UnityEngine.Object.Destroy(burst.gameObject, remaining);
-                explosionBurst = null;
-            }
-        }
-
-        private static float StageValue(float[] table, int stage, float fallback)
-        {
-            return table != null && table.Length == StageTableLength ? table[stage] : fallback;
-        }
-
-        /// <summary>
-        /// Upper bound of a lifetime curve. For curve modes this returns the curve multiplier,
-        /// which is the ceiling when the curve keys stay within 0..1.
-        /// </summary>
-        private static float MaxValue(ParticleSystem.MinMaxCurve curve)
-        {
-            switch (curve.mode)
-            {
-                case ParticleSystemCurveMode.Constant:
-                    return curve.constant;
-                case ParticleSystemCurveMode.TwoConstants:
-                    return curve.constantMax;
-                default:
-                    return curve.curveMultiplier;
-            }
-        }
-    }
-
-    // Host-side dwell tracker for the close-up greeting. Kept free of Unity types
-    // so the accumulation and reset rules are unit-testable.
-    internal sealed class WardenGreetingGate
-    {
-        private bool _wasVisible;
-
-        internal float VisibleSeconds { get; private set; }
-
-        internal bool Greeted { get; private set; }
-
-        // Called when the Warden starts a fresh close approach. Intentionally does
-        // not clear Greeted: the once-per-session latch holds for the whole session.
-        internal void RestartApproach()
-        {
-            VisibleSeconds = 0f;
-            _wasVisible = false;
-        }
-
-        // True on the single tick the dwell and distance conditions are both met.
-        // A lost TV view resets the dwell to zero.
-        internal bool Tick(
-            float deltaSeconds,
-            float horizontalDistance,
-            bool hasLineOfSight,
-            float greetDistance,
-            float requiredVisibleSeconds)
-        {
-            if (Greeted)
-            {
+                Log.LogError("Could not resolve plugin assembly directory.");
                 return false;
             }
 
-            if (!hasLineOfSight)
+            var bundlePath = Path.Combine(AssemblyDirectory, BundleFileName);
+            if (!File.Exists(bundlePath))
             {
-                VisibleSeconds = 0f;
-                _wasVisible = false;
+                Log.LogError($"Bundle not found at {bundlePath}. Build the Unity FlyingTV bundle and place it beside TalroLio.dll.");
                 return false;
             }
 
-            // The first visible tick only starts the dwell clock and adds no time, so the dwell
-            // counts from the tick after line of sight begins.
-            VisibleSeconds = _wasVisible
-                ? VisibleSeconds + Math.Max(0f, deltaSeconds)
-                : 0f;
-            _wasVisible = true;
-
-            // Both conditions must hold on the same tick. A player who has dwelt long enough but
-            // is still far away is greeted once they come within range, as long as sight is not
-            // lost.
-            if (VisibleSeconds >= requiredVisibleSeconds
-                && horizontalDistance <= greetDistance)
+            Bundle = AssetBundle.LoadFromFile(bundlePath);
+            if (Bundle == null)
             {
-                Greeted = true;
-                return true;
-            }
-
-            return false;
-        }
-    }
-
-    /// <summary>
-    /// Host-side look-away tracker. A sustained violation gives one warning per session; any later
-    /// sustained violation skips the warning and returns Reoffend. A warning ends in Cancel if the
-    /// player complies, or in Attack once the grace time runs out.
-    /// </summary>
-    internal sealed class WardenComplianceGate
-    {
-        private bool _wasViolating;
-
-        internal bool WarningActive { get; private set; }
-
-        internal bool RepeatPlayed { get; private set; }
-
-        internal bool WarningSpent { get; private set; }
-
-        internal float ViolationSeconds { get; private set; }
-
-        internal float GraceElapsed { get; private set; }
-
-        // True while the player owes a correction. Covers both a sustained violation
-        // that has not yet produced a warning and a warning that has not expired.
-        internal bool InfractionPending => WarningActive || _wasViolating;
-
-        internal void Reset()
-        {
-            WarningActive = false;
-            RepeatPlayed = false;
-            WarningSpent = false;
-            ViolationSeconds = 0f;
-            GraceElapsed = 0f;
-            _wasViolating = false;
-        }
-
-        // Starts a new warning pass while preserving the session-wide warning spend.
-        internal void RestartPhase()
-        {
-            // Carries WarningSpent across Reset so a new phase cannot hand out a second warning.
-            bool warningSpent = WarningSpent;
-            Reset();
-            WarningSpent = warningSpent;
-        }
-
-        internal WardenComplianceEvent Tick(
-            float deltaSeconds,
-            bool violating,
-            float sustainSeconds,
-            float graceSeconds)
-        {
-            deltaSeconds = Math.Max(0f, deltaSeconds);
-
-            if (!WarningActive)
-            {
-                if (!violating)
-                {
-                    ViolationSeconds = 0f;
-                    _wasViolating = false;
-                    return WardenComplianceEvent.None;
-                }
-
-                // As with the greeting gate, the first violating tick starts the clock at zero, so
-                // sustainSeconds counts from the tick after the violation begins.
-                ViolationSeconds = _wasViolating
-                    ? ViolationSeconds + deltaSeconds
-                    : 0f;
-                _wasViolating = true;
-
-                if (ViolationSeconds < sustainSeconds)
-                {
-                    return WardenComplianceEvent.None;
-                }
-
-                // Cleared so a Reoffend returned here needs another full sustain period before it
-                // fires again.
-                ViolationSeconds = 0f;
-                if (WarningSpent)
-                {
-                    return WardenComplianceEvent.Reoffend;
-                }
-
-                WarningSpent = true;
-                WarningActive = true;
-                GraceElapsed = 0f;
-                RepeatPlayed = false;
-                return WardenComplianceEvent.Warn;
-            }
-
-            // Complying at any point during grace cancels the warning, but WarningSpent stays set.
-            if (!violating)
-            {
-                WarningActive = false;
-                GraceElapsed = 0f;
-                _wasViolating = false;
-                return WardenComplianceEvent.Cancel;
-            }
-
-            GraceElapsed += deltaSeconds;
-            if (GraceElapsed >= graceSeconds)
-            {
-                WarningActive = false;
-                GraceElapsed = 0f;
-                return WardenComplianceEvent.Attack;
-            }
-
-            // The repeat warning plays once, at the midpoint of grace. Example: a 4 s grace gives
-            // the repeat at 2 s and the attack at 4 s. Attack is checked first, so a single large
-            // delta skips the repeat.
-            if (!RepeatPlayed && GraceElapsed >= graceSeconds * 0.5f)
-            {
-                RepeatPlayed = true;
-                return WardenComplianceEvent.RepeatWarn;
-            }
-
-            return WardenComplianceEvent.None;
-        }
-    }
-
-    /// <summary>
-    /// Hunt state after an attack. Chasing loses contact and becomes Tracking, reaching the last
-    /// seen point turns Tracking into Searching, and persistSeconds without contact gives up.
-    /// </summary>
-    internal sealed class WardenHuntMemory
-    {
-        internal WardenHuntPhase Phase { get; private set; }
-
-        internal float SecondsWithoutContact { get; private set; }
-
-        internal bool InContact { get; private set; }
-
-        internal void Begin()
-        {
-            Phase = WardenHuntPhase.Chasing;
-            SecondsWithoutContact = 0f;
-            InContact = true;
-        }
-
-        internal WardenHuntEvent Tick(
-            float deltaSeconds,
-            bool lineOfSight,
-            bool insideReacquireCone,
-            bool reachedLastSeen,
-            float persistSeconds)
-        {
-            // While chasing, plain line of sight keeps contact. After contact is lost, regaining
-            // it also needs the player inside the reacquire cone.
-            bool contact = lineOfSight && (Phase == WardenHuntPhase.Chasing
-                || insideReacquireCone);
-            InContact = contact;
-
-            if (contact)
-            {
-                SecondsWithoutContact = 0f;
-                if (Phase == WardenHuntPhase.Chasing)
-                {
-                    return WardenHuntEvent.None;
-                }
-
-                Phase = WardenHuntPhase.Chasing;
-                return WardenHuntEvent.Reacquire;
-            }
-
-            SecondsWithoutContact += Math.Max(0f, deltaSeconds);
-            // GiveUp is checked before the phase changes and repeats every tick once reached, so
-            // the caller must act on it. A persistSeconds of 0 gives up on the first tick without
-            // contact.
-            if (SecondsWithoutContact >= Math.Max(0f, persistSeconds))
-            {
-                return WardenHuntEvent.GiveUp;
-            }
-
-            if (Phase == WardenHuntPhase.Chasing)
-            {
-                Phase = WardenHuntPhase.Tracking;
-                return WardenHuntEvent.LoseContact;
-            }
-
-            if (Phase == WardenHuntPhase.Tracking && reachedLastSeen)
-            {
-                Phase = WardenHuntPhase.Searching;
-                return WardenHuntEvent.Search;
-            }
-
-            return WardenHuntEvent.None;
-        }
-    }
-
-    // Pure encounter rules, kept free of Unity types so the smoke-stage table,
-    // tilt cap and close-up timing are unit-testable.
-    internal static class WardenEncounterMath
-    {
-        internal const int MaxDamageStage = 5;
-        internal const float MaxTiltDegrees = 25f;
-
-        // Display stage from the hit count. Stage 5 means destroyed; anything
-        // beyond is clamped.
-        internal static int DamageStage(int survivingHits)
-        {
-            // Negative counts give stage 0.
-            return Math.Max(0, Math.Min(survivingHits, MaxDamageStage));
-        }
-
-        // Tilt per hit, capped at 25 degrees.
-        internal static float TiltDegrees(int stage, float tiltPerHitDegrees)
-        {
-            // Example: 7 degrees per hit at stage 4 gives 28, capped to 25.
-            return Math.Min(
-                MaxTiltDegrees,
-                DamageStage(stage) * Math.Max(0f, tiltPerHitDegrees));
-        }
-
-        // Pure helpers used to drive continuous smoke from the damage stage
-        // without a particle system.
-        internal static float SmokeEmissionMultiplier(int stage)
-        {
-            switch (DamageStage(stage))
-            {
-                case 1: return 0.20f;
-                case 2: return 0.40f;
-                case 3: return 0.60f;
-                case 4: return 0.80f;
-                case 5: return 1.00f;
-                default: return 0f; // 0 = no smoke
-            }
-        }
-
-        internal static float SmokeSizeMultiplier(int stage)
-        {
-            switch (DamageStage(stage))
-            {
-                case 1: return 0.60f;
-                case 2: return 0.70f;
-                case 3: return 0.80f;
-                case 4: return 0.90f;
-                case 5: return 1.00f;
-                default: return 0f; // 0 = no smoke
-            }
-        }
-
-        // Continuous flame loop: silent at 0, then 30% + 10% per stage
-        // (stage5=70%).
-        internal static float SmokeLoopVolume(int stage)
-        {
-            int clamped = DamageStage(stage);
-            // Example: stage 3 gives 0.30 + 0.10 * 2 = 0.50.
-            return clamped <= 0f ? 0f : 0.30f + 0.10f * (clamped - 1);
-        }
-
-        // One tick of the exit-rise ascent, clamped so the floating body never
-        // pokes through a low facility ceiling. Rise is reclaimed as hover height
-        // reaches the ceiling: body top stays ceilingMargin below it.
-        // ceilingHeightAboveFloor is null when nothing overhead was detected.
-        internal static float ExitRiseStep(
-            float currentOffset,
-            float deltaSeconds,
-            float riseSpeed,
-            float maxRise,
-            float hoverHeight,
-            float bodyHalfHeight,
-            float? ceilingHeightAboveFloor,
-            float ceilingMargin)
-        {
-            // Headroom left above hover height. It can be negative under a very low ceiling, and
-            // the final clamp to 0 then stops the rise entirely.
-            float clearance = ceilingHeightAboveFloor.HasValue
-                ? ceilingHeightAboveFloor.Value - ceilingMargin - bodyHalfHeight - hoverHeight
-                : float.PositiveInfinity;
-            float next = currentOffset + Math.Max(0f, deltaSeconds) * Math.Max(0f, riseSpeed);
-            // Example: ceiling 6, margin 0.5, half height 0.75, hover 3 gives 1.75 of clearance,
-            // so maxRise 4 is cut to 1.75.
-            return Math.Max(0f, Math.Min(Math.Min(next, Math.Max(0f, maxRise)), clearance));
-        }
-
-        // Close-up screen-takeover weight over an encounter clock:
-        //   0 -> 1 smoothstep over inSeconds
-        //   hold at 1 for holdSeconds
-        //   1 -> 0 smoothstep over outSeconds
-        // Negative elapsed means the takeover has not started and returns 0.
-        internal static float CloseUpWeight(
-            float elapsed,
-            float inSeconds,
-            float holdSeconds,
-            float outSeconds)
-        {
-            if (elapsed < 0f)
-            {
-                return 0f;
-            }
-
-            inSeconds = Math.Max(0f, inSeconds);
-            holdSeconds = Math.Max(0f, holdSeconds);
-            outSeconds = Math.Max(0f, outSeconds);
-
-            // A zero length phase is skipped by these strict comparisons, so there is no division
-            // by zero.
-            if (elapsed < inSeconds)
-            {
-                float t = elapsed / inSeconds;
-                // Smoothstep 3t^2 - 2t^3. Example: t = 0.5 gives 0.5, and t = 0.25 gives about
-                // 0.156.
-                return t * t * (3f - 2f * t);
-            }
-
-            elapsed -= inSeconds;
-            if (elapsed < holdSeconds)
-            {
-                return 1f;
-            }
-
-            elapsed -= holdSeconds;
-            if (elapsed < outSeconds)
-            {
-                float t = elapsed / outSeconds;
-                return 1f - t * t * (3f - 2f * t);
-            }
-
-            return 0f;
-        }
-
-        // Strike contact reach: the vertical offset must be within tolerance and
-        // the horizontal distance within reach.
-        internal static bool IsWithinStrikeReach(
-            float horizontalDistance,
-            float heightAboveFloor,
-            float reach,
-            float verticalTolerance)
-        {
-            // Height is compared as an absolute value, so being below the floor reference counts
-            // like being above it.
-            return Math.Abs(heightAboveFloor) <= verticalTolerance
-                && horizontalDistance <= reach;
-        }
-        // Yaw-only change toward target, at most maxDegreesPerSecond over
-        // deltaSeconds, taking the short arc.
-        internal static float SlewYaw(
-            float currentDegrees,
-            float targetDegrees,
-            float maxDegreesPerSecond,
-            float deltaSeconds)
-        {
-            float limit = Math.Max(0f, maxDegreesPerSecond) * Math.Max(0f, deltaSeconds);
-            // Wrapping takes the short arc. Example: going from 170 to -170 gives a delta of +20,
-            // not -340.
-            float delta = WrapDegrees(targetDegrees - currentDegrees);
-            return WrapDegrees(currentDegrees + Math.Max(-limit, Math.Min(limit, delta)));
-        }
-
-        // Bounded hold for a video that finished while the Warden is still grading
-        // the player. One observation interval covers the largest possible
-        // transport skew.
-        internal static bool HoldsVideoCompletion(
-            bool infractionPending,
-            float secondsPastEnd,
-            float sustainSeconds,
-            float graceSeconds,
-            float observationIntervalSeconds)
-        {
-            // Example: 1.5 s sustain, 4 s grace and 0.5 s interval hold the completion for up to 6
-            // s past the end, and only while an infraction is pending.
-            float limit = Math.Max(0f, sustainSeconds)
-                + Math.Max(0f, graceSeconds)
-                + Math.Max(0f, observationIntervalSeconds);
-            return infractionPending && secondsPastEnd < limit;
-        }
-
-        // A hit in the attack state reseeds the hunt, unless the attacker is the
-        // target the Warden is already chasing.
-        internal static bool ShouldReseedHuntOnHit(
-            bool isAttackState,
-            bool attackerIsTarget,
-            WardenHuntPhase phase)
-        {
-            // A hit from the player already being chased while the hunt is in Chasing leaves the
-            // hunt alone; any other hit in the attack state restarts it on the attacker.
-            return isAttackState && (!attackerIsTarget || phase != WardenHuntPhase.Chasing);
-        }
-
-        // Broad approach-cone gate. A zero-length vector cannot express a
-        // direction, so it accepts.
-        internal static bool IsWithinCone(
-            float forwardX,
-            float forwardY,
-            float forwardZ,
-            float directionX,
-            float directionY,
-            float directionZ,
-            float halfAngleDegrees)
-        {
-            float forwardLen = forwardX * forwardX + forwardY * forwardY + forwardZ * forwardZ;
-            float directionLen = directionX * directionX + directionY * directionY + directionZ * directionZ;
-            // These values are squared lengths, so the 0.001 threshold is a length of about 0.032.
-            if (forwardLen < 0.001f || directionLen < 0.001f)
-            {
-                return true;
-            }
-
-            float dot = forwardX * directionX + forwardY * directionY + forwardZ * directionZ;
-            float cos = (float)Math.Cos(halfAngleDegrees * Math.PI / 180.0);
-            // Normalized dot product compared with the cosine of the half angle. Example: a 60
-            // degree half angle accepts a cosine of 0.5 or more.
-            return dot / (float)Math.Sqrt(forwardLen * directionLen) >= cos;
-        }
-
-        // Phase-specific look-away gate. Until the video begins, the smaller
-        // stop-and-watch cone applies; once the video begins, the larger video
-        // cone applies.
-        internal static bool IsLookingAway(
-            WardenGazePhase phase,
-            float viewX,
-            float viewY,
-            float viewZ,
-            float toScreenX,
-            float toScreenY,
-            float toScreenZ,
-            float stopCheckAngleDegrees,
-            float videoAngleDegrees)
-        {
-            float angle = phase == WardenGazePhase.Video
-                ? videoAngleDegrees
-                : stopCheckAngleDegrees;
-            return !IsWithinCone(
-                viewX,
-                viewY,
-                viewZ,
-                toScreenX,
-                toScreenY,
-                toScreenZ,
-                angle);
-        }
-
-        private static float WrapDegrees(float degrees)
-        {
-            // The C# % operator keeps the sign, so the result lies in (-360, 360) and is then
-            // folded into (-180, 180].
-            degrees %= 360f;
-            if (degrees > 180f)
-            {
-                return degrees - 360f;
-            }
-
-            if (degrees <= -180f)
-            {
-                return degrees + 360f;
-            }
-
-            return degrees;
-        }
-    }
-
-    internal sealed class FlyingTVManager : MonoBehaviour
-    {
-        private static FlyingTVManager _instance;
-        private float _debugCooldownUntil;
-        internal static void EnsureInstance()
-        {
-            if (_instance != null)
-            {
-                return;
-            }
-
-            // Reuses a manager left in the scene so only one instance handles the debug key.
-            FlyingTVManager existing = FindObjectOfType<FlyingTVManager>();
-            if (existing != null)
-            {
-                _instance = existing;
-                return;
-            }
-
-            GameObject go = new GameObject("TalroLioManager");
-            UnityEngine.Object.DontDestroyOnLoad(go);
-            _instance = go.AddComponent<FlyingTVManager>();
-        }
-
-        private void Update()
-        {
-            if (FlyingTVConfig.Enabled == null || !FlyingTVConfig.Enabled.Value)
-            {
-                return;
-            }
-
-            if (FlyingTVConfig.DebugSpawnKey == null || !FlyingTVConfig.DebugSpawnKey.Value.IsDown())
-            {
-                return;
-            }
-
-            // Unscaled time keeps the 0.75 s key cooldown working while the time scale is 0.
-            if (Time.unscaledTime < _debugCooldownUntil)
-            {
-                return;
-            }
-
-            _debugCooldownUntil = Time.unscaledTime + 0.75f;
-            if (!IsServer())
-            {
-                HUDManager.Instance?.DisplayTip(
-                    "FLYING TV",
-                    "Only the host can debug-spawn the flying TV.",
-                    true,
-                    false,
-                    "LC_Tip1");
-                return;
-            }
-
-            int spawned = SpawnForAllLivingPlayers();
-            HUDManager.Instance?.DisplayTip(
-                "FLYING TV",
-                spawned > 0 ? $"Spawned {spawned} flying TV event(s)." : "No living players available.",
-                spawned <= 0,
-                false,
-                "LC_Tip1");
-        }
-
-        internal static int SpawnForAllLivingPlayers(string videoName = null, float durationSeconds = -1f)
-        {
-            if (!IsServer() || Plugin.FlyingTVEnemyType == null || StartOfRound.Instance == null)
-            {
-                return 0;
-            }
-
-            // Checked again here because this method is also called outside Update, where Enabled
-            // has not been tested.
-            if (!FlyingTVConfig.Enabled.Value)
-            {
-                Plugin.Log.LogWarning("[FlyingTV] Spawn refused: Warden is disabled by config on the host.");
-                return 0;
-            }
-
-            if (!IsRoundInProgress())
-            {
-                Plugin.Log.LogWarning("[FlyingTV] Spawn refused: no round is in progress (in orbit, landing or leaving).");
-                return 0;
-            }
-
-            int spawned = 0;
-            PlayerControllerB[] players = StartOfRound.Instance.allPlayerScripts;
-            if (players == null)
-            {
-                return 0;
-            }
-
-            for (int i = 0; i < players.Length; i++)
-            {
-                if (!IsValidLivingPlayer(players[i]))
-                {
-                    continue;
-                }
-
-                if (SpawnForPlayerIndex(i, videoName, durationSeconds))
-                {
-                    spawned++;
-                }
-            }
-
-            return spawned;
-        }
-
-        internal static bool SpawnForPlayer(PlayerControllerB player, string videoName = null, float durationSeconds = -1f)
-        {
-            if (player == null || StartOfRound.Instance == null)
-            {
+                Log.LogError($"AssetBundle.LoadFromFile returned null for {bundlePath}.");
                 return false;
             }
 
-            PlayerControllerB[] players = StartOfRound.Instance.allPlayerScripts;
-            if (players == null)
-            {
-                return false;
-            }
-
-            for (int i = 0; i < players.Length; i++)
-            {
-                if (players[i] == player)
-                {
-                    return SpawnForPlayerIndex(i, videoName, durationSeconds);
-                }
-            }
-
-            return false;
-        }
-
-        internal static bool SpawnForPlayerIndex(int targetPlayerIndex, string videoName = null, float durationSeconds = -1f)
-        {
-            if (!IsServer() || Plugin.FlyingTVEnemyType == null || StartOfRound.Instance == null)
-            {
-                return false;
-            }
-
-            if (!FlyingTVConfig.Enabled.Value)
-            {
-                Plugin.Log.LogWarning("[FlyingTV] Spawn refused: Warden is disabled by config on the host.");
-                return false;
-            }
-
-            if (!IsRoundInProgress())
-            {
-                Plugin.Log.LogWarning("[FlyingTV] Spawn refused: no round is in progress (in orbit, landing or leaving).");
-                return false;
-            }
-
-            PlayerControllerB target = GetPlayer(targetPlayerIndex);
-            if (!IsValidLivingPlayer(target))
-            {
-                return false;
-            }
-
-            // The encounter only runs for players inside the facility.
-            if (!target.isInsideFactory || target.isInHangarShipRoom)
-            {
-                Plugin.Log.LogWarning($"[FlyingTV] Spawn refused for player index {targetPlayerIndex}: they are not inside the facility.");
-                return false;
-            }
-
-            // One Warden per player; spawning again for an engaged player is refused.
-            if (HasActiveTVForTarget(targetPlayerIndex))
-            {
-                return false;
-            }
-
-            Vector3 spawnPosition = BuildSpawnPosition(target);
-            Quaternion lookRotation = BuildLookRotation(spawnPosition, target);
-            RoundManager roundManager = RoundManager.Instance;
-            EnemyType enemyType = Plugin.FlyingTVEnemyType;
-
-            NetworkObjectReference spawnRef = roundManager.SpawnEnemyGameObject(
-                spawnPosition,
-                lookRotation.eulerAngles.y,
-                -1,
-                enemyType);
-
-            NetworkObject networkObject;
-            FlyingTVAi ai;
-            if (!spawnRef.TryGet(out networkObject) || !networkObject.TryGetComponent(out ai))
-            {
-                Plugin.Log.LogError("[FlyingTV] Cannot spawn: the spawned prefab has no NetworkObject or FlyingTVAi.");
-                return false;
-            }
-
-            // Count the new enemy toward both the inside power and the total
-            // spawned power.
-            roundManager.currentEnemyPower += enemyType.PowerLevel;
-            roundManager.currentEnemyPowerNoDeaths += enemyType.PowerLevel;
-
-            networkObject.gameObject.name = $"FlyingTV_Target{targetPlayerIndex}";
-            ai.InitializeServer(
-                targetPlayerIndex,
-                ResolveVideoName(videoName),
-                ResolveDuration(durationSeconds));
-
-            Plugin.Log.LogInfo(
-                $"[FlyingTV] Spawned for player index {targetPlayerIndex} at {spawnPosition}; " +
-                $"inside enemy power now {roundManager.currentEnemyPower}.");
+            Log.LogInfo($"Bundle loaded from {bundlePath}.");
             return true;
         }
 
-        private static bool IsRoundInProgress()
+        private static bool LoadAssets()
         {
-            StartOfRound round = StartOfRound.Instance;
-            return RoundManager.Instance != null
-                && round != null
-                && !round.inShipPhase
-                && round.shipHasLanded
-                && !round.shipIsLeaving;
+            FlyingTVPrefab = LoadBundleAsset<GameObject>(PrefabAssetName, "/flyingtvprefab.prefab");
+            if (FlyingTVPrefab == null)
+            {
+                Log.LogError("Prefab 'FlyingTVPrefab' was not found in flyingtv.bundle.");
+                return false;
+            }
+
+            EnsurePrefabRuntimeRefs(FlyingTVPrefab);
+            return true;
         }
 
-        internal static PlayerControllerB GetPlayer(int playerIndex)
+        // Loads the AudioClips from flyingtv.bundle (the stay warning from a loose file
+        // first) and wires them onto the FlyingTVAi component on the prefab. Called
+        // between LoadAssets and RegisterEnemy so the prefab is fully decorated before
+        // it is registered.
+        private static void LoadAudioClips()
         {
-            var players = StartOfRound.Instance != null ? StartOfRound.Instance.allPlayerScripts : null;
-            if (players == null || playerIndex < 0 || playerIndex >= players.Length)
+            GreetingsClip = LoadBundleAsset<AudioClip>("Greetings", "/greetings.wav");
+            NoncomplianceClip = LoadBundleAsset<AudioClip>("Noncompliance_01", "/noncompliance_01.wav");
+            ComplianceClip = LoadBundleAsset<AudioClip>("Compliance_01", "/compliance_01.wav");
+            PropellerClip = LoadBundleAsset<AudioClip>("PropellerLoop", "/propellerloop.wav");
+            // warden_stay: the loose clip wins, else the bundle.
+            bool stayFileFound;
+            AudioClip stayClip = LoadLooseClip("warden_stay", out stayFileFound);
+            if (stayClip == null)
             {
+                // If a loose file existed but failed to decode, the warning drops the "no loose
+                // assets" clause, since a file was present. If the bundle also lacks the clip,
+                // StayClip stays null and the AI keeps its own fallback.
+                stayClip = LoadOptionalClip("warden_stay", "/warden_stay.ogg",
+                    (stayFileFound ? string.Empty : "it has no loose assets\\FlyingTV\\warden_stay.wav, .ogg or .mp3 either, so ")
+                    + "the stay warning falls back to Noncompliance_01");
+            }
+            StayClip = stayClip;
+            // Optional effect clips.
+            HitClankClip = LoadOptionalClip("warden_hit_clank", "/warden_hit_clank.ogg", "hits stay silent");
+            SmokeLoopClip = LoadOptionalClip("warden_smoke_loop", "/warden_smoke_loop.ogg", "the damage smoke stays silent");
+            IdleHumClip = LoadOptionalClip("warden_idle_hum", "/warden_idle_hum.ogg", "the video hum stays silent");
+            ExplosionClip = LoadOptionalClip("warden_explosion", "/warden_explosion.ogg", "the death explosion stays silent");
+
+            // Only these four clips are preloaded here. The optional clips were already loaded in
+            // LoadOptionalClip, and StayClip is loaded by neither path.
+            GreetingsClip?.LoadAudioData();
+            NoncomplianceClip?.LoadAudioData();
+            ComplianceClip?.LoadAudioData();
+            PropellerClip?.LoadAudioData();
+
+            Log.LogInfo($"[FlyingTV] Audio: Greetings={GreetingsClip != null}, Noncompliance={NoncomplianceClip != null}, Compliance={ComplianceClip != null}, Propeller={PropellerClip != null}");
+
+            if (FlyingTVPrefab != null)
+            {
+                ApplyAudioToPrefab(FlyingTVPrefab);
+            }
+        }
+
+        // Finds <assemblyDir>\assets\FlyingTV\<stem>.<wav|ogg|mp3> and decodes it.
+        // fileFound reports that a file exists. A null return means no file or
+        // undecodable, so the caller falls back to the bundle clip.
+        private static AudioClip LoadLooseClip(string stem, out bool fileFound)
+        {
+            fileFound = false;
+            string folder = Path.Combine(AssemblyDirectory ?? string.Empty, "assets", LooseAudioFolderName);
+            for (int i = 0; i < LooseAudioExtensions.Length; i++)
+            {
+                string path = Path.Combine(folder, stem + LooseAudioExtensions[i]);
+                if (!File.Exists(path))
+                {
+                    continue;
+                }
+
+                // fileFound is set as soon as any extension matches, even if decoding then fails.
+                // The first existing file in .wav, .ogg, .mp3 order is the only one tried; later
+                // extensions are not attempted.
+                fileFound = true;
+                AudioClip clip = DecodeLooseClip(path, stem);
+                if (clip != null)
+                {
+                    Log.LogInfo($"[FlyingTV] Audio clip '{stem}' loaded from {path}.");
+                }
+                return clip;
+            }
+            return null;
+        }
+
+        // Loads the file synchronously: polls the request until it is done or the
+        // timeout elapses. Must run on the main thread.
+        private static AudioClip DecodeLooseClip(string path, string name)
+        {
+            AudioType type = ResolveLooseAudioType(path);
+            if (type == AudioType.UNKNOWN)
+            {
+                Log.LogWarning($"[FlyingTV] Loose audio {path} has an unsupported extension.");
                 return null;
             }
 
-            return players[playerIndex];
-        }
-
-        internal static bool IsServer()
-        {
-            return NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        }
-
-        internal static bool IsValidLivingPlayer(PlayerControllerB player)
-        {
-            return player != null && player.isPlayerControlled && !player.isPlayerDead;
-        }
-
-        private static bool HasActiveTVForTarget(int targetPlayerIndex)
-        {
-            var allEnemies = RoundManager.Instance.SpawnedEnemies;
-            // SpawnedEnemies is populated with EnemyAI instances; our type extends
-            // EnemyAI directly, so cast and probe IsEngagedWith.
-            for (int i = 0; i < allEnemies.Count; i++)
+            string url = "file:///" + path.Replace('\\', '/');
+            try
             {
-                var enemy = allEnemies[i] as FlyingTVAi;
-                // The object cast skips Unity's overloaded null check so a failed cast is caught
-                // cheaply; the second check then drops destroyed enemies.
-                if ((object)enemy != null && enemy != null && enemy.IsEngagedWith(targetPlayerIndex))
+                using (UnityEngine.Networking.UnityWebRequest request =
+                    UnityEngine.Networking.UnityWebRequestMultimedia.GetAudioClip(url, type))
                 {
-                    return true;
+                    UnityEngine.Networking.UnityWebRequestAsyncOperation op = request.SendWebRequest();
+                    System.Diagnostics.Stopwatch timeout = System.Diagnostics.Stopwatch.StartNew();
+                    // This loop blocks the calling thread, one millisecond per poll, for at most
+                    // LooseAudioTimeoutSeconds (5 s). After that the request is aborted and null
+                    // is returned, so the bundle clip takes over.
+                    while (!op.isDone)
+                    {
+                        if (timeout.Elapsed.TotalSeconds > LooseAudioTimeoutSeconds)
+                        {
+                            request.Abort();
+                            Log.LogWarning($"[FlyingTV] Timed out loading loose audio {path}.");
+                            return null;
+                        }
+
+                        System.Threading.Thread.Sleep(1);
+                    }
+
+                    if (request.result != UnityEngine.Networking.UnityWebRequest.Result.Success)
+                    {
+                        Log.LogWarning($"[FlyingTV] Failed to load loose audio {path}: {request.error}");
+                        return null;
+                    }
+
+                    AudioClip clip = UnityEngine.Networking.DownloadHandlerAudioClip.GetContent(request);
+                    if (clip != null)
+                    {
+                        clip.name = name;
+                    }
+                    return clip;
                 }
             }
-
-            return false;
-        }
-
-        private static Vector3 BuildSpawnPosition(PlayerControllerB target)
-        {
-            Vector3 behind = FlatDirection(target.transform.forward, Vector3.forward);
-            Vector3 side = FlatDirection(target.transform.right, Vector3.right);
-            float sideSign = UnityEngine.Random.value < 0.5f ? -1f : 1f;
-            // Spawns 24 units behind the player, 6 to a random side and 7 up, so it starts outside
-            // the player's forward view.
-            return target.transform.position - behind * 24f + side * 6f * sideSign + Vector3.up * 7f;
-        }
-
-        internal static Quaternion BuildLookRotation(Vector3 fromPosition, PlayerControllerB target)
-        {
-            Vector3 screenDirection = target != null
-                ? target.transform.position + Vector3.up * 1.4f - fromPosition
-                : fromPosition + Vector3.forward - fromPosition;
-            if (screenDirection.sqrMagnitude < 0.001f)
+            catch (Exception ex)
             {
-                screenDirection = Vector3.forward;
+                Log.LogWarning($"[FlyingTV] Loose audio {path} failed: {ex.Message}");
+                return null;
+            }
+        }
+
+        private static AudioType ResolveLooseAudioType(string path)
+        {
+            string ext = Path.GetExtension(path);
+            if (string.Equals(ext, ".wav", StringComparison.OrdinalIgnoreCase)) return AudioType.WAV;
+            if (string.Equals(ext, ".ogg", StringComparison.OrdinalIgnoreCase)) return AudioType.OGGVORBIS;
+            if (string.Equals(ext, ".mp3", StringComparison.OrdinalIgnoreCase)) return AudioType.MPEG;
+            return AudioType.UNKNOWN;
+        }
+
+        // Optional bundle clip: warns (never throws) on absence so the caller keeps its
+        // safe fallback; loads the audio data immediately.
+        private static AudioClip LoadOptionalClip(string shortName, string pathEnding, string fallback)
+        {
+            AudioClip clip = LoadBundleAsset<AudioClip>(shortName, pathEnding);
+            if (clip == null)
+            {
+                Log.LogWarning($"[FlyingTV] Audio clip '{shortName}' is missing from {BundleFileName}; {fallback}.");
+            }
+            else
+            {
+                clip.LoadAudioData();
+            }
+            return clip;
+        }
+
+        // Maps the static clip fields onto the FlyingTVAi AudioClip refs on the prefab.
+        private static void ApplyAudioToPrefab(GameObject prefab)
+        {
+            var ai = prefab.GetComponent<global::TalroLio.FlyingTVAi>();
+            if (ai == null) return;
+
+            // A null clip leaves the prefab's authored reference in place rather than clearing it.
+            if (GreetingsClip != null) ai.greetingsClip = GreetingsClip;
+            if (NoncomplianceClip != null) ai.noncomplianceClip = NoncomplianceClip;
+            if (ComplianceClip != null) ai.complianceClip = ComplianceClip;
+            if (PropellerClip != null) ai.propellerLoopClip = PropellerClip;
+            if (StayClip != null) ai.stayClip = StayClip;
+            if (HitClankClip != null) ai.hitClankClip = HitClankClip;
+            if (SmokeLoopClip != null) ai.smokeLoopClip = SmokeLoopClip;
+            if (IdleHumClip != null) ai.idleHumClip = IdleHumClip;
+            if (ExplosionClip != null) ai.explosionClip = ExplosionClip;
+        }
+
+        private void RegisterEnemy()
+        {
+            FlyingTVEnemyType = CreateEnemyType(FlyingTVPrefab);
+
+            // Set AI.enemyType once the EnemyType exists at runtime.
+            var ai = FlyingTVPrefab.GetComponent<FlyingTVAi>();
+            // This must be set before DefineEnemy so that spawned copies of the prefab already
+            // reference the registered EnemyType.
+            if (ai != null) ai.enemyType = FlyingTVEnemyType;
+
+            // Spawn chance follows the config multiplier (0 disables).
+            var spawnWeights = new FlyingTVSpawnWeights(
+                () => FlyingTVConfig.Enabled.Value ? FlyingTVConfig.SpawnWeightMultiplier.Value : 0f,
+                () => FlyingTVConfig.MoonWeightOverrides.Value,
+                message => Log.LogWarning(message));
+
+            DawnLib.RegisterNetworkPrefab(FlyingTVPrefab);
+            DawnLib.DefineEnemy(
+                NamespacedKey<DawnEnemyInfo>.From(DawnNamespace, DawnEnemyKey),
+                FlyingTVEnemyType,
+                builder => builder
+                    .DefineInside(inside => inside
+                        .SetWeights(table => table.SetGlobalWeight(spawnWeights)))
+                    .CreateBestiaryNode(BestiaryText)
+                    .CreateNameKeyword(DawnEnemyKey)
+                    .AddTags(new NamespacedKey[] { Tags.Hostile, Tags.Mechanical, Tags.Killable, Tags.Medium }));
+            Log.LogInfo("[FlyingTV] Enemy registered as 'Warden'.");
+        }
+
+        private static EnemyType CreateEnemyType(GameObject prefab)
+        {
+            var type = ScriptableObject.CreateInstance<EnemyType>();
+
+            type.enemyName = "Warden";
+            type.enemyPrefab = prefab;
+
+            type.PowerLevel = FlyingTVConfig.PowerLevel.Value;
+            type.DiversityPowerLevel = 1;
+            type.MaxCount = FlyingTVConfig.MaxCount.Value;
+            type.canDie = true;
+            type.canBeStunned = true;
+            type.canBeDestroyed = true;
+            type.stunTimeMultiplier = 1f;
+            type.stunGameDifficultyMultiplier = 1f;
+            type.destroyOnDeath = false;
+            type.doorSpeedMultiplier = 1f;
+            type.isOutsideEnemy = false;
+            type.isDaytimeEnemy = false;
+            type.normalizedTimeInDayToLeave = 1f;
+            // The probability curve is a constant 1 over 0 to 1, so spawn chance does not vary
+            // with time of day.
+            type.probabilityCurve = AnimationCurve.Constant(0f, 1f, 1f);
+            // The falloff runs linearly from 1 down to 0.55 across the normalized range, so at the
+            // midpoint the spawn factor is 0.775.
+            type.numberSpawnedFalloff = AnimationCurve.Linear(0f, 1f, 1f, 0.55f);
+            type.useNumberSpawnedFalloff = true;
+            type.disableAnimatorWhenFar = false;
+            type.SizeLimit = NavSizeLimit.NoLimit;
+
+            ObnoTec.Shared.CreatureSfx.Apply(type, prefab.GetComponent<FlyingTVAi>(), null, null, null);
+
+            return type;
+        }
+
+        internal static void EnsurePrefabRuntimeRefs(GameObject prefab)
+        {
+            TrySetTag(prefab, "Enemy");
+
+            var networkObject = prefab.GetComponent<NetworkObject>() ?? prefab.AddComponent<NetworkObject>();
+            networkObject.SynchronizeTransform = true;
+
+            // Every NetworkTransform on the root is removed, and the NavMeshAgent drives position
+            // instead. DestroyImmediate with true is required because the prefab is an asset, not
+            // a scene object.
+            foreach (var networkTransform in prefab.GetComponents<NetworkTransform>())
+            {
+                UnityEngine.Object.DestroyImmediate(networkTransform, true);
             }
 
-            return BuildScreenFacingRotation(screenDirection.normalized);
-        }
+            // An agent on any child, including an inactive one, is reused; one is added on the
+            // root only when none exists. Rotation and up-axis updates are off so the AI controls
+            // facing itself.
+            var agent = prefab.GetComponentInChildren<NavMeshAgent>(true) ?? prefab.AddComponent<NavMeshAgent>();
+            agent.updatePosition = true;
+            agent.updateRotation = false;
+            agent.updateUpAxis = false;
+            agent.baseOffset = 0f;
+            agent.radius = 0.65f;
+            agent.height = 1.35f;
+            agent.autoTraverseOffMeshLink = true;
+            // An area mask of 0 matches no NavMesh area, so it is widened to all areas. A non-zero
+            // mask authored in the bundle is kept.
+            if (agent.areaMask == 0) agent.areaMask = NavMesh.AllAreas;
+            agent.enabled = true;
 
-        internal static Vector3 FlatDirection(Vector3 direction, Vector3 fallback)
-        {
-            direction.y = 0f;
-            if (direction.sqrMagnitude < 0.001f)
+            // The AI component must exist before EnsureCollision, which hands it to
+            // EnemyAICollisionDetect.mainScript.
+            var ai = prefab.GetComponent<FlyingTVAi>() ?? prefab.AddComponent<FlyingTVAi>();
+            EnsureScanNode(prefab);
+            EnsureCollision(prefab, ai);
+            // Runs after the scan node and collision children exist, so their renderers, matched
+            // by name, are hidden too.
+            HideHelperVisuals(prefab.transform);
+            ai.creatureAnimator = prefab.GetComponentInChildren<Animator>(true);
+            if (ai.creatureAnimator != null)
             {
-                direction = fallback;
+                ai.creatureAnimator.applyRootMotion = false;
+                ai.creatureAnimator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
             }
 
-            // The fallback vector is flattened as well, in case the caller passes one with a
-            // vertical part.
-            direction.y = 0f;
-            return direction.normalized;
-        }
-
-        internal static Quaternion BuildScreenFacingRotation(Vector3 screenDirection)
-        {
-            // Only yaw is kept, so the TV stays upright however high it spawns.
-            screenDirection.y = 0f;
-            if (screenDirection.sqrMagnitude < 0.001f)
+            if (ai.visualRoot == null)
             {
-                screenDirection = Vector3.forward;
+                Transform visualRoot = prefab.transform.Find("VisualRoot");
+                if (visualRoot != null) ai.visualRoot = visualRoot;
             }
 
-            return Quaternion.LookRotation(screenDirection.normalized, Vector3.up)
-                * Quaternion.Inverse(GetScreenLocalFacingRotation());
-        }
-
-        internal static Vector3 GetScreenFacingDirection(Transform tvTransform)
-        {
-            if (tvTransform == null)
+            if (ai.screenRenderer == null)
             {
-                return Vector3.forward;
+                // Candidates are tried in this order and the first name found wins, matched
+                // case-insensitively anywhere in the hierarchy. If the found object has no
+                // Renderer, screenRenderer stays null.
+                Transform tvMeshTransform = FindChildRecursive(prefab.transform, "TV.smd")
+                    ?? FindChildRecursive(prefab.transform, "TV")
+                    ?? FindChildRecursive(prefab.transform, "FlyingTVEmbeddedScreenSurface")
+                    ?? FindChildRecursive(prefab.transform, "FlyingTVScreenSurface");
+                if (tvMeshTransform != null) ai.screenRenderer = tvMeshTransform.GetComponent<Renderer>();
             }
 
-            Vector3 direction = tvTransform.rotation * GetScreenLocalFacingDirection();
-            direction.y = 0f;
-            if (direction.sqrMagnitude < 0.001f)
+            if (ai.videoAudioSource == null)
             {
-                direction = tvTransform.forward;
+                Transform videoAudioTransform = FindChildRecursive(prefab.transform, "VideoAudio");
+                if (videoAudioTransform != null) ai.videoAudioSource = videoAudioTransform.GetComponent<AudioSource>();
             }
 
-            direction.y = 0f;
-            return direction.sqrMagnitude > 0.001f ? direction.normalized : Vector3.forward;
-        }
-
-        internal static Vector3 GetScreenLocalFacingDirection()
-        {
-            return GetScreenLocalFacingRotation() * Vector3.forward;
-        }
-
-        private static Quaternion GetScreenLocalFacingRotation()
-        {
-            return Quaternion.Euler(0f, 0f, 0f);
-        }
-
-        private static string ResolveVideoName(string requested)
-        {
-            return FlyingTVConfig.ResolveVideoSource(requested);
-        }
-
-        /// <summary>
-        /// A positive request wins; otherwise the configured duration is used, clamped to 0 or
-        /// more, and 0 when config is not bound.
-        /// </summary>
-        private static float ResolveDuration(float requested)
-        {
-            if (requested > 0f)
+            foreach (var source in prefab.GetComponentsInChildren<AudioSource>(true))
             {
-                return requested;
+                DisableUnsupportedSpatialization(source);
+            }
+        }
+
+        private static void DisableUnsupportedSpatialization(AudioSource source)
+        {
+            if (source == null) return;
+            // Spatializer flags are cleared on every AudioSource, including inactive ones.
+            source.spatialize = false;
+            source.spatializePostEffects = false;
+        }
+
+        internal static void EnsureScanNode(GameObject prefab)
+        {
+            // Prefers a node with a valid creature scan id, then one named "ScanNode";
+            // every other node is retired so at most one remains.
+            ScanNodeProperties existingScanNode = null;
+            var allScanNodes = prefab.GetComponentsInChildren<ScanNodeProperties>(true);
+            for (var i = 0; i < allScanNodes.Length; i++)
+            {
+                var candidate = allScanNodes[i];
+                bool candidateValidId = candidate.creatureScanID >= 0;
+                bool existingValidId = existingScanNode != null && existingScanNode.creatureScanID >= 0;
+                bool candidateIsCanonical = string.Equals(candidate.gameObject.name, "ScanNode", StringComparison.Ordinal);
+                bool existingIsCanonical = existingScanNode != null && string.Equals(existingScanNode.gameObject.name, "ScanNode", StringComparison.Ordinal);
+                // A node wins when nothing is chosen yet, when it has a valid scan id and the
+                // current pick does not, or when both agree on id validity and only it is named
+                // "ScanNode". With no valid ids and no "ScanNode" name, the first node found stays
+                // chosen.
+                if (existingScanNode == null
+                    || (candidateValidId && !existingValidId)
+                    || (candidateValidId == existingValidId && candidateIsCanonical && !existingIsCanonical))
+                {
+                    existingScanNode = candidate;
+                }
+            }
+            if (allScanNodes.Length > 1)
+            {
+                Log?.LogWarning($"[FlyingTV] Found {allScanNodes.Length} scan nodes; retiring every duplicate.");
+            }
+            for (var i = 0; i < allScanNodes.Length; i++)
+            {
+                if (allScanNodes[i] != existingScanNode) RetireExtraScanNode(allScanNodes[i], existingScanNode, prefab);
             }
 
-            return FlyingTVConfig.PlaybackDurationSeconds == null
-                ? 0f
-                : Mathf.Max(0f, FlyingTVConfig.PlaybackDurationSeconds.Value);
+            var scanTransform = existingScanNode != null
+                ? existingScanNode.transform
+                : FindOrCreateChild(prefab.transform, "ScanNode", new Vector3(0f, 0.25f, 0f));
+            // An adopted node is renamed, so it is found as "ScanNode" on later runs.
+            scanTransform.gameObject.name = "ScanNode";
+            TrySetTag(scanTransform.gameObject, "DoNotSet");
+            TrySetLayer(scanTransform.gameObject, "ScanNode");
+            // Activates the node and each of its ancestors up to the prefab root. An inactive
+            // parent would otherwise hide the node from scanning.
+            EnsureHierarchyActive(scanTransform, prefab.transform);
+            scanTransform.gameObject.SetActive(true);
+            if (!_loggedScanNodeLayer)
+            {
+                _loggedScanNodeLayer = true;
+                Log?.LogInfo($"[FlyingTV] Scan node layer resolved to {scanTransform.gameObject.layer} "
+                    + $"(NameToLayer(\"ScanNode\")={LayerMask.NameToLayer("ScanNode")}, fallback 22); "
+                    + $"active={scanTransform.gameObject.activeInHierarchy}.");
+            }
+
+            var scanCollider = scanTransform.GetComponent<BoxCollider>();
+            if (scanCollider == null) scanCollider = scanTransform.gameObject.AddComponent<BoxCollider>();
+            scanCollider.enabled = true;
+            scanCollider.isTrigger = true;
+            scanCollider.center = Vector3.zero;
+            scanCollider.size = new Vector3(1.4f, 1.2f, 0.75f);
+
+            var scanBody = scanTransform.GetComponent<Rigidbody>() ?? scanTransform.gameObject.AddComponent<Rigidbody>();
+            scanBody.isKinematic = true;
+            scanBody.useGravity = false;
+            scanBody.detectCollisions = true;
+
+            // existingScanNode is null only when the prefab had no scan node at all, so the
+            // component goes onto the newly created child.
+            if (existingScanNode == null) existingScanNode = scanTransform.gameObject.AddComponent<ScanNodeProperties>();
+            existingScanNode.headerText = "Warden";
+            existingScanNode.subText = string.Empty;
+            existingScanNode.maxRange = 20;
+            existingScanNode.minRange = 1;
+            existingScanNode.requiresLineOfSight = true;
+            existingScanNode.nodeType = 1;
         }
+
+        private static void RetireExtraScanNode(ScanNodeProperties extra, ScanNodeProperties preferred, GameObject root)
+        {
+            if (extra == null) return;
+            // A node sitting on the prefab root or on the chosen node's object must lose only its
+            // component. Destroying that object would take the root or the surviving node with it.
+            bool sameAsRoot = extra.gameObject == root;
+            bool samePreferred = preferred != null && extra.gameObject == preferred.gameObject;
+
+            // Objects in a scene are destroyed normally; prefab assets need DestroyImmediate.
+            if (sameAsRoot || samePreferred)
+            {
+                // Scene instances cannot use DestroyImmediate on assets, and assets cannot use
+                // Destroy, so the branch depends on whether the root belongs to a valid scene.
+                if (root.scene.IsValid()) UnityEngine.Object.Destroy(extra);
+                else UnityEngine.Object.DestroyImmediate(extra, true);
+                return;
+            }
+
+            var duplicateGameObject = extra.gameObject;
+            // The object is deactivated and its colliders disabled first, so it stops being
+            // scanned or hit even while Destroy is still pending until the end of the frame.
+            duplicateGameObject.SetActive(false);
+            foreach (var col in duplicateGameObject.GetComponents<Collider>()) col.enabled = false;
+            if (root.scene.IsValid()) UnityEngine.Object.Destroy(duplicateGameObject);
+            else UnityEngine.Object.DestroyImmediate(duplicateGameObject, true);
+        }
+
+        private static void EnsureCollision(GameObject prefab, FlyingTVAi ai)
+        {
+            TrySetLayer(prefab, "Enemies");
+
+            var rootCapsule = prefab.GetComponent<CapsuleCollider>() ?? prefab.AddComponent<CapsuleCollider>();
+            // The root capsule is solid and the child capsule is a trigger. Both use the same size
+            // as the NavMeshAgent (radius 0.65, height 1.35), so the physics shape matches the
+            // navigation shape.
+            rootCapsule.isTrigger = false;
+            rootCapsule.direction = 1;
+            rootCapsule.center = Vector3.zero;
+            rootCapsule.radius = 0.65f;
+            rootCapsule.height = 1.35f;
+
+            var rootBody = prefab.GetComponent<Rigidbody>() ?? prefab.AddComponent<Rigidbody>();
+            rootBody.isKinematic = true;
+            rootBody.useGravity = false;
+            rootBody.detectCollisions = true;
+            // The body is kinematic, so physics never moves it. The speculative mode still
+            // supports contacts while the agent moves it.
+            rootBody.collisionDetectionMode = CollisionDetectionMode.ContinuousSpeculative;
+
+            var collision = FindOrCreateChild(prefab.transform, "Collision", Vector3.zero);
+            TrySetTag(collision.gameObject, "Enemy");
+            TrySetLayer(collision.gameObject, "Enemies");
+            var capsule = collision.GetComponent<CapsuleCollider>() ?? collision.gameObject.AddComponent<CapsuleCollider>();
+            capsule.enabled = true;
+            capsule.isTrigger = true;
+            capsule.direction = 1;
+            capsule.center = Vector3.zero;
+            capsule.radius = 0.65f;
+            capsule.height = 1.35f;
+
+            var body = collision.GetComponent<Rigidbody>() ?? collision.gameObject.AddComponent<Rigidbody>();
+            body.isKinematic = true;
+            body.useGravity = false;
+            body.detectCollisions = true;
+
+            var collisionDetect = collision.GetComponent<EnemyAICollisionDetect>() ?? collision.gameObject.AddComponent<EnemyAICollisionDetect>();
+            collisionDetect.mainScript = ai;
+            // These flags let hits land and enemy contacts register even though the TV never
+            // touches the ground.
+            collisionDetect.alwaysAllowHitting = true;
+            collisionDetect.canCollideWithEnemies = true;
+            collisionDetect.onlyCollideWhenGrounded = false;
+
+            // The collision child gets its renderers disabled here as well as through the
+            // helper-name rule, so it stays invisible regardless of what HideHelperVisuals skips.
+            DisableRenderers(collision);
+        }
+
+        private static void HideHelperVisuals(Transform root)
+        {
+            if (root == null) return;
+
+            for (int i = 0; i < root.childCount; i++)
+            {
+                Transform child = root.GetChild(i);
+                // SmokeAnchor / ExplosionBurst are authored effect hosts; hiding them
+                // by the helper-name rules would break the smoke and explosion visuals.
+                if (IsAuthoredEffectName(child.name)) continue;
+
+                // A helper-named child is hidden together with its whole subtree and is not
+                // searched further. Other children are searched recursively.
+                if (IsHelperVisualName(child.name))
+                {
+                    DisableRenderers(child);
+                }
+                else
+                {
+                    HideHelperVisuals(child);
+                }
+            }
+        }
+
+        private static bool IsAuthoredEffectName(string name)
+        {
+            return string.Equals(name, "SmokeAnchor", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(name, "ExplosionBurst", StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static bool IsHelperVisualName(string name)
+        {
+            if (string.IsNullOrWhiteSpace(name)) return false;
+            string lower = name.ToLowerInvariant();
+            // The match is case-insensitive and uses substrings. Any name containing "audio" or
+            // "scan", for example "VideoAudio" or "ScanNode", has its renderers hidden.
+            return lower == "icosphere"
+                || lower.Contains("collision")
+                || lower.Contains("collider")
+                || lower.Contains("hitbox")
+                || lower.Contains("hurtbox")
+                || lower.Contains("scan")
+                || lower.Contains("trigger")
+                || lower.Contains("audio");
+        }
+
+        private static void DisableRenderers(Transform root)
+        {
+            foreach (var renderer in root.GetComponentsInChildren<Renderer>(true))
+            {
+                renderer.enabled = false;
+            }
+        }
+
+        private static Transform FindOrCreateChild(Transform parent, string name, Vector3 localPosition)
+        {
+            // Transform.Find checks only direct children here, so a deeper child with the same
+            // name is not reused.
+            Transform child = parent.Find(name);
+            if (child != null) return child;
+
+            child = new GameObject(name).transform;
+            child.SetParent(parent, false);
+            child.localPosition = localPosition;
+            return child;
+        }
+
+        private static void TrySetTag(GameObject obj, string tag)
+        {
+            try
+            {
+                // Assigning a tag that is not defined throws, so that case is ignored and the
+                // object keeps its current tag.
+                obj.tag = tag;
+            }
+            catch
+            {
+            }
+        }
+
+        private static void TrySetLayer(GameObject obj, string layerName)
+        {
+            if (obj == null) return;
+
+            int layer = LayerMask.NameToLayer(layerName);
+            if (layer < 0) layer = ResolveLayerFallback(layerName);
+            // Layer indices are 0 to 31. A name that neither NameToLayer nor the fallback table
+            // resolves returns -1 and leaves the object's layer unchanged.
+            if (layer < 0 || layer > 31)
+            {
+                Log?.LogWarning($"[FlyingTV] Layer '{layerName}' unresolved; '{obj.name}' stays on layer {obj.layer}.");
+                return;
+            }
+
+            obj.layer = layer;
+        }
+
+        private static int ResolveLayerFallback(string layerName)
+        {
+            // Fixed fallback indices are used only when NameToLayer does not know the name. Any
+            // other name returns -1, which TrySetLayer rejects.
+            if (string.Equals(layerName, "ScanNode", StringComparison.OrdinalIgnoreCase)) return 22;
+            if (string.Equals(layerName, "Enemies", StringComparison.OrdinalIgnoreCase)) return 19;
+            return -1;
+        }
+
+        private static void EnsureHierarchyActive(Transform child, Transform stopAt)
+        {
+            Transform cursor = child;
+            while (cursor != null)
+            {
+                cursor.gameObject.SetActive(true);
+                if (cursor == stopAt) break;
+                cursor = cursor.parent;
+            }
+        }
+
+        internal static T LoadBundleAsset<T>(string shortName, string pathEnding) where T : UnityEngine.Object
+        {
+            // Tries the exact short name first. Otherwise it scans every asset path and loads the
+            // first one whose path ends with pathEnding or whose file stem equals shortName,
+            // ignoring case. Returns null when neither matches. Bundle must already be loaded.
+            T asset = Bundle.LoadAsset<T>(shortName);
+            if (asset != null) return asset;
+
+            foreach (string name in Bundle.GetAllAssetNames())
+            {
+                string normalized = name.Replace('\\', '/');
+                string fileName = Path.GetFileNameWithoutExtension(normalized);
+                // An asset is skipped only when both tests fail, so either a matching path ending
+                // or a matching stem is enough.
+                if (!normalized.EndsWith(pathEnding, StringComparison.OrdinalIgnoreCase)
+                    && !string.Equals(fileName, shortName, StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+
+                asset = Bundle.LoadAsset<T>(name);
+                if (asset != null) return asset;
+            }
+
+            return null;
+        }
+        internal static Transform FindChildRecursive(Transform root, string childName)
+        {
+            if (root == null || string.IsNullOrWhiteSpace(childName)) return null;
+            // The root itself is tested first. The search is depth-first and returns the first
+            // match.
+            if (string.Equals(root.name, childName, StringComparison.OrdinalIgnoreCase)) return root;
+
+            for (int i = 0; i < root.childCount; i++)
+            {
+                Transform found = FindChildRecursive(root.GetChild(i), childName);
+                if (found != null) return found;
+            }
+
+            return null;
+        }
+
     }
 }
