@@ -10,12 +10,12 @@ namespace EyeMonster
         /// Indexed by the integer value of EyeSoundFamily, so the six slots assume exactly six
         /// families numbered from 0.
         /// </summary>
-        private readonly float[] _minGap = new float[6];
-        private readonly float[] _last = new float[6];
+        private readonly float[] _minGap = new float[EyeSoundFamilies.Count];
+        private readonly float[] _last = new float[EyeSoundFamilies.Count];
         /// <summary>
         /// Lets the very first cue of a family through at any time, including when now is 0.
         /// </summary>
-        private readonly bool[] _played = new bool[6];
+        private readonly bool[] _played = new bool[EyeSoundFamilies.Count];
 
         public EyeCueGate(float minGapSeconds, float moveMinGapSeconds)
         {

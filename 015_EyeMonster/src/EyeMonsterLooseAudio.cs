@@ -24,7 +24,7 @@ namespace EyeMonster
         /// One pool per family, indexed by the family's integer value. A slot stays null until Load
         /// has run.
         /// </summary>
-        private static readonly AudioClip[][] Pools = new AudioClip[6][];
+        private static readonly AudioClip[][] Pools = new AudioClip[EyeSoundFamilies.Count][];
 
         private static bool _loaded;
 
@@ -63,7 +63,7 @@ namespace EyeMonster
             List<AudioClip> clips = null;
             // Files are numbered consecutively from 1 up to 16. The first missing number ends the
             // family, so any file after a gap is never loaded.
-            for (int number = 1; number <= 16; number++)
+            for (int number = 1; number <= EyeSoundFamilies.MaxFilesPerFamily; number++)
             {
                 string fileName = EyeSoundFamilies.FileName(family, number);
                 string path = Path.Combine(directory, fileName);

@@ -1423,7 +1423,7 @@ namespace EyeMonster.AI
             bool watching = state == StateWatching;
             bool roamingPhase = roaming || watching || state == StateRetreating;
 
-            int beamHolder = -1;
+            int beamHolder = NoPlayerSlot;
 
             // Stares and beams are sampled only in calm phases. In chase, attack or blind states,
             // the brain ticks with empty data and a holder of -1.
@@ -1440,7 +1440,7 @@ namespace EyeMonster.AI
             // roaming-phase state samples beams, and it is dropped once the brain has gone
             // Blinded, so the lids hand over to the blinded animation instead of holding the
             // squint.
-            _networkLit.Value = roamingPhase && beamHolder != -1
+            _networkLit.Value = roamingPhase && beamHolder != NoPlayerSlot
                                              && _brain.Reaction != EyeReaction.Blinded;
 
             for (int i = 0; i < _brain.Events.Count; i++)
@@ -2514,7 +2514,7 @@ namespace EyeMonster.AI
         {
             if (StartOfRound.Instance == null || StartOfRound.Instance.allPlayerScripts == null)
             {
-                return -1;
+                return NoPlayerSlot;
             }
 
             // The cone half-angle is clamped to 1..89 degrees so the cosine stays in (0, 1).
@@ -2523,7 +2523,7 @@ namespace EyeMonster.AI
             bool helmet = HelmetLightCounts;
             Vector3 eyePosition = GetEyeFocusPosition();
 
-            int best = -1;
+            int best = NoPlayerSlot;
             float bestDistanceSquared = float.PositiveInfinity;
             PlayerControllerB[] players = StartOfRound.Instance.allPlayerScripts;
             for (int slot = 0; slot < players.Length; slot++)
