@@ -17,7 +17,7 @@ namespace SimonSays.AI
             // Failures are logged and swallowed rather than rethrown to the caller.
             try
             {
-                SimonSaysBloodFxBridge.RequestGib(player, "SimonSays", 1);
+                SimonSaysBloodFxBridge.RequestGib(player, SimonSaysBloodFxBridge.SourceKey, SimonSaysBloodFxBridge.GibKindFull);
                 player.KillPlayer(
                     Vector3.zero,
                     spawnBody: true,

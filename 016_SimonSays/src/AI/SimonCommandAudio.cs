@@ -37,22 +37,22 @@ namespace SimonSays.AI
             }
 
             List<AudioClip> words = SimonSaysWords.BuildUtterance(round);
-            const float epsilon = 0.04f;                    // gap between word clips
+            const float wordGap = 0.04f;                    // gap between word clips
             const float opening = 0.2f;                     // silence before Simon begins
 
-            float total = opening + SimonSaysWords.SequenceLength(words, epsilon);
+            float total = opening + SimonSaysWords.SequenceLength(words, wordGap);
             // These offsets presume the words run prefix, first action, connector, second action,
             // each followed by the same 0.04 s gap. Example: with a 0.6 s prefix, FirstAt is 0.84.
             float firstAt = opening + (round.SimonSaid
-                                          ? Plugin.SimonSaysWordClip.length + epsilon
+                                          ? Plugin.SimonSaysWordClip.length + wordGap
                                           : 0f);
             // Continuing the example: a 0.5 s action and a 0.3 s "then" give
             // 0.84+0.5+0.04+0.3+0.04 = 1.72.
             float secondAt = round.HasSecond
-                                 ? firstAt + Plugin.ActionClip(round.First).length + epsilon
+                                 ? firstAt + Plugin.ActionClip(round.First).length + wordGap
                                     + (round.Connector == RoundConnector.Then
                                            ? Plugin.ThenClip.length
-                                           : Plugin.AndClip.length) + epsilon
+                                           : Plugin.AndClip.length) + wordGap
                                  : float.PositiveInfinity;
 
             float[] samples = new float[Mathf.CeilToInt(total * Rate)];
@@ -102,7 +102,7 @@ namespace SimonSays.AI
                     samples[offset + n] = s / word.channels;
                 }
 
-                at += word.length + epsilon;
+                at += word.length + wordGap;
             }
 
             var clip = AudioClip.Create("SimonCommand_" + key, samples.Length, 1, Rate, false);

@@ -186,7 +186,7 @@ namespace SimonSays.AI
 
             if (coneDegrees > maxConeDegrees)
             {
-                return (float)maxConeDegrees;
+                return maxConeDegrees;
             }
 
             return (float)coneDegrees;

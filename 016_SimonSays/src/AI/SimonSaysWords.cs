@@ -36,8 +36,8 @@ namespace SimonSays.AI
         /// </summary>
         public static SimonRound Roll(float simonChance, float twoActionChance, bool allowTurnAroundInTraps)
         {
-            var audio = Plugin.SimonSaysWordClip != null;
-            var simon = audio && UnityEngine.Random.value < simonChance;
+            var simonClipLoaded = Plugin.SimonSaysWordClip != null;
+            var simon = simonClipLoaded && UnityEngine.Random.value < simonChance;
 
             var candidates = new List<ActionType>(AllActions.Length);
             for (int i = 0; i < AllActions.Length; i++)
@@ -51,7 +51,7 @@ namespace SimonSays.AI
             }
             // If filtering left no action but the "simon says" clip is available,
             // fall back to a Simon command with the unfiltered list.
-            if (candidates.Count == 0 && !simon && audio)
+            if (candidates.Count == 0 && !simon && simonClipLoaded)
             {
                 simon = true;
                 // The list is empty here, so no action is added twice. The TurnAround filter no

@@ -64,9 +64,9 @@ internal sealed class SimonStageBoundary : MonoBehaviour {
             }
         // Other living players and enemies must be at least 0.6 and 0.8 outside the wall.
         // Otherwise they would be trapped inside when it appears.
-        foreach (var player2 in StartOfRound.Instance.allPlayerScripts) {
-            if (player2 == null || player2 == target || !player2.isPlayerControlled || player2.isPlayerDead) continue;
-            if (InsideAt(player2.transform.position, center, radius + 0.6f)) return false;
+        foreach (var other in StartOfRound.Instance.allPlayerScripts) {
+            if (other == null || other == target || !other.isPlayerControlled || other.isPlayerDead) continue;
+            if (InsideAt(other.transform.position, center, radius + 0.6f)) return false;
         }
         var round = RoundManager.Instance;
         if (round != null) foreach (var enemy in round.SpawnedEnemies) {
@@ -356,8 +356,8 @@ internal sealed class SimonStageBoundary : MonoBehaviour {
             if (Mathf.Abs(planar.magnitude - _radius) < 0.55f) Contact(position);
         }
 
-        var enemies = RoundManager.Instance;
-        if (enemies != null) foreach (var enemy in enemies.SpawnedEnemies) {
+        var round = RoundManager.Instance;
+        if (round != null) foreach (var enemy in round.SpawnedEnemies) {
             if (enemy == null || enemy == _owner || enemy.isEnemyDead) continue;
             var position = enemy.transform.position;
             if (!_enemySafe.TryGetValue(enemy, out var safe)) {
