@@ -142,7 +142,7 @@ internal sealed class BoiledOneDoors : NetworkBehaviour
                     targetPosition, hasShip, bounds);
         LinkTwins();
         // Search radius 11.43 m and a cap of 8 primary doors per attempt, twins added on top.
-        BoiledOneDoorRules.Pick(_candidates, 11.43f, 8,
+        BoiledOneDoorRules.Pick(_candidates, BoiledOneDoorTuning.RadiusMeters, BoiledOneDoorTuning.MaxDoorsPerPick,
             RandomIndex, _picked);
 
         // All doors picked in one attempt share the same end time.

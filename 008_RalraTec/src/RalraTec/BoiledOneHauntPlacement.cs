@@ -5,7 +5,7 @@ namespace RalraTec
 {
     internal static class BoiledOneHauntPlacement
     {
-        private static readonly double ViewLimitCosine = Math.Cos(50.0 * Math.PI / 180.0);
+        private static readonly double ViewLimitCosine = Math.Cos(BoiledOneHauntTuning.PlacementViewHalfAngleDegrees * Math.PI / 180.0);
         private const double CosineTolerance = 0.000001;
 
         /// <summary>
@@ -14,8 +14,8 @@ namespace RalraTec
         /// </summary>
         public static void CandidateOffset(double u, double v, out float offsetX, out float offsetZ)
         {
-            offsetX = (float)((u * 2.0 - 1.0) * 11.43f);
-            offsetZ = (float)((v * 2.0 - 1.0) * 11.43f);
+            offsetX = (float)((u * 2.0 - 1.0) * BoiledOneHauntTuning.PlacementHalfExtent);
+            offsetZ = (float)((v * 2.0 - 1.0) * BoiledOneHauntTuning.PlacementHalfExtent);
         }
 
         /// <summary>
@@ -31,8 +31,8 @@ namespace RalraTec
             }
 
             // Uses the same 11.43 bound as CandidateOffset, so offsets from that method always
-            // pass this check. Both constants must change together.
-            if (Math.Abs(candidate.OffsetX) > 11.43f || Math.Abs(candidate.OffsetZ) > 11.43f)
+            // pass this check.
+            if (Math.Abs(candidate.OffsetX) > BoiledOneHauntTuning.PlacementHalfExtent || Math.Abs(candidate.OffsetZ) > BoiledOneHauntTuning.PlacementHalfExtent)
             {
                 return BoiledOnePlacementVerdict.OutsideSquare;
             }
@@ -47,7 +47,7 @@ namespace RalraTec
             double x = candidate.OffsetX;
             double y = candidate.OffsetY;
             double z = candidate.OffsetZ;
-            if (Math.Sqrt(x * x + y * y + z * z) <= 2.286f)
+            if (Math.Sqrt(x * x + y * y + z * z) <= BoiledOneHauntTuning.PlacementMinDistance)
             {
                 return BoiledOnePlacementVerdict.TooClose;
             }
