@@ -185,8 +185,8 @@ internal sealed class BoiledOneDoors : NetworkBehaviour
         for (var i = 0; i < _candidateDoors.Count; i++)
         {
             if (_candidates[i].HasTwin) continue;
-            if (_candidateDoors[i] is not DoorLock lock1 || lock1.twinDoor == null) continue;
-            var j = _candidateDoors.IndexOf(lock1.twinDoor);
+            if (_candidateDoors[i] is not DoorLock doorLock || doorLock.twinDoor == null) continue;
+            var j = _candidateDoors.IndexOf(doorLock.twinDoor);
             // A door already paired or linking to itself is skipped, so each twin pair is linked
             // once and stays reciprocal.
             if (j < 0 || j == i || _candidates[j].HasTwin) continue;
