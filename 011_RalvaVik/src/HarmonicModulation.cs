@@ -85,8 +85,7 @@ internal static class HarmonicModulation
     internal static float Wave01(float phase)
     {
         var wrapped = Wrap01(phase);
-        var wave = 0.5f - (0.5f * (float)Math.Cos(2.0 * Math.PI * wrapped));
-        return wave;
+        return 0.5f - (0.5f * (float)Math.Cos(2.0 * Math.PI * wrapped));
     }
 
     /// <summary>
