@@ -119,7 +119,7 @@ namespace DalteBex.AI
                             // Only lethal throws record the thrown player.
                             _thrown = new ModerPlayer(heldSlot, victim.actualClientId);
                         }
-                        Vector3 launch = survivable ? ThrowLaunch(11.5f, StalkFlankAheadBonus) : ThrowLaunch(Config.ThrowSpeed.Value, 35f);
+                        Vector3 launch = survivable ? ThrowLaunch(ModerMoodLogic.SurvivableTossSpeed, ModerMoodLogic.SurvivableTossElevationDegrees) : ThrowLaunch(Config.ThrowSpeed.Value, ThrowElevationDegrees);
                         HeldPlayerIndex.Value = -1;
                         ThrowVictimClientRpc((ulong)heldSlot, launch, VictimRpc.TargetOwner(victim));
                     }

@@ -661,7 +661,7 @@ namespace DalteBex.AI
                 && PatrolShipDistance(transform.position) <= 40f)
             {
                 _lastDoorSlamAgitationTime = now;
-                rise += StalkFlankAheadBonus;
+                rise += ModerMoodLogic.AgitationDoorSlamTaunt;
                 acted = true;
             }
 
@@ -692,7 +692,7 @@ namespace DalteBex.AI
                     crowding = true;
                 }
 
-                if (!lightAtMod && flatDist <= CallMinSeconds && IsShiningLightAtModer(player, eyePos))
+                if (!lightAtMod && flatDist <= ModerMoodLogic.FlashlightProvokeRange && IsShiningLightAtModer(player, eyePos))
                 {
                     lightAtMod = true;
                 }
@@ -778,7 +778,7 @@ namespace DalteBex.AI
             Vector3 toMod = eyePos - beamSource.position;
             float dist = toMod.magnitude;
             // Only a light within range of my eyes and aimed at them counts.
-            if (dist > CallMinSeconds || dist < 0.1f)
+            if (dist > ModerMoodLogic.FlashlightProvokeRange || dist < 0.1f)
             {
                 return false;
             }

@@ -65,7 +65,7 @@ public sealed partial class ModerAI
                 _nudgeInspecting = true;
                 // The offering-inspect fields mirror the nudge timer so TryGetAmbientLookPoint
                 // turns the upper back toward the item for exactly this window.
-                _nudgeInspectUntil = now + ScrapNudgeMaxOffset;
+                _nudgeInspectUntil = now + 2.2f;
                 _offeringInspectActive = true;
                 _offeringInspectUntil = _nudgeInspectUntil;
                 _offeringInspectPosition = _nudgeTargetItem.transform.position;
@@ -73,7 +73,7 @@ public sealed partial class ModerAI
             }
 
             // Something else drew Moder away: give up on this item.
-            if (dist > StalkFlankAheadBonus)
+            if (dist > 18f)
             {
                 _nudgeTargetItem = null;
             }
@@ -180,7 +180,7 @@ public sealed partial class ModerAI
 
         float distance = UnityEngine.Random.Range(ScrapNudgeMinOffset, ScrapNudgeMaxOffset);
         Vector3 candidate = originalPosition + awayDirection * distance;
-        if (!NavMesh.SamplePosition(candidate, out NavMeshHit hit, ChargeSlackSeconds, agentMask))
+        if (!NavMesh.SamplePosition(candidate, out NavMeshHit hit, 1.5f, agentMask))
         {
             return;
         }
@@ -195,8 +195,8 @@ public sealed partial class ModerAI
         // A hit means something blocks the straight path between the old and new spots, so the
         // nudge is dropped rather than moving the item through it.
         if (Physics.Linecast(
-            originalPosition + Vector3.up * BreathLoopVolume,
-            landing + Vector3.up * BreathLoopVolume,
+            originalPosition + Vector3.up * 0.35f,
+            landing + Vector3.up * 0.35f,
             sceneMask,
             QueryTriggerInteraction.Ignore))
         {
@@ -204,7 +204,7 @@ public sealed partial class ModerAI
         }
         // The landing needs a floor within 4 m below the cast start. Otherwise nothing moves.
         if (!Physics.Raycast(
-            landing + Vector3.up * ScrapNudgeMinOffset,
+            landing + Vector3.up * 1.2f,
             Vector3.down,
             out RaycastHit floorHit,
             4.0f,
@@ -334,7 +334,7 @@ public sealed partial class ModerAI
         {
             return;
         }
-        victim.JumpToFearLevel(EyeFlareEmissionBoost, allowMusic: true);
+        victim.JumpToFearLevel(0.85f, allowMusic: true);
         if (victim.insanityLevel < victim.maxInsanityLevel)
         {
             // For example, insanity 40 with a maximum of 50 becomes 50, not 52.
@@ -356,7 +356,7 @@ public sealed partial class ModerAI
         // The door sound plays for everyone, but only a living local player inside the ship room
         // and within range gets the fear jump.
         if (localPlayer != null && !localPlayer.isPlayerDead && localPlayer.isInHangarShipRoom
-            && Vector3.Distance(localPlayer.transform.position, transform.position) <= StalkFlankAheadBonus)
+            && Vector3.Distance(localPlayer.transform.position, transform.position) <= 18f)
         {
             localPlayer.JumpToFearLevel(0.55f, allowMusic: true);
         }
@@ -597,7 +597,7 @@ public sealed partial class ModerAI
         if (run && IsServer && RoundManager.Instance != null)
         {
             // Heavy, fast run beats are audible to other creatures.
-            RoundManager.Instance.PlayAudibleNoise(transform.position, 12.0f, PivotMoveSpeed);
+            RoundManager.Instance.PlayAudibleNoise(transform.position, 12.0f, 0.6f);
         }
         ModerAudio moderAudio = audio;
         if (moderAudio == null)

@@ -416,8 +416,8 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
             }
             UnityEngine.Vector3 candidate = nodes[i].transform.position;
             float fromPlayer = FlatDistance(candidate, playerPosition);
-            if (fromPlayer < CallMinSeconds
-                || fromPlayer > 40f)
+            if (fromPlayer < ModerMoodLogic.StalkMinDistance
+                || fromPlayer > ModerMoodLogic.StalkMaxDistance)
             {
                 continue;
             }
@@ -445,7 +445,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
                     UnityEngine.Vector3 direction = candidate - playerPosition;
                     direction.y = 0f;
                     if (direction.sqrMagnitude > 0.01f
-                        && UnityEngine.Vector3.Dot(direction.normalized, playerForward) > BreathLoopVolume)
+                        && UnityEngine.Vector3.Dot(direction.normalized, playerForward) > 0.35f)
                     {
                         ownSide -= StalkFlankAheadBonus;
                     }
@@ -897,7 +897,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
         }
         int mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
         return !UnityEngine.Physics.Linecast(
-            transform.position + UnityEngine.Vector3.up * ChargeSlackSeconds,
+            transform.position + UnityEngine.Vector3.up * 1.5f,
             target.transform.position + UnityEngine.Vector3.up,
             mask,
             UnityEngine.QueryTriggerInteraction.Ignore);
