@@ -150,16 +150,16 @@ internal static class ModerTurnLogic
     {
         // C# % keeps the dividend's sign. The result lies in (−180, 180]. From 350 to 10: −340
         // becomes +20.
-        float num = (target - current) % 360f;
-        if (num > Turn180YawDeg)
+        float delta = (target - current) % 360f;
+        if (delta > 180f)
         {
-            num -= 360f;
+            delta -= 360f;
         }
-        else if (num <= -180f)
+        else if (delta <= -180f)
         {
-            num += 360f;
+            delta += 360f;
         }
 
-        return num;
+        return delta;
     }
 }
