@@ -82,7 +82,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
         // restart the route.
         if (_siegeMoving && agent != null && agent.enabled && agent.isOnNavMesh && !agent.isStopped &&
             (agent.pathPending || (agent.hasPath && agent.pathStatus != NavMeshPathStatus.PathInvalid))) return;
-        Move(Config.WalkSpeed.Value, 12f);
+        Move(Config.WalkSpeed.Value, DefaultAcceleration);
         GoTo(root);
         _siegeMoving = true;
     }
@@ -300,8 +300,8 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
         _shipExiting = true;
         // If sampling fails, the raw point is used as is.
         _fleeDestination = SampleDoorPose(exitRoute, yaw, out var sampled) ? sampled : exitRoute;
-        _fleeDeadline = now + 40f;
-        Move(Config.RunSpeed.Value, 12f);
+        _fleeDeadline = now + FleeTimeoutSeconds;
+        Move(Config.RunSpeed.Value, DefaultAcceleration);
         GoTo(_fleeDestination);
         return true;
     }

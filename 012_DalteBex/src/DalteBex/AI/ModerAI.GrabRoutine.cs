@@ -28,7 +28,7 @@ namespace DalteBex.AI
 
             // Time cap with 0.5 s slack, so a GrabContact event that never fires cannot stall the
             // routine.
-            float endCap = start + Seconds(36) + 0.5f;
+            float endCap = start + Seconds(GrabContactFrame) + 0.5f;
             while (!isEnemyDead && EventMark(ModerAnimEvent.GrabContact) == grabMark && Time.time < endCap)
             {
                 yield return null;

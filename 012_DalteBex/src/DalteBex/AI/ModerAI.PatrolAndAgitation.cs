@@ -100,7 +100,7 @@ namespace DalteBex.AI
         {
             // The retry clock is set before any early return, so a failed or empty build waits 10
             // s before trying again.
-            _nextRingBuildTime = now + 10f;
+            _nextRingBuildTime = now + RingRetrySeconds;
 
             GameObject[] nodes = allAINodes;
             if (nodes == null || nodes.Length == 0 || agent == null || !agent.enabled || !agent.isOnNavMesh)
@@ -289,7 +289,7 @@ namespace DalteBex.AI
             // The leg starts from the current flat distance and time, which LegStalled later
             // compares against.
             _leg = ModerPatrolLogic.StartLeg(FlatDistance(transform.position, target), now);
-            Move(speed, 12f);
+            Move(speed, DefaultAcceleration);
             GoTo(target);
         }
 
@@ -571,7 +571,7 @@ namespace DalteBex.AI
                 _stareBrokenCleanly = true;
                 if (DynamicDirectorActive)
                 {
-                    AdjustAgitation(-10f, "clean hypnosis break");
+                    AdjustAgitation(ModerMoodLogic.AgitationCleanBreakCalm, "clean hypnosis break");
                 }
             }
         }
@@ -657,8 +657,8 @@ namespace DalteBex.AI
             // A slam is an open-to-closed edge while landed and not leaving, within 40 m of the
             // ship, at most once every 6 s.
             if (doorsClosed && !_wasShipDoorsClosed && round.shipHasLanded && !round.shipIsLeaving
-                && now >= _lastDoorSlamAgitationTime + 6f
-                && PatrolShipDistance(transform.position) <= 40f)
+                && now >= _lastDoorSlamAgitationTime + DoorSlamCooldownSeconds
+                && PatrolShipDistance(transform.position) <= DoorSlamSenseRange)
             {
                 _lastDoorSlamAgitationTime = now;
                 rise += ModerMoodLogic.AgitationDoorSlamTaunt;
@@ -686,7 +686,7 @@ namespace DalteBex.AI
 
                 float flatDist = FlatDistance(player.transform.position, modPos);
 
-                if (!crowding && flatDist < 5f
+                if (!crowding && flatDist < ModerMoodLogic.CrowdingRange
                     && IsPlayerCrowdingAggressively(player, flatDist) && HasLineOfSight(player))
                 {
                     crowding = true;
@@ -708,19 +708,19 @@ namespace DalteBex.AI
             {
                 // Rates are per second: light 12, crowding 10, engaged hypnosis 6. For example,
                 // 0.5 s with light and crowding adds 11.
-                rise += 12f * elapsed;
+                rise += ModerMoodLogic.AgitationFlashlightPerSecond * elapsed;
                 acted = true;
             }
 
             if (crowding)
             {
-                rise += 10f * elapsed;
+                rise += ModerMoodLogic.AgitationCrowdingPerSecond * elapsed;
                 acted = true;
             }
 
-            if (State == ModerState.Stare && _hypnosisEngaged.Value && now - _hypnosisEngagedSince >= 3f)
+            if (State == ModerState.Stare && _hypnosisEngaged.Value && now - _hypnosisEngagedSince >= ModerMoodLogic.AgitationHypnosisLingerStartSeconds)
             {
-                rise += 6f * elapsed;
+                rise += ModerMoodLogic.AgitationHypnosisLingerPerSecond * elapsed;
                 acted = true;
             }
 
@@ -807,7 +807,7 @@ namespace DalteBex.AI
 
                 // Agitation rises before the state checks below, so the hit itself can lift it to
                 // the 60 needed to start a chase.
-                AdjustAgitation(35f, "hit by " + PlayerName(attacker));
+                AdjustAgitation(ModerMoodLogic.AgitationHitByPlayer, "hit by " + PlayerName(attacker));
 
                 if (State == ModerState.Stare && !_siegeDoorway)
                 {
@@ -832,7 +832,7 @@ namespace DalteBex.AI
             }
 
             // A null attacker counts as a hit from another enemy and adds only 10.
-            AdjustAgitation(10f, "hit by enemy");
+            AdjustAgitation(ModerMoodLogic.AgitationHitByEnemy, "hit by enemy");
         }
 
         private bool IsPlayerAppeased(PlayerControllerB player, float now)
@@ -981,7 +981,7 @@ namespace DalteBex.AI
                 _appeasedUntil[slot] = now + truce;
             }
 
-            AdjustAgitation(-45f, "scrap offering from " + PlayerName(player));
+            AdjustAgitation(ModerMoodLogic.AgitationOfferingCalm, "scrap offering from " + PlayerName(player));
 
             _offeringInspectActive = true;
             _offeringInspectUntil = now + OfferingInspectSeconds;

@@ -517,7 +517,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
     {
         get
         {
-            if (_shipDoor == null && Time.time >= _shipDoorSearchedAt + 5f)
+            if (_shipDoor == null && Time.time >= _shipDoorSearchedAt + ShipDoorSearchInterval)
             {
                 _shipDoorSearchedAt = Time.time;
                 _shipDoor = Object.FindObjectOfType<HangarShipDoor>();

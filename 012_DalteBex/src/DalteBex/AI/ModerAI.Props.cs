@@ -281,7 +281,7 @@ public sealed partial class ModerAI
             return false;
         }
         _walkBackActive = true;
-        _walkBackUntil = now + 4.5f;
+        _walkBackUntil = now + WalkBackDurationSeconds;
         _walkBackFacePlayer = facePlayer;
         _fleeDestination = point;
         _fleeDeadline = _walkBackUntil + ChargeSlackSeconds;

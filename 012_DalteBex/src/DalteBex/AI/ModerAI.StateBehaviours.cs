@@ -57,7 +57,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
             ? UnityEngine.Vector3.Distance(transform.position, target.transform.position)
             : 0.0f;
         float approchSpeed = targetDistance > StareTrotThresholdDistance
-            ? 4.2f
+            ? ModerMoodLogic.TrotApproachSpeed
             : Config.WalkSpeed.Value;
         Move(approchSpeed);
         ChaseTarget(target);
@@ -85,7 +85,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
             Halt();
             _starePreFaceActive = true;
             // The pre-face turn lasts at most 2 s. After that the rear begins whatever our facing.
-            _starePreFaceDeadline = now + 2f;
+            _starePreFaceDeadline = now + StarePreFaceTimeoutSeconds;
             // UpdateServer turns us toward _faceTarget each tick while it is set.
             _faceTarget = target;
             return;
@@ -150,7 +150,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
                     return;
                 }
                 float approchSpeed = distance > StareTrotThresholdDistance
-                    ? 4.2f
+                    ? ModerMoodLogic.TrotApproachSpeed
                     : Config.WalkSpeed.Value;
                 Move(approchSpeed);
                 ChaseTarget(targetPlayer);
@@ -330,7 +330,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
         _chargeEnd = RoundManager.Instance.GetNavMeshPosition(
             bluff
                 ? target.transform.position - direction * 4.2f
-                : target.transform.position + direction * 8f,
+                : target.transform.position + direction * ChargeOvershoot,
             RoundManager.Instance.navHit,
             5.0f,
             agentMask);
@@ -338,7 +338,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
         float speed = Mathf.Max(1.0f, Config.ChargeSpeed.Value);
         // Example: 20 m to the end at 10 m/s gives 2 s plus ChargeSlackSeconds.
         _chargeDeadline = now + FlatDistance(position, _chargeEnd) / speed + ChargeSlackSeconds;
-        Move(speed, 40.0f);
+        Move(speed, ChargeAcceleration);
         GoTo(_chargeEnd);
         if (Verbose && bluff)
         {
@@ -373,7 +373,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
             return;
         }
         _stalkDestination = ChooseStalkPosition(nearest);
-        _nextStalkRepathTime = now + 6f;
+        _nextStalkRepathTime = now + StalkRepathSeconds;
         Move(Config.ProwlSpeed.Value);
         GoTo(_stalkDestination);
     }
@@ -543,7 +543,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
         }
         _fleeDestination = fleeTo;
         // The flight is given a 40 s deadline.
-        _fleeDeadline = now + 40f;
+        _fleeDeadline = now + FleeTimeoutSeconds;
         Move(Config.RunSpeed.Value);
         GoTo(fleeTo);
     }
@@ -568,7 +568,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
         }
         _lastCallTime = now;
         // The next spontaneous call falls between CallMinSeconds and 40 s from now.
-        _nextCallTime = now + UnityEngine.Random.Range(CallMinSeconds, 40f);
+        _nextCallTime = now + UnityEngine.Random.Range(CallMinSeconds, CallMaxSeconds);
         CallDistantClientRpc();
     }
 
@@ -674,7 +674,7 @@ public sealed partial class ModerAI : EnemyAI, IVisibleThreat
     }
 
     // Every state's speed goes through here.
-    private void Move(float speed, float acceleration = 12f)
+    private void Move(float speed, float acceleration = DefaultAcceleration)
     {
         // Speed is clamped at 0. Angular speed is read from the current State and flags, so set
         // them before calling this.

@@ -59,7 +59,7 @@ namespace DalteBex.AI
                     _pinSlot[side] = slot;
                     // A side with no pin starts closed, so it never tries to attach.
                     _pinClosed[side] = slot < 0;
-                    _pinDeadline[side] = UnityEngine.Time.time + 2f;
+                    _pinDeadline[side] = UnityEngine.Time.time + PinAttachWindowSeconds;
                 }
 
                 if (slot < 0)
@@ -112,13 +112,13 @@ namespace DalteBex.AI
                 && body.gameObject.activeSelf
                 && body.attachedTo == null
                 && body.bodyParts != null
-                && body.bodyParts.Length > 5
-                && body.bodyParts[5] != null;
+                && body.bodyParts.Length > DeadBodyLimbIndex
+                && body.bodyParts[DeadBodyLimbIndex] != null;
         }
 
         private void AttachPin(int side, DeadBodyInfo body, Transform socket)
         {
-            body.attachedLimb = body.bodyParts[5];
+            body.attachedLimb = body.bodyParts[DeadBodyLimbIndex];
             body.attachedTo = socket;
             body.matchPositionExactly = true;
             // Players cannot pull a pinned body away. Detaching does not set this back.
@@ -179,7 +179,7 @@ namespace DalteBex.AI
                 if (eyeL != null && eyeR != null) return (eyeL.position + eyeR.position) * 0.5f;
                 // Falls back to the midpoint of the two eyes, then to 4.5 units above the root
                 // when no eye transforms are wired.
-                return transform.position + Vector3.up * 4.5f;
+                return transform.position + Vector3.up * FallbackEyeHeight;
             }
         }
 
@@ -800,10 +800,10 @@ namespace DalteBex.AI
                 case ModerState.Charge:
                     // The next charge is held back 8 s after any charge ends. The charge's
                     // acceleration goes back to the normal 12.
-                    _nextChargeTime = Time.time + 8f;
+                    _nextChargeTime = Time.time + ChargeCooldownSeconds;
                     _bluffBraked = false;
                     if (IsSpawned) _bluffCharging.Value = false;
-                    if (agent != null) agent.acceleration = 12f;
+                    if (agent != null) agent.acceleration = DefaultAcceleration;
                     break;
                 case ModerState.Siege:
                     ClearHypnosisServer();
@@ -829,7 +829,7 @@ namespace DalteBex.AI
                     // fresh mood with reason "flee ended".
                     if (previous == ModerState.Flee)
                         _rollPending = true;
-                    Move(Config.WalkSpeed.Value, acceleration: 12f);
+                    Move(Config.WalkSpeed.Value, acceleration: DefaultAcceleration);
                     if (Mood.Value == (int)ModerMood.Hunt && !_rollPending)
                         TryCall(true);
                     break;
@@ -841,7 +841,7 @@ namespace DalteBex.AI
                         Array.Clear(_stalkWatchSeconds, 0, _stalkWatchSeconds.Length);
                     _approachPlayer = ModerPlayer.None;
                     _nextStalkRepathTime = 0f;
-                    Move(Config.ProwlSpeed.Value, acceleration: 12f);
+                    Move(Config.ProwlSpeed.Value, acceleration: DefaultAcceleration);
                     TryCall(true);
                     break;
 
@@ -852,7 +852,7 @@ namespace DalteBex.AI
                 case ModerState.Chase:
                     _lastSeenTime = now;
                     BeginShipPursuit(target, now);
-                    Move(Config.RunSpeed.Value, acceleration: 12f);
+                    Move(Config.RunSpeed.Value, acceleration: DefaultAcceleration);
                     ChaseTarget(target);
                     break;
 
