@@ -31,11 +31,11 @@ namespace ZenmeVex.AI
             ResetAttackMovementRecovery(target);
             _attackEngageMode = engageMode;
             RevealServer(DecloakFlickerSeconds);
-            PlayDirectionalCamoCueServer(wasReengagement ? 0.92f : PlacementClearanceRadius);
+            PlayDirectionalCamoCueServer(wasReengagement ? 0.92f : 0.82f);
 
             // Movement waits at least 0.9 s, and also until the presentation delay has passed, so
             // the decloak can be seen before the creature moves.
-            _attackMovementReadyAt = Mathf.Max(_presentationReadyAt + LongSightingDodgeChance, Time.time + 0.9f);
+            _attackMovementReadyAt = Mathf.Max(_presentationReadyAt + 0.12f, Time.time + 0.9f);
             _pursuitSpotlightProfileApplied = false;
             // The first hit is delayed until after the decloak flicker, so a reveal cannot land
             // damage at the same instant.
@@ -83,7 +83,7 @@ namespace ZenmeVex.AI
                 return AttackEngageMode.WalkThenRun;
             }
 
-            if (roll < VanishColliderDisableFraction)
+            if (roll < 0.60f)
             {
                 return AttackEngageMode.RunImmediately;
             }
@@ -100,7 +100,7 @@ namespace ZenmeVex.AI
         {
             return engageMode == AttackEngageMode.WalkThenRun
                 ? 3f
-                : Mathf.Max(RevealFacingLockSeconds, CrawlAdvanceSeconds);
+                : Mathf.Max(0.8f, CrawlAdvanceSeconds);
         }
 
         private float GetAttackAdvanceSpeed()
@@ -255,9 +255,9 @@ namespace ZenmeVex.AI
             StopAgent();
             VanishServer(true);
             EnterPhase(StateAttackVanishReposition);
-            // Example: on the third link the extra delay is twice PresentationYawThreshold. The
+            // Example: on the third link the extra delay is 2 × 1.25 = 2.5 seconds. The
             // first link adds nothing.
-            var growingChainDelay = Mathf.Max(0, _rapidReengagementCount - 1) * PresentationYawThreshold;
+            var growingChainDelay = Mathf.Max(0, _rapidReengagementCount - 1) * 1.25f;
             _nextActionTime = Time.time
                 + UnityEngine.Random.Range(PursuitRepositionCooldownMin, PursuitRepositionCooldownMax)
                 + growingChainDelay;
@@ -356,7 +356,7 @@ namespace ZenmeVex.AI
             AttackProfile profile = ChooseAttackProfile();
             // A failed reach, arc or sight check sets a throttle so the strike test is not
             // repeated every frame while the target is just out of reach.
-            if (!CanStrikeTarget(target, profile, DirectRevealDelaySeconds))
+            if (!CanStrikeTarget(target, profile, 0.75f))
             {
                 _nextStrikeCheckTime = Time.time + PerceptionCheckInterval;
                 return;
@@ -422,7 +422,7 @@ namespace ZenmeVex.AI
             // counts toward the cooldown.
             _nextAttackTime = DreadweaverGameplayPolicy.NextSwingTime(Time.time, totalDuration, AttackCooldown);
             StopAgent();
-            PlayAnimationServer(animation, MediumSightingDodgeChance, 0f);
+            PlayAnimationServer(animation, 0.06f, 0f);
             TryPlayInitialAttackJumpscareServer();
 
             float strikeAt = Time.time + strikeDelay;
@@ -453,9 +453,9 @@ namespace ZenmeVex.AI
                 ApplyAttackDamageIfValid();
             }
 
-            // The remaining clip time is waited out, with PerceptionCheckInterval as the floor, so
+            // The remaining clip time is waited out, with 0.1 seconds as the floor, so
             // a strike placed near the end of the clip still gets a short recovery.
-            yield return new WaitForSeconds(Mathf.Max(PerceptionCheckInterval, totalDuration - strikeDelay));
+            yield return new WaitForSeconds(Mathf.Max(0.1f, totalDuration - strikeDelay));
 
             // The kill-report flag is read and cleared before ResolvePostTargetDown, because that
             // call may start a new phase that checks the flag.
@@ -470,7 +470,7 @@ namespace ZenmeVex.AI
             else if (!isEnemyDead && currentBehaviourStateIndex == StatePursuit)
             {
                 ConfigureAgent(AttackSpeed);
-                PlayAnimationServer(AnimRun, LongSightingDodgeChance, 0f);
+                PlayAnimationServer(AnimRun, 0.12f, 0f);
             }
         }
 
@@ -652,7 +652,7 @@ namespace ZenmeVex.AI
                 // The half-angle is capped at 85 degrees, so the arc can never cover the
                 // creature's back. Example: a 60 degree half-arc has a cosine of 0.5, so the
                 // target must lie within 60 degrees of forward.
-                float cosHalfArc = Mathf.Cos(Mathf.Clamp(AttackHitHalfAngle * profile.ArcMultiplier, NoiseHearingRange, 85f) * Mathf.Deg2Rad);
+                float cosHalfArc = Mathf.Cos(Mathf.Clamp(AttackHitHalfAngle * profile.ArcMultiplier, 20f, 85f) * Mathf.Deg2Rad);
                 if (Vector3.Dot(transform.forward, horizontal.normalized) < cosHalfArc)
                 {
                     return false;
@@ -686,7 +686,7 @@ namespace ZenmeVex.AI
                 _lostSightTimer = 0f;
                 EnterPhase(StatePursuit);
                 ConfigureAgent(AttackSpeed);
-                PlayAnimationServer(AnimRun, LongSightingDodgeChance, 0f);
+                PlayAnimationServer(AnimRun, 0.12f, 0f);
             }
             else
             {
@@ -712,7 +712,7 @@ namespace ZenmeVex.AI
             _attackMovementReadyAt = 0f;
             SetFixationTarget(null, reason);
             EnterPhase(0);
-            _nextActionTime = Time.time + UnityEngine.Random.Range(WatchLosGraceSeconds, 5f);
+            _nextActionTime = Time.time + UnityEngine.Random.Range(2.5f, 5f);
 
             if (DebugLogs)
             {
@@ -783,7 +783,7 @@ namespace ZenmeVex.AI
 
             SetStateServer(StateHit);
             StopAgent();
-            PlayAnimationServer(UnityEngine.Random.value < AttackProgressCheckIntervalSeconds ? AnimTakingDamage2 : AnimTakingDamage1, 0.05f, 0f);
+            PlayAnimationServer(UnityEngine.Random.value < 0.35f ? AnimTakingDamage2 : AnimTakingDamage1, 0.05f, 0f);
             yield return new WaitForSeconds(DamageStunFreezeSeconds);
             _hitStaggerRoutine = null;
             EndHitStagger();
@@ -799,7 +799,7 @@ namespace ZenmeVex.AI
             PlayerControllerB current = ResolveTargetById(_targetClientId);
 
             // An interrupted assault goes back into pursuit if the creature is still visible. If
-            // it is cloaked, it waits RevealFacingLockSeconds in phase 5.
+            // it is cloaked, it waits 0.8 seconds in phase 5.
             if (wasActiveAssault)
             {
                 if (IsValidTarget(current))
@@ -808,12 +808,12 @@ namespace ZenmeVex.AI
                     {
                         EnterPhase(StatePursuit);
                         ConfigureAgent(AttackSpeed);
-                        PlayAnimationServer(AnimRun, LongSightingDodgeChance, 0f);
+                        PlayAnimationServer(AnimRun, 0.12f, 0f);
                     }
                     else
                     {
                         EnterPhase(5);
-                        _nextActionTime = Time.time + RevealFacingLockSeconds;
+                        _nextActionTime = Time.time + 0.8f;
                     }
                 }
                 else
@@ -912,7 +912,7 @@ namespace ZenmeVex.AI
                 int alliesNear = CountLivingAlliesNear(player, 11f);
                 float score = UnityEngine.Random.Range(0f, 3f);
                 score += alliesNear == 0 ? 8f : -alliesNear * 2f;
-                score += Mathf.Clamp(45f - distance, -10f, ShortCornerMaxPathDistance) * PerceptionCheckInterval;
+                score += Mathf.Clamp(45f - distance, -10f, 16f) * 0.1f;
 
                 if (score > bestScore)
                 {
@@ -1017,9 +1017,9 @@ namespace ZenmeVex.AI
                     panic = Mathf.Max(12f, min * 0.5f);
                     break;
                 case SightingStage.Medium:
-                    min = AttackReadyDelayMinSeconds;
+                    min = 15f;
                     max = 30f;
-                    hold = StalkLightFlickerDurationSeconds;
+                    hold = 1.15f;
                     panic = Mathf.Max(8f, min * 0.55f);
                     break;
                 default:

@@ -33,8 +33,8 @@ namespace ZenmeVex.AI
                 ?? Color.white;
             // The camo tint mixes 18% of the source color into the base green, then 22% toward
             // purple, with alpha fixed at 0.38 for a partly see-through shell.
-            Color toxicGreen = new Color(0.08f, 0.52f, VanishColliderDisableFraction, 1f);
-            Color purpleOwned = new Color(MediumSightingDodgeChance, SightingMinimumStareSeconds, 0.95f, 1f);
+            Color toxicGreen = new Color(0.08f, 0.52f, 0.6f, 1f);
+            Color purpleOwned = new Color(0.06f, 0.85f, 0.95f, 1f);
             Color final = Color.Lerp(toxicGreen, sourceColor, 0.18f);
             final = Color.Lerp(final, purpleOwned, 0.22f);
             final.a = 0.38f;
@@ -217,7 +217,7 @@ namespace ZenmeVex.AI
 
             // Points closer than 0.05 units are treated as not seen, which also avoids dividing by
             // a near-zero distance.
-            if (distance <= 0.05f || distance > CreatureSightRange + AttackReadyDelayMinSeconds)
+            if (distance <= 0.05f || distance > CreatureSightRange + 15f)
             {
                 return false;
             }
@@ -396,13 +396,13 @@ namespace ZenmeVex.AI
             // The scale has a lower floor, so a zero or mirrored scale still gives a positive
             // size.
             return Mathf.Max(
-                PerceptionCheckInterval,
+                0.1f,
                 Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z)));
         }
 
         private float GetVerticalWorldScale()
         {
-            return Mathf.Max(PerceptionCheckInterval, Mathf.Abs(transform.lossyScale.y));
+            return Mathf.Max(0.1f, Mathf.Abs(transform.lossyScale.y));
         }
 
         private static Vector3 GetPlayerFocusPoint(PlayerControllerB player)
@@ -466,7 +466,7 @@ namespace ZenmeVex.AI
                 _agentFixedSettingsApplied = true;
                 agent.angularSpeed = TurnSpeed;
                 agent.acceleration = Acceleration;
-                agent.radius = AttackProgressCheckIntervalSeconds;
+                agent.radius = DreadweaverGameplayPolicy.NavigationRadius;
                 agent.height = 1.9f;
                 agent.autoRepath = true;
                 // Rotation is turned off on the agent because facing is handled by
@@ -948,13 +948,13 @@ namespace ZenmeVex.AI
             }
 
             int mask = agent != null ? agent.areaMask : NavMesh.AllAreas;
-            float maxRadius = Mathf.Clamp(Mathf.Max(searchRadius, capsuleRadius * WatchLosGraceSeconds), PresentationYawThreshold, 7f);
+            float maxRadius = Mathf.Clamp(Mathf.Max(searchRadius, capsuleRadius * 2.5f), 1.25f, 7f);
             // Three rings move outward to the maximum radius, 8 samples each. Each ring is turned
             // by 0.37 radians so its samples fall between earlier ones.
             for (int attempt = 0; attempt < 3; attempt++)
             {
                 float fraction = (attempt + 1f) / 3f;
-                float attemptRadius = Mathf.Lerp(DirectRevealDelaySeconds, maxRadius, fraction);
+                float attemptRadius = Mathf.Lerp(0.75f, maxRadius, fraction);
                 for (int sample = 0; sample < 8; sample++)
                 {
                     float angle = sample / 8f * Mathf.PI * 2f + attempt * 0.37f;
@@ -962,7 +962,7 @@ namespace ZenmeVex.AI
                     if (NavMesh.SamplePosition(
                             origin + direction * attemptRadius,
                             out NavMeshHit hit,
-                            Mathf.Max(PresentationYawThreshold, capsuleRadius * SightingMinimumStareSeconds),
+                            Mathf.Max(1.25f, capsuleRadius * 0.85f),
                             mask)
                         && HasPlacementClearance(hit.position))
                     {

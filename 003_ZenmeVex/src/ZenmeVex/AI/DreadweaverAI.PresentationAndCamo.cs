@@ -33,7 +33,7 @@ public sealed partial class DreadweaverAI
                 // from a dim glow back to a "flicker".
                 harassed.Light.intensity = random.NextDouble() < 0.5
                     ? 0f
-                    : harassed.Intensity * Mathf.Lerp(PerceptionCheckInterval, 1f, (float)random.NextDouble());
+                    : harassed.Intensity * Mathf.Lerp(0.1f, 1f, (float)random.NextDouble());
             }
 
             // Each flicker step holds for 0.04–0.11 s, drawn from the same seeded sequence.
@@ -193,8 +193,8 @@ public sealed partial class DreadweaverAI
         // falls through to the close-pressure branch below.
         if (currentBehaviourStateIndex == 7 && Time.time >= _attackMovementReadyAt)
         {
-            strength = ExitDodgeSeconds;
-            angleScale = PlacementClearanceRadius;
+            strength = 0.42f;
+            angleScale = 0.82f;
             rangeScale = 0.86f;
             color = new Vector3(0.38f, 0.52f, 0.58f);
         }
@@ -203,7 +203,7 @@ public sealed partial class DreadweaverAI
                  currentBehaviourStateIndex == 6 ||
                  currentBehaviourStateIndex == 7)
         {
-            strength = SightingSeenCloseThreshold; // close visible pressure
+            strength = 1.1f; // close visible pressure
             angleScale = 1.08f;
             rangeScale = 1.05f;
             color = new Vector3(0.56f, 0.90f, 1f);
@@ -214,21 +214,21 @@ public sealed partial class DreadweaverAI
             {
                 case SightingStage.Long:
                     strength = 0.38f; // watcher, not turret/stage spotlight
-                    angleScale = DamageStunFreezeSeconds;
+                    angleScale = 0.78f;
                     rangeScale = 0.90f;
-                    color = new Vector3(0.52f, 0.68f, DamageStunFreezeSeconds);
+                    color = new Vector3(0.52f, 0.68f, 0.78f);
                     break;
                 case SightingStage.Medium:
                     strength = 0.62f;
                     angleScale = 0.90f;
                     rangeScale = 0.96f;
-                    color = new Vector3(0.45f, DamageStunFreezeSeconds, 0.90f);
+                    color = new Vector3(0.45f, 0.78f, 0.90f);
                     break;
                 default:
                     strength = 0.95f;
                     angleScale = 1.04f;
                     rangeScale = 1.0f;
-                    color = new Vector3(AttackProgressCheckIntervalSeconds, 0.90f, 1f);
+                    color = new Vector3(0.35f, 0.90f, 1f);
                     break;
             }
         }
@@ -311,7 +311,7 @@ public sealed partial class DreadweaverAI
     private IEnumerator ActiveCamoVisibilityRoutine(bool finalVisible, int sequence, float duration)
     {
         var elapsed = 0f;
-        var safeDuration = Mathf.Max(LongSightingDodgeChance, duration);
+        var safeDuration = Mathf.Max(0.12f, duration);
         if (finalVisible)
         {
             SetRenderersShown(false);
@@ -338,7 +338,7 @@ public sealed partial class DreadweaverAI
             var t = Mathf.Clamp01(elapsed / safeDuration);
             if (finalVisible)
             {
-                ApplyCamoShellProperties(1f - t, Mathf.Lerp(StalkLightFlickerDurationSeconds, 0.25f, t));
+                ApplyCamoShellProperties(1f - t, Mathf.Lerp(1.15f, 0.25f, t));
                 // Body renderers and colliders come on at 72% of the fade. This matches the
                 // duration * 0.72 presentation-ready delay set in RevealServer, so both gates open
                 // together. For example, a 1 s reveal gives 0.72 s.
@@ -397,11 +397,11 @@ public sealed partial class DreadweaverAI
     {
         SetCamoShellsShown(true);
         var elapsed = 0f;
-        var safeDuration = Mathf.Max(LongSightingDodgeChance, duration);
+        var safeDuration = Mathf.Max(0.12f, duration);
         while (elapsed < safeDuration)
         {
             var t = Mathf.Clamp01(elapsed / safeDuration);
-            ApplyCamoShellProperties(Mathf.Lerp(0.15f, SightingMinimumStareSeconds, t), Mathf.Lerp(RevealFacingLockSeconds, PresentationYawThreshold, t));
+            ApplyCamoShellProperties(Mathf.Lerp(0.15f, 0.85f, t), Mathf.Lerp(0.8f, 1.25f, t));
             elapsed += Time.deltaTime;
             yield return null;
         }
@@ -414,7 +414,7 @@ public sealed partial class DreadweaverAI
         // Glow is clamped to 0–1 for widths and emission. The edge colour only starts blending
         // once intensity passes 0.4.
         var glow = Mathf.Clamp01(intensity);
-        var edge = Color.Lerp(new Color(AttackProgressCheckIntervalSeconds, 0.95f, 1f, 0.55f), new Color(DirectRevealDelaySeconds, 1f, 1f, SightingMinimumStareSeconds), Mathf.Clamp01(intensity - 0.4f));
+        var edge = Color.Lerp(new Color(0.35f, 0.95f, 1f, 0.55f), new Color(0.75f, 1f, 1f, 0.85f), Mathf.Clamp01(intensity - 0.4f));
         for (var i = 0; i < _camoShells.Count; i++)
         {
             var shell = _camoShells[i];
@@ -425,7 +425,7 @@ public sealed partial class DreadweaverAI
                 if (material == null) continue;
                 SetMaterialFloatIfPresent(material, DissolveId, dissolve);
                 SetMaterialFloatIfPresent(material, DissolveAmountId, dissolve);
-                SetMaterialFloatIfPresent(material, CutoffId, Mathf.Clamp01(dissolve * SightingMinimumStareSeconds));
+                SetMaterialFloatIfPresent(material, CutoffId, Mathf.Clamp01(dissolve * 0.85f));
                 // Float-ID and string-name variants both exist because properties are looked up by
                 // whichever key the caller holds. A missing property is skipped rather than set.
                 SetMaterialFloatIfPresent(material, AlphaCutoffId, Mathf.Clamp01(dissolve));
@@ -433,8 +433,8 @@ public sealed partial class DreadweaverAI
                 SetMaterialFloatIfPresent(material, EmissionIntensityId, Mathf.Lerp(1.5f, 5.0f, glow));
                 SetMaterialFloatIfPresent(material, EmissiveIntensityId, Mathf.Lerp(1.5f, 5.0f, glow));
                 SetMaterialColorIfPresent(material, EdgeColorId, edge);
-                SetMaterialColorIfPresent(material, EmissionColorId, edge * Mathf.Lerp(AttackPathRepairCooldownSeconds, 3.5f, glow));
-                SetMaterialColorIfPresent(material, EmissiveColorId, edge * Mathf.Lerp(AttackPathRepairCooldownSeconds, 3.5f, glow));
+                SetMaterialColorIfPresent(material, EmissionColorId, edge * Mathf.Lerp(1.4f, 3.5f, glow));
+                SetMaterialColorIfPresent(material, EmissiveColorId, edge * Mathf.Lerp(1.4f, 3.5f, glow));
             }
         }
     }
@@ -689,22 +689,22 @@ public sealed partial class DreadweaverAI
     private static void ConfigureCamoMaterial(Material material)
     {
         if (material == null) return;
-        var faintTint = new Color(0.08f, DefaultAttackDamageDelay, 0.55f, 0.38f);
-        var edge = new Color(LongSightingDodgeChance, 0.95f, 1f, 1f);
+        var faintTint = new Color(0.08f, 0.48f, 0.55f, 0.38f);
+        var edge = new Color(0.12f, 0.95f, 1f, 1f);
         SetMaterialColorIfPresent(material, "_BaseColor", faintTint);
         SetMaterialColorIfPresent(material, "_Color", faintTint);
         SetMaterialColorIfPresent(material, "_UnlitColor", faintTint);
         SetMaterialColorIfPresent(material, "_TintColor", faintTint);
         SetMaterialColorIfPresent(material, "_EdgeColor", edge);
-        SetMaterialColorIfPresent(material, "_EmissionColor", edge * WatchLosGraceSeconds); // HDRP Lit/Graph
-        SetMaterialColorIfPresent(material, "_EmissiveColor", edge * WatchLosGraceSeconds); // Unlit graph
+        SetMaterialColorIfPresent(material, "_EmissionColor", edge * 2.5f); // HDRP Lit/Graph
+        SetMaterialColorIfPresent(material, "_EmissiveColor", edge * 2.5f); // Unlit graph
         SetMaterialFloatIfPresent(material, "_SurfaceType", 1f);     // HDRP transparent
         SetMaterialFloatIfPresent(material, "_BlendMode", 0f);       // Alpha
         SetMaterialFloatIfPresent(material, "_ZWrite", 0f);
         SetMaterialFloatIfPresent(material, "_SrcBlend", 5f);
-        SetMaterialFloatIfPresent(material, "_DstBlend", PoweredLightsRefreshIntervalSeconds);
+        SetMaterialFloatIfPresent(material, "_DstBlend", 10f);
         SetMaterialFloatIfPresent(material, "_AlphaSrcBlend", 1f);
-        SetMaterialFloatIfPresent(material, "_AlphaDstBlend", PoweredLightsRefreshIntervalSeconds);
+        SetMaterialFloatIfPresent(material, "_AlphaDstBlend", 10f);
         SetMaterialFloatIfPresent(material, "_Mode", 3f);            // Fallback transparent
         SetMaterialFloatIfPresent(material, "_CullMode", 0f);
         SetMaterialFloatIfPresent(material, "_Cull", 0f);
@@ -713,7 +713,7 @@ public sealed partial class DreadweaverAI
         SetMaterialFloatIfPresent(material, "_DissolveAmount", 0f);
         SetMaterialFloatIfPresent(material, "_EdgeWidth", 0.08f);
         SetMaterialFloatIfPresent(material, "_EdgeColorIntensity", 4.25f);
-        SetMaterialFloatIfPresent(material, "_NoiseScale", DeadEndBehindMaxPathDistance);
+        SetMaterialFloatIfPresent(material, "_NoiseScale", 26f);
         SetMaterialFloatIfPresent(material, "_Alpha", 0.38f);
         material.SetOverrideTag("RenderType", "Transparent");
         // Queue 3000 is Unity's transparent queue, so the shells draw after opaque geometry.

@@ -80,7 +80,7 @@ public sealed partial class DreadweaverAI : EnemyAI
         Vector3 best = Vector3.zero;
         List<Vector3> poweredLightCandidates = ScorePoweredLightCandidates(targetPosition, 18f + 25f);
         for (var index = 0; index < poweredLightCandidates.Count; index++)
-            ScoreLongMediumCandidate(poweredLightCandidates[index], target, targetPosition, targetFocus, cameraForward, 18f, RevealUnseenHalfAngle, PoweredLightsRefreshIntervalSeconds, ref bestScore, ref best);
+            ScoreLongMediumCandidate(poweredLightCandidates[index], target, targetPosition, targetFocus, cameraForward, 18f, 35f, 10f, ref bestScore, ref best);
 
         // NegativeInfinity is the "nothing accepted" marker. Any candidate that passes the filters
         // always scores a finite value.
@@ -115,8 +115,8 @@ public sealed partial class DreadweaverAI : EnemyAI
         // read.
         RepairFacilityAINodes();
         GetStageParameters(stage, out float legacyMin, out float legacyMax, out _, out _);
-        float min = stage == SightingStage.Short ? Mathf.Max(3.5f, legacyMin * DirectRevealDelaySeconds) : Mathf.Max(6f, legacyMin * 0.65f);
-        float max = stage == SightingStage.Short ? Mathf.Max(legacyMax + 4f, 11f) : Mathf.Max(legacyMax * DirectRevealDelaySeconds, min + 6f);
+        float min = stage == SightingStage.Short ? Mathf.Max(3.5f, legacyMin * 0.75f) : Mathf.Max(6f, legacyMin * 0.65f);
+        float max = stage == SightingStage.Short ? Mathf.Max(legacyMax + 4f, 11f) : Mathf.Max(legacyMax * 0.75f, min + 6f);
         Vector3 targetPosition = target.transform.position;
         Vector3 targetFocus = GetPlayerFocusPoint(target);
         Vector3 cameraForward = GetFlatCameraForward(target);
@@ -179,7 +179,7 @@ public sealed partial class DreadweaverAI : EnemyAI
         bool maximumCone = PlayerWouldSeePosition(target, candidateSightPoint, RevealUnseenHalfAngle);
         // A candidate with no line of sight is still allowed, but only when it is near enough
         // relative to max. That lets a reveal happen from around a corner.
-        if (!hasLineOfSight && distance > max * PlacementClearanceRadius)
+        if (!hasLineOfSight && distance > max * 0.82f)
             return;
         if (AnyOtherPlayerWouldSeePosition(candidateSightPoint, target, RevealUnseenHalfAngle))
             return;
@@ -201,7 +201,7 @@ public sealed partial class DreadweaverAI : EnemyAI
         // Being inside the narrow 12-degree cone is penalised, so the creature is not placed
         // dead-centre in view.
         score += firstSight ? -1.5f : 0f;
-        score += GetPoweredLightAffinityScore(candidate) * SightingMinimumStareSeconds;
+        score += GetPoweredLightAffinityScore(candidate) * 0.85f;
         score += Random.Range(0f, 2f);
         if (score > bestScore)
         {
@@ -221,16 +221,16 @@ public sealed partial class DreadweaverAI : EnemyAI
         Vector3 targetPosition = target.transform.position;
         Vector3 targetFocus = GetPlayerFocusPoint(target);
         Vector3 cameraForward = GetFlatCameraForward(target);
-        float min = stage == SightingStage.Short ? 4.75f : ExitDodgeDistance;
-        float max = stage == SightingStage.Long ? ShortCornerMaxPathDistance : 12.5f;
+        float min = stage == SightingStage.Short ? 4.75f : 6.5f;
+        float max = stage == SightingStage.Long ? 16f : 12.5f;
         float bestScore = float.NegativeInfinity;
         Vector3 best = Vector3.zero;
-        for (int attempt = 0; attempt < AnimDodgeLeft; attempt++)
+        for (int attempt = 0; attempt < 12; attempt++)
         {
             float distance = Random.Range(min, max);
             // Directions are built around the reverse of the camera's flat forward, with a random
             // yaw offset.
-            Vector3 direction = Quaternion.AngleAxis(Random.Range(-35f, RevealUnseenHalfAngle), Vector3.up) * -cameraForward;
+            Vector3 direction = Quaternion.AngleAxis(Random.Range(-35f, 35f), Vector3.up) * -cameraForward;
             if (TrySampleNavPosition(targetPosition + direction * distance, 4f, out Vector3 candidate))
                 ScoreDeadEndBehindCandidate(candidate, target, targetPosition, targetFocus, cameraForward, min, max, ref bestScore, ref best);
         }
@@ -312,7 +312,7 @@ public sealed partial class DreadweaverAI : EnemyAI
         RepairFacilityAINodes();
         GetStageParameters(stage, out float min, out float max, out _, out float panic);
         bool near = stage == SightingStage.Medium && Time.time - _phaseEnteredAt >= 5f;
-        min = near ? Mathf.Max(PoweredLightsRefreshIntervalSeconds, min * 0.65f) : min;
+        min = near ? Mathf.Max(10f, min * 0.65f) : min;
         // Uses the already-reduced min, so max is at least 12 units beyond the new minimum.
         max = near ? Mathf.Max(max, min + 12f) : max;
         Vector3 targetPosition = target.transform.position;
@@ -450,9 +450,9 @@ public sealed partial class DreadweaverAI : EnemyAI
     private void ScoreShortCornerCandidate(Vector3 candidate, PlayerControllerB target, Vector3 targetPosition, Vector3 targetFocus, float min, float max, ref float bestScore, ref Vector3 best)
     {
         float distance = Vector3.Distance(candidate, targetPosition);
-        // The lower bound is the larger of min and WatchLosGraceSeconds, so it can exceed the
+        // The lower bound is the larger of min and 2.5, so it can exceed the
         // stage minimum.
-        if (distance < Mathf.Max(WatchLosGraceSeconds, min) || distance > max)
+        if (distance < Mathf.Max(2.5f, min) || distance > max)
             return;
         if (TooCloseToAnyPlayer(candidate, 2.6f))
             return;
@@ -470,7 +470,7 @@ public sealed partial class DreadweaverAI : EnemyAI
         // Distance error is weighted at full strength here, so distance matters more than in the
         // other scorers.
         float score = -Mathf.Abs(distance - Mathf.Lerp(min, max, 0.45f));
-        score += GetPoweredLightAffinityScore(candidate) * VanishColliderDisableFraction;
+        score += GetPoweredLightAffinityScore(candidate) * 0.6f;
         score += Random.Range(0f, 1.5f);
         if (score > bestScore)
         {
@@ -487,7 +487,7 @@ public sealed partial class DreadweaverAI : EnemyAI
     {
         position = Vector3.zero;
         RepairFacilityAINodes();
-        float min = emergency ? PoweredLightCandidateSampleRadius : AttackRevealMin;
+        float min = emergency ? 4.5f : AttackRevealMin;
         float max = emergency ? Mathf.Max(24f, AttackRevealMax) : AttackRevealMax;
         if (emergency)
         {
@@ -538,7 +538,7 @@ public sealed partial class DreadweaverAI : EnemyAI
             return;
         if (TooCloseToAnyPlayer(candidate, 4f))
             return;
-        if (!HasShortCompletePath(candidate, targetPosition, max * WatchLosGraceSeconds))
+        if (!HasShortCompletePath(candidate, targetPosition, max * 2.5f))
             return;
 
         Vector3 candidateSightPoint = GetCandidateSightPoint(candidate);

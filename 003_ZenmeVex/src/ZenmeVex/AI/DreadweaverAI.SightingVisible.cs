@@ -134,8 +134,8 @@ namespace ZenmeVex.AI
             else if (Time.time >= _nextActionTime)
             {
                 // For Short stalks, the corner path check is throttled to once every
-                // DirectRevealDelaySeconds.
-                _nextActionTime = Time.time + DirectRevealDelaySeconds;
+                // 0.75 seconds.
+                _nextActionTime = Time.time + 0.75f;
                 if (!HasShortCompletePath(transform.position, target.transform.position, 22f))
                 {
                     EndSighting("target left the corner area");
@@ -217,7 +217,7 @@ namespace ZenmeVex.AI
                 StopAgent();
                 yield return new WaitForSeconds(0.08f);
                 VanishServer(true, null);
-                yield return new WaitForSeconds(Mathf.Max(LongSightingDodgeChance, VanishFlickerSeconds));
+                yield return new WaitForSeconds(Mathf.Max(0.12f, VanishFlickerSeconds));
             }
 
             _isEndingSighting = false;
@@ -261,7 +261,7 @@ namespace ZenmeVex.AI
             return _stage switch
             {
                 SightingStage.Long => 0.08f,
-                SightingStage.Medium => LongSightingDodgeChance,
+                SightingStage.Medium => 0.12f,
                 _ => 0.16f
             };
         }
@@ -279,7 +279,7 @@ namespace ZenmeVex.AI
             if (clip >= 0)
             {
                 float volume = GetSpotStingerVolume(clip);
-                Vector3 stingerPosition = target.transform.position + Vector3.up * SightingSeenCloseThreshold;
+                Vector3 stingerPosition = target.transform.position + Vector3.up * 1.1f;
                 // Falls back to local playback when RPCs cannot be sent.
                 if (CanSendRpc)
                 {
@@ -291,7 +291,7 @@ namespace ZenmeVex.AI
                 }
             }
 
-            PlayDirectionalCamoCueServer(_stage == SightingStage.Short ? DamageStunFreezeSeconds : _stage == SightingStage.Medium ? 0.62f : DefaultAttackDamageDelay);
+            PlayDirectionalCamoCueServer(_stage == SightingStage.Short ? 0.78f : _stage == SightingStage.Medium ? 0.62f : 0.48f);
         }
 
         private static float GetSpotStingerVolume(int clipIndex)
@@ -300,8 +300,8 @@ namespace ZenmeVex.AI
             {
                 0 => 0.72f,
                 1 => 1f,
-                2 => PlacementClearanceRadius,
-                _ => SightingMinimumStareSeconds
+                2 => 0.82f,
+                _ => 0.85f
             };
         }
 
@@ -322,7 +322,7 @@ namespace ZenmeVex.AI
             return presentation switch
             {
                 SightingPresentation.HallwayEnd => 7.5f,
-                _ => PoweredLightCandidateSampleRadius
+                _ => 4.5f
             };
         }
 
@@ -336,7 +336,7 @@ namespace ZenmeVex.AI
             {
                 return stage == SightingStage.Long
                     ? Mathf.Max(18f, minDistance * 0.65f)
-                    : Mathf.Max(PoweredLightsRefreshIntervalSeconds, minDistance * 0.7f);
+                    : Mathf.Max(10f, minDistance * 0.7f);
             }
 
             if (presentation == SightingPresentation.DeadEndBehind)
@@ -427,7 +427,7 @@ namespace ZenmeVex.AI
                 // near ties.
                 float sideScore = Mathf.Abs(Vector3.Dot(direction.normalized, side));
                 float distanceScore = Vector3.Distance(creature, sampled);
-                float score = (sideScore * 4f) + (distanceScore * 0.25f) + (currentlySeen ? WatchLosGraceSeconds : 0f) + Random.Range(0f, 1f);
+                float score = (sideScore * 4f) + (distanceScore * 0.25f) + (currentlySeen ? 2.5f : 0f) + Random.Range(0f, 1f);
                 if (score > bestScore)
                 {
                     bestScore = score;

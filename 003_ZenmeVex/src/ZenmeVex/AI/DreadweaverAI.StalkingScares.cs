@@ -72,7 +72,7 @@ namespace ZenmeVex.AI
                 {
                     // If no usable door is nearby, the search is retried after a random delay
                     // instead of waiting a full slam interval.
-                    _nextStalkDoorSlamTime = Time.time + UnityEngine.Random.Range(8f, ShortCornerMaxPathDistance);
+                    _nextStalkDoorSlamTime = Time.time + UnityEngine.Random.Range(8f, 16f);
                 }
             }
         }
@@ -376,7 +376,7 @@ namespace ZenmeVex.AI
                     }
                     else
                     {
-                        light.intensity = flicker.Intensity * Mathf.Lerp(0.08f, PresentationYawThreshold, (float)random.NextDouble());
+                        light.intensity = flicker.Intensity * Mathf.Lerp(0.08f, 1.25f, (float)random.NextDouble());
                     }
                 }
 

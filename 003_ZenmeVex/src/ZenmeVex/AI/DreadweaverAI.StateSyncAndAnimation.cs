@@ -21,7 +21,7 @@ namespace ZenmeVex.AI
             if (collider != null && collider.direction == 1)
             {
                 Vector3 scale = collider.transform.lossyScale;
-                radius = Mathf.Max(PerceptionCheckInterval,
+                radius = Mathf.Max(0.1f,
                     collider.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z)));
                 // Height is at least the diameter, so the capsule never has a negative cylinder
                 // part.
@@ -32,7 +32,7 @@ namespace ZenmeVex.AI
                 float cylinderExtent = Mathf.Max(0f, height * 0.5f - radius);
                 // The capsule bottom sphere is kept at least one radius plus a margin above the
                 // root, so the overlap test never reaches into the floor the body stands on.
-                float lower = Mathf.Max(radius + LongSightingDodgeChance, centerOffset - cylinderExtent);
+                float lower = Mathf.Max(radius + 0.12f, centerOffset - cylinderExtent);
                 // Upper is never below lower, so a short or offset collider still yields a valid
                 // capsule.
                 float upper = Mathf.Max(lower, centerOffset + cylinderExtent);
@@ -43,13 +43,13 @@ namespace ZenmeVex.AI
 
             float horizontalScale = GetHorizontalWorldScale();
             float verticalScale = GetVerticalWorldScale();
-            radius = Mathf.Max(PerceptionCheckInterval, PlacementClearanceRadius * horizontalScale);
+            radius = Mathf.Max(0.1f, PlacementClearanceRadius * horizontalScale);
             float worldHeight = Mathf.Max(radius * 2f, PlacementClearanceHeight * verticalScale);
-            bottom = rootPosition + Vector3.up * (radius + LongSightingDodgeChance);
+            bottom = rootPosition + Vector3.up * (radius + 0.12f);
             // With no usable collider the capsule spans from one radius up to the scaled height
             // minus a radius, offset by the same margin.
             top = rootPosition + Vector3.up *
-                Mathf.Max(radius + LongSightingDodgeChance, worldHeight - radius + LongSightingDodgeChance);
+                Mathf.Max(radius + 0.12f, worldHeight - radius + 0.12f);
         }
 
         private bool HasShortCompletePath(Vector3 start, Vector3 destination, float maxPathLength)
@@ -397,7 +397,7 @@ namespace ZenmeVex.AI
 
             int revealSequence = _networkRevealSequence.Value;
             // A new reveal sequence starts the presentation delay and a facing lock of at least
-            // the reveal delay, but only while visible.
+            // 0.75 seconds, but only while visible.
             if (_clientAppliedRevealSequence != revealSequence)
             {
                 _clientAppliedRevealSequence = revealSequence;
@@ -406,7 +406,7 @@ namespace ZenmeVex.AI
                     _presentationReadyAt = Time.time +
                                            Mathf.Max(0f, _networkPresentationReadyDelay.Value);
                     _clientFacingLockUntil = Time.time +
-                                             Mathf.Max(DirectRevealDelaySeconds,
+                                             Mathf.Max(0.75f,
                                                  _networkFacingLockDuration.Value);
                 }
             }
@@ -608,11 +608,11 @@ namespace ZenmeVex.AI
             _currentAnimationName = stateName;
             _lastLocalMovementAnimTime = Time.time;
             // Attack codes lock out locomotion changes for most of the attack length, at least the
-            // reveal delay.
+            // 0.75 seconds.
             if (animationCode > AnimAttackBase && animationCode < 30)
             {
                 _animationLockUntil = Time.time +
-                                      Mathf.Max(DirectRevealDelaySeconds, GetAttackAnimationDuration(animationCode) *
+                                      Mathf.Max(0.75f, GetAttackAnimationDuration(animationCode) *
                                           0.92f);
             }
             else if (animationCode == AnimTakingDamage1 || animationCode == AnimTakingDamage2 ||
@@ -718,7 +718,7 @@ namespace ZenmeVex.AI
             }
 
             // Halted (e.g. victim watching mid-cycle) — resume without replaying mid-step.
-            if (visualAnimator.IsInTransition(0) || _networkMovementSpeed.Value < DoorSlamOpenSeconds)
+            if (visualAnimator.IsInTransition(0) || _networkMovementSpeed.Value < 0.2f)
             {
                 ResetFootstepTracking();
                 return;
@@ -786,7 +786,7 @@ namespace ZenmeVex.AI
 
             // The index is remembered only after a clip actually plays.
             _lastFootstepClipIndex = index;
-            creatureSFX.PlayOneShot(clip, RevealFacingLockSeconds);
+            creatureSFX.PlayOneShot(clip, 0.8f);
         }
 
         private void ResetFootstepTracking()
@@ -886,7 +886,7 @@ namespace ZenmeVex.AI
 
             // The next fear time is set before the call, so an exception does not cause a retry
             // every frame.
-            _nextLocalFearTime = Time.time + DirectRevealDelaySeconds;
+            _nextLocalFearTime = Time.time + 0.75f;
             try
             {
                 if (currentBehaviourStateIndex == StatePursuit || currentBehaviourStateIndex == StateCrawlAdvance)
@@ -895,7 +895,7 @@ namespace ZenmeVex.AI
                 }
                 else if (currentBehaviourStateIndex == StateSightingVisible && _renderersShown)
                 {
-                    local.IncreaseFearLevelOverTime(0.9f, VanishColliderDisableFraction);
+                    local.IncreaseFearLevelOverTime(0.9f, 0.6f);
                 }
             }
             catch (Exception exception)
@@ -924,7 +924,7 @@ namespace ZenmeVex.AI
             source.playOnAwake = false;
             source.spatialBlend = 1f;
             source.rolloffMode = AudioRolloffMode.Linear;
-            source.minDistance = WatchLosGraceSeconds;
+            source.minDistance = 2.5f;
             source.maxDistance = 38f;
             source.spread = 0f;
             source.priority = 64;
@@ -963,9 +963,9 @@ namespace ZenmeVex.AI
                 // Phase is accumulated rather than computed from time so the sliding frequency has
                 // no discontinuities.
                 phase += 2f * Mathf.PI * frequency / sampleRate;
-                float tone = Mathf.Sin(phase) * ExitDodgeSeconds;
+                float tone = Mathf.Sin(phase) * 0.42f;
                 float noise = ((float)random.NextDouble() * 2f - 1f) * 0.58f;
-                samples[index] = Mathf.Clamp((tone + noise) * envelope * 0.38f, -0.8f, RevealFacingLockSeconds);
+                samples[index] = Mathf.Clamp((tone + noise) * envelope * 0.38f, -0.8f, 0.8f);
             }
 
             _directionalCamoCue = AudioClip.Create("Dreadweaver_DirectionalCamo", length, 1, sampleRate, false);

@@ -137,11 +137,11 @@ namespace ZenmeVex.AI
         private float StalkMoveSpeed => Mathf.Clamp(Plugin.ModConfig?.StalkMoveSpeed.Value ?? 1.5f, 0.5f, 4f);
         private float CrawlSpeed => Mathf.Clamp(Plugin.ModConfig?.CrawlSpeed.Value ?? 2.1f, 0.8f, 4f);
         /// <summary>
-        /// Attack walking never drops below the stalk speed, and crawl speed is scaled by the stare
-        /// constant. With the defaults, max(1.5, 2.1 * 0.85 = 1.785) gives 1.785, which then falls
+        /// Attack walking never drops below the stalk speed, and crawl speed is scaled by 0.85.
+        /// With the defaults, max(1.5, 2.1 * 0.85 = 1.785) gives 1.785, which then falls
         /// inside the 1.25 to 3.2 clamp.
         /// </summary>
-        private float AttackWalkSpeed => Mathf.Clamp(Mathf.Max(StalkMoveSpeed, CrawlSpeed * SightingMinimumStareSeconds), 1.25f, 3.2f);
+        private float AttackWalkSpeed => Mathf.Clamp(Mathf.Max(StalkMoveSpeed, CrawlSpeed * 0.85f), 1.25f, 3.2f);
         private float AttackSpeed => Mathf.Clamp(Plugin.ModConfig?.AttackSpeed.Value ?? 5.15f, 2f, 9f);
         private float TurnSpeed => 420f;
         private float Acceleration => 18f;
@@ -153,10 +153,10 @@ namespace ZenmeVex.AI
             SightingIntervalMin,
             RequiredSightingIntervalFallbackMaxSeconds,
             150f);
-        private float SightingRetryMin => AttackReadyDelayMinSeconds;
-        private float SightingRetryMax => AttackReadyDelayMaxSeconds;
+        private float SightingRetryMin => 15f;
+        private float SightingRetryMax => 30f;
         private float StalkLightFlickerRadius => 18f;
-        private float StalkLightFlickerIntervalMin => StalkDoorSlamInitialMaxSeconds;
+        private float StalkLightFlickerIntervalMin => 40f;
         private float StalkLightFlickerIntervalMax => 70f;
         private float StalkDoorSlamRadius => 14f;
         private float StalkDoorSlamIntervalMin => 35f;
@@ -168,22 +168,22 @@ namespace ZenmeVex.AI
         /// </summary>
         private float AttackDelayMax => Mathf.Max(AttackDelayMin, Mathf.Clamp(Plugin.ModConfig?.AttackDelayMaxSeconds.Value ?? AttackReadyDelayMaxSeconds, AttackDelayMin, 90f));
         private float AttackRevealMin => 8f;
-        private float AttackRevealMax => ShortCornerMaxPathDistance;
+        private float AttackRevealMax => 16f;
         private float CrawlAdvanceSeconds => 3f;
         private float AttackRange => 2.35f;
         private float AttackCooldown => Mathf.Clamp(Plugin.ModConfig?.AttackCooldown.Value ?? 1.8f, 0.5f, 6f);
         private float AttackDamageDelay => DefaultAttackDamageDelay;
         private float AttackHitHalfAngle => 60f;
         /// <summary>
-        /// When no config is loaded, the default damage comes from AnimTakingDamage1, which is 40,
+        /// When no config is loaded, the default damage is 40,
         /// and it is then clamped to 1..100.
         /// </summary>
-        private int AttackDamage => Mathf.Clamp(Plugin.ModConfig?.AttackDamage.Value ?? AnimTakingDamage1, 1, 100);
+        private int AttackDamage => Mathf.Clamp(Plugin.ModConfig?.AttackDamage.Value ?? 40, 1, 100);
         private float AttackLoseDistance => 48f;
         private float AttackLostSightGraceSeconds => 12f;
         private float PursuitRepositionCooldownMin => 2f;
         private float PursuitRepositionCooldownMax => 5f;
-        private float PursuitRepositionMinDistance => PoweredLightsRefreshIntervalSeconds;
+        private float PursuitRepositionMinDistance => 10f;
         private float ChainAttackRadius => 13f;
         private float VanishFlickerSeconds => 0.65f;
         private float DecloakFlickerSeconds => 0.55f;
@@ -794,9 +794,9 @@ namespace ZenmeVex.AI
 
             TeleportFacing(transform.position, GetPlayerFocusPoint(target));
             // The decloak flicker lasts 0.55 × 0.75 ≈ 0.41 seconds, with a floor of 0.08.
-            RevealServer(Mathf.Max(0.08f, DecloakFlickerSeconds * DirectRevealDelaySeconds));
+            RevealServer(Mathf.Max(0.08f, DecloakFlickerSeconds * 0.75f));
             PlayStalkingRevealSoundServer(target);
-            PlayAnimationServer(ChooseSightingIntroAnimation(), DoorSlamOpenSeconds, GetSightingIntroNormalizedTime());
+            PlayAnimationServer(ChooseSightingIntroAnimation(), 0.2f, GetSightingIntroNormalizedTime());
             EnterPhase(StateSightingVisible);
             if (DebugLogs)
             {
@@ -846,7 +846,7 @@ namespace ZenmeVex.AI
 
             // Other presentations accept 0.6 × min to 1.35 × max. With min 10 and max 20, that is
             // 6 to 27.
-            if (distance < minDistance * VanishColliderDisableFraction || distance > maxDistance * 1.35f)
+            if (distance < minDistance * 0.6f || distance > maxDistance * 1.35f)
             {
                 return false;
             }
