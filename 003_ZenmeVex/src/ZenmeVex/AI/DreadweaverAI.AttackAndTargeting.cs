@@ -93,7 +93,7 @@ namespace ZenmeVex.AI
 
         private int ChooseAttackWalkAnimation()
         {
-            return UnityEngine.Random.value < 0.5f ? 4 : 5;
+            return UnityEngine.Random.value < 0.5f ? AnimWalk1 : AnimWalk2;
         }
 
         private float GetAttackAdvanceSeconds(AttackEngageMode engageMode)
@@ -399,11 +399,11 @@ namespace ZenmeVex.AI
             _hasPlayedInitialAttackJumpscare = true;
             if (CanSendRpc)
             {
-                PlayOneShotClientRpc(0, 1f);
+                PlayOneShotClientRpc(OneShotInitialAttack, 1f);
             }
             else
             {
-                PlayOneShotLocal(0, 1f);
+                PlayOneShotLocal(OneShotInitialAttack, 1f);
             }
         }
 
@@ -711,7 +711,7 @@ namespace ZenmeVex.AI
             _hasLastAttackRevealPosition = false;
             _attackMovementReadyAt = 0f;
             SetFixationTarget(null, reason);
-            EnterPhase(0);
+            EnterPhase(StateHiddenAcquireTarget);
             _nextActionTime = Time.time + UnityEngine.Random.Range(2.5f, 5f);
 
             if (DebugLogs)
@@ -733,11 +733,11 @@ namespace ZenmeVex.AI
 
             switch (state)
             {
-                case 1:
+                case StateHiddenFindWatch:
                     _hasPendingWatchPosition = false;
                     _isEndingSighting = false;
                     break;
-                case 2:
+                case StateSightingVisible:
                     _sightingFirstSeenAt = -1f;
                     _sightingSeenDistance = 0f;
                     _losLostSince = -1f;
@@ -793,7 +793,7 @@ namespace ZenmeVex.AI
                 yield break;
             }
 
-            bool wasActiveAssault = phaseBefore == 5 || phaseBefore == StateCrawlAdvance || phaseBefore == StatePursuit || phaseBefore == StateAttackVanishReposition;
+            bool wasActiveAssault = phaseBefore == StateAttackSetup || phaseBefore == StateCrawlAdvance || phaseBefore == StatePursuit || phaseBefore == StateAttackVanishReposition;
             PlayerControllerB attacker = ResolveTargetById(_lastHitByClientId);
             _lastHitByClientId = NoTargetClientId;
             PlayerControllerB current = ResolveTargetById(_targetClientId);
@@ -812,7 +812,7 @@ namespace ZenmeVex.AI
                     }
                     else
                     {
-                        EnterPhase(5);
+                        EnterPhase(StateAttackSetup);
                         _nextActionTime = Time.time + 0.8f;
                     }
                 }
@@ -833,7 +833,7 @@ namespace ZenmeVex.AI
             if (IsValidTarget(ResolveTargetById(_targetClientId)))
             {
                 VanishServer(true);
-                EnterPhase(5);
+                EnterPhase(StateAttackSetup);
             }
             else
             {

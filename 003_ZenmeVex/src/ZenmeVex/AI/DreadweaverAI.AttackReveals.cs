@@ -55,7 +55,7 @@ namespace ZenmeVex.AI
 
             StopSearchIfNeeded();
             StopAgent();
-            EnterPhase(4);
+            EnterPhase(StateHiddenPreAttackDelay);
             _nextActionTime = Time.time + 2f;
             StartAttackRecoverySearch(target.transform.position);
             if (DebugLogs)
@@ -67,11 +67,11 @@ namespace ZenmeVex.AI
         private void BeginAttackReveal(PlayerControllerB target, Vector3 position, AttackEngageMode engageMode)
         {
             // Rapid re-engagements play a directional cue before the reveal completes.
-            if (currentBehaviourStateIndex == 8 || _rapidReengagementCount > 0)
+            if (currentBehaviourStateIndex == StateAttackVanishReposition || _rapidReengagementCount > 0)
             {
-                if (currentBehaviourStateIndex != 8)
+                if (currentBehaviourStateIndex != StateAttackVanishReposition)
                 {
-                    EnterPhase(8);
+                    EnterPhase(StateAttackVanishReposition);
                 }
 
                 if (_reengageCueRoutine == null)
@@ -95,7 +95,7 @@ namespace ZenmeVex.AI
 
             // After the cue, the routine stops if the target became invalid or the state left 8.
             // Post-target handling runs only when the target itself became invalid.
-            if (!IsValidTarget(target) || currentBehaviourStateIndex != 8)
+            if (!IsValidTarget(target) || currentBehaviourStateIndex != StateAttackVanishReposition)
             {
                 _reengageCueRoutine = null;
                 if (!IsValidTarget(target))

@@ -191,17 +191,17 @@ public sealed partial class DreadweaverAI
         float rangeScale;
         // State 7 is matched here only once the attack movement delay has passed. Before that, it
         // falls through to the close-pressure branch below.
-        if (currentBehaviourStateIndex == 7 && Time.time >= _attackMovementReadyAt)
+        if (currentBehaviourStateIndex == StatePursuit && Time.time >= _attackMovementReadyAt)
         {
             strength = 0.42f;
             angleScale = 0.82f;
             rangeScale = 0.86f;
             color = new Vector3(0.38f, 0.52f, 0.58f);
         }
-        else if (currentBehaviourStateIndex == 5 ||
-                 currentBehaviourStateIndex == 8 ||
-                 currentBehaviourStateIndex == 6 ||
-                 currentBehaviourStateIndex == 7)
+        else if (currentBehaviourStateIndex == StateAttackSetup ||
+                 currentBehaviourStateIndex == StateAttackVanishReposition ||
+                 currentBehaviourStateIndex == StateCrawlAdvance ||
+                 currentBehaviourStateIndex == StatePursuit)
         {
             strength = 1.1f; // close visible pressure
             angleScale = 1.08f;

@@ -233,20 +233,20 @@ namespace ZenmeVex.AI
         {
             if (!wasSeen)
             {
-                EnterPhase(3);
+                EnterPhase(StateHiddenBetweenSightings);
                 _nextActionTime = Time.time + Random.Range(SightingRetryMin, SightingRetryMax);
                 return;
             }
 
             if (_stage == SightingStage.Short)
             {
-                EnterPhase(4);
+                EnterPhase(StateHiddenPreAttackDelay);
                 _nextActionTime = Time.time + Random.Range(AttackDelayMin, AttackDelayMax);
             }
             else
             {
                 _stage = _stage == SightingStage.Long ? SightingStage.Medium : SightingStage.Short;
-                EnterPhase(3);
+                EnterPhase(StateHiddenBetweenSightings);
                 _nextActionTime = Time.time + Random.Range(SightingIntervalMin, SightingIntervalMax);
             }
         }
@@ -309,11 +309,11 @@ namespace ZenmeVex.AI
         {
             if (CanSendRpc)
             {
-                PlayOneShotClientRpc(1, Mathf.Clamp01(volume));
+                PlayOneShotClientRpc(OneShotDirectionalCamo, Mathf.Clamp01(volume));
             }
             else
             {
-                PlayOneShotLocal(1, Mathf.Clamp01(volume));
+                PlayOneShotLocal(OneShotDirectionalCamo, Mathf.Clamp01(volume));
             }
         }
 

@@ -58,7 +58,7 @@ namespace ZenmeVex.AI
 
             // Door slams are skipped in state 2, and only one slam routine runs at a time. The
             // routine clears its own handle when it finishes.
-            if (currentBehaviourStateIndex != 2
+            if (currentBehaviourStateIndex != StateSightingVisible
                 && _stalkDoorSlamRoutine == null
                 && Time.time >= _nextStalkDoorSlamTime)
             {

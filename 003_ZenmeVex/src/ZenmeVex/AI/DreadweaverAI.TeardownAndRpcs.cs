@@ -191,13 +191,13 @@ public sealed partial class DreadweaverAI
         AudioSource? source;
         switch (clipId)
         {
-            case 0:
+            case OneShotInitialAttack:
                 clip = initialAttackClip;
                 // Uses the voice source when one is assigned, otherwise falls back to the SFX
                 // source.
                 source = creatureVoice != null ? creatureVoice : creatureSFX;
                 break;
-            case 1:
+            case OneShotDirectionalCamo:
                 clip = GetDirectionalCamoCue();
                 source = creatureSFX;
                 break;
