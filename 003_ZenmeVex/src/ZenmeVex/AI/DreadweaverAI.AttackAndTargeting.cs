@@ -880,7 +880,7 @@ namespace ZenmeVex.AI
                 return false;
             }
             if (_stalkTargetGapSince < 0f) _stalkTargetGapSince = Time.time;
-            if (Time.time - _stalkTargetGapSince > 30f)
+            if (Time.time - _stalkTargetGapSince > StalkTargetGraceSeconds)
             {
                 return false;
             }

@@ -467,7 +467,7 @@ namespace ZenmeVex.AI
                 agent.angularSpeed = TurnSpeed;
                 agent.acceleration = Acceleration;
                 agent.radius = DreadweaverGameplayPolicy.NavigationRadius;
-                agent.height = 1.9f;
+                agent.height = DreadweaverGameplayPolicy.NavigationHeight;
                 agent.autoRepath = true;
                 // Rotation is turned off on the agent because facing is handled by
                 // FaceAttackMovement.
@@ -805,7 +805,7 @@ namespace ZenmeVex.AI
                     _attackStuckTimer += AttackProgressCheckIntervalSeconds;
                     // After failed refreshes add up to 7 seconds, the creature gives up on the
                     // ground path and repositions.
-                    if (_attackStuckTimer >= 7f)
+                    if (_attackStuckTimer >= AttackStuckRecoverySeconds)
                     {
                         BeginPursuitReposition("no complete path to target");
                         return true;

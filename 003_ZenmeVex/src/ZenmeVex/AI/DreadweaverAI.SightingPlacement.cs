@@ -365,7 +365,7 @@ public sealed partial class DreadweaverAI : EnemyAI
         if (distance < min || distance > max)
             return;
         // Reappearance exclusion is wider here (8 units) than for corner or behind placement (6).
-        if (_hasLastVanishPosition && Vector3.Distance(candidate, _lastVanishPosition) < 8f)
+        if (_hasLastVanishPosition && Vector3.Distance(candidate, _lastVanishPosition) < MinDistanceFromLastVanish)
             return;
         // The personal-space radius scales with the stage's panic value plus 2 units.
         if (TooCloseToAnyPlayer(candidate, panic + 2f))
@@ -545,7 +545,7 @@ public sealed partial class DreadweaverAI : EnemyAI
         // Visibility here covers every player within a 45-degree cone, the target included. When
         // not relaxed, any visible spot is rejected. When relaxed, a visible spot is kept at a
         // 4-point penalty.
-        bool visibleToAnyClient = AnyPlayerWouldSeePosition(candidateSightPoint, 45f);
+        bool visibleToAnyClient = AnyPlayerWouldSeePosition(candidateSightPoint, AttackRevealUnseenHalfAngle);
         if (visibleToAnyClient && !relaxed)
             return;
 
@@ -614,7 +614,7 @@ public sealed partial class DreadweaverAI : EnemyAI
                 continue;
 
             candidates.Add(candidate);
-            if (candidates.Count >= 16)
+            if (candidates.Count >= MaxPoweredLightSightingCandidates)
                 break;
         }
 
@@ -645,7 +645,7 @@ public sealed partial class DreadweaverAI : EnemyAI
         if (round.allPoweredLights == null || round.allPoweredLights.Count == 0)
             return 0f;
 
-        const float fallbackDistance = 9f;
+        const float fallbackDistance = PoweredLightAffinityRadius;
         const float affinityMaxScore = PoweredLightAffinityMaxScore;
         // Starting nearest at the fallback distance means lights beyond 9 units never count.
         float nearestSqr = fallbackDistance * fallbackDistance;

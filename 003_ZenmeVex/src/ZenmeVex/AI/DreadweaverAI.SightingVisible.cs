@@ -201,7 +201,7 @@ namespace ZenmeVex.AI
             {
                 PlayAnimationServer(dodgeAnimation, 0.04f, 0f);
                 MoveAgentTo(dodgeDestination, Mathf.Max(7.5f, AttackSpeed + 1.5f), 0.15f, false);
-                yield return new WaitForSeconds(0.16f);
+                yield return new WaitForSeconds(ExitDodgeVisibleSeconds);
                 VanishServer(true, ExitDodgeCamoSeconds);
                 float dodgeSeconds = 0.26f;
                 yield return new WaitForSeconds(Mathf.Max(0.05f, dodgeSeconds));

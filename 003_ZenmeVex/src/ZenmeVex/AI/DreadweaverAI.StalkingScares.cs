@@ -102,7 +102,7 @@ namespace ZenmeVex.AI
             }
 
             float delay = initial
-                ? UnityEngine.Random.Range(12f, 24f)
+                ? UnityEngine.Random.Range(StalkLightFlickerInitialMinSeconds, StalkLightFlickerInitialMaxSeconds)
                 : UnityEngine.Random.Range(StalkLightFlickerIntervalMin, StalkLightFlickerIntervalMax);
             _nextStalkLightFlickerTime = Time.time + delay;
         }
@@ -113,7 +113,7 @@ namespace ZenmeVex.AI
             float maximum = StalkDoorSlamIntervalMax;
             float delay = initial
                 ? UnityEngine.Random.Range(
-                    Mathf.Min(24f, minimum),
+                    Mathf.Min(StalkDoorSlamInitialMinSeconds, minimum),
                     Mathf.Min(StalkDoorSlamInitialMaxSeconds, maximum))
                 : UnityEngine.Random.Range(minimum, maximum);
             // The delay is never shorter than 4 s, even if the configured interval is smaller.
@@ -220,7 +220,7 @@ namespace ZenmeVex.AI
         {
             // At most three open/close cycles. Each step checks the door again, so a door that
             // becomes locked or held mid-sequence stops the slams.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < DoorSlamCycles; i++)
             {
                 if (!CanUseDoorForSlam(door, requireClosed: true))
                 {
@@ -237,7 +237,7 @@ namespace ZenmeVex.AI
                 }
 
                 TriggerDoorSlamClosed(door);
-                yield return new WaitForSeconds(0.16f);
+                yield return new WaitForSeconds(DoorSlamClosedSeconds);
             }
 
             _stalkDoorSlamDoor = null;
@@ -414,7 +414,7 @@ namespace ZenmeVex.AI
             int baselineCount = _activeLightFlickerStates.Count;
             // The total is capped at 10, counting lamps already captured. For example, with 4
             // captured and 5 more allowed, up to 9 are kept; with 8 captured, only 2 more fit.
-            int desiredCount = Mathf.Min(10, baselineCount + Mathf.Max(1, maxAdditionalLights));
+            int desiredCount = Mathf.Min(MaxStalkFlickerLights, baselineCount + Mathf.Max(1, maxAdditionalLights));
             int eligibleCount = 0;
             for (int i = 0; i < roundManager.allPoweredLights.Count; i++)
             {
@@ -485,7 +485,7 @@ namespace ZenmeVex.AI
 
             float maxSqrDistance = radius * radius;
             int triggered = 0;
-            for (int i = 0; i < roundManager.allPoweredLightsAnimators.Count && triggered < 8; i++)
+            for (int i = 0; i < roundManager.allPoweredLightsAnimators.Count && triggered < MaxStalkFlickerAnimators; i++)
             {
                 Animator animator = roundManager.allPoweredLightsAnimators[i];
                 if (animator == null || !animator.gameObject.activeInHierarchy)
