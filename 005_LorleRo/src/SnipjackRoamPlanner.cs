@@ -216,7 +216,7 @@ namespace LorleRo
                 }
 
                 float lastVisit = memory.LastVisit(measurement.Node);
-                if (now - lastVisit >= RevisitWindow)
+                if (!(now - lastVisit < RevisitWindow))
                 {
                     continue;
                 }

@@ -32,6 +32,17 @@ namespace LorleRo.Tests
         }
 
         [Fact]
+        public void RoamShortlistTakesEachUnseenNodeOnceBeforeTheRecentOnes()
+        {
+            var memory = new SnipjackRoamVisitMemory();
+            memory.Record(3, 100f);
+            var nodes = new List<(int, float)> { (1, 20f), (2, 5f), (3, 8f) };
+            var shortlist = new List<SnipjackRoamCandidate>();
+            SnipjackRoamPlanner.BuildShortlist(nodes, memory, 120f, new System.Random(1), 8, shortlist);
+            Assert.Equal(new[] { 1, 2, 3 }, shortlist.ConvertAll(c => c.Node));
+        }
+
+        [Fact]
         public void VisitMemoryKeepsTheLastTwelve()
         {
             var memory = new SnipjackRoamVisitMemory();
